@@ -1,0 +1,9 @@
+using Platform.DependencyInjection;
+
+namespace Platform.MessageBus.Rest.Slave
+{
+    public class Module
+    {
+        public Module() { }
+    }
+}

@@ -1,0 +1,17 @@
+namespace Platform.Shapes
+{
+    /// <summary>
+    /// Each access builds a new GeoPoint, so callers never share one.
+    /// </summary>
+    public static class Shape
+    {
+        /// <summary>
+        /// Vliegveld Amsterdam Schiphol
+        /// </summary>
+        public static GeoPoint Schiphol => new GeoPoint
+        {
+            Latitude = 52.309,
+            Longitude = 4.7635
+        };
+    }
+}

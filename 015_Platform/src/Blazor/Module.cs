@@ -1,0 +1,8 @@
+namespace Platform.Blazor;
+
+/// <summary>
+/// Has no members.
+/// </summary>
+public class Module {
+
+}

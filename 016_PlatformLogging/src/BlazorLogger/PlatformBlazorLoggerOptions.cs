@@ -1,0 +1,9 @@
+namespace Platform.Logging.BlazorLogger
+{
+	/// <summary>
+	/// Carries no settings of its own beyond the batch logger options.
+	/// </summary>
+	public class PlatformBlazorLoggerOptions : PlatformBatchLoggerOptions
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Platform.Dns
+{
+    public enum DnsProtocol
+    {
+        Udp,
+        Tcp,
+        Multicast
+    }
+}

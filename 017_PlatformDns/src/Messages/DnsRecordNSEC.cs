@@ -1,0 +1,6 @@
+namespace Platform.Dns.Messages
+{
+    public class DnsRecordNSEC : DnsRecord
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Platform.EntityFramework;
+
+/// <summary>
+/// Records recording when they last changed, with offset.
+/// </summary>
+public interface IEntityWithDateChanged
+{
+    DateTimeOffset DateChanged { get; set; }
+}

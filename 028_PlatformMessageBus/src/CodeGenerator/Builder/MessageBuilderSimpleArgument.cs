@@ -1,0 +1,9 @@
+namespace Platform.MessageBus.CodeGenerator.Builder
+{
+    /// <summary>
+    /// Adds nothing to MessageBusBuilderArgument.
+    /// </summary>
+    public class MessageBuilderSimpleArgument : MessageBusBuilderArgument
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Platform.MessageBus.CodeGenerator.Builder
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    internal class MessageBusBuilderComplexArgument
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Platform.MessageBus
+{
+    /// <summary>
+    /// Contract for objects carrying a settable tag string.
+    /// </summary>
+    public interface IObjectWithTag
+    {
+        string Tag { get; set; }
+    }
+}

@@ -1,0 +1,20 @@
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Platform.DependencyInjection;
+
+public static class IServiceProviderExtensions
+{
+    /// <summary>
+    /// Requires an IServiceResolver in the container; GetRequiredService throws if none is
+    /// registered.
+    /// </summary>
+    public static IEnumerable<TService> CreateInstances<TService>(this IServiceProvider serviceProvider, params object[] parameters)
+    {
+        return serviceProvider.GetRequiredService<IServiceResolver>().CreateInstances<TService>(parameters);
+    }
+
+    public static System.Collections.IEnumerable CreateInstances(this IServiceProvider serviceProvider, Type type, params object[] parameters)
+    {
+        return serviceProvider.GetRequiredService<IServiceResolver>().CreateInstances(type, parameters);
+    }
+}

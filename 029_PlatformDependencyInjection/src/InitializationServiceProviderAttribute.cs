@@ -1,0 +1,9 @@
+namespace Platform.DependencyInjection;
+
+[AttributeUsage(AttributeTargets.Property)]
+public class InitializationServiceProviderAttribute : Attribute
+{
+    public InitializationServiceProviderAttribute()
+    {
+    }
+}

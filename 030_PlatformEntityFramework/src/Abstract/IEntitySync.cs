@@ -1,0 +1,14 @@
+using System;
+
+namespace Platform.EntityFramework.Abstract
+{
+    /// <summary>
+    /// Last change time and origin, used to decide which copy is newer.
+    /// </summary>
+    public interface IEntitySync
+    {
+        DateTimeOffset LastChangeDate { get; set; }
+
+        string LastChangeOrigin { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+// ReSharper disable once CheckNamespace
+
+using Microsoft.Extensions.Configuration;
+
+namespace Platform.EntityFramework;
+
+public static class IConfigurationExtensions
+{
+    /// <summary>
+    /// Values in the section win; only missing names fall back to shared App settings.
+    /// </summary>
+    public static DatabaseOptions GetDatabaseOptions(this IConfiguration configuration, string section)
+    {
+        var app = configuration.GetSection(section).Get<DatabaseOptions>() ?? new();
+
+        app.ServiceName = app.ServiceName ?? configuration.GetValue<string>("App:ServiceName");
+        // Host name falls back to the machine name when App:HostName is absent.
+        app.HostName = app.HostName ?? configuration.GetValue("App:HostName", Environment.MachineName);
+        app.InstanceName = app.InstanceName ?? configuration.GetValue<string>("App:InstanceName");
+
+        return app;
+    }
+}

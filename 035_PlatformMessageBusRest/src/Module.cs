@@ -1,0 +1,6 @@
+namespace Platform.MessageBus.Rest {
+    /// <summary>
+    /// Empty marker type; it declares no members.
+    /// </summary>
+    public class Module { }
+}

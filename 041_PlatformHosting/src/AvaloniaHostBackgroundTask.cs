@@ -1,0 +1,54 @@
+namespace Platform.Hosting;
+
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using System.Threading;
+
+using DependencyInjection;
+using Platform.Logging;
+
+/// <summary>
+/// The attributes name a logger and a configuration member; both are also defined below and
+/// resolved lazily from the global service provider.
+/// </summary>
+[GenerateService<ILogger>("private", "MyLogger", false)]
+[GenerateService<IConfiguration>("private", null, false)]
+public class AvaloniaHostBackgroundTask : HostBackgroundTask
+{
+    public override async Task StartAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            MyLogger.Debug("Host background service Start requested");
+            await base.StartAsync(cancellationToken);
+        }
+        catch (Exception ex)
+        {
+            MyLogger.Error(ex, "Host background service Start Failed");
+            // Rethrown after logging so the host still sees the start failure.
+            throw;
+        }
+    }
+
+    public override async Task StopAsync(CancellationToken cancellationToken)
+    {
+        await base.StopAsync(cancellationToken);
+        // Logged after the base stop completes, so it marks a finished stop.
+        MyLogger.Debug("Host background service request stop single instance");
+    }
+
+
+    ILogger? _MyLogger;
+    /// <summary>
+    /// Created on first use, because the global provider may not be ready when the instance is
+    /// constructed.
+    /// </summary>
+    private ILogger? MyLogger => _MyLogger ??= ServiceProvider.GetRequiredService<ILoggerFactory>()?.CreateLogger(GetType().FullName + "(Platform.Hosting.AvaloniaHostBackgroundTask)");
+
+    IConfiguration? _Configuration;
+    private IConfiguration Configuration  => _Configuration ??= ServiceProvider.GetRequiredService<IConfiguration>();
+
+    private IServiceProvider ServiceProvider => global::Platform.ServiceHost.ServiceProvider;
+}

@@ -1,0 +1,83 @@
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Platform.Http.Subject;
+using Platform.KeyValue;
+using Platform.Localization;
+using static IEnumerableExtensions;
+using static ExceptionExtensions;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Extensions;
+using Platform.Services;
+using Platform.Exceptions;
+using Platform.DynamicLinq;
+#nullable enable
+
+namespace Platform.Asp;
+
+public static class DbContextRestExtensions
+{
+    internal static bool HasPropertyValues(this EntityEntry source, IEnumerable<IProperty> properties, IEnumerable<object> values)
+    {
+        foreach (var (property, value) in properties.Merge(values))
+        {                        
+            if (!Equals(source.CurrentValues[property], value))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+    internal static void SetPropertyValues(this EntityEntry source, IEnumerable<IProperty> properties, IEnumerable<object> values)
+    {
+        foreach (var (property, value) in properties.Merge(values))
+        {                                    
+            source.CurrentValues[property] = value;
+        }
+    }
+    internal static object[] GetPropertyValues(this EntityEntry source, IEnumerable<IProperty> properties)
+    {
+        return properties.Select(p => source.CurrentValues[p]).ToArray();
+    }
+    public static async Task<DbContextRestResult<TEntity>> QueryAsync<TEntity>(this IQueryable<TEntity> query, DbContextRestSelection? selection, CancellationToken cancellationToken) where TEntity : class
+    {
+        var result = new DbContextRestResult<TEntity>();
+        result.TotalCount = await query.CountAsync(cancellationToken);
+        if (!string.IsNullOrEmpty(selection?.Where))
+        {
+            query = query.Where(selection.Where);
+        }
+        result.FilterCount = await query.CountAsync(cancellationToken);
+        if (selection?.Order is not null)
+        {
+            foreach (var order in selection.Order)
+            {
+                if (!string.IsNullOrEmpty(order))
+                {
+                    query = query.OrderBy(order);
+                }
+            }
+        }
+        if (selection?.Include != null)
+        {
+            foreach (var include in selection.Include)
+            {
+                if (!string.IsNullOrEmpty(include))
+                {
+                    query = query.Include(include);
+                }
+            }
+        }
+        if (selection?.Skip != null)
+        {
+            query = query.Skip(selection.Skip.Value);
+        }
+        if (selection?.Take != null)
+        {
+            query = query.Take(selection.Take.Value);
+        }
+        result.Entities = query;
+        return result;
+    }
+}

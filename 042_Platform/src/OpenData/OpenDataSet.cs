@@ -1,0 +1,5 @@
+namespace Platform.OpenData;
+
+public class OpenDataSet<T>
+{
+}

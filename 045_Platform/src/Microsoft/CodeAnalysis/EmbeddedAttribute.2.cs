@@ -1,0 +1,10 @@
+using System;
+
+namespace Microsoft.CodeAnalysis;
+
+internal sealed class EmbeddedAttribute : Attribute
+{
+    public EmbeddedAttribute()
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Platform.Services.Abstract;
+
+using Platform.Tasks;
+
+public interface IAsyncLoader
+{
+    AsyncManualResetEvent IsLoaded { get; }
+}

@@ -1,0 +1,7 @@
+namespace Platform.Services.Abstract;
+using System;
+
+public interface IClockService
+{
+    DateTimeOffset Now { get; }
+}

@@ -1,0 +1,6 @@
+namespace Platform.Services.Abstract;
+
+public interface ICounterService
+{
+    long Value { get; }
+}

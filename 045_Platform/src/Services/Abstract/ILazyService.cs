@@ -1,0 +1,6 @@
+namespace Platform.Services.Abstract;
+
+public interface ILazyService<out TService>
+{
+    TService Value { get; }
+}

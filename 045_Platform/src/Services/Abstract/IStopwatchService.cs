@@ -1,0 +1,7 @@
+namespace Platform.Services.Abstract;
+using System;
+
+public interface IStopwatchService
+{
+    TimeSpan Elapsed { get; }
+}

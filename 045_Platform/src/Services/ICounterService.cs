@@ -1,0 +1,10 @@
+namespace Platform.Services
+{
+    public interface ICounterService
+    {
+        /// <summary>
+        /// Current count held by the service.
+        /// </summary>
+        long Value { get; }
+    }
+}

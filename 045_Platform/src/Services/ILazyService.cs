@@ -1,0 +1,10 @@
+namespace Platform.Services
+{
+    public interface ILazyService<TService>
+    {
+        /// <summary>
+        /// Instance of TService, supplied on access.
+        /// </summary>
+        TService Value { get; }
+    }
+}

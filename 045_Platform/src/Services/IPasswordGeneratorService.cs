@@ -1,0 +1,10 @@
+namespace Platform.Services
+{
+    public interface IPasswordGeneratorService
+    {
+        /// <summary>
+        /// Builds a password whose length lies between the bounds and meets the per-class minimums.
+        /// </summary>
+        string Generate(int minLength=4, int maxLength=4, int numeric=4, int special=0, int upper=0, int lower=0, int unique=1);
+    }
+}

@@ -1,0 +1,9 @@
+using Platform.DependencyInjection;
+
+namespace Platform.Services
+{
+	[GenerateRegistrations(false)]
+	public static partial class Module
+	{
+	}
+}

@@ -1,0 +1,12 @@
+namespace Platform.Metadata
+{
+    /// <summary>
+    /// Action applied to dependents when the principal key is updated or deleted.
+    /// </summary>
+    public enum MetadataNavigationCascadeAction
+    {
+        None,
+        SetNull,
+        Cascade
+    }
+}

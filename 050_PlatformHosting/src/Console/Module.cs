@@ -1,0 +1,9 @@
+namespace Platform.Hosting.Console;
+using Platform.DependencyInjection;
+/// <summary>
+/// Methods for adding type registrations to the <see cref="Microsoft.Extensions.DependencyInjection.IServiceCollection"/>.
+/// </summary>
+[GenerateRegistrations(useExplicitDependencies: false)]
+public static partial class Module
+{
+}

@@ -1,0 +1,54 @@
+using System;
+using Microsoft.Extensions.Configuration;
+using System.Threading.Tasks;
+using Platform.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using System.Threading;
+using System.ServiceProcess;
+
+namespace Platform.Hosting
+{
+    /// <summary>
+    /// Implements a console application exit handler.
+    /// </summary>
+    [Singleton(typeof(IApplicationExitHandler))]
+    public class ConsoleApplicationExitHandler : IApplicationExitHandler
+    {
+        private readonly IHostLifetime HostLifetime;
+
+        public ConsoleApplicationExitHandler(IHostLifetime hostLifetime)
+        {
+            HostLifetime = hostLifetime;
+        }
+
+        /// <summary>
+        /// Under a Windows service, the ServiceBase exit code is reported. Any recorded failure is
+        /// not printed, because no console is attended.
+        /// </summary>
+        public async Task<int> RunAsync(IHost host, CancellationToken cancellationToken)
+        {
+            // Return ExitCode set by ServiceBase
+            var serviceBase = HostLifetime as ServiceBase;
+            if (serviceBase != null) return serviceBase.ExitCode;
+
+            // Pausing on ReadLine keeps the error visible when the console window would otherwise
+            // close. With redirected input, ReadLine returns at end of input.
+            if (ConsoleExit.Error != null)
+            {
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.WriteLine($"Console Application Failed:");
+
+                Console.ForegroundColor = ConsoleColor.DarkYellow;
+                Console.Write(ConsoleExit.Error.ToText());
+                Console.WriteLine();
+                Console.WriteLine();
+
+                Console.ForegroundColor = ConsoleColor.White;
+                Console.WriteLine($"press ENTER to exit ...");
+                Console.ReadLine();
+            }
+
+            return Environment.ExitCode;
+        }
+    }
+}

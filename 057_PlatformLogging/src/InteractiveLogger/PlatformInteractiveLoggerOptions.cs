@@ -1,0 +1,9 @@
+namespace Platform.Logging.InteractiveLogger
+{
+  /// <summary>
+  /// Has no settings beyond the common batch options.
+  /// </summary>
+  public class PlatformInteractiveLoggerOptions : PlatformBatchLoggerOptions
+  {
+  }
+}

@@ -1,0 +1,8 @@
+namespace Platform;
+
+/// <summary>
+/// The l observable extensions.
+/// </summary>
+public class IObservableExtensions
+{
+}

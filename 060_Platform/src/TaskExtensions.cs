@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Platform
+{
+   public static class TaskExtensions
+   {
+      public static async Task<bool> WhenAnyResult<TResult>(this IEnumerable<Task<TResult>> tasks, Func<TResult, bool> condition, CancellationTokenSource cancelation)
+      {
+         var remainingTasks = new HashSet<Task<TResult>>(tasks);
+         bool success = false;
+
+         try
+         {
+            while (remainingTasks.Any() && !success)
+            {
+               // Tasks are checked in the order they finish; a faulted task throws through Result
+               // when it is checked.
+               var task = await Task.WhenAny(remainingTasks);
+               remainingTasks.Remove(task);
+               if (condition(task.Result))
+                  success = true;
+            }
+
+            // Once a match is found or all tasks are done, the rest are cancelled and awaited;
+            // cancellation exceptions are caught below.
+            cancelation.Cancel();
+            await Task.WhenAll(remainingTasks.ToList());
+         }
+         catch (OperationCanceledException)
+         {
+            DebugExtensions.WriteLine("Task[] WhenAnyResult was Canceled with result {0}", success);
+         }
+         return success;
+      }
+   }
+}

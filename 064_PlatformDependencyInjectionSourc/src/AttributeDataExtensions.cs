@@ -1,0 +1,158 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Threading;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+
+namespace Platform.DependencyInjection.SourceGenerators
+{
+    public static class AttributeDataExtensions
+    {
+        /// <summary>
+        /// Named arguments win over constructor arguments: with both given, a matching named value
+        /// is returned before the position is looked at.
+        /// </summary>
+        public static TValue? GetAttributeValue<TValue>(
+            this AttributeData attribute,
+            string? propertyName = null,
+            int? position = null,
+            TValue? @default = default)
+        {
+            if (propertyName is not null)
+            {
+                // need to search properties because property declaration order
+                foreach (var argument in attribute.NamedArguments)
+                {
+                    if (argument.Key == propertyName)
+                    {
+                        // Error-kind constants (unresolved types or bad values) are skipped; a
+                        // null value is accepted and returned as null.
+                        if (argument.Value.Kind != TypedConstantKind.Error
+                            && argument.Value.Value is TValue or TValue or null)
+                        {
+                            return (TValue?)argument.Value.Value;
+                        }
+                    }
+                }
+            }
+
+            // Constructor arguments are only used when a position is given and lies inside the
+            // argument list; otherwise the default is returned.
+            if (!attribute.ConstructorArguments.IsEmpty && position.HasValue)
+            {
+                if (position.Value < attribute.ConstructorArguments.Length)
+                {
+                    if (attribute
+                            .ConstructorArguments[position.Value]
+                            .Kind != TypedConstantKind.Error
+                        && (attribute
+                                .ConstructorArguments[position.Value]
+                                .Value
+                            is TValue
+                                or TValue))
+                    {
+                        return (TValue?)
+                            attribute.ConstructorArguments[
+                                    position.Value]
+                                .Value;
+                    }
+                }
+            }
+
+            return @default;
+        }
+
+        /// <summary>
+        /// Returns null when the attribute has no source location, for example when it comes from
+        /// metadata.
+        /// </summary>
+        public static AttributeSyntax? GetSyntax(
+            this AttributeData attribute,
+            CancellationToken cancellationToken = default)
+        {
+            return attribute.ApplicationSyntaxReference?.GetSyntax(
+                       cancellationToken) as AttributeSyntax;
+        }
+
+        /// <summary>
+        /// Returns the argument's source text, not its value, so "1 + 1" comes back as written.
+        /// </summary>
+        public static string? GetAttributeDeclaration(
+            this AttributeSyntax syntax,
+            string? propertyName = null,
+            int? position = null,
+            string? @default = null)
+        {
+            // Named-colon arguments (name: x) are checked before property assignments (Name = x).
+            if (propertyName is not null)
+            {
+                // need to search properties because property declaration order
+                var argumentSyntax =
+                    (from a in syntax.ArgumentList.Arguments
+                     where a.NameColon?.Name.Identifier.ValueText == propertyName
+                     select a).FirstOrDefault()
+                    ?? (from a in syntax.ArgumentList.Arguments
+                        where a.NameEquals?.Name.Identifier.ValueText == propertyName
+                        select a).FirstOrDefault();
+                if (argumentSyntax is not null)
+                {
+                    return argumentSyntax.Expression.ToString();
+                }
+            }
+
+            if (position.HasValue)
+            {
+                if (position.Value < syntax.ArgumentList.Arguments.Count)
+                {
+                    // A positional slot holding a named argument is not treated as positional, so
+                    // the default is returned.
+                    if (syntax.ArgumentList.Arguments[position.Value].NameColon == null
+                        && syntax.ArgumentList.Arguments[position.Value].NameEquals == null)
+                    {
+                        return syntax.ArgumentList.Arguments[position.Value].Expression.ToString();
+                    }
+                }
+            }
+
+            return @default;
+        }
+
+        /// <summary>
+        /// Only works when the attribute is written with generic syntax such as Foo&lt;Bar&gt;; an
+        /// alias or plain name yields null.
+        /// </summary>
+        public static string? GetAttributeGenericTypeArgument(
+            this AttributeSyntax syntax,
+            int position)
+        {
+            if (syntax.Name is not GenericNameSyntax genericSyntax)
+            {
+                return null;
+            }
+
+            if (genericSyntax.TypeArgumentList.Arguments.Count <= position)
+            {
+                return null;
+            }
+
+            return genericSyntax.TypeArgumentList.Arguments[position].ToString();
+        }
+
+        public static ITypeSymbol? GetAttributeGenericTypeArgument(
+            this AttributeData attribute,
+            int position)
+        {
+            if (attribute.AttributeClass is null)
+            {
+                return null;
+            }
+
+            if (attribute.AttributeClass.TypeArguments.Length <= position)
+            {
+                return null;
+            }
+
+            return attribute.AttributeClass.TypeArguments[position];
+        }
+    }
+}

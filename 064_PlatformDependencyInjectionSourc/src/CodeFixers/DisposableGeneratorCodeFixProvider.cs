@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Immutable;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CodeActions;
+using Microsoft.CodeAnalysis.CodeFixes;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+using Platform.DependencyInjection.SourceGenerators.Analyzers;
+
+namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
+{
+	/// <summary>
+	/// Offers to add the partial modifier for the must-be-partial diagnostic.
+	/// </summary>
+	[ExportCodeFixProvider(LanguageNames.CSharp)]
+	public class DisposableGeneratorCodeFixProvider : CodeFixProvider
+	{
+		public override ImmutableArray<string> FixableDiagnosticIds { get; } = 
+			ImmutableArray.Create(DiagnosticDescriptors.SourceGeneratingClassMustBePartial.Id);
+
+		public override FixAllProvider GetFixAllProvider ()
+		{
+			// The batch fixer lets one action fix every occurrence in a document, project or
+			// solution.
+			return WellKnownFixAllProviders.BatchFixer;
+		}
+
+		public override Task RegisterCodeFixesAsync (CodeFixContext context)
+		{
+			foreach (var diagnostic in context.Diagnostics)
+			{
+				if (diagnostic.Id == DiagnosticDescriptors.SourceGeneratingClassMustBePartial.Id)
+				{
+					var message = DiagnosticDescriptors.SourceGeneratingClassMustBePartial.Title.ToString();
+					var makePartialAction = CodeAction.Create(message, 
+							createChangedDocument : token => AddPartialKeywordAsync(context, diagnostic, token),
+							equivalenceKey : message);
+					context.RegisterCodeFix(makePartialAction, diagnostic);
+				}
+			}
+			return Task.CompletedTask;
+		}
+
+		private static async Task<Document> AddPartialKeywordAsync (CodeFixContext context, 
+			Diagnostic makePartial, CancellationToken cancellationToken)
+		{
+			var body = await context.Document.GetSyntaxRootAsync(cancellationToken);
+			
+			// Returning the unchanged document leaves the code as it was when no syntax tree
+			// exists.
+			if (body == null)
+				return context.Document;
+			
+			var classDeclarationSyntax = FindClassDeclaration(makePartial, body);
+			var publicKeyword = SyntaxFactory.Token(SyntaxKind.PartialKeyword);
+			// The modifier is appended after existing ones, so "public class" becomes "public
+			// partial class".
+			var newClass = classDeclarationSyntax.AddModifiers(publicKeyword);
+			var newRoot = body.ReplaceNode(classDeclarationSyntax, newClass);
+			var newDocument = context.Document.WithSyntaxRoot(newRoot);
+			return newDocument;
+		}
+
+		/// <summary>
+		/// Climbs from the token at the diagnostic start to the nearest enclosing class
+		/// declaration.
+		/// </summary>
+		private static ClassDeclarationSyntax FindClassDeclaration (Diagnostic makePartial, SyntaxNode root)
+		{
+			var diagnosticSpan = makePartial.Location.SourceSpan;
+			var baseTypeSyntax = root.FindToken(diagnosticSpan.Start).Parent;
+			
+			if (baseTypeSyntax == null)
+				return null;
+			
+			var classDeclarations = baseTypeSyntax.AncestorsAndSelf().OfType<ClassDeclarationSyntax>();
+			// First throws if no class declaration encloses the reported location.
+			return classDeclarations.First();
+		}
+	}
+}
