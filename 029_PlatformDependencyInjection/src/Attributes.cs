@@ -149,8 +149,14 @@ namespace Platform.DependencyInjection
 	/// Singleton service attribute
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
-	public class SingletonAttribute<TServiceType> : Attribute where TServiceType : class
+	public class SingletonAttribute<TServiceType> : SingletonAttribute where TServiceType : class
 	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="Platform.DependencyInjection.SingletonAttribute`1"/> class
+		/// </summary>
+		public SingletonAttribute() : base(typeof(TServiceType))
+		{
+		}
 	}
 
 	/// <summary>
@@ -182,8 +188,14 @@ namespace Platform.DependencyInjection
 	/// Scoped service attribute
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
-	public class ScopedAttribute<TServiceType> : Attribute where TServiceType : class
+	public class ScopedAttribute<TServiceType> : ScopedAttribute where TServiceType : class
 	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="Platform.DependencyInjection.ScopedAttribute`1"/> class
+		/// </summary>
+		public ScopedAttribute() : base(typeof(TServiceType))
+		{
+		}
 	}
 
 	/// <summary>
@@ -215,16 +227,26 @@ namespace Platform.DependencyInjection
 	/// Transient service attribute
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
-	public class TransientAttribute<TServiceType> : Attribute where TServiceType : class
+	public class TransientAttribute<TServiceType> : TransientAttribute where TServiceType : class
 	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="Platform.DependencyInjection.TransientAttribute`1"/> class
+		/// </summary>
+		public TransientAttribute() : base(typeof(TServiceType))
+		{
+		}
 	}
 
 	/// <summary>
 	/// Resolve attribute
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = true)]
-	public class ResolveAttribute<TServiceType> : Attribute
+	public class ResolveAttribute<TServiceType> : ResolveAttribute
 	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="Platform.DependencyInjection.ResolveAttribute`1"/> class
+		/// </summary>
+		public ResolveAttribute() => Type = typeof(TServiceType);
 	}
 
 	/// <summary>
@@ -233,6 +255,13 @@ namespace Platform.DependencyInjection
 	[AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
 	public class ResolveAttribute : Attribute
 	{
+		/// <summary>
+		/// Service type, null when the class is resolved as itself
+		/// </summary>
+		public Type? Type
+		{
+			get; protected set;
+		}
 	}
 
 	/// <summary>
@@ -266,22 +295,49 @@ namespace Platform.DependencyInjection
 	[AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
 	public class HttpClientRegistrationAttribute : Attribute
 	{
+		/// <summary>
+		/// Service type the typed client is registered as
+		/// </summary>
+		public Type? ServiceAlias
+		{
+			get; protected set;
+		}
+
+		/// <summary>
+		/// Registered IHttpMessageHandlerFactory that builds the primary handler
+		/// </summary>
+		public Type? MessageHandlerFactory
+		{
+			get; protected set;
+		}
 	}
 
 	/// <summary>
 	/// Http client registration attribute
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
-	public class HttpClientRegistrationAttribute<TServiceType> : Attribute
+	public class HttpClientRegistrationAttribute<TServiceType> : HttpClientRegistrationAttribute
 	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="Platform.DependencyInjection.HttpClientRegistrationAttribute`1"/> class
+		/// </summary>
+		public HttpClientRegistrationAttribute() => ServiceAlias = typeof(TServiceType);
 	}
 
 	/// <summary>
 	/// Http client registration attribute
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
-	public class HttpClientRegistrationAttribute<TServiceType, TMessageHandlerFactory> : Attribute
+	public class HttpClientRegistrationAttribute<TServiceType, TMessageHandlerFactory> : HttpClientRegistrationAttribute
 	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="Platform.DependencyInjection.HttpClientRegistrationAttribute`2"/> class
+		/// </summary>
+		public HttpClientRegistrationAttribute()
+		{
+			ServiceAlias = typeof(TServiceType);
+			MessageHandlerFactory = typeof(TMessageHandlerFactory);
+		}
 	}
 
 	/// <summary>
@@ -357,8 +413,14 @@ namespace Platform.DependencyInjection
 	/// Service alias attribute
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = true)]
-	public class ServiceAliasAttribute<TServiceType> : Attribute
+	public class ServiceAliasAttribute<TServiceType> : ServiceAliasAttribute
 	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="T:Platform.DependencyInjection.ServiceAliasAttribute`1"/> class
+		/// </summary>
+		public ServiceAliasAttribute() : base(typeof(TServiceType))
+		{
+		}
 	}
 
 	/// <summary>
@@ -656,6 +718,37 @@ namespace Platform.DependencyInjection
 	[AttributeUsage(AttributeTargets.Class)]
 	public class GenerateDisposableAttribute : Attribute
 	{
+	}
+
+	/// <summary>
+	/// Generate scope attribute: a lazily created Scope whose [ScopedService] fields become properties
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
+	public class GenerateScopeAttribute : Attribute
+	{
+	}
+
+	/// <summary>
+	/// Scoped service attribute: the field is resolved from the class's Scope
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
+	public class ScopedServiceAttribute : Attribute
+	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="T:Platform.DependencyInjection.ScopedServiceAttribute"/> class
+		/// </summary>
+		public ScopedServiceAttribute(bool isOptional = false)
+		{
+			this.IsOptional = isOptional;
+		}
+
+		/// <summary>
+		/// Is optional
+		/// </summary>
+		public bool IsOptional
+		{
+			get;
+		}
 	}
 
 	/// <summary>

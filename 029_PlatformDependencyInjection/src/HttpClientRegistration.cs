@@ -36,8 +36,8 @@ public static class HttpClientRegistration
             if (attribute!.ServiceAlias != null)
             {
                 // Picks the AddHttpClient<TClient, TImplementation>(IServiceCollection) overload
-                // by arity; this depends on that being the first public static method with two
-                // type arguments and one parameter.
+                // by arity, with the alias as TClient; this depends on that being the first
+                // public static method with two type arguments and one parameter.
                 MethodInfo? addHttpClientGeneric = typeof(Microsoft.Extensions.DependencyInjection.HttpClientFactoryServiceCollectionExtensions)
                     .GetMethods(BindingFlags.Static | BindingFlags.Public)
                     .FirstOrDefault(m => m.GetGenericArguments().Length == 2 && m.GetParameters().Length == 1);
@@ -51,7 +51,7 @@ public static class HttpClientRegistration
                         p => p.GetRequiredService(attribute.ServiceAlias));
                 }
 
-                method = addHttpClientGeneric?.MakeGenericMethod(type, attribute.ServiceAlias);
+                method = addHttpClientGeneric?.MakeGenericMethod(attribute.ServiceAlias, type);
             }
             else
             {
@@ -77,12 +77,13 @@ public static class HttpClientRegistration
 
             if (builder != null)
             {
-                if (handler?.HttpMessageHandlerFactory != null)
+                var factory = attribute.MessageHandlerFactory ?? handler?.HttpMessageHandlerFactory;
+                if (factory != null)
                 {
                     // The handler factory is resolved from the container each time a primary
                     // handler is built.
                     builder.ConfigurePrimaryHttpMessageHandler(
-                            s => ((IHttpMessageHandlerFactory)s.GetRequiredService(handler.HttpMessageHandlerFactory))
+                            s => ((IHttpMessageHandlerFactory)s.GetRequiredService(factory))
                             .CreateHandler());
                 }
             }

@@ -13,6 +13,14 @@ public static class IServiceProviderExtensions
         return serviceProvider.GetRequiredService<IServiceResolver>().CreateInstances<TService>(parameters);
     }
 
+    /// <summary>
+    /// A new scope that also disposes what is added to it; generated Scope/ServiceScope properties use it.
+    /// </summary>
+    public static IScope GenerateScope(this IServiceProvider serviceProvider)
+    {
+        return new Scope(serviceProvider.CreateScope());
+    }
+
     public static System.Collections.IEnumerable CreateInstances(this IServiceProvider serviceProvider, Type type, params object[] parameters)
     {
         return serviceProvider.GetRequiredService<IServiceResolver>().CreateInstances(type, parameters);

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using Platform.DependencyInjection.Tools;
 using System.Reflection;
 namespace Platform.DependencyInjection;
 
@@ -76,12 +75,6 @@ public static class ServiceRegistration
 		var transientAttribute = type.GetCustomAttribute<TransientAttribute>(true);
 		if (transientAttribute is not null)
 		{
-			// SkipRegistration on any present lifetime attribute stops registration and alias
-			// handling entirely.
-			if (transientAttribute.SkipRegistration)
-			{
-				return;
-			}
 			serviceLifetime = ServiceLifetime.Transient;
 			serviceType = transientAttribute.ServiceType;
 		}
@@ -89,11 +82,6 @@ public static class ServiceRegistration
 		var scopedAttribute = type.GetCustomAttribute<ScopedAttribute>(true);
 		if (scopedAttribute is not null)
 		{
-			if (scopedAttribute.SkipRegistration)
-			{
-				return;
-			}
-
 			serviceLifetime = ServiceLifetime.Scoped;
 			serviceType = scopedAttribute.ServiceType;
 		}
@@ -101,11 +89,6 @@ public static class ServiceRegistration
 		var singletonAttribute = type.GetCustomAttribute<SingletonAttribute>(true);
 		if (singletonAttribute is not null)
 		{
-			if (singletonAttribute.SkipRegistration)
-			{
-				return;
-			}
-
 			serviceLifetime = ServiceLifetime.Singleton;
 			serviceType = singletonAttribute.ServiceType;
 		}

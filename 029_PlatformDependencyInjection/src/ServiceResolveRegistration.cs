@@ -30,8 +30,7 @@ public static class ServiceResolveRegistration
 		var services = assembly.GetTypes().Where(t => !t.IsAbstract && t.IsClass);
 		foreach (var implementationType in services)
 		{
-			var resolveAttribute = implementationType.GetCustomAttribute<ResolveAttribute>(true);
-			if (resolveAttribute != null)
+			foreach (var resolveAttribute in implementationType.GetCustomAttributes<ResolveAttribute>(true))
 			{
 				// Without an explicit Type the class is keyed under itself.
 				var serviceType = resolveAttribute.Type ?? implementationType;

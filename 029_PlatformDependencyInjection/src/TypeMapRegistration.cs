@@ -37,7 +37,7 @@ public static class TypeMapRegistration
 			if (typeMap is null)
 				continue;
 
-			var name = typeMap.Name;
+			var name = typeMap.Format;
 			// Null or empty names fall back to the short class name, so same-named classes in
 			// different namespaces overwrite each other.
 			if (string.IsNullOrEmpty(name))
@@ -45,7 +45,7 @@ public static class TypeMapRegistration
 				name = type.Name;
 			}
 
-			var baseType = typeMap.BaseClass;
+			var baseType = typeMap.MapType;
 			if (baseType == null)
 			{
 				baseType = GetBaseType(type);

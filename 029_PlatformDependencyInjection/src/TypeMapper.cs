@@ -4,13 +4,13 @@ namespace Platform.DependencyInjection
 	/// Instances read shared static tables, so every container sees the same maps.
 	/// </summary>
 	[Singleton(typeof(ITypeMapper))]
-	class TypeMapper : ITypeMapper
+	public class TypeMapper : ITypeMapper
 	{
 		static object lockObject = new object();
 		static Dictionary<Type, TypeMapInfo> InfoByType = new Dictionary<Type, TypeMapInfo>();
 		static Dictionary<string, TypeMapInfo> InfoByName = new Dictionary<string, TypeMapInfo>();
 
-		internal static void Add<TType, TBase>(string name = null)
+		public static void Add<TType, TBase>(string? name = null)
 		{
 			Add(name ?? typeof(TType).Name, typeof(TType), typeof(TBase));
 		}

@@ -8,7 +8,7 @@ namespace Platform.DependencyInjection.Services;
 /// Implementation lists live in a static table filled before the container is built.
 /// </summary>
 [Singleton(typeof(IServiceResolver))]
-class ServiceResolver : IServiceResolver
+public class ServiceResolver : IServiceResolver
 {
 	readonly IServiceProvider ServiceProvider;
 	private static readonly Dictionary<Type, List<Type>> Services = new Dictionary<Type, List<Type>>();
@@ -26,7 +26,7 @@ class ServiceResolver : IServiceResolver
 		}
 	}
 
-	public static void AddService<TService, TImplementation>()
+	public static void Add<TService, TImplementation>()
 	{
 		AddService(typeof(TService), typeof(TImplementation));
 	}
