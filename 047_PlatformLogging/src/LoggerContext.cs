@@ -86,7 +86,7 @@ public class LoggerContext : Dictionary<string, object>, ILoggerContext, IDispos
         string oldvalue;
         // Records the value from before the first overwrite only, so Dispose can put back the
         // outer value.
-        if (!Cache.ContainsKey(name) && Get()?.TryGetValue(name, out oldvalue) == true)
+        if (!Async.Contains(name) && Get()?.TryGetValue(name, out oldvalue) == true)
         {
             Cache[name] = oldvalue;
         }

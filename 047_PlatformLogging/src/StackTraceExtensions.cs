@@ -8,7 +8,7 @@ public static class StackTraceExtensions
     /// Returns null for a null trace. An exclusion entry of "*" drops every row, and an empty
     /// exclusion list keeps all non-blank rows.
     /// </summary>
-    public static string[] FilterStackTrace(string stackTrace, params string[] excludeStackTraceRows)
+    public static string[] FilterStackTrace(this string stackTrace, params string[] excludeStackTraceRows)
     {
         if (stackTrace == null)
         {
