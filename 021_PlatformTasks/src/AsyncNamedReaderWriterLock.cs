@@ -27,7 +27,6 @@ namespace Platform.Tasks
             if (maximumReadTasks < 0)
                 throw new ArgumentOutOfRangeException("count");
 
-            // The stored limits are not passed on; each key's lock is built with (0, 0).
             _MaximumReadTasks = maximumReadTasks;
             _MaximumPendingTasks = maximumPendingTasks;
             _Subjects = new Dictionary<object, AsyncReaderWriterLock>();
@@ -57,7 +56,7 @@ namespace Platform.Tasks
             {
                 if (!_Subjects.TryGetValue(index ?? DefaultKey, out AsyncReaderWriterLock result))
                     _Subjects[index ?? DefaultKey] = result =
-                        new AsyncReaderWriterLock(0, 0);
+                        new AsyncReaderWriterLock(_MaximumReadTasks, _MaximumPendingTasks);
                 return result;
             }
         }

@@ -52,12 +52,12 @@ namespace Platform.Tasks
                             await settings.WorkerTask();
                         }
 
-                        // Recovery is reported after the first successful pass that follows a
-                        // logged error, but lasterror is never reset, so it is reported on every
-                        // later successful pass too.
+                        // Recovery is reported once, on the first successful pass that follows a
+                        // logged error.
                         if (lasterror != null)
                         {
                             settings.RecoveryLogger?.Invoke();
+                            lasterror = null;
                         }
                     }
                     catch (TaskRestartException trex)
