@@ -120,8 +120,9 @@ namespace Platform.Tasks
                         return result;
                 }
                 // The timeout covers each wait, not the whole call, so the total wait may go past
-                // it.
-                await Signal.WaitAsync(timeout, cancellationToken);
+                // it. A wait that times out throws TimeoutException.
+                if (!await Signal.WaitAsync(timeout, cancellationToken))
+                    throw new TimeoutException();
             }
         }
 
@@ -134,7 +135,8 @@ namespace Platform.Tasks
                     if (Queue.TryPeek(out TItemType result))
                         return result;
                 }
-                await Signal.WaitAsync(timeout, cancellationToken);
+                if (!await Signal.WaitAsync(timeout, cancellationToken))
+                    throw new TimeoutException();
             }
         }
 
