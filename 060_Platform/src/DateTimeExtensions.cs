@@ -72,4 +72,11 @@ public static class DateTimeExtensions {
     public static DateTime GetDateOfWeek(this DateTime date) {
         return date.Date - date.DayOfWeek.GetTimeOfWeek();
     }
+
+    /// <summary>
+    /// The time from the start of the week (Monday, as in ISO 8601) to the start of the day.
+    /// </summary>
+    public static TimeSpan GetTimeOfWeek(this DayOfWeek day) {
+        return TimeSpan.FromDays(((int)day + 6) % 7);
+    }
 }

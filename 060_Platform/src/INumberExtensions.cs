@@ -24,4 +24,10 @@ public static partial class INumberExtensions
     public static T Limit<T>(this T input, T min, T max)
         where T : INumber<T> => input.LimitMax(max).LimitMin(min);
 
+    public static T LimitMax<T>(this T input, T max)
+        where T : INumber<T> => input > max ? max : input;
+
+    public static T LimitMin<T>(this T input, T min)
+        where T : INumber<T> => input < min ? min : input;
+
 }

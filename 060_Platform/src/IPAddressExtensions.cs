@@ -173,7 +173,7 @@ public static class IPAddressExtensions
     /// <returns>
     /// The <see cref="NetworkInterface"/>.
     /// </returns>
-    public static NetworkInterface GetNetworkInterface(this IPAddress address) => address.GetInterfaceFromIpAddress();
+    public static NetworkInterface GetNetworkInterface(this IPAddress address) => NetworkInterfaceExtensions.GetInterfaceFromIpAddress(address);
 
     /// <summary>
     /// The is multicast.

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Platform.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 

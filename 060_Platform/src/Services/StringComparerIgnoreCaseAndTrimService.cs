@@ -1,6 +1,5 @@
 namespace Platform.Services
 {
-    using Platform.Extensions;
     using System.Collections.Generic;
 
     /// <summary>

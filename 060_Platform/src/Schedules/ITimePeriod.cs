@@ -1,0 +1,11 @@
+using System;
+
+namespace Platform.Schedules
+{
+    public interface ITimePeriod
+    {
+        DateTimeOffset StartDate { get; set; }
+
+        DateTimeOffset UntilDate { get; set; }
+    }
+}
