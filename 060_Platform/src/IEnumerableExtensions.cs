@@ -542,8 +542,8 @@ public static class IEnumerableExtensions
         var items = source.Select(o => (itemFormatter ?? (o => o != null ? o.ToString() : "")).Invoke(o)).Where(o => !string.IsNullOrWhiteSpace(o)).ToList();
 
         // With conditionalFormatting, zero items give "" and one item gives the bare item without
-        // formatString. A count below maxItems joins all items with ","; otherwise the result is
-        // first..Nx..last. For a,b,c,d with the default maxItems of 3, this gives "a..4x..d".
+        // formatString. A count below maxItems joins all items with seperator; otherwise the result
+        // is first..Nx..last. For a,b,c,d with the default maxItems of 3, this gives "a..4x..d".
         return items.Count() switch
         {
             0 => conditionalFormatting
@@ -552,7 +552,7 @@ public static class IEnumerableExtensions
             1 => conditionalFormatting
             ? items.First()
             : string.Format(formatString, items.First()),
-            { } n when n < maxItems => string.Format(formatString, string.Join(",", items)),
+            { } n when n < maxItems => string.Format(formatString, string.Join(seperator, items)),
             { } n => string.Format(formatString, $"{items.First()}..{n}x..{items.Last()}"),
         };
     }

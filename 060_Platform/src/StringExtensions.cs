@@ -527,8 +527,11 @@ namespace Platform
 				{
 					case '*':
 						// '*' consumes characters until the next one matches the pattern character
-						// after it, or until the last source character; there is no backtracking.
-						if (i + 1 < pattern.Length && source[j] == pattern[i + 1] || (j == source.Length - 1))
+						// after it (which then matches it), or until the last source character;
+						// there is no backtracking.
+						if (i + 1 < pattern.Length && source[j] == pattern[i + 1])
+							i += 2;
+						else if (j == source.Length - 1)
 							++i;
 						break;
 					case '?':

@@ -9,9 +9,9 @@ namespace Platform
       {
          var period = timeOfDay.ToTimeSpan();
          var periodFrom = periodStart.ToTimeSpan();
-         // A period that runs past midnight gives an end of one day or more, e.g. 22:00 plus 4h
-         // gives 1.02:00, so the first branch applies.
-         var periodTo = periodFrom + periodDuration;
+         // The end wraps at midnight, e.g. 22:00 plus 4h gives 02:00, so the second branch
+         // applies.
+         var periodTo = periodStart.Add(periodDuration).ToTimeSpan();
 
          if (periodFrom <= periodTo)
             return period >= periodFrom && period <= periodTo;

@@ -137,12 +137,12 @@ public static class EdmSimpleDataTypeConverter
 
                 case "DateOnly":
                     // Date must be exactly four digits, two and two, e.g. "2020-01-31".
-                    success = DateOnly.TryParseExact(source, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var dateActualValue);
+                    success = DateOnly.TryParseExact(source, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateActualValue);
                     value = dateActualValue;
                     return success;
 
                 case "TimeOnly":
-                    success = TimeOnly.TryParse(source, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var timeActualValue);
+                    success = TimeOnly.TryParse(source, CultureInfo.InvariantCulture, DateTimeStyles.None, out var timeActualValue);
                     value = timeActualValue;
                     return success;
 
