@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
@@ -10,7 +11,8 @@ namespace Platform.DependencyInjection.SourceGenerators
     {
         /// <summary>
         /// Named arguments win over constructor arguments: with both given, a matching named value
-        /// is returned before the position is looked at.
+        /// is returned before the constructor arguments are looked at. A constructor argument is
+        /// found by its parameter's name; the position is used only when the constructor is unknown.
         /// </summary>
         public static TValue? GetAttributeValue<TValue>(
             this AttributeData attribute,
@@ -28,38 +30,76 @@ namespace Platform.DependencyInjection.SourceGenerators
                         // Error-kind constants (unresolved types or bad values) are skipped; a
                         // null value is accepted and returned as null.
                         if (argument.Value.Kind != TypedConstantKind.Error
-                            && argument.Value.Value is TValue or TValue or null)
+                            && ToValue<TValue>(argument.Value) is TValue or null)
                         {
-                            return (TValue?)argument.Value.Value;
+                            return (TValue?)ToValue<TValue>(argument.Value);
                         }
                     }
                 }
             }
 
-            // Constructor arguments are only used when a position is given and lies inside the
-            // argument list; otherwise the default is returned.
-            if (!attribute.ConstructorArguments.IsEmpty && position.HasValue)
+            var parameters = attribute.AttributeConstructor?.Parameters;
+            if (propertyName is not null && parameters is not null)
+            {
+                position = parameters.Value.IndexOf(parameters.Value.FirstOrDefault(p => p.Name == propertyName));
+            }
+
+            // Constructor arguments are only used when the position lies inside the argument
+            // list; otherwise the default is returned.
+            if (!attribute.ConstructorArguments.IsEmpty && position is >= 0)
             {
                 if (position.Value < attribute.ConstructorArguments.Length)
                 {
                     if (attribute
                             .ConstructorArguments[position.Value]
                             .Kind != TypedConstantKind.Error
-                        && (attribute
-                                .ConstructorArguments[position.Value]
-                                .Value
+                        && (ToValue<TValue>(attribute
+                                .ConstructorArguments[position.Value])
                             is TValue
                                 or TValue))
                     {
                         return (TValue?)
-                            attribute.ConstructorArguments[
-                                    position.Value]
-                                .Value;
+                            ToValue<TValue>(attribute.ConstructorArguments[
+                                    position.Value]);
                     }
                 }
             }
 
             return @default;
+        }
+
+        /// <summary>
+        /// Same lookup, in the argument names the generators call it with.
+        /// </summary>
+        public static TValue? GetAttributeValue<TValue>(
+            this AttributeData attribute,
+            string propertyName,
+            int nameFilter,
+            TValue? defaultValue = default)
+            => attribute.GetAttributeValue(propertyName, (int?)nameFilter, defaultValue);
+
+        /// <summary>
+        /// A PropertyAccessibility value read as a string becomes its C# keywords, e.g. Protected
+        /// gives "protected" and Public | Static gives "public static".
+        /// </summary>
+        private static object? ToValue<TValue>(TypedConstant constant)
+        {
+            if (typeof(TValue) != typeof(string) || constant.Type?.Name != "PropertyAccessibility" || constant.Value is not int flags)
+            {
+                return constant.Value;
+            }
+
+            var keywords = new List<string>();
+            switch (flags & 3)
+            {
+                case 1: keywords.Add("public"); break;
+                case 2: keywords.Add((flags & (1 << 17)) != 0 ? "protected internal" : "protected"); break;
+                case 3: keywords.Add("private"); break;
+                default: if ((flags & (1 << 17)) != 0) keywords.Add("internal"); break;
+            }
+            if ((flags & (1 << 16)) != 0) keywords.Add("static");
+            if ((flags & (1 << 18)) != 0) keywords.Add("virtual");
+            return string.Join(" ", keywords);
         }
 
         /// <summary>
@@ -83,6 +123,12 @@ namespace Platform.DependencyInjection.SourceGenerators
             int? position = null,
             string? @default = null)
         {
+            // An attribute written without parentheses has no argument list.
+            if (syntax.ArgumentList is null)
+            {
+                return @default;
+            }
+
             // Named-colon arguments (name: x) are checked before property assignments (Name = x).
             if (propertyName is not null)
             {

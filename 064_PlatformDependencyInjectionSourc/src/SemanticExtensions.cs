@@ -17,12 +17,14 @@ namespace Platform.DependencyInjection.SourceGenerators
                 return null;
             }
 
-            if (!symbol.IsGenericType)
+            // A closed generic, e.g. IFoo<Bar>, keeps its type arguments.
+            if (!symbol.IsGenericType
+                || !symbol.IsUnboundGenericType && symbol.TypeArguments.Any(t => t.TypeKind != TypeKind.TypeParameter))
             {
-                return symbol.ToString();
+                return symbol.ToFullName();
             }
 
-            var fullTypeName = symbol.ToString();
+            var fullTypeName = symbol.ToFullName();
 
             var open = fullTypeName.IndexOf("<");
 
@@ -36,6 +38,15 @@ namespace Platform.DependencyInjection.SourceGenerators
             // The comma count follows the symbol's own type parameters; type parameters of
             // containing types are not counted.
             return genericTypeName + "<" + new string(',', symbol.TypeParameters.Count() - 1) + ">";
+        }
+
+        /// <summary>
+        /// The name as emitted text must write it to bind in any namespace, e.g.
+        /// global::A.Foo&lt;global::A.Bar&gt;.
+        /// </summary>
+        public static string ToFullName(this ITypeSymbol symbol)
+        {
+            return symbol.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
         }
 
         /// <summary>
@@ -144,10 +155,9 @@ namespace Platform.DependencyInjection.SourceGenerators
         {
             if (symbol.BaseType is not null)
             {
-                // Yields the derived symbol, not the base type that carries the attribute.
                 if (symbol.BaseType.GetAttributes(names).Any())
                 {
-                    yield return symbol;
+                    yield return symbol.BaseType;
                 }
 
                 foreach (var baseTypeWithAttribute in GetBaseTypesWithAttributes(symbol.BaseType, names))

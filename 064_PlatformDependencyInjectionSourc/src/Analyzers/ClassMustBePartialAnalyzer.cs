@@ -12,8 +12,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Analyzers
     {
         /// <summary>
         /// Attribute names are matched by prefix against the attribute's string form; the backtick
-        /// suffix marks generic arity, so the display text of a generic usage may not start with
-        /// these names.
+        /// suffix marks generic arity and is left out of the match.
         /// </summary>
         public static string[] Attributes = new string[] {
             "Platform.DependencyInjection.GenerateDisposableAttribute",
@@ -52,7 +51,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Analyzers
             var namedTypeSymbol = (INamedTypeSymbol) context.Symbol;
             // Prefix matching means any attribute whose text starts with a listed name also
             // triggers the check.
-            if (!namedTypeSymbol.GetAttributes().Any(a => Attributes.Any(b => a.ToString().StartsWith(b))))
+            if (!namedTypeSymbol.GetAttributes().Any(a => Attributes.Any(b => a.ToString().StartsWith(b.Split('`')[0]))))
             {
                 return;
             }

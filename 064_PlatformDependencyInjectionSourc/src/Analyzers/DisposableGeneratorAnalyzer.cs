@@ -1,3 +1,4 @@
+using Platform.DependencyInjection.SourceGenerators.Descriptors;
 using System.Collections.Immutable;
 using System.Linq;
 
@@ -23,7 +24,7 @@ public class DisposableGeneratorAnalyzer : DiagnosticAnalyzer
     public override ImmutableArray<DiagnosticDescriptor> SupportedDiagnostics { get; } =
     [
         // The class must be partial
-        DiagnosticDescriptors.SourceGeneratingClassMustBePartial,
+        DiagnosticDescriptors.GeneratorClassMustBePartial,
     ];
 
     public override void Initialize(AnalysisContext context)
@@ -56,7 +57,7 @@ public class DisposableGeneratorAnalyzer : DiagnosticAnalyzer
             // gets its own error.
             if (!classNode.IsPartialClass())
             {
-                context.ReportDiagnostic(Diagnostic.Create(DiagnosticDescriptors.SourceGeneratingClassMustBePartial,
+                context.ReportDiagnostic(Diagnostic.Create(DiagnosticDescriptors.GeneratorClassMustBePartial,
                     classNode.Identifier.GetLocation(), namedTypeSymbol.Name, Attribute));
             }
         }

@@ -8,7 +8,7 @@ using Microsoft.CodeAnalysis.CodeActions;
 using Microsoft.CodeAnalysis.CodeFixes;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using Platform.DependencyInjection.SourceGenerators.Analyzers;
+using Platform.DependencyInjection.SourceGenerators.Descriptors;
 
 namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
 {
@@ -19,7 +19,7 @@ namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
 	public class DisposableGeneratorCodeFixProvider : CodeFixProvider
 	{
 		public override ImmutableArray<string> FixableDiagnosticIds { get; } = 
-			ImmutableArray.Create(DiagnosticDescriptors.SourceGeneratingClassMustBePartial.Id);
+			ImmutableArray.Create(DiagnosticDescriptors.GeneratorClassMustBePartial.Id);
 
 		public override FixAllProvider GetFixAllProvider ()
 		{
@@ -32,9 +32,9 @@ namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
 		{
 			foreach (var diagnostic in context.Diagnostics)
 			{
-				if (diagnostic.Id == DiagnosticDescriptors.SourceGeneratingClassMustBePartial.Id)
+				if (diagnostic.Id == DiagnosticDescriptors.GeneratorClassMustBePartial.Id)
 				{
-					var message = DiagnosticDescriptors.SourceGeneratingClassMustBePartial.Title.ToString();
+					var message = DiagnosticDescriptors.GeneratorClassMustBePartial.Title.ToString();
 					var makePartialAction = CodeAction.Create(message, 
 							createChangedDocument : token => AddPartialKeywordAsync(context, diagnostic, token),
 							equivalenceKey : message);

@@ -28,5 +28,16 @@ namespace Platform.DependencyInjection.SourceGenerators.Descriptors
             DiagnosticSeverity.Error,
             isEnabledByDefault: true);
 
+        /// <summary>
+        /// Raised as an error, so the build fails until the class is partial. The first message
+        /// argument is the class name and the second the attribute.
+        /// </summary>
+        public static readonly DiagnosticDescriptor GeneratorClassMustBePartial = new DiagnosticDescriptor(
+            "PDI001",
+            "Class must be partial",
+            "Class '{0}' must be partial for source generating attribute '{1}'",
+            "PlatformDependencyInjection",
+            DiagnosticSeverity.Error,
+            isEnabledByDefault: true);
     }
 }

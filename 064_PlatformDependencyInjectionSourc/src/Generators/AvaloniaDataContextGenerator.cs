@@ -63,13 +63,12 @@ public class AvaloniaDataContextGenerator : IIncrementalGenerator
 
         // Only the first matching attribute is read; any further one on the same class is ignored.
         var attribute = symbol.GetAllAttributes(Attributes).FirstOrDefault();
-        var attributeSyntax = attribute.GetSyntax();
 
         // The first generic argument is the data context type
-        var dataContextType = attributeSyntax.GetAttributeGenericTypeArgument(0);
+        var dataContextType = attribute.GetAttributeGenericTypeArgument(0)!.ToFullName();
 
         // The second generic argument is the data context design time type
-        var dataContextDesignTimeContextType = attributeSyntax.GetAttributeGenericTypeArgument(1);
+        var dataContextDesignTimeContextType = attribute.GetAttributeGenericTypeArgument(1)?.ToFullName();
 
         return new DataContextClassDetails(
             name,
@@ -111,7 +110,7 @@ public class AvaloniaDataContextGenerator : IIncrementalGenerator
                      {
                          InitializeComponent();
 
-                         DataContext = Platform.ServiceHost.ServiceProvider.GetRequiredService<{{item.DataContextType}}>();
+                         DataContext = global::Platform.ServiceHost.ServiceProvider.GetRequiredService<{{item.DataContextType}}>();
                          {{IF(item.DataContextDesignTimeContextType != null)}}DesignTimeDataContext = new {{item.DataContextDesignTimeContextType}}();
                          {{ENDIF}}
                          OnCreated();
@@ -136,6 +135,18 @@ public class AvaloniaDataContextGenerator : IIncrementalGenerator
                      [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
                      public {{item.DataContextType}} ViewModel 
                          => ({{item.DataContextType}})DataContext;
+                 {{IF(item.DataContextDesignTimeContextType != null)}}
+                     /// <summary>
+                     /// The data context the designer shows (Avalonia's Design.DataContext).
+                     /// </summary>
+                     [global::System.CodeDom.Compiler.GeneratedCode("{{generatorFullName}}", "{{version}}")]
+                     [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+                     public object? DesignTimeDataContext
+                     {
+                         get => global::Avalonia.Controls.Design.GetDataContext(this);
+                         set => global::Avalonia.Controls.Design.SetDataContext(this, value);
+                     }
+                 {{ENDIF}}
                  }
                  """;
     }
@@ -158,9 +169,9 @@ public class AvaloniaDataContextGenerator : IIncrementalGenerator
         // what resolves the IF/ENDIF blocks.
         writer.Write(GenerateCode(item));
 
-        // The hint name is built from the simple class name only and must be unique within this
+        // The hint name is built from the namespace and class name and must be unique within this
         // generator.
-        context.AddSource($"{item.Name}.AvaloniaDataContext.g.cs", SourceText.From(writer.GetContents(), Encoding.UTF8));
+        context.AddSource($"{item.Namespace}.{item.Name}.AvaloniaDataContext.g.cs", SourceText.From(writer.GetContents(), Encoding.UTF8));
     }
 
     /// <summary>

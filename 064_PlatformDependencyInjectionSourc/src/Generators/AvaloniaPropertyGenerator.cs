@@ -97,7 +97,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
         private static PropertyDetails? CreateStyledPropertyDetails(INamedTypeSymbol classSymbol, AttributeData attribute, AttributeSyntax syntax)
         {
             var name = attribute.GetAttributeValue("name", 0, "")!;
-            var type = syntax.GetAttributeGenericTypeArgument(0);
+            var type = attribute.GetAttributeGenericTypeArgument(0)?.ToFullName();
 
             if (string.IsNullOrEmpty(name) || type is null) return null;
 
@@ -164,8 +164,8 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
         {
             // For the class-level attached form, type argument 0 is the target (host) type and
             // type argument 1 is the value type.
-            var target = syntax.GetAttributeGenericTypeArgument(0);
-            var type = syntax.GetAttributeGenericTypeArgument(1);
+            var target = attribute.GetAttributeGenericTypeArgument(0)?.ToFullName();
+            var type = attribute.GetAttributeGenericTypeArgument(1)?.ToFullName();
             var name = attribute.GetAttributeValue("name", 0, "")!;
 
             if (string.IsNullOrEmpty(name) || type is null || target is null) return null;
@@ -176,7 +176,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             var defaultValue = customSetter ? syntax.GetAttributeDeclaration("defaultValue", 1) : default;
             var setterOffset = customSetter ? 1 : 0;
 
-            return new PropertyDetails("Attached", target, name, type,
+            return new PropertyDetails("Attached", target, name, type: type,
                 defaultBindingMode:
                 syntax.GetAttributeDeclaration("defaultBindingMode", 1 + setterOffset),
                 inherits:
@@ -198,13 +198,13 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             }
             // For the field form, the attribute carries only the target type; the value type comes
             // from the field declaration.
-            var target = syntax.GetAttributeGenericTypeArgument(0);
+            var target = attribute.GetAttributeGenericTypeArgument(0)?.ToFullName();
             var name = field.Name.Substring(1);
             var type = variableDeclarationSyntax.Type.ToString();
 
             if (string.IsNullOrEmpty(name) || type is null || target is null) return null;
 
-            return new PropertyDetails("Attached", target, name, type,
+            return new PropertyDetails("Attached", target, name, type: type,
                 defaultValue: field.Name,
                 defaultBindingMode:
                 syntax.GetAttributeDeclaration("defaultBindingMode", 0),
@@ -221,7 +221,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 
         private static PropertyDetails? CreateDirectPropertyDetails(INamedTypeSymbol classSymbol, AttributeData attribute, AttributeSyntax syntax)
         {
-            var type = syntax.GetAttributeGenericTypeArgument(0);
+            var type = attribute.GetAttributeGenericTypeArgument(0)?.ToFullName();
             var name = attribute.GetAttributeValue("name", 0, "")!;
 
             if (string.IsNullOrEmpty(name) || type is null) return null;
@@ -276,8 +276,8 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
                 defaultValue: field.Name,
                 defaultBindingMode:
                 syntax.GetAttributeDeclaration("defaultBindingMode", 0),
-                inherits:
-                attribute.GetAttributeValue("inherits", 1, false),
+                isReadOnly:
+                attribute.GetAttributeValue("isReadOnly", 1, false),
                 enableDataValidation:
                 attribute.GetAttributeValue("enableDataValidation", 2, false),
                 hasBackingField: true);
@@ -285,8 +285,8 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 
         private static PropertyDetails? CreateStyledOwnerPropertyDetails(INamedTypeSymbol classSymbol, AttributeData attribute, AttributeSyntax syntax)
         {
-            var target = syntax.GetAttributeGenericTypeArgument(0);
-            var type = syntax.GetAttributeGenericTypeArgument(1);
+            var target = attribute.GetAttributeGenericTypeArgument(0)?.ToFullName();
+            var type = attribute.GetAttributeGenericTypeArgument(1)?.ToFullName();
             var name = attribute.GetAttributeValue("name", 0, "")!;
 
             // A missing target is not rejected here, unlike the attached path. A null target would
@@ -305,7 +305,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 
             var typeSymbol = attribute.GetAttributeGenericTypeArgument(1);
 
-            return new PropertyDetails("StyledOwner", target, name, type, defaultValue: defaultValue,
+            return new PropertyDetails("StyledOwner", target, name, type: type, defaultValue: defaultValue,
                 defaultBindingMode:
                     syntax.GetAttributeDeclaration("defaultBindingMode", 1 + offset),
                 enableDataValidation:
@@ -316,8 +316,8 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 
         private static PropertyDetails? CreateDirectOwnerPropertyDetails(INamedTypeSymbol classSymbol, AttributeData attribute, AttributeSyntax syntax)
         {
-            var target = syntax.GetAttributeGenericTypeArgument(0);
-            var type = syntax.GetAttributeGenericTypeArgument(1);
+            var target = attribute.GetAttributeGenericTypeArgument(0)?.ToFullName();
+            var type = attribute.GetAttributeGenericTypeArgument(1)?.ToFullName();
             var name = attribute.GetAttributeValue("name", 0, "")!;
 
             if (string.IsNullOrEmpty(name) || type is null) return null;
@@ -353,13 +353,13 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             {
                 return null;
             }
-            var target = syntax.GetAttributeGenericTypeArgument(0);
+            var target = attribute.GetAttributeGenericTypeArgument(0)?.ToFullName();
             var name = field.Name.Substring(1);
             var type = variableDeclarationSyntax.Type.ToString();
 
             if (string.IsNullOrEmpty(name) || type is null) return null;
 
-            return new PropertyDetails("DirectOwner", target, name, type,
+            return new PropertyDetails("DirectOwner", target, name, type: type,
                 defaultValue: field.Name,
                 defaultBindingMode:
                 syntax.GetAttributeDeclaration("defaultBindingMode", 0),
@@ -372,14 +372,14 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 
         private static PropertyDetails? CreateRoutedEventPropertyDetails(INamedTypeSymbol classSymbol, AttributeData attribute, AttributeSyntax syntax)
         {
-            var type = syntax.GetAttributeGenericTypeArgument(0);
+            var type = attribute.GetAttributeGenericTypeArgument(0)?.ToFullName();
             var name = attribute.GetAttributeValue("name", 0, "")!;
 
             if (string.IsNullOrEmpty(name) || type is null) return null;
 
             // Routed events carry only a name, an argument type and an optional routing strategy
             // taken verbatim from source; no hooks are looked up.
-            return new PropertyDetails("RoutedEvent", name, type, routingStrategy: syntax.GetAttributeDeclaration("routingStrategy", 1));
+            return new PropertyDetails("RoutedEvent", name, type, routingStrategy: syntax.GetAttributeDeclaration("routingStrategy", 1, "RoutingStrategies.Direct"));
         }
 
         private static PropertiesClassDetails GetClassDetails(GeneratorAttributeSyntaxContext context, CancellationToken cancellationToken)
@@ -732,7 +732,10 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
         /// </summary>
         private static FormattableString GenerateCode(PropertiesClassDetails item)
             => $$"""
+using System;
 using Avalonia;
+using Avalonia.Data;
+using Avalonia.Interactivity;
 
 namespace {{item.Namespace}};
 
@@ -952,7 +955,7 @@ $$"""
 [global::System.CodeDom.Compiler.GeneratedCode("{{attributeName}}", "{{version}}")]
             public static readonly RoutedEvent<{{property.Type}}> {{property.Name}}Event = RoutedEvent.Register<{{item.Definition}}, {{property.Type}}>(
     name: "{{property.Name}}"{{IF(property.RoutingStrategy != null)}},
-    routingStrategies: {{property.RoutingStrategy}}{{ENDIF}} );
+    routingStrategy: {{property.RoutingStrategy}}{{ENDIF}} );
 
 [global::System.CodeDom.Compiler.GeneratedCode("{{attributeName}}", "{{version}}")]
 public event EventHandler<{{property.Type}}> {{property.Name}}
@@ -980,9 +983,8 @@ protected virtual void On{{property.Name}}({{property.Type}} args)
 
             writer.Write(GenerateCode(item));
 
-            // One file per class name. Two partial classes with the same simple name in different
-            // namespaces would produce the same hint name and collide.
-            context.AddSource($"{item.Name}.AvaloniaProperties.g.cs",
+            // One file per class; the namespace keeps same-named classes apart.
+            context.AddSource($"{item.Namespace}.{item.Name}.AvaloniaProperties.g.cs",
                 SourceText.From(writer.GetContents(), Encoding.UTF8, SourceHashAlgorithm.Sha1));
         }
     }

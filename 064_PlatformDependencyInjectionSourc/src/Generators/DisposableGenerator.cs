@@ -83,16 +83,16 @@ public class DisposableGenerator : IIncrementalGenerator
             interfaces.Add("IAsyncDisposable");
 
         // Symbols.IF and ENDIF are handled by CodegenCS and drop the enclosed block when the flag
-        // is false; the async block calls Disposables, which lives in the sync block.
+        // is false; the async block uses Disposables and Dispose(bool), which are always written.
         return $$"""
              using System;
              using System.Collections.Generic;
+             using System.Threading.Tasks;
 
              namespace {{item.Namespace}};
 
-             public partial class {{item.Definition}} : {{string.Join(", ", interfaces)}}
+             partial class {{item.Definition}} : {{string.Join(", ", interfaces)}}
              {
-                 {{Symbols.IF(item.ImplementDisposable)}}
                  [global::System.CodeDom.Compiler.GeneratedCode("{{typeof(DisposableGenerator).FullName}}", "{{typeof(DisposableGenerator).Assembly.GetName().Version}}")]
                  private HashSet<object> Disposables = new();
 
@@ -119,7 +119,7 @@ public class DisposableGenerator : IIncrementalGenerator
 
                      return newDisposable;
                  }
-
+                 {{Symbols.IF(item.ImplementDisposable)}}
                  [global::System.CodeDom.Compiler.GeneratedCode("{{typeof(DisposableGenerator).FullName}}", "{{typeof(DisposableGenerator).Assembly.GetName().Version}}")]
                  [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
                  public void Dispose()
@@ -130,6 +130,7 @@ public class DisposableGenerator : IIncrementalGenerator
                      // suppress finalization
                      GC.SuppressFinalize(this);
                  }
+                 {{Symbols.ENDIF}}
 
                  [global::System.CodeDom.Compiler.GeneratedCode("{{typeof(DisposableGenerator).FullName}}", "{{typeof(DisposableGenerator).Assembly.GetName().Version}}")]
                  [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
@@ -158,7 +159,7 @@ public class DisposableGenerator : IIncrementalGenerator
                  protected virtual void OnDisposeUnmanaged()
                  {
                  }
-                 {{Symbols.ENDIF}}
+
                  {{Symbols.IF(item.ImplementAsyncDisposable)}}
                  /// <summary>
                  /// Usage sample:
@@ -230,9 +231,8 @@ public class DisposableGenerator : IIncrementalGenerator
         context.CancellationToken.ThrowIfCancellationRequested();
         using var w = new CodegenTextWriter();
         w.Write(GenerateCode(item));
-        // The hint name uses only the simple class name, so two marked classes with the same name
-        // in different namespaces produce the same file name.
-        context.AddSource($"{item.Name}.Disposable.g.cs", SourceText.From(w.GetContents(), Encoding.UTF8, SourceHashAlgorithm.Sha1));
+        // The namespace keeps the hint name unique when two marked classes share a name.
+        context.AddSource($"{item.Namespace}.{item.Name}.Disposable.g.cs", SourceText.From(w.GetContents(), Encoding.UTF8, SourceHashAlgorithm.Sha1));
     }
 
     /// <summary>

@@ -63,8 +63,7 @@ public class EnumConversionGenerator : IIncrementalGenerator
     }
 
     /// <summary>
-    /// Member names are written as bare identifiers inside the generated class, not qualified with
-    /// the enum type.
+    /// Member names are qualified with the enum type inside the generated class.
     /// </summary>
     private static FormattableString GenerateCode(EnumConversionDetails item)
     {
@@ -81,10 +80,10 @@ public class EnumConversionGenerator : IIncrementalGenerator
                  {
                      switch (value)
                      {
-                         {{item.Values.Select(RenderToString).Render(renderOptions)}}
+                         {{item.Values.Select(v => RenderToString(item.Name, v)).Render(renderOptions)}}
                          default:
-                             return value.ToString(),
-                     };
+                             return value.ToString();
+                     }
                  }
 
                  [global::System.CodeDom.Compiler.GeneratedCode("{{typeof(EnumConversionGenerator).FullName}}", "{{typeof(EnumConversionGenerator).Assembly.GetName().Version}}")]
@@ -96,7 +95,7 @@ public class EnumConversionGenerator : IIncrementalGenerator
 
                      switch (value)
                      {
-                         {{item.Values.Select(RenderTryParseFromString).Render(renderOptions)}}
+                         {{item.Values.Select(v => RenderTryParseFromString(item.Name, v)).Render(renderOptions)}}
                          default:
                              result = default;
                              return false;
@@ -109,7 +108,7 @@ public class EnumConversionGenerator : IIncrementalGenerator
                  {
                      switch (value.ToLower())
                      {
-                         {{item.Values.Select(RenderTryParseCaseInsensitiveFromString).Render(renderOptions)}}
+                         {{item.Values.Select(v => RenderTryParseCaseInsensitiveFromString(item.Name, v)).Render(renderOptions)}}
                          default:
                              result = default;
                              return false;
@@ -128,16 +127,16 @@ public class EnumConversionGenerator : IIncrementalGenerator
     /// nameof returns exactly the member's identifier, so the text matches what the case-sensitive
     /// parse accepts.
     /// </summary>
-    private static FormattableString RenderToString(string member)
+    private static FormattableString RenderToString(string @enum, string member)
         => $$"""
-             case {{member}}:
-                 return nameof({{member}});
+             case {{@enum}}.{{member}}:
+                 return nameof({{@enum}}.{{member}});
              """;
 
-    private static FormattableString RenderTryParseFromString(string member)
+    private static FormattableString RenderTryParseFromString(string @enum, string member)
         => $$"""
              case "{{member}}":
-                 result = {{member}};
+                 result = {{@enum}}.{{member}};
                  return true;
              """;
 
@@ -145,10 +144,10 @@ public class EnumConversionGenerator : IIncrementalGenerator
     /// The label is lowered at generation time to match the input lowered at run time; two members
     /// differing only by case give the same label.
     /// </summary>
-    private static FormattableString RenderTryParseCaseInsensitiveFromString(string member)
+    private static FormattableString RenderTryParseCaseInsensitiveFromString(string @enum, string member)
         => $$"""
              case "{{member.ToLower()}}":
-                 result = {{member}};
+                 result = {{@enum}}.{{member}};
                  return true;
              """;
 
@@ -161,9 +160,8 @@ public class EnumConversionGenerator : IIncrementalGenerator
 
         using var w = new CodegenTextWriter();
         w.Write(GenerateCode(item));
-        // The output file name is built from the enum's simple name, so enums with the same name
-        // in different namespaces produce the same file name.
-        context.AddSource($"{item.Name}Conversion.g.cs", SourceText.From(w.GetContents(), Encoding.UTF8, SourceHashAlgorithm.Sha1));
+        // The namespace keeps the hint name unique when two enums share a name.
+        context.AddSource($"{item.Namespace}.{item.Name}Conversion.g.cs", SourceText.From(w.GetContents(), Encoding.UTF8, SourceHashAlgorithm.Sha1));
     }
 
     /// <summary>

@@ -51,8 +51,7 @@ public class ObservableGenerator : IIncrementalGenerator
             .Collect()
             .SelectMany(static (o, _) => o.Distinct());
 
-        // The hint name is built from the class name alone, so two classes with the same simple
-        // name in different namespaces would still clash on AddSource.
+        // The hint name holds the namespace, so classes of one name in two namespaces do not clash.
         context.RegisterSourceOutput(allProperties, Execute);
     }
 
@@ -110,7 +109,7 @@ public class ObservableGenerator : IIncrementalGenerator
                 continue;
 
             // get the name
-            var propertyName = data.GetAttributeValue<string>("name", 0, "");
+            var propertyName = data.GetAttributeValue<string>("propertyName", 0, "");
             var propertyType = syntax.GetAttributeGenericTypeArgument(0);
             // With no explicit name, an interface-style type argument supplies one by dropping the
             // leading "I", e.g. IClock gives the property Clock. Any other type without a name is
@@ -224,7 +223,7 @@ public class ObservableGenerator : IIncrementalGenerator
                  {{ENDIF}}
                  namespace {{item.Namespace}};
                  
-                 public partial class {{item.Definition}}{{sb}}
+                 partial class {{item.Definition}}{{sb}}
                  {{{IF(item.ImplementNotifyChanging)}}                
                      /// <summary>
                      /// Signals a property is changing
@@ -349,7 +348,7 @@ public class ObservableGenerator : IIncrementalGenerator
         output.Write(GenerateCode(item));
         
         // write out generated code
-        context.AddSource($"{item.Name}.Observable.g.cs", SourceText.From(output.GetContents(), Encoding.UTF8));
+        context.AddSource($"{item.Namespace}.{item.Name}.Observable.g.cs", SourceText.From(output.GetContents(), Encoding.UTF8));
     }
     
     /// <summary>

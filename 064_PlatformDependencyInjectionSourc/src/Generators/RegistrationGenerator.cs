@@ -72,8 +72,9 @@ public const string AttributeName = "Platform.DependencyInjection.GenerateRegist
                     .Where( node => node.IsKind( SyntaxKind.ClassDeclaration ) )
                     .OfType<ClassDeclarationSyntax>()
                     .Where( c => c.IsNonAbstractClass() )
-                    .Distinct()
-                    .Select( c => model.Compilation.GetSemanticModel( c.SyntaxTree ).GetDeclaredSymbol( c ) ) )
+                    .Select( c => model.Compilation.GetSemanticModel( c.SyntaxTree ).GetDeclaredSymbol( c ) )
+                    // A partial class declared in several files is registered once.
+                    .Distinct<INamedTypeSymbol?>( SymbolEqualityComparer.Default ) )
         {
             // GetDeclaredSymbol can return null for a declaration it cannot bind; such classes are
             // skipped.
@@ -98,9 +99,12 @@ public const string AttributeName = "Platform.DependencyInjection.GenerateRegist
         {
             // Every class carrying the marker attribute is a module, including the current one, so
             // AddModules also calls its own ConfigureServices.
+            // Modules of referenced assemblies are called only where they are public.
             modules = model.Compilation.GlobalNamespace
                 .GetAllTypesWithAttribute( AttributeName )
-                .Select( t => t.ToString() )
+                .Where( t => t.DeclaredAccessibility == Accessibility.Public
+                             || SymbolEqualityComparer.Default.Equals( t.ContainingAssembly, model.Compilation.Assembly ) )
+                .Select( t => t.ToFullName() )
                 .Distinct()
                 .ToList();
         }
@@ -116,9 +120,8 @@ public const string AttributeName = "Platform.DependencyInjection.GenerateRegist
 
         using var codeWriter = new CodegenTextWriter();
         codeWriter.Write( GenerateCode( item ) );
-        // The hint name is the class name plus ".Registration.g.cs", so it must be unique per
-        // compilation.
-        context.AddSource( $"{item.Name}.Registration.g.cs", SourceText.From( codeWriter.GetContents(), Encoding.UTF8 ) );
+        // The namespace keeps the hint name unique when two marked classes share a name.
+        context.AddSource( $"{item.Namespace}.{item.Name}.Registration.g.cs", SourceText.From( codeWriter.GetContents(), Encoding.UTF8 ) );
     }
 
     /// <summary>

@@ -20,10 +20,10 @@ internal class RegistrationGeneratorDbContexts : RegistrationGeneratorBase
         {
             var dbRegistrationDetails = new Details
             {
-                InstanceType = nodeSymbol.ToString(),
+                InstanceType = nodeSymbol.ToFullName(),
                 Transient = dbRegistration.GetAttributeValue<bool>( "transient", 0, true ),
                 ServiceName = dbRegistration.GetAttributeValue<string?>( "name", 1 ),
-                DbContextFactoryType = dbRegistration.GetSyntax()?.GetAttributeGenericTypeArgument( 0 ),
+                DbContextFactoryType = dbRegistration.GetAttributeGenericTypeArgument( 0 )?.ToFullName(),
             };
             // Both attribute forms are stored under the non-generic name, so ShouldRender matches
             // one key.
@@ -38,7 +38,7 @@ internal class RegistrationGeneratorDbContexts : RegistrationGeneratorBase
     {
         var details = service.DbContextRegistration;
         var contextFactoryType = details.DbContextFactoryType is null
-                                     ? $"IPlatformDbContextConfigure<TContext>"
+                                     ? $"global::Platform.EntityFramework.IPlatformDbContextConfigure<{details.InstanceType}>"
                                      : details.DbContextFactoryType;
 
         // The name is emitted as a C# string literal, or as the literal null when absent; it is
@@ -48,10 +48,10 @@ internal class RegistrationGeneratorDbContexts : RegistrationGeneratorBase
                        : $"\"{details.ServiceName}\"";
         if (details.Transient)
         {
-            return $"services.AddDbContextFactory<{details.InstanceType}>((s,b) => ((IPlatformDbContextConfigure)s.GetRequiredService<{contextFactoryType}>()).Configure(b, {name}));";
+            return $"services.AddDbContextFactory<{details.InstanceType}>((s,b) => ((global::Platform.EntityFramework.IPlatformDbContextConfigure)s.GetRequiredService<{contextFactoryType}>()).Configure(b, {name}));";
         }
 
-        return $"services.AddDbContext<{details.InstanceType}>((s,b) => ((IPlatformDbContextConfigure)s.GetRequiredService<{contextFactoryType}>()).Configure(b, {name}));";
+        return $"services.AddDbContext<{details.InstanceType}>((s,b) => ((global::Platform.EntityFramework.IPlatformDbContextConfigure)s.GetRequiredService<{contextFactoryType}>()).Configure(b, {name}));";
     }
 
     /// <summary>

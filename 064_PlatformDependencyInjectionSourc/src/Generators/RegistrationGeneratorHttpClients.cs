@@ -37,30 +37,12 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             if (attributeData is null)
                 return;
 
-            // Generic type arguments are read from the attribute syntax, so an attribute without
-            // syntax schedules nothing.
-            var attributeSyntax = attributeData.GetSyntax();
-            if (attributeSyntax is null)
-                return;
-            
             var details = new Details()
             {
-                InstanceType = nodeSymbol.ToString(),
-                ServiceType = attributeSyntax.GetAttributeGenericTypeArgument(0),
-                MessageHandlerFactoryType = attributeSyntax.GetAttributeGenericTypeArgument(1),
-                ServiceAliasTypes = new EquatableArray<string>(nodeSymbol.GetAllAttributes(ServiceAliasAttributeName)
-                    .Select(a =>
-                    {
-                        var syntax = a.GetSyntax();
-                        if (syntax is null)
-                            return null;
-
-                        return syntax.GetAttributeGenericTypeArgument(0);
-                    })
-                    .Where(a => a is not null)
-                    .Cast<string>()
-                    .Distinct()
-                    .ToArray()),
+                InstanceType = nodeSymbol.ToFullName(),
+                ServiceType = attributeData.GetAttributeGenericTypeArgument(0)?.ToFullName(),
+                MessageHandlerFactoryType = attributeData.GetAttributeGenericTypeArgument(1)?.ToFullName(),
+                ServiceAliasTypes = new EquatableArray<string>(RegistrationGeneratorServices.GetServiceAliasTypes(nodeSymbol).ToArray()),
             };
 
             // All three attribute forms are stored under the non-generic name, which is the only
@@ -79,24 +61,19 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
         {
             var details = service.HttpClientRegistration;
             return $$"""
-                services.AddHttpClient<{{details.InstanceType}}{{IF(details.ServiceType != null)}}, {{details.ServiceType}}{{ENDIF}}>(){{IF(details.MessageHandlerFactoryType == null)}};{{ELSE}}
-                    .ConfigurePrimaryHttpMessageHandler(s => ((IHttpMessageHandlerFactory)s.GetRequiredService<{{details.MessageHandlerFactoryType}}>()).CreateHandler());
+                services.AddHttpClient<{{IF(details.ServiceType != null)}}{{details.ServiceType}}, {{ENDIF}}{{details.InstanceType}}>(){{IF(details.MessageHandlerFactoryType == null)}};{{ELSE}}
+                    .ConfigurePrimaryHttpMessageHandler(s => ((global::System.Net.Http.IHttpMessageHandlerFactory)s.GetRequiredService<{{details.MessageHandlerFactoryType}}>()).CreateHandler());
                 {{ENDIF}}{{details.ServiceAliasTypes.Select(a => Render("Transient", a, details)).Render()}}            
                 """;
         }
 
         /// <summary>
-        /// Each alias resolves the registered client rather than building a new instance, so alias
-        /// and client yield the same resolved object.
+        /// Each alias resolves the registered client (the service type, or the class without one)
+        /// rather than building a new instance.
         /// </summary>
         private FormattableString Render(string lifetime, string alias, Details details)
         {
-            // A name containing '<' takes the typeof form, which can express open generic types
-            // that a generic method argument cannot.
-            if (details.InstanceType.Contains('<'))
-                return $"services.Add{lifetime}( typeof({alias}), s => s.GetService( typeof({details.ServiceType}) ) );";
-
-            return $"services.Add{lifetime}(s => ({alias})s.GetService<{details.InstanceType}>());";
+            return $"services.Add{lifetime}(s => ({alias})s.GetRequiredService<{details.ServiceType ?? details.InstanceType}>());";
         }
 
         public record struct Details

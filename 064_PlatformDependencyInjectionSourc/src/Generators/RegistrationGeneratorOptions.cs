@@ -23,7 +23,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             
             var details = new Details()
             {
-                InstanceType = nodeSymbol.ToString(),
+                InstanceType = nodeSymbol.ToFullName(),
                 Section = attributeData.GetAttributeValue<string>("section"),
             };
 

@@ -22,16 +22,10 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             if (attributeData is null)
                 return;
             
-            // The service type is read from the attribute syntax, so an attribute without syntax
-            // schedules nothing.
-            var attributeSyntax = attributeData.GetSyntax();
-            if (attributeSyntax is null)
-                return;
-
             var details = new Details()
             {
-                InstanceType = nodeSymbol.ToString(),
-                ServiceType = attributeSyntax.GetAttributeGenericTypeArgument(0),
+                InstanceType = nodeSymbol.ToFullName(),
+                ServiceType = attributeData.GetAttributeGenericTypeArgument(0)!.ToFullName(),
             };
 
             services.Add(new RegistrationGenerator.ServiceDetails(ResolveOfTAttributeName, details));
@@ -49,7 +43,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             var details = service.ResolverRegistration;
             // The service type comes first and the implementation second, for example
             // ServiceResolver.Add<IFoo, Foo>().
-            return $"ServiceResolver.Add<{details.ServiceType}, {details.InstanceType}>();";
+            return $"global::Platform.DependencyInjection.Services.ServiceResolver.Add<{details.ServiceType}, {details.InstanceType}>();";
         }
 
         public record struct Details

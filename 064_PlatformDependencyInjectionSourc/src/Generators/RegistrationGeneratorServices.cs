@@ -41,42 +41,24 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             if (attributeData is null)
                 return;
             
-            var attributeSyntax = attributeData.GetSyntax();
-            if (attributeSyntax is null)
-                return;
-            
             // Alias order is the attribute's "type" argument, then its generic argument, then
-            // ServiceAlias entries; only the ServiceAlias part is de-duplicated.
+            // ServiceAlias entries. Types are read from the symbols, so attributes inherited from
+            // another assembly count too.
             var serviceAliasTypes = new List<string>();
             var attributeType = attributeData.GetAttributeValue<INamedTypeSymbol>("type")
                 .ToGenericTypeOfDefinitionString();
             if (attributeType != null)
                 serviceAliasTypes.Add(attributeType);
-            var attributeGenericTypeArgument = attributeSyntax.GetAttributeGenericTypeArgument(0);
+            var attributeGenericTypeArgument = attributeData.GetAttributeGenericTypeArgument(0)?.ToFullName();
             if (attributeGenericTypeArgument != null)
                 serviceAliasTypes.Add(attributeGenericTypeArgument);
-            serviceAliasTypes.AddRange(nodeSymbol.GetAllAttributes(ServiceAliasAttributeName, ServiceAliasOfTAttributeName)
-                .Select(a =>
-                {
-                    // Non-generic ServiceAlias carries its type as a "type" argument, while the
-                    // generic form carries it in syntax.
-                    if (!a.AttributeClass?.TypeArguments.Any() ?? false)
-                        return a.GetAttributeValue<INamedTypeSymbol>("type").ToGenericTypeOfDefinitionString();
-
-                    var syntax = a.GetSyntax();
-                    if (syntax is null)
-                        return null;
-
-                    return syntax.GetAttributeGenericTypeArgument(0);
-                })
-                .Where(a => a is not null)
-                .Cast<string>()
-                .Distinct());
+            serviceAliasTypes.AddRange(GetServiceAliasTypes(nodeSymbol));
+            serviceAliasTypes = serviceAliasTypes.Distinct().ToList();
             
             var details = new Details()
             {
                 AttributeName = attributeData.AttributeClass.Name,
-                InstanceType = nodeSymbol.ToString(),
+                InstanceType = nodeSymbol.ToFullName(),
                 ServiceType = nodeSymbol.ToGenericTypeOfDefinitionString(),
                 ServiceAliasTypes = new EquatableArray<string>(serviceAliasTypes.ToArray()),
             };
@@ -84,6 +66,21 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             // A fixed key is used instead of the attribute name, so all six lifetime forms go
             // through one ShouldRender check.
             services.Add(new RegistrationGenerator.ServiceDetails("RegistrationGeneratorServices", details));
+        }
+
+        /// <summary>
+        /// Types named by ServiceAlias and ServiceAlias&lt;T&gt; on the class and its bases.
+        /// </summary>
+        internal static IEnumerable<string> GetServiceAliasTypes(INamedTypeSymbol nodeSymbol)
+        {
+            return nodeSymbol.GetAllAttributes(ServiceAliasAttributeName, ServiceAliasOfTAttributeName)
+                .Select(a => a.AttributeClass?.TypeArguments.Any() ?? false
+                    ? a.GetAttributeGenericTypeArgument(0)?.ToFullName()
+                    // Non-generic ServiceAlias carries its type as a "type" argument.
+                    : a.GetAttributeValue<INamedTypeSymbol>("type").ToGenericTypeOfDefinitionString())
+                .Where(a => a is not null)
+                .Cast<string>()
+                .Distinct();
         }
 
         public override bool ShouldRender(RegistrationGenerator.ServiceDetails service)
@@ -109,8 +106,8 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
                 if (details.ServiceAliasTypes.Count == 1)
                     return $"services.Add{lifetime}( typeof({details.ServiceAliasTypes.First()}), typeof({details.ServiceType}) );";
                 
-                // With two or more aliases the class registers as itself, and each alias forwards
-                // to that registration so all aliases share one instance per lifetime scope.
+                // With two or more aliases the class registers as itself, and each alias is
+                // registered to the open class too: a factory cannot serve an open generic.
                 return $$"""
                     services.Add{{lifetime}}( typeof({{details.ServiceType}}) );
                     {{details.ServiceAliasTypes.Select(a => Render(lifetime, a, details)).Render()}}
@@ -137,7 +134,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             // A name containing '<' uses the runtime typeof overload, because generic method
             // syntax cannot name an open generic type.
             if (details.InstanceType.Contains('<'))
-                return $"services.Add{lifetime}( typeof({alias}), s => s.GetService( typeof({details.ServiceType}) ) );";
+                return $"services.Add{lifetime}( typeof({alias}), typeof({details.ServiceType}) );";
 
             return $"services.Add{lifetime}(s => ({alias})s.GetService<{details.ServiceType}>());";
         }

@@ -29,25 +29,20 @@ internal class RegistrationGeneratorTypeMaps : RegistrationGeneratorBase
         if (firstAttribute == null)
             return;
 
-        var attributeSyntax = firstAttribute.GetSyntax();
-
-        if (attributeSyntax == null)
-            return;
-
         // Base type comes from the generic argument first, then the baseClass argument, then the
         // most distant ancestor carrying the non-generic attribute; when none gives a type,
         // nothing is registered.
-        string? baseClass = attributeSyntax.GetAttributeGenericTypeArgument(0) ??
-                            firstAttribute.GetAttributeValue<INamedTypeSymbol?>("baseClass", nameFilter: 1)?.ToString() ??
-                            nodeSymbol.GetBaseTypesWithAttributes(TypeMapAttributeName).LastOrDefault()?.ToString();
+        string? baseClass = firstAttribute.GetAttributeGenericTypeArgument(0)?.ToFullName() ??
+                            firstAttribute.GetAttributeValue<INamedTypeSymbol?>("mapType", nameFilter: 1)?.ToFullName() ??
+                            nodeSymbol.GetBaseTypesWithAttributes(TypeMapAttributeName).LastOrDefault()?.ToFullName();
         if (baseClass == null)
             return;
 
         var details = new Details
         {
-            InheritedType = nodeSymbol.ToString(),
+            InheritedType = nodeSymbol.ToFullName(),
             BaseClassType = baseClass,
-            Name          = firstAttribute.GetAttributeValue<string?>("name", nameFilter: 0),
+            Name          = firstAttribute.GetAttributeValue<string?>("format", nameFilter: 0),
         };
 
         services.Add(new RegistrationGenerator.ServiceDetails(nameof(RegistrationGeneratorTypeMaps), details));
@@ -63,6 +58,6 @@ internal class RegistrationGeneratorTypeMaps : RegistrationGeneratorBase
         var details = service.TypeMapRegistration;
 
         // Name may be null, so it is passed through Stringify rather than quoted directly.
-        return $"TypeMapper.Add<{details.InheritedType}, {details.BaseClassType}>({details.Name.Stringify()});";
+        return $"global::Platform.DependencyInjection.TypeMapper.Add<{details.InheritedType}, {details.BaseClassType}>({details.Name.Stringify()});";
     }
 }

@@ -96,7 +96,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 					if (serviceAttribute != null)
 			        {
 				        var serviceName = member.Name;
-				        var type = serviceSymbol.Type.ToString();
+				        var type = serviceSymbol.Type.ToFullName();
 				        // Reads the optional flag by name or first constructor argument; absent
 				        // means the service is required.
 				        var isOptional = serviceAttribute.GetAttributeValue<bool>("isOptional", 0, defaultValue: false);
@@ -117,20 +117,22 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 	        // for example from the async-disposable attribute, or the output fails to compile.
 	        return
 	            $$"""
+		            using Microsoft.Extensions.DependencyInjection;
+
 		            namespace {{item.Namespace}};
 		            
-		            public partial class {{item.Definition}}
+		            partial class {{item.Definition}}
 		            {
-		                protected IScope Scope
+		                protected global::Platform.DependencyInjection.IScope Scope
 		                {
 		            	    get 
 		            	    {
 		            		    if (_Scope == null)
-		            			    AddDisposable(_Scope = Platform.ServiceHost.ServiceProvider.GenerateScope());
+		            			    AddDisposable(_Scope = global::Platform.DependencyInjection.IServiceProviderExtensions.GenerateScope(global::Platform.ServiceHost.ServiceProvider));
 		            		    return _Scope;
 		            	    }
 		                }
-		                private IScope _Scope;
+		                private global::Platform.DependencyInjection.IScope _Scope;
 
 		                {{item.Services.Select (RenderServiceProperty).Render(options)}}
 		            }
@@ -161,15 +163,14 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 		}
 
         /// <summary>
-        /// Hint name is keyed by simple name, so same-named classes in different namespaces would
-        /// clash.
+        /// Hint name is keyed by namespace and name, so same-named classes do not clash.
         /// </summary>
         private static void Execute (SourceProductionContext context, ServiceProviderClassDetails item)
 	    {
 		    context.CancellationToken.ThrowIfCancellationRequested();
 		    using var writer = new CodegenTextWriter();
 		    writer.Write(GenerateCode(item));
-		    context.AddSource($"{item.Name}.ScopedServices.g.cs", SourceText.From(writer.GetContents(), Encoding.UTF8));
+		    context.AddSource($"{item.Namespace}.{item.Name}.ScopedServices.g.cs", SourceText.From(writer.GetContents(), Encoding.UTF8));
 	    }
     }
 }

@@ -196,8 +196,14 @@ public class ServiceGenerator : IIncrementalGenerator
 
             string serviceName = GetPropertyName(attribute, serviceType);
 
-            if (String.IsNullOrEmpty(serviceName))
+            // A member the class declares itself is not generated again.
+            if (String.IsNullOrEmpty(serviceName) || classSymbol.GetMembers(serviceName).Any())
                 continue;
+
+            // The emitted type is fully qualified, so it binds without the usings of the class's file.
+            serviceType = attribute.AttributeClass.TypeArguments.Length == 0
+                ? "global::System.IServiceProvider"
+                : attribute.AttributeClass.TypeArguments[0].ToFullName();
 
             bool   isOptional    = attribute.GetAttributeValue<bool>("isOptional", 2);
             string accessibility = attribute.GetAttributeValue<string>("accessibility", nameFilter: 0, defaultValue: "private");
@@ -217,8 +223,9 @@ public class ServiceGenerator : IIncrementalGenerator
 
         // Every generated property reads through ServiceProvider, so one is always supplied unless
         // declared here or inherited.
-        if (!services.Any(s => s.Type.EndsWith("IServiceProvider")) && !HasBaseClassWithServiceProviderAttribute(classSymbol))
-            services.Add(new ServiceDetails("ServiceProvider", "IServiceProvider", classSymbol.IsStatic ? "static" : "", false, true));
+        if (!services.Any(s => s.Type.EndsWith("IServiceProvider")) && !HasBaseClassWithServiceProviderAttribute(classSymbol)
+            && !classSymbol.GetMembers("ServiceProvider").Any())
+            services.Add(new ServiceDetails("ServiceProvider", "global::System.IServiceProvider", classSymbol.IsStatic ? "static" : "", false, true));
 
         // Scope attributes are read after the provider is settled, so a scoped service never
         // triggers a second provider property.
@@ -241,8 +248,12 @@ public class ServiceGenerator : IIncrementalGenerator
 
             string serviceName = GetPropertyName(scopeAttribute, serviceType);
 
-            if (String.IsNullOrEmpty(serviceName))
+            if (String.IsNullOrEmpty(serviceName) || classSymbol.GetMembers(serviceName).Any())
                 continue;
+
+            serviceType = scopeAttribute.AttributeClass.TypeArguments.Length == 0
+                ? "global::Microsoft.Extensions.DependencyInjection.IServiceScope"
+                : scopeAttribute.AttributeClass.TypeArguments[0].ToFullName();
 
             string accessibility = scopeAttribute.GetAttributeValue<string>("accessibility", nameFilter: 0, defaultValue: "private");
             bool   isOptional    = scopeAttribute.GetAttributeValue<bool>("isOptional", 2);
@@ -262,8 +273,9 @@ public class ServiceGenerator : IIncrementalGenerator
         // at least one scoped service exists and none is declared or inherited.
         if (services.Any(s => s.IsScoped))
         {
-            if (!services.Any(s => s.Type.EndsWith("IServiceScope")) && !HasBaseClassWithScopedProviderAttribute(classSymbol))
-                services.Add(new ServiceDetails("ServiceScope", "IServiceScope", classSymbol.IsStatic ? "static" : "", true, true));
+            if (!services.Any(s => s.Type.EndsWith("IServiceScope")) && !HasBaseClassWithScopedProviderAttribute(classSymbol)
+                && !classSymbol.GetMembers("ServiceScope").Any())
+                services.Add(new ServiceDetails("ServiceScope", "global::Microsoft.Extensions.DependencyInjection.IServiceScope", classSymbol.IsStatic ? "static" : "", true, true));
         }
 
         // Strips the namespace and its dot from the full name, leaving the nested and generic form
@@ -285,8 +297,8 @@ public class ServiceGenerator : IIncrementalGenerator
 
         return $$"""
                  using System;
-                 using Microsoft.Extensions.Logging;
-                 using Microsoft.Extensions.DependencyInjection;
+                 {{Symbols.IF(item.Services.Any(s => s.Type.EndsWith("ILogger")))}}using Microsoft.Extensions.Logging;
+                 {{Symbols.ENDIF}}using Microsoft.Extensions.DependencyInjection;
 
                  namespace {{item.Namespace}};
 
@@ -300,6 +312,7 @@ public class ServiceGenerator : IIncrementalGenerator
     private static FormattableString RenderServiceProperty(ServiceProviderClassDetails item, ServiceDetails service)
     {
         var accessibility          = service.Accessibility;
+        var scopeName              = item.Services.FirstOrDefault(s => s.Type.EndsWith("IServiceScope")).Name ?? "ServiceScope";
 
         if (!string.IsNullOrEmpty(accessibility))
             accessibility += " ";
@@ -317,7 +330,7 @@ public class ServiceGenerator : IIncrementalGenerator
             return $$"""
                      [global::System.CodeDom.Compiler.GeneratedCode("{{generatorFullName}}", "{{generatorVersion}}")]
                      {{accessibility}}{{service.Type}} {{service.Name}}
-                         => Platform.ServiceHost.ServiceProvider;
+                         => global::Platform.ServiceHost.ServiceProvider;
                      """;
 
         // The created scope is handed to AddDisposable once, on first access, so it is disposed
@@ -330,7 +343,7 @@ public class ServiceGenerator : IIncrementalGenerator
                          get
                          {
                              if (_{{service.Name}} == null)
-                                 AddDisposable( _{{service.Name}} = ServiceProvider.GenerateScope() );
+                                 AddDisposable( _{{service.Name}} = global::Platform.DependencyInjection.IServiceProviderExtensions.GenerateScope(ServiceProvider) );
                              return _{{service.Name}};
                          }
                      }
@@ -349,7 +362,7 @@ public class ServiceGenerator : IIncrementalGenerator
                          get 
                          {
                              if (_{{service.Name}} == null)
-                                 _{{service.Name}} = {{Symbols.IF(service.IsScoped)}}Scope.{{Symbols.ENDIF}}ServiceProvider.Get{{Symbols.IF(service.IsRequired)}}Required{{Symbols.ENDIF}}Service<{{service.Type}}>();
+                                 _{{service.Name}} = {{Symbols.IF(service.IsScoped)}}{{scopeName}}.{{Symbols.ENDIF}}ServiceProvider.Get{{Symbols.IF(service.IsRequired)}}Required{{Symbols.ENDIF}}Service<{{service.Type}}>();
                              return _{{service.Name}};
                          }
                      }
@@ -364,6 +377,10 @@ public class ServiceGenerator : IIncrementalGenerator
         var logCategory = service.Accessibility.Contains("private")
             ? $"$\"{{GetType().FullName}}({item.Namespace}.{item.Definition})\""
             : "GetType()";
+
+        // A static class has no instance to ask for its type.
+        if (item.IsStatic)
+            logCategory = $"typeof({item.Definition})";
 
         return $$"""
                  [global::System.CodeDom.Compiler.GeneratedCode("{{generatorFullName}}", "{{generatorVersion}}")]
@@ -391,8 +408,7 @@ public class ServiceGenerator : IIncrementalGenerator
 
         writer.Write(GenerateCode(item));
 
-        // The hint name contains only the simple class name, so two marked classes with the same
-        // name in different namespaces produce the same name.
-        context.AddSource($"{item.Name}.ServiceGenerator.g.cs", SourceText.From(writer.GetContents(), Encoding.UTF8));
+        // The namespace keeps the hint name unique when two marked classes share a name.
+        context.AddSource($"{item.Namespace}.{item.Name}.ServiceGenerator.g.cs", SourceText.From(writer.GetContents(), Encoding.UTF8));
     }
 }

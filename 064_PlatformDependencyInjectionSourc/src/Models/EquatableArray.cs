@@ -52,14 +52,14 @@ namespace Platform.DependencyInjection.SourceGenerators.Models
                 return 0;
             }
 
-            HashCode hashCode = default;
+            var hashCode = 17;
 
             foreach (T t in array)
             {
-                hashCode.Add(t);
+                hashCode = unchecked(hashCode * 31 + (t?.GetHashCode() ?? 0));
             }
 
-            return hashCode.ToHashCode();
+            return hashCode;
         }
 
         public ReadOnlySpan<T> AsSpan() => _array.AsSpan();
