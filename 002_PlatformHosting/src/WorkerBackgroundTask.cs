@@ -14,8 +14,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Platform.Hosting;
 
 [GenerateService<ILogger>("MyLogger")]
-[GenerateService<IClockService>(access: PropertyAccessibility.Internal)]
-[GenerateService<IStopwatchService>(access: PropertyAccessibility.Internal)]
+[GenerateService<IClockService>(accessibility: PropertyAccessibility.Internal)]
+[GenerateService<IStopwatchService>(accessibility: PropertyAccessibility.Internal)]
 public abstract class WorkerBackgroundTask : RestartableBackgroundTask
 {
     protected readonly AsyncAutoResetEvent RunEvent = new AsyncAutoResetEvent();

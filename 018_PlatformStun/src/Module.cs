@@ -5,7 +5,7 @@ using Platform.Stun.Options;
 
 namespace Platform.Stun
 {
-    [GenerateRegistrations(include: false)]
+    [GenerateRegistrations(false)]
     public static partial class Module
     {
         /// <summary>

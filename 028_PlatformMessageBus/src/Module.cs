@@ -5,7 +5,7 @@ using Platform.SourceGenerators;
 
 namespace Platform.MessageBus
 {
-    [GenerateRegistrations(onlyScope: false)]
+    [GenerateRegistrations(false)]
     public class Module
     {
         /// <summary>

@@ -13,8 +13,8 @@ using Platform.Logging;
 /// The attributes name a logger and a configuration member; both are also defined below and
 /// resolved lazily from the global service provider.
 /// </summary>
-[GenerateService<ILogger>("private", "MyLogger", false)]
-[GenerateService<IConfiguration>("private", null, false)]
+[GenerateService<ILogger>(PropertyAccessibility.Private, "MyLogger", false)]
+[GenerateService<IConfiguration>(PropertyAccessibility.Private, null, false)]
 public class AvaloniaHostBackgroundTask : HostBackgroundTask
 {
     public override async Task StartAsync(CancellationToken cancellationToken)

@@ -7,7 +7,7 @@ namespace Platform.Metadata;
 /// <summary>
 /// Registration code is generated from this attribute, and no hosted services are added.
 /// </summary>
-[GenerateRegistrations( addHostedServices: false )]
+[GenerateRegistrations(false)]
 public static class Module
 {
     /// <summary>

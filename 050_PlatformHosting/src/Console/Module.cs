@@ -3,7 +3,7 @@ using Platform.DependencyInjection;
 /// <summary>
 /// Methods for adding type registrations to the <see cref="Microsoft.Extensions.DependencyInjection.IServiceCollection"/>.
 /// </summary>
-[GenerateRegistrations(useExplicitDependencies: false)]
+[GenerateRegistrations(false)]
 public static partial class Module
 {
 }
