@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Hosting;
-using Platform.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

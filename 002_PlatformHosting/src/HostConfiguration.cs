@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using static Platform.Extensions.StringExtensions;
+using static Platform.StringExtensions;
 
 namespace Platform.Hosting
 {

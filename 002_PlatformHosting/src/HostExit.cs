@@ -54,7 +54,7 @@ namespace Platform.Hosting
             HostApplicationLifetime.StopApplication();
         }
 
-        public void Fail(int code)
+        public void Fail(int code, Exception? error = null)
         {
             if (HostLifetime is ServiceBase service)
             {
@@ -82,5 +82,16 @@ namespace Platform.Hosting
             }
             HostApplicationLifetime.StopApplication();
         }
+
+        public CancellationToken ApplicationStopping => HostApplicationLifetime.ApplicationStopping;
+
+        public CancellationToken ApplicationStopped => HostApplicationLifetime.ApplicationStopped;
+
+        public Task WaitForShutdownAsync(IHost host, CancellationToken token = default) => host.WaitForShutdownAsync(token);
+
+        /// <summary>
+        /// The code that Exit and Fail set: the service's under a Windows service, else the process's.
+        /// </summary>
+        public int ExitCode => HostLifetime is ServiceBase service ? service.ExitCode : Environment.ExitCode;
     }
 }

@@ -10,6 +10,9 @@ namespace Platform.Hosting
 {
     public partial class HostInitializer : IInitializeTask
     {
+        private readonly ILogger Logger;
+        private readonly IConfiguration Configuration;
+
         public HostInitializer(ILogger<HostInitializer> logger, IConfiguration configuration)
         {
             Logger = logger;

@@ -15,7 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Platform.Logging;
 using Platform.WindowsService;
-using Platform.Extensions;
 using System.Runtime.InteropServices;
 
 namespace Platform.Hosting
@@ -165,7 +164,7 @@ namespace Platform.Hosting
         private static void WriteSimpleLog(string text="")
         {
             System.Console.WriteLine(text);
-            SimpleFileLogger.WriteLine(text);
+            SimpleLogger.WriteLine(text);
         }
 
         private static void SetWindowPosition(string[] arguments)
@@ -206,7 +205,7 @@ namespace Platform.Hosting
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to build host (HostRunner): " + exception.Message + "\r\n" + exception.ToText());
+                SimpleLogger.WriteLine("Failed to build host (HostRunner): " + exception.Message + "\r\n" + exception.ToText());
                 throw;
             }
         }
@@ -251,7 +250,7 @@ namespace Platform.Hosting
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to start again: " + exception.Message + "\r\n" + exception.ToText());
+                SimpleLogger.WriteLine("Failed to start again: " + exception.Message + "\r\n" + exception.ToText());
                 System.Console.WriteLine("Failed to start again:");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
@@ -293,7 +292,7 @@ namespace Platform.Hosting
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to start elevated: " + exception.Message + "\r\n" + exception.ToText());
+                SimpleLogger.WriteLine("Failed to start elevated: " + exception.Message + "\r\n" + exception.ToText());
                 System.Console.WriteLine("Failed to start elevated:");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
@@ -354,7 +353,7 @@ namespace Platform.Hosting
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to register service: " + exception.Message + "\r\n" + exception.ToText());
+                SimpleLogger.WriteLine("Failed to register service: " + exception.Message + "\r\n" + exception.ToText());
                 System.Console.WriteLine("Failed to register service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
@@ -374,7 +373,7 @@ namespace Platform.Hosting
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to unregister service: " + exception.Message + "\r\n" + exception.ToText());
+                SimpleLogger.WriteLine("Failed to unregister service: " + exception.Message + "\r\n" + exception.ToText());
                 System.Console.WriteLine("Failed to unregister service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
@@ -393,7 +392,7 @@ namespace Platform.Hosting
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to start service: " + exception.Message + "\r\n" + exception.ToText());
+                SimpleLogger.WriteLine("Failed to start service: " + exception.Message + "\r\n" + exception.ToText());
                 System.Console.WriteLine("Failed to start service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
@@ -412,7 +411,7 @@ namespace Platform.Hosting
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to stop service: " + exception.Message + "\r\n" + exception.ToText());
+                SimpleLogger.WriteLine("Failed to stop service: " + exception.Message + "\r\n" + exception.ToText());
                 System.Console.WriteLine("Failed to stop service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);

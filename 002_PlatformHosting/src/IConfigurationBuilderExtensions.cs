@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
-using Platform.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
@@ -7,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using Platform.DependencyInjection;
 using Platform.Hosting.Configuration;
 using Platform.Logging;
 
@@ -90,6 +93,44 @@ namespace Platform.Hosting
             var defaultSettings = (DefaultSettingsConfigurationSource) hostBuilder.Properties[HostBuilderKeys.DefaultSettings];
             var provider = defaultSettings.GetProvider();
             provider.Set(name, value);
+            return hostBuilder;
+        }
+
+        /// <summary>
+        /// Swaps the host's configuration for one that expands {:Section:Key} variables.
+        /// </summary>
+        public static IHostBuilder UseConfigurationVariables(this IHostBuilder hostBuilder)
+        {
+            hostBuilder.ConfigureServices((context, services) =>
+            {
+                var configuration = ((IConfigurationRoot)context.Configuration).UseVariables();
+                context.Configuration = configuration;
+                services.Replace(new ServiceDescriptor(typeof(IConfiguration), configuration));
+            });
+            return hostBuilder;
+        }
+
+        /// <summary>
+        /// Adds a registration that AddAssembly runs for each assembly added after this call.
+        /// </summary>
+        public static IHostBuilder UseRegistration(this IHostBuilder hostBuilder, ServiceRegistrationDelegate registration)
+        {
+            if (!hostBuilder.Properties.TryGetValue(HostBuilderKeys.Registrations, out var registrations))
+                hostBuilder.Properties[HostBuilderKeys.Registrations] = registrations = new List<ServiceRegistrationDelegate>();
+            ((List<ServiceRegistrationDelegate>)registrations).Add(registration);
+            return hostBuilder;
+        }
+
+        /// <summary>
+        /// Runs the registrations on the assembly (the caller's when none is given) when the
+        /// services are configured; with no registrations it does nothing.
+        /// </summary>
+        public static IHostBuilder AddAssembly(this IHostBuilder hostBuilder, Assembly? assembly = null)
+        {
+            assembly ??= Assembly.GetCallingAssembly();
+            if (!hostBuilder.Properties.ContainsKey(HostBuilderKeys.Registrations))
+                return hostBuilder;
+            hostBuilder.ConfigureServices((context, services) => services.AddAssembly(new PlatformBuilderContext(hostBuilder, context), assembly));
             return hostBuilder;
         }
 

@@ -60,7 +60,7 @@ namespace Platform.Hosting
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Any result other than SkipNone stops the remaining exit handlers.
-                if (await runner.RunAsync(host, cancellationToken) != ApplicationExitResult.SkipNone)
+                if ((ApplicationExitResult)await runner.RunAsync(host, cancellationToken) != ApplicationExitResult.SkipNone)
                     break;
             }
         }

@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace Platform.Hosting
 {
-    using static Platform.Extensions.StringExtensions;
+    using static global::Platform.StringExtensions;
 
     public class PlatformHostBuilder : HostBuilder
     {

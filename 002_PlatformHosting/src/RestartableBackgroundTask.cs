@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace Platform.Hosting;
 
 [GenerateService<ILogger>("MyLogger")]
-public abstract class RestartableBackgroundTask : BackgroundTask
+public abstract partial class RestartableBackgroundTask : BackgroundTask
 {
     public virtual TimeSpan GetRetryDelay() => TimeSpan.FromSeconds(10);
     

@@ -16,7 +16,7 @@ namespace Platform.Hosting;
 [GenerateService<ILogger>("MyLogger")]
 [GenerateService<IClockService>(accessibility: PropertyAccessibility.Internal)]
 [GenerateService<IStopwatchService>(accessibility: PropertyAccessibility.Internal)]
-public abstract class WorkerBackgroundTask : RestartableBackgroundTask
+public abstract partial class WorkerBackgroundTask : RestartableBackgroundTask
 {
     protected readonly AsyncAutoResetEvent RunEvent = new AsyncAutoResetEvent();
     
