@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 using Platform.Converters;
 using Platform.DependencyInjection;
+using Platform.Linq;
 using Platform.Logging;
 
 namespace Platform.Services

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Extensions.DependencyInjection;
-using Platform.DependencyInjection.Attributes;
-using Platform.Services.Abstract;
+using Platform.DependencyInjection;
 
 
 namespace Platform.Services

@@ -46,17 +46,17 @@ public class TimestampService : ITimestampService
     /// </summary>
     public DateTimeOffset GetNextTimestamp()
     {
-        // The clock is read outside the lock, so a later reading can still equal the last value
-        // once other threads have run.
+        // The clock is read outside the lock, so a reading can be older than the last value
+        // handed out by another thread; the check below covers that.
         var timestamp = ClockService.Now;
 
         lock (LockObject)
         {
-            // Only an exact repeat is bumped; a reading earlier than the last one passes through
-            // unchanged, so results are unique for repeats but not strictly increasing.
-            if (timestamp == LastTimestamp)
+            // A repeated or earlier reading is moved one tick past the last value, so results are
+            // strictly increasing even when the clock repeats or goes backward.
+            if (timestamp <= LastTimestamp)
             {
-                timestamp += Increment;
+                timestamp = LastTimestamp + Increment;
             }
             LastTimestamp = timestamp;
             return timestamp;

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Platform.Services;
-using Platform.Services.Abstract;
 
 namespace Microsoft.Extensions.DependencyInjection
 { 
