@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Platform.DependencyInjection;
 using Platform.Services;
 
 namespace Services.Tests;
@@ -14,7 +13,7 @@ internal static class ServicesProvider
     {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(settings ?? new()).Build();
         var services = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(configuration);
-        services.AddServicesInAssembly(typeof(IClockService)).ConfigureOptionsInAssembly(configuration, typeof(IClockService));
+        Module.ConfigureServices(services, configuration);
         return services.BuildServiceProvider();
     }
 }
