@@ -4,7 +4,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Platform.Logging;
 using Platform.Services;
-using Platform.Services.Abstract;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -186,7 +185,7 @@ namespace Platform.Hosting
             var name = Configuration.GetValue("App:ApplicationName","SingleInstanceMonitor");
             // A zero duration cancels the timeout source at once, so the wait only succeeds if the
             // mutex is free now.
-            var duration = enabled.IsLike("true") ?  TimeSpan.FromSeconds(0) : enabled.ToTimeSpan(TimeSpan.FromSeconds(0)).Value;
+            var duration = enabled.IsLike("true") ?  TimeSpan.FromSeconds(0) : enabled.ToTimeSpan(TimeSpan.FromSeconds(0));
 
             MutexCancellationTokenSource = new CancellationTokenSource();
             // Continuations run asynchronously so StartAsync does not resume on the monitor

@@ -71,8 +71,10 @@ namespace Platform.Hosting
                 // however long it takes.
                 await MainTask;
                 // Disposed only after the main task has finished, so the token is never used after
-                // disposal.
+                // disposal; cleared so a second stop (the platform exit stops the host again) does
+                // not cancel a disposed source.
                 CancellationTokenSource?.Dispose();
+                CancellationTokenSource = null;
             }
             catch (Exception exception)
             {

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Platform.Logging;
-using Platform.Services.Abstract;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

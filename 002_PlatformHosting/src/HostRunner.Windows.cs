@@ -201,7 +201,7 @@ namespace Platform.Hosting
         {
             try
             {
-                return builder.Build();
+                return builder.BuildPlatform();
             }
             catch (Exception exception)
             {

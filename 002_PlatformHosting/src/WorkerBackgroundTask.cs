@@ -6,6 +6,7 @@ using Platform.Delays.Options;
 using Platform.Delays.Services;
 using Platform.DependencyInjection;
 using Platform.Models;
+using Platform.Services;
 using Platform.Tasks;
 using System.Threading;
 using System.Threading.Tasks;

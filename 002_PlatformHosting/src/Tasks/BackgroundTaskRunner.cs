@@ -23,7 +23,13 @@ namespace Platform.Hosting.Tasks
         /// </summary>
         protected override async Task OnRunAsync(CancellationToken cancellationToken)
         {
-            await Task.Delay(Timeout.InfiniteTimeSpan, cancellationToken);
+            try
+            {
+                await Task.Delay(Timeout.InfiniteTimeSpan, cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+            }
             // Cancelling first lets running jobs see application exit before the runner waits on
             // them.
             ApplicationExitToken.Cancel();
