@@ -1,4 +1,3 @@
-using Platform.Extensions;
 using Platform.Variables.Models;
 using System.Text.RegularExpressions;
 using Platform.DependencyInjection;

@@ -27,9 +27,9 @@ namespace Platform.Variables.Factories
         {
             foreach (var type in types)
             {
-                // An unregistered type throws; a resolved service that does not implement
-                // ITokenParserService fails the cast.
-                yield return (ITokenParserService)ServiceProvider.GetRequiredService(type) ;
+                // The parsers are registered under ITokenParserService only, so the one of the
+                // given type is picked from those; an unregistered type throws.
+                yield return ServiceProvider.GetServices<ITokenParserService>().First(s => s.GetType() == type);
             }
         }
     }

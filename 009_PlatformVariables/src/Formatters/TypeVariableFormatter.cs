@@ -60,12 +60,12 @@ namespace Platform.Variables.Formatters
             var result = typeInformation.ParseObject(text, pattern, style, parseCultures ?? parseItems ?? context.DefaultCultures, defaultValue);
 
             // 更改了原始值标记已转换
-            if (result == null)
+            if (result == null || result.Equals(value))
             {
                 return Task.FromResult<object>(value);
             }
 
-            // The flag is set only when parsing produced a value.
+            // The flag is set only when parsing produced a new value.
             context.SetEntry(VariableFormattingBase.ValueConverted, true);
             return Task.FromResult<object>(result ?? value);
         }

@@ -40,7 +40,7 @@ namespace Platform.Variables.Models
         static TypeInformation ByteInfo = new TypeInformation(
             typeof(byte),
             d => d.ToByte(radix: 10),
-            (v, p) => v.ToByte(radix: p.ToInt32(@default: 10, radix: 10)),
+            (v, p) => v.ToByte(radix: p.ToInt32(10, 10)),
             (v, p, s, c) =>
             {
                 if (!byte.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out var value))
@@ -52,7 +52,7 @@ namespace Platform.Variables.Models
         static TypeInformation SByteInfo = new TypeInformation(
             typeof(sbyte),
             d => d.ToSByte(radix: 10),
-            (v, p) => v.ToSByte(radix: p.ToInt32(@default: 10, radix: 10)),
+            (v, p) => v.ToSByte(radix: p.ToInt32(10, 10)),
             (v, p, s, c) =>
             {
                 if (!sbyte.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out var value))
@@ -64,7 +64,7 @@ namespace Platform.Variables.Models
         static TypeInformation UShortInfo = new TypeInformation(
             typeof(ushort),
             d => d.ToUInt16(radix: 10),
-            (v, p) => v.ToUInt16(radix: p.ToInt32(@default: 10, radix: 10)),
+            (v, p) => v.ToUInt16(radix: p.ToInt32(10, 10)),
             (v, p, s, c) =>
             {
                 if (!ushort.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out var value))
@@ -76,7 +76,7 @@ namespace Platform.Variables.Models
         static TypeInformation ShortInfo = new TypeInformation(
             typeof(short),
             d => d.ToInt16(radix: 10),
-            (v, p) => v.ToInt16(radix: p.ToInt32(@default: 10, radix: 10)),
+            (v, p) => v.ToInt16(radix: p.ToInt32(10, 10)),
             (v, p, s, c) =>
             {
                 if (!short.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out var value))
@@ -88,7 +88,7 @@ namespace Platform.Variables.Models
         static TypeInformation UIntInfo = new TypeInformation(
             typeof(uint),
             d => d.ToUInt32(radix: 10),
-            (v, p) => v.ToUInt32(radix: p.ToInt32(@default: 10, radix: 10)),
+            (v, p) => v.ToUInt32(radix: p.ToInt32(10, 10)),
             (v, p, s, c) =>
             {
                 if (!uint.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out var value))
@@ -100,7 +100,7 @@ namespace Platform.Variables.Models
         static TypeInformation IntInfo = new TypeInformation(
             typeof(int),
             d => d.ToInt32(radix: 10),
-            (v, p) => v.ToInt32(radix: p.ToInt32(@default: 10, radix: 10)),
+            (v, p) => v.ToInt32(radix: p.ToInt32(10, 10)),
             (v, p, s, c) =>
             {
                 if (!int.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out var value))
@@ -112,7 +112,7 @@ namespace Platform.Variables.Models
         static TypeInformation ULongInfo = new TypeInformation(
             typeof(ulong),
             d => d.ToUInt64(radix: 10),
-            (v, p) => v.ToUInt64(radix: p.ToInt32(@default: 10, radix: 10)),
+            (v, p) => v.ToUInt64(radix: p.ToInt32(10, 10)),
             (v, p, s, c) =>
             {
                 if (!ulong.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out var value))
@@ -124,7 +124,7 @@ namespace Platform.Variables.Models
         static TypeInformation LongInfo = new TypeInformation(
             typeof(long),
             d => d.ToInt64(radix: 10),
-            (v, p) => v.ToInt64(radix: p.ToInt32(@default: 10, radix: 10)),
+            (v, p) => v.ToInt64(radix: p.ToInt32(10, 10)),
             (v, p, s, c) =>
             {
                 if (!long.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out var value))
@@ -136,7 +136,7 @@ namespace Platform.Variables.Models
         static TypeInformation UHugeInfo = new TypeInformation(
             typeof(UInt128),
             d => d.ToUInt128(radix: 10),
-            (v, p) => v.ToUInt128(radix: p.ToInt32(@default: 10, radix: 10)),
+            (v, p) => v.ToUInt128(radix: p.ToInt32(10, 10)),
             (v, p, s, c) =>
             {
                 if (!UInt128.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out var value))
@@ -148,7 +148,7 @@ namespace Platform.Variables.Models
         static TypeInformation HugeInfo = new TypeInformation(
             typeof(Int128),
             d => d.ToInt128(radix: 10),
-            (v, p) => v.ToInt128(radix: p.ToInt32(@default: 10, radix: 10)),
+            (v, p) => v.ToInt128(radix: p.ToInt32(10, 10)),
             (v, p, s, c) =>
             {
                 if (!Int128.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out var value))
@@ -164,7 +164,7 @@ namespace Platform.Variables.Models
         static TypeInformation FloatInfo = new TypeInformation(
             typeof(float),
             d => d.ToFloat(",."),
-            (v, p) => v.ToFloat(culture: p ?? ",."),
+            (v, p) => v.ToFloat(p ?? ",."),
             (v, p, s, c) =>
             {
                 if (!float.TryParse(v, GetNumberStyles(s, NumberStyles.Float), c, out var value))
@@ -176,7 +176,7 @@ namespace Platform.Variables.Models
         static TypeInformation DoubleInfo = new TypeInformation(
             typeof(double),
             d => d.ToDouble(".,"),
-            (v, p) => v.ToDouble(culture: p ?? ",."),
+            (v, p) => v.ToDouble(p ?? ",."),
             (v, p, s, c) =>
             {
                 if (!double.TryParse(v, GetNumberStyles(s, NumberStyles.Float), c, out var value))
@@ -188,7 +188,7 @@ namespace Platform.Variables.Models
         static TypeInformation DecimalInfo = new TypeInformation(
             typeof(decimal),
             d => d.ToDecimal(".,"),
-            (v, p) => v.ToDecimal(culture: p ?? ",."),
+            (v, p) => v.ToDecimal(p ?? ",."),
             (v, p, s, c) =>
             {
                 if (!decimal.TryParse(v, GetNumberStyles(s, NumberStyles.Any), c, out var value))

@@ -1,5 +1,4 @@
 using System.Threading;
-using Platform.Extensions;
 using Platform.Variables;
 using Platform.Variables.Models;
 using Platform.DependencyInjection;
@@ -16,20 +15,20 @@ namespace Platform.Variables.TokenParsers
 
         public async Task<string> ParseVariableTokenAsync(TextParserContext parser, CancellationToken cancellationToken)
         {
-            // Reads up to '}', '@' or '('. An unterminated or empty expression is returned as
-            // literal text with its opening brace.
-            var exprValue = parser.ReadToEnd('}', '@', '(');
+            // Reads up to '}'; the name ends at '@' or '(', where its options start. An
+            // unterminated or empty expression is returned as literal text with its opening brace.
+            var exprValue = parser.ReadToEnd('}');
             if (!parser.HasMoreData || exprValue.Length == 0) return "{" + exprValue;
 
-            // Steps back so the terminator stays in place for the expression compiler.
-            parser.GoBack();
+            // Consumes the closing brace; the expression compiler reads the name and options.
+            parser.Read();
 
             var expr = VariableExpression.Compile(exprValue);
-            if (!parser.Variables.TryGetValue<object>(expr.Name, out var value))
-                value = await parser.ResolveVariableValueAsync(expr.Name, expr.Options, parser.Variables, cancellationToken);
+            // Context values are looked up by the resolver too, which also formats them.
+            var value = await parser.ResolveVariableValueAsync(expr.Name, expr.Options, parser.Variables, cancellationToken);
             // An unresolved name outputs just "{" and parsing resumes after it, leaving the rest
             // of the placeholder as literal text.
-            if (value is null) return "{";
+            if (value is null) { parser.GoBack(exprValue.Length + 1); return "{"; }
 
             // Setting this flag causes ReplaceAsync to run another pass.
             parser.HadVariables = true;

@@ -1,4 +1,3 @@
-using Platform.Extensions;
 using Platform.Logging;
 using Microsoft.Extensions.Logging;
 using Platform.Variables;
