@@ -8,7 +8,7 @@ using Platform.Events;
 
 namespace Platform.Signals;
 
-[GenerateService<ISignalService>(GenerateFactoryMethod: false)]
+[GenerateService<ISignalService>]
 public static partial class SignalHost
 {
     [GeneratedCode("Platform.DependencyInjection.SourceGenerators.Generators.ObservableGenerator", "5.3.412.0")]

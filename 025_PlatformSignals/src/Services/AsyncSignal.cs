@@ -97,12 +97,12 @@ internal class AsyncSignal<TEventArgs> : IAsyncSignal<TEventArgs>
 
     public Task<TEventArgs> WaitAsync(CancellationToken cancellationToken)
     {
-        return Event.WaitAsync(s => SignalEvent += s, s => SignalEvent -= s, cancellationToken);
+        return Event.WaitAsync<TEventArgs>(s => SignalEvent += s, s => SignalEvent -= s, cancellationToken);
     }
 
     public Task<TEventArgs> WaitAsync(TimeSpan timeout, CancellationToken cancellationToken)
     {
-        return Event.WaitAsync(s => SignalEvent += s, s => SignalEvent -= s, timeout, cancellationToken);
+        return Event.WaitAsync<TEventArgs>(s => SignalEvent += s, s => SignalEvent -= s, timeout, cancellationToken);
     }
 
     public IAsyncEnumerable<TEventArgs> ToAsyncEnumerable(CancellationToken cancellationToken)

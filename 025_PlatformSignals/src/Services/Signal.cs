@@ -96,7 +96,7 @@ internal class Signal<TEventArgs> : ISignal<TEventArgs>
 
     public TEventArgs Wait(TimeSpan timeout)
     {
-        return Event.Wait<TEventArgs>(s => SignalEvent += s, s => SignalEvent -= s);
+        return Event.Wait<TEventArgs>(s => SignalEvent += s, s => SignalEvent -= s, timeout);
     }
 
     public IAsyncEnumerable<TEventArgs> ToAsyncEnumerable(CancellationToken cancellationToken)

@@ -1,7 +1,6 @@
 using Platform.DependencyInjection;
 using Platform.Events;
 using Platform.Signals.Models;
-using Platform.Signals.Services.Abstract;
 namespace Platform.Signals.Services;
 /// <summary>
 /// Registered as a singleton, so every consumer shares one facade; any sharing of state between
