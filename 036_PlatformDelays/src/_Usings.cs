@@ -1,1 +1,1 @@
-global using Platform.Conversions;
+global using Platform.Services;
