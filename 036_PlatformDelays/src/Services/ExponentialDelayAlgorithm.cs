@@ -43,7 +43,7 @@ namespace Platform.Delays.Services
 			// doubling instead; with a 1 s minimum this gives 1 s, then 2 s.
 			if (CurrentDelay == TimeSpan.Zero)
 			{
-				CurrentDelay = delay;
+				CurrentDelay = delay + delay;
 			}
 
 			return delay;
