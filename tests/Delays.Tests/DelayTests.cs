@@ -46,7 +46,7 @@ public class DelayTests
         exponential.Start();
         Assert.Equal(200, lineair.GetDelay().TotalMilliseconds);
         Assert.Equal(200, exponential.GetDelay().TotalMilliseconds);
-        Assert.All(Take(factory.CreateExponentialBackoffDelayAlgorithm(), 20), d => Assert.Contains(d, Enumerable.Range(0, 9).Select(k => 200.0 * (1 << k))));
+        Assert.All(Take(factory.CreateExponentialBackoffDelayAlgorithm(), 20), d => Assert.Contains(d, Enumerable.Range(0, 8).Select(k => 200.0 * (1 << k))));
         Assert.Equal(200, provider.GetRequiredService<LineairDelayAlgorithm>().GetDelay().TotalMilliseconds);
     }
 
@@ -85,7 +85,7 @@ public class DelayTests
         backoff.GetDelay();
 
         Assert.Equal(new[] { 500.0, 800.0, 1000.0, 1000.0, 1000.0 }, delays);
-        Assert.Equal(new[] { 2, 3, 4, 4, 4, 2 }, random.Calls.Select(c => c.Max));
+        Assert.Equal(new[] { 1, 2, 3, 3, 3, 1 }, random.Calls.Select(c => c.Max));
         Assert.All(random.Calls, c => Assert.Equal(0, c.Min));
         Assert.All(Take(Build().GetRequiredService<IDelayFactory>().CreateExponentialBackoffDelayAlgorithm(new ExponentialBackoffDelaySettings { MinimumDelay = "300", MaximumDelay = "1s" }), 20), d => Assert.InRange(d, 300, 1000));
     }

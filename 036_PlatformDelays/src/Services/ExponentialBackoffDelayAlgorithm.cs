@@ -30,9 +30,9 @@ namespace Platform.Delays.Services
 			// the defaults it runs 1, 2, 3 up to 8 and stays there.
 			CurrentSlot = Math.Max(Math.Min(CurrentSlot + 1, maximumSlot), minimumSlot);
 
-			// The exponent is drawn from 0 up to CurrentSlot, so at slot 3 with a 200 ms slot the
-			// wait is 200, 400 or 800 ms.
-			int numberOfSlots = Random.Next(0, CurrentSlot);
+			// The exponent is drawn from 0 up to, not including, CurrentSlot (IRandomService's maximum
+			// is inclusive), so at slot 3 with a 200 ms slot the wait is 200, 400 or 800 ms.
+			int numberOfSlots = Random.Next(0, Math.Max(CurrentSlot - 1, 0));
 			double slotCount = Math.Pow(2.0, numberOfSlots);
 			double slotDurationInSeconds = Settings.GetSlotDuration().TotalSeconds;
 
