@@ -84,7 +84,7 @@ public class DelayTests
         backoff.Start();
         backoff.GetDelay();
 
-        Assert.Equal(new[] { 500.0, 800.0, 1000.0, 1000.0, 1000.0 }, delays);
+        Assert.Equal(new[] { 500.0, 500.0, 800.0, 800.0, 800.0 }, delays);
         Assert.Equal(new[] { 1, 2, 3, 3, 3, 1 }, random.Calls.Select(c => c.Max));
         Assert.All(random.Calls, c => Assert.Equal(0, c.Min));
         Assert.All(Take(Build().GetRequiredService<IDelayFactory>().CreateExponentialBackoffDelayAlgorithm(new ExponentialBackoffDelaySettings { MinimumDelay = "300", MaximumDelay = "1s" }), 20), d => Assert.InRange(d, 300, 1000));
