@@ -178,16 +178,16 @@ public abstract partial class WorkerBackgroundTask : RestartableBackgroundTask
                 {
                     // Wakes early when the event is set, then loops to recompute the delay, so a
                     // Run or Schedule during the wait takes effect at once.
-                    await RunEvent.WaitAsync(delay == Timeout.InfiniteTimeSpan ? Timeout.Infinite : delay.TruncatedMilliseconds(), cancellationToken: cancellationTokenSource.Token);
+                    await RunEvent.WaitAsync(delay, cancellationTokenSource.Token);
                 }
                 // Any pass that completes without throwing resets the backoff.
-                Delay.Reset();
+                Delay.Start();
             }
             catch
             {
                 // Errors back off exponentially from 1s up to 1m; this wait uses only the host
                 // token, so Cancel does not shorten it.
-                var delay = await Delay.GetAsync();
+                var delay = Delay.GetDelay();
                 await Task.Delay(delay, cancellationToken);
             }
         }

@@ -44,6 +44,8 @@ internal static class Hosts
 /// </summary>
 internal class Steps : List<string>
 {
+    public int Created;
+
     public new void Add(string step)
     {
         lock (this)
