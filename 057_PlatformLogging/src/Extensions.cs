@@ -22,7 +22,7 @@ namespace Platform.Logging
         public List<Task> FlushTasks { get; set; } = new();
     }
 
-    public static class ILoggerExtensions
+    public static class ILoggerFlushRequestExtensions
     {
         internal static event PlatformBatchLoggerFlushEventHandler FlushRequested;
 

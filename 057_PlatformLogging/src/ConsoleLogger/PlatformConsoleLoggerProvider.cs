@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Platform.Logging.Extensions;
 
 namespace Platform.Logging.ConsoleLogger;
 
@@ -13,7 +14,7 @@ namespace Platform.Logging.ConsoleLogger;
 [ProviderAlias("Console")]
 public class PlatformConsoleLoggerProvider : PlatformBatchLoggerProvider<PlatformConsoleLoggerOptions>
 {
-    public PlatformConsoleLoggerProvider(IConfiguration configuration, PlatformBatchLoggerFlushService flushService) : base(configuration, flushService)
+    public PlatformConsoleLoggerProvider(IConfiguration configuration) : base(configuration)
     {
     }
 
@@ -28,20 +29,21 @@ public class PlatformConsoleLoggerProvider : PlatformBatchLoggerProvider<Platfor
     /// Writes each message as a coloured level tag, a white timestamp plus first line, an optional
     /// grey category line, then detail or error text indented by six spaces.
     /// </summary>
-    protected override Task WriteMessagesAsync(IEnumerable<PlatformBatchLoggerMessage> messages)
+    protected override Task WriteMessagesAsync(IEnumerable<PlatformBatchLoggerMessage> messages, CancellationToken cancellationToken)
     {
         var showCategoryInformation = ProviderOptions.ShowCategoryInformation ?? true;
+        var maximumDetailSize = ProviderOptions.MaximumDetailSize ?? LoggingOptions.MaximumDetailSize;
 
         foreach (var batchMessage in messages)
         {
             // Only text before the first CR or LF is shown; a null message gives -1 and prints
             // nothing after the time.
             var index = batchMessage.Message?.IndexOfAny(new[] { '\r', '\n' }) ?? -1;
-            var logLevelString = GetLogLevelString(batchMessage.LogLevel);
+            var logLevelString = batchMessage.GetLogLevelString();
             // Example: "Start\r\nmore" at 09:05:01 prints ": 09:05:01.00000 Start".
             var timestamp = $": {batchMessage.Timestamp:HH:mm:ss.fffff} {(index == -1 ? batchMessage.Message : batchMessage.Message!.Substring(0, index))}";
             // Event id is zero-padded to five digits, so id 42 shows as 00042.
-            var categoryInfo = $"      {batchMessage.EventId.Id:00000} [{batchMessage.EventId.Name}] {batchMessage.Category}";
+            var categoryInfo = $"      {batchMessage.EventId:00000} [{batchMessage.EventName}] {batchMessage.Category}";
 
             try
             {
@@ -66,12 +68,12 @@ public class PlatformConsoleLoggerProvider : PlatformBatchLoggerProvider<Platfor
                 // their text in StackTrace and are printed as plain indented blocks.
                 while (exception is not null)
                 {
-                    if (exception is LoggerDetails && exception.Message is "Details:" or "Context:")
+                    if (exception.Type == nameof(LoggerDetails) && exception.Message is "Details:" or "Context:")
                     {
                         Console.Out.Write("      ");
                         // Each CRLF gets six spaces after it so every continued line stays under
                         // the header.
-                        Console.Out.WriteLine(exception.StackTrace!.Replace("\r\n", "\r\n      "));
+                        Console.Out.WriteLine(string.Join("\r\n      ", exception.StackTrace ?? Array.Empty<string>()));
                     }
                     else
                     {
@@ -79,13 +81,12 @@ public class PlatformConsoleLoggerProvider : PlatformBatchLoggerProvider<Platfor
                         break;
                     }
 
-                    exception = exception.InnerException;
+                    exception = exception.InnerExceptions?.FirstOrDefault();
                 }
 
                 if (exception is not null)
                 {
-                    Console.Out.Write("      ");
-                    Console.Out.WriteLine(exception!.ToString().Replace("\r\n", "\r\n      "));
+                    Console.Out.Write(exception.ToText("      ", maximumDetailSize));
                 }
             }
             finally
