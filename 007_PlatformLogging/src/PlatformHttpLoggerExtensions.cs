@@ -17,7 +17,7 @@ namespace Platform.Logging
             try
             {
                 var provider = new PlatformHttpLoggerProvider(configuration);
-                builder.AddProvider(provider);
+                builder.AddPlatformBatchLoggerProvider(provider);
             }
             catch (Exception e)
             {

@@ -16,7 +16,7 @@ namespace Platform.Logging
 			try
 			{
 				var debugLoggerProvider = new PlatformDebugLoggerProvider(configuration);
-				builder.AddProvider(debugLoggerProvider);
+				builder.AddPlatformBatchLoggerProvider(debugLoggerProvider);
 			}
 			catch (Exception ex)
 			{

@@ -22,7 +22,7 @@ namespace Platform.Logging
             // logging setup never stops the application from starting.
             try
             {
-                builder.AddProvider(new FileLogger.PlatformFileLoggerProvider(configuration));
+                builder.AddPlatformBatchLoggerProvider(new FileLogger.PlatformFileLoggerProvider(configuration));
             }
             catch (Exception ex)
             {

@@ -18,7 +18,7 @@ namespace Platform.Logging
             try
             {
                 var loggerProvider = new InteractiveLogger.PlatformInteractiveLoggerProvider(configuration);
-                builder.AddProvider(loggerProvider);
+                builder.AddPlatformBatchLoggerProvider(loggerProvider);
             }
             catch (System.Exception ex)
             {
