@@ -16,7 +16,7 @@ namespace Platform.Logging
 			try
 			{
 				PlatformDatabaseLoggerProvider provider = new PlatformDatabaseLoggerProvider(configuration);
-				builder.AddProvider(provider);
+				builder.AddPlatformBatchLoggerProvider(provider);
 			}
 			catch(Exception exception)
 			{
@@ -34,7 +34,7 @@ namespace Platform.Logging
 			try
 			{
 				PlatformDatabaseLoggerProvider provider = new PlatformDatabaseLoggerProvider(configuration, loggingMessageWriterFactory, null);
-				builder.AddProvider(provider);
+				builder.AddPlatformBatchLoggerProvider(provider);
 			}
 			catch(Exception exception)
 			{
@@ -48,7 +48,7 @@ namespace Platform.Logging
 			try
 			{
 				PlatformDatabaseLoggerProvider provider = new PlatformDatabaseLoggerProvider(configuration, null, writer);
-				builder.AddProvider(provider);
+				builder.AddPlatformBatchLoggerProvider(provider);
 			}
 			catch(Exception exception)
 			{

@@ -122,23 +122,7 @@ namespace Platform.Logging.DatabaseLogger
 				{
 					// A new command is created for each message, so each entry is a separate
 					// INSERT and not one batched statement.
-					using var command = _SqlConnection.CreateCommand();
-					
-					command.CommandTimeout = 240;
-					command.CommandType = CommandType.Text;
-					command.CommandText = _SqlInsertCommand;
-
-					command.Parameters.Add(new SqlParameter("@servername", _ServerName));
-					// @date takes the message's own timestamp, not the time of the write.
-					command.Parameters.Add(new SqlParameter("@date", loggingMessage.Timestamp));
-					command.Parameters.Add(new SqlParameter("@processid", _ProcessId));
-					command.Parameters.Add(new SqlParameter("@threadid", loggingMessage.ThreadId));
-					command.Parameters.Add(new SqlParameter("@category", loggingMessage.Category));
-					command.Parameters.Add(new SqlParameter("@level", (Int32)loggingMessage.LogLevel));
-					command.Parameters.Add(new SqlParameter("@eventid", loggingMessage.EventId));
-					command.Parameters.Add(new SqlParameter("@eventname", loggingMessage.EventName));
-					command.Parameters.Add(new SqlParameter("@message", loggingMessage.Message));
-					command.Parameters.Add(new SqlParameter("@exception", loggingMessage.Exception));
+					using var command = CreateInsertCommand(_SqlConnection, loggingMessage);
 					
 					await command.ExecuteNonQueryAsync(cancellationToken);
 				}
@@ -149,6 +133,29 @@ namespace Platform.Logging.DatabaseLogger
 				// inserted stay in the table.
 				SimpleLogger.WriteLine(ConfigurationSection, "{0} Logger Failed to write messages: {1}", SectionName, exception.Message);
 			}
+		}
+
+		internal SqlCommand CreateInsertCommand(SqlConnection connection, PlatformBatchLoggerMessage loggingMessage)
+		{
+			var command = connection.CreateCommand();
+			
+			command.CommandTimeout = 240;
+			command.CommandType = CommandType.Text;
+			command.CommandText = _SqlInsertCommand;
+
+			command.Parameters.Add(new SqlParameter("@servername", _ServerName));
+			// @date takes the message's own timestamp, not the time of the write.
+			command.Parameters.Add(new SqlParameter("@date", loggingMessage.Timestamp));
+			command.Parameters.Add(new SqlParameter("@processid", _ProcessId));
+			command.Parameters.Add(new SqlParameter("@threadid", loggingMessage.ThreadId));
+			command.Parameters.Add(new SqlParameter("@category", loggingMessage.Category));
+			command.Parameters.Add(new SqlParameter("@level", (Int32)loggingMessage.LogLevel));
+			command.Parameters.Add(new SqlParameter("@eventid", loggingMessage.EventId));
+			// A null value would count as a parameter not supplied, so missing values go as DBNull.
+			command.Parameters.Add(new SqlParameter("@eventname", (Object?)loggingMessage.EventName ?? DBNull.Value));
+			command.Parameters.Add(new SqlParameter("@message", loggingMessage.Message));
+			command.Parameters.Add(new SqlParameter("@exception", (Object?)loggingMessage.Exception?.ToText("", null) ?? DBNull.Value));
+			return command;
 		}
 
 		protected override Boolean GetIsEnabled()
