@@ -13,7 +13,7 @@ public static class PlatformBatchLoggerBuilderExtensions
     public static ILoggingBuilder AddPlatformBatchLoggerProvider<T>(this ILoggingBuilder builder, PlatformBatchLoggerProvider<T> provider) where T : PlatformBatchLoggerOptions, new()
     {
         builder.AddProvider(provider);
-        builder.Services.TryAddSingleton<ILoggerFlushProvider>(provider);
+        builder.Services.AddSingleton<ILoggerFlushProvider>(provider);
         builder.Services.TryAddSingleton<ILoggerFlush, PlatformBatchLoggerFlushService>();
         return builder;
     }
