@@ -35,17 +35,17 @@ namespace Platform.Hosting
             // close. With redirected input, ReadLine returns at end of input.
             if (ConsoleExit.Error != null)
             {
-                Console.ForegroundColor = ConsoleColor.Red;
-                Console.WriteLine($"Console Application Failed:");
+                System.Console.ForegroundColor = ConsoleColor.Red;
+                System.Console.WriteLine($"Console Application Failed:");
 
-                Console.ForegroundColor = ConsoleColor.DarkYellow;
-                Console.Write(ConsoleExit.Error.ToText());
-                Console.WriteLine();
-                Console.WriteLine();
+                System.Console.ForegroundColor = ConsoleColor.DarkYellow;
+                System.Console.Write(ConsoleExit.Error.ToText());
+                System.Console.WriteLine();
+                System.Console.WriteLine();
 
-                Console.ForegroundColor = ConsoleColor.White;
-                Console.WriteLine($"press ENTER to exit ...");
-                Console.ReadLine();
+                System.Console.ForegroundColor = ConsoleColor.White;
+                System.Console.WriteLine($"press ENTER to exit ...");
+                System.Console.ReadLine();
             }
 
             return Environment.ExitCode;

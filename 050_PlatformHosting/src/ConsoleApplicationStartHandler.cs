@@ -42,7 +42,7 @@ namespace Platform.Hosting
                 if (CommandLineArguments.GetFirstByName(HelpFlag) != null)
                 {
                     RunDisplayHelp(configuration);
-                    return ApplicationStartResult.ApplicationStopped;
+                    return ApplicationStartResult.SkipAppliction;
                 }
 
                 // Set Console Position
@@ -60,19 +60,19 @@ namespace Platform.Hosting
                     if (values.Length == 2) SetWindowPos(hwnd, 0, values[0], values[1], 0, 0, SWP_NOSIZE);
                     if (values.Length == 4) SetWindowPos(hwnd, 0, values[0], values[1], values[2], values[3], 0);
                 }
-                return ApplicationStartResult.ApplicationStarted;
+                return ApplicationStartResult.SkipNone;
             }
             catch (OperationCanceledException)
             {
                 Environment.ExitCode = 0;
-                return ApplicationStartResult.ApplicationStopping;
+                return ApplicationStartResult.SkipAll;
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Console Application Start Handler failed");
-                Console.Write(ex.ToText());
+                System.Console.WriteLine("Console Application Start Handler failed");
+                System.Console.Write(ex.ToText());
                 Environment.ExitCode = -1;
-                return ApplicationStartResult.ApplicationStopping;
+                return ApplicationStartResult.SkipAll;
             }
         }
 
@@ -83,10 +83,10 @@ namespace Platform.Hosting
         {
             // This falls back to defaults when the App section is missing, so help still prints.
             var options = configuration.GetSection("App").Get<PlatformOptions>() ?? new PlatformOptions();
-            Console.WriteLine("Console commands:");
-            Console.WriteLine("  -position x;y      set window position");
-            Console.WriteLine("  -position x;y;w;h  set window position and size");
-            Console.WriteLine();
+            System.Console.WriteLine("Console commands:");
+            System.Console.WriteLine("  -position x;y      set window position");
+            System.Console.WriteLine("  -position x;y;w;h  set window position and size");
+            System.Console.WriteLine();
         }
     }
 }

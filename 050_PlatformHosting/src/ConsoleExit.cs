@@ -85,5 +85,10 @@ namespace Platform.Hosting
         {
             return host.WaitForShutdownAsync(token);
         }
+
+        /// <summary>
+        /// The code that Exit, Fail and Restart set: the service's under a Windows service, else the process's.
+        /// </summary>
+        public int ExitCode => HostLifetime is ServiceBase serviceBase ? serviceBase.ExitCode : Environment.ExitCode;
     }
 }

@@ -40,7 +40,7 @@ public partial class ConsoleHostBackgroundTask : HostBackgroundTask
         }
         catch (Exception ex)
         {
-            Logger.Error(exception: ex, message: "Host background service Start Failed");
+            Logger.Error(ex: ex, message: "Host background service Start Failed");
             throw;
         }
     }
@@ -80,15 +80,15 @@ public partial class ConsoleHostBackgroundTask : HostBackgroundTask
         // runs; any other value is parsed as the wait time, falling back to zero if it cannot be
         // parsed.
         string type = Configuration.GetValue<string>(key: "App:SingleInstance", defaultValue: "No");
-        if (string.IsNullOrEmpty(value: type) || type.IsLike(pattern: "no"))
+        if (string.IsNullOrEmpty(value: type) || type.IsLike(target: "no"))
         {
             return;
         }
 
         string name = Configuration.GetValue<string>(key: "App:ApplicationName", defaultValue: "SingleInstanceMonitor");
 
-        TimeSpan time = type.IsLike(pattern: "true") ? TimeSpan.FromSeconds(value: 0) :
-          type.ToTimeSpan(defaultValue: TimeSpan.FromSeconds(value: 0));
+        TimeSpan time = type.IsLike(target: "true") ? TimeSpan.FromSeconds(value: 0) :
+          type.ToTimeSpan(@default: TimeSpan.FromSeconds(value: 0));
 
         MutexCancellationTokenSource = new CancellationTokenSource();
           
@@ -174,7 +174,7 @@ public partial class ConsoleHostBackgroundTask : HostBackgroundTask
         }
         catch (Exception ex)
         {
-            Logger.Warning(exception: ex, message: "Host Background Service Single Instance Failed");
+            Logger.Warning(ex: ex, message: "Host Background Service Single Instance Failed");
 
             MutexTaskCompletionSource?.TrySetException(exception: ex);
         }
@@ -267,7 +267,7 @@ public partial class ConsoleHostBackgroundTask : HostBackgroundTask
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(exception: ex, message: "Single Instance Mutex Error");
+                    Logger.Error(ex: ex, message: "Single Instance Mutex Error");
 
                     mutex.Dispose();
                     mutex = null!;

@@ -31,9 +31,10 @@ namespace Platform.Hosting
             if (mainAssembly != null)
             {
                 var provider = new EmbeddedResourceFileProvider(mainAssembly);
-                // The embedded file is matched by name suffix because embedded resource names
-                // carry a namespace prefix; the first match is used.
-                var f = provider.GetDirectoryContents(null).FirstOrDefault(i => i.Name.EndsWith("appsettings.Default.json"));
+                // The embedded file is matched by name suffix, in any case (design-time reads
+                // appsettings.default.json), because embedded resource names carry a namespace
+                // prefix; the first match is used.
+                var f = provider.GetDirectoryContents(null).FirstOrDefault(i => i.Name.EndsWith("appsettings.Default.json", StringComparison.OrdinalIgnoreCase));
                 // Without an embedded copy, a physical appsettings.Default.json next to the app is
                 // tried instead. The embedded copy cannot change at runtime, so it is not watched
                 // for reload.
@@ -112,11 +113,11 @@ namespace Platform.Hosting
             }
             builder.AddEnvironmentVariables();
 
-            // GetCommandLineArgs includes the executable path as its first element; the
-            // command-line provider ignores entries that are not key/value arguments.
+            // GetCommandLineArgs includes the executable path as its first element; it is left
+            // out, as a path starting with '/' would read as a key and take the next argument.
             var args = Environment.GetCommandLineArgs();
             if (args != null)
-                builder.AddCommandLine(args);
+                builder.AddCommandLine(args.Skip(1).ToArray());
 
             return builder;
         }

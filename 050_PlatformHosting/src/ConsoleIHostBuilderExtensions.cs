@@ -81,7 +81,7 @@ namespace Platform.Hosting
             {
                 // SimpleLogger is used because the logging pipeline is not built yet at this
                 // point.
-                Platform.Logging.SimpleLogger.WriteLine("Failed to initialize as service: " + ex.Message + "\r\n" + ex.StackTrace);
+                global::Platform.Logging.SimpleLogger.WriteLine("Failed to initialize as service: " + ex.Message + "\r\n" + ex.StackTrace);
             }
             return builder;
         }

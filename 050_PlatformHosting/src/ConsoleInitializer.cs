@@ -146,7 +146,7 @@ namespace Platform.Hosting
             System.Console.ResetColor();
 
             // The same text that went to the console is passed to the log.
-            Logger.Information(message: "Host Initialized", arg1: information.ToString()); 
+            Logger.Information(message: "Host Initialized", details: information.ToString()); 
 
             #endregion
                         

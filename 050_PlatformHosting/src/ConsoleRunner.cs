@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Platform.Extensions;
 using Platform.Logging;
 using Platform.WindowsService;
 using System;
@@ -43,14 +42,14 @@ namespace Platform.Hosting
         [Obsolete("Use RunAsync")]
         public static async Task RunForArgumentsAsync(this IHostBuilder builder, CancellationToken cancellationToken)
         {
-            await builder.RunAsync(cancellationToken);
+            await RunAsync(builder, cancellationToken);
         }
 
         public static async Task RunAsync(this IHostBuilder builder, CancellationToken cancellationToken)
         {
             // Setup console
-            Console.BackgroundColor = ConsoleColor.Black;
-            Console.ForegroundColor = ConsoleColor.White;
+            System.Console.BackgroundColor = ConsoleColor.Black;
+            System.Console.ForegroundColor = ConsoleColor.White;
 
             // Get the orignal arguments
             var arguments = ((string[])builder.Properties["Arguments"]) ?? Array.Empty<string>();
@@ -73,7 +72,7 @@ namespace Platform.Hosting
             try
             {
                 // Build host
-                var host = builder.BuildHostPlatform();
+                var host = BuildHostPlatform(builder);
                 var logger = host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("HostRunner");
                 var configuration = host.Services.GetRequiredService<IConfiguration>();
 
@@ -125,8 +124,8 @@ namespace Platform.Hosting
 
         private static void WriteSimpleLog(string text = "")
         {
-            Console.WriteLine(text);
-            SimpleFileLogger.WriteLine(text);
+            System.Console.WriteLine(text);
+            SimpleLogger.WriteLine(text);
         }
 
         private static void SetWindowPosition(string[] arguments)
@@ -165,7 +164,7 @@ namespace Platform.Hosting
             {
                 // Writes to the file log directly, because no logger exists yet when Build fails.
                 // The exception is rethrown so that the caller still fails.
-                SimpleFileLogger.WriteLine("Failed to build host (HostRunner): " + exception.Message + "\r\n" + exception.ToText());
+                SimpleLogger.WriteLine("Failed to build host (HostRunner): " + exception.Message + "\r\n" + exception.ToText());
                 throw;
             }
         }
@@ -185,9 +184,9 @@ namespace Platform.Hosting
 
             // When running with dotnet.exe, replace the file by the executable Hostbuilder runner (so ApplicationHost will start correctly)
             if (fileName.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase)) fileName = fileName[..^3] + "exe";
-            Console.WriteLine("Restarting application");
-            Console.WriteLine(fileName);
-            Console.WriteLine();
+            System.Console.WriteLine("Restarting application");
+            System.Console.WriteLine(fileName);
+            System.Console.WriteLine();
             var info = new ProcessStartInfo(fileName)
             {
                 Arguments = String.Join(" ", args.Where(a => a != ElevateFlag)),
@@ -196,7 +195,7 @@ namespace Platform.Hosting
             try
             {
                 Process.Start(info);
-                Console.WriteLine("Restarted application");
+                System.Console.WriteLine("Restarted application");
             }
             catch (Win32Exception exception) when (exception.NativeErrorCode == 1223)
             {
@@ -204,10 +203,10 @@ namespace Platform.Hosting
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to start again: " + exception.Message + "\r\n" + exception.ToText());
-                Console.WriteLine("Failed to start again:");
-                Console.WriteLine(exception.Message);
-                Console.WriteLine(exception.StackTrace);
+                SimpleLogger.WriteLine("Failed to start again: " + exception.Message + "\r\n" + exception.ToText());
+                System.Console.WriteLine("Failed to start again:");
+                System.Console.WriteLine(exception.Message);
+                System.Console.WriteLine(exception.StackTrace);
                 return -1;
             }
             return 0;
@@ -222,9 +221,9 @@ namespace Platform.Hosting
             // When running with dotnet.exe, replace the file by the executable Hostbuilder runner (so ApplicationHost will start correctly)
             if (fileName.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase)) fileName = fileName[..^3] + "exe";
 
-            Console.WriteLine("Starting application elevated:");
-            Console.WriteLine(fileName);
-            Console.WriteLine();
+            System.Console.WriteLine("Starting application elevated:");
+            System.Console.WriteLine(fileName);
+            System.Console.WriteLine();
 
             var info = new ProcessStartInfo(fileName)
             {
@@ -235,7 +234,7 @@ namespace Platform.Hosting
             try
             {
                 Process.Start(info);
-                Console.WriteLine("Started application elevated");
+                System.Console.WriteLine("Started application elevated");
             }
             catch (Win32Exception exception) when (exception.NativeErrorCode == 1223)
             {
@@ -243,10 +242,10 @@ namespace Platform.Hosting
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to start elevated: " + exception.Message + "\r\n" + exception.ToText());
-                Console.WriteLine("Failed to start elevated:");
-                Console.WriteLine(exception.Message);
-                Console.WriteLine(exception.StackTrace);
+                SimpleLogger.WriteLine("Failed to start elevated: " + exception.Message + "\r\n" + exception.ToText());
+                System.Console.WriteLine("Failed to start elevated:");
+                System.Console.WriteLine(exception.Message);
+                System.Console.WriteLine(exception.StackTrace);
                 return -1;
             }
             return 0;
@@ -282,14 +281,14 @@ namespace Platform.Hosting
                 // by unregister, start and stop must match the "App" section read here, or those
                 // commands target a different service.
                 manager.CreateOrUpdateService(options.OSServiceName, options.OSServiceDisplayName, options.OSServiceDescription, commandLine, credentials: Win32ServiceCredentials.LocalSystem, autoStart: true, startNow: true, errorSeverity: ErrorSeverity.Normal);
-                Console.WriteLine($"Successfully registered and started service \"{options.OSServiceName}\" (\"{options.OSServiceDisplayName}\")");
+                System.Console.WriteLine($"Successfully registered and started service \"{options.OSServiceName}\" (\"{options.OSServiceDisplayName}\")");
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to register service: " + exception.Message + "\r\n" + exception.ToText());
-                Console.WriteLine("Failed to register service");
-                Console.WriteLine(exception.Message);
-                Console.WriteLine(exception.StackTrace);
+                SimpleLogger.WriteLine("Failed to register service: " + exception.Message + "\r\n" + exception.ToText());
+                System.Console.WriteLine("Failed to register service");
+                System.Console.WriteLine(exception.Message);
+                System.Console.WriteLine(exception.StackTrace);
             }
         }
 
@@ -300,14 +299,14 @@ namespace Platform.Hosting
                 var options = configuration.GetSection("App").Get<PlatformOptions>();
                 var manager = new Win32ServiceManager();
                 manager.DeleteService(options.OSServiceName);
-                Console.WriteLine($"Successfully unregistered service \"{options.OSServiceName}\" (\"{options.OSServiceDisplayName}\")");
+                System.Console.WriteLine($"Successfully unregistered service \"{options.OSServiceName}\" (\"{options.OSServiceDisplayName}\")");
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to unregister service: " + exception.Message + "\r\n" + exception.ToText());
-                Console.WriteLine("Failed to unregister service");
-                Console.WriteLine(exception.Message);
-                Console.WriteLine(exception.StackTrace);
+                SimpleLogger.WriteLine("Failed to unregister service: " + exception.Message + "\r\n" + exception.ToText());
+                System.Console.WriteLine("Failed to unregister service");
+                System.Console.WriteLine(exception.Message);
+                System.Console.WriteLine(exception.StackTrace);
             }
         }
 
@@ -318,14 +317,14 @@ namespace Platform.Hosting
                 var options = configuration.GetSection("App").Get<PlatformOptions>();
                 var manager = new Win32ServiceManager();
                 manager.StartService(options.OSServiceName);
-                Console.WriteLine($"Successfully started service \"{options.OSServiceName}\" (\"{options.OSServiceDisplayName}\")");
+                System.Console.WriteLine($"Successfully started service \"{options.OSServiceName}\" (\"{options.OSServiceDisplayName}\")");
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to start service: " + exception.Message + "\r\n" + exception.ToText());
-                Console.WriteLine("Failed to start service");
-                Console.WriteLine(exception.Message);
-                Console.WriteLine(exception.StackTrace);
+                SimpleLogger.WriteLine("Failed to start service: " + exception.Message + "\r\n" + exception.ToText());
+                System.Console.WriteLine("Failed to start service");
+                System.Console.WriteLine(exception.Message);
+                System.Console.WriteLine(exception.StackTrace);
             }
         }
 
@@ -336,33 +335,33 @@ namespace Platform.Hosting
                 var options = configuration.GetSection("App").Get<PlatformOptions>();
                 var manager = new Win32ServiceManager();
                 manager.StopService(options.OSServiceName);
-                Console.WriteLine($"Successfully stopped service \"{options.OSServiceName}\" (\"{options.OSServiceDisplayName}\")");
+                System.Console.WriteLine($"Successfully stopped service \"{options.OSServiceName}\" (\"{options.OSServiceDisplayName}\")");
             }
             catch (Exception exception)
             {
-                SimpleFileLogger.WriteLine("Failed to stop service: " + exception.Message + "\r\n" + exception.ToText());
-                Console.WriteLine("Failed to stop service");
-                Console.WriteLine(exception.Message);
-                Console.WriteLine(exception.StackTrace);
+                SimpleLogger.WriteLine("Failed to stop service: " + exception.Message + "\r\n" + exception.ToText());
+                System.Console.WriteLine("Failed to stop service");
+                System.Console.WriteLine(exception.Message);
+                System.Console.WriteLine(exception.StackTrace);
             }
         }
 
         public static void RunDisplayHelp(string[] args, IConfiguration configuration)
         {
             var options = configuration.GetSection("App").Get<PlatformOptions>();
-            Console.WriteLine(options.OSServiceDisplayName);
-            Console.WriteLine();
-            Console.WriteLine("Use one of the following options:");
-            Console.WriteLine($"  -register         Registers and starts this program as a windows service named {options.OSServiceName} \"{options.OSServiceDisplayName}\"");
-            Console.WriteLine("  -unregister        Removes the windows service");
-            Console.WriteLine("  -start             Start the windows service");
-            Console.WriteLine("  -stop              Stop the windows service");
-            Console.WriteLine("  -help              Shows this help text");
-            Console.WriteLine("  -elevate           Run as administartor");
-            Console.WriteLine("  -debug             Wait 1m for debugger to attach before continuing");
-            Console.WriteLine("  -position x;y      set window position");
-            Console.WriteLine("  -position x;y;w;h  set window position and size");
-            Console.WriteLine();
+            System.Console.WriteLine(options.OSServiceDisplayName);
+            System.Console.WriteLine();
+            System.Console.WriteLine("Use one of the following options:");
+            System.Console.WriteLine($"  -register         Registers and starts this program as a windows service named {options.OSServiceName} \"{options.OSServiceDisplayName}\"");
+            System.Console.WriteLine("  -unregister        Removes the windows service");
+            System.Console.WriteLine("  -start             Start the windows service");
+            System.Console.WriteLine("  -stop              Stop the windows service");
+            System.Console.WriteLine("  -help              Shows this help text");
+            System.Console.WriteLine("  -elevate           Run as administartor");
+            System.Console.WriteLine("  -debug             Wait 1m for debugger to attach before continuing");
+            System.Console.WriteLine("  -position x;y      set window position");
+            System.Console.WriteLine("  -position x;y;w;h  set window position and size");
+            System.Console.WriteLine();
         }
     }
 }

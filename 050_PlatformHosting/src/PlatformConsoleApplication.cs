@@ -20,7 +20,7 @@ public class PlatformConsoleApplication
     /// </summary>
     [MethodImpl(methodImplOptions: MethodImplOptions.NoInlining)]
     public static IHostBuilder CreateBuilder(Assembly? assembly = default) =>
-        new HostBuilder().UseConsole(assembly: assembly ?? Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly());
+        new HostBuilder().UseConsole(mainAssembly: assembly ?? Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly());
    
     /// <summary>
     /// For design-time tools: it builds the host only to get its default-settings source, then
@@ -30,7 +30,7 @@ public class PlatformConsoleApplication
     public static IConfiguration CreateDesignTimeConfiguration(Assembly? assembly = default) =>
         new ConfigurationBuilder()
                     .SetBasePath(basePath: Directory.GetCurrentDirectory())
-                    .Add(source: (DefaultSettingsConfigurationSource)new HostBuilder().UseConsole(assembly: assembly ?? Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly()).Properties["DefaultSettings"])
+                    .Add(source: (DefaultSettingsConfigurationSource)new HostBuilder().UseConsole(mainAssembly: assembly ?? Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly()).Properties["DefaultSettings"])
                     .AddJsonFile(path: $"appsettings.default.json")
                     .AddJsonFile(path: $"appsettings.json", optional: true)
                     .AddJsonFile(path: $"appsettings.Development.json", optional: true)

@@ -1,5 +1,5 @@
 namespace Platform.Hosting.Console;
-using Platform.DependencyInjection;
+using global::Platform.DependencyInjection;
 /// <summary>
 /// Methods for adding type registrations to the <see cref="Microsoft.Extensions.DependencyInjection.IServiceCollection"/>.
 /// </summary>

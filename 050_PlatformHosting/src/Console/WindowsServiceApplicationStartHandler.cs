@@ -65,7 +65,7 @@ namespace Platform.Hosting.Console
                 if (!configuration.GetValue<bool>("App:AllowWindowsService", true))
                 {
                     // Skip!
-                    return ApplicationStartResult.Skipped;
+                    return ApplicationStartResult.SkipNone;
                 }
 
                 // Run the command
@@ -74,40 +74,40 @@ namespace Platform.Hosting.Console
                     // Help is checked first and returns Continue, so the host keeps starting after
                     // printing. Every other flag returns Quit.
                     RunDisplayHelp(args, configuration);
-                    return ApplicationStartResult.Continue;
+                    return ApplicationStartResult.SkipNone;
                 }
                 // Only the first matching flag runs, in the order help, unregister, register,
                 // stop, start. For example, "-register -start" only registers.
                 if (args.Contains(UnregisterServiceFlag))
                 {
                     RunUnregisterService(args, configuration);
-                    return ApplicationStartResult.Quit;
+                    return ApplicationStartResult.SkipAll;
                 }
                 // The Run methods catch their own errors and print them, so a failed service
                 // operation still returns Quit with the exit code untouched.
                 if (args.Contains(RegisterServiceFlag))
                 {
                     RunRegisterService(args, configuration);
-                    return ApplicationStartResult.Quit;
+                    return ApplicationStartResult.SkipAll;
                 }
                 if (args.Contains(StopServiceFlag))
                 {
                     RunStopService(args, configuration);
-                    return ApplicationStartResult.Quit;
+                    return ApplicationStartResult.SkipAll;
                 }
                 if (args.Contains(StartServiceFlag))
                 {
                     RunStartService(args, configuration);
-                    return ApplicationStartResult.Quit;
+                    return ApplicationStartResult.SkipAll;
                 }
                 // With no known flag, the other start handlers decide how the application runs.
-                return ApplicationStartResult.Skipped;
+                return ApplicationStartResult.SkipNone;
             }
             catch(OperationCanceledException)
             {
                 // Cancellation counts as a normal shutdown rather than a failure.
                 Environment.ExitCode = 0;
-                return ApplicationStartResult.Quit;
+                return ApplicationStartResult.SkipAll;
             }
             catch (Exception exception)
             {
@@ -115,7 +115,7 @@ namespace Platform.Hosting.Console
                 System.Console.Write(exception.ToText());
                 // A nonzero exit code marks the failure for scripts that run the registration.
                 Environment.ExitCode = -1;
-                return ApplicationStartResult.Quit;
+                return ApplicationStartResult.SkipAll;
             }
         }
 

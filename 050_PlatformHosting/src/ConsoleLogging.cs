@@ -1,0 +1,18 @@
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace Platform.Hosting
+{
+    public static class ConsoleLogging
+    {
+        /// <summary>
+        /// The console host's logging: the providers that Logging:&lt;Name&gt;:IsEnabled switches on, in place
+        /// of any the builder added by default, and the ILoggerFlush the host flushes at exit.
+        /// </summary>
+        public static ILoggingBuilder InitializePlatformConsoleLogging(this ILoggingBuilder builder, HostBuilderContext context)
+        {
+            builder.ClearProviders();
+            return builder.AddHostLogging(context.Configuration.GetSection("Logging"));
+        }
+    }
+}
