@@ -10,7 +10,8 @@ namespace Platform.Hosting
     {
         /// <summary>
         /// Applies the section's LogLevel filters and adds each logging provider that
-        /// &lt;Name&gt;:IsEnabled switches on (Console and Debug), with an ILoggerFlush for them.
+        /// &lt;Name&gt;:IsEnabled switches on (Console and Debug), with an ILoggerFlush for them and the
+        /// bulk loggers (IBulkLogger&lt;T&gt;).
         /// </summary>
         public static ILoggingBuilder AddHostLogging(this ILoggingBuilder builder, IConfigurationSection section)
         {
@@ -22,6 +23,7 @@ namespace Platform.Hosting
             if (debug)
                 builder.AddDebug();
             builder.Services.TryAddSingleton<ILoggerFlush>(new HostLoggerFlush(console, debug));
+            builder.Services.TryAdd(ServiceDescriptor.Singleton(typeof(IBulkLogger<>), typeof(BulkLogger<>)));
             return builder;
         }
 
