@@ -16,7 +16,8 @@ public class PlatformWebApplication
     {
         WebApplicationOptions options = new()
         {
-            Args = Environment.GetCommandLineArgs(),
+            // Without the executable path, which a command-line provider would read as a key on Linux.
+            Args = Environment.GetCommandLineArgs().Skip(1).ToArray(),
             ContentRootPath = WebIHostBuilderExtensions.GetContentRoot(),
             WebRootPath = WebIHostBuilderExtensions.GetWebRoot()
         };

@@ -11,7 +11,7 @@ public static class WebApplicationBuilderExtensions
     public static WebApplication BuildPlatform(this WebApplicationBuilder builder)
     {
         WebApplication host = builder.Build();
-        ILogger? logger = host.Services.GetService<LoggerFactory>()?.CreateLogger("Program");
+        ILogger? logger = host.Services.GetService<ILoggerFactory>()?.CreateLogger("Program");
         logger?.Critical("Starting application");
         logger?.Debug("Host set application service providers");
         // The provider is published only after Build, so ServiceHost sees the final container.

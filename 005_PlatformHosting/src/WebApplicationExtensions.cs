@@ -10,7 +10,7 @@ public static class WebApplicationExtensions
 {
     public static async Task RunPlatformAsync(this WebApplication host, CancellationToken cancellationToken)
     {
-        ILogger? logger = host.Services.GetService<LoggerFactory>()?.CreateLogger("Program");
+        ILogger? logger = host.Services.GetService<ILoggerFactory>()?.CreateLogger("Program");
         logger?.Debug("Host run application");
         // Handlers, exit and flusher are resolved before running, so the finally block can use
         // them even after a failure.
@@ -23,6 +23,8 @@ public static class WebApplicationExtensions
             // The host runs only when the start handlers report success.
             if (await host.ExecuteApplicationStartHandlersAsync(startHandlers, cancellationToken))
             {
+                // Initializers (the host summary among them) run before the host starts, as on the IHost path.
+                await host.Services.RunInitializersAsync(cancellationToken);
                 await host.RunAsync(cancellationToken);
             }
         }
@@ -34,14 +36,14 @@ public static class WebApplicationExtensions
         }
         finally
         {
-            // The delays give pending log writes time before and after the flush. Exit handlers
-            // always run last.
-            await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
+            // The delays give pending log writes time before and after the flush; a cancelled token
+            // ends them early without throwing. Exit handlers always run last.
+            await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             if (flusher is not null)
             {
                 await flusher.FlushAsync(cancellationToken);
             }
-            await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
+            await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             await host.ExecuteApplicationExitHandlersAsync(exitHandlers, cancellationToken);
         }
     }

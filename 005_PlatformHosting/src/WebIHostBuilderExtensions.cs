@@ -42,7 +42,7 @@ public static class WebIHostBuilderExtensions
         string? binPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule!.FileName);
         // Redirected input is treated as running as a service. The content root then becomes the
         // executable's directory instead of the working directory.
-        bool isLinuxService = Console.IsInputRedirected;
+        bool isLinuxService = System.Console.IsInputRedirected;
         string? contentPath = default;
         if (isLinuxService)
         {
