@@ -1,0 +1,97 @@
+using System.Diagnostics;
+using System.Text;
+
+namespace HostingWeb.Tests;
+
+/// <summary>
+/// The back-end program (BackEnd/) as it runs: its built assembly started with dotnet, its
+/// output read line by line.
+/// </summary>
+internal sealed class Program : IDisposable
+{
+    private readonly Process Process;
+    private readonly StringBuilder Lines = new();
+
+    private Program(params string[] arguments)
+    {
+        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var configuration = bin.Parent!.Name;
+        var root = bin.Parent.Parent!.Parent!.Parent!.Parent!.FullName;
+        var directory = Path.Combine(root, "BackEnd", "bin", configuration, bin.Name);
+        var info = new ProcessStartInfo("dotnet")
+        {
+            WorkingDirectory = directory,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        info.ArgumentList.Add(Path.Combine(directory, "BackEnd.dll"));
+        foreach (var argument in arguments)
+            info.ArgumentList.Add(argument);
+        Process = new Process { StartInfo = info };
+        Process.OutputDataReceived += (_, e) => Add(e.Data);
+        Process.ErrorDataReceived += (_, e) => Add(e.Data);
+        Process.Start();
+        Process.StandardInput.Close();
+        Process.BeginOutputReadLine();
+        Process.BeginErrorReadLine();
+    }
+
+    public static Program Start(params string[] arguments) => new(arguments);
+
+    public string Output
+    {
+        get
+        {
+            lock (Lines)
+                return Lines.ToString();
+        }
+    }
+
+    public int Id => Process.Id;
+
+    private void Add(string? line)
+    {
+        if (line != null)
+            lock (Lines)
+                Lines.AppendLine(line);
+    }
+
+    public async Task WaitForAsync(string text)
+    {
+        var until = DateTime.UtcNow + TimeSpan.FromSeconds(20);
+        while (!Output.Contains(text))
+        {
+            Assert.False(DateTime.UtcNow > until || Process.HasExited, $"no \"{text}\" in:\n{Output}");
+            await Task.Delay(100);
+        }
+    }
+
+    public async Task<int> ExitCodeAsync()
+    {
+        await Process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        return Process.ExitCode;
+    }
+
+    public static async Task<HttpResponseMessage> GetAsync(HttpClient client, string url)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                return await client.GetAsync(url);
+            }
+            catch (HttpRequestException) when (attempt < 100)
+            {
+                await Task.Delay(100);
+            }
+        }
+    }
+
+    public void Dispose()
+    {
+        if (!Process.HasExited)
+            Process.Kill();
+        Process.Dispose();
+    }
+}
