@@ -12,10 +12,9 @@ namespace Platform.Hosting
         /// <summary>Adds a host logging.</summary>
         public static void AddHostLogging(this IServiceCollection services, IConfiguration configuration)
         {
-            // Only the "Logging" section is handed on, so the logging setup reads keys relative to
-            // it, such as "File:Path".
-            IConfigurationSection section = configuration.GetSection("Logging");
-            services.AddLogging(builder => builder.AddHostLogging(section));
+            // The whole configuration is handed on: the providers read their "Logging" keys from
+            // it, and the file provider also reads "App:*".
+            services.AddLogging(builder => builder.AddHostLogging(configuration));
         }
     }
 }

@@ -9,45 +9,22 @@ namespace Platform.Hosting
     public static partial class HostLogging
     {
         /// <summary>
-        /// Applies the section's LogLevel filters and adds each logging provider that
-        /// &lt;Name&gt;:IsEnabled switches on (Console and Debug), with an ILoggerFlush for them and the
-        /// bulk loggers (IBulkLogger&lt;T&gt;).
+        /// Applies the Logging section's LogLevel filters and adds the Platform logging providers;
+        /// each writes only where Logging:&lt;Name&gt;:IsEnabled switches it on. They take the
+        /// configuration root, since the file provider also reads App:*. Adds the bulk loggers
+        /// (IBulkLogger&lt;T&gt;) too; the providers register the ILoggerFlush.
         /// </summary>
-        public static ILoggingBuilder AddHostLogging(this ILoggingBuilder builder, IConfigurationSection section)
+        public static ILoggingBuilder AddHostLogging(this ILoggingBuilder builder, IConfiguration configuration)
         {
-            builder.AddConfiguration(section);
-            var console = section.GetValue("Console:IsEnabled", false);
-            var debug = section.GetValue("Debug:IsEnabled", false);
-            if (console)
-                builder.AddConsole();
-            if (debug)
-                builder.AddDebug();
-            builder.Services.TryAddSingleton<ILoggerFlush>(new HostLoggerFlush(console, debug));
+            builder.AddConfiguration(configuration.GetSection("Logging"));
+            builder.AddPlatformConsoleLogger(configuration);
+            builder.AddPlatformDebugLogger(configuration);
+            builder.AddPlatformFileLogger(configuration);
+            builder.AddPlatformHttpLogger(configuration);
+            builder.AddPlatformDatabaseLogger(configuration);
+            builder.AddPlatformInteractiveLogger(configuration);
             builder.Services.TryAdd(ServiceDescriptor.Singleton(typeof(IBulkLogger<>), typeof(BulkLogger<>)));
             return builder;
-        }
-
-        /// <summary>
-        /// Flushes the outputs of the providers that were added.
-        /// </summary>
-        private class HostLoggerFlush : ILoggerFlush
-        {
-            private readonly bool FlushConsole;
-            private readonly bool FlushDebug;
-
-            public HostLoggerFlush(bool console, bool debug)
-            {
-                FlushConsole = console;
-                FlushDebug = debug;
-            }
-
-            public async Task FlushAsync(CancellationToken cancellationToken = default)
-            {
-                if (FlushConsole)
-                    await System.Console.Out.FlushAsync(cancellationToken);
-                if (FlushDebug)
-                    System.Diagnostics.Debug.Flush();
-            }
         }
     }
 }

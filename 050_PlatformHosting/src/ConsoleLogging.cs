@@ -12,7 +12,7 @@ namespace Platform.Hosting
         public static ILoggingBuilder InitializePlatformConsoleLogging(this ILoggingBuilder builder, HostBuilderContext context)
         {
             builder.ClearProviders();
-            return builder.AddHostLogging(context.Configuration.GetSection("Logging"));
+            return builder.AddHostLogging(context.Configuration);
         }
     }
 }

@@ -99,10 +99,15 @@ public abstract class PlatformBatchLoggerProvider<T> : ILoggerProvider, ILoggerF
     internal void AddMessage(PlatformBatchLoggerMessage message) => Queue.Enqueue(message);
 
     /// <summary>
-    /// Writes every queued entry as one batch; a write failure goes to the fallback log.
+    /// Writes every queued entry as one batch; a write failure goes to the fallback log. A disabled
+    /// provider with nothing queued has nothing to do.
     /// </summary>
     public async Task FlushAsync(CancellationToken cancellationToken = default)
     {
+        if (!IsEnabled && Queue.IsEmpty)
+        {
+            return;
+        }
         await WriteLock.WaitAsync(cancellationToken);
         try
         {

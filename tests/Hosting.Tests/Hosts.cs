@@ -22,7 +22,7 @@ internal static class Hosts
         var builder = new HostBuilder().UsePlatform(typeof(Hosts).Assembly);
         var defaults = (DefaultSettingsConfigurationSource)builder.Properties[HostBuilderKeys.DefaultSettings];
         builder.ConfigureAppConfiguration(b => b.Add(defaults).AddInMemoryCollection(settings));
-        builder.ConfigureLogging((c, l) => l.AddHostLogging(c.Configuration.GetSection("Logging")));
+        builder.ConfigureLogging((c, l) => l.AddHostLogging(c.Configuration));
         builder.ConfigureServices((c, s) =>
         {
             s.AddSingleton<IHostExit, HostExit>();
