@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Platform.Logging;
 using Platform.WindowsService;
@@ -41,6 +42,7 @@ namespace Platform.Modules.Implementation
         public ModuleRunner(ModuleHost host)
         {
             _Host = host;
+            Logger = host.Provider?.GetService<ILogger<ModuleRunner>>();
         }
 
         public string ServiceDisplayName { get; set; }
@@ -228,6 +230,9 @@ namespace Platform.Modules.Implementation
         private async Task RunInteractive(string[] args)
         {
             await CheckForDebugger();
+
+            _Host.IsRunningInteractive = true;
+            await _Host.StartAsync(CancellationToken.None);
 
             Logger?.Trace();
             Console.WriteLine("Press ESC or ENTER to terminate service");

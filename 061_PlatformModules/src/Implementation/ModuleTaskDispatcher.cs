@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using Platform.Logging;
 using Platform.Modules.Abstract;
 using Platform.Services;
-using Platform.Services.Abstract;
 using Platform.Tasks;
 
 namespace Platform.Modules.Implementation

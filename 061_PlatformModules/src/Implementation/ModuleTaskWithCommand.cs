@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Platform.Logging;
-using Platform.Services.Abstract;
+using Platform.Services;
 using Platform.Tasks;
 
 namespace Platform.Modules.Implementation

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Platform.Modules.Abstract;
 using Platform.Logging;
-using Platform.Services.Abstract;
+using Platform.Services;
 using Platform.Tasks;
 
 namespace Platform.Modules.Implementation

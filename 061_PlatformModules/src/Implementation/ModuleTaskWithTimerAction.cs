@@ -12,7 +12,7 @@ namespace Platform.Modules.Implementation;
 /// Background loop that waits for the idle duration returned by the subclass, then runs its timer
 /// action, repeating until cancelled.
 /// </summary>
-public abstract class ModuleTaskWithTimerAction : ModuleTask
+public abstract class ModuleTaskWithTimerAction : ModuleTaskWithWorker
 {
     private readonly ILogger Logger;
     private AsyncAutoResetEvent _RecalculateEvent;
@@ -23,7 +23,7 @@ public abstract class ModuleTaskWithTimerAction : ModuleTask
         Logger = loggerFactory?.CreateLogger<ModuleTaskWithTimerAction>();
         // Starts signalled so the first wait returns at once and the idle duration is computed
         // before any timer run.
-        _RecalculateEvent = new AsyncAutoResetEvent(set: true);
+        _RecalculateEvent = new AsyncAutoResetEvent(isSet: true);
     }
 
     /// <summary>

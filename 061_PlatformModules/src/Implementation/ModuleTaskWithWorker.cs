@@ -9,12 +9,13 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Platform.DependencyInjection;
 using Platform.Delays;
+using Platform.Delays.Options;
+using Platform.Delays.Services;
 using Platform.Logging;
 using Platform.Modules.Abstract;
 using Platform.Tasks;
 using Platform.Services;
 using Microsoft.Extensions.DependencyInjection;
-using Platform.Services.Abstract;
 
 namespace Platform.Modules.Implementation
 {

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Platform.DependencyInjection;
 using Platform.Extensions;
 using Platform.Logging;
 using Platform.Services;
