@@ -121,11 +121,11 @@ namespace Platform.Modules.Implementation
 			var logging = Configuration.GetSection("Logging");
 			builder.AddConfiguration(logging);
 
-			builder.AddPlatformConsoleLogger(logging);
-			builder.AddPlatformFileLogger(logging);
-			builder.AddPlatformDatabaseLogger(logging);
-			builder.AddPlatformHttpLogger(logging);
-			builder.AddPlatformInteractiveLogger(logging);
+			builder.AddPlatformConsoleLogger(Configuration);
+			builder.AddPlatformFileLogger(Configuration);
+			builder.AddPlatformDatabaseLogger(Configuration);
+			builder.AddPlatformHttpLogger(Configuration);
+			builder.AddPlatformInteractiveLogger(Configuration);
 
 			builder.AddDebug();
 

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Platform.Logging;
 using System;
 using System.Reactive;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
@@ -140,7 +139,7 @@ namespace Platform.Modules.Implementation
                         Mutex mutex = new Mutex(false, "Global\\" + name, out bool createdNew);
                         try
                         {
-                            if (createdNew && RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                            if (createdNew)
                             {
                                 Logger.Trace("Set Single Instance Access Rights");
                                 // Grant Everyone access to the mutex
