@@ -25,6 +25,8 @@ internal sealed class Program : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
+        // The program's own log file (under /var/log by default) is not the test's concern.
+        info.Environment["Logging__File__IsEnabled"] = "false";
         info.ArgumentList.Add(Path.Combine(directory, "BackEnd.dll"));
         foreach (var argument in arguments)
             info.ArgumentList.Add(argument);
