@@ -49,7 +49,8 @@ public class WorkerTests
         Assert.Equal(3, ticker.Runs.Count);
         foreach (var (before, after) in ticker.Runs.Zip(ticker.Runs.Skip(1)))
         {
-            Assert.InRange(after - before, TimeSpan.FromMilliseconds(gapMs), TimeSpan.FromMilliseconds(gapMs + 1000));
+            // The wait's timer and the moment's clock tick apart by a fraction of a millisecond.
+            Assert.InRange(after - before, TimeSpan.FromMilliseconds(gapMs - 1), TimeSpan.FromMilliseconds(gapMs + 1000));
         }
     }
 
