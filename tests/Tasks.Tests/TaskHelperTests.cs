@@ -226,7 +226,9 @@ public class TaskHelperTests
             var now = Interlocked.Increment(ref running);
             lock (factory)
                 peak = Math.Max(peak, now);
-            Thread.Sleep(10);
+            // Stays until a second task runs beside it (or a second has passed), so the peak does not
+            // hang on thread timing.
+            SpinWait.SpinUntil(() => Volatile.Read(ref running) >= 2, 1000);
             Interlocked.Decrement(ref running);
         })).ToArray();
 
