@@ -29,10 +29,11 @@ namespace Platform.DependencyInjection.SourceGenerators
                     {
                         // Error-kind constants (unresolved types or bad values) are skipped; a
                         // null value is accepted and returned as null.
+                        var value = ToValue<TValue>(argument.Value);
                         if (argument.Value.Kind != TypedConstantKind.Error
-                            && ToValue<TValue>(argument.Value) is TValue or null)
+                            && value is TValue or null)
                         {
-                            return (TValue?)ToValue<TValue>(argument.Value);
+                            return (TValue?)value;
                         }
                     }
                 }
@@ -50,17 +51,11 @@ namespace Platform.DependencyInjection.SourceGenerators
             {
                 if (position.Value < attribute.ConstructorArguments.Length)
                 {
-                    if (attribute
-                            .ConstructorArguments[position.Value]
-                            .Kind != TypedConstantKind.Error
-                        && (ToValue<TValue>(attribute
-                                .ConstructorArguments[position.Value])
-                            is TValue
-                                or TValue))
+                    var argument = attribute.ConstructorArguments[position.Value];
+                    var value = ToValue<TValue>(argument);
+                    if (argument.Kind != TypedConstantKind.Error && value is TValue)
                     {
-                        return (TValue?)
-                            ToValue<TValue>(attribute.ConstructorArguments[
-                                    position.Value]);
+                        return (TValue?)value;
                     }
                 }
             }
