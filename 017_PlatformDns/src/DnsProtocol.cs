@@ -1,4 +1,4 @@
-namespace Platform.Dns
+namespace Platform.Dns.Enums
 {
     public enum DnsProtocol
     {

@@ -1,3 +1,4 @@
+using Platform.Dns.Enums;
 using System;
 using System.Collections.Generic;
 using System.IO;

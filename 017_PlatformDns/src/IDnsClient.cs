@@ -1,3 +1,4 @@
+using Platform.Dns.Enums;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

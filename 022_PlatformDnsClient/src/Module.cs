@@ -1,22 +1,14 @@
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Platform.DependencyInjection;
-using Platform.Dns.Client.Services;
 
 namespace Platform.Dns.Client
 {
+    /// <summary>
+    /// The generated ConfigureServices registers the DnsClient of Platform.Dns.Client.Services as the
+    /// IDnsClient singleton from its attribute; one instance serves every resolver for the
+    /// container's lifetime, so it must tolerate concurrent use.
+    /// </summary>
     [GenerateRegistrations(false)]
-    public static class Module
+    public static partial class Module
     {
-        /// <summary>
-        /// The configuration argument is never read here.
-        /// </summary>
-        public static IServiceCollection ConfigureServices(this IServiceCollection services, IConfiguration? configuration = null)
-        {
-            // Singleton: one DnsClient instance serves every resolver for the container's
-            // lifetime, so it must tolerate concurrent use.
-            services.AddSingleton<IDnsClient, DnsClient>();
-            return services;
-        }
     }
 }

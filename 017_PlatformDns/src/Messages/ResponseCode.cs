@@ -1,4 +1,4 @@
-namespace Platform.Dns.Messages
+namespace Platform.Dns.Enums
 {
     public enum ResponseCode
     {

@@ -1,4 +1,5 @@
 using System;
+using Platform.Dns.Enums;
 
 namespace Platform.Dns.Client.Models
 {

@@ -2,7 +2,7 @@ namespace Platform.Dns.Client.Services
 {
     using Microsoft.Extensions.Logging;
     using Microsoft.Extensions.Options;
-    using Model;
+    using Platform.Dns.Enums;
     using Models;
     using Options;
     using Platform.Logging;
