@@ -92,8 +92,15 @@ namespace Platform.Dns.Messages
 
             using (MemoryStream ms = new MemoryStream())
             {
+                var known = cache?.Keys.ToList();
                 WriteInternal(ms, cache);
                 ms.Flush();
+
+                // Names first written in the record data are cached at their offset in the message.
+                foreach (var name in cache?.Keys.Except(known!).ToList() ?? new List<string>())
+                {
+                    cache![name] += (int)stream.Position + 2;
+                }
 
                 WriteUInt16(stream, (int)ms.Length);
                 stream.Write(ms.GetBuffer(), 0, (int)ms.Length);

@@ -41,7 +41,7 @@ namespace Platform.Dns.Messages
         {
             Text = new List<string>();
 
-            while (source != null)
+            while (!string.IsNullOrWhiteSpace(source))
             {
                 Text.Add(source.ReadQuotedString(out source));
             }

@@ -1,5 +1,7 @@
 using Microsoft.Extensions.Options;
 using Platform.DependencyInjection;
+using Platform.Stun.Enums;
+using Platform.Stun.Interfaces;
 using Platform.Stun.Models;
 using Platform.Stun.Options;
 using System.Net;

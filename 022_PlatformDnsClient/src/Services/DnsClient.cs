@@ -385,10 +385,22 @@ namespace Platform.Dns.Client.Services
         private Dictionary<IPAddress, IPEndPoint[]> GetRequestEndpoints(DnsProtocol protocol)
         {
             var groups = new Dictionary<IPAddress, IPEndPoint[]>();
+            var servers = OptionsMonitor.CurrentValue.Servers.Select(IPEndPoint.Parse).ToArray();
 
-            foreach (var address in DnsTools.GetNetworInterfaceAddresses(protocol))
+            foreach (var address in DnsTools.GetNetworInterfaceAddresses(servers.Any() ? DnsProtocol.Udp : protocol))
             {
-                if (protocol == DnsProtocol.Multicast)
+                if (servers.Any())
+                {
+                    // Configured servers are asked from the local addresses of their family and
+                    // scope (loopback or not).
+                    var endpoints = servers.Where(s => s.AddressFamily == address.AddressFamily && IPAddress.IsLoopback(s.Address) == IPAddress.IsLoopback(address)).ToArray();
+
+                    if (endpoints.Any())
+                    {
+                        groups[address] = endpoints;
+                    }
+                }
+                else if (protocol == DnsProtocol.Multicast)
                 {
                     // Multicast endpoins only support mDNS on port 5353
                     groups[address] = new IPEndPoint(DnsTools.GetMulticastAddress(address.AddressFamily), 5353).AsArray();

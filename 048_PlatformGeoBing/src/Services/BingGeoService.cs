@@ -1,6 +1,6 @@
 using Windows.Devices.Geolocation;
 using Windows.Services.Maps;
-using Windows.Storage.Streams;
+using Platform.Geo.Enums;
 using Platform.DependencyInjection;
 using Platform.Geo.Models;
 using Platform.Geo.Shapes;

@@ -2,9 +2,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Platform.Geo;
 using Platform.Geo.Enums;
-using Platform.Shapes;
+using Platform.Geo.Shapes;
 
-namespace Evviren.Geo
+namespace Platform.Geo
 {
     /// <summary>
     /// Callers depend only on this contract, so the backend can change through configuration.

@@ -1,6 +1,6 @@
 using Platform.DependencyInjection;
 
-namespace Platform.Geo
+namespace Platform.Geo.Options
 {
     /// <summary>
     /// Bound from the "Geo" configuration section.

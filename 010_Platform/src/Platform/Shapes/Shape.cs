@@ -1,9 +1,9 @@
-namespace Platform.Shapes
+namespace Platform.Geo.Shapes
 {
     /// <summary>
     /// Each access builds a new GeoPoint, so callers never share one.
     /// </summary>
-    public static class Shape
+    public static class GeoShape
     {
         /// <summary>
         /// Vliegveld Amsterdam Schiphol

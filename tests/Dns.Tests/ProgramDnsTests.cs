@@ -1,0 +1,58 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Platform.Dns;
+using Platform.Dns.Client.Services;
+using Platform.Dns.Enums;
+using Program = HostingWeb.Tests.Program;
+
+namespace Dns.Tests;
+
+public class ProgramDnsTests
+{
+    [Fact]
+    public async Task ProgramsDnsServer_AnswersTheClientsQueries_FromItsRecords()
+    {
+        var port = FreeUdpPort();
+        using var program = Program.Start("--urls", $"http://127.0.0.1:{FreeTcpPort()}", $"--dns:server:Addresses:0=udp:127.0.0.1:{port}");
+        await program.WaitForAsync("Dns Server endpoint started");
+
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["dns:client:Servers:0"] = $"127.0.0.1:{port}" })
+            .Build();
+        var services = new ServiceCollection().AddLogging();
+        Platform.Dns.Client.Module.ConfigureServices(services, configuration);
+        using var provider = services.BuildServiceProvider();
+        var client = (DnsClient)provider.GetRequiredService<IDnsClient>();
+
+        var a = await client.GetAddress4Async("backend.local", DnsProtocol.Udp, TimeSpan.Zero, CancellationToken.None);
+        var txt = await client.GetTxtAsync("_http._tcp.local", DnsProtocol.Udp, TimeSpan.Zero, CancellationToken.None);
+        var srv = await client.GetSrvAsync("_http._tcp.local", DnsProtocol.Udp, TimeSpan.Zero, CancellationToken.None);
+        var none = await client.GetAddress4Async("nothing.local", DnsProtocol.Udp, TimeSpan.Zero, CancellationToken.None);
+        // As the message bus asks for its "dns:" addresses: a relative service name, over mDNS.
+        var urls = await client.ResolveServiceUrlsAsync("_http._tcp", DnsProtocol.Multicast, TimeSpan.Zero, CancellationToken.None);
+
+        Assert.Equal("127.0.0.1", Assert.Single(a).Address);
+        Assert.Equal(["scheme=http", "path=/"], Assert.Single(txt).Text);
+        Assert.Equal((5000, "backend.local"), (Assert.Single(srv).Port, srv[0].Target));
+        Assert.Empty(none);
+        Assert.Equal(["http://backend.local:5000/"], urls);
+    }
+
+    private static int FreeUdpPort()
+    {
+        using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)socket.LocalEndPoint!).Port;
+    }
+
+    private static int FreeTcpPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
