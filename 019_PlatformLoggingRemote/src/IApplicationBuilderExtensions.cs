@@ -17,7 +17,7 @@ namespace Platform.Logging.Remote
         /// </summary>
         public static IApplicationBuilder UseRemoteLogging(this IApplicationBuilder webApplication, IConfiguration configuration)
         {
-            var options = Microsoft.Extensions.Options.Options.Create(configuration.Get<RemoteLoggerOptions>());
+            var options = Microsoft.Extensions.Options.Options.Create(configuration.GetSection("Logging:Remote").Get<RemoteLoggerOptions>());
             webApplication.UseMiddleware<HttpRemoteLogging>(options, configuration);
             return webApplication;
         }
@@ -29,7 +29,7 @@ namespace Platform.Logging.Remote
         {
             var options = Microsoft.Extensions.Options.Options.Create(new RemoteLoggerOptions()
             {
-                Path = path,
+                Url = path,
                 RequireAuthentication = requireAuthentication,
             });
             webApplication.UseMiddleware<HttpRemoteLogging>(options);
