@@ -13,7 +13,7 @@ public class ProgramRunTests
         var url = $"http://127.0.0.1:{Hosts.FreePort()}";
         using var program = Program.Start("--urls", url);
 
-        await program.WaitForAsync("Heartbeat task ran");
+        await program.WaitForAsync("Platform.Logging.Remote.Tasks.RemoteLoggerCleanupTask");
         using var client = new HttpClient();
         var response = await Program.GetAsync(client, url);
         await Process.Start("kill", $"-TERM {program.Id}").WaitForExitAsync();
@@ -38,7 +38,7 @@ public class ProgramHelpTests
         Assert.Contains("Windows service registration", program.Output);
         Assert.Contains("Console commands:", program.Output);
         Assert.DoesNotContain("with name BackEnd", program.Output);
-        Assert.DoesNotContain("Heartbeat task ran", program.Output);
+        Assert.DoesNotContain("RemoteLoggerCleanupTask", program.Output);
     }
 }
 
@@ -52,6 +52,6 @@ public class ProgramServiceTests
         Assert.Equal(0, await program.ExitCodeAsync());
         Assert.Contains("Failed to register service", program.Output);
         Assert.Contains("No Windows service control manager", program.Output);
-        Assert.DoesNotContain("Heartbeat task ran", program.Output);
+        Assert.DoesNotContain("RemoteLoggerCleanupTask", program.Output);
     }
 }
