@@ -91,6 +91,11 @@ namespace Platform.Http.Net
             }
         }
 
+        protected override void OnDecode(NetStringReader reader)
+        {
+            Decode(reader.ReadAll());
+        }
+
         protected internal void Decode(NetStringReader reader)
         {
             _List.Clear();
