@@ -67,19 +67,19 @@ internal class DatabaseExceptionResolver : IDatabaseExceptionResolver
         // Each setting resolves in order: caller value, then current configuration, then built-in
         // default. Options is null when built by SqlErrorResolver, so the null-conditionals are
         // needed.
-        op.DurationGuard = options?.DurationGuard
+        op = op with { DurationGuard = options?.DurationGuard
                            ?? Options?.CurrentValue?.GetDurationGuard()
-                           ?? TimeSpan.FromSeconds(5);
+                           ?? TimeSpan.FromSeconds(5) };
 
         // A new delay algorithm per call, so the backoff growth starts fresh for every Retry call
         // rather than being shared.
-        op.Delay = options?.Delay ?? new ExponentialBackoffDelayAlgorithm(RandomService, Options?.CurrentValue?.Delay);
+        op = op with { Delay = options?.Delay ?? new ExponentialBackoffDelayAlgorithm(RandomService, Options?.CurrentValue?.Delay) };
 
-        op.RetryCount = options?.RetryCount
+        op = op with { RetryCount = options?.RetryCount
                         ?? Options?.CurrentValue?.RetryCount
-                        ?? 10;
+                        ?? 10 };
 
-        op.Logger = options?.Logger ?? Logger;
+        op = op with { Logger = options?.Logger ?? Logger };
 
         return op;
     }

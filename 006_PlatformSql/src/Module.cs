@@ -5,7 +5,8 @@ namespace Platform.Sql;
 /// <summary>
 /// Carries no members; it exists so the assembly can be referenced by its module type.
 /// </summary>
-public class Module
+[GenerateRegistrations(false)]
+public partial class Module
 {
     public Module()
     {

@@ -72,7 +72,7 @@ namespace Platform.EntityFramework
 			collection.AddSingleton(typeof(IDbModelBuilderConfiguration<TContext>), typeof(Configurations.ConfigureDbEntityId<TContext>));
 			collection.AddSingleton(typeof(IDbModelBuilderConfiguration<TContext>), typeof(Configurations.ConfigureDbEntityRowVersion<TContext>));
 
-			Services.Module.ConfigureServices(collection, configuration);
+			global::Platform.Services.Module.ConfigureServices(collection, configuration);
 		}
 
 		protected virtual IServiceProvider InitializeServiceProvider(Action<IServiceCollection, IConfiguration>? callback = null)

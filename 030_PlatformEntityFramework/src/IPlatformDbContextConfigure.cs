@@ -28,4 +28,12 @@ namespace Platform.EntityFramework
         /// </summary>
         void Configure(DbContextOptionsBuilder builder, string name) => Configure(builder, null, name);
     }
+
+    /// <summary>
+    /// The configurator of the <typeparamref name="TContext"/> context, as the context factory registers it.
+    /// </summary>
+    public interface IPlatformDbContextConfigure<TContext> : IPlatformDbContextConfigure
+        where TContext : DbContext
+    {
+    }
 }

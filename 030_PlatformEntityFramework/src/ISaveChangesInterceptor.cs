@@ -55,3 +55,9 @@ public interface ISaveChangesInterceptor
     void OnSaveChangesFailed(Exception exception) {}
     Task OnSaveChangesFailedAsync(Exception exception, CancellationToken cancellationToken) => Task.CompletedTask;
 }
+
+/// <summary>A save changes interceptor that applies to the <typeparamref name="TContext"/> context only.</summary>
+public interface ISaveChangesInterceptor<TContext> : ISaveChangesInterceptor
+    where TContext : DbContext
+{
+}

@@ -7,6 +7,8 @@ namespace Platform.EntityFramework.Abstract
     /// </summary>
     public interface IEntitySync
     {
+        Guid Id { get; set; }
+
         DateTimeOffset LastChangeDate { get; set; }
 
         string LastChangeOrigin { get; set; }

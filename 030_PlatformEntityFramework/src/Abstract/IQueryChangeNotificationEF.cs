@@ -1,4 +1,4 @@
-using Platform.Sql.ChangeMonitor.Abstract;
+using Platform.Sql.ChangeMonitor;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;

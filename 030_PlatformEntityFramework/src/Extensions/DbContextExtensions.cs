@@ -263,7 +263,7 @@ namespace Platform.EntityFramework.Extensions
         {
             if (context is IDbContextWithTaggedSaveChanges taggedContext)
             {
-                return await taggedContext.SaveChangesAsync(tag: tag, acceptChangesOnSuccess: acceptChangesOnSave, cancellationToken);
+                return await taggedContext.SaveChangesAsync(tag: tag, acceptAllChangesOnSuccess: acceptChangesOnSave, cancellationToken);
             }
             else
             {

@@ -27,7 +27,8 @@ using Platform.EntityFramework.Abstract;
 using Platform.EntityFramework.Implementation;
 using Platform.Extensions;
 using Platform.Services;
-using Platform.Sql.ChangeMonitor.Abstract;
+using Platform.Sql.ChangeMonitor;
+using Platform.Sql.ChangeMonitor.Models;
 
 namespace Platform.EntityFramework.Extensions
 {

@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Platform.DependencyInjection;
 using Platform.EntityFramework.Interfaces;
-using Platform.Services.Abstract;
+using Platform.Services;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -9,7 +9,7 @@ using Platform.EntityFramework.Extensions;
 using Platform.EntityFramework.Models;
 using Platform.Extensions;
 using Platform.Logging;
-using Platform.Services.Abstract;
+using Platform.Services;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -62,7 +62,7 @@ namespace Platform.EntityFramework.Implementation{
             
             // Collection navigations are cleared so each table's rows travel on their own and are
             // not serialised again through their parent.
-            foreach (var n in Context.Model.FindEntityType(typeof(TEntity)).GetNavigations().Where(n => n.IsCollection()))
+            foreach (var n in Context.Model.FindEntityType(typeof(TEntity)).GetNavigations().Where(n => n.IsCollection))
                 foreach (var row in data)
                     row.SetPropertyValue(n.Name, null);
 
@@ -164,7 +164,7 @@ namespace Platform.EntityFramework.Implementation{
                 var state = await Context.Set<EntitySyncState>().FirstOrDefaultAsync(s => s.LastSyncOrigin == remoteOrigin && s.LastChangeOrigin == group.Key && s.TableName == tableName, cancellationToken);
                 if (state == null)
                     Context.Add(state = new EntitySyncState {LastSyncOrigin = remoteOrigin, TableName = tableName, LastChangeOrigin = group.Key});
-                var latest = group.Max(e => e.LastChangeDate.Value);
+                var latest = group.Max(e => e.LastChangeDate);
                 // The watermark only moves forward; an older batch never lowers it.
                 if (latest > state.LastChangeDate)
                     state.LastChangeDate = latest;
@@ -213,8 +213,8 @@ namespace Platform.EntityFramework.Implementation{
                 foreach (var cRow in data.GetRows(properties.First().DeclaringEntityType.ClrType))
                 {
                     var cRowEntity = Context.Entry(cRow);
-                    if(cRowEntity.HasPropertyValues(properties,id))
-                        cRowEntity.SetPropertyValues(properties,oldid);
+                    if(cRowEntity.HasPropertyValues(properties, new object[] { id }))
+                        cRowEntity.SetPropertyValues(properties, new object[] { oldid });
                     
                     
                     // Child rows are detached so they are picked up again as new work when their

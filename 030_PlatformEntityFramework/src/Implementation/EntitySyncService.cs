@@ -133,10 +133,10 @@ namespace Platform.EntityFramework.Implementation
                     EntityEntry<EntitySync> e = context.Entry(entity: r);
 
                     if (e.HasPropertyValues(properties: properties,
-                                            values: y))
+                                            values: new object[] { y }))
                     {
                         e.SetPropertyValues(properties: properties,
-                                            values: x);
+                                            values: new object[] { x });
                     }
 
                     e.State = EntityState.Detached;
@@ -255,7 +255,7 @@ namespace Platform.EntityFramework.Implementation
 
             foreach (INavigation navigation in context.Model.FindEntityType(type: typeof(TEntity))!
                                                       .GetNavigations()
-                                                      .Where(predicate: n => n.IsCollection()))
+                                                      .Where(predicate: n => n.IsCollection))
             foreach (TEntity row in rows)
             {
                 row.SetPropertyValue(propertyName: navigation.Name,

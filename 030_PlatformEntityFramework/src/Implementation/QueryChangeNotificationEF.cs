@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 using Platform.EntityFramework.Abstract;
 using Platform.EntityFramework.Extensions;
 using Platform.Sql.ChangeMonitor;
-using Platform.Sql.ChangeMonitor.Abstract;
+using Platform.Sql.ChangeMonitor;
 
 using System.Linq;
 using System.Threading;

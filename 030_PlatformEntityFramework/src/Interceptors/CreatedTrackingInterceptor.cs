@@ -19,9 +19,9 @@ namespace Platform.EntityFramework.Interceptors
 			bool changed = false;
 			foreach (var entry in DataContext.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
 			{
-				if ((entry.Entity is IEntityWithDateCreated entity) && (entity.DateCreated != Now))
+				if ((entry.Entity is IEntityWithDateCreated entity) && (entity.DateCreated != StartDateTime))
 				{
-					entity.DateCreated = Now;
+					entity.DateCreated = StartDateTime;
 					changed = true;
 				}
 			}

@@ -17,6 +17,10 @@ namespace Platform.EntityFramework.Models
         [MaxLength(50)]
         public string LastChangeOrigin { get; set; }
 
+        /// <summary>The site this row was last received from.</summary>
+        [MaxLength(50)]
+        public string LastSyncOrigin { get; set; }
+
         #endregion
     }
 }

@@ -11,6 +11,9 @@ namespace Platform.EntityFramework.Models
     {
         public List<EntityTombstone> Tombstones { get; set; }
 
+        /// <summary>How many rows the response carries over the identity counter.</summary>
+        public long Identity { get; set; }
+
         public virtual Type[] GetEntityTypes()
         {
             // Only array properties whose element type implements IEntitySync count as synced
@@ -23,22 +26,22 @@ namespace Platform.EntityFramework.Models
                        .ToArray();
         }
 
-        public virtual IEnumerable<EntitySync> GetRows(Type type)
+        public virtual IEnumerable<EntitySync> GetRows(Type entityType)
         {
             // Throws if no array property has exactly this element type, or if the array is null.
             return ((IEnumerable)this.GetType()
                        .GetProperties()
-                       .FirstOrDefault(p => p.PropertyType.IsArray         && p.PropertyType.GetElementType() == type)
+                       .FirstOrDefault(p => p.PropertyType.IsArray         && p.PropertyType.GetElementType() == entityType)
                        .GetValue(this)).Cast<EntitySync>();
         }
 
-        public virtual void SetRows(Type type, IEnumerable rows)
+        public virtual void SetRows(Type entityType, IEnumerable rows)
         {
             // Silently does nothing when no matching array property exists; rows must be
             // assignable to that array type.
             this.GetType()
                 .GetProperties()
-                .FirstOrDefault(p => p.PropertyType.IsArray      && p.PropertyType.GetElementType() == type)?
+                .FirstOrDefault(p => p.PropertyType.IsArray      && p.PropertyType.GetElementType() == entityType)?
                 .SetValue(this, rows);
         }
     }

@@ -31,6 +31,9 @@ namespace Platform.EntityFramework.Models
 
         public DateTimeOffset LastChangeDate { get; set; }
 
+        /// <summary>The identity counter received from the origin so far.</summary>
+        public long LastIdentity { get; set; }
+
         #endregion
     }
 }

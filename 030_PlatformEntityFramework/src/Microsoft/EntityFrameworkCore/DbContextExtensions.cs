@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Platform.EntityFramework;
 using Platform.Extensions;
+using Platform.Linq;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Platform.EntityFramework;
+using Platform.EntityFramework.Conversions;
 using System;
 using System.Linq;
 using System.Reflection;

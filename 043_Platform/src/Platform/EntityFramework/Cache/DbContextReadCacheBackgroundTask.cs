@@ -4,7 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Platform.EntityFramework.DbUpdateNotification;
 using Platform.EntityFramework.Models;
-using Platform.Hosting.Tasks;
+using Platform.Hosting;
 using Platform.Tasks;
 using System;
 using System.Collections.Generic;
@@ -19,7 +19,7 @@ namespace Platform.EntityFramework.Cache
     /// Loads the chosen entity types into a separate cache context on start and then repeats every
     /// later change of those types into it.
     /// </summary>
-    public abstract class DbContextReadCacheBackgroundTask<TDataContext, TCacheContext> : WorkerBackgroundTask , IDbUpdateDataChangedHandler<TDataContext>, Services.IAsyncLoader
+    public abstract class DbContextReadCacheBackgroundTask<TDataContext, TCacheContext> : WorkerBackgroundTask , IDbUpdateDataChangedHandler<TDataContext>, Platform.Services.IAsyncLoader
     where TDataContext : DbContext
     where TCacheContext : DbContext
     {
@@ -53,7 +53,7 @@ namespace Platform.EntityFramework.Cache
         }
 
 
-        protected override async Task<TimeSpan?> StartTaskAsync(DateTimeOffset now, CancellationToken cancellationToken)
+        protected override async Task<TimeSpan?> OnStartAsync(DateTimeOffset now, CancellationToken cancellationToken)
         {
             using (var scope = ServiceProvider.CreateScope())
             {
@@ -85,7 +85,7 @@ namespace Platform.EntityFramework.Cache
             return default;
         }
 
-        protected override Task<TimeSpan?> RunTaskAsync(DateTimeOffset now, CancellationToken cancellationToken)
+        protected override Task<TimeSpan?> OnRunAsync(DateTimeOffset now, CancellationToken cancellationToken)
         {
             return Task.FromResult<TimeSpan?>(default);
         }

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Platform.EntityFramework.DbUpdateNotification;
-using Platform.Hosting.Tasks;
+using Platform.Hosting;
 using Platform.Services;
 using Platform.Tasks;
 
@@ -148,7 +148,7 @@ namespace Platform.EntityFramework.Cache
         }
         
         /// <inheritdoc/>
-        protected async override Task<TimeSpan?> StartTaskAsync(DateTimeOffset now, CancellationToken cancellationToken)
+        protected async override Task<TimeSpan?> OnStartAsync(DateTimeOffset now, CancellationToken cancellationToken)
         {
             // Create a scope for the database and other services that will be used.
             using var scope = ServiceProvider.CreateScope();
@@ -164,7 +164,7 @@ namespace Platform.EntityFramework.Cache
             // get the previous instance until the new one is swapped in.
             IsLoaded.Set();
             
-            await OnInstanceChangedAsync(context, ClockService.Now, cancellationToken);
+            await OnInstanceChangedAsync(context, now, cancellationToken);
 
             // Null tells the worker there is no scheduled rerun; later refreshes come only from
             // data-changed notifications.
@@ -172,7 +172,7 @@ namespace Platform.EntityFramework.Cache
         }
 
         /// <inheritdoc/>
-        protected override Task<TimeSpan?> RunTaskAsync(DateTimeOffset now, CancellationToken cancellationToken)
+        protected override Task<TimeSpan?> OnRunAsync(DateTimeOffset now, CancellationToken cancellationToken)
         {
             // Does nothing, as reloading is driven by OnDataChangedAsync instead of a timer.
             return Task.FromResult(default(TimeSpan?));

@@ -13,7 +13,7 @@ using System.Linq;
 
 namespace Platform.EntityFramework.ExceptionProcessing
 {
-    [ServiceRegistration]
+    [Singleton]
     public class DbContextSavePipelineSqlExceptionProcessingStep : IDbContextSavePipeline
     {
         private const int SqlReferenceConstraint = 547;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Platform.Exceptions;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;

@@ -1,9 +1,12 @@
+using Platform.DependencyInjection;
+
 namespace Platform.EntityFramework.SavePipeline
 {
     /// <summary>
-    /// Empty type, kept only for the namespace it names.
+    /// The save pipeline's registrations (written by the registration generator).
     /// </summary>
-    public class Module
+    [GenerateRegistrations(false)]
+    public partial class Module
     {
     }
 }
