@@ -1,4 +1,3 @@
-using Platform.Collections;
 using Platform.Collections.Arrays;
 using Platform.Comparison;
 using Platform.MessageBus.Models;

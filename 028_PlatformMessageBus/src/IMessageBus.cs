@@ -1,3 +1,4 @@
+using Platform.MessageBus.Implementation;
 using Platform.MessageBus.Enums;
 using Platform.MessageBus.Models;
 using System.Reactive.Subjects;

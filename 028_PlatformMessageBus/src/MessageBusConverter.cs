@@ -22,7 +22,7 @@ namespace Platform.MessageBus
         private readonly JsonSerializerSettings ContentSettings;
         private readonly System.Text.Json.JsonSerializerOptions HeaderSettings;
 
-        public MessageBusConverter(ILoggerFactory loggerFactory, ITypeMapper typeResolver)
+        public MessageBusConverter(ILoggerFactory loggerFactory, Platform.DependencyInjection.ITypeMapper typeResolver)
         {
             Logger = loggerFactory?.CreateLogger<MessageBusConverter>();
             HeaderSettings = new System.Text.Json.JsonSerializerOptions

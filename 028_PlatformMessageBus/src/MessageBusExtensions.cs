@@ -1,3 +1,4 @@
+using Platform.MessageBus.Implementation;
 using Platform.MessageBus.Models;
 using System.Collections.Generic;
 using System.Text;

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Platform.DependencyInjection;
+using Platform.Services;
 using Platform.MessageBus.Enums;
 using Platform.MessageBus.Models;
 using System;

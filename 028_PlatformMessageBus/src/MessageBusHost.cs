@@ -14,8 +14,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Platform.Hosting;
 using Platform.Logging;
 using Platform.Tasks;
-using Platform.Threading;
-using Platform.Environment;
 using Platform.DependencyInjection;
 using Platform.MessageBus.Enums;
 using Platform.MessageBus.Models;

@@ -1,18 +1,22 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Platform.MessageBus.Models;
-using Platform.SourceGenerators;
+using Platform.DependencyInjection;
+using Platform.MessageBus.Implementation;
 
 namespace Platform.MessageBus
 {
+    /// <summary>
+    /// The generated ConfigureServices registers the bus services from their attributes and binds
+    /// MessageBusOptions to the MessageBus section.
+    /// </summary>
     [GenerateRegistrations(false)]
-    public class Module
+    public static partial class Module
     {
         /// <summary>
         /// PostConfigure runs after all Configure calls, so these App values overwrite any names
         /// bound from the MessageBus section.
         /// </summary>
-        private static void OnConfigureServices(IServiceCollection services, IConfiguration configuration = null)
+        static partial void OnConfigureServices(IServiceCollection services, IConfiguration configuration)
         {
             services.PostConfigure<MessageBusOptions>(options =>
             {
@@ -20,13 +24,6 @@ namespace Platform.MessageBus
                 options.HostName = configuration["App:HostName"];
                 options.InstanceName = configuration["App:InstanceName"];
             });
-        }
-
-        public static void ConfigureServices(IServiceCollection services, IConfiguration configuration = null)
-        {
-            // The MessageBus section is bound first, and the App names are then applied over it.
-            services.Configure<MessageBusOptions>(configuration.GetPath("MessageBus"));
-            OnConfigureServices(services, configuration);
         }
     }
 }

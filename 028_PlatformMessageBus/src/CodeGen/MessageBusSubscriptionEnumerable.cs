@@ -25,7 +25,7 @@ namespace Platform.MessageBus.CodeGen
         /// Built on each Subscribe and disposed on Unsubscribe; enumeration throws while it is
         /// null.
         /// </summary>
-        protected Tasks.ObservableAsyncEnumerable<TResult> Enumerable;
+        protected Platform.Tasks.ObservableAsyncEnumerable<TResult> Enumerable;
 
         public MessageBusSubscriptionEnumerable(IMessageBusTopicMaster restMaster, string subject, TRequest request = null)
             : base(restMaster, subject, request)

@@ -1,9 +1,11 @@
 using Microsoft.EntityFrameworkCore;
-using Platform.EntityFramework.Abstract;
+
 using Platform.Logging;
-using Platform.MessageBus.Abstract;
+
 using Platform.MessageBus.Data;
 using Platform.MessageBus.Implementation;
+using Platform.MessageBus.Enums;
+using Platform.Extensions;
 using Platform.Modules.Abstract;
 using System;
 using System.Collections.Generic;
@@ -885,5 +887,16 @@ namespace Platform.MessageBus.CodeGenerator
             writer.WriteLine( @"message, cancellationToken );" );
             writer.WriteLine();
         }
+
+        // The helpers live in MessageBusCodeGeneratorExtensions (GetTypeName in 061's TypeExtensions).
+        private static string GetTypeName(Type type) => type.GetTypeName();
+        private static string GetTopicName(Type type) => type.GetTopicName();
+        private static string GetSubjectName(MemberInfo info) => info.GetSubjectName();
+        private static string GetServerInterfaceName(MessageBusTopicInfo topic) => topic.GetServerInterfaceName();
+        private static string GetClientInterfaceName(MessageBusTopicInfo topic) => topic.GetClientInterfaceName();
+        private static string GetServerClassName(MessageBusTopicInfo topic) => topic.GetServerClassName();
+        private static string GetClientClassName(MessageBusTopicInfo topic) => topic.GetClientClassName();
+        private static string CreateParameterAssignment(ParameterInfo[] parameters) => parameters.CreateParameterAssignment();
+        private static string CreateParameterReference(ParameterInfo[] parameters) => parameters.CreateParameterReference();
     }
 }

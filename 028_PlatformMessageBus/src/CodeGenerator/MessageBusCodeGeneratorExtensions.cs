@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using Platform.MessageBus.Implementation;
+using Platform.Extensions;
 
 namespace Platform.MessageBus.CodeGenerator
 {
@@ -191,67 +192,6 @@ namespace Platform.MessageBus.CodeGenerator
         internal static string GetTopicVersion(this Type type)
         {
             return type.GetCustomAttribute<MessageBusTopicAttribute>()?.Versions ?? type.NormalizeName();
-        }
-
-        /// <summary>
-        /// Renders a type as C# source text for generated code.
-        /// </summary>
-        internal static string GetTypeName(this Type type)
-        {
-            var nullableType = Nullable.GetUnderlyingType(type);
-            // Nullable value types become Name?, for example int? prints as Int32? because the
-            // short name is used here without keyword mapping.
-            if (nullableType != null)
-            {
-                return nullableType.Name + "?";
-            }
-
-            // Generic types are rebuilt as Name<Arg,Arg>, converting each argument recursively, so
-            // Task<String> becomes Task<string>.
-            if (type.IsGenericType && type.Name.Contains("`"))
-            {
-                StringBuilder result = new StringBuilder(type.Name.Substring(0, type.Name.IndexOf('`')));
-                result.Append('<');
-                bool first = true;
-                foreach (var arg in type.GetGenericArguments())
-                {
-                    if (!first)
-                    {
-                        result.Append(',');
-                    }
-                    result.Append(GetTypeName(arg));
-                    first = false;
-                }
-
-                result.Append('>');
-                return result.ToString();
-            }
-
-            switch (type.Name)
-            {
-                case "String":
-                    return "string";
-                case "Int32":
-                    return "int";
-                case "Decimal":
-                    return "decimal";
-                case "Object":
-                    return "object";
-                case "Void":
-                    return "void";
-
-                default:
-                    // Other types use the full name so generated code does not depend on using
-                    // directives; generic parameters have no full name and fall back to Name.
-                    if (!string.IsNullOrWhiteSpace(type.FullName))
-                    {
-                        return type.FullName;
-                    }
-                    else
-                    {
-                        return type.Name;
-                    }
-            }
         }
 
         /// <summary>

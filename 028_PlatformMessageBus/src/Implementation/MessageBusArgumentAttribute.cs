@@ -1,7 +1,6 @@
 namespace Platform.MessageBus.Implementation
 {
   using System;
-  using Abstract;
 
   /// <summary>
   /// May be applied several times to one property, each time with its own index and name.

@@ -9,11 +9,25 @@ namespace Platform.MessageBus.Implementation
   /// Root configuration: server options, named clients and shared hostname variables for address
   /// placeholders.
   /// </summary>
+  [Platform.DependencyInjection.OptionsRegistration("MessageBus")]
   public class MessageBusOptions 
   {
     public MessageBusOptionsServer Server { get; set; }
     public Dictionary<string, MessageBusOptionsClient> Clients { get; set; }
     public Dictionary<string, string> Hostnames { get; set; }
+    public string ServiceName { get; set; }
+    public string HostName { get; set; }
+    public string InstanceName { get; set; }
+
+    /// <summary>
+    /// "service:host:instance", trailing empty parts left out.
+    /// </summary>
+    public string GetHostFullName() => Hostname.Join(this.ServiceName, this.HostName, this.InstanceName);
+
+    /// <summary>
+    /// The timeout a request waits for its response: the caller's value, else the server timeout.
+    /// </summary>
+    public TimeSpan? GetRequestTimeout(TimeSpan? timeout) => this.GetTimeout(timeout);
 
     /// <summary>
     /// Fallback order: the given value, then the server timeout, then "1m". "none" means no

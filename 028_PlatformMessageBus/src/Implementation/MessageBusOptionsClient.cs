@@ -17,6 +17,10 @@ namespace Platform.MessageBus.Implementation
     public string Username { get; set; }
     public string Password { get; set; }
     public string Timeout { get; set; }
+    /// <summary>
+    /// Route cost of the links this side opens (null: the transport's own cost).
+    /// </summary>
+    public double? Cost { get; set; }
     public Dictionary<string, string> Hostnames { get; set; }
     public MessageBusOptionsRouting Routing { get; set; }
 

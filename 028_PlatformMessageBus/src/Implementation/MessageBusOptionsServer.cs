@@ -15,6 +15,10 @@ namespace Platform.MessageBus.Implementation
     public string InstanceName { get; set; }
     public string ServiceName { get; set; }
     public string Timeout { get; set; }
+    /// <summary>
+    /// Route cost of the links this side opens (null: the transport's own cost).
+    /// </summary>
+    public double? Cost { get; set; }
     public MessageBusOptionsRouting Routing { get; set; }
 
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Platform.MessageBus.Implementation
 {
   using System;
-  using Abstract;
+  using Enums;
 
   /// <summary>
   /// Marks a member as a bus subject; all arguments are optional, and Ignore excludes the member.

@@ -14,7 +14,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Platform.MessageBus.Implementation
+namespace Platform.MessageBus
 {
     /// <summary>
     /// Each resolution yields a new instance, and one instance serves exactly one link.
@@ -393,10 +393,7 @@ namespace Platform.MessageBus.Implementation
                     {
                         // Registration changes on the bus are throttled to two seconds, so a burst
                         // of changes produces one Register command instead of many.
-                        Event.ToAsyncEnumerable<TransportRegistrationChange>(
-                            s => this.MessageBus.RegistrationChanged += s,
-                            s => this.MessageBus.RegistrationChanged -= s,
-                            cancellationToken)
+                        this.MessageBus.RegistrationChanged.ToAsyncEnumerableStream(cancellationToken)
                             .LazyThrottle(TimeSpan.FromSeconds(2), cancellationToken)
                             .Subscribe((s, e) => this.ProcessRegistrationChanged(e));
 

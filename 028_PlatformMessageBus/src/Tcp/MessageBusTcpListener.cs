@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using Microsoft.Extensions.Logging;
 using Platform.Logging;
 using Platform.Tasks;
-using SocketExtensions = Platform.MessageBus.Extensions.SocketExtensions;
+using SocketExtensions = Platform.SocketExtensions;
 
 namespace Platform.MessageBus.Tcp;
 

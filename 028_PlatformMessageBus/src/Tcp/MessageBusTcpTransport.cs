@@ -2,7 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
-using SocketExtensions = Platform.MessageBus.Extensions.SocketExtensions;
+using SocketExtensions = Platform.SocketExtensions;
 
 namespace Platform.MessageBus.Tcp;
 

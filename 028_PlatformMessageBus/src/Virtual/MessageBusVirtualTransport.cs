@@ -21,7 +21,7 @@ namespace Platform.MessageBus.Virtual
         public MessageBusVirtualTransport(IServiceProvider provider) : base(provider)
         {
             VirtualRegistrations = new Dictionary<string, HostRegistration>();
-            VirtualReceiveQueue = new Tasks.AsyncQueue<IncomingMessage>();
+            VirtualReceiveQueue = new Platform.Tasks.AsyncQueue<IncomingMessage>();
             Cost = 40;
         }
 

@@ -6,8 +6,6 @@ using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using Platform.Discovery.DNS.Services;
-using Platform.Discovery.Network.Models;
 using Platform.Logging;
 
 namespace Platform.MessageBus.Ws

@@ -5,10 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using Platform.Discovery.DNS.Services;
-using Platform.Discovery.Network.Models;
 using Platform.Logging;
-using Platform.Text;
 
 namespace Platform.MessageBus.Ws
 {
