@@ -18,6 +18,8 @@ namespace Platform.MessageBus
         /// </summary>
         static partial void OnConfigureServices(IServiceCollection services, IConfiguration configuration)
         {
+            // The content converter names types through 029's type mapper.
+            Platform.DependencyInjection.ServiceCollectionExtensions.AddTypeMapper(services);
             services.PostConfigure<MessageBusOptions>(options =>
             {
                 options.ServiceName = configuration["App:ServiceName"];
