@@ -113,7 +113,16 @@ namespace Platform.Stun.Services
                 var timeout = TimeSpan.FromMilliseconds(attemptTime);
                 await SendAsync(socket, request.ToBytes(), remoteEndPoint, timeout, cancellationToken);
 
-                var data = await ReceiveAsync(socket, timeout, cancellationToken);
+                byte[] data;
+                try
+                {
+                    data = await ReceiveAsync(socket, timeout, cancellationToken);
+                }
+                catch (TimeoutException)
+                {
+                    // No reply within this attempt's time: the next attempt waits twice as long.
+                    continue;
+                }
                 using var stream = new MemoryStream(data, 0, data.Length);
                 var response = StunMessage.Read(stream);
                 // A reply is accepted only when its transaction ID matches the request. Otherwise
