@@ -5,4 +5,5 @@ using System.Net;
 var port = args.Length > 0 ? int.Parse(args[0]) : 3478;
 using var server = new StunServer.StunServer(new IPEndPoint(IPAddress.Loopback, port));
 Console.WriteLine($"STUN stand-in listening on udp:{server.EndPoint}");
-Console.ReadLine();
+if (Console.ReadLine() == null)
+    Thread.Sleep(Timeout.Infinite);
