@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -29,15 +27,6 @@ internal static class Hosts
         return PlatformConsoleApplication.CreateBuilder(typeof(Hosts).Assembly)
             .ConfigureAppConfiguration(b => b.AddInMemoryCollection(settings))
             .ConfigureServices(s => s.AddSingleton<IBackgroundTask>(new Job(task, ran)));
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
 

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Diagnostics;
 using System.Text;
 
@@ -27,6 +29,8 @@ internal sealed class Program : IDisposable
         };
         // The program's own log file (under /var/log by default) is not the test's concern.
         info.Environment["Logging__File__IsEnabled"] = "false";
+        // Each run's bus node listens on a port of its own.
+        info.Environment["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{FreePort()}";
         info.ArgumentList.Add(Path.Combine(directory, "BackEnd.dll"));
         foreach (var argument in arguments)
             info.ArgumentList.Add(argument);
@@ -40,6 +44,15 @@ internal sealed class Program : IDisposable
     }
 
     public static Program Start(params string[] arguments) => new(arguments);
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     public string Output
     {

@@ -10,7 +10,7 @@ public class ProgramRunTests
     [Fact]
     public async Task Program_PrintsTheSummary_AnswersHttp_RunsItsTask_AndExitsWithZeroOnSigterm()
     {
-        var url = $"http://127.0.0.1:{Hosts.FreePort()}";
+        var url = $"http://127.0.0.1:{Program.FreePort()}";
         using var program = Program.Start("--urls", url);
 
         await program.WaitForAsync("Platform.Logging.Remote.Tasks.RemoteLoggerCleanupTask");

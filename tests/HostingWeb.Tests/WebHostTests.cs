@@ -13,7 +13,7 @@ public class WebHostTests : IDisposable
     [Fact]
     public async Task WebHost_AnswersHttpOnItsUrl_RunsItsTask_AndEndsCleanlyWhenItsTokenIsCancelled()
     {
-        var url = $"http://127.0.0.1:{Hosts.FreePort()}";
+        var url = $"http://127.0.0.1:{Program.FreePort()}";
         var ran = new List<string>();
         var builder = PlatformWebApplication.CreateBuilder(typeof(WebHostTests).Assembly);
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?> { ["Urls"] = url });

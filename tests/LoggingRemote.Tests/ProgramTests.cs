@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using HostingWeb.Tests;
 
@@ -14,7 +13,7 @@ public class ProgramTests
         // A remote log file past the default 90 days: the program's cleanup task deletes it.
         var old = Path.Combine(folder, "Remote_2000-01-01.log");
         File.WriteAllText(old, "old");
-        var url = $"http://127.0.0.1:{FreePort()}";
+        var url = $"http://127.0.0.1:{Program.FreePort()}";
         using var program = Program.Start("--urls", url, "--Logging:Http:IsEnabled=true",
             $"--Logging:Http:Address={url}", $"--Logging:Remote:Path={folder}");
 
@@ -57,14 +56,5 @@ public class ProgramTests
             Assert.False(DateTime.UtcNow > until, $"no \"{text}\" (or {old} still there) in:\n{written}");
             await Task.Delay(100);
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
