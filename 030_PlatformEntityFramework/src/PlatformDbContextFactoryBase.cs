@@ -25,6 +25,7 @@ namespace Platform.EntityFramework;
 [Singleton]
 [ServiceAlias(typeof(IPlatformDbContextFactory<>))]
 [ServiceAlias<IPlatformDbContextConfigure>]
+[ServiceAlias(typeof(IPlatformDbContextConfigure<>))]
 [GenerateService<ILoggerFactory>]
 [GenerateService<IConfiguration>]
 [GenerateService<IExceptionProcessingService>]

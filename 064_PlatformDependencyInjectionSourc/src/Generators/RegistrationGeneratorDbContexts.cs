@@ -16,7 +16,7 @@ internal class RegistrationGeneratorDbContexts : RegistrationGeneratorBase
     public override void Schedule(List<RegistrationGenerator.ServiceDetails> services, INamedTypeSymbol nodeSymbol)
     {
         // IDbContextFactory register annotations
-        foreach (var dbRegistration in nodeSymbol.GetAllAttributes( DbContextRegistrationAttributeName, DbContextRegistrationOfTAttributeName ))
+        foreach (var dbRegistration in nodeSymbol.GetAllAttributes( DbContextRegistrationAttributeName, DbContextRegistrationOfTAttributeName ).Distinct())
         {
             var dbRegistrationDetails = new Details
             {

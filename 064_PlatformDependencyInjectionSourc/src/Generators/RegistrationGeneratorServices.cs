@@ -45,8 +45,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
             // ServiceAlias entries. Types are read from the symbols, so attributes inherited from
             // another assembly count too.
             var serviceAliasTypes = new List<string>();
-            var attributeType = attributeData.GetAttributeValue<INamedTypeSymbol>("type")
-                .ToGenericTypeOfDefinitionString();
+            var attributeType = CloseAlias(attributeData.GetAttributeValue<INamedTypeSymbol>("type"), nodeSymbol);
             if (attributeType != null)
                 serviceAliasTypes.Add(attributeType);
             var attributeGenericTypeArgument = attributeData.GetAttributeGenericTypeArgument(0)?.ToFullName();
@@ -77,10 +76,25 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
                 .Select(a => a.AttributeClass?.TypeArguments.Any() ?? false
                     ? a.GetAttributeGenericTypeArgument(0)?.ToFullName()
                     // Non-generic ServiceAlias carries its type as a "type" argument.
-                    : a.GetAttributeValue<INamedTypeSymbol>("type").ToGenericTypeOfDefinitionString())
+                    : CloseAlias(a.GetAttributeValue<INamedTypeSymbol>("type"), nodeSymbol))
                 .Where(a => a is not null)
                 .Cast<string>()
                 .Distinct();
+        }
+
+        /// <summary>
+        /// An open generic alias (typeof(IX&lt;&gt;)) inherited by a closed class names the IX&lt;...&gt; that class
+        /// implements.
+        /// </summary>
+        private static string? CloseAlias(INamedTypeSymbol? alias, INamedTypeSymbol nodeSymbol)
+        {
+            if (alias is { IsUnboundGenericType: true } && !nodeSymbol.IsGenericType)
+            {
+                var closed = nodeSymbol.AllInterfaces.FirstOrDefault(i => SymbolEqualityComparer.Default.Equals(i.OriginalDefinition, alias.OriginalDefinition));
+                if (closed is not null)
+                    return closed.ToFullName();
+            }
+            return alias.ToGenericTypeOfDefinitionString();
         }
 
         public override bool ShouldRender(RegistrationGenerator.ServiceDetails service)
