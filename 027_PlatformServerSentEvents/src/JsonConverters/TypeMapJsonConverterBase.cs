@@ -1,4 +1,4 @@
-using Platform.SourceGenerators;
+using Platform.DependencyInjection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using static System.Linq.Expressions.Expression;
@@ -8,9 +8,9 @@ namespace Platform.ServerSentEvents.JsonConverters;
 [Singleton(typeof(JsonConverter))]
 public abstract class TypeMapJsonConverterBase<TBaseClass> : JsonConverter<TBaseClass>
 {
-    private readonly ITypeMapper TypeMapper;
+    private readonly Platform.DependencyInjection.ITypeMapper TypeMapper;
 
-    public TypeMapJsonConverterBase(ITypeMapper typeMapper)
+    public TypeMapJsonConverterBase(Platform.DependencyInjection.ITypeMapper typeMapper)
     {
         TypeMapper = typeMapper;
     }

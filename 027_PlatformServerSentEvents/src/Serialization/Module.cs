@@ -1,27 +1,12 @@
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Configuration;
-using Platform.ServerSentEvents.Services;
 using Platform.DependencyInjection;
 
 namespace Platform.ServerSentEvents.Serialization;
 
 /// <summary>
-/// Registers services.
+/// Registers services: the generated ConfigureServices registers the serializer as a singleton from
+/// its attribute, so the prebuilt options and their caches are shared.
 /// </summary>
 [GenerateRegistrations(false)]
-public static class Module
+public static partial class Module
 {
-    /// <summary>
-    /// Configures services.
-    /// </summary>
-    /// <param name="services"></param>
-    /// <param name="configuration"></param>
-    /// <returns></returns>
-    public static IServiceCollection ConfigureServices(this IServiceCollection services, IConfiguration configuration = null)
-    {
-        // Registered as a singleton so the prebuilt options and their caches are shared; a second
-        // call adds a second registration of the same service.
-        services.AddSingleton<IServerSentEventSerializer, ServerSentEventSerializer>();
-        return services;
-    }
 }

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Platform.DependencyInjection;
-using Platform.Json;
 using Platform.Memory;
 using Platform.Services;
 
@@ -12,12 +11,12 @@ namespace Platform.ServerSentEvents.Services;
 internal class ServerSentEventSerializer : IServerSentEventSerializer
 {
     private readonly JsonConverter[] Converters;
-    private readonly ITypeMapper TypeMapper;
+    private readonly Platform.DependencyInjection.ITypeMapper TypeMapper;
     private readonly IMemoryPool<byte> MemoryPool;
     private readonly JsonSerializerOptions JsonOptionsFlat;
     private readonly JsonSerializerOptions JsonOptionsRecursive;
 
-    public ServerSentEventSerializer(IEnumerable<JsonConverter> converters, IOptionalService<ITypeMapper> mapper, IMemoryPool<byte> memoryPool)
+    public ServerSentEventSerializer(IEnumerable<JsonConverter> converters, IOptionalService<Platform.DependencyInjection.ITypeMapper> mapper, IMemoryPool<byte> memoryPool)
     {
         Converters = converters.ToArray();
         TypeMapper = mapper.Value;
