@@ -1,7 +1,11 @@
 using BackEnd;
 using Platform.Hosting;
+using Platform.ServerSentEvents;
+using Platform.ServerSentEvents.Proxy;
 
 var builder = PlatformWebApplication.CreateBuilder(typeof(Program).Assembly);
 builder.Host.AddModules();
+builder.Services.AddServerSentEventsProxy();
 var app = builder.BuildPlatform();
+app.UseServerSentEventsServer();
 await app.RunPlatformAsync(CancellationToken.None);

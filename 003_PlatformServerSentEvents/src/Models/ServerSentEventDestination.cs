@@ -76,13 +76,13 @@ public record ServerSentEventDestination(
     /// Get the Tcp keep alive ping delay timespan.
     /// </summary>
     /// <returns></returns>
-    public TimeSpan GetTcpKeepAlivePingDelay() => HttpKeepAlivePingDelay.ToTimeSpan(TimeSpan.FromMinutes(1));
+    public TimeSpan GetTcpKeepAlivePingDelay() => TcpKeepAliveTime.ToTimeSpan(TimeSpan.FromMinutes(1));
     
     /// <summary>
     /// Get the Tcp keep alive ping timeout timespan.
     /// </summary>
     /// <returns></returns>
-    public TimeSpan GetTcpKeepAlivePingTimeout() => HttpKeepAlivePingTimeout.ToTimeSpan(TimeSpan.FromSeconds(20));
+    public TimeSpan GetTcpKeepAlivePingTimeout() => TcpKeepAliveInterval.ToTimeSpan(TimeSpan.FromSeconds(20));
     
     /// <summary>
     /// Get the http keep alive ping delay timespan.

@@ -9,6 +9,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
 
 using Platform.Logging;
+using Platform.Services;
 using Platform.Uri;
 using Platform.ServerSentEvents.Models;
 using Platform.ServerSentEvents.Options;

@@ -8,6 +8,10 @@ public record ServerSentEventServerSubscription : ServerSentEventSubscription
     {
     }
 
+    public ServerSentEventServerSubscription(string id, string[] clients, string name, string filter, string expand, ServerSentEventSubscriptionFormat format) : base(id, clients, new ServerSentEventSelection(name, filter, expand, format))
+    {
+    }
+
     internal bool? SendAll      { get; set; }
     internal Delegate FilterCallback { get; set; }
 }

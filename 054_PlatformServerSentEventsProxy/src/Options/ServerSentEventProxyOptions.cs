@@ -1,4 +1,5 @@
 using Platform.ServerSentEvents.Models;
+using Platform.ServerSentEvents.Options;
 using System;
 using System.Net.Http;
 

@@ -110,8 +110,9 @@ namespace Platform.ServerSentEvents.Proxy.Tasks
                     }
 
                     // Connections missing from the filtered list, including ones that no longer
-                    // match the path, are unregistered.
-                    foreach (var httpContext in ServerRegistrations.Keys)
+                    // match the path, are unregistered; the keys are copied, as unregistering
+                    // removes from the dictionary.
+                    foreach (var httpContext in ServerRegistrations.Keys.ToArray())
                     {
                         if (!connections.Any(c => ReferenceEquals(c.HttpContext, httpContext)))
                         {
