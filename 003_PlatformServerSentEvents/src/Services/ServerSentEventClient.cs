@@ -85,8 +85,8 @@ internal class ServerSentEventClient : IServerSentEventClient
         finally
         {
             // This runs when the enumeration ends, is disposed or is cancelled, and removes the
-            // same subscription instance that was added.
-            await UpdateSubscriptionAsync(new[] { subscription }, null, cancellationToken);
+            // same subscription instance that was added; the removal itself is not cancelled.
+            await UpdateSubscriptionAsync(new[] { subscription }, null, default);
         }
     }
 

@@ -1,0 +1,120 @@
+using System.Net;
+using System.Text;
+using System.Threading.Channels;
+using Microsoft.Extensions.DependencyInjection;
+using Platform.ServerSentEvents;
+using Platform.ServerSentEvents.Models;
+
+namespace ServerSentEvents.Tests;
+
+public class TestEvent
+{
+    public string? Text { get; set; }
+}
+
+[Collection("Program")]
+public class ServerSentEventTests(ProgramFixture program)
+{
+    private IServerSentEventClient Client => program.Services.GetRequiredService<IServerSentEventClient>();
+    private IServerSentEventServer Server => program.Services.GetRequiredService<IServerSentEventServer>();
+
+    private static ServerSentEventSelection Selection(string name) => new(name, null, null, ServerSentEventSubscriptionFormat.Flat);
+
+    private static ServerSentEventClientSubscription Subscription(string url, string name, Channel<string> received)
+        => ServerSentEventClientSubscription.Create<TestEvent>(new ServerSentEventDestination(url), Selection(name), e => received.Writer.TryWrite($"{name}:{e.Text}"));
+
+    [Fact]
+    public async Task Subscribed_client_receives_what_the_server_sends_and_a_changed_subscription_changes_what_arrives()
+    {
+        var received = Channel.CreateUnbounded<string>();
+        var seen = new List<string>();
+        var first = Subscription(program.Events, "First", received);
+        var second = Subscription(program.Events, "Second", received);
+
+        await Client.SubscribeAsync([first], default);
+        await ProgramFixture.SendUntilReceivedAsync(() => Server.SendEventAsync(new TestEvent { Text = "1" }, "First", default), received, "First:1", seen);
+        Assert.True(Client.GetConnections().Single().IsConnected);
+
+        await Client.UpdateSubscriptionAsync([first], [second], default);
+        await ProgramFixture.SendUntilReceivedAsync(() => Server.SendEventAsync(new TestEvent { Text = "2" }, "Second", default), received, "Second:2", seen);
+        await Server.SendEventAsync(new TestEvent { Text = "3" }, "First", default);
+        Server.SendEvent(new TestEvent { Text = "4" }, "Second");
+        await ProgramFixture.SendUntilReceivedAsync(() => Task.CompletedTask, received, "Second:4", seen);
+
+        Assert.DoesNotContain("First:3", seen);
+        await Client.UpdateSubscriptionAsync([second], null, default);
+        Assert.Empty(Client.GetConnections());
+    }
+
+    [Theory]
+    [InlineData("PUT", "", null, HttpStatusCode.MethodNotAllowed)]
+    [InlineData("DELETE", "/c1", null, HttpStatusCode.MethodNotAllowed)]
+    [InlineData("POST", "/c1", null, HttpStatusCode.BadRequest)]
+    [InlineData("POST", "/c1", "[{\"id\":\"s1\"", HttpStatusCode.BadRequest)]
+    [InlineData("POST", "/unknown", "[{\"id\":\"s1\"}]", HttpStatusCode.OK)]
+    [InlineData("GET", "?s1", null, HttpStatusCode.OK)]
+    public async Task Requests_are_answered_as_the_middleware_answers_them(string method, string path, string? json, HttpStatusCode expected)
+    {
+        using var client = new HttpClient();
+        using var request = new HttpRequestMessage(new HttpMethod(method), program.Events + path);
+        if (json != null)
+            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+
+        Assert.Equal(expected, response.StatusCode);
+        if (method == "GET")
+            Assert.Equal("text/event-stream", response.Content.Headers.ContentType?.MediaType);
+    }
+
+    [Fact]
+    public async Task Dropped_connection_reconnects_and_events_arrive_again()
+    {
+        var received = Channel.CreateUnbounded<string>();
+        var seen = new List<string>();
+        using var stop = new CancellationTokenSource();
+        var reading = Task.Run(async () =>
+        {
+            await foreach (var e in Client.ReadEventsAsync<TestEvent>(new ServerSentEventDestination(program.Events, ReconnectDelay: "100"), Selection("Again"), stop.Token))
+                received.Writer.TryWrite($"Again:{e.Text}");
+        });
+
+        await ProgramFixture.SendUntilReceivedAsync(() => Server.SendEventAsync(new TestEvent { Text = "1" }, "Again", default), received, "Again:1", seen);
+        var dropped = Server.GetConnections().Single(c => c.GetSubscriptions().Any(s => s.Selection.Name == "Again"));
+        dropped.HttpContext.Abort();
+
+        await ProgramFixture.SendUntilReceivedAsync(() => Server.SendEventAsync(new TestEvent { Text = "2" }, "Again", default), received, "Again:2", seen);
+        var connection = Server.GetConnections().Single(c => c.GetSubscriptions().Any(s => s.Selection.Name == "Again"));
+        Assert.NotEqual(dropped.ConnectionId, connection.ConnectionId);
+
+        stop.Cancel();
+        await reading.ContinueWith(_ => { });
+    }
+
+    [Fact]
+    public async Task Client_through_the_proxy_receives_events_from_the_upstream_server()
+    {
+        var proxyUrl = $"http://127.0.0.1:{ProgramFixture.FreePort()}";
+        using var proxy = new ProgramProcess(new()
+        {
+            ["Urls"] = proxyUrl,
+            ["Events__ProxyListenPath"] = "/api/v1/events",
+            ["Events__ProxyTargetUrl"] = program.Events,
+        });
+        await ProgramFixture.WaitForHttpAsync(proxyUrl);
+        var received = Channel.CreateUnbounded<string>();
+        var seen = new List<string>();
+        var subscription = Subscription(proxyUrl + "/api/v1/events", "Proxied", received);
+
+        await Client.SubscribeAsync([subscription], default);
+        await ProgramFixture.SendUntilReceivedAsync(() => Server.SendEventAsync(new TestEvent { Text = "up" }, "Proxied", default), received, "Proxied:up", seen);
+
+        // The client leaves: the proxy unregisters its connection and drops the upstream one.
+        await Client.UpdateSubscriptionAsync([subscription], null, default);
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (Server.GetConnections().Any(c => c.GetSubscriptions().Any(s => s.Selection.Name == "Proxied")))
+        {
+            Assert.True(DateTime.UtcNow < until, "the upstream connection stays");
+            await Task.Delay(100);
+        }
+    }
+}
