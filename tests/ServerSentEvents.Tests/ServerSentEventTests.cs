@@ -67,6 +67,41 @@ public class ServerSentEventTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task Quiet_stream_gets_keep_alive_lines()
+    {
+        using var client = new HttpClient();
+        using var stream = await client.GetStreamAsync(program.Events + "?k=Quiet&$keepalive=00:00:00.2");
+        using var reader = new StreamReader(stream);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var lines = new List<string?>();
+        // The proxy-subscription event ends with one blank line; a keep-alive adds another.
+        while (lines.Count < 2 || lines[^1] != "" || lines[^2] != "")
+            lines.Add(await reader.ReadLineAsync(timeout.Token));
+        Assert.Contains("event: SubscriptionInfo", lines);
+    }
+
+    [Fact]
+    public async Task Proxy_subscriptions_set_on_the_server_reach_connected_clients()
+    {
+        var received = Channel.CreateUnbounded<string>();
+        var subscription = Subscription(program.Events, "Servers", received);
+        await Client.SubscribeAsync([subscription], default);
+        await ProgramFixture.SendUntilReceivedAsync(() => Server.SendEventAsync(new TestEvent { Text = "1" }, "Servers", default), received, "Servers:1", []);
+
+        Server.SetProxySubscriptions([new("Servers", ["b", "a"]), new("Servers", ["a"]), new("Other", ["c"])]);
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (Client.GetConnectedServers().Length < 3)
+        {
+            Assert.True(DateTime.UtcNow < until, "no proxy subscriptions arrived");
+            await Task.Delay(50);
+        }
+        Assert.Equal(["c", "a", "b"], Client.GetConnectedServers());
+
+        Server.SetProxySubscriptions([]);
+        await Client.UpdateSubscriptionAsync([subscription], null, default);
+    }
+
+    [Fact]
     public async Task Dropped_connection_reconnects_and_events_arrive_again()
     {
         var received = Channel.CreateUnbounded<string>();
