@@ -27,6 +27,7 @@ public sealed class ProgramFixture : IAsyncLifetime
     {
         Environment.SetEnvironmentVariable("Urls", Url);
         Environment.SetEnvironmentVariable("Logging__File__IsEnabled", "false");
+        Environment.SetEnvironmentVariable("MessageBus__Server__Addresses__0", $"tcp://127.0.0.1:{FreePort()}");
         var entryPoint = Assembly.Load("BackEnd").EntryPoint!;
         new Thread(() => entryPoint.Invoke(null, new object[] { Array.Empty<string>() })) { IsBackground = true }.Start();
         await WaitForHttpAsync(Url);
@@ -110,6 +111,7 @@ public sealed class ProgramProcess : IDisposable
         var directory = Path.Combine(root, "BackEnd", "bin", bin.Parent.Name, bin.Name);
         var info = new ProcessStartInfo("dotnet") { WorkingDirectory = directory, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         info.Environment["Logging__File__IsEnabled"] = "false";
+        info.Environment["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{ProgramFixture.FreePort()}";
         foreach (var setting in settings)
             info.Environment[setting.Key] = setting.Value;
         info.ArgumentList.Add(Path.Combine(directory, "BackEnd.dll"));
