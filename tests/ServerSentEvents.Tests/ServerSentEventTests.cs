@@ -34,6 +34,7 @@ public class ServerSentEventTests(ProgramFixture program)
         await Client.SubscribeAsync([first], default);
         await ProgramFixture.SendUntilReceivedAsync(() => Server.SendEventAsync(new TestEvent { Text = "1" }, "First", default), received, "First:1", seen);
         Assert.True(Client.GetConnections().Single().IsConnected);
+        Assert.Equal([Environment.MachineName], Server.GetConnectedClients());
 
         await Client.UpdateSubscriptionAsync([first], [second], default);
         await ProgramFixture.SendUntilReceivedAsync(() => Server.SendEventAsync(new TestEvent { Text = "2" }, "Second", default), received, "Second:2", seen);
