@@ -103,6 +103,7 @@ public sealed class ProgramFixture : IAsyncLifetime
 public sealed class ProgramProcess : IDisposable
 {
     private readonly Process Process;
+    private readonly string DatabaseFile;
 
     public ProgramProcess(Dictionary<string, string> settings)
     {
@@ -112,6 +113,9 @@ public sealed class ProgramProcess : IDisposable
         var info = new ProcessStartInfo("dotnet") { WorkingDirectory = directory, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         info.Environment["Logging__File__IsEnabled"] = "false";
         info.Environment["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{ProgramFixture.FreePort()}";
+        // Its own database file, apart from other runs of the program in the same directory.
+        DatabaseFile = Path.Combine(Path.GetTempPath(), $"sse-proxy-{Guid.NewGuid():N}.db");
+        info.Environment["Database__ConnectionString"] = $"Data Source={DatabaseFile}";
         foreach (var setting in settings)
             info.Environment[setting.Key] = setting.Value;
         info.ArgumentList.Add(Path.Combine(directory, "BackEnd.dll"));
@@ -128,5 +132,6 @@ public sealed class ProgramProcess : IDisposable
         if (!Process.HasExited)
             Process.Kill();
         Process.Dispose();
+        File.Delete(DatabaseFile);
     }
 }
