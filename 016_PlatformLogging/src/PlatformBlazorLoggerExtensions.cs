@@ -29,7 +29,7 @@ namespace Platform.Logging
 
 				var blazorLoggerProvider = new PlatformBlazorLoggerProvider(configuration, jsRuntime);
 
-				builder.AddProvider(blazorLoggerProvider);
+				builder.AddPlatformBatchLoggerProvider(blazorLoggerProvider);
 			}
 			catch (Exception ex)
 			{

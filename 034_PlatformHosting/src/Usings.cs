@@ -4,6 +4,3 @@ global using Microsoft.Extensions.FileProviders;
 global using Microsoft.Extensions.Hosting;
 global using Platform.Hosting.Configuration;
 global using Platform.Logging;
-global using Platform.Collections;
-global using Platform.IO;
-global using Platform.Threading;

@@ -40,6 +40,11 @@ public class WpfExit : IHostExit
 		HostApplicationLifetime.StopApplication();
 	}
 
+	/// <summary>
+	/// The code that Exit and Fail set: the process's.
+	/// </summary>
+	public int ExitCode => Environment.ExitCode;
+
 	public CancellationToken ApplicationStopping => HostApplicationLifetime.ApplicationStopping;
 
 	public CancellationToken ApplicationStopped => HostApplicationLifetime.ApplicationStopped;

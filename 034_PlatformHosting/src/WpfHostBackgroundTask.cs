@@ -19,7 +19,7 @@ namespace Platform.Hosting;
 /// Holds a named machine-wide mutex when App:SingleInstance is enabled.
 /// </summary>
 [GenerateService<IConfiguration>]
-public class WpfHostBackgroundTask : HostBackgroundTask
+public partial class WpfHostBackgroundTask : HostBackgroundTask
 {
 	public override async Task StartAsync(CancellationToken cancellationToken)
 	{
@@ -217,17 +217,4 @@ public class WpfHostBackgroundTask : HostBackgroundTask
 		}
 	}
 
-	private IConfiguration _Configuration;
-	private IConfiguration Configuration
-	{
-		get
-		{
-			// Resolved lazily because the service provider may not exist when the task is
-			// constructed.
-			_Configuration ??= ServiceProvider.GetRequiredService<IConfiguration>();
-			return _Configuration;
-		}
-	}
-
-	private IServiceProvider ServiceProvider => ServiceHost.ServiceProvider;
 }

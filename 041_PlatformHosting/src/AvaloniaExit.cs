@@ -27,6 +27,7 @@ public class AvaloniaExit : IHostExit
         // When the Avalonia application exits, the host is stopped too.
         ControlledApplicationLifetime.Exit += (sender, args) =>
         {
+            ExitCode = args.ApplicationExitCode;
             HostApplicationLifetime.StopApplication(); 
         };
 
@@ -49,6 +50,11 @@ public class AvaloniaExit : IHostExit
         // Only the host is stopped; the Avalonia lifetime is not shut down here.
         this.HostApplicationLifetime.StopApplication();
     }
+
+    /// <summary>
+    /// The code the Avalonia application exited with.
+    /// </summary>
+    public int ExitCode { get; private set; }
 
     public CancellationToken ApplicationStopping => HostApplicationLifetime.ApplicationStopping;
     public CancellationToken ApplicationStopped => HostApplicationLifetime.ApplicationStopped;

@@ -7,15 +7,15 @@ using Microsoft.Extensions.Logging;
 using System.Threading;
 
 using DependencyInjection;
-using Platform.Logging;
+using global::Platform.Logging;
 
 /// <summary>
-/// The attributes name a logger and a configuration member; both are also defined below and
-/// resolved lazily from the global service provider.
+/// The attributes name a logger and a configuration member, which the generator writes, resolved
+/// lazily from the global service provider.
 /// </summary>
 [GenerateService<ILogger>(PropertyAccessibility.Private, "MyLogger", false)]
 [GenerateService<IConfiguration>(PropertyAccessibility.Private, null, false)]
-public class AvaloniaHostBackgroundTask : HostBackgroundTask
+public partial class AvaloniaHostBackgroundTask : HostBackgroundTask
 {
     public override async Task StartAsync(CancellationToken cancellationToken)
     {
@@ -39,16 +39,4 @@ public class AvaloniaHostBackgroundTask : HostBackgroundTask
         MyLogger.Debug("Host background service request stop single instance");
     }
 
-
-    ILogger? _MyLogger;
-    /// <summary>
-    /// Created on first use, because the global provider may not be ready when the instance is
-    /// constructed.
-    /// </summary>
-    private ILogger? MyLogger => _MyLogger ??= ServiceProvider.GetRequiredService<ILoggerFactory>()?.CreateLogger(GetType().FullName + "(Platform.Hosting.AvaloniaHostBackgroundTask)");
-
-    IConfiguration? _Configuration;
-    private IConfiguration Configuration  => _Configuration ??= ServiceProvider.GetRequiredService<IConfiguration>();
-
-    private IServiceProvider ServiceProvider => global::Platform.ServiceHost.ServiceProvider;
 }

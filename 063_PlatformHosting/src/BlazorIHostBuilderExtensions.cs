@@ -14,7 +14,7 @@ namespace Platform.Hosting;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Platform.Hosting.Configuration;
+using global::Platform.Hosting.Configuration;
 
 public static class BlazorIHostBuilderExtensions {
     /// <summary>

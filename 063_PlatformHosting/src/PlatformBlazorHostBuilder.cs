@@ -23,6 +23,11 @@ namespace Platform.Hosting
 		private System.Func<System.IServiceProvider> _createServiceProviderFunc;
 
 		/// <summary>
+		/// ConfigureContainer delegates, run on the container builder when the provider is made.
+		/// </summary>
+		private readonly List<System.Action<object>> ContainerActions = new();
+
+		/// <summary>
 		/// The wrapped WebAssembly host builder.
 		/// </summary>
 		public WebAssemblyHostBuilder WebAssemblyHostBuilder { get; }
@@ -95,6 +100,32 @@ namespace Platform.Hosting
 		}
 
 		/// <inheritdoc />
+		public IHostBuilder ConfigureContainer<TContainerBuilder>(System.Action<HostBuilderContext, TContainerBuilder> configureDelegate)
+		{
+			ContainerActions.Add(container => configureDelegate(HostBuilderContext, (TContainerBuilder)container));
+			return this;
+		}
+
+		/// <inheritdoc />
+		public IHostBuilder UseServiceProviderFactory<TContainerBuilder>(IServiceProviderFactory<TContainerBuilder> factory) where TContainerBuilder : notnull
+		{
+			WebAssemblyHostBuilder.ConfigureContainer(factory, container =>
+			{
+				foreach (var action in ContainerActions)
+				{
+					action(container);
+				}
+			});
+			return this;
+		}
+
+		/// <inheritdoc />
+		public IHostBuilder UseServiceProviderFactory<TContainerBuilder>(System.Func<HostBuilderContext, IServiceProviderFactory<TContainerBuilder>> factory) where TContainerBuilder : notnull
+		{
+			return UseServiceProviderFactory(factory(HostBuilderContext));
+		}
+
+		/// <inheritdoc />
 		IServiceCollection IServiceProviderFactory<IServiceCollection>.CreateBuilder(IServiceCollection services)
 		{
 			return services;
@@ -108,6 +139,10 @@ namespace Platform.Hosting
 			var descriptor = new ServiceDescriptor(typeof(IConfiguration),
 				HostBuilderContext.Configuration);
 			containerBuilder.Replace(descriptor);
+			foreach (var action in ContainerActions)
+			{
+				action(containerBuilder);
+			}
 
 			// In Development the provider validates scopes, which catches scoped services resolved
 			// from the root provider.

@@ -5,5 +5,5 @@ using Platform.DependencyInjection;
 namespace Platform.Hosting.Wpf
 {
     [GenerateRegistrations(false)]
-    public static class Module { public static void ConfigureServices(IServiceCollection services, IConfiguration configuration = null) { } }
+    public static partial class Module { }
 }
