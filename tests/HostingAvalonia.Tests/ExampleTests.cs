@@ -27,13 +27,33 @@ public class ExampleTests
         }
         finally
         {
-            process.Kill(entireProcessTree: true);
-            await process.WaitForExitAsync();
+            StopExample(process);
+            try
+            {
+                await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(20));
+            }
+            catch (TimeoutException)
+            {
+                process.Kill(entireProcessTree: true);
+            }
         }
 
         var text = string.Join("\n", output);
         Assert.Contains("Background task ran", text);
         Assert.Contains("Main window shown: Platform on Avalonia - Hello from the platform host", text);
+    }
+
+    /// <summary>
+    /// Ends the example (the child of xvfb-run that runs it), so that xvfb-run stops its X server and
+    /// removes the server's lock file.
+    /// </summary>
+    private static void StopExample(Process xvfbRun)
+    {
+        var children = File.ReadAllText($"/proc/{xvfbRun.Id}/task/{xvfbRun.Id}/children").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        foreach (var child in children.Where(c => File.ReadAllText($"/proc/{c}/cmdline").Contains("AvaloniaHost.Example.dll")))
+        {
+            Process.GetProcessById(int.Parse(child)).Kill();
+        }
     }
 
     private static async Task ReadUntilAsync(StreamReader reader, List<string> output, string marker)
