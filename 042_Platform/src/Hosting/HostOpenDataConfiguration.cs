@@ -54,7 +54,7 @@ namespace Platform.Hosting
 					var memMessage = new InMemoryMessage();
 					memMessage.Stream = memStr;
 					var memSettings = new ODataMessageWriterSettings();
-					var memWriter = new ODataMessageWriter(memMessage, memSettings,edmModel);
+					var memWriter = new ODataMessageWriter((IODataResponseMessage)memMessage, memSettings,edmModel);
 					memWriter.WriteMetadataDocument();
 					var metaDataXml = Encoding.UTF8.GetString(memStr.ToArray());
 

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Hosting.StaticWebAssets;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using static StringExtensions;
+using static Platform.StringExtensions;
 #nullable enable
 
 namespace Platform.Hosting;
@@ -32,7 +32,7 @@ public static class IHostBuilderExtensions
             }
             else
             {
-                webBuilder.ConfigureWebHostPlatformKestrel();
+                webBuilder.UseKestrel();
             }
 
             webBuilder.ConfigureServices((context, services) =>

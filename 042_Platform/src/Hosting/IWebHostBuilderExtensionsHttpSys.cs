@@ -1,8 +1,8 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Server.HttpSys;
 using Microsoft.Extensions.Configuration;
-using static StringExtensions;
-using static ConvertExtensions;
+using static Platform.StringExtensions;
+using static Platform.ConvertExtensions;
 #nullable enable
 
 namespace Platform.Hosting

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 using Platform.Asp.Options;
-using Platform.Asp.Swagger;
+using Platform.Asp.OpenApi;
 using Platform.Logging;
 using System.Collections.Generic;
 using Platform.Logging.Models;
@@ -51,7 +51,7 @@ namespace Platform.Asp.Controllers
 
             // Only files ending in ".log" are listed; the pattern matches the part before the
             // extension.
-            IEnumerable<LogFileInfo> result = Directory.GetFiles(GetPath(), pattern + ".log").Select(path => CreateLogFileInfo(path)).ToList();
+            var result = Directory.GetFiles(GetPath(), pattern + ".log").Select(path => CreateLogFileInfo(path)).ToList();
 
             return result;
         }
@@ -122,7 +122,7 @@ namespace Platform.Asp.Controllers
             PlatformBatchLoggerOptions baseOptions = new PlatformBatchLoggerOptions();
             Configuration.GetSection("Logging").Bind(baseOptions);
 
-            FileLogger.PlatformFileLoggerOptions options = new FileLogger.PlatformFileLoggerOptions();
+            Logging.FileLogger.PlatformFileLoggerOptions options = new Logging.FileLogger.PlatformFileLoggerOptions();
             Configuration.GetSection("Logging:File").Bind(options);
 
             string currentDirectory = Directory.GetCurrentDirectory();

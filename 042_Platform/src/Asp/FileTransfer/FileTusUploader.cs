@@ -168,7 +168,7 @@ namespace Platform.Asp.FileTransfer
             await CreateFileAsync();
             await SaveMetaDataAsync(meta);
 
-            Response.Headers["Upload-Expires"] = (DateTime.Now + Expiration).ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss GMT", CultureInfo.InvariantCulture);
+            Response.Headers["Upload-Expires"] = (DateTime.Now + Expiration).ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", CultureInfo.InvariantCulture);
             return new CreatedResult(FileName, null);
         }
 
@@ -263,7 +263,7 @@ namespace Platform.Asp.FileTransfer
 
             offset = new System.IO.FileInfo(UploadFileName).Length;
             Response.Headers["Upload-Offset"] = offset.ToString();
-            Response.Headers["Upload-Expires"] = (DateTime.Now + Expiration).ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss GMT", CultureInfo.InvariantCulture);
+            Response.Headers["Upload-Expires"] = (DateTime.Now + Expiration).ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", CultureInfo.InvariantCulture);
 
             if (completed && (offset == GetTotalLengthFromMetaData(meta)))
             {

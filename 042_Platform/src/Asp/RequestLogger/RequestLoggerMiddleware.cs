@@ -7,6 +7,7 @@ using Platform.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
 using Platform.Memory;
+using Platform.Services;
 
 namespace Platform.Asp.RequestLogger;
 
