@@ -1,6 +1,7 @@
 using System.Net.Http;
 using Platform.Http;
 using Platform.Http.Net;
+using Platform.DependencyInjection;
 using Platform.Uri;
 using Microsoft.Extensions.Options;
 using System.Threading.Tasks;
@@ -11,6 +12,7 @@ namespace Platform.Sms
     /// Sends SMS through the gateway's HTTP GET interface, using settings that are reloaded
     /// whenever they change.
     /// </summary>
+    [Singleton(typeof(ISmsService))]
     public class ClickatellService : ISmsService
     {
         private string _WebAddress;
