@@ -9,7 +9,7 @@ public class InMemoryMessage : IODataRequestMessage, IODataResponseMessage
     public IEnumerable<KeyValuePair<string, string>> Headers => this.headers;
 
     public int StatusCode { get; set; }
-    public Uri Url { get; set; }
+    public System.Uri Url { get; set; }
     public string Method { get; set; }
     public string GetHeader(string headerName)
     {
