@@ -1,0 +1,55 @@
+using System.Net;
+using ClickatellGateway;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Platform.Mail;
+using Platform.Sms;
+using SmtpSink;
+
+namespace Asp.Tests;
+
+/// <summary>
+/// The SMS and mail services as the program's own container resolves them (its Program run up to
+/// the built host), sending to the loopback stand-ins its settings are pointed at.
+/// </summary>
+public class MessagingTests
+{
+    private static WebApplicationFactory<Program> Start(Dictionary<string, string?> settings)
+    {
+        return new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
+            builder.ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(settings)));
+    }
+
+    [Fact]
+    public async Task Sms_SentThroughClickatellService_ReachesTheGatewayWithItsText()
+    {
+        using var gateway = new GatewayServer();
+        await using var program = Start(new() { ["Clickatell:WebAddress"] = gateway.WebAddress });
+
+        var service = program.Services.GetRequiredService<ISmsService>();
+        await service.SendMessage("+31600000001", "Hello from the back end");
+
+        var message = Assert.Single(gateway.ReceivedMessages);
+        Assert.IsType<ClickatellService>(service);
+        Assert.Equal(("+31600000001", "Hello from the back end"), (message.To, message.Text));
+        Assert.Equal(("backend", "backend", "1"), (message.User, message.Password, message.ApiId));
+    }
+
+    [Fact]
+    public async Task Mail_SentThroughEMailService_ReachesTheSmtpServerWithItsText()
+    {
+        using var smtp = new SmtpServer(new IPEndPoint(IPAddress.Loopback, 0));
+        await using var program = Start(new() { ["EMail:Port"] = smtp.Port.ToString() });
+
+        var service = program.Services.GetRequiredService<IEMailService>();
+        await service.SendAsync((string[])null!, "Subject line", "Body text of the mail", null!, CancellationToken.None);
+
+        var message = Assert.Single(smtp.ReceivedMessages);
+        Assert.Equal("backend@localhost", message.From);
+        Assert.Equal(["admin@localhost"], message.To);
+        Assert.Contains("Subject: Subject line", message.Data);
+        Assert.Contains("Body text of the mail", message.Data);
+    }
+}
