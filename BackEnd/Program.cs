@@ -6,6 +6,7 @@ using Platform.Asp.OpenApi;
 using Platform.Asp.RequestLogger;
 using Platform.Asp.Swagger;
 using Platform.Hosting;
+using Platform.Logging.Remote;
 
 var builder = PlatformWebApplication.CreateBuilder(typeof(Program).Assembly);
 builder.Host.AddModules();
@@ -26,6 +27,7 @@ builder.Services.AddSwaggerGen(options =>
 var app = builder.BuildPlatform();
 app.UseRequestLogging();
 app.UseAuthentication();
+app.UseRemoteLogging();
 app.UseAuthorization();
 app.UseSwagger();
 app.UseSwaggerUI(options =>
