@@ -3,15 +3,14 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Platform.Http.Subject;
-using Platform.KeyValue;
 using Platform.Localization;
-using static IEnumerableExtensions;
-using static ExceptionExtensions;
+using static Platform.IEnumerableExtensions;
+using static Platform.ExceptionExtensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Platform.Services;
-using Platform.Exceptions;
 using Platform.DynamicLinq;
+using System.Linq.Dynamic.Core;
 #nullable enable
 
 namespace Platform.Asp;
