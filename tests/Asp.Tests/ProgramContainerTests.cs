@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Platform.Asp;
 using Platform.Mail;
 using Platform.Sms;
 using SmtpSink;
@@ -11,10 +12,11 @@ using SmtpSink;
 namespace Asp.Tests;
 
 /// <summary>
-/// The SMS and mail services as the program's own container resolves them (its Program run up to
-/// the built host), sending to the loopback stand-ins its settings are pointed at.
+/// Services as the program's own container resolves them (its Program run up to the built host):
+/// SMS and mail sent to the loopback stand-ins its settings are pointed at, the identity password
+/// generator over 045's generator.
 /// </summary>
-public class MessagingTests
+public class ProgramContainerTests
 {
     private static WebApplicationFactory<Program> Start(Dictionary<string, string?> settings)
     {
@@ -51,5 +53,21 @@ public class MessagingTests
         Assert.Equal(["admin@localhost"], message.To);
         Assert.Contains("Subject: Subject line", message.Data);
         Assert.Contains("Body text of the mail", message.Data);
+    }
+
+    [Fact]
+    public async Task IdentityPasswordGenerator_FollowsTheIdentityPasswordRules()
+    {
+        await using var program = Start(new());
+
+        var password = program.Services.GetRequiredService<IIdentityPasswordGenerator>().Generate();
+
+        // The identity defaults: 6 characters at least (up to twice that), a digit, an upper- and a
+        // lower-case letter and a sign.
+        Assert.InRange(password.Length, 6, 12);
+        Assert.Contains(password, char.IsDigit);
+        Assert.Contains(password, char.IsUpper);
+        Assert.Contains(password, char.IsLower);
+        Assert.Contains(password, c => !char.IsLetterOrDigit(c));
     }
 }
