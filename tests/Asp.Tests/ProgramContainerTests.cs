@@ -16,10 +16,18 @@ namespace Asp.Tests;
 /// SMS and mail sent to the loopback stand-ins its settings are pointed at, the identity password
 /// generator over 045's generator.
 /// </summary>
-public class ProgramContainerTests
+public class ProgramContainerTests : IDisposable
 {
-    private static WebApplicationFactory<Program> Start(Dictionary<string, string?> settings)
+    private readonly DirectoryInfo Folder = Directory.CreateTempSubdirectory("Asp.Tests-");
+
+    public void Dispose() => Folder.Delete(true);
+
+    private WebApplicationFactory<Program> Start(Dictionary<string, string?> settings)
     {
+        // The started host's own parts: a bus port, a database and no log file of the test's own.
+        settings["MessageBus:Server:Addresses:0"] = $"tcp://127.0.0.1:{BackEndProcess.FreePort()}";
+        settings["Database:ConnectionString"] = $"Data Source={Path.Combine(Folder.FullName, "backend.db")}";
+        settings["Logging:File:IsEnabled"] = "false";
         return new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
             builder.ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(settings)));
     }

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 
@@ -7,7 +8,7 @@ namespace Asp.Tests;
 
 /// <summary>
 /// One run of the program for the HTTP jobs: its log files and uploads go to a folder of the test's
-/// own, and the web host takes forwarded headers.
+/// own, its database is a file there, and the web host takes forwarded headers.
 /// </summary>
 public sealed class ProgramFixture : IDisposable
 {
@@ -22,6 +23,8 @@ public sealed class ProgramFixture : IDisposable
             // The uploaders write to the temp path.
             ["TMPDIR"] = Uploads,
             ["Kestrel__ForwardedHeaders_Enabled"] = "true",
+            ["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{BackEndProcess.FreePort()}",
+            ["Database__ConnectionString"] = $"Data Source={Path.Combine(Root, "backend.db")}",
         });
     }
 
@@ -82,6 +85,36 @@ public class ProgramTests(ProgramFixture fixture) : IClassFixture<ProgramFixture
         Assert.Equal("text/plain", file.Content.Headers.ContentType!.MediaType);
         Assert.True(File.Exists(Path.Combine(fixture.Logs, name + ".log")));
         Assert.Contains("Starting application", await file.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task RestController_CreatesListsWithASelectionUpdatesAndDeletesANote()
+    {
+        var mark = Guid.NewGuid().ToString("N");
+        async Task<JsonElement> JsonAsync(HttpResponseMessage response) => JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+        Action<HttpRequestMessage> Body(object value) => request => request.Content = JsonContent.Create(value);
+
+        using var first = await SendAsync(HttpMethod.Post, "/api/Notes", setup: Body(new { text = mark + " b" }));
+        using var second = await SendAsync(HttpMethod.Post, "/api/Notes", setup: Body(new { text = mark + " a" }));
+        Assert.Equal(HttpStatusCode.Created, first.StatusCode);
+        var id = (await JsonAsync(first)).GetProperty("id").GetString();
+        Assert.EndsWith("/api/Notes/" + id, first.Headers.Location!.ToString());
+
+        var where = Uri.EscapeDataString($"Text.StartsWith(\"{mark}\")");
+        using var list = await SendAsync(HttpMethod.Get, $"/api/Notes?Where={where}&Order=Text&Take=1");
+        var selection = await JsonAsync(list);
+        Assert.Equal(2, selection.GetProperty("filterCount").GetInt32());
+        Assert.Equal(mark + " a", Assert.Single(selection.GetProperty("entities").EnumerateArray()).GetProperty("text").GetString());
+
+        using var put = await SendAsync(HttpMethod.Put, "/api/Notes/" + id, setup: Body(new { id, text = mark + " c" }));
+        using var read = await SendAsync(HttpMethod.Get, "/api/Notes/" + id);
+        Assert.Equal(HttpStatusCode.Accepted, put.StatusCode);
+        Assert.Equal(mark + " c", (await JsonAsync(read)).GetProperty("text").GetString());
+
+        using var delete = await SendAsync(HttpMethod.Delete, "/api/Notes/" + id);
+        using var gone = await SendAsync(HttpMethod.Get, "/api/Notes/" + id);
+        Assert.Equal(HttpStatusCode.OK, delete.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, gone.StatusCode);
     }
 
     [Fact]
