@@ -1,3 +1,4 @@
+#nullable enable
 using System.IO;
 using System.Text;
 using Microsoft.AspNetCore.WebUtilities;
