@@ -6,6 +6,8 @@ using Platform.Asp.OpenApi;
 using Platform.Asp.RequestLogger;
 using Platform.Asp.Swagger;
 using Platform.Hosting;
+using Platform.ServerSentEvents;
+using Platform.ServerSentEvents.Proxy;
 using Platform.Logging.Remote;
 
 var builder = PlatformWebApplication.CreateBuilder(typeof(Program).Assembly);
@@ -24,9 +26,11 @@ builder.Services.AddSwaggerGen(options =>
     options.OperationFilter<SwaggerLoggingOperationFilter>();
     options.OperationFilter<SwaggerODataQueryOptionsOperationFilter>();
 });
+builder.Services.AddServerSentEventsProxy();
 var app = builder.BuildPlatform();
 app.UseRequestLogging();
 app.UseAuthentication();
+app.UseServerSentEventsServer();
 app.UseRemoteLogging();
 app.UseAuthorization();
 app.UseSwagger();

@@ -24,8 +24,9 @@ public class ProgramContainerTests : IDisposable
 
     private WebApplicationFactory<Program> Start(Dictionary<string, string?> settings)
     {
-        // The started host's own parts: a bus port, a database and no log file of the test's own.
+        // The started host's own parts: bus and DNS ports, a database and no log file of the test's own.
         settings["MessageBus:Server:Addresses:0"] = $"tcp://127.0.0.1:{BackEndProcess.FreePort()}";
+        settings["Dns:Server:Addresses:0"] = $"udp:127.0.0.1:{BackEndProcess.FreePort()}";
         settings["Database:ConnectionString"] = $"Data Source={Path.Combine(Folder.FullName, "backend.db")}";
         settings["Logging:File:IsEnabled"] = "false";
         return new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>

@@ -24,6 +24,7 @@ public sealed class ProgramFixture : IDisposable
             ["TMPDIR"] = Uploads,
             ["Kestrel__ForwardedHeaders_Enabled"] = "true",
             ["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{BackEndProcess.FreePort()}",
+            ["Dns__Server__Addresses__0"] = $"udp:127.0.0.1:{BackEndProcess.FreePort()}",
             ["Database__ConnectionString"] = $"Data Source={Path.Combine(Root, "backend.db")}",
         });
     }
