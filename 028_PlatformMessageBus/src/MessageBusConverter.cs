@@ -53,7 +53,7 @@ namespace Platform.MessageBus
                     new Newtonsoft.Json.Converters.StringEnumConverter(),
                     new StringDictionaryConverter(),
                     new MultiPolygonConverter(),
-                    new PointConverter(),
+                    new Implementation.NewtonSoftConverters.IPointConverter(),
                     new DateTimeConverter(),
                     new DateTimeOffsetConverter(),
                     new TimespanConverter(),

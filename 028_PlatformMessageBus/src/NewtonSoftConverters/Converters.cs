@@ -9,20 +9,6 @@ using Newtonsoft.Json.Linq;
 namespace Platform.MessageBus.NewtonSoftConverters
 {
     /// <summary>
-    /// A Point as WKT text; an empty string stands for null.
-    /// </summary>
-    public class PointConverter : JsonConverter<Point>
-    {
-        public override Point? ReadJson(JsonReader reader, Type objectType, Point? existingValue, bool hasExistingValue, JsonSerializer serializer)
-        {
-            var text = reader.Value as string;
-            return string.IsNullOrEmpty(text) ? null : new WKTReader().Read(text) as Point;
-        }
-
-        public override void WriteJson(JsonWriter writer, Point? value, JsonSerializer serializer) => writer.WriteValue(value?.AsText() ?? "");
-    }
-
-    /// <summary>
     /// A MultiPolygon as WKT text; an empty string stands for null.
     /// </summary>
     public class MultiPolygonConverter : JsonConverter<MultiPolygon>

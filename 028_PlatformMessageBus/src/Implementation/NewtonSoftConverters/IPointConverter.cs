@@ -1,4 +1,4 @@
-using GeoAPI.Geometries;
+using NetTopologySuite.Geometries;
 using Newtonsoft.Json;
 using NetTopologySuite.IO;
 using System;
@@ -8,9 +8,9 @@ namespace Platform.MessageBus.Implementation.NewtonSoftConverters
     /// <summary>
     /// Newtonsoft.Json converter storing a point as WKT text.
     /// </summary>
-    public class IPointConverter : JsonConverter<IPoint>
+    public class IPointConverter : JsonConverter<Point>
     {
-        public override IPoint ReadJson(JsonReader reader, Type objectType, IPoint existingValue, bool hasExistingValue, JsonSerializer serializer)
+        public override Point ReadJson(JsonReader reader, Type objectType, Point existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
             try
             {
@@ -20,10 +20,10 @@ namespace Platform.MessageBus.Implementation.NewtonSoftConverters
                 if (string.IsNullOrEmpty(str))
                     return null;
 
-                IGeometry geometry = Reader.Read(str);
+                Geometry geometry = Reader.Read(str);
                 // Any other geometry type, and text that fails to parse, give null instead of an
                 // error; cancellation is still rethrown.
-                return geometry as IPoint;
+                return geometry as Point;
             }
             catch (OperationCanceledException)
             {
@@ -35,7 +35,7 @@ namespace Platform.MessageBus.Implementation.NewtonSoftConverters
             }
         }
 
-        public override void WriteJson(JsonWriter writer, IPoint value, JsonSerializer serializer)
+        public override void WriteJson(JsonWriter writer, Point value, JsonSerializer serializer)
         {
             writer.WriteValue(value?.AsText() ?? "");
         }

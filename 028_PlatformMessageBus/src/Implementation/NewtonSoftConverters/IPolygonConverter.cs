@@ -1,4 +1,4 @@
-using GeoAPI.Geometries;
+using NetTopologySuite.Geometries;
 using Newtonsoft.Json;
 using NetTopologySuite.IO;
 using System;
@@ -8,9 +8,9 @@ namespace Platform.MessageBus.Implementation.NewtonSoftConverters
     /// <summary>
     /// Newtonsoft.Json converter storing a polygon as WKT text.
     /// </summary>
-    public class IPolygonConverter : JsonConverter<IPolygon>
+    public class IPolygonConverter : JsonConverter<Polygon>
     {
-        public override IPolygon ReadJson(JsonReader reader, Type objectType, IPolygon existingValue, bool hasExistingValue, JsonSerializer serializer)
+        public override Polygon ReadJson(JsonReader reader, Type objectType, Polygon existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
             try
             {
@@ -20,10 +20,10 @@ namespace Platform.MessageBus.Implementation.NewtonSoftConverters
                 if (string.IsNullOrEmpty(str))
                     return null;
 
-                IGeometry geometry = Reader.Read(str);
+                Geometry geometry = Reader.Read(str);
                 // Non-polygon geometries and unparsable text give null; cancellation is still
                 // rethrown.
-                return geometry as IPolygon;
+                return geometry as Polygon;
             }
             catch (OperationCanceledException)
             {
@@ -34,7 +34,7 @@ namespace Platform.MessageBus.Implementation.NewtonSoftConverters
                 return null;
             }
         }
-        public override void WriteJson(JsonWriter writer, IPolygon value, JsonSerializer serializer)
+        public override void WriteJson(JsonWriter writer, Polygon value, JsonSerializer serializer)
         {
             writer.WriteValue(value?.AsText() ?? "");
         }
