@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using Platform.Logging;
 using Platform.DependencyInjection;
 using Platform.EntityFramework.Options;
+using Platform.EntityFramework.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using System.CodeDom.Compiler;
@@ -18,7 +19,7 @@ using System.Collections.Generic;
 namespace Platform.EntityFramework;
 
 [GenerateService<ILogger>]
-[GenerateService<IBulkLogger>]
+[GenerateService<IBulkLogger>(isOptional: true)]
 [GenerateService<ILoggerFactory>]
 [GenerateService<ITimestampService>]
 [GenerateService<IStopwatchService>]
