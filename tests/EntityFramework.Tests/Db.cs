@@ -3,6 +3,8 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Platform.EntityFramework.Configuration;
 using Platform;
 using Platform.Logging;
 using Platform.EntityFramework;
@@ -23,9 +25,17 @@ public class Item : IEntityWithDateCreated
     public Item? Parent { get; set; }
 }
 
+public class Setting : IConfigurationOption
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = "";
+    public string Value { get; set; } = "";
+}
+
 public class ItemContext(DbContextOptions<ItemContext> options) : PlatformDbContext<ItemContext>(options)
 {
     public DbSet<Item> Items => Set<Item>();
+    public DbSet<Setting> Settings => Set<Setting>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
@@ -48,16 +58,38 @@ public class ItemContextFactory(SqliteConnection connection) : PlatformDbContext
 public sealed class Db : IDisposable
 {
     public SqliteConnection Connection { get; } = new("Data Source=:memory:");
-    public ServiceProvider Services { get; }
+    public IServiceProvider Services { get; }
+    public IHost? Host { get; }
 
-    public Db(Action<IServiceCollection>? configure = null)
+    /// <param name="host">When given, the registrations go into this host's services and the host is built.</param>
+    public Db(Action<IServiceCollection>? configure = null, IHostBuilder? host = null)
     {
         Connection.Open();
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Database:MigrationLevel"] = "" }).Build();
-        var services = new ServiceCollection();
+        var settings = new Dictionary<string, string?> { ["Database:MigrationLevel"] = "" };
+        if (host is null)
+        {
+            var configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
+            var services = new ServiceCollection();
+            services.AddSingleton<IConfiguration>(configuration);
+            Register(services, configuration, configure);
+            Services = services.BuildServiceProvider();
+        }
+        else
+        {
+            Host = host.ConfigureAppConfiguration(c => c.AddInMemoryCollection(settings))
+                       .ConfigureServices((c, services) => Register(services, c.Configuration, configure))
+                       .Build();
+            Services = Host.Services;
+        }
+        ServiceHost.SetProvider(Services);
+        using var context = Create();
+        context.Database.EnsureCreated();
+    }
+
+    private void Register(IServiceCollection services, IConfiguration configuration, Action<IServiceCollection>? configure)
+    {
         services.AddLogging();
         services.AddSingleton(typeof(IBulkLogger<>), typeof(BulkLogger<>));
-        services.AddSingleton<IConfiguration>(configuration);
         Platform.Services.Module.ConfigureServices(services, configuration);
         Platform.Signals.Module.ConfigureServices(services, configuration);
         Platform.EntityFramework.Module.ConfigureServices(services, configuration);
@@ -66,10 +98,6 @@ public sealed class Db : IDisposable
         services.AddSingleton<ItemContextFactory>();
         services.AddSingleton<IPlatformDbContextConfigure<ItemContext>>(s => s.GetRequiredService<ItemContextFactory>());
         configure?.Invoke(services);
-        Services = services.BuildServiceProvider();
-        ServiceHost.SetProvider(Services);
-        using var context = Create();
-        context.Database.EnsureCreated();
     }
 
     public ItemContext Create(ConcurrencyMode? mode = null) =>
@@ -77,7 +105,8 @@ public sealed class Db : IDisposable
 
     public void Dispose()
     {
-        Services.Dispose();
+        Host?.Dispose();
+        (Services as IDisposable)?.Dispose();
         Connection.Dispose();
     }
 }
