@@ -1,0 +1,126 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Platform.EntityFramework;
+using Platform.EntityFramework.BusinessLogic;
+using Platform.EntityFramework.Conversions;
+using Platform.EntityFramework.Synchronisation;
+
+namespace EntityFramework.Tests;
+
+public class Doc : ISyncState
+{
+    public Guid Id { get; set; }
+    public string Title { get; set; } = "";
+    public bool IsDeleted { get; set; }
+    public DateTimeOffset LastChangeDate { get; set; }
+    public string? LastChangeOrigin { get; set; }
+}
+
+public class SyncContext(DbContextOptions options, string site) : DbContext(options), IDbContextWithSynchronisation
+{
+    public DbSet<Doc> Docs => Set<Doc>();
+    public DbSet<SyncHistory> SyncHistory => Set<SyncHistory>();
+
+    public string ServiceName => "Tests";
+    public string HostName => site;
+    public string InstanceName => "";
+    public string HostFullName => site;
+    public bool IsInSynchronisationContext { get; set; }
+
+    /// <summary>SQLite compares no DateTimeOffset; the platform's UTC converter stores them as comparable dates.</summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder) =>
+        configurationBuilder.Properties<DateTimeOffset>().HaveConversion<DateTimeOffsetUtcDateTimeConverter>();
+}
+
+[Collection("Db")]
+public class SynchronisationTests : IDisposable
+{
+    private readonly Db Db = new(s => s.AddSingleton(typeof(IBusinessLogic<>), typeof(BusinessLogicSynchronisation<>)));
+    private readonly SqliteConnection SiteA = new("Data Source=:memory:");
+    private readonly SqliteConnection SiteB = new("Data Source=:memory:");
+
+    public SynchronisationTests()
+    {
+        foreach (var site in new[] { SiteA, SiteB })
+        {
+            site.Open();
+            using var context = Create(site);
+            context.Database.EnsureCreated();
+        }
+    }
+
+    public void Dispose()
+    {
+        Db.Dispose();
+        SiteA.Dispose();
+        SiteB.Dispose();
+    }
+
+    private SyncContext Create(SqliteConnection site) => new(new DbContextOptionsBuilder<SyncContext>()
+        .UseSqlite(site)
+        .EnableServiceProviderCaching(false)
+        .UseSavePipeline()
+        .UseExceptionProcessing(Db.Services)
+        .UseBusinessLogic<SyncContext>(Db.Services)
+        .Options, site == SiteA ? "A" : "B");
+
+    /// <summary>One pass from <paramref name="source"/> to <paramref name="target"/>, as the two sites exchange it.</summary>
+    private async Task SyncAsync(SqliteConnection source, SqliteConnection target)
+    {
+        await using var from = Create(source);
+        await using var to = Create(target);
+        var request = await to.CreateSyncRequestAsync(from.HostFullName, default);
+        var response = await from.CreateSyncResponseAsync(to.HostFullName, request, default);
+        to.IsInSynchronisationContext = true;
+        await to.ProcessSyncResponseAsync(from.HostFullName, request, response, null, default);
+    }
+
+    private async Task<Doc[]> DocsAsync(SqliteConnection site)
+    {
+        await using var context = Create(site);
+        return await context.Docs.OrderBy(d => d.Title).ToArrayAsync();
+    }
+
+    [Fact]
+    public async Task TwoSites_ExchangeTheirRows_TheNewerChangeWins_AndDeletesTravelAsSoftDeletes()
+    {
+        var id = Guid.NewGuid();
+        await using (var a = Create(SiteA))
+        {
+            a.Docs.Add(new Doc { Id = id, Title = "made at A" });
+            await a.SaveChangesAsync();
+        }
+        await using (var b = Create(SiteB))
+        {
+            b.Docs.Add(new Doc { Title = "made at B" });
+            await b.SaveChangesAsync();
+        }
+
+        await SyncAsync(SiteA, SiteB);
+        await SyncAsync(SiteB, SiteA);
+
+        Assert.Equal(["made at A", "made at B"], (await DocsAsync(SiteA)).Select(d => d.Title));
+        Assert.Equal(["A", "B"], (await DocsAsync(SiteB)).Select(d => d.LastChangeOrigin));
+
+        // B edits first, A edits later: A's change is the newer one on both sites.
+        foreach (var (site, title) in new[] { (SiteB, "edited at B"), (SiteA, "edited at A") })
+        {
+            await using var context = Create(site);
+            (await context.Docs.SingleAsync(d => d.Id == id)).Title = title;
+            await context.SaveChangesAsync();
+        }
+        await SyncAsync(SiteB, SiteA);
+        await SyncAsync(SiteA, SiteB);
+        Assert.Equal("edited at A", (await DocsAsync(SiteB)).Single(d => d.Id == id).Title);
+        Assert.Equal("edited at A", (await DocsAsync(SiteA)).Single(d => d.Id == id).Title);
+
+        await using (var a = Create(SiteA))
+        {
+            a.Docs.Remove(await a.Docs.SingleAsync(d => d.Id == id));
+            await a.SaveChangesAsync();
+        }
+        await SyncAsync(SiteA, SiteB);
+        Assert.True((await DocsAsync(SiteB)).Single(d => d.Id == id).IsDeleted);
+    }
+}
