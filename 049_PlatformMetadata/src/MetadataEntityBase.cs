@@ -273,7 +273,7 @@ public abstract class MetadataEntityBase<TEntity> : IMetadataEntity, IMetadataEn
 
     public virtual TEntity CreateEntity( params EntityOrigin[] origins ) => new();
 
-    object IMetadataEntity.CreateEntity( params EntityOrigin[] origins ) => CreateEntity( origins );
+    object IMetadataEntity.CreateEntity( EntityOrigin[] origins ) => CreateEntity( origins );
 
     /// <summary>
     /// Both objects must be TEntity, and every property in Properties is written through its

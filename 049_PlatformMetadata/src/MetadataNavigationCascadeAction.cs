@@ -7,6 +7,7 @@ namespace Platform.Metadata
     {
         None,
         SetNull,
-        Cascade
+        Cascade,
+        Restrict = 4
     }
 }

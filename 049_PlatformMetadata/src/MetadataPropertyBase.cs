@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using System.Reflection;
 
+using Platform.Linq;
 using Platform.Metadata.Models;
 
 namespace Platform.Metadata;

@@ -11,6 +11,7 @@ using Platform.Metadata.Models;
 namespace Platform.Metadata;
 
 [ServiceAlias<IMetadataService>]
+[ServiceAlias<IMetadataServiceBuilder>]
 public abstract class MetadataServiceBase : IMetadataService, IMetadataServiceBuilder
 {
     private bool FactoriesRan;

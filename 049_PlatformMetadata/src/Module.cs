@@ -1,5 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Configuration;
 using Platform.DependencyInjection;
 
 namespace Platform.Metadata;
@@ -8,14 +6,6 @@ namespace Platform.Metadata;
 /// Registration code is generated from this attribute, and no hosted services are added.
 /// </summary>
 [GenerateRegistrations(false)]
-public static class Module
+public static partial class Module
 {
-    /// <summary>
-    ///     Configures the services necessary for the metadata services.
-    /// </summary>
-    /// <param name="services">the service collection to which the services will be added.</param>
-    /// <param name="configuration">the configuration that applies to the given services.</param>
-    public static void ConfigureServices( IServiceCollection services, IConfiguration? configuration =null)
-    {
-    }
 }
