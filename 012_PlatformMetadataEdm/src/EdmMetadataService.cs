@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.OData.Edm;
 using Platform.Edm;
 using Platform.Metadata.Edm.Models;
 

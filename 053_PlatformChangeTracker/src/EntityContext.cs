@@ -157,7 +157,7 @@ namespace Platform.ChangeTracker
         /// </summary>
         private void ValidateAttach(object entity)
         {
-            if (TryGetEntry(entity, out _))
+            if (TryGetEntry(entity, out IEntityEntry? _))
                 throw new InvalidOperationException("Entity cannot be attached beacause it is allready attached");
             var entry = CreateEntry(entity, EntityEntryState.Unchanged);
             if(!entry.Metadata.GetPrimaryKey(entry.Entity).IsSet())
@@ -261,7 +261,7 @@ namespace Platform.ChangeTracker
             {
                 foreach(var foreignEntity in foreignEntities)
                 {
-                    if(!TryGetEntry(foreignEntity, out _))
+                    if(!TryGetEntry(foreignEntity, out IEntityEntry? _))
                     {
                         if(isNew)
                             ValidateAdd(foreignEntity);
@@ -274,7 +274,7 @@ namespace Platform.ChangeTracker
 
             foreach(var foreignEntity in foreignEntities)
             {
-                if(!TryGetEntry(foreignEntity, out var foreignEntry))
+                if(!TryGetEntry(foreignEntity, out IEntityEntry? foreignEntry))
                     foreignEntry = isNew ? Add(foreignEntity) : Attach(foreignEntity);
                 if(foreignEntry.State == EntityEntryState.Deleted)
                 {

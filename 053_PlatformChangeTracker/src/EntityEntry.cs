@@ -6,46 +6,9 @@ using System.Linq;
 using System.Linq.Expressions;
 using Platform.Signals;
 using Platform.ChangeTracker.Signals;
-using Platform.Metadata.Attributes;
 
 namespace Platform.ChangeTracker
 {
-    /// <summary>
-    /// Change-tracking view of one in-memory entity: original values for change detection, an
-    /// optional edit snapshot for undo, and key and parent–child link upkeep.
-    /// </summary>
-    public interface IEntityEntry : IEditableObject
-    {
-        public IMetadataEntity Metadata { get; }
-        public EntityEntryState State { get; }
-        public bool IsEditing { get; }
-        public bool IsEdited { get; }
-        public object Entity { get; }
-
-        public object this[string name] { get; set; }
-
-        public object GetValue(string name);
-        public bool SetValue(string name, object value);
-        public bool SetValue(IMetadataProperty property, object value);
-
-        public string GetText(string name);
-        public bool SetText(string name, string value);
-        public bool SetText(IMetadataProperty property, string value);
-
-        public bool SetPrimaryKey(EntityKey key);
-        public bool SetForeignKey(MetadataNavigation navigation, EntityKey key, object entity = null);
-        public EntityKey GetPrimaryKey();
-        public EntityKey GetForeignKey(MetadataNavigation navigation);
-
-        public void UndoPropertyEdit(IMetadataProperty property);
-        public void UndoNavigationEdit(MetadataNavigation navigation);
-
-        public bool HasChanges();
-        public bool HasChanges(IMetadataProperty property);
-        public bool HasEdits();
-        public bool HasEdits(IMetadataProperty property);
-    }
-
     /// <summary>
     /// Keeps two snapshots: OriginalEntity (taken on the first change, cleared by AcceptChanges)
     /// drives HasChanges and State; EditingEntity (taken by BeginEdit) drives HasEdits, undo and
@@ -250,7 +213,7 @@ namespace Platform.ChangeTracker
             // SetForeignKey derive the key from it.
             if (property.IsForeignKeyNavigation)
             {
-                if (value != null && !Context.TryGetEntry(value, out var e))
+                if (value != null && !Context.TryGetEntry(value, out IEntityEntry? e))
                     e = Context.Attach(value);
                 SetForeignKey(property.Navigation, null, value);
                 return true;

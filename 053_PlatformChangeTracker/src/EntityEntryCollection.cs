@@ -8,48 +8,6 @@ using Platform.Metadata.Models;
 namespace Platform.ChangeTracker
 {
 
-    /// <summary>
-    /// Set of selected entries treated as one unit for editing and for combined field values.
-    /// </summary>
-    public interface IEntityEntryCollection : IList<IEntityEntry>, IEditableObject
-    {
-        bool IsNew { get; }
-        bool IsEmpty { get; }
-        bool IsMultipleEntities { get; }
-        bool IsSingleEntity { get; }
-        bool IsEditing { get; }
-
-        public IEntityEntryCollectionProperty this[string name] { get; }
-        public EntityKey[] GetKeys();
-
-        public bool HasChanges();
-        public bool HasChanges(IMetadataProperty property);
-        public bool HasEdits();
-        public bool HasEdits(IMetadataProperty property);
-
-        public void UndoPropertyEdit(IMetadataProperty property);
-        public void UndoNavigationEdit(MetadataNavigation navigation);
-    }
-
-    public interface IEntityEntryCollectionProperty
-    {
-        public IMetadataProperty Metadata { get; }
-        public IEntityEntryCollection Entries { get; }
-        public bool IsEmpty { get; }
-        public bool IsMultipleEntities { get; }
-        public bool IsMultipleValues { get; }
-        public bool IsSingleValue { get; }
-        public bool IsReadOnly { get; }
-        public object Value { get; set; }
-        public object[] Values { get; }
-        public string Text { get; set; }
-        public string[] Texts { get; }
-        public bool HasChanges();
-        public bool HasEdits();
-        public void UndoPropertyEdit();
-        public void SetToDefaultValue();
-    }
-
     public class EntityEntryCollection : List<IEntityEntry>, IEntityEntryCollection
     {
         readonly Dictionary<string, EntityEntryCollectionProperty> Values = new Dictionary<string, EntityEntryCollectionProperty>();

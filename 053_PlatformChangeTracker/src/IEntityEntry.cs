@@ -9,18 +9,6 @@ using Platform.Metadata.Models;
 namespace Platform.ChangeTracker
 {
 	/// <summary>
-	/// Backed by a byte, so Unchanged is the default value 0 of a new or zeroed field.
-	/// </summary>
-	public enum EntityEntryState : byte
-	{
-		Unchanged,
-		Created,
-		Modified,
-		Deleted,
-		Detached
-	}
-
-	/// <summary>
 	/// Inherits BeginEdit, EndEdit and CancelEdit from IEditableObject, which give the grouped
 	/// editing that IsEditing and HasEdits report on.
 	/// </summary>
@@ -114,6 +102,8 @@ namespace Platform.ChangeTracker
 		IMetadataProperty Metadata { get; }
 
 		IEntityEntryCollection Entries { get; }
+
+		bool IsReadOnly { get; }
 
 		bool IsEmpty { get; }
 

@@ -93,7 +93,7 @@ public class EdmMetadataEntity<TEntity> : MetadataEntityBase<TEntity> where TEnt
 
         IMetadataEntity? principalEntity = MetadataService
             .GetMetadata()
-            .FirstOrDefault(e => e.EntityName == constraint.PropertyPairs.First().PrincipalProperty.DeclaringType.Name);
+            .FirstOrDefault(e => e.EntityName == ((IEdmNamedElement)constraint.PropertyPairs.First().PrincipalProperty.DeclaringType).Name);
 
         if (principalEntity == null)
         {
