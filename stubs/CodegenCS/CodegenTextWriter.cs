@@ -124,7 +124,11 @@ namespace CodegenCS
             foreach (var item in rendered.Items)
             {
                 if (!first)
+                {
+                    if ((rendered.Options.BetweenItemsBehavior & ItemsSeparatorBehavior.WriteCustomSeparator) != 0)
+                        WriteText(rendered.Options.CustomSeparator);
                     EnsureLineBreaks(emptyLine ? 2 : 1);
+                }
                 first = false;
 
                 if (item is FormattableString template)
@@ -132,6 +136,13 @@ namespace CodegenCS
                 else
                     WriteText(item?.ToString());
             }
+
+            if (first)
+                return;
+            if ((rendered.Options.AfterLastItemBehavior & ItemsSeparatorBehavior.WriteCustomSeparator) != 0)
+                WriteText(rendered.Options.CustomSeparator);
+            if ((rendered.Options.AfterLastItemBehavior & ItemsSeparatorBehavior.WriteLineBreak) != 0)
+                EnsureLineBreaks(1);
         }
 
         /// <summary>

@@ -14,6 +14,9 @@ namespace CodegenCS
         None = 0,
         EnsureLineBreakBeforeNextItem = 1,
         EnsureFullEmptyLine = 2,
+        WriteCustomSeparator = 4,
+        WriteLineBreak = 8,
+        EnsureFullLine = EnsureLineBreakBeforeNextItem,
         SingleLinePerItem = EnsureLineBreakBeforeNextItem,
         DoNotPlaceSeparatorAfterLastItem = EnsureLineBreakBeforeNextItem,
         PlaceDelimiterAndBreakLineBetweenItems = EnsureLineBreakBeforeNextItem,
@@ -24,5 +27,15 @@ namespace CodegenCS
     public class RenderEnumerableOptions
     {
         public ItemsSeparatorBehavior BetweenItemsBehavior { get; set; } = ItemsSeparatorBehavior.EnsureLineBreakBeforeNextItem;
+
+        /// <summary>
+        /// What follows the last item (WriteCustomSeparator, WriteLineBreak); nothing by default.
+        /// </summary>
+        public ItemsSeparatorBehavior AfterLastItemBehavior { get; set; }
+
+        /// <summary>
+        /// Written between items (and after the last) where WriteCustomSeparator is set.
+        /// </summary>
+        public string? CustomSeparator { get; set; }
     }
 }

@@ -13,10 +13,10 @@ using Platform.CodeGen;
 using Platform.DependencyInjection;
 using Platform.Hosting;
 using Platform.Logging;
-using Platform.Reflection;
 using Platform.Services;
 
 namespace Platform.CodeGen {
+    using ITypeMapper = Platform.DependencyInjection.ITypeMapper;
     [Singleton(typeof(CodeGenerator))]
     public abstract class CodeGenerator {
         [ApplicationServiceProvider] private static IServiceProvider ApplicationServiceProvider { get; set; }

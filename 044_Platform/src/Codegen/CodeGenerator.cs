@@ -7,7 +7,6 @@ using System.Xml;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Platform.DependencyInjection;
-using Platform.Json;
 using Platform.Logging;
 using Platform.Services;
 using CodegenCS;
@@ -15,6 +14,7 @@ using Platform.Converters;
 using Platform.Codegen.Converters;
 
 namespace Platform.Codegen;
+using ITypeMapper = Platform.DependencyInjection.ITypeMapper;
 
 /// <summary>
 /// Base of the Code generator.

@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 
-namespace Platform.CodeGen {
+namespace Platform.Codegen {
     
     internal class HostApplication : IHostApplication {
         private readonly ILogger                           Logger;

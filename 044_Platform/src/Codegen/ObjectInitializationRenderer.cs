@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using CodegenCS;
+using Platform.Linq;
 using Platform.Converters;
 
 namespace Platform.Codegen;
