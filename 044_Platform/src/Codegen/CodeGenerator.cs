@@ -19,7 +19,7 @@ using ITypeMapper = Platform.DependencyInjection.ITypeMapper;
 /// <summary>
 /// Base of the Code generator.
 /// </summary>
-[Singleton]
+[Singleton(typeof(CodeGenerator))]
 [GenerateService<IPluralizer>]
 [GenerateService<ITypeMapper>]
 public abstract partial class CodeGenerator

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Platform.Codegen.Options;
+using Platform.DependencyInjection;
 using Platform.Hosting;
 using Platform.Logging;
 using System.Threading;
@@ -11,6 +12,7 @@ using System.Linq;
 
 namespace Platform.Codegen {
     
+    [Singleton<IHostApplication>]
     internal class HostApplication : IHostApplication {
         private readonly ILogger                           Logger;
         private readonly IOptions<CodegenOptions> Options;

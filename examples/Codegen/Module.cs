@@ -1,0 +1,11 @@
+using Platform.DependencyInjection;
+
+namespace Codegen.Example;
+
+/// <summary>
+/// The example's registrations: its generator, and (AddModules) 044's host application and options.
+/// </summary>
+[GenerateRegistrations(true)]
+static partial class Module
+{
+}
