@@ -4,7 +4,7 @@ using Platform.DependencyInjection;
 
 namespace Platform.OpenData;
 
-[Singleton]
+[Singleton<IHttpDataServiceFactory>]
 internal class HttpDataServiceFactory : IHttpDataServiceFactory
 {
     private readonly IServiceProvider ServiceProvider;
