@@ -10,6 +10,8 @@ using Microsoft.AspNetCore.OData.Batch;
 using Microsoft.Extensions.DependencyInjection;
 using System.Xml.Linq;
 using Platform.EntityFramework;
+using Platform.Linq;
+using Platform.WebApi.OData;
 using System.Reflection;
 
 namespace Platform.OpenData.Server

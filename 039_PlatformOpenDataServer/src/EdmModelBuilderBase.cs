@@ -13,10 +13,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OData.ModelBuilder;
 using Platform.DependencyInjection;
 using Platform.Edm;
+using Platform.WebApi.OData;
 
 namespace Platform.OpenData.Server
 {
-    [Singleton(typeof(IEdmServerModelService))]
+    [Platform.DependencyInjection.Singleton(typeof(IEdmServerModelService))]
     public abstract class EdmModelBuilderBase : IEdmServerModelService
     {
         [ApplicationServiceProvider]

@@ -18,16 +18,16 @@ using Microsoft.OData.Edm;
 using Microsoft.OData.ModelBuilder;
 using Platform.DependencyInjection;
 using Platform.Edm;
+using Platform.WebApi.OData;
 using Platform.EntityFramework;
 using Platform.Http;
-using Platform.Reflection;
 
 namespace Platform.OpenData.Server
 {
     /// <summary>
     /// The OData service class template.
     /// </summary>
-    [Singleton(typeof(IEdmModelService))]
+    [Platform.DependencyInjection.Singleton(typeof(IEdmModelService))]
     public abstract class EdmModelServiceBase : IEdmModelService
     {
         private IEdmModel EdmModel = null;

@@ -5,6 +5,7 @@ using Microsoft.OData.Edm;
 using Microsoft.OData.Edm.Vocabularies;
 using Microsoft.OData.ModelBuilder;
 using Microsoft.OData.ModelBuilder.Core.V1;
+using Platform.Linq;
 
 
 namespace Platform.OpenData.Server

@@ -21,16 +21,15 @@ namespace Platform.OpenData.Server;
 /// lookup matches against.
 /// </summary>
 public abstract class OpenDataControllerBase<TContext, TEntity> : ODataController where TContext : DbContext where TEntity : class, IEntityWithId {
-	protected ILogger Logger;
-	protected TContext DataContext;
+	// Read from the request's services on first use: ASP.NET sets HttpContext after the constructor.
+	// The logger is optional and stays null when no ILoggerFactory is registered; the data
+	// context is required and throws if missing.
+	protected ILogger Logger => field ??= HttpContext.RequestServices.GetService<ILoggerFactory>()?.CreateLogger(GetType());
+	protected TContext DataContext => field ??= HttpContext.RequestServices.GetRequiredService<TContext>();
 
 	protected abstract DbSet<TEntity> Set { get; }
 
 	public OpenDataControllerBase() {
-		// The logger is optional and stays null when no ILoggerFactory is registered; the data
-		// context is required and throws if missing.
-		Logger       = HttpContext.RequestServices.GetService<ILoggerFactory>()?.CreateLogger(GetType());
-		DataContext  = HttpContext.RequestServices.GetRequiredService<TContext>();
 	}
 
 	protected string EntityTypeName => typeof(TEntity).Name;

@@ -13,13 +13,12 @@ namespace Platform.OpenData.Server;
 /// Base for controllers working on the whole context rather than one entity set.
 /// </summary>
 public abstract class OpenDataDbContextControllerBase<TContext> : ODataController where TContext : DbContext {
-	protected readonly ILogger  Logger;
-	protected readonly TContext DataContext;
+	// Read from the request's services on first use: ASP.NET sets HttpContext after the constructor.
+	// The logger may be null when no ILoggerFactory is registered; a missing context throws.
+	protected ILogger  Logger      => field ??= HttpContext.RequestServices.GetService<ILoggerFactory>()?.CreateLogger(GetType());
+	protected TContext DataContext => field ??= HttpContext.RequestServices.GetRequiredService<TContext>();
 
 	public OpenDataDbContextControllerBase() {
-		// The logger may be null when no ILoggerFactory is registered; a missing context throws.
-		Logger      = HttpContext.RequestServices.GetService<ILoggerFactory>()?.CreateLogger(GetType());
-		DataContext = HttpContext.RequestServices.GetRequiredService<TContext>();
 	}
 
 	/// <summary>

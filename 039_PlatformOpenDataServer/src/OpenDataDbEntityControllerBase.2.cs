@@ -24,12 +24,19 @@ public abstract class OpenDataDbEntityControllerBase<TContext, TEntity> : OpenDa
     /// </summary>
     static protected IKey Key;
     static protected IEntityType EntityType;
-    protected readonly DbSet<TEntity> Set;
+    /// <summary>
+    /// Made on first use: the data context comes from the request, which ASP.NET sets after the constructor.
+    /// </summary>
+    protected DbSet<TEntity> Set => field ??= CreateSet();
 
     /// <summary>
     /// Constructor
     /// </summary>
     public OpenDataDbEntityControllerBase() : base()
+    {
+    }
+
+    private DbSet<TEntity> CreateSet()
     {
        // Assumes TEntity is mapped in the context model; if not, EntityType stays null and
        // FindPrimaryKey below throws.
@@ -45,7 +52,7 @@ public abstract class OpenDataDbEntityControllerBase<TContext, TEntity> : OpenDa
             Key = EntityType.FindPrimaryKey();
         }
         
-        Set = DataContext.Set<TEntity>();
+        return DataContext.Set<TEntity>();
     }
 
     protected string EntityTypeName => typeof(TEntity).Name;
