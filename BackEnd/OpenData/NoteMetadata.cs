@@ -1,0 +1,13 @@
+using Platform.DependencyInjection;
+using Platform.Metadata.Models;
+using BackEnd.Data;
+
+namespace BackEnd.OpenData;
+
+/// <summary>
+/// The metadata (062) of the program's entity, which the metadata service builds at start.
+/// </summary>
+[Singleton]
+public class NoteMetadata : MetadataEntity<Note>
+{
+}
