@@ -4,6 +4,8 @@ using Microsoft.Extensions.Options;
 using Platform.Edm;
 using Platform.Hosting;
 using Platform.OpenData.Server;
+using Platform.ServerSentEvents;
+using Platform.ServerSentEvents.Proxy;
 using Platform.Logging.Remote;
 
 var builder = PlatformWebApplication.CreateBuilder(typeof(Program).Assembly);
@@ -15,7 +17,9 @@ builder.Services.AddOptions<ODataOptions>().Configure<IEnumerable<IEdmServerMode
     foreach (var model in models)
         options.AddRouteComponents($"odata/{model.Route}", model.Model, model.ConfigureServices);
 });
+builder.Services.AddServerSentEventsProxy();
 var app = builder.BuildPlatform();
+app.UseServerSentEventsServer();
 app.UseRemoteLogging();
 app.UseODataBatching();
 app.UseRouting();
