@@ -88,6 +88,7 @@ public sealed class BackEndFixture : IAsyncLifetime
 {
     private readonly string Database = Path.Combine(Path.GetTempPath(), $"opendata-{Guid.NewGuid():N}.db");
     private RunningProgram? Program;
+    private readonly int DnsPort = RunningProgram.FreePort();
 
     public string Url { get; } = $"http://127.0.0.1:{RunningProgram.FreePort()}";
     public string ODataUrl => $"{Url}/odata/v1";
@@ -99,6 +100,9 @@ public sealed class BackEndFixture : IAsyncLifetime
         {
             ["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{RunningProgram.FreePort()}",
             ["Database__ConnectionString"] = $"Data Source={Database}",
+            // The program's DNS server listens on a port of its own too.
+            ["Dns__Server__Addresses__0"] = $"udp:127.0.0.1:{DnsPort}",
+            ["Dns__Client__Servers__0"] = $"127.0.0.1:{DnsPort}",
         }, "--urls", Url);
         await Program.WaitForAsync("Now listening on");
     }
