@@ -174,7 +174,7 @@ public class ProgramTests(ProgramFixture fixture) : IClassFixture<ProgramFixture
     {
         using var api = await SendAsync(HttpMethod.Get, "/swagger/v1/swagger.json");
         using var logging = await SendAsync(HttpMethod.Get, "/swagger/Logging/swagger.json");
-        using var ui = await SendAsync(HttpMethod.Get, "/swagger/index.html");
+        using var ui = await SendAsync(HttpMethod.Get, "/swagger/api/index.html");
 
         Assert.Contains("\"/api/Upload/Multipart\"", await api.Content.ReadAsStringAsync());
         var document = JsonDocument.Parse(await logging.Content.ReadAsStringAsync()).RootElement;

@@ -3,14 +3,16 @@ using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Platform.Codegen.Options;
+using Platform.DependencyInjection;
 using Platform.Hosting;
 using Platform.Logging;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 
-namespace Platform.CodeGen {
+namespace Platform.Codegen {
     
+    [Singleton<IHostApplication>]
     internal class HostApplication : IHostApplication {
         private readonly ILogger                           Logger;
         private readonly IOptions<CodegenOptions> Options;
