@@ -5,12 +5,13 @@ using Platform.Asp;
 namespace BackEnd;
 
 /// <summary>
-/// The REST controller on the program's context: its notes listed with a selection
+/// The REST controller on the program's context (named apart from the OData `Notes` controller, which OData's
+/// routing conventions match by name): its notes listed with a selection
 /// (Where/Order/Include/Skip/Take), read, created, replaced and deleted through the platform's base.
 /// </summary>
 [ApiController]
 [Route("api/Notes")]
-public class NotesController(BackEndContext context) : DbContextRestControllerBase<Note>(context)
+public class NotesRestController(BackEndContext context) : DbContextRestControllerBase<Note>(context)
 {
     [HttpGet]
     public Task<ActionResult<DbContextRestResult<Note>>> GetNotes([FromQuery] DbContextRestSelection selection, CancellationToken cancellationToken)
