@@ -2,7 +2,7 @@ using System;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Platform.MessageBus.Abstract;
+using Platform.MessageBus.Enums;
 using Platform.MessageBus.Implementation;
 using Platform.MessageBus.Models;
 

@@ -7,11 +7,12 @@ using Platform.EntityFramework.Extensions;
 using Platform.EntityFramework.Models;
 using Platform.Extensions;
 using Platform.Logging;
-using Platform.MessageBus.Abstract;
+using Platform.MessageBus.Enums;
 using Platform.MessageBus.Models;
 using Platform.Modules.Implementation;
 using System;
 using System.Linq;
+using System.Linq.Dynamic.Core;
 using System.Reactive.Linq;
 using System.Reflection;
 using System.Threading;
@@ -294,8 +295,8 @@ namespace Platform.MessageBus.Data
         TContext context = scope.ServiceProvider.GetRequiredService<TContext>();
       };
 
-      AddDisposable(MessageBus.IncomingMessages.Where(m => m.MessageHeader.Type == MessageType.Request && m.MessageHeader.Topic == TopicName)
-        .Subscribe(m => OnIncomingMessage(m, cancellationToken)));
+      MessageBus.AddRequestHandlers(TopicName, ["Create", "Update", "Delete", "CreateTagged", "UpdateTagged", "DeleteTagged", "CreateMany", "UpdateMany", "DeleteMany", "GetOne", "Get", "GetOrCreate", "UpdateOrCreate", "DeleteIfExists"],
+        m => OnIncomingMessage(m, cancellationToken));
     }
 
     private Task OnContextChanges(ChangedNotification changes, CancellationToken cancellationToken) {

@@ -185,7 +185,7 @@ namespace Platform.MessageBus.Queryable {
                 // Needs an existing ordering, and appends to the end of it so the order of the
                 // sort keys is kept.
                 if (this.selection.Order == null) throw new NotSupportedException($"ThenBy method call can only appear after OrderBy or OrderByDescending method call");
-                this.selection.Order = this.selection.Order.Add(me.Member.Name + " DESC");
+                this.selection.Order = this.selection.Order.Add(me.Member.Name);
                 return m;
             }
             return m;
