@@ -39,5 +39,50 @@ namespace Platform.MessageBus.Rest.Slave
                 await MessageBus.SendResponseAsync(request, result, cancellationToken);
             });
         }
+
+        /// <summary>
+        /// Serves one entity set of the context: the subjects {Context}.{Entity}.Get, GetOne,
+        /// SaveChanges, GetOrCreate, UpdateOrCreate and DeleteIfExists.
+        /// </summary>
+        protected void AddEntitySet<TEntity>(string? entityName = null) where TEntity : class
+        {
+            var prefix = ContextName + "." + (entityName ?? typeof(TEntity).Name) + ".";
+            AddSubjectHandler(MessageType.Request, prefix + "Get", async (scope, request, cancellationToken) =>
+            {
+                var handler = CreateSubjectHandler<MessageBusRestDbContextSet_Get<TContext, TEntity>>(scope, request);
+                var result = await handler.ExecuteAsync(request.GetContent<MessageBusEntityQuerySelection>()!, cancellationToken);
+                await MessageBus.SendResponseAsync(request, result, cancellationToken);
+            });
+            AddSubjectHandler(MessageType.Request, prefix + "GetOne", async (scope, request, cancellationToken) =>
+            {
+                var handler = CreateSubjectHandler<MessageBusRestDbContextSet_GetOne<TContext, TEntity>>(scope, request);
+                var result = await handler.ExecuteAsync(request.GetContent<TEntity>()!, cancellationToken);
+                await MessageBus.SendResponseAsync(request, result, cancellationToken);
+            });
+            AddSubjectHandler(MessageType.Request, prefix + "SaveChanges", async (scope, request, cancellationToken) =>
+            {
+                var handler = CreateSubjectHandler<MessageBusRestDbContextSet_SaveChanges<TContext, TEntity>>(scope, request);
+                var result = await handler.ExecuteAsync(request.GetContent<MessageBusEntityUpdateCollection<TEntity>>()!, cancellationToken);
+                await MessageBus.SendResponseAsync(request, result, cancellationToken);
+            });
+            AddSubjectHandler(MessageType.Request, prefix + "GetOrCreate", async (scope, request, cancellationToken) =>
+            {
+                var handler = CreateSubjectHandler<MessageBusRestDbContextSet_GetOrCreate<TContext, TEntity>>(scope, request);
+                var result = await handler.ExecuteAsync(request.GetContent<MessageBusEntityGetOrCreate<TEntity>>()!, cancellationToken);
+                await MessageBus.SendResponseAsync(request, result, cancellationToken);
+            });
+            AddSubjectHandler(MessageType.Request, prefix + "UpdateOrCreate", async (scope, request, cancellationToken) =>
+            {
+                var handler = CreateSubjectHandler<MessageBusRestDbContextSet_UpdateOrCreate<TContext, TEntity>>(scope, request);
+                var result = await handler.ExecuteAsync(request.GetContent<MessageBusEntityUpdateOrCreate<TEntity>>()!, cancellationToken);
+                await MessageBus.SendResponseAsync(request, result, cancellationToken);
+            });
+            AddSubjectHandler(MessageType.Request, prefix + "DeleteIfExists", async (scope, request, cancellationToken) =>
+            {
+                var handler = CreateSubjectHandler<MessageBusRestDbContextSet_DeleteIfExists<TContext, TEntity>>(scope, request);
+                await handler.ExecuteAsync(request.GetContent<MessageBusEntityDeleteIfExists<TEntity>>()!, cancellationToken);
+                await MessageBus.SendResponseAsync(request, cancellationToken);
+            });
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq.Dynamic.Core;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;

@@ -180,7 +180,7 @@ namespace Platform.MessageBus.Rest.Slave
             if (selections is null)
             {
                 return changes
-                    .Select(e => new MessageBusRestChangeItem { State = e.State.ToMessageBusEntityState(), Entity = e })
+                    .Select(e => new MessageBusRestChangeItem { State = e.State.ToMessageBusEntityState(), Entity = e.Entity })
                     .ToArray();
             }
 

@@ -2,8 +2,11 @@ using Platform.DependencyInjection;
 
 namespace Platform.MessageBus.Rest.Slave
 {
-    public class Module
+    /// <summary>
+    /// The generated ConfigureServices registers the subject handlers from their attributes.
+    /// </summary>
+    [GenerateRegistrations(false)]
+    public static partial class Module
     {
-        public Module() { }
     }
 }
