@@ -1,4 +1,3 @@
-using Platform.MessageBus.Rest.Models;
 
 namespace Platform.MessageBus.Rest
 {

@@ -19,7 +19,7 @@ namespace Platform.MessageBus.Rest
 		{
 			// Listens for published "<ContextName>.Changed" messages and forwards each payload to
 			// ChangedSubject.
-			AddSubjectHandler(MessageType.Published, ContextName + ".Changed", ChangedHandler);
+			AddSubjectHandler(MessageType.Event, ContextName + ".Changed", ChangedHandler);
 		}
 		/// <summary>
 		/// AsObservable hides the subject, so subscribers cannot push values into it.

@@ -1,4 +1,4 @@
-namespace Platform.Extensions
+namespace Platform
 {
     /// <summary>
     /// Arrays treated as values: Add returns a new array.

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Platform.MessageBus.Abstract;
+
 using Platform.MessageBus.Rest.Master.Queryable;
 
 namespace Platform.MessageBus.Rest.Master
@@ -21,7 +21,7 @@ namespace Platform.MessageBus.Rest.Master
         /// All three arguments go to the base unchanged. The members here read the bus, topic and
         /// context back through MessageBus, TopicName and ContextName.
         /// </summary>
-        public MessageBusRestMasterEntityHandler(IMessageBusTransportHost messageBus, string topic, string context) : base(messageBus, topic, context) { }
+        public MessageBusRestMasterEntityHandler(IMessageBus messageBus, string topic, string context) : base(messageBus, topic, context) { }
 
         /// <summary>
         /// This is the short CLR type name, with no namespace. Renaming the entity class changes

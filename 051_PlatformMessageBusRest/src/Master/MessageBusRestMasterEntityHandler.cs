@@ -1,4 +1,4 @@
-using Platform.MessageBus.Abstract;
+
 using Platform.MessageBus.Models;
 
 
@@ -10,7 +10,7 @@ namespace Platform.MessageBus.Rest.Master
     /// </summary>
     public abstract class MessageBusRestMasterEntityHandler
     {
-        public Platform.MessageBus.Abstract.IMessageBusTransportHost MessageBus { get; }
+        public Platform.MessageBus.IMessageBus MessageBus { get; }
 
         public string TopicName { get; }
         public string ContextName { get; }
@@ -20,7 +20,7 @@ namespace Platform.MessageBus.Rest.Master
         /// <summary>
         /// The arguments are stored as given, without null or empty checks.
         /// </summary>
-        public MessageBusRestMasterEntityHandler(IMessageBusTransportHost messageBus, string topic, string context)
+        public MessageBusRestMasterEntityHandler(IMessageBus messageBus, string topic, string context)
         {
             MessageBus = messageBus;
 
