@@ -41,10 +41,8 @@ namespace Platform.MessageBus.Rest.Slave
 
             if (request?.Order !=null)
             {
-                foreach (var order in request.Order)
-                {
-                    queryable = queryable.OrderBy(order);
-                }
+                // One ordering of all the keys: a later OrderBy would replace the earlier ones.
+                queryable = queryable.OrderBy(string.Join(", ", request.Order));
             }
 
             if (request?.Include != null)

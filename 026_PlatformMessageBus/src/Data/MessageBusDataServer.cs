@@ -205,9 +205,8 @@ namespace Platform.MessageBus.Data
         }
         results.FilterCount = await query.CountAsync();
         if (selection?.Order != null) {
-          foreach (String order in selection.Order) {
-            query = query.OrderBy(order);
-          }
+          // One ordering of all the keys: a later OrderBy would replace the earlier ones.
+          query = query.OrderBy(string.Join(", ", selection.Order));
         }
         if (selection?.Include != null) {
           foreach (String include in selection.Include) {

@@ -44,6 +44,8 @@ namespace Platform.MessageBus.Queryable {
         /// </summary>
         /// <returns>The quotes.</returns>
         /// <param name="e">The expression to strip quotes from.</param>
+        private static MemberExpression KeyOf(Expression e) => (StripQuotes(e) as LambdaExpression)?.Body as MemberExpression;
+
         private static Expression StripQuotes(Expression e) {
             // Lambda arguments of Queryable operators arrive wrapped in Quote nodes. All nested
             // quotes are removed.
@@ -78,6 +80,8 @@ namespace Platform.MessageBus.Queryable {
             // and ThenInclude change the selection. Any other call is returned unchanged, and its
             // arguments are not visited.
             if ((m.Method.DeclaringType == typeof(Queryable)) && (this.expressionBuilder == null)) {
+                // The operators before this one come first.
+                this.Visit(m.Arguments[0]);
                 switch (m.Method.Name) {
                     case "Where": return this.VisitWhere(m);
                     case "OrderBy": return this.VisitOrderBy(m);
@@ -91,6 +95,7 @@ namespace Platform.MessageBus.Queryable {
                 return m;
             }
             if ((m.Method.DeclaringType == typeof(QueryExtensions)) && (this.expressionBuilder == null)) {
+                this.Visit(m.Arguments[0]);
                 switch (m.Method.Name) {
                     case "Include": return this.VisitInclude(m);
                     case "ThenInclude": return this.VisitThenInclude(m);
@@ -129,7 +134,7 @@ namespace Platform.MessageBus.Queryable {
         private Expression VisitInclude(MethodCallExpression m) {
             // The include is recorded only when the argument is a bare member expression. Any
             // other shape is ignored without error.
-            if (StripQuotes(m.Arguments[1]) is MemberExpression me) {
+            if (KeyOf(m.Arguments[1]) is MemberExpression me) {
                 this.selection.Include = this.selection.Include.Add(me.Member.Name);
                 return m;
             }
@@ -141,7 +146,7 @@ namespace Platform.MessageBus.Queryable {
         /// </summary>
         /// <param name="m">The method expression to visit.</param>
         private Expression VisitThenInclude(MethodCallExpression m) {
-            if (StripQuotes(m.Arguments[1]) is MemberExpression me) {
+            if (KeyOf(m.Arguments[1]) is MemberExpression me) {
                 // Extends the most recent include path with a dot. For example, "Orders" followed
                 // by Lines gives "Orders.Lines".
                 if (this.selection.Include == null) throw new NotSupportedException($"ThenInclude method call can only appear after Include method call");
@@ -156,7 +161,7 @@ namespace Platform.MessageBus.Queryable {
         /// </summary>
         /// <param name="m">The method expression to visit.</param>
         private Expression VisitOrderBy(MethodCallExpression m) {
-            if (StripQuotes(m.Arguments[1]) is MemberExpression me) {
+            if (KeyOf(m.Arguments[1]) is MemberExpression me) {
                 // Replaces any earlier ordering with a single entry such as "Name ASC".
                 this.selection.Order = new[] { me.Member.Name + " ASC" };
                 return m;
@@ -169,7 +174,7 @@ namespace Platform.MessageBus.Queryable {
         /// </summary>
         /// <param name="m">The method expression to visit.</param>
         private Expression VisitOrderByDescending(MethodCallExpression m) {
-            if (StripQuotes(m.Arguments[1]) is MemberExpression me) {
+            if (KeyOf(m.Arguments[1]) is MemberExpression me) {
                 this.selection.Order = new[] { me.Member.Name + " DESC" };
                 return m;
             }
@@ -181,7 +186,7 @@ namespace Platform.MessageBus.Queryable {
         /// </summary>
         /// <param name="m">The method expression to visit.</param>
         private Expression VisitThenBy(MethodCallExpression m) {
-            if (StripQuotes(m.Arguments[1]) is MemberExpression me) {
+            if (KeyOf(m.Arguments[1]) is MemberExpression me) {
                 // Needs an existing ordering, and appends to the end of it so the order of the
                 // sort keys is kept.
                 if (this.selection.Order == null) throw new NotSupportedException($"ThenBy method call can only appear after OrderBy or OrderByDescending method call");
@@ -196,7 +201,7 @@ namespace Platform.MessageBus.Queryable {
         /// </summary>
         /// <param name="m">The method expression to visit.</param>
         private Expression VisitThenByDescending(MethodCallExpression m) {
-            if (StripQuotes(m.Arguments[1]) is MemberExpression me) {
+            if (KeyOf(m.Arguments[1]) is MemberExpression me) {
                 if (this.selection.Order == null) throw new NotSupportedException($"ThenByDescending method call can only appear after OrderBy or OrderByDescending method call");
                 this.selection.Order = this.selection.Order.Add(me.Member.Name + " DESC");
                 return m;
