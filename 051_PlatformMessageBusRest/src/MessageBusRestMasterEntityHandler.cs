@@ -168,25 +168,25 @@ namespace Platform.MessageBus.Rest
 		/// </summary>
 		public Task<MessageBusDataCreateResult<TEntity>> GetOrCreateAsync(string where, TEntity item, string tag, CancellationToken cancellationToken) 
 		{
-			Request_GetOrCreate request = new Request_GetOrCreate();
+			MessageBusEntityGetOrCreate<TEntity> request = new MessageBusEntityGetOrCreate<TEntity>();
 			request.Where = where;
 			request.Item = item;
 			request.Tag = tag;
-			return TopicMaster.GetResponseAsync<Request_GetOrCreate, MessageBusDataCreateResult<TEntity>>(ContextName + "." + EntityName + ".GetOrCreate", request, cancellationToken);
+			return TopicMaster.GetResponseAsync<MessageBusEntityGetOrCreate<TEntity>, MessageBusDataCreateResult<TEntity>>(ContextName + "." + EntityName + ".GetOrCreate", request, cancellationToken);
 		}
 		public Task<MessageBusDataCreateResult<TEntity>> UpdateOrCreateAsync(string where, TEntity item, string tag, CancellationToken cancellationToken) 
 		{
-			Request_UpdateOrCreate request = new Request_UpdateOrCreate();
+			MessageBusEntityUpdateOrCreate<TEntity> request = new MessageBusEntityUpdateOrCreate<TEntity>();
 			request.Item = item;
 			request.Tag = tag;
-			return TopicMaster.GetResponseAsync<Request_UpdateOrCreate, MessageBusDataCreateResult<TEntity>>(ContextName + "." + EntityName + ".UpdateOrCreate", request, cancellationToken);
+			return TopicMaster.GetResponseAsync<MessageBusEntityUpdateOrCreate<TEntity>, MessageBusDataCreateResult<TEntity>>(ContextName + "." + EntityName + ".UpdateOrCreate", request, cancellationToken);
 		}
 		public Task DeleteIfExistsAsync(string where, TEntity item, string tag, CancellationToken cancellationToken) 
 		{
-			Request_DeleteIfExists request = new Request_DeleteIfExists();
+			MessageBusEntityDeleteIfExists<TEntity> request = new MessageBusEntityDeleteIfExists<TEntity>();
 			request.Item = item;
 			request.Tag = tag;
-			return TopicMaster.GetResponseAsync<Request_DeleteIfExists>(ContextName + "." + EntityName + ".DeleteIfExists", request, cancellationToken);
+			return TopicMaster.GetResponseAsync<MessageBusEntityDeleteIfExists<TEntity>>(ContextName + "." + EntityName + ".DeleteIfExists", request, cancellationToken);
 		}
 		/// <summary>
 		/// Private nested types fix the payload shapes sent for each operation. This one adds

@@ -402,25 +402,25 @@ namespace Platform.MessageBus.Rest.Master
         /// </summary>
         public async Task<MessageBusDataCreateResult<TEntity>> GetOrCreateAsync(string where, TEntity item, string tag, CancellationToken cancellationToken)
         {
-            var request = new Request_GetOrCreate {Where=where,Item = item,Tag=tag};
-            return await MessageBus.GetResponseAsync<Request_GetOrCreate, MessageBusDataCreateResult<TEntity>>(null, TopicName, $"{ContextName}.{EntityName}.GetOrCreate", request, null, cancellationToken);
+            var request = new MessageBusEntityGetOrCreate<TEntity> {Where=where,Item = item,Tag=tag};
+            return await MessageBus.GetResponseAsync<MessageBusEntityGetOrCreate<TEntity>, MessageBusDataCreateResult<TEntity>>(null, TopicName, $"{ContextName}.{EntityName}.GetOrCreate", request, null, cancellationToken);
         }
         public async Task<MessageBusDataCreateResult<TEntity>> GetOrCreateAsync(string where, TEntity item,string tag, TimeSpan? timeout, CancellationToken cancellationToken)
         {
-            var request = new Request_GetOrCreate { Where = where, Item = item, Tag = tag };
-            return await MessageBus.GetResponseAsync<Request_GetOrCreate, MessageBusDataCreateResult<TEntity>>(null, TopicName, $"{ContextName}.{EntityName}.GetOrCreate", request, timeout, cancellationToken);
+            var request = new MessageBusEntityGetOrCreate<TEntity> { Where = where, Item = item, Tag = tag };
+            return await MessageBus.GetResponseAsync<MessageBusEntityGetOrCreate<TEntity>, MessageBusDataCreateResult<TEntity>>(null, TopicName, $"{ContextName}.{EntityName}.GetOrCreate", request, timeout, cancellationToken);
         }
 
         public async Task<MessageBusDataCreateResult<TEntity>> GetOrCreateAsync(string to, string where, TEntity item, string tag, CancellationToken cancellationToken)
         {
-            var request = new Request_GetOrCreate { Where = where, Item = item, Tag = tag };
-            return await MessageBus.GetResponseAsync<Request_GetOrCreate, MessageBusDataCreateResult<TEntity>>(to, TopicName, $"{ContextName}.{EntityName}.GetOrCreate", request, null, cancellationToken);
+            var request = new MessageBusEntityGetOrCreate<TEntity> { Where = where, Item = item, Tag = tag };
+            return await MessageBus.GetResponseAsync<MessageBusEntityGetOrCreate<TEntity>, MessageBusDataCreateResult<TEntity>>(to, TopicName, $"{ContextName}.{EntityName}.GetOrCreate", request, null, cancellationToken);
         }
 
         public async Task<MessageBusDataCreateResult<TEntity>> GetOrCreateAsync(string to, string where, TEntity item, string tag, TimeSpan? timeout, CancellationToken cancellationToken)
         {
-            var request = new Request_GetOrCreate { Where = where, Item = item, Tag = tag };
-            return await MessageBus.GetResponseAsync<Request_GetOrCreate, MessageBusDataCreateResult<TEntity>>(to, TopicName, $"{ContextName}.{EntityName}.GetOrCreate", request, timeout, cancellationToken);
+            var request = new MessageBusEntityGetOrCreate<TEntity> { Where = where, Item = item, Tag = tag };
+            return await MessageBus.GetResponseAsync<MessageBusEntityGetOrCreate<TEntity>, MessageBusDataCreateResult<TEntity>>(to, TopicName, $"{ContextName}.{EntityName}.GetOrCreate", request, timeout, cancellationToken);
         }
 
         /// <summary>
@@ -439,26 +439,26 @@ namespace Platform.MessageBus.Rest.Master
         /// </summary>
         public async Task<MessageBusDataCreateResult<TEntity>> UpdateOrCreateAsync(string where, TEntity item, string tag, CancellationToken cancellationToken)
         {
-            var request = new Request_UpdateOrCreate { Item = item, Tag = tag };
-            return await MessageBus.GetResponseAsync<Request_UpdateOrCreate, MessageBusDataCreateResult<TEntity>>(null, TopicName, $"{ContextName}.{EntityName}.UpdateOrCreate", request, null, cancellationToken);
+            var request = new MessageBusEntityUpdateOrCreate<TEntity> { Item = item, Tag = tag };
+            return await MessageBus.GetResponseAsync<MessageBusEntityUpdateOrCreate<TEntity>, MessageBusDataCreateResult<TEntity>>(null, TopicName, $"{ContextName}.{EntityName}.UpdateOrCreate", request, null, cancellationToken);
         }
 
         public async Task<MessageBusDataCreateResult<TEntity>> UpdateOrCreateAsync(string where, TEntity item, string tag, TimeSpan? timeout, CancellationToken cancellationToken)
         {
-            var request = new Request_UpdateOrCreate { Item = item, Tag = tag };
-            return await MessageBus.GetResponseAsync<Request_UpdateOrCreate, MessageBusDataCreateResult<TEntity>>(null, TopicName, $"{ContextName}.{EntityName}.UpdateOrCreate", request, timeout, cancellationToken);
+            var request = new MessageBusEntityUpdateOrCreate<TEntity> { Item = item, Tag = tag };
+            return await MessageBus.GetResponseAsync<MessageBusEntityUpdateOrCreate<TEntity>, MessageBusDataCreateResult<TEntity>>(null, TopicName, $"{ContextName}.{EntityName}.UpdateOrCreate", request, timeout, cancellationToken);
         }
 
         public async Task<MessageBusDataCreateResult<TEntity>> UpdateOrCreateAsync(string to, string where, TEntity item, string tag, CancellationToken cancellationToken)
         {
-            var request = new Request_UpdateOrCreate { Item = item, Tag = tag };
-            return await MessageBus.GetResponseAsync<Request_UpdateOrCreate, MessageBusDataCreateResult<TEntity>>(to, TopicName, $"{ContextName}.{EntityName}.UpdateOrCreate", request, null, cancellationToken);
+            var request = new MessageBusEntityUpdateOrCreate<TEntity> { Item = item, Tag = tag };
+            return await MessageBus.GetResponseAsync<MessageBusEntityUpdateOrCreate<TEntity>, MessageBusDataCreateResult<TEntity>>(to, TopicName, $"{ContextName}.{EntityName}.UpdateOrCreate", request, null, cancellationToken);
         }
 
         public async Task<MessageBusDataCreateResult<TEntity>> UpdateOrCreateAsync(string to, string where, TEntity item, string tag, TimeSpan? timeout, CancellationToken cancellationToken)
         {
-            var request = new Request_UpdateOrCreate { Item = item, Tag = tag };
-            return await MessageBus.GetResponseAsync<Request_UpdateOrCreate, MessageBusDataCreateResult<TEntity>>(to, TopicName, $"{ContextName}.{EntityName}.UpdateOrCreate", request, timeout, cancellationToken);
+            var request = new MessageBusEntityUpdateOrCreate<TEntity> { Item = item, Tag = tag };
+            return await MessageBus.GetResponseAsync<MessageBusEntityUpdateOrCreate<TEntity>, MessageBusDataCreateResult<TEntity>>(to, TopicName, $"{ContextName}.{EntityName}.UpdateOrCreate", request, timeout, cancellationToken);
         }
 
 
@@ -476,29 +476,29 @@ namespace Platform.MessageBus.Rest.Master
         /// </summary>
         public async Task DeleteIfExistsAsync(string where, TEntity item, string tag, CancellationToken cancellationToken)
         {
-            var request = new Request_DeleteIfExists { Item = item, Tag = tag };
+            var request = new MessageBusEntityDeleteIfExists<TEntity> { Item = item, Tag = tag };
             // This uses the GetResponseAsync overload with one type argument, so no reply type is
             // named and nothing is returned to the caller. The task still ends only when that call
             // does.
-            await MessageBus.GetResponseAsync<Request_DeleteIfExists>(null, TopicName, $"{ContextName}.{EntityName}.DeleteIfExists", request, null, cancellationToken);
+            await MessageBus.GetResponseAsync<MessageBusEntityDeleteIfExists<TEntity>>(null, TopicName, $"{ContextName}.{EntityName}.DeleteIfExists", request, null, cancellationToken);
         }
 
         public async Task DeleteIfExistsAsync(string where, TEntity item, string tag, TimeSpan? timeout, CancellationToken cancellationToken)
         {
-            var request = new Request_DeleteIfExists { Item = item, Tag = tag };
-            await MessageBus.GetResponseAsync<Request_DeleteIfExists>(null, TopicName, $"{ContextName}.{EntityName}.DeleteIfExists", request, timeout, cancellationToken);
+            var request = new MessageBusEntityDeleteIfExists<TEntity> { Item = item, Tag = tag };
+            await MessageBus.GetResponseAsync<MessageBusEntityDeleteIfExists<TEntity>>(null, TopicName, $"{ContextName}.{EntityName}.DeleteIfExists", request, timeout, cancellationToken);
         }
 
         public async Task DeleteIfExistsAsync(string to, string where, TEntity item, string tag, CancellationToken cancellationToken)
         {
-            var request = new Request_DeleteIfExists { Item = item, Tag = tag };
-            await MessageBus.GetResponseAsync<Request_DeleteIfExists>(to, TopicName, $"{ContextName}.{EntityName}.DeleteIfExists", request, null, cancellationToken);
+            var request = new MessageBusEntityDeleteIfExists<TEntity> { Item = item, Tag = tag };
+            await MessageBus.GetResponseAsync<MessageBusEntityDeleteIfExists<TEntity>>(to, TopicName, $"{ContextName}.{EntityName}.DeleteIfExists", request, null, cancellationToken);
         }
 
         public async Task DeleteIfExistsAsync(string to, string where, TEntity item, string tag, TimeSpan? timeout, CancellationToken cancellationToken)
         {
-            var request = new Request_DeleteIfExists { Item = item, Tag = tag };
-            await MessageBus.GetResponseAsync<Request_DeleteIfExists>(to, TopicName, $"{ContextName}.{EntityName}.DeleteIfExists", request, timeout, cancellationToken);
+            var request = new MessageBusEntityDeleteIfExists<TEntity> { Item = item, Tag = tag };
+            await MessageBus.GetResponseAsync<MessageBusEntityDeleteIfExists<TEntity>>(to, TopicName, $"{ContextName}.{EntityName}.DeleteIfExists", request, timeout, cancellationToken);
         }
 
     }
