@@ -1,11 +1,15 @@
 using BackEnd;
+using Microsoft.AspNetCore.OData;
+using Microsoft.Extensions.Options;
 using Microsoft.OpenApi.Models;
 using Platform.Asp;
 using Platform.Asp.Authentication.Basic;
 using Platform.Asp.OpenApi;
 using Platform.Asp.RequestLogger;
 using Platform.Asp.Swagger;
+using Platform.Edm;
 using Platform.Hosting;
+using Platform.OpenData.Server;
 using Platform.ServerSentEvents;
 using Platform.ServerSentEvents.Proxy;
 using Platform.Logging.Remote;
@@ -28,6 +32,13 @@ builder.Services.AddSwaggerGen(options =>
     options.OperationFilter<SwaggerLoggingOperationFilter>();
     options.OperationFilter<SwaggerODataQueryOptionsOperationFilter>();
 });
+// OData (039): each model builder's model at odata/{Route}, with its batch handler.
+builder.Services.AddControllers().AddPlatformOData(options => options.EnableQueryFeatures(100));
+builder.Services.AddOptions<ODataOptions>().Configure<IEnumerable<IEdmServerModelService>>((options, models) =>
+{
+    foreach (var model in models)
+        options.AddRouteComponents($"odata/{model.Route}", model.Model, model.ConfigureServices);
+});
 builder.Services.AddServerSentEventsProxy();
 var app = builder.BuildPlatform();
 app.UseRequestLogging();
@@ -36,12 +47,17 @@ app.UseServerSentEventsServer();
 app.UseRemoteLogging();
 app.UseWebSockets();
 app.UseWebSocketsMessageBusServer();
+app.UseODataBatching();
+app.UseRouting();
 app.UseAuthorization();
 app.UseSwagger();
+// The API and logging documents' UI; /swagger is the OData models' (UseSwaggerOpenData).
 app.UseSwaggerUI(options =>
 {
+    options.RoutePrefix = "swagger/api";
     options.SwaggerEndpoint("/swagger/v1/swagger.json", "BackEnd");
     options.SwaggerEndpoint("/swagger/Logging/swagger.json", "Logging");
 });
+app.UseSwaggerOpenData();
 app.MapControllers();
 await app.RunPlatformAsync(CancellationToken.None);
