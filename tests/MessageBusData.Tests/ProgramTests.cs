@@ -1,5 +1,10 @@
 using System.Diagnostics;
 using System.Net;
+using Platform.MessageBus;
+using Platform.MessageBus.Data;
+using Platform.MessageBus.Rest;
+using Platform.MessageBus.Rest.Master.Queryable;
+using BackEndNote = BackEnd.Data.Note;
 
 namespace MessageBusData.Tests;
 
@@ -8,13 +13,14 @@ public class ProgramTests
     /// <summary>
     /// The program (BackEnd/) started as it runs, on free ports.
     /// </summary>
-    private static Process StartProgram(int httpPort, out Func<string> output)
+    private static Process StartProgram(int httpPort, out Func<string> output, int? busPort = null, string? database = null)
     {
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var directory = Path.Combine(bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "BackEnd", "bin", bin.Parent.Name, bin.Name);
         var info = new ProcessStartInfo("dotnet") { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
         info.Environment["Logging__File__IsEnabled"] = "false";
-        info.Environment["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{Node.FreePort()}";
+        info.Environment["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{busPort ?? Node.FreePort()}";
+        if (database != null) info.Environment["Database__ConnectionString"] = $"Data Source={database}";
         info.ArgumentList.Add(Path.Combine(directory, "BackEnd.dll"));
         info.ArgumentList.Add("--urls");
         info.ArgumentList.Add($"http://127.0.0.1:{httpPort}");
@@ -56,4 +62,54 @@ public class ProgramTests
             if (!program.HasExited) program.Kill();
         }
     }
+
+    [Fact]
+    public async Task Program_ServesItsContextOverTheBus_ToTheMasterClientsAndTheDataClient()
+    {
+        var busPort = Node.FreePort();
+        var database = Path.Combine(Path.GetTempPath(), $"backend-{Guid.NewGuid():N}.db");
+        using var program = StartProgram(Node.FreePort(), out var output, busPort, database);
+        try
+        {
+            await using var client = new Node("client", false, ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{busPort}"));
+            var notes = new Platform.MessageBus.Rest.Master.MessageBusRestMasterEntityHandler<BackEndNote>(client.Bus, "BackEndData", "BackEnd");
+            var data = new BackEndNoteDataClient(client.Bus);
+            client.Bus.AddSupportedOutgoingTopic("BackEndData", "1");
+            await client.Bus.WaitForTransportAsync(t => t.IncomingRegistrations.Any(r => r.HasSlaveTopic("BackEndData") && r.HasSlaveTopic("MessageBusDataService_Note")), TimeSpan.FromSeconds(60), CancellationToken.None);
+
+            var created = Assert.Single(await notes.SaveChangesAsync(new MessageBusEntityUpdateCollection<BackEndNote> { Create = [new BackEndNote { Text = "bus" }] }, default));
+            var read = await data.GetOneAsync(new BackEndNote { Id = created.Id }, default);
+            Assert.Equal("bus", read.Text);
+
+            read.Text = "changed";
+            await data.UpdateAsync(read, default);
+            Assert.Equal(created.Id, Assert.Single((await notes.Query.Where(n => n.Text == "changed").ExecuteAsync(default)).Entities).Id);
+
+            await notes.SaveChangesAsync(new MessageBusEntityUpdateCollection<BackEndNote> { Delete = [read] }, default);
+            Assert.Null(await data.GetOneAsync(new BackEndNote { Id = created.Id }, default));
+
+            var made = await data.CreateAsync(new BackEndNote { Text = "data" }, default);
+            Assert.Equal("data", (await notes.GetOneAsync(new BackEndNote { Id = made.Id }, default)).Text);
+            await data.DeleteAsync(made, default);
+            Assert.Null(await notes.GetOneAsync(new BackEndNote { Id = made.Id }, default));
+        }
+        catch (Exception e)
+        {
+            throw new Exception(output(), e);
+        }
+        finally
+        {
+            if (!program.HasExited) program.Kill();
+            program.WaitForExit();
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            File.Delete(database);
+        }
+    }
+}
+
+/// <summary>
+/// The data client for the program's Note, as the code generator writes one.
+/// </summary>
+public class BackEndNoteDataClient(IMessageBus messageBus) : MessageBusDataClient<BackEndNote>(messageBus)
+{
 }
