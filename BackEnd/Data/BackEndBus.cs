@@ -45,3 +45,13 @@ public class NoteDataServer(ILoggerFactory loggerFactory, IMessageBus messageBus
     : MessageBusDataServer<BackEndContext, Note>(loggerFactory, messageBus, scopeFactory), IBackgroundTask
 {
 }
+
+/// <summary>
+/// Pushes BackEnd.Changed to the hosts subscribed on BackEndData when the context accepts changes (008).
+/// </summary>
+public class BackEndBusChangedHandler(ILoggerFactory loggerFactory, IMessageBus messageBus)
+    : MessageBusRestDbContextUpdateDataChangedHandler<BackEndContext>(loggerFactory, messageBus)
+{
+    public override string? TopicName => "BackEndData";
+    public override string ContextName => "BackEnd";
+}

@@ -43,8 +43,10 @@ public class ProgramTests
         {
             using var http = new HttpClient();
             HttpResponseMessage? plain = null;
-            for (var attempt = 0; plain == null; attempt++)
+            // Until the bus host listens on /bus, the request falls through to routing (404).
+            for (var attempt = 0; plain == null || (plain.StatusCode == HttpStatusCode.NotFound && attempt < 200); attempt++)
             {
+                if (plain != null) await Task.Delay(100);
                 try { plain = await http.GetAsync($"http://127.0.0.1:{httpPort}/bus"); }
                 catch (HttpRequestException) when (attempt < 200 && !program.HasExited) { await Task.Delay(100); }
             }
@@ -88,7 +90,12 @@ public class ProgramTests
             await notes.SaveChangesAsync(new MessageBusEntityUpdateCollection<BackEndNote> { Delete = [read] }, default);
             Assert.Null(await data.GetOneAsync(new BackEndNote { Id = created.Id }, default));
 
+            var master = new BackEndMaster(client.Bus);
+            var subscription = master.SubscribeChanges().Filter("Note", "*").Timeout(TimeSpan.FromSeconds(30));
+            await subscription.LoadAsync(default);
+            await using var changes = subscription.GetAsyncEnumerator();
             var made = await data.CreateAsync(new BackEndNote { Text = "data" }, default);
+            Assert.True(await changes.MoveNextAsync());
             Assert.Equal("data", (await notes.GetOneAsync(new BackEndNote { Id = made.Id }, default)).Text);
             await data.DeleteAsync(made, default);
             Assert.Null(await notes.GetOneAsync(new BackEndNote { Id = made.Id }, default));
@@ -112,4 +119,22 @@ public class ProgramTests
 /// </summary>
 public class BackEndNoteDataClient(IMessageBus messageBus) : MessageBusDataClient<BackEndNote>(messageBus)
 {
+}
+
+public class BackEndMasterHandlers(IMessageBus messageBus) : MessageBusRestMasterHandler(messageBus)
+{
+    public override string ContextName => "BackEnd";
+    public override string TopicName => "BackEndData";
+}
+
+/// <summary>
+/// The master of the program's context (051).
+/// </summary>
+public class BackEndMaster : MessageBusRestMaster<BackEndMasterHandlers>
+{
+    public BackEndMaster(IMessageBus messageBus) : base(messageBus) { }
+    private BackEndMaster(BackEndMaster source) : base(source) { }
+    public override string ContextName => "BackEnd";
+    public override string TopicName => "BackEndData";
+    public override IMessageBusTopicMaster Clone() => new BackEndMaster(this);
 }
