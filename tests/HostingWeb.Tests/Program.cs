@@ -13,6 +13,7 @@ internal sealed class Program : IDisposable
 {
     private readonly Process Process;
     private readonly StringBuilder Lines = new();
+    private readonly string Database = Path.Combine(Path.GetTempPath(), $"backend-{Guid.NewGuid():N}.db");
 
     private Program(params string[] arguments)
     {
@@ -29,6 +30,8 @@ internal sealed class Program : IDisposable
         };
         // The program's own log file (under /var/log by default) is not the test's concern.
         info.Environment["Logging__File__IsEnabled"] = "false";
+        // Each run has a database of its own: runs started together would race to create one file.
+        info.Environment["Database__ConnectionString"] = $"Data Source={Database}";
         // Each run's bus node listens on a port of its own.
         info.Environment["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{FreePort()}";
         info.ArgumentList.Add(Path.Combine(directory, "BackEnd.dll"));
@@ -108,5 +111,6 @@ internal sealed class Program : IDisposable
         if (!Process.HasExited)
             Process.Kill();
         Process.Dispose();
+        File.Delete(Database);
     }
 }

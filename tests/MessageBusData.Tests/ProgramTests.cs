@@ -20,7 +20,8 @@ public class ProgramTests
         var info = new ProcessStartInfo("dotnet") { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
         info.Environment["Logging__File__IsEnabled"] = "false";
         info.Environment["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{busPort ?? Node.FreePort()}";
-        if (database != null) info.Environment["Database__ConnectionString"] = $"Data Source={database}";
+        // A database of its own: runs started together would race to create one file.
+        info.Environment["Database__ConnectionString"] = $"Data Source={database ?? Path.Combine(Path.GetTempPath(), $"busdata-{Guid.NewGuid():N}.db")}";
         info.ArgumentList.Add(Path.Combine(directory, "BackEnd.dll"));
         info.ArgumentList.Add("--urls");
         info.ArgumentList.Add($"http://127.0.0.1:{httpPort}");
