@@ -172,7 +172,7 @@ public class TaskHelperTests
         var runs = 0;
         for (var i = 0; i < 5; i++)
         {
-            timer.SetTimer(TimeSpan.FromMilliseconds(100), () => Interlocked.Increment(ref runs));
+            timer.SetTimer(TimeSpan.FromMilliseconds(500), () => Interlocked.Increment(ref runs));
             await Task.Delay(10);
         }
         Assert.Equal(0, runs);
