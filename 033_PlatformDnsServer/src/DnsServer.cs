@@ -433,6 +433,12 @@ public class DnsServer : RestartableBackgroundTask
                 Logger.Debug($"Dns Server Addition {response.Id} {addition}");
             }
         }
+        // What goes out carries the full name that IsMatch compared ("backend" on domain "local" is
+        // "backend.local"): resolvers keep only answers named as they asked.
+        foreach (var record in response.Answers.Concat(response.Additionals).Distinct())
+        {
+            record.Name += "." + domain;
+        }
         return response;
     }
 

@@ -33,9 +33,11 @@ public class ProgramDnsTests
         // As the message bus asks for its "dns:" addresses: a relative service name, over mDNS.
         var urls = await client.ResolveServiceUrlsAsync("_http._tcp", DnsProtocol.Multicast, TimeSpan.Zero, CancellationToken.None);
 
-        Assert.Equal("127.0.0.1", Assert.Single(a).Address);
+        // Each answer carries the name asked, not its record's name relative to the domain.
+        Assert.Equal(("backend.local", "127.0.0.1"), (Assert.Single(a).Name, a[0].Address));
         Assert.Equal(["scheme=http", "path=/"], Assert.Single(txt).Text);
-        Assert.Equal((5000, "backend.local"), (Assert.Single(srv).Port, srv[0].Target));
+        Assert.Equal("_http._tcp.local", txt[0].Name);
+        Assert.Equal(("_http._tcp.local", 5000, "backend.local"), (Assert.Single(srv).Name, srv[0].Port, srv[0].Target));
         Assert.Empty(none);
         Assert.Equal(["http://backend.local:5000/"], urls);
     }
