@@ -102,11 +102,11 @@ namespace Platform.Stun.Services
 
         /// <summary>
         /// Each attempt uses a fresh socket from the factory and doubles the timeout: 500 ms, then
-        /// 1000, 2000, and so on. Null means no matching reply arrived.
+        /// 1000, 2000, up to 32000 (seven attempts, 63.5 s in all). Null means no matching reply arrived.
         /// </summary>
         private async Task<(StunMessage remote, IPEndPoint local)?> GetResponseAsync(StunMessage request, Func<Socket> socketFactory, IPEndPoint remoteEndPoint, CancellationToken cancellationToken)
         {
-            for (var attemptTime = 500; attemptTime < Math.Pow(500, 7); attemptTime *= 2)
+            for (var attemptTime = 500; attemptTime < 500 * Math.Pow(2, 7); attemptTime *= 2)
             {
                 using var socket = socketFactory();
 
