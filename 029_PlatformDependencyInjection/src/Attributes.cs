@@ -143,6 +143,14 @@ namespace Platform.DependencyInjection
 		    // Set only through the constructor, so it is fixed once the attribute is applied.
 		    get; private set;
 		}
+
+		/// <summary>
+		/// Skip registration: the reflection scan leaves the class out
+		/// </summary>
+		public bool SkipRegistration
+		{
+			get;set;
+		}
 	}
 
 	/// <summary>
@@ -182,6 +190,14 @@ namespace Platform.DependencyInjection
 		{
 		    get; private set;
 		}
+
+		/// <summary>
+		/// Skip registration: the reflection scan leaves the class out
+		/// </summary>
+		public bool SkipRegistration
+		{
+			get;set;
+		}
 	}
 
 	/// <summary>
@@ -220,6 +236,14 @@ namespace Platform.DependencyInjection
 		public Type ServiceType
 		{
 		    get; private set;
+		}
+
+		/// <summary>
+		/// Skip registration: the reflection scan leaves the class out
+		/// </summary>
+		public bool SkipRegistration
+		{
+			get;set;
 		}
 	}
 

@@ -75,6 +75,12 @@ public static class ServiceRegistration
 		var transientAttribute = type.GetCustomAttribute<TransientAttribute>(true);
 		if (transientAttribute is not null)
 		{
+			// SkipRegistration on any present lifetime attribute stops registration and alias
+			// handling entirely.
+			if (transientAttribute.SkipRegistration)
+			{
+				return;
+			}
 			serviceLifetime = ServiceLifetime.Transient;
 			serviceType = transientAttribute.ServiceType;
 		}
@@ -82,6 +88,11 @@ public static class ServiceRegistration
 		var scopedAttribute = type.GetCustomAttribute<ScopedAttribute>(true);
 		if (scopedAttribute is not null)
 		{
+			if (scopedAttribute.SkipRegistration)
+			{
+				return;
+			}
+
 			serviceLifetime = ServiceLifetime.Scoped;
 			serviceType = scopedAttribute.ServiceType;
 		}
@@ -89,6 +100,11 @@ public static class ServiceRegistration
 		var singletonAttribute = type.GetCustomAttribute<SingletonAttribute>(true);
 		if (singletonAttribute is not null)
 		{
+			if (singletonAttribute.SkipRegistration)
+			{
+				return;
+			}
+
 			serviceLifetime = ServiceLifetime.Singleton;
 			serviceType = singletonAttribute.ServiceType;
 		}

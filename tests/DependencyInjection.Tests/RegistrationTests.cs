@@ -12,6 +12,7 @@ public interface ITicker { }
 [Singleton(typeof(IClock)), ServiceAlias<ITicker>] public class Clock : IClock, ITicker { }
 [Scoped] public class Unit { }
 [Transient] public class Job { }
+[Singleton(SkipRegistration = true)] public class Skipped { }
 
 public interface IRepo<T> { }
 [Scoped(typeof(IRepo<>))] public class UserRepo : IRepo<string> { }
@@ -62,7 +63,7 @@ public class RegistrationTests
     }).Build();
 
     [Fact]
-    public void AddServicesInAssembly_RegistersLifetimesAndForwardsAliases()
+    public void AddServicesInAssembly_RegistersLifetimesAndForwardsAliases_SkipsWhatItsAttributeSkips()
     {
         using var provider = new ServiceCollection().AddServicesInAssembly(typeof(Clock)).BuildServiceProvider();
         using var scope1 = provider.CreateScope();
@@ -72,6 +73,7 @@ public class RegistrationTests
         Assert.Same(scope1.ServiceProvider.GetRequiredService<Unit>(), scope1.ServiceProvider.GetRequiredService<Unit>());
         Assert.NotSame(scope1.ServiceProvider.GetRequiredService<Unit>(), scope2.ServiceProvider.GetRequiredService<Unit>());
         Assert.NotSame(provider.GetRequiredService<Job>(), provider.GetRequiredService<Job>());
+        Assert.Null(provider.GetService<Skipped>());
     }
 
     [Fact]
