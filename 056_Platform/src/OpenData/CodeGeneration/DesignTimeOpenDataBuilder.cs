@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Platform.MessageBus.Data;
 using Platform.Abstract;
-using Microsoft.AspNet.OData.Builder;
+using Platform.MessageBus;
+using Microsoft.OData.ModelBuilder;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 
 namespace Platform.OpenData.CodeGeneration
