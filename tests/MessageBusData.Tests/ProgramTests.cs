@@ -13,7 +13,7 @@ public class ProgramTests
     /// <summary>
     /// The program (BackEnd/) started as it runs, on free ports.
     /// </summary>
-    private static Process StartProgram(int httpPort, out Func<string> output, int? busPort = null, string? database = null)
+    internal static Process StartProgram(int httpPort, out Func<string> output, int? busPort = null, string? database = null)
     {
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var directory = Path.Combine(bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "BackEnd", "bin", bin.Parent.Name, bin.Name);
