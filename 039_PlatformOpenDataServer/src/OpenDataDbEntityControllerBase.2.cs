@@ -20,7 +20,7 @@ public abstract class OpenDataDbEntityControllerBase<TContext, TEntity> : OpenDa
 {
     /// <summary>
     /// Cached per closed generic type, so every controller for the same TContext and TEntity shares
-    /// one key and entity type; they are filled lazily by the first constructed instance.
+    /// one key and entity type; they are filled lazily on the first use of Set.
     /// </summary>
     static protected IKey Key;
     static protected IEntityType EntityType;
@@ -47,8 +47,8 @@ public abstract class OpenDataDbEntityControllerBase<TContext, TEntity> : OpenDa
 
         if (Key == null)
         {
-            // A keyless entity leaves Key null, so it is looked up again on each construction and
-            // key-based lookups cannot work.
+            // A keyless entity leaves Key null, so it is looked up again on each instance's first
+            // use of Set and key-based lookups cannot work.
             Key = EntityType.FindPrimaryKey();
         }
         

@@ -77,8 +77,8 @@ namespace Platform.MessageBus.Queryable {
                 return m;
             }
             // Outside a predicate, only these Queryable operators and the QueryExtensions Include
-            // and ThenInclude change the selection. Any other call is returned unchanged, and its
-            // arguments are not visited.
+            // and ThenInclude change the selection; each Queryable or QueryExtensions call visits
+            // its source (Arguments[0]) first. Any other call is returned unchanged.
             if ((m.Method.DeclaringType == typeof(Queryable)) && (this.expressionBuilder == null)) {
                 // The operators before this one come first.
                 this.Visit(m.Arguments[0]);

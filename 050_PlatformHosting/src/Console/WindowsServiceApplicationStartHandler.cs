@@ -71,8 +71,8 @@ namespace Platform.Hosting.Console
                 // Run the command
                 if (args.Contains(HelpFlag))
                 {
-                    // Help is checked first and returns Continue, so the host keeps starting after
-                    // printing. Every other flag returns Quit.
+                    // Help is checked first and returns SkipNone, so the host keeps starting after
+                    // printing. Every other flag returns SkipAll.
                     RunDisplayHelp(args, configuration);
                     return ApplicationStartResult.SkipNone;
                 }
@@ -84,7 +84,7 @@ namespace Platform.Hosting.Console
                     return ApplicationStartResult.SkipAll;
                 }
                 // The Run methods catch their own errors and print them, so a failed service
-                // operation still returns Quit with the exit code untouched.
+                // operation still returns SkipAll with the exit code untouched.
                 if (args.Contains(RegisterServiceFlag))
                 {
                     RunRegisterService(args, configuration);

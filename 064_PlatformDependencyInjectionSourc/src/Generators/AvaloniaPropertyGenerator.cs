@@ -377,8 +377,8 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 
             if (string.IsNullOrEmpty(name) || type is null) return null;
 
-            // Routed events carry only a name, an argument type and an optional routing strategy
-            // taken verbatim from source; no hooks are looked up.
+            // Routed events carry only a name, an argument type and a routing strategy taken
+            // verbatim from source (RoutingStrategies.Direct when none is given); no hooks are looked up.
             return new PropertyDetails("RoutedEvent", name, type, routingStrategy: syntax.GetAttributeDeclaration("routingStrategy", 1, "RoutingStrategies.Direct"));
         }
 
