@@ -11,23 +11,12 @@ using Microsoft.OData.Edm;
 
 namespace Microsoft.OData.Client;
 
-public enum EntityStates
-{
-    Detached = 1,
-    Unchanged = 2,
-    Added = 4,
-    Deleted = 8,
-    Modified = 16,
-}
-
 public class DataServiceClientFormat
 {
     /// <summary>Gives the service's model (key names, structural properties).</summary>
     public Func<IEdmModel>? LoadServiceModel { get; set; }
 
     public void UseJson() { }
-
-    public void UseJson(IEdmModel serviceModel) => LoadServiceModel = () => serviceModel;
 }
 
 public class DataServiceClientRequestPipelineConfiguration
@@ -42,6 +31,8 @@ public class DataServiceClientConfigurations
 
 public class DataServiceContext
 {
+    private enum EntityStates { Unchanged, Added, Modified, Deleted }
+
     private sealed class Descriptor(object entity, string entitySet, EntityStates state)
     {
         public object Entity { get; } = entity;
@@ -55,16 +46,12 @@ public class DataServiceContext
 
     public DataServiceContext() : this(null!, ODataProtocolVersion.V4) { }
 
-    public DataServiceContext(Uri serviceRoot) : this(serviceRoot, ODataProtocolVersion.V4) { }
-
     public DataServiceContext(Uri serviceRoot, ODataProtocolVersion maxProtocolVersion)
     {
         BaseUri = serviceRoot;
-        MaxProtocolVersion = maxProtocolVersion;
     }
 
     public Uri BaseUri { get; set; }
-    public ODataProtocolVersion MaxProtocolVersion { get; }
     public Func<Type, string>? ResolveName { get; set; }
     public Func<string, Type>? ResolveType { get; set; }
     public DataServiceClientFormat Format { get; } = new();
@@ -91,9 +78,14 @@ public class DataServiceContext
         return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(clientName, false)).FirstOrDefault(t => t != null)!;
     }
 
-    public void AddObject(string entitySetName, object entity) => Track(entity, entitySetName, EntityStates.Added);
-
-    public void AttachTo(string entitySetName, object entity) => Track(entity, entitySetName, EntityStates.Unchanged);
+    public void AddObject(string entitySetName, object entity)
+    {
+        if (_tracked.TryGetValue(entity, out _))
+            throw new InvalidOperationException("The context is already tracking the entity.");
+        var descriptor = new Descriptor(entity, entitySetName, EntityStates.Added);
+        _tracked.Add(entity, descriptor);
+        _changes.Add(descriptor);
+    }
 
     public void UpdateObject(object entity)
     {
@@ -120,9 +112,8 @@ public class DataServiceContext
     }
 
     /// <summary>Sends each change in the order made: POST to the entity set, PATCH and DELETE to the entity's key.</summary>
-    public async Task<DataServiceResponse> SaveChangesAsync(CancellationToken cancellationToken = default)
+    public async Task SaveChangesAsync(CancellationToken cancellationToken = default)
     {
-        var responses = new List<OperationResponse>();
         foreach (var change in _changes.ToList())
         {
             var (method, uri) = change.State switch
@@ -132,8 +123,7 @@ public class DataServiceContext
                 _ => ("DELETE", CreateUri(KeyPath(change.EntitySet, change.Entity))),
             };
             var body = change.State == EntityStates.Deleted ? null : Serialize(change.Entity);
-            var (status, headers, answer) = await SendAsync(method, uri, body, cancellationToken);
-            responses.Add(new OperationResponse(status, headers));
+            var answer = await SendAsync(method, uri, body, cancellationToken);
 
             _changes.Remove(change);
             if (change.State == EntityStates.Deleted)
@@ -146,12 +136,11 @@ public class DataServiceContext
                 CopyInto(created, change.Entity);
             change.State = EntityStates.Unchanged;
         }
-        return new DataServiceResponse(responses);
     }
 
     internal async Task<List<T>> ExecuteAsync<T>(string entitySet, string relativeUri, CancellationToken cancellationToken)
     {
-        var (_, _, answer) = await SendAsync("GET", CreateUri(relativeUri), null, cancellationToken);
+        var answer = await SendAsync("GET", CreateUri(relativeUri), null, cancellationToken);
         var items = answer?["value"] is JsonArray array ? array.ToList() : [answer];
         var result = new List<T>();
         foreach (var item in items.OfType<JsonObject>())
@@ -164,16 +153,6 @@ public class DataServiceContext
             result.Add(entity!);
         }
         return result;
-    }
-
-    private void Track(object entity, string entitySet, EntityStates state)
-    {
-        if (_tracked.TryGetValue(entity, out _))
-            throw new InvalidOperationException("The context is already tracking the entity.");
-        var descriptor = new Descriptor(entity, entitySet, state);
-        _tracked.Add(entity, descriptor);
-        if (state != EntityStates.Unchanged)
-            _changes.Add(descriptor);
     }
 
     private Descriptor GetDescriptor(object entity)
@@ -216,12 +195,12 @@ public class DataServiceContext
 
     private Uri CreateUri(string relative) => new(BaseUri.ToString().TrimEnd('/') + "/" + relative);
 
-    private async Task<(int Status, IDictionary<string, string> Headers, JsonNode? Body)> SendAsync(string method, Uri uri, string? body, CancellationToken cancellationToken)
+    private async Task<JsonNode?> SendAsync(string method, Uri uri, string? body, CancellationToken cancellationToken)
     {
         var headers = new Dictionary<string, string>
         {
-            ["OData-Version"] = MaxProtocolVersion == ODataProtocolVersion.V401 ? "4.01" : "4.0",
-            ["OData-MaxVersion"] = MaxProtocolVersion == ODataProtocolVersion.V401 ? "4.01" : "4.0",
+            ["OData-Version"] = "4.0",
+            ["OData-MaxVersion"] = "4.0",
             ["Accept"] = "application/json;odata.metadata=minimal",
         };
         if (body != null)
@@ -231,7 +210,7 @@ public class DataServiceContext
 
         var pipeline = Configurations.RequestPipeline.OnMessageCreating
                        ?? throw new InvalidOperationException("RequestPipeline.OnMessageCreating makes the request messages; none is set.");
-        var message = pipeline(new DataServiceClientRequestMessageArgs(method, uri, false, headers));
+        var message = pipeline(new DataServiceClientRequestMessageArgs(method, uri, headers));
         if (body != null)
         {
             var stream = message.GetStream();
@@ -242,9 +221,8 @@ public class DataServiceContext
 
         using var reader = new StreamReader(response.GetStream());
         var text = await reader.ReadToEndAsync(cancellationToken);
-        var answerHeaders = response.Headers.ToDictionary(h => h.Key, h => h.Value);
         if (response.StatusCode >= 400)
-            throw new DataServiceRequestException($"{method} {uri} answered {response.StatusCode}: {text}", response.StatusCode);
-        return (response.StatusCode, answerHeaders, string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text));
+            throw new InvalidOperationException($"{method} {uri} answered {response.StatusCode}: {text}");
+        return string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text);
     }
 }

@@ -30,7 +30,7 @@ public class DataServiceQuery<TElement> : IOrderedQueryable<TElement>
     public IQueryProvider Provider { get; }
 
     /// <summary>The URL of the query, relative to the context's BaseUri.</summary>
-    public string RequestUri => ((DataServiceQueryProvider)Provider).Translate(Expression);
+    private string RequestUri => ((DataServiceQueryProvider)Provider).Translate(Expression);
 
     public DataServiceQuery<TElement> Expand(string path) => new(_context, _entitySet, [.. _expands, path], Expression is ConstantExpression ? null : Expression);
 
@@ -39,7 +39,6 @@ public class DataServiceQuery<TElement> : IOrderedQueryable<TElement>
 
     public IEnumerator<TElement> GetEnumerator() => ExecuteAsync().GetAwaiter().GetResult().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    public override string ToString() => RequestUri;
 }
 
 public class QueryOperationResponse<T>(IReadOnlyList<T> items) : IEnumerable<T>
@@ -51,8 +50,6 @@ public class QueryOperationResponse<T>(IReadOnlyList<T> items) : IEnumerable<T>
 /// <summary>A navigation collection on a client type.</summary>
 public class DataServiceCollection<T> : ObservableCollection<T>
 {
-    public DataServiceCollection() { }
-    public DataServiceCollection(IEnumerable<T> items) : base(items) { }
 }
 
 internal class DataServiceQueryProvider(DataServiceContext context, string entitySet, IReadOnlyList<string> expands) : IQueryProvider

@@ -9,7 +9,6 @@ namespace Microsoft.OData.Client;
 public enum ODataProtocolVersion
 {
     V4,
-    V401,
 }
 
 /// <summary>The name a client type or property has in the service's model.</summary>
@@ -20,15 +19,14 @@ public sealed class OriginalNameAttribute(string originalName) : Attribute
 }
 
 /// <summary>What the context hands to RequestPipeline.OnMessageCreating for each request.</summary>
-public class DataServiceClientRequestMessageArgs(string method, Uri requestUri, bool usePostTunneling, IDictionary<string, string> headers)
+public class DataServiceClientRequestMessageArgs(string method, Uri requestUri, IDictionary<string, string> headers)
 {
     public string Method { get; } = method;
     public Uri RequestUri { get; } = requestUri;
-    public bool UsePostTunneling { get; } = usePostTunneling;
     public IDictionary<string, string> Headers { get; } = headers;
 
-    /// <summary>The method that goes on the wire: POST when tunnelling PATCH/PUT/DELETE, else Method.</summary>
-    public string ActualMethod => UsePostTunneling && Method is "PATCH" or "PUT" or "DELETE" ? "POST" : Method;
+    /// <summary>The method that goes on the wire: the context tunnels none, so Method.</summary>
+    public string ActualMethod => Method;
 }
 
 /// <summary>A request the context writes its body into and sends with Begin/EndGetResponse.</summary>
@@ -63,23 +61,4 @@ public class HttpWebResponseMessage(IDictionary<string, string> headers, int sta
     public string GetHeader(string headerName) => _headers.TryGetValue(headerName, out var value) ? value : null!;
     public void SetHeader(string headerName, string headerValue) => _headers[headerName] = headerValue;
     public Stream GetStream() => getStream();
-}
-
-/// <summary>A failed request: the status code and the service's error text.</summary>
-public class DataServiceRequestException(string message, int statusCode) : InvalidOperationException(message)
-{
-    public int StatusCode { get; } = statusCode;
-}
-
-public class OperationResponse(int statusCode, IDictionary<string, string> headers)
-{
-    public int StatusCode { get; } = statusCode;
-    public IDictionary<string, string> Headers { get; } = headers;
-}
-
-/// <summary>The answers of one SaveChanges, in the order the changes were sent.</summary>
-public class DataServiceResponse(IReadOnlyList<OperationResponse> responses) : IEnumerable<OperationResponse>
-{
-    public IEnumerator<OperationResponse> GetEnumerator() => responses.GetEnumerator();
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
