@@ -14,7 +14,7 @@ public sealed class BackEndProcess : IDisposable
     private readonly Process Process;
     private readonly StringBuilder Lines = new();
 
-    public BackEndProcess(Dictionary<string, string> environment)
+    public BackEndProcess(Dictionary<string, string> environment, params string[] arguments)
     {
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var root = bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
@@ -32,6 +32,8 @@ public sealed class BackEndProcess : IDisposable
         info.ArgumentList.Add(Path.Combine(directory, "BackEnd.dll"));
         info.ArgumentList.Add("--urls");
         info.ArgumentList.Add(Url);
+        foreach (var argument in arguments)
+            info.ArgumentList.Add(argument);
         Process = new Process { StartInfo = info };
         Process.OutputDataReceived += (_, e) => Add(e.Data);
         Process.ErrorDataReceived += (_, e) => Add(e.Data);

@@ -8,10 +8,13 @@ namespace Asp.Tests;
 
 /// <summary>
 /// One run of the program for the HTTP jobs: its log files and uploads go to a folder of the test's
-/// own, its database is a file there, and the web host takes forwarded headers.
+/// own, its database is a file there, the web host takes forwarded headers, and basic authentication
+/// admits the test's own user (the shipped settings admit nobody).
 /// </summary>
 public sealed class ProgramFixture : IDisposable
 {
+    public const string User = "tester", Password = "tester-password";
+
     public ProgramFixture()
     {
         Directory.CreateDirectory(Logs);
@@ -26,7 +29,7 @@ public sealed class ProgramFixture : IDisposable
             ["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{BackEndProcess.FreePort()}",
             ["Dns__Server__Addresses__0"] = $"udp:127.0.0.1:{BackEndProcess.FreePort()}",
             ["Database__ConnectionString"] = $"Data Source={Path.Combine(Root, "backend.db")}",
-        });
+        }, "--Authentication:Basic:Username", User, "--Authentication:Basic:Password", Password);
     }
 
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "Asp.Tests-" + Guid.NewGuid().ToString("N"));
@@ -46,6 +49,7 @@ public sealed class ProgramFixture : IDisposable
 public class ProgramTests(ProgramFixture fixture) : IClassFixture<ProgramFixture>
 {
     private readonly BackEndProcess Program = fixture.Program;
+    private const string SignIn = ProgramFixture.User + ":" + ProgramFixture.Password;
 
     private Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string? user = null, Action<HttpRequestMessage>? setup = null)
     {
@@ -67,7 +71,7 @@ public class ProgramTests(ProgramFixture fixture) : IClassFixture<ProgramFixture
         var until = DateTime.UtcNow + TimeSpan.FromSeconds(30);
         while (true)
         {
-            using var list = await SendAsync(HttpMethod.Get, "/api/Logging", "admin:admin");
+            using var list = await SendAsync(HttpMethod.Get, "/api/Logging", SignIn);
             Assert.Equal(HttpStatusCode.OK, list.StatusCode);
             var files = JsonDocument.Parse(await list.Content.ReadAsStringAsync()).RootElement;
             if (files.GetArrayLength() > 0)
@@ -80,7 +84,7 @@ public class ProgramTests(ProgramFixture fixture) : IClassFixture<ProgramFixture
             await Task.Delay(200);
         }
 
-        using var file = await SendAsync(HttpMethod.Get, $"/api/Logging/File/{name}", "admin:admin");
+        using var file = await SendAsync(HttpMethod.Get, $"/api/Logging/File/{name}", SignIn);
 
         Assert.Equal(HttpStatusCode.OK, file.StatusCode);
         Assert.Equal("text/plain", file.Content.Headers.ContentType!.MediaType);
@@ -121,8 +125,8 @@ public class ProgramTests(ProgramFixture fixture) : IClassFixture<ProgramFixture
     [Fact]
     public async Task BasicAuthentication_RefusesAWrongPassword_AndAdmitsTheRightOne()
     {
-        using var wrong = await SendAsync(HttpMethod.Get, "/api/Logging", "admin:wrong");
-        using var right = await SendAsync(HttpMethod.Get, "/api/Logging", "admin:admin");
+        using var wrong = await SendAsync(HttpMethod.Get, "/api/Logging", ProgramFixture.User + ":wrong");
+        using var right = await SendAsync(HttpMethod.Get, "/api/Logging", SignIn);
 
         Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
         Assert.Equal("Basic", wrong.Headers.WwwAuthenticate.Single().Scheme);
