@@ -25,8 +25,8 @@ public class ProgramContainerTests : IDisposable
     private WebApplicationFactory<Program> Start(Dictionary<string, string?> settings)
     {
         // The started host's own parts: bus and DNS ports, a database and no log file of the test's own.
-        settings["MessageBus:Server:Addresses:0"] = $"tcp://127.0.0.1:{BackEndProcess.FreePort()}";
-        settings["Dns:Server:Addresses:0"] = $"udp:127.0.0.1:{BackEndProcess.FreePort()}";
+        settings["MessageBus:Server:Addresses:0"] = $"tcp://127.0.0.1:{RunningProgram.FreePort()}";
+        settings["Dns:Server:Addresses:0"] = $"udp:127.0.0.1:{RunningProgram.FreePort()}";
         settings["Database:ConnectionString"] = $"Data Source={Path.Combine(Folder.FullName, "backend.db")}";
         settings["Logging:File:IsEnabled"] = "false";
         return new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>

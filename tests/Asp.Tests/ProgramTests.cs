@@ -8,7 +8,7 @@ namespace Asp.Tests;
 
 /// <summary>
 /// One run of the program for the HTTP jobs: its log files and uploads go to a folder of the test's
-/// own, its database is a file there, and the web host takes forwarded headers.
+/// own, and the web host takes forwarded headers.
 /// </summary>
 public sealed class ProgramFixture : IDisposable
 {
@@ -16,23 +16,20 @@ public sealed class ProgramFixture : IDisposable
     {
         Directory.CreateDirectory(Logs);
         Directory.CreateDirectory(Uploads);
-        Program = new BackEndProcess(new()
+        Program = RunningProgram.Start(new Dictionary<string, string>
         {
             ["Logging__File__IsEnabled"] = "true",
             ["Logging__File__Path"] = Logs,
             // The uploaders write to the temp path.
             ["TMPDIR"] = Uploads,
             ["Kestrel__ForwardedHeaders_Enabled"] = "true",
-            ["MessageBus__Server__Addresses__0"] = $"tcp://127.0.0.1:{BackEndProcess.FreePort()}",
-            ["Dns__Server__Addresses__0"] = $"udp:127.0.0.1:{BackEndProcess.FreePort()}",
-            ["Database__ConnectionString"] = $"Data Source={Path.Combine(Root, "backend.db")}",
         });
     }
 
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "Asp.Tests-" + Guid.NewGuid().ToString("N"));
     public string Logs => Path.Combine(Root, "logs");
     public string Uploads => Path.Combine(Root, "uploads");
-    public BackEndProcess Program { get; }
+    public RunningProgram Program { get; }
     public HttpClient Client { get; } = new();
 
     public void Dispose()
@@ -45,11 +42,11 @@ public sealed class ProgramFixture : IDisposable
 
 public class ProgramTests(ProgramFixture fixture) : IClassFixture<ProgramFixture>
 {
-    private readonly BackEndProcess Program = fixture.Program;
+    private readonly RunningProgram Program = fixture.Program;
 
     private Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string? user = null, Action<HttpRequestMessage>? setup = null)
     {
-        return Program.SendAsync(fixture.Client, () =>
+        return RunningProgram.SendAsync(fixture.Client, () =>
         {
             var request = new HttpRequestMessage(method, Program.Url + path);
             if (user != null)

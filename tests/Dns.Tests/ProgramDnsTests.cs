@@ -1,11 +1,8 @@
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Platform.Dns;
 using Platform.Dns.Client.Services;
 using Platform.Dns.Enums;
-using Program = HostingWeb.Tests.Program;
 
 namespace Dns.Tests;
 
@@ -14,12 +11,11 @@ public class ProgramDnsTests
     [Fact]
     public async Task ProgramsDnsServer_AnswersTheClientsQueries_FromItsRecords()
     {
-        var port = FreeUdpPort();
-        using var program = Program.Start("--urls", $"http://127.0.0.1:{FreeTcpPort()}", $"--dns:server:Addresses:0=udp:127.0.0.1:{port}");
+        using var program = RunningProgram.Start();
         await program.WaitForAsync("Dns Server endpoint started");
 
         var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["dns:client:Servers:0"] = $"127.0.0.1:{port}" })
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["dns:client:Servers:0"] = $"127.0.0.1:{program.DnsPort}" })
             .Build();
         var services = new ServiceCollection().AddLogging();
         Platform.Dns.Client.Module.ConfigureServices(services, configuration);
@@ -38,21 +34,5 @@ public class ProgramDnsTests
         Assert.Equal((5000, "backend.local"), (Assert.Single(srv).Port, srv[0].Target));
         Assert.Empty(none);
         Assert.Equal(["http://backend.local:5000/"], urls);
-    }
-
-    private static int FreeUdpPort()
-    {
-        using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)socket.LocalEndPoint!).Port;
-    }
-
-    private static int FreeTcpPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

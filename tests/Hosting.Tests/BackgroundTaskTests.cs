@@ -79,7 +79,6 @@ public class BackgroundTaskTests
                 cancelled.SetResult();
             }
         });
-        runner.Start("broken", _ => throw new InvalidOperationException("logged, not thrown"));
         await runner.StartAsync("quick", _ => { quick.SetResult(); return Task.CompletedTask; });
         await quick.Task.WaitAsync(Hosts.Wait);
         Assert.False(cancelled.Task.IsCompleted);

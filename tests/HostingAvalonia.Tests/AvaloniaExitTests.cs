@@ -12,7 +12,10 @@ public class AvaloniaExitTests
     public void Exit_and_Fail_shut_the_application_down_with_their_code_and_its_exit_stops_the_host(bool fail, int code)
     {
         var hostLifetime = new ApplicationLifetime(Microsoft.Extensions.Logging.Abstractions.NullLogger<ApplicationLifetime>.Instance);
-        var exit = new AvaloniaExit(hostLifetime, new ClassicDesktopStyleApplicationLifetime());
+        var application = new ClassicDesktopStyleApplicationLifetime();
+        int? shutDownWith = null;
+        application.Exit += (_, e) => shutDownWith = e.ApplicationExitCode;
+        var exit = new AvaloniaExit(hostLifetime, application);
 
         if (fail)
         {
@@ -23,6 +26,7 @@ public class AvaloniaExitTests
             exit.Exit();
         }
 
+        Assert.Equal(code, shutDownWith);
         Assert.Equal(code, exit.ExitCode);
         Assert.True(exit.ApplicationStopping.IsCancellationRequested);
     }

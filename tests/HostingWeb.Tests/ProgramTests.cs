@@ -10,12 +10,11 @@ public class ProgramRunTests
     [Fact]
     public async Task Program_PrintsTheSummary_AnswersHttp_RunsItsTask_AndExitsWithZeroOnSigterm()
     {
-        var url = $"http://127.0.0.1:{Program.FreePort()}";
-        using var program = Program.Start("--urls", url);
+        using var program = RunningProgram.Start();
 
         await program.WaitForAsync("Platform.Logging.Remote.Tasks.RemoteLoggerCleanupTask");
         using var client = new HttpClient();
-        var response = await Program.GetAsync(client, url);
+        var response = await RunningProgram.GetAsync(client, program.Url);
         await Process.Start("kill", $"-TERM {program.Id}").WaitForExitAsync();
 
         Assert.Equal(0, await program.ExitCodeAsync());
@@ -31,7 +30,7 @@ public class ProgramHelpTests
     [Fact]
     public async Task Help_PrintsEachHandlersCommands_AndDoesNotRunTheApplication()
     {
-        using var program = Program.Start("-help");
+        using var program = RunningProgram.Start("-help");
 
         Assert.Equal(0, await program.ExitCodeAsync());
         Assert.Contains("Hosting commands:", program.Output);
@@ -47,7 +46,7 @@ public class ProgramServiceTests
     [Fact]
     public async Task Register_GoesToTheServiceManager_AndDoesNotRunTheApplication()
     {
-        using var program = Program.Start("-register");
+        using var program = RunningProgram.Start("-register");
 
         Assert.Equal(0, await program.ExitCodeAsync());
         Assert.Contains("Failed to register service", program.Output);

@@ -13,7 +13,7 @@ public class WebHostTests : IDisposable
     [Fact]
     public async Task WebHost_AnswersHttpOnItsUrl_RunsItsTask_AndEndsCleanlyWhenItsTokenIsCancelled()
     {
-        var url = $"http://127.0.0.1:{Program.FreePort()}";
+        var url = $"http://127.0.0.1:{RunningProgram.FreePort()}";
         var ran = new List<string>();
         var builder = PlatformWebApplication.CreateBuilder(typeof(WebHostTests).Assembly);
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?> { ["Urls"] = url });
@@ -23,7 +23,7 @@ public class WebHostTests : IDisposable
 
         var run = app.RunPlatformAsync(stop.Token);
         using var client = new HttpClient();
-        var response = await Program.GetAsync(client, url);
+        var response = await RunningProgram.GetAsync(client, url);
         stop.Cancel();
         // The exit delays end with the token instead of throwing.
         await run.WaitAsync(TimeSpan.FromSeconds(5));

@@ -33,6 +33,6 @@ public class SubjectResultTests
         Assert.Equal(42, typed.Result);
         Assert.Equal(("E1", "target"), (typed.ErrorCode, typed.Target));
         Assert.Equal(2, typed.ErrorDetails.Length);
-        new SubjectResult<int>(7).ThrowOnError();
+        Assert.Null(Record.Exception(new SubjectResult<int>(7).ThrowOnError));
     }
 }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -82,7 +81,7 @@ public class ProviderTests
     [Fact]
     public async Task Http_posts_the_batch_as_json()
     {
-        var port = FreePort();
+        var port = RunningProgram.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -140,14 +139,5 @@ public class ProviderTests
             subscription.Dispose();
         }
         Assert.Equal(new[] { "one", "two", "three" }, Assert.Single(batches).Select(m => m.Message));
-    }
-
-    internal static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

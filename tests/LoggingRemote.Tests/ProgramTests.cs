@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using HostingWeb.Tests;
 
 namespace LoggingRemote.Tests;
 
@@ -13,9 +12,8 @@ public class ProgramTests
         // A remote log file past the default 90 days: the program's cleanup task deletes it.
         var old = Path.Combine(folder, "Remote_2000-01-01.log");
         File.WriteAllText(old, "old");
-        var url = $"http://127.0.0.1:{Program.FreePort()}";
-        using var program = Program.Start("--urls", url, "--Logging:Http:IsEnabled=true",
-            $"--Logging:Http:Address={url}", $"--Logging:Remote:Path={folder}");
+        var url = $"http://127.0.0.1:{RunningProgram.FreePort()}";
+        using var program = RunningProgram.Start("--urls", url, "--Logging:Http:IsEnabled=true", $"--Logging:Http:Address={url}", $"--Logging:Remote:Path={folder}");
 
         // Logged once the server listens, so its batch can be posted.
         var text = await WaitForAsync(folder, old, $"Now listening on: {url}");

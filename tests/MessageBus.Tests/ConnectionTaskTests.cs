@@ -26,7 +26,7 @@ public class ConnectionTaskTests
     [Fact]
     public async Task MasterConnectionTask_FollowsTheHostServingItsTopic()
     {
-        var port = Node.FreePort();
+        var port = RunningProgram.FreePort();
         await using var server = new Node("server", ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{port}"));
         server.Bus.SetLocalTopics(Topics.Echo, null);
         await using var client = new Node("client", ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{port}"));

@@ -43,7 +43,7 @@ public class ExchangeTests
     [InlineData("http://127.0.0.1:{0}/", "ws://127.0.0.1:{0}/")]
     public async Task TwoNodes_Register_AnswerRequestsInAScopePerMessage_AndDeliverCommandsAndEvents(string listen, string connect)
     {
-        var port = Node.FreePort();
+        var port = RunningProgram.FreePort();
         var (server, slave, client, master) = await ConnectAsync(string.Format(listen, port), string.Format(connect, port));
         await using var _ = server;
         await using var __ = client;
@@ -63,7 +63,7 @@ public class ExchangeTests
     [Fact]
     public async Task Request_AFailingHandlerAnswersWithItsError_AndATopicNobodyServesTimesOut()
     {
-        var port = Node.FreePort();
+        var port = RunningProgram.FreePort();
         var (server, _, client, master) = await ConnectAsync($"tcp://127.0.0.1:{port}", $"tcp://127.0.0.1:{port}");
         await using var _s = server;
         await using var _c = client;
@@ -79,7 +79,7 @@ public class ExchangeTests
     [Fact]
     public async Task Subscription_StreamsTheSlavesItemsFilteredByTag_UntilClosed()
     {
-        var port = Node.FreePort();
+        var port = RunningProgram.FreePort();
         var (server, slave, client, master) = await ConnectAsync($"tcp://127.0.0.1:{port}", $"tcp://127.0.0.1:{port}");
         await using var _s = server;
         await using var _c = client;
@@ -103,7 +103,7 @@ public class ExchangeTests
     [Fact]
     public async Task Client_ReconnectsToANodeThatWentAwayAndCameBack()
     {
-        var port = Node.FreePort();
+        var port = RunningProgram.FreePort();
         var (server, _, client, master) = await ConnectAsync($"tcp://127.0.0.1:{port}", $"tcp://127.0.0.1:{port}");
         await using var _c = client;
 
@@ -122,7 +122,7 @@ public class ExchangeTests
     {
         // A node with neither listeners nor clients ends its work at once and is restarted in a loop;
         // a listener keeps it running.
-        await using var client = new Node("client", ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{Node.FreePort()}"));
+        await using var client = new Node("client", ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{RunningProgram.FreePort()}"));
         var master = new EchoMaster(client.Bus);
         client.Bus.SetLocalTopics(null, Topics.Echo);
         var transport = (EchoVirtualTransport)((IMessageBusVirtual)client.Bus).GetOrCreateTransport(t => t is EchoVirtualTransport, () =>

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reactive.Linq;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -42,10 +40,7 @@ public sealed class Node : IAsyncDisposable
 
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(configuration);
-        services.AddLogging(b =>
-        {
-            if (Environment.GetEnvironmentVariable("BUS_TRACE") is string path) { b.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace); b.AddProvider(new TraceProvider(path, instance)); }
-        });
+        services.AddLogging();
         Platform.Services.Module.ConfigureServices(services, configuration);
         Platform.MessageBus.Module.ConfigureServices(services, configuration);
         services.AddSingleton<TestBus>();
@@ -77,13 +72,6 @@ public sealed class Node : IAsyncDisposable
         Stop.Cancel();
         try { await Run.WaitAsync(TimeSpan.FromSeconds(20)); } catch (OperationCanceledException) { }
         await Services.DisposeAsync();
-    }
-
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
 
@@ -198,19 +186,4 @@ public class ItemSubscription : MessageBusSubscriptionEnumerable<Item, ItemSubsc
 public static class Topics
 {
     public static readonly TopicInfo[] Echo = { new TopicInfo { Name = "Echo", Version = "1" } };
-}
-
-internal sealed class TraceProvider(string path, string node) : Microsoft.Extensions.Logging.ILoggerProvider
-{
-    public Microsoft.Extensions.Logging.ILogger CreateLogger(string category) => new TraceLogger(path, node + " " + category);
-    public void Dispose() { }
-    private sealed class TraceLogger(string path, string name) : Microsoft.Extensions.Logging.ILogger
-    {
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel) => true;
-        public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, Microsoft.Extensions.Logging.EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
-        {
-            lock (typeof(TraceProvider)) File.AppendAllText(path, $"{DateTime.Now:HH:mm:ss.fff} {logLevel} {name}: {formatter(state, exception)} {exception}\n");
-        }
-    }
 }

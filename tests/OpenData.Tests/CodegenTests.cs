@@ -12,7 +12,7 @@ public class CodegenTests(BackEndFixture backEnd)
         var output = Path.Combine(Path.GetTempPath(), $"codegen-{Guid.NewGuid():N}");
         try
         {
-            using var example = new RunningProgram("examples/Codegen", new Dictionary<string, string>(),
+            using var example = new RunningProgram("examples/Codegen", "Codegen.Example.dll", null,
                                                    $"--Codegen:Csdl={backEnd.ODataUrl}/$metadata", $"--Codegen:Output={output}");
 
             Assert.Equal(0, await example.ExitCodeAsync());

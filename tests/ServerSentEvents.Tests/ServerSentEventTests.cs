@@ -129,14 +129,13 @@ public class ServerSentEventTests(ProgramFixture program)
     [Fact]
     public async Task Client_through_the_proxy_receives_events_from_the_upstream_server()
     {
-        var proxyUrl = $"http://127.0.0.1:{ProgramFixture.FreePort()}";
-        using var proxy = new ProgramProcess(new()
+        using var proxy = RunningProgram.Start(new Dictionary<string, string>
         {
-            ["Urls"] = proxyUrl,
             ["Events__ProxyListenPath"] = "/api/v1/events",
             ["Events__ProxyTargetUrl"] = program.Events,
         });
-        await ProgramFixture.WaitForHttpAsync(proxyUrl);
+        var proxyUrl = proxy.Url;
+        await proxy.WaitForAsync("Now listening on");
         var received = Channel.CreateUnbounded<string>();
         var seen = new List<string>();
         var subscription = Subscription(proxyUrl + "/api/v1/events", "Proxied", received);
