@@ -1,98 +1,10 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reactive.Linq;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
-using Platform;
-using Platform.Hosting;
 using Platform.MessageBus;
 using Platform.MessageBus.CodeGen;
 using Platform.MessageBus.Enums;
 using Platform.MessageBus.Models;
 
-// The bus host reads the process-wide ServiceHost provider: the nodes are built one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace MessageBus.Tests;
-
-/// <summary>
-/// A bus node as a program sets it up: the parts' registrations (045, 028) from settings, the
-/// program's MessageBusHost subclass, run as the platform runs a background task.
-/// </summary>
-public sealed class Node : IAsyncDisposable
-{
-    private readonly CancellationTokenSource Stop = new();
-    private readonly Task Run;
-
-    public ServiceProvider Services { get; }
-    public TestBus Bus { get; }
-
-    public Node(string instance, params (string Key, string Value)[] settings)
-    {
-        var values = new Dictionary<string, string?>
-        {
-            ["App:ServiceName"] = "Test",
-            ["App:HostName"] = "local",
-            ["App:InstanceName"] = instance,
-            ["MessageBus:Server:Timeout"] = "10s",
-        };
-        foreach (var (key, value) in settings) values[key] = value;
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
-
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddLogging(b =>
-        {
-            if (Environment.GetEnvironmentVariable("BUS_TRACE") is string path) { b.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace); b.AddProvider(new TraceProvider(path, instance)); }
-        });
-        Platform.Services.Module.ConfigureServices(services, configuration);
-        Platform.MessageBus.Module.ConfigureServices(services, configuration);
-        services.AddSingleton<TestBus>();
-        services.AddSingleton<IMessageBus>(s => s.GetRequiredService<TestBus>());
-        services.AddScoped<UpperHandler>();
-        Services = services.BuildServiceProvider();
-
-        ServiceHost.SetProvider(Services);
-        Bus = Services.GetRequiredService<TestBus>();
-        Run = ((IBackgroundTask)Bus).RunAsync(Stop.Token);
-    }
-
-    public string Name => Bus.HostFullName;
-
-    /// <summary>
-    /// Cancelled when the node stops.
-    /// </summary>
-    public CancellationToken Token => Stop.Token;
-
-    /// <summary>
-    /// Waits until this node knows a remote host (through any transport) that serves or uses the
-    /// topic.
-    /// </summary>
-    public Task<IMessageBusTransport[]> WaitForHostAsync(string host, string topic) =>
-        Bus.WaitForTransportAsync(t => t.IncomingRegistrations.Any(r => r.HostFullName == host && (r.HasSlaveTopic(topic) || r.HasMasterTopic(topic))), TimeSpan.FromSeconds(20), CancellationToken.None);
-
-    public async ValueTask DisposeAsync()
-    {
-        Stop.Cancel();
-        try { await Run.WaitAsync(TimeSpan.FromSeconds(20)); } catch (OperationCanceledException) { }
-        await Services.DisposeAsync();
-    }
-
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-}
-
-/// <summary>
-/// The program's MessageBusHost subclass, in its plainest form.
-/// </summary>
-public class TestBus : MessageBusHost
-{
-}
 
 /// <summary>
 /// The "Echo" topic's subject handlers on the serving (slave) side, registered as generated topic
@@ -198,19 +110,4 @@ public class ItemSubscription : MessageBusSubscriptionEnumerable<Item, ItemSubsc
 public static class Topics
 {
     public static readonly TopicInfo[] Echo = { new TopicInfo { Name = "Echo", Version = "1" } };
-}
-
-internal sealed class TraceProvider(string path, string node) : Microsoft.Extensions.Logging.ILoggerProvider
-{
-    public Microsoft.Extensions.Logging.ILogger CreateLogger(string category) => new TraceLogger(path, node + " " + category);
-    public void Dispose() { }
-    private sealed class TraceLogger(string path, string name) : Microsoft.Extensions.Logging.ILogger
-    {
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel) => true;
-        public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, Microsoft.Extensions.Logging.EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
-        {
-            lock (typeof(TraceProvider)) File.AppendAllText(path, $"{DateTime.Now:HH:mm:ss.fff} {logLevel} {name}: {formatter(state, exception)} {exception}\n");
-        }
-    }
 }
