@@ -1,3 +1,8 @@
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Platform.EntityFramework.Implementation;
 using Platform.MessageBus.Data;
 using Platform.MessageBus.Queryable;
 using Platform.Modules.Abstract;
@@ -50,4 +55,41 @@ public class DataTests
         Assert.Null(await notes.GetOneAsync(new Note { Id = created.Id }, default));
         Assert.Equal(1, (await set.ExecuteAsync(default)).TotalCount);
     }
+
+    [Fact]
+    public async Task DataClient_ReportsTheChangesOfAContextThatPublishesThem()
+    {
+        var (server, client) = await ConnectAsync("MessageBusDataService_Note", _ => { });
+        await using var _s = server;
+        await using var _c = client;
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        await using var data = new ServiceCollection().AddDbContext<NotesContext>(o => o.UseSqlite(connection)).BuildServiceProvider();
+        using (var scope = data.CreateScope()) scope.ServiceProvider.GetRequiredService<NotesContext>().Database.EnsureCreated();
+        var dataServer = new NotesDataServer(server.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>(), server.Bus, data.GetRequiredService<IServiceScopeFactory>());
+        _ = ((IModuleTask)dataServer).RunAsync(server.Token);
+        var notes = new NoteDataClient(client.Bus);
+        await client.WaitForHostAsync(server.Name, "MessageBusDataService_Note");
+        await server.WaitForHostAsync(client.Name, "MessageBusDataService_Note");
+
+        var heard = notes.ChangeNotificationObservable.FirstAsync().Timeout(TimeSpan.FromSeconds(20)).ToTask();
+        var created = await notes.CreateAsync(new Note { Text = "published" }, default);
+        var change = Assert.Single((await heard).Notifications);
+        Assert.Equal(EntityState.Added, change.State);
+        Assert.Equal(created.Id, change.Entity.Id);
+        Assert.Equal("published", change.Entity.Text);
+    }
+}
+
+/// <summary>
+/// A context on 030's DatabaseContext, which publishes its saved changes.
+/// </summary>
+public class NotesContext(DbContextOptions<NotesContext> options) : DatabaseContext(options)
+{
+    public DbSet<Note> Notes => Set<Note>();
+}
+
+public class NotesDataServer(Microsoft.Extensions.Logging.ILoggerFactory loggerFactory, Platform.MessageBus.IMessageBus messageBus, IServiceScopeFactory scopeFactory)
+    : MessageBusDataServer<NotesContext, Note>(loggerFactory, messageBus, scopeFactory)
+{
 }

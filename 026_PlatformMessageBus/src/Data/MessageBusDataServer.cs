@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Platform.EntityFramework.Abstract;
 using Platform.EntityFramework.Extensions;
 using Platform.EntityFramework.Models;
 using Platform.Extensions;
@@ -292,6 +293,8 @@ namespace Platform.MessageBus.Data
       await base.OnStartAsync(cancellationToken);
       using (IServiceScope scope = ServiceScopeFactory.CreateScope()) {
         TContext context = scope.ServiceProvider.GetRequiredService<TContext>();
+        if (context is IDbContextNotifications notifications)
+          AddDisposable(notifications.ChangedObservable.Subscribe(changes => OnContextChanges(changes, cancellationToken)));
       };
 
       MessageBus.AddRequestHandlers(TopicName, ["Create", "Update", "Delete", "CreateTagged", "UpdateTagged", "DeleteTagged", "CreateMany", "UpdateMany", "DeleteMany", "GetOne", "Get", "GetOrCreate", "UpdateOrCreate", "DeleteIfExists"],

@@ -18,7 +18,7 @@ using Platform.Logging;
 using Platform.Services;
 
 namespace Platform.EntityFramework.Implementation {
-    public abstract class DatabaseContext : DbContext {
+    public abstract class DatabaseContext : DbContext, Abstract.IDbContextNotifications {
         private ILogger? Logger;
         protected readonly ILoggerFactory? LoggerFactory;
         protected readonly ITimestampService? TimestampService;
