@@ -91,6 +91,11 @@ public class ProgramTests
             await notes.SaveChangesAsync(new MessageBusEntityUpdateCollection<BackEndNote> { Delete = [read] }, default);
             Assert.Null(await data.GetOneAsync(new BackEndNote { Id = created.Id }, default));
 
+            var listed = await notes.SaveChangesAsync(new MessageBusEntityUpdateCollection<BackEndNote> { Create = [new BackEndNote { Text = "order b" }, new BackEndNote { Text = "order a" }, new BackEndNote { Text = "order a" }] }, default);
+            var ordered = await notes.Query.Where(n => n.Text.StartsWith("order ")).OrderBy(n => n.Text).ThenBy(n => n.Id).ExecuteAsync(default);
+            // SQLite keeps a Guid as its text.
+            Assert.Equal(listed.OrderBy(n => n.Text).ThenBy(n => n.Id.ToString(), StringComparer.Ordinal).Select(n => n.Id), ordered.Entities.Select(n => n.Id));
+
             var master = new BackEndMaster(client.Bus);
             var subscription = master.SubscribeChanges().Filter("Note", "*").Timeout(TimeSpan.FromSeconds(30));
             await subscription.LoadAsync(default);

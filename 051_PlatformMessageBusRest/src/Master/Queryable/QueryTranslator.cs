@@ -28,7 +28,7 @@ namespace Platform.MessageBus.Rest.Master.Queryable
 
         /// <summary>
         /// Builds a new selection on every call, so one translator can be reused for several
-        /// queries. Only the outermost query call is matched against the operators handled below.
+        /// queries. Each query call is matched against the operators handled below, earlier ones first.
         /// </summary>
         public MessageBusEntityQuerySelection Translate(Expression expression)
         {
@@ -51,6 +51,11 @@ namespace Platform.MessageBus.Rest.Master.Queryable
             }
             return e;
         }
+
+        /// <summary>
+        /// The member an operator's key selector (x => x.Name) reads.
+        /// </summary>
+        private static MemberExpression KeyOf(Expression e) => (StripQuotes(e) as LambdaExpression)?.Body as MemberExpression;
 
         protected override Expression VisitMethodCall(MethodCallExpression m)
         {
@@ -85,6 +90,8 @@ namespace Platform.MessageBus.Rest.Master.Queryable
             // returned without being recorded.
             if (m.Method.DeclaringType == typeof(System.Linq.Queryable) && expressionBuilder == null)
             {
+                // The operators before this one come first.
+                Visit(m.Arguments[0]);
                 switch (m.Method.Name)
                 {
                     case "Where":
@@ -108,6 +115,7 @@ namespace Platform.MessageBus.Rest.Master.Queryable
             }
             else if (m.Method.DeclaringType == typeof(QueryExtensions) && expressionBuilder == null)
             {
+                Visit(m.Arguments[0]);
                 switch (m.Method.Name)
                 {
                     case "Include":
@@ -148,7 +156,7 @@ namespace Platform.MessageBus.Rest.Master.Queryable
         {
             // Only a direct member access such as x => x.Orders is recorded. Other selector shapes
             // are ignored without error.
-            MemberExpression memberExpr = StripQuotes(m.Arguments[1]) as MemberExpression;
+            MemberExpression memberExpr = KeyOf(m.Arguments[1]);
             if (memberExpr != null)
             {
                 selection.Include = selection.Include.Add(memberExpr.Member.Name);
@@ -160,7 +168,7 @@ namespace Platform.MessageBus.Rest.Master.Queryable
 
         private Expression VisitThenInclude(MethodCallExpression m)
         {
-            MemberExpression memberExpr = StripQuotes(m.Arguments[1]) as MemberExpression;
+            MemberExpression memberExpr = KeyOf(m.Arguments[1]);
             if (memberExpr != null)
             {
                 // ThenInclude extends the last include path, so it needs an earlier Include.
@@ -177,7 +185,7 @@ namespace Platform.MessageBus.Rest.Master.Queryable
 
         private Expression VisitOrderBy(MethodCallExpression m)
         {
-            MemberExpression memberExpr = StripQuotes(m.Arguments[1]) as MemberExpression;
+            MemberExpression memberExpr = KeyOf(m.Arguments[1]);
             if (memberExpr != null)
             {
                 // OrderBy replaces any earlier order rather than appending to it, e.g. "Name ASC".
@@ -190,7 +198,7 @@ namespace Platform.MessageBus.Rest.Master.Queryable
 
         private Expression VisitOrderByDescending(MethodCallExpression m)
         {
-            MemberExpression memberExpr = StripQuotes(m.Arguments[1]) as MemberExpression;
+            MemberExpression memberExpr = KeyOf(m.Arguments[1]);
             if (memberExpr != null)
             {
                 selection.Order = new string[] { memberExpr.Member.Name + " DESC" };
@@ -202,7 +210,7 @@ namespace Platform.MessageBus.Rest.Master.Queryable
 
         private Expression VisitThenBy(MethodCallExpression m)
         {
-            MemberExpression memberExpr = StripQuotes(m.Arguments[1]) as MemberExpression;
+            MemberExpression memberExpr = KeyOf(m.Arguments[1]);
             if (memberExpr != null)
             {
                 // ThenBy appends to an existing order, so it needs an order already set. Example:
@@ -219,7 +227,7 @@ namespace Platform.MessageBus.Rest.Master.Queryable
 
         private Expression VisitThenByDescending(MethodCallExpression m)
         {
-            MemberExpression memberExpr = StripQuotes(m.Arguments[1]) as MemberExpression;
+            MemberExpression memberExpr = KeyOf(m.Arguments[1]);
             if (memberExpr != null)
             {
                 if (selection.Order == null)
