@@ -97,11 +97,13 @@ public class ProgramTests
             Assert.Equal(listed.OrderBy(n => n.Text).ThenBy(n => n.Id.ToString(), StringComparer.Ordinal).Select(n => n.Id), ordered.Entities.Select(n => n.Id));
 
             var master = new BackEndMaster(client.Bus);
-            var subscription = master.SubscribeChanges().Filter("Note", "*").Timeout(TimeSpan.FromSeconds(30));
+            var subscription = master.SubscribeChanges().IncludeChanges().Filter("Note", "*").Timeout(TimeSpan.FromSeconds(30));
             await subscription.LoadAsync(default);
             await using var changes = subscription.GetAsyncEnumerator();
             var made = await data.CreateAsync(new BackEndNote { Text = "data" }, default);
             Assert.True(await changes.MoveNextAsync());
+            var heard = Assert.IsType<BackEndNote>(Assert.Single(changes.Current.Changes).Entity);
+            Assert.Equal((made.Id, "data"), (heard.Id, heard.Text));
             Assert.Equal("data", (await notes.GetOneAsync(new BackEndNote { Id = made.Id }, default)).Text);
             await data.DeleteAsync(made, default);
             Assert.Null(await notes.GetOneAsync(new BackEndNote { Id = made.Id }, default));

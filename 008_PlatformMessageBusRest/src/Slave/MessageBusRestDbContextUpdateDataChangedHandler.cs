@@ -194,7 +194,7 @@ namespace Platform.MessageBus.Rest.Slave
                 {
                     var results = changes
                         .GetChanges(entity.ClrType, where.Value)
-                        .Select(o => new MessageBusRestChangeItem { State = o.State.ToMessageBusEntityState(), Entity = o });
+                        .Select(o => new MessageBusRestChangeItem { State = o.State.ToMessageBusEntityState(), Entity = o.Entity });
                     items.AddRange(results);
                 }
             }
