@@ -26,15 +26,15 @@ public class ControllerTests
     [Fact]
     public async Task Controller_OverTheDataClient_AnswersHttp()
     {
-        var port = Node.FreePort();
-        await using var server = new Node("server", true, ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{port}"));
+        var port = RunningProgram.FreePort();
+        await using var server = new Node("server", ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{port}"));
         var dataServer = new NoteDataServer(server.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>(), server.Bus, server.Services.GetRequiredService<IServiceScopeFactory>());
         _ = ((IModuleTask)dataServer).RunAsync(server.Token);
-        await using var client = new Node("client", false, ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{port}"));
+        await using var client = new Node("client", ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{port}"));
         var notes = new NoteDataClient(client.Bus);
         await client.WaitForHostAsync(server.Name, "MessageBusDataService_Note");
 
-        var httpPort = Node.FreePort();
+        var httpPort = RunningProgram.FreePort();
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{httpPort}");
         builder.Services.AddSingleton<IMessageBusDataClient<Note>>(notes);

@@ -18,15 +18,15 @@ public class DataTests
     /// </summary>
     private static async Task<(Node Server, Node Client)> ConnectAsync(string topic, Action<Node> serve)
     {
-        var port = Node.FreePort();
-        var server = new Node("server", true, ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{port}"));
+        var port = RunningProgram.FreePort();
+        var server = new Node("server", ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{port}"));
         serve(server);
-        var client = new Node("client", false, ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{port}"));
+        var client = new Node("client", ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{port}"));
         return (server, client);
     }
 
     [Fact]
-    public async Task DataClient_CreatesReadsUpdatesAndDeletesThroughTheDataServer()
+    public async Task DataSet_SendsItsWhereAndEveryOrderKey_ToTheDataServer()
     {
         var (server, client) = await ConnectAsync("MessageBusDataService_Note", _ => { });
         await using var _s = server;
@@ -35,10 +35,8 @@ public class DataTests
         _ = ((IModuleTask)dataServer).RunAsync(server.Token);
         var notes = new NoteDataClient(client.Bus);
         await client.WaitForHostAsync(server.Name, "MessageBusDataService_Note");
-
-        var created = await notes.CreateAsync(new Note { Text = "first" }, default);
+        await notes.CreateAsync(new Note { Text = "first" }, default);
         await notes.CreateAsync(new Note { Text = "second" }, default);
-        Assert.True(created.Id > 0);
 
         var set = new MessageBusSet<Note>(notes);
         var found = await set.Where(n => n.Text == "second").ExecuteAsync(default);
@@ -46,14 +44,6 @@ public class DataTests
         Assert.Equal("second", Assert.Single(found.Entities).Text);
         var ordered = await set.OrderByDescending(n => n.Text).ThenBy(n => n.Id).ExecuteAsync(default);
         Assert.Equal(["second", "first"], ordered.Entities.Select(n => n.Text));
-
-        created.Text = "changed";
-        await notes.UpdateAsync(created, default);
-        Assert.Equal("changed", (await notes.GetOneAsync(new Note { Id = created.Id }, default)).Text);
-
-        await notes.DeleteAsync(created, default);
-        Assert.Null(await notes.GetOneAsync(new Note { Id = created.Id }, default));
-        Assert.Equal(1, (await set.ExecuteAsync(default)).TotalCount);
     }
 
     [Fact]

@@ -33,55 +33,39 @@ public class BusNotesController(IMessageBusDataClient<BackEndNote> client) : Ope
     public Task<IActionResult> Delete(Guid key, CancellationToken cancellationToken) => OnDeleteAsync([key], cancellationToken);
 }
 
-public class ODataControllerTests
+[Collection(nameof(ProgramCollection))]
+public class ODataControllerTests(ProgramFixture fixture)
 {
     [Fact]
     public async Task ODataController_OverTheProgramsNoteDataServer_CreatesReadsPatchesDeletes_AndRefusesAPutForAnotherKey()
     {
-        var busPort = Node.FreePort();
-        var database = Path.Combine(Path.GetTempPath(), $"odata-{Guid.NewGuid():N}.db");
-        using var program = ProgramTests.StartProgram(Node.FreePort(), out var output, busPort, database);
-        try
-        {
-            await using var client = new Node("client", false, ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{busPort}"));
-            await client.Bus.WaitForTransportAsync(t => t.IncomingRegistrations.Any(r => r.HasSlaveTopic("MessageBusDataService_Note")), TimeSpan.FromSeconds(60), CancellationToken.None);
+        await using var client = new Node("odata", ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{fixture.Program.BusPort}"));
+        await client.Bus.WaitForTransportAsync(t => t.IncomingRegistrations.Any(r => r.HasSlaveTopic("MessageBusDataService_Note")), TimeSpan.FromSeconds(60), CancellationToken.None);
 
-            var httpPort = Node.FreePort();
-            var builder = WebApplication.CreateBuilder();
-            builder.WebHost.UseUrls($"http://127.0.0.1:{httpPort}");
-            builder.Services.AddSingleton<IMessageBusDataClient<BackEndNote>>(new BackEndNoteDataClient(client.Bus));
-            var model = new ODataConventionModelBuilder();
-            model.EntitySet<BackEndNote>("BusNotes");
-            builder.Services.AddControllers().AddApplicationPart(typeof(BusNotesController).Assembly)
-                .AddOData(options => options.AddRouteComponents("odata", model.GetEdmModel()));
-            await using var app = builder.Build();
-            app.MapControllers();
-            await app.StartAsync();
+        var httpPort = RunningProgram.FreePort();
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{httpPort}");
+        builder.Services.AddSingleton<IMessageBusDataClient<BackEndNote>>(new BackEndNoteDataClient(client.Bus));
+        var model = new ODataConventionModelBuilder();
+        model.EntitySet<BackEndNote>("BusNotes");
+        builder.Services.AddControllers().AddApplicationPart(typeof(BusNotesController).Assembly)
+            .AddOData(options => options.AddRouteComponents("odata", model.GetEdmModel()));
+        await using var app = builder.Build();
+        app.MapControllers();
+        await app.StartAsync();
 
-            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{httpPort}/odata/") };
-            var posted = await http.PostAsJsonAsync("BusNotes", new { Text = "odata" });
-            Assert.Equal(HttpStatusCode.Created, posted.StatusCode);
-            var id = JsonDocument.Parse(await posted.Content.ReadAsStringAsync()).RootElement.GetProperty("Id").GetGuid();
-            Assert.Equal("odata", (await http.GetFromJsonAsync<BackEndNote>($"BusNotes({id})"))!.Text);
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{httpPort}/odata/") };
+        var posted = await http.PostAsJsonAsync("BusNotes", new { Text = "odata" });
+        Assert.Equal(HttpStatusCode.Created, posted.StatusCode);
+        var id = JsonDocument.Parse(await posted.Content.ReadAsStringAsync()).RootElement.GetProperty("Id").GetGuid();
+        Assert.Equal("odata", (await http.GetFromJsonAsync<BackEndNote>($"BusNotes({id})"))!.Text);
 
-            Assert.Equal(HttpStatusCode.NoContent, (await http.PatchAsJsonAsync($"BusNotes({id})", new { Text = "patched" })).StatusCode);
-            Assert.Equal("patched", (await http.GetFromJsonAsync<BackEndNote>($"BusNotes({id})"))!.Text);
-            Assert.Equal(HttpStatusCode.BadRequest, (await http.PutAsJsonAsync($"BusNotes({id})", new { Id = Guid.NewGuid(), Text = "other" })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await http.PatchAsJsonAsync($"BusNotes({id})", new { Text = "patched" })).StatusCode);
+        Assert.Equal("patched", (await http.GetFromJsonAsync<BackEndNote>($"BusNotes({id})"))!.Text);
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.PutAsJsonAsync($"BusNotes({id})", new { Id = Guid.NewGuid(), Text = "other" })).StatusCode);
 
-            Assert.Equal(HttpStatusCode.NoContent, (await http.DeleteAsync($"BusNotes({id})")).StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"BusNotes({id})")).StatusCode);
-            await app.StopAsync();
-        }
-        catch (Exception e)
-        {
-            throw new Exception(output(), e);
-        }
-        finally
-        {
-            if (!program.HasExited) program.Kill();
-            program.WaitForExit();
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            File.Delete(database);
-        }
+        Assert.Equal(HttpStatusCode.NoContent, (await http.DeleteAsync($"BusNotes({id})")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"BusNotes({id})")).StatusCode);
+        await app.StopAsync();
     }
 }

@@ -44,8 +44,6 @@ namespace Platform.MessageBus.Queryable {
         /// </summary>
         /// <returns>The quotes.</returns>
         /// <param name="e">The expression to strip quotes from.</param>
-        private static MemberExpression KeyOf(Expression e) => (StripQuotes(e) as LambdaExpression)?.Body as MemberExpression;
-
         private static Expression StripQuotes(Expression e) {
             // Lambda arguments of Queryable operators arrive wrapped in Quote nodes. All nested
             // quotes are removed.
@@ -54,6 +52,11 @@ namespace Platform.MessageBus.Queryable {
             }
             return e;
         }
+
+        /// <summary>
+        /// The member an operator's key selector (x => x.Name) reads.
+        /// </summary>
+        private static MemberExpression KeyOf(Expression e) => (StripQuotes(e) as LambdaExpression)?.Body as MemberExpression;
 
         /// <summary>
         /// Visits the method call expression.
@@ -132,7 +135,7 @@ namespace Platform.MessageBus.Queryable {
         /// </summary>
         /// <param name="m">The method expression to visit.</param>
         private Expression VisitInclude(MethodCallExpression m) {
-            // The include is recorded only when the argument is a bare member expression. Any
+            // The include is recorded only when the selector reads a member (x => x.Orders). Any
             // other shape is ignored without error.
             if (KeyOf(m.Arguments[1]) is MemberExpression me) {
                 this.selection.Include = this.selection.Include.Add(me.Member.Name);
