@@ -26,11 +26,11 @@ public class ControllerTests
     [Fact]
     public async Task Controller_OverTheDataClient_AnswersHttp()
     {
-        var port = RunningProgram.FreePort();
-        await using var server = new Node("server", ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{port}"));
+        var (server, client) = DataTests.Connect();
+        await using var _s = server;
+        await using var _c = client;
         var dataServer = new NoteDataServer(server.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>(), server.Bus, server.Services.GetRequiredService<IServiceScopeFactory>());
         _ = ((IModuleTask)dataServer).RunAsync(server.Token);
-        await using var client = new Node("client", ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{port}"));
         var notes = new NoteDataClient(client.Bus);
         await client.WaitForHostAsync(server.Name, "MessageBusDataService_Note");
 

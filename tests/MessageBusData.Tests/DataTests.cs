@@ -16,11 +16,10 @@ public class DataTests
     /// <summary>
     /// A serving node with the context and a using node, over TCP.
     /// </summary>
-    private static async Task<(Node Server, Node Client)> ConnectAsync(string topic, Action<Node> serve)
+    internal static (Node Server, Node Client) Connect()
     {
         var port = RunningProgram.FreePort();
         var server = new Node("server", ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{port}"));
-        serve(server);
         var client = new Node("client", ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{port}"));
         return (server, client);
     }
@@ -28,7 +27,7 @@ public class DataTests
     [Fact]
     public async Task DataSet_SendsItsWhereAndEveryOrderKey_ToTheDataServer()
     {
-        var (server, client) = await ConnectAsync("MessageBusDataService_Note", _ => { });
+        var (server, client) = Connect();
         await using var _s = server;
         await using var _c = client;
         var dataServer = new NoteDataServer(server.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>(), server.Bus, server.Services.GetRequiredService<IServiceScopeFactory>());
@@ -49,7 +48,7 @@ public class DataTests
     [Fact]
     public async Task DataClient_ReportsTheChangesOfAContextThatPublishesThem()
     {
-        var (server, client) = await ConnectAsync("MessageBusDataService_Note", _ => { });
+        var (server, client) = Connect();
         await using var _s = server;
         await using var _c = client;
         using var connection = new SqliteConnection("Data Source=:memory:");
