@@ -1,8 +1,3 @@
-using System.Reactive.Linq;
-using System.Reactive.Threading.Tasks;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Platform.EntityFramework.Implementation;
 using Platform.MessageBus.Data;
 using Platform.MessageBus.Queryable;
 using Platform.Modules.Abstract;
@@ -44,41 +39,4 @@ public class DataTests
         var ordered = await set.OrderByDescending(n => n.Text).ThenBy(n => n.Id).ExecuteAsync(default);
         Assert.Equal(["second", "first"], ordered.Entities.Select(n => n.Text));
     }
-
-    [Fact]
-    public async Task DataClient_ReportsTheChangesOfAContextThatPublishesThem()
-    {
-        var (server, client) = Connect();
-        await using var _s = server;
-        await using var _c = client;
-        using var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        await using var data = new ServiceCollection().AddDbContext<NotesContext>(o => o.UseSqlite(connection)).BuildServiceProvider();
-        using (var scope = data.CreateScope()) scope.ServiceProvider.GetRequiredService<NotesContext>().Database.EnsureCreated();
-        var dataServer = new NotesDataServer(server.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>(), server.Bus, data.GetRequiredService<IServiceScopeFactory>());
-        _ = ((IModuleTask)dataServer).RunAsync(server.Token);
-        var notes = new NoteDataClient(client.Bus);
-        await client.WaitForHostAsync(server.Name, "MessageBusDataService_Note");
-        await server.WaitForHostAsync(client.Name, "MessageBusDataService_Note");
-
-        var heard = notes.ChangeNotificationObservable.FirstAsync().Timeout(TimeSpan.FromSeconds(20)).ToTask();
-        var created = await notes.CreateAsync(new Note { Text = "published" }, default);
-        var change = Assert.Single((await heard).Notifications);
-        Assert.Equal(EntityState.Added, change.State);
-        Assert.Equal(created.Id, change.Entity.Id);
-        Assert.Equal("published", change.Entity.Text);
-    }
-}
-
-/// <summary>
-/// A context on 030's DatabaseContext, which publishes its saved changes.
-/// </summary>
-public class NotesContext(DbContextOptions<NotesContext> options) : DatabaseContext(options)
-{
-    public DbSet<Note> Notes => Set<Note>();
-}
-
-public class NotesDataServer(Microsoft.Extensions.Logging.ILoggerFactory loggerFactory, Platform.MessageBus.IMessageBus messageBus, IServiceScopeFactory scopeFactory)
-    : MessageBusDataServer<NotesContext, Note>(loggerFactory, messageBus, scopeFactory)
-{
 }

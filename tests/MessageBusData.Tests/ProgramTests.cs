@@ -1,4 +1,7 @@
 using System.Net;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
 using Platform.MessageBus;
 using Platform.MessageBus.Data;
 using Platform.MessageBus.Rest;
@@ -80,6 +83,25 @@ public class ProgramTests(ProgramFixture fixture)
         Assert.Equal("data", (await notes.GetOneAsync(new BackEndNote { Id = made.Id }, default)).Text);
         await data.DeleteAsync(made, default);
         Assert.Null(await notes.GetOneAsync(new BackEndNote { Id = made.Id }, default));
+    }
+
+    [Fact]
+    public async Task Program_DataClient_HearsItsTaggedSave_AndGetsOrCreatesOnce()
+    {
+        await using var client = new Node("client", ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{Program.BusPort}"));
+        var data = new BackEndNoteDataClient(client.Bus);
+        // The client tells the program that it uses the topic once it has learnt that the program serves it.
+        await Node.WaitUntilAsync(() => client.Bus.GetTransports().OfType<MessageBusTransport>().Any(t => t.OutgoingRegistrations.Any(r => r.MasterTopics.Any(m => m.Name == "MessageBusDataService_Note"))), "the client's registration");
+
+        var heard = data.ChangeNotificationObservable.Where(c => c.Notifications.Any(n => n.Entity.Text == "tagged")).FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
+        var made = await data.CreateAsync(new BackEndNote { Text = "tagged" }, "kitchen", default);
+        var change = await heard;
+        Assert.Equal("kitchen", change.Tag);
+        Assert.Equal((EntityState.Added, made.Id), (Assert.Single(change.Notifications).State, change.Notifications[0].Entity.Id));
+
+        var first = await data.GetOrCreateAsync("Text == \"once\"", new BackEndNote { Text = "once" }, null!, default);
+        var second = await data.GetOrCreateAsync("Text == \"once\"", new BackEndNote { Text = "once" }, null!, default);
+        Assert.Equal((true, false, first.Entity.Id), (first.IsNew, second.IsNew, second.Entity.Id));
     }
 }
 

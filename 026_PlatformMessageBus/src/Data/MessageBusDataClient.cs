@@ -901,22 +901,22 @@ namespace Platform.MessageBus.Data
         /// <summary>
         /// Payload shapes for the wrapped operations. They are sent as the request body, so the
         /// lower-case property names are the field names the service reads. Renaming a property
-        /// changes the message shape. The types are nested and protected, so only this class and
-        /// its subclasses can build them.
+        /// changes the message shape. The types are nested and protected internal, so this class,
+        /// its subclasses and the data server in this assembly, which reads them, can name them.
         /// </summary>
-        protected class Request_MessageBusDataService_CreateTagged<T> where T : class
+        protected internal class Request_MessageBusDataService_CreateTagged<T> where T : class
         {
             public T item { get; set; }
             public string tag { get; set; }
         }
 
-        protected class Request_MessageBusDataService_UpdateTagged<T> where T : class
+        protected internal class Request_MessageBusDataService_UpdateTagged<T> where T : class
         {
             public T item { get; set; }
             public string tag { get; set; }
         }
 
-        protected class Request_MessageBusDataService_DeleteTagged<T> where T : class
+        protected internal class Request_MessageBusDataService_DeleteTagged<T> where T : class
         {
             public T item { get; set; }
             public string tag { get; set; }
@@ -926,19 +926,19 @@ namespace Platform.MessageBus.Data
         /// The Many shapes reuse the name item for an array, keeping the same field name as the
         /// single-entity shapes.
         /// </summary>
-        protected class Request_MessageBusDataService_CreateMany<T> where T : class
+        protected internal class Request_MessageBusDataService_CreateMany<T> where T : class
         {
             public T[] item { get; set; }
             public string tag { get; set; }
         }
 
-        protected class Request_MessageBusDataService_UpdateMany<T> where T : class
+        protected internal class Request_MessageBusDataService_UpdateMany<T> where T : class
         {
             public T[] item { get; set; }
             public string tag { get; set; }
         }
 
-        protected class Request_MessageBusDataService_DeleteMany<T> where T : class
+        protected internal class Request_MessageBusDataService_DeleteMany<T> where T : class
         {
             public T[] item { get; set; }
             public string tag { get; set; }
@@ -947,20 +947,20 @@ namespace Platform.MessageBus.Data
        /// <summary>
        /// The only shape that carries a where field besides item and tag.
        /// </summary>
-       protected class Request_MessageBusDataService_GetOrCreate<T> where T : class
+       protected internal class Request_MessageBusDataService_GetOrCreate<T> where T : class
         {
             public string where { get; set; }
             public T item { get; set; }
             public string tag { get; set; }
         }
 
-        protected class Request_MessageBusDataService_UpdateOrCreate<T> where T : class
+        protected internal class Request_MessageBusDataService_UpdateOrCreate<T> where T : class
         {
             public T item { get; set; }
             public string tag { get; set; }
         }
 
-        protected class Request_MessageBusDataService_DeleteIfExists<T> where T : class
+        protected internal class Request_MessageBusDataService_DeleteIfExists<T> where T : class
         {
             public T item { get; set; }
             public string tag { get; set; }

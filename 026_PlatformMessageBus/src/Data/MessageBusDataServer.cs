@@ -333,37 +333,37 @@ namespace Platform.MessageBus.Data
           }
 
           case "CreateTagged": {
-            Request_MessageBusDataService_CreateTagged<TEntity> request = MessageBus.GetContent<Request_MessageBusDataService_CreateTagged<TEntity>>(message);
+            var request = MessageBus.GetContent<MessageBusDataClient<TEntity>.Request_MessageBusDataService_CreateTagged<TEntity>>(message);
             Task.Run(() => MessageBus.ProcessIncomingRequestAsync(message, cancellationToken, (c) => OnCreateAsync(message, request.item, request.tag, c)));
             break;
           }
 
           case "UpdateTagged": {
-            Request_MessageBusDataService_UpdateTagged<TEntity> request = MessageBus.GetContent<Request_MessageBusDataService_UpdateTagged<TEntity>>(message);
+            var request = MessageBus.GetContent<MessageBusDataClient<TEntity>.Request_MessageBusDataService_UpdateTagged<TEntity>>(message);
             Task.Run(() => MessageBus.ProcessIncomingRequestAsync(message, cancellationToken, (c) => OnUpdateAsync(message, request.item, request.tag, c)));
             break;
           }
 
           case "DeleteTagged": {
-            Request_MessageBusDataService_DeleteTagged<TEntity> request = MessageBus.GetContent<Request_MessageBusDataService_DeleteTagged<TEntity>>(message);
+            var request = MessageBus.GetContent<MessageBusDataClient<TEntity>.Request_MessageBusDataService_DeleteTagged<TEntity>>(message);
             Task.Run(() => MessageBus.ProcessIncomingRequestAsync(message, cancellationToken, (c) => OnDeleteAsync(message, request.item, request.tag, c)));
             break;
           }
 
           case "CreateMany": {
-            Request_MessageBusDataService_CreateMany<TEntity> request = MessageBus.GetContent<Request_MessageBusDataService_CreateMany<TEntity>>(message);
+            var request = MessageBus.GetContent<MessageBusDataClient<TEntity>.Request_MessageBusDataService_CreateMany<TEntity>>(message);
             Task.Run(() => MessageBus.ProcessIncomingRequestAsync(message, cancellationToken, (c) => OnCreateManyAsync(message, request.item, request.tag, c)));
             break;
           }
 
           case "UpdateMany": {
-            Request_MessageBusDataService_UpdateMany<TEntity> request = MessageBus.GetContent<Request_MessageBusDataService_UpdateMany<TEntity>>(message);
+            var request = MessageBus.GetContent<MessageBusDataClient<TEntity>.Request_MessageBusDataService_UpdateMany<TEntity>>(message);
             Task.Run(() => MessageBus.ProcessIncomingRequestAsync(message, cancellationToken, (c) => OnUpdateManyAsync(message, request.item, request.tag, c)));
             break;
           }
 
           case "DeleteMany": {
-            Request_MessageBusDataService_DeleteMany<TEntity> request = MessageBus.GetContent<Request_MessageBusDataService_DeleteMany<TEntity>>(message);
+            var request = MessageBus.GetContent<MessageBusDataClient<TEntity>.Request_MessageBusDataService_DeleteMany<TEntity>>(message);
             Task.Run(() => MessageBus.ProcessIncomingRequestAsync(message, cancellationToken, (c) => OnDeleteManyAsync(message, request.item, request.tag, c)));
             break;
           }
@@ -381,19 +381,19 @@ namespace Platform.MessageBus.Data
           }
 
           case "GetOrCreate": {
-            Request_MessageBusDataService_GetOrCreate<TEntity> request = MessageBus.GetContent<Request_MessageBusDataService_GetOrCreate<TEntity>>(message);
+            var request = MessageBus.GetContent<MessageBusDataClient<TEntity>.Request_MessageBusDataService_GetOrCreate<TEntity>>(message);
             Task.Run(() => MessageBus.ProcessIncomingRequestAsync(message, cancellationToken, (c) => OnGetOrCreateAsync(message, request.where, request.item, request.tag, c)));
             break;
           }
 
           case "UpdateOrCreate": {
-            Request_MessageBusDataService_UpdateOrCreate<TEntity> request = MessageBus.GetContent<Request_MessageBusDataService_UpdateOrCreate<TEntity>>(message);
+            var request = MessageBus.GetContent<MessageBusDataClient<TEntity>.Request_MessageBusDataService_UpdateOrCreate<TEntity>>(message);
             Task.Run(() => MessageBus.ProcessIncomingRequestAsync(message, cancellationToken, (c) => OnUpdateOrCreateAsync(message, request.item, request.tag, c)));
             break;
           }
 
           case "DeleteIfExists": {
-            Request_MessageBusDataService_DeleteIfExists<TEntity> request = MessageBus.GetContent<Request_MessageBusDataService_DeleteIfExists<TEntity>>(message);
+            var request = MessageBus.GetContent<MessageBusDataClient<TEntity>.Request_MessageBusDataService_DeleteIfExists<TEntity>>(message);
             Task.Run(() => MessageBus.ProcessIncomingRequestAsync(message, cancellationToken, (c) => OnDeleteIfExistsAsync(message, request.item, request.tag, c)));
             break;
           }
