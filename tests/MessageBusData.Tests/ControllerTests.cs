@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using Platform.MessageBus.Asp;
 using Platform.MessageBus.Data;
-using Platform.Modules.Abstract;
 
 namespace MessageBusData.Tests;
 
@@ -26,12 +25,9 @@ public class ControllerTests
     [Fact]
     public async Task Controller_OverTheDataClient_AnswersHttp()
     {
-        var (server, client) = DataTests.Connect();
+        var (server, client, notes) = DataTests.Connect();
         await using var _s = server;
         await using var _c = client;
-        var dataServer = new NoteDataServer(server.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>(), server.Bus, server.Services.GetRequiredService<IServiceScopeFactory>());
-        _ = ((IModuleTask)dataServer).RunAsync(server.Token);
-        var notes = new NoteDataClient(client.Bus);
         await client.WaitForHostAsync(server.Name, "MessageBusDataService_Note");
 
         var httpPort = RunningProgram.FreePort();

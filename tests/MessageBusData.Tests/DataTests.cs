@@ -9,25 +9,24 @@ namespace MessageBusData.Tests;
 public class DataTests
 {
     /// <summary>
-    /// A serving node with the context and a using node, over TCP.
+    /// A serving node that runs the Note data server and a using node with its data client, over TCP.
     /// </summary>
-    internal static (Node Server, Node Client) Connect()
+    internal static (Node Server, Node Client, NoteDataClient Notes) Connect()
     {
         var port = RunningProgram.FreePort();
         var server = new Node("server", ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{port}"));
         var client = new Node("client", ("MessageBus:Clients:main:Addresses:0:0", $"tcp://127.0.0.1:{port}"));
-        return (server, client);
+        var dataServer = new NoteDataServer(server.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>(), server.Bus, server.Services.GetRequiredService<IServiceScopeFactory>());
+        _ = ((IModuleTask)dataServer).RunAsync(server.Token);
+        return (server, client, new NoteDataClient(client.Bus));
     }
 
     [Fact]
     public async Task DataSet_SendsItsWhereAndEveryOrderKey_ToTheDataServer()
     {
-        var (server, client) = Connect();
+        var (server, client, notes) = Connect();
         await using var _s = server;
         await using var _c = client;
-        var dataServer = new NoteDataServer(server.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>(), server.Bus, server.Services.GetRequiredService<IServiceScopeFactory>());
-        _ = ((IModuleTask)dataServer).RunAsync(server.Token);
-        var notes = new NoteDataClient(client.Bus);
         await client.WaitForHostAsync(server.Name, "MessageBusDataService_Note");
         await notes.CreateAsync(new Note { Text = "first" }, default);
         await notes.CreateAsync(new Note { Text = "second" }, default);
