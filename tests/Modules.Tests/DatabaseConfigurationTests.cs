@@ -48,6 +48,15 @@ public class DatabaseConfigurationTests : IDisposable
         Assert.False(File.Exists(ErrorLog));
     }
 
+    [Fact]
+    public void RaiseReload_WithItems_KeysAreFoundInAnyLetterCase()
+    {
+        using var configuration = Build("");
+        new DatabaseConfigurationChangeNotifications().RaiseReload(new Dictionary<string, string> { ["Mail:Host"] = "1" });
+
+        Assert.Equal("1", configuration["mail:host"]);
+    }
+
     [Theory]
     [InlineData("Settings; DROP TABLE Settings", null, "Invalid configuration table name")]
     [InlineData("ConfigurationSettings", "Data Source=localhost,1;Connect Timeout=1;Encrypt=false", "SqlException")]

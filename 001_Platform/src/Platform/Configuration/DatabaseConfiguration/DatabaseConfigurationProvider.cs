@@ -55,7 +55,7 @@ namespace Platform.Configuration.DatabaseConfiguration {
                     Load();
                 } else {
                     // Replaces every key rather than merging with the current data.
-                    Data = items;
+                    Data = new Dictionary<string, string>(items, StringComparer.OrdinalIgnoreCase);
                 }
                 OnReload();
             } catch (Exception ex) {
@@ -70,7 +70,7 @@ namespace Platform.Configuration.DatabaseConfiguration {
 
             // Rows are read into a fresh dictionary and published only when all have been read, so
             // a failed load keeps the previous data.
-            Dictionary<string, string> loaded = new Dictionary<string, string>();
+            Dictionary<string, string> loaded = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
             try {
                 // The table name is placed directly into the SQL text, so only letters, digits,
