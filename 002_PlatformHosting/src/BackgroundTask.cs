@@ -181,18 +181,24 @@ namespace Platform.Hosting
         /// </summary>
         protected virtual async Task OnCleanupAsync()
         {
-            // WhenAll throws if any added task faulted, which would skip the disposal loop below.
-            if (Tasks.Any())
+            // WhenAll throws if any added task faulted; the disposal loop below still runs.
+            try
             {
-                await Task.WhenAll(Tasks);
+                if (Tasks.Any())
+                {
+                    await Task.WhenAll(Tasks);
+                }
             }
-            // Items are disposed in the order they were added.
-            foreach (object? disposable in Disposables)
+            finally
             {
-                await DisposeItemAsync(disposable);
+                // Items are disposed in the order they were added.
+                foreach (object? disposable in Disposables)
+                {
+                    await DisposeItemAsync(disposable);
+                }
+                // Clearing keeps a later cleanup call from disposing the same items again.
+                Disposables.Clear();
             }
-            // Clearing keeps a later cleanup call from disposing the same items again.
-            Disposables.Clear();
         }
 
         /// <summary>
