@@ -48,6 +48,14 @@ public class ConfigurationTests
     }
 
     [Fact]
+    public void ConfigurationVariables_KeepTheTextAfterAnUnclosedBrace()
+    {
+        using var host = Build(new() { ["Db:Host"] = "srv", ["Db:Filter"] = "{:Db:Host} {name" });
+
+        Assert.Equal("srv {name", host.Services.GetRequiredService<IConfiguration>()["Db:Filter"]);
+    }
+
+    [Fact]
     public void CreateDesignTimeConfiguration_LayersTheSettingsFileOverTheHostDefaults()
     {
         var configuration = PlatformHost.CreateDesignTimeConfiguration();

@@ -99,6 +99,10 @@ namespace Platform.Hosting.Configuration
                     }
                 }
             }
+            if (level > 0)
+            {
+                result.Append(source.Substring(mark - 1));
+            }
             source = result.ToString();
             return isReady;
         }
