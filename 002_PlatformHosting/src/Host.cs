@@ -44,7 +44,10 @@ namespace Platform.Hosting
             EntryAssemblyName = EntryAssembly!.GetName()!;
             // A missing version falls back to 0.0, so every later ToString call has a value.
             EntryAssemblyVersion = EntryAssemblyName.Version ?? new Version();
-            EntryAssemblyFilePath = Path.GetFullPath(Assembly.GetEntryAssembly()!.Location).MakeValidFilePath();
+            var entryAssemblyLocation = Assembly.GetEntryAssembly()!.Location;
+            if (string.IsNullOrEmpty(entryAssemblyLocation))
+                entryAssemblyLocation = System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName;
+            EntryAssemblyFilePath = Path.GetFullPath(entryAssemblyLocation).MakeValidFilePath();
             EntryAssemblyFileName = Path.GetFileNameWithoutExtension(EntryAssemblyFilePath).MakeValidFileName();
 
             Company = Host.EntryAssembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company;

@@ -71,7 +71,10 @@ namespace Platform.Hosting
             // An assembly without a version falls back to 0.0, so the templates and "App:Version"
             // always get a value.
             EntryAssemblyVersion = EntryAssemblyName.Version ?? new Version();
-            EntryAssemblyFilePath = Path.GetFullPath(Assembly.GetEntryAssembly().Location).MakeValidFilePath('_');
+            string entryAssemblyLocation = Assembly.GetEntryAssembly().Location;
+            if (string.IsNullOrEmpty(entryAssemblyLocation))
+                entryAssemblyLocation = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+            EntryAssemblyFilePath = Path.GetFullPath(entryAssemblyLocation).MakeValidFilePath('_');
             EntryAssemblyFileName = Path.GetFileNameWithoutExtension(EntryAssemblyFilePath).MakeValidFileName('_');
 
             // Define default settings
