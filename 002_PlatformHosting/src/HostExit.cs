@@ -24,20 +24,20 @@ namespace Platform.Hosting
 
         public async Task ExitAsync(TimeSpan delay, CancellationToken cancellationToken = default)
         {
-            // The cancellation token is not passed on, so the delay always runs to its end before
+            // The cancellation token is passed on, so cancelling it during the delay skips
             // stopping.
-            await Task.Delay(delay);
+            await Task.Delay(delay, cancellationToken);
             Exit();
         }
         public async Task FailAsync(int code, TimeSpan delay, CancellationToken cancellationToken = default)
         {
-            await Task.Delay(delay);
+            await Task.Delay(delay, cancellationToken);
             Fail(code);
         }
 
         public async Task RestartAsync(TimeSpan delay, CancellationToken cancellationToken = default)
         {
-            await Task.Delay(delay);
+            await Task.Delay(delay, cancellationToken);
             Restart();
         }
 

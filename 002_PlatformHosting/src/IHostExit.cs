@@ -16,8 +16,8 @@ namespace Platform.Hosting
         /// </summary>
         async Task ExitAsync(TimeSpan delay, CancellationToken cancellationToken = default)
         {
-            // The token is not passed to the delay, so cancelling does not stop the pending exit.
-            await Task.Delay(delay);
+            // The token is passed to the delay, so cancelling stops the pending exit.
+            await Task.Delay(delay, cancellationToken);
             Exit();
         }
         
@@ -30,8 +30,8 @@ namespace Platform.Hosting
         /// </summary>
         async Task FailAsync(int code, Exception? error, TimeSpan delay, CancellationToken cancellationToken = default)
         {
-            // As with ExitAsync, the delay ignores the token, so the failure is always reported.
-            await Task.Delay(delay);
+            // As with ExitAsync, cancelling during the delay stops the pending failure.
+            await Task.Delay(delay, cancellationToken);
             Fail(code, error);
         }
 
@@ -44,8 +44,8 @@ namespace Platform.Hosting
         /// </summary>
         async Task RestartAsync(TimeSpan delay, CancellationToken cancellationToken = default)
         {
-            // The delay ignores the token, so the restart is always requested.
-            await Task.Delay(delay);
+            // Cancelling during the delay stops the pending restart.
+            await Task.Delay(delay, cancellationToken);
             Restart();
         }
         
