@@ -221,7 +221,7 @@ namespace Platform.Hosting
             // https://github.com/dotnet/coreclr/issues/10241
             // https://github.com/dotnet/cli/issues/9542
             // https://developercommunity.visualstudio.com/t/process-exe-in-net-core-projects-starts-res/1402135
-            var executable = Path.GetFullPath(Process.GetCurrentProcess().MainModule.FileName);
+            var executable = Path.GetFullPath(Environment.GetCommandLineArgs()[0]);
             // When started as "app.dll" the .dll suffix is swapped for "exe", e.g.
             // "C:\\app\\Tool.dll" becomes "C:\\app\\Tool.exe", assuming the apphost sits beside
             // it.
@@ -265,7 +265,7 @@ namespace Platform.Hosting
             // https://github.com/dotnet/coreclr/issues/10241
             // https://github.com/dotnet/cli/issues/9542
             // https://developercommunity.visualstudio.com/t/process-exe-in-net-core-projects-starts-res/1402135
-            var executable = Path.GetFullPath(Process.GetCurrentProcess().MainModule.FileName);
+            var executable = Path.GetFullPath(Environment.GetCommandLineArgs()[0]);
             if (executable.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase))
             {
                 executable = executable.Substring(0, executable.Length - 3) + "exe";
@@ -321,8 +321,8 @@ namespace Platform.Hosting
             try
             {
                 // Uses the process's own command line rather than args so the service gets the
-                // same arguments, minus the register flag.
-                var serviceArgs = Environment.GetCommandLineArgs().Where(arg => arg != RegisterServiceFlag).Select(EscapeCommandLineArgument).ToList();
+                // same arguments, minus the service-management and debug flags.
+                var serviceArgs = Environment.GetCommandLineArgs().Where(arg => arg != RegisterServiceFlag && arg != UnregisterServiceFlag && arg != StartServiceFlag && arg != StopServiceFlag && arg != DebugFlag).Select(EscapeCommandLineArgument).ToList();
                 // This has special handling for where we're running a .dll and "dotnet.exe" is the .MainModule
                 var executable = Process.GetCurrentProcess().MainModule.FileName;
                 // Under dotnet.exe the first argument is the .dll path and must stay; otherwise it

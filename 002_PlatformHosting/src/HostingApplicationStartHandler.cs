@@ -88,9 +88,7 @@ namespace Platform.Hosting
 
         public static void RunElevated(string[] args)
         {
-            var module = Process.GetCurrentProcess().MainModule ?? throw new InvalidOperationException("Main module is null");
-
-            var path = Path.GetFullPath(module.FileName);
+            var path = Path.GetFullPath(Environment.GetCommandLineArgs()[0]);
             // A framework-dependent app reports its .dll; the sibling .exe launcher is started
             // instead, e.g. App.dll becomes App.exe.
             if (path.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase))

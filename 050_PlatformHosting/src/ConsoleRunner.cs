@@ -178,9 +178,7 @@ namespace Platform.Hosting
 
         public static int RunAgain(string[] args)
         {
-            var processId = Process.GetCurrentProcess().MainModule?.FileName;
-            if (processId == null) throw new NullReferenceException("Cannot restart application. There is no known main module filename");
-            var fileName = Path.GetFullPath(processId);
+            var fileName = Path.GetFullPath(Environment.GetCommandLineArgs()[0]);
 
             // When running with dotnet.exe, replace the file by the executable Hostbuilder runner (so ApplicationHost will start correctly)
             if (fileName.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase)) fileName = fileName[..^3] + "exe";
@@ -189,7 +187,7 @@ namespace Platform.Hosting
             System.Console.WriteLine();
             var info = new ProcessStartInfo(fileName)
             {
-                Arguments = String.Join(" ", args.Where(a => a != ElevateFlag)),
+                Arguments = String.Join(" ", args.Where(a => a != ElevateFlag).Select(EscapeCommandLineArgument)),
                 UseShellExecute = true
             };
             try
@@ -214,9 +212,7 @@ namespace Platform.Hosting
 
         public static int RunElevated(string[] args)
         {
-            // Unlike RunAgain, there is no null check here, so a missing module filename fails
-            // inside Path.GetFullPath. This call runs outside the try block in RunAsync.
-            var fileName = Path.GetFullPath(Process.GetCurrentProcess().MainModule?.FileName);
+            var fileName = Path.GetFullPath(Environment.GetCommandLineArgs()[0]);
 
             // When running with dotnet.exe, replace the file by the executable Hostbuilder runner (so ApplicationHost will start correctly)
             if (fileName.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase)) fileName = fileName[..^3] + "exe";
@@ -227,7 +223,7 @@ namespace Platform.Hosting
 
             var info = new ProcessStartInfo(fileName)
             {
-                Arguments = String.Join(" ", args.Where(a => a != ElevateFlag)),
+                Arguments = String.Join(" ", args.Where(a => a != ElevateFlag).Select(EscapeCommandLineArgument)),
                 UseShellExecute = true,
                 Verb = "runas"
             };
