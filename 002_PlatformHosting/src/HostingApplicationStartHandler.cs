@@ -100,10 +100,11 @@ namespace Platform.Hosting
 
             var info = new ProcessStartInfo(path)
             {
-                Arguments = string.Join(" ", args.Where(a => a != ElevateFlag)),
                 UseShellExecute = true,
                 Verb = "runas"
             };
+            foreach (var argument in args.Skip(1).Where(a => a != ElevateFlag))
+                info.ArgumentList.Add(argument);
 
             try
             {

@@ -202,10 +202,11 @@ namespace Platform.Modules.Implementation
             Console.WriteLine();
             ProcessStartInfo startInfo = new ProcessStartInfo(fullPath)
             {
-                Arguments = string.Join(" ", args.Where(a => a != ElevateFlag)),
                 UseShellExecute = true,
                 Verb = "runas"
             };
+            foreach (var argument in args.Where(a => a != ElevateFlag))
+                startInfo.ArgumentList.Add(argument);
             try
             {
                 Process.Start(startInfo);
