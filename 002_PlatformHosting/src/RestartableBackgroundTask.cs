@@ -63,15 +63,25 @@ public abstract partial class RestartableBackgroundTask : BackgroundTask
                         await InternalOnRunAsync(cancellation);
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
                     // A cancellation caused by Restart, Close or shutdown is not a failure, so the
                     // retry delay applies only to other exceptions.
                     if (!restartTokenSource.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
                     {
+                        MyLogger.LogError(ex, "Background task pass failed; retrying.");
                         var delay = GetRetryDelay();
                         // A zero or negative retry delay restarts at once.
-                        if (delay > TimeSpan.Zero) await Task.Delay(delay, cancellationToken);
+                        if (delay > TimeSpan.Zero)
+                        {
+                            try
+                            {
+                                await Task.Delay(delay, cancellationToken);
+                            }
+                            catch (OperationCanceledException)
+                            {
+                            }
+                        }
                     }
                 }
             }
