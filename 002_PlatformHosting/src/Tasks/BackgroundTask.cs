@@ -96,8 +96,15 @@ namespace Platform.Hosting.Tasks
             if (this.Tasks.Any())
             {
                 // Awaiting first keeps disposables alive while child tasks may still use them; if
-                // a child task faults, this throws and the disposables are not released.
-                await Task.WhenAll(this.Tasks);
+                // a child task faults, the failure is logged and the disposables are still released.
+                try
+                {
+                    await Task.WhenAll(this.Tasks);
+                }
+                catch (Exception exception)
+                {
+                    this.MyLogger?.Error(exception, "Background task child task failed");
+                }
             }
 
             foreach (var disposable in this.Disposables)
