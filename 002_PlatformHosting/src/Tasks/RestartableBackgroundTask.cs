@@ -59,7 +59,7 @@ namespace Platform.Hosting.Tasks
 
         protected override async Task RunAsync(CancellationToken cancellationToken)
         {
-            while (!this.IsComplete)
+            while (!this.IsComplete && !cancellationToken.IsCancellationRequested)
             {
                 try
                 {
