@@ -56,7 +56,9 @@ public abstract partial class WorkerBackgroundTask : RestartableBackgroundTask
         lock (RunEvent)
         {
             NextRun = null;
-            CancellationTokenSource.Cancel();
+            var cancellationTokenSource = CancellationTokenSource;
+            CancellationTokenSource = new CancellationTokenSource();
+            cancellationTokenSource.Cancel();
         }
     }
 
@@ -159,8 +161,8 @@ public abstract partial class WorkerBackgroundTask : RestartableBackgroundTask
             try
             {
                 // Linking the source used by Cancel lets it abort the current wait or run without
-                // ending the restart loop. Once cancelled it stays cancelled, so every later
-                // linked token is already cancelled and each pass fails into the backoff.
+                // ending the restart loop. Cancel puts a fresh source in place, so later passes
+                // link to an uncancelled token.
                 using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, CancellationTokenSource.Token);
                 var delay = await GetTaskDelayAsync(cancellationTokenSource.Token);
                 if (delay == TimeSpan.Zero)

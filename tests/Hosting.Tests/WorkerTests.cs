@@ -94,6 +94,33 @@ public class WorkerTests
         Assert.Equal(["a,b,c,d", "e,last"], steps);
     }
 
+    /// <summary>A batcher whose run honours its token.</summary>
+    private class CancellableBatcher(Steps steps) : Batcher(steps)
+    {
+        protected override Task<TimeSpan?> OnRunAsync(ApplicationMoment now, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            return base.OnRunAsync(now, cancellationToken);
+        }
+    }
+
+    [Fact]
+    public async Task WorkerBackgroundTaskOfItems_RunsAgainAfterCancelQueue()
+    {
+        var steps = new Steps();
+        var batcher = new CancellableBatcher(steps);
+        var host = Build(s => s.AddSingleton<IBackgroundTask>(batcher));
+
+        var run = host.RunPlatformAsync();
+        await batcher.IsStarted.WaitAsync().WaitAsync(Hosts.Wait);
+        batcher.Schedule("dropped", TimeSpan.FromMinutes(1));
+        batcher.CancelQueue();
+        batcher.Schedule("last");
+
+        Assert.Equal(0, await run.WaitAsync(Hosts.Wait));
+        Assert.Equal(["last"], steps);
+    }
+
     private class Scoped : WorkerBackgroundTask<Scoped, ScopedStep>
     {
     }
