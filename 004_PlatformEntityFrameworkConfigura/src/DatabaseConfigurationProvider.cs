@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -22,10 +23,13 @@ namespace Platform.EntityFramework.Configuration
             // Reloads only when a saved entry is a TEntity; saves of other entities leave Data
             // untouched. A duplicate Name makes ToDictionary throw.
             if (signal.SaveChangesChangedEntityEntries.Select(e => e.Entity).OfType<TEntity>().Any())
+            {
                 Data =
                     signal.DataContext.Set<TEntity>()
                           .AsQueryable()
-                          .ToDictionary(e => e.Name, e => e.Value);
+                          .ToDictionary(e => e.Name, e => e.Value, StringComparer.OrdinalIgnoreCase);
+                OnReload();
+            }
         }
 
         /// <summary>
@@ -36,10 +40,13 @@ namespace Platform.EntityFramework.Configuration
                                         CancellationToken cancellationToken)
         {
             if (signal.SaveChangesChangedEntityEntries.Select(e => e.Entity).OfType<TEntity>().Any())
+            {
                 Data =
                     await signal.DataContext.Set<TEntity>()
                                 .AsQueryable()
-                                .ToDictionaryAsync(e => e.Name, e => e.Value, cancellationToken);
+                                .ToDictionaryAsync(e => e.Name, e => e.Value, StringComparer.OrdinalIgnoreCase, cancellationToken);
+                OnReload();
+            }
         }
     }
 }

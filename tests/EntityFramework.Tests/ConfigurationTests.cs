@@ -25,4 +25,19 @@ public class ConfigurationTests
         await context.SaveChangesAsync();
         Assert.Equal("localhost", configuration["Mail:Host"]);
     }
+
+    [Fact]
+    public async Task SavedSettingRows_AreFoundInAnyLetterCase_AndFireTheReloadToken()
+    {
+        using var db = new Db(host: new HostBuilder().AddDatabaseConfiguration<ItemContext, Setting>());
+        var configuration = db.Services.GetRequiredService<IConfiguration>();
+        var token = configuration.GetReloadToken();
+
+        await using var context = db.Create();
+        context.Settings.Add(new Setting { Name = "Mail:Host", Value = "127.0.0.1" });
+        await context.SaveChangesAsync();
+
+        Assert.Equal("127.0.0.1", configuration["mail:host"]);
+        Assert.True(token.HasChanged);
+    }
 }
