@@ -46,7 +46,7 @@ public class SqlReaderService
 
     public async Task<List<NameValueCollection>> ExecuteReaderAsync(string sql, CancellationToken token = default)
     {
-        var data = (await ExecuteQueryAsync(sql)).FirstOrDefault();
+        var data = (await ExecuteQueryAsync(sql, token)).FirstOrDefault();
         if (data == null)
         {
             return new List<NameValueCollection>();
@@ -158,7 +158,7 @@ public class SqlReaderService
                 var dataset = new List<List<List<KeyValuePair<string, string>>>>();
                 using (var connection = new SqlConnection(ConnectionString))
                 {
-                    await connection.OpenAsync();
+                    await connection.OpenAsync(token);
                     using (var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted))
                     {
                         using (var cmd = connection.CreateCommand())
@@ -168,7 +168,7 @@ public class SqlReaderService
                             cmd.CommandType = CommandType.Text;
                             cmd.CommandTimeout = 120000;
                             cmd.CommandText = sql;
-                            using (var reader = await cmd.ExecuteReaderAsync())
+                            using (var reader = await cmd.ExecuteReaderAsync(token))
                             {
                                 do
                                 {
@@ -177,7 +177,7 @@ public class SqlReaderService
                                         var table = new List<List<KeyValuePair<string, string>>>();
                                         dataset.Add(table);
 
-                                        while (await reader.ReadAsync())
+                                        while (await reader.ReadAsync(token))
                                         {
                                             var values = new List<KeyValuePair<string, string>>();
                                             for (var i = 0; i < reader.FieldCount; i++)
@@ -188,7 +188,7 @@ public class SqlReaderService
                                             table.Add(values);
                                         }
                                     }
-                                } while (await reader.NextResultAsync());
+                                } while (await reader.NextResultAsync(token));
 
                                 reader.Close();
                             }
@@ -209,7 +209,7 @@ public class SqlReaderService
                     throw;
                 }
 
-                await Task.Delay(500);
+                await Task.Delay(500, token);
             }
 
             retry++;
