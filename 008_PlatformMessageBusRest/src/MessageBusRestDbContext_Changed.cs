@@ -39,6 +39,11 @@ public class MessageBusRestDbContext_Changed<TContext> : MessageBusSubjectHandle
 		}
 
 		var result = new List<MessageBusRestChangeItem>();
+		if (request.Where == null)
+		{
+			return result.ToArray();
+		}
+
 		foreach (var where in request.Where)
 		{
 			var entityType = DataContext.Model.GetEntityTypes().FirstOrDefault(e => e.ClrType.Name == where.Key);

@@ -28,6 +28,9 @@ public class RestTests
         var all = await master.GetAsync(new MessageBusRestQuerySelection { Where = new() { [typeof(Note).FullName!] = "" } }, default);
         Assert.Equal("c", ((Note)Assert.Single(all.Changes).Entity).Text);
 
+        var initial = await master.SubscribeChanges().All().Timeout(TimeSpan.FromSeconds(20)).LoadAsync(default);
+        Assert.Empty(initial.Changes);
+
         var heard = master.ChangedObservable.FirstAsync().ToTask();
         await slave.RaiseChangedAsync(new MessageBusRestChangeCollection { Tag = "t", Changes = [] }, default);
         Assert.Equal("t", (await heard.WaitAsync(TimeSpan.FromSeconds(20))).Tag);

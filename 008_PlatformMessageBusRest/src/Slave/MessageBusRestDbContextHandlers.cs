@@ -54,6 +54,11 @@ namespace Platform.MessageBus.Rest.Slave
             }
 
             var result = new List<MessageBusRestChangeItem>();
+            if (request.Where == null)
+            {
+                return result.ToArray();
+            }
+
             foreach (var where in request.Where)
             {
                 var entity = DataContext.Model
