@@ -58,6 +58,7 @@ public class MessageBusRestDbContextSet_GetOrCreate<TContext, TEntity> : Message
 			}
 			catch (DbUpdateException)
 			{
+				DataContext.Entry(request.Item).State = EntityState.Detached;
 				retryCount++;
 				if (retryCount == 10)
 				{

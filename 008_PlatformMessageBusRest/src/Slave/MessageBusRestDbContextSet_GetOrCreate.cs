@@ -96,6 +96,7 @@ namespace Platform.MessageBus.Rest.Slave
                 // Возникает, когда пытаются создать два объекта с одинаковым ключом в режиме конкурентности (паралельность).
                 catch (DbUpdateException)
                 {
+                    DataContext.Entry(request.Item).State = EntityState.Detached;
                     attempt++;
 
                     // With ten as the limit, nine conflicts are absorbed and the tenth propagates
