@@ -40,7 +40,7 @@ namespace Platform.MessageBus.Rest.Slave
             Task.Run(async () =>
             {
                 await SendNotificationsAsync(signal.DataContext, signal.SaveChangesChangedEntityEntries, CancellationToken.None);
-            });
+            }).GetAwaiter().GetResult();
         }
 
         async Task IAsyncSignalHandler<DataContextAcceptedChangesSignal<TContext>>.OnSignalAsync(
