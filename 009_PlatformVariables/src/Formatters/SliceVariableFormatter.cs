@@ -22,13 +22,13 @@ namespace Platform.Variables.Formatters
 
             // The >= check lets skip equal the length, giving an empty string; a larger skip
             // leaves the text unchanged.
-            if(options.TryGetValue("skip", out var skipstr) && int.TryParse(skipstr, out var skipindex) && text.Length >= skipindex)
+            if(options.TryGetValue("skip", out var skipstr) && int.TryParse(skipstr, out var skipindex) && skipindex >= 0 && text.Length >= skipindex)
             {
                 result = result[skipindex..];
             }
 
             // Take applies to the already skipped text and only when it would shorten it.
-            if (options.TryGetValue("take", out var takestr) && int.TryParse(takestr, out var takeindex) && result.Length > takeindex)
+            if (options.TryGetValue("take", out var takestr) && int.TryParse(takestr, out var takeindex) && takeindex >= 0 && result.Length > takeindex)
             {
                 result = result[..takeindex];
             }
