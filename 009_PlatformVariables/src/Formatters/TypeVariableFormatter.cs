@@ -71,8 +71,8 @@ namespace Platform.Variables.Formatters
         }
         public override Task<object> FormatValueAsync (string name, object value, Dictionary<string, string> options, VariablesContext context, CancellationToken cancellationToken)
         {
-            // Text is already formatted, so it is returned as is.
-            if (value is string text)
+            // Null and already formatted text are returned as is.
+            if (value is null || value is string text)
             {
                 return Task.FromResult<object>(value);
             }
