@@ -224,8 +224,8 @@ namespace Platform.Variables.Models
 
         static TypeInformation CharInfo = new TypeInformation(
             typeof(char),
-            d => d,
-            (v, p) => v,
+            d => char.TryParse(d, out var ch) ? ch : (object?)null,
+            (v, p) => char.TryParse(v, out var ch) ? ch : (object?)null,
             (v, p, s, c) =>
             {
                 // Only a text of exactly one character parses; anything longer or empty gives
