@@ -20,7 +20,7 @@ namespace Platform.Variables.Models
         {
             foreach( var argument in arguments )
             {
-                SetEntry(argument);
+                SetEntry(argument?.GetType() ?? typeof(object), argument);
             }
         }
 
