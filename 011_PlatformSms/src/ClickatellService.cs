@@ -53,6 +53,7 @@ namespace Platform.Sms
             // Awaits the full reply body before the send counts as finished; the text itself is
             // ignored.
             await response.Content.ReadAsStringAsync();
+            response.EnsureSuccessStatusCode();
         }
     }
 }
