@@ -86,10 +86,15 @@ namespace Platform.Tasks
             // Cancel comes first, because awaiting the task before it would wait until the stream
             // finished on its own, which may never happen.
             CancellationTokenSource.Cancel();
-            // Rethrows whatever ended the worker, including an exception from the handler. If
-            // cancellation reaches the stream, the awaited task may fault with
-            // OperationCanceledException rather than finish quietly.
-            await Task;
+            // Rethrows whatever ended the worker, including an exception from the handler, but not
+            // the cancellation this disposal requested.
+            try
+            {
+                await Task;
+            }
+            catch (OperationCanceledException) when (CancellationTokenSource.IsCancellationRequested)
+            {
+            }
         }
     }
 }

@@ -175,7 +175,7 @@ public class EventTests
         Assert.Equal(1, await seen.DequeueAsync().WaitAsync(Wait));
         Assert.Equal(2, await seen.DequeueAsync().WaitAsync(Wait));
 
-        try { await subscription.DisposeAsync(); } catch (OperationCanceledException) { }
+        await subscription.DisposeAsync();
         source.Enqueue(3);
         await Task.Delay(Short);
         Assert.Equal(0, seen.Count);

@@ -49,9 +49,15 @@ namespace Platform.Events
         public async ValueTask DisposeAsync()
         {
             // Cancel before awaiting, or the worker could wait for the next item forever. Awaiting
-            // rethrows whatever ended the worker, including cancellation raised by the source.
+            // rethrows whatever ended the worker, except the cancellation this disposal requested.
             CancellationTokenSource.Cancel();
-            await Task;
+            try
+            {
+                await Task;
+            }
+            catch (OperationCanceledException) when (CancellationTokenSource.IsCancellationRequested)
+            {
+            }
         }
     }
 }
