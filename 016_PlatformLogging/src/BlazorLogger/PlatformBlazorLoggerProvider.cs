@@ -88,7 +88,7 @@ namespace Platform.Logging.BlazorLogger
 				var logLevel = message.GetLogLevelString();
 				// "%c" applies the severity style to the category label only; the message follows
 				// unstyled.
-				JsRuntime.InvokeVoid("console.groupCollapsed", "%c" + category, GetFormat(message.LogLevel), msg.Trim());
+				JsRuntime.InvokeVoid("console.groupCollapsed", "%c" + category, GetFormat(message.LogLevel), msg?.Trim() ?? string.Empty);
 				// Full category and details go in a grey line inside the group.
 				var details = $"{message.Timestamp:HH:mm:ss.fffff} {logLevel} {message.EventId:00000} [{message.EventName}] {message.Category}";
 				JsRuntime.InvokeVoid("console.log", "%c" + details, "background:white; color:gray; font-weight:lighter;");
