@@ -33,6 +33,21 @@ public class WireFormatTests
     }
 
     [Fact]
+    public void Message_WithTheRootName_KeepsTheRecordsAfterIt()
+    {
+        var message = new DnsMessage
+        {
+            Questions = [new DnsQuestion { Name = ".", Type = DnsRecordType.A, Class = DnsRecordClass.IN }],
+            Answers = [DnsRecord.Parse("backend A IN 120 127.0.0.1")]
+        };
+
+        var read = DnsMessage.Read(new MemoryStream(message.GetMessageBytes()));
+
+        Assert.Equal("", Assert.Single(read.Questions).Name);
+        Assert.Equal("backend A IN 120 127.0.0.1", Assert.Single(read.Answers).ToString());
+    }
+
+    [Fact]
     public void Read_RefusesCompressionPointersThatLoop()
     {
         // One question whose name is a pointer to itself (offset 12).

@@ -121,6 +121,7 @@ namespace Platform.Dns.Messages
                 cache[name] = (int)stream.Position;
             }
 
+            if (name.TrimEnd('.').Length > 0)
             foreach (string label in name.TrimEnd('.').Split('.'))
             {
                 byte[] buffer = Encoding.UTF8.GetBytes(label);
