@@ -97,9 +97,11 @@ public static class AsyncEnumerableExtensions
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
+                flush(null);
                 cancellation.Cancel();
             }
         }
@@ -118,8 +120,22 @@ public static class AsyncEnumerableExtensions
             }
         }
         var task = Task.Run(producer);
-        await foreach (var list in queue.ToAsyncEnumerable(cancellationToken))
+        // The producer cancels after its last flush; the queue is drained, then its end or error
+        // is passed on.
+        while (true)
         {
+            List<TSource> list;
+            try
+            {
+                list = await queue.DequeueAsync(cancellation.Token);
+            }
+            catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+            {
+                if (!queue.TryDequeue(out list))
+                {
+                    break;
+                }
+            }
             yield return list;
         }
         await task;
@@ -154,9 +170,11 @@ public static class AsyncEnumerableExtensions
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
+                flush(null);
                 cancellation.Cancel();
             }
         }
@@ -173,8 +191,22 @@ public static class AsyncEnumerableExtensions
             }
         }
         var task = Task.Run(producer);
-        await foreach (var list in queue.ToAsyncEnumerable(cancellation.Token))
+        // The producer cancels after its last flush; the queue is drained, then its end or error
+        // is passed on.
+        while (true)
         {
+            List<TSource> list;
+            try
+            {
+                list = await queue.DequeueAsync(cancellation.Token);
+            }
+            catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+            {
+                if (!queue.TryDequeue(out list))
+                {
+                    break;
+                }
+            }
             yield return list;
         }
         await task;

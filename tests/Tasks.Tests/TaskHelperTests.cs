@@ -314,4 +314,43 @@ public class TaskHelperTests
         Assert.Equal(new[] { 1, 2, 3 }, lazy.Current);
         cancel.Cancel();
     }
+
+    [Fact]
+    public async Task Throttles_EndWithTheSource_AfterItsLastBatch()
+    {
+        static async IAsyncEnumerable<int> Items()
+        {
+            yield return 1;
+            await Task.Yield();
+            yield return 2;
+            yield return 3;
+        }
+        static async Task<List<List<int>>> All(IAsyncEnumerable<List<int>> batches)
+        {
+            var all = new List<List<int>>();
+            await foreach (var batch in batches)
+                all.Add(batch);
+            return all;
+        }
+        var window = TimeSpan.FromMilliseconds(100);
+
+        var eager = await All(Items().EagerThrottle(window, CancellationToken.None)).WaitAsync(Wait);
+        var lazy = await All(Items().LazyThrottle(window, CancellationToken.None)).WaitAsync(Wait);
+
+        Assert.Equal(new[] { new List<int> { 1 }, new List<int> { 2, 3 } }, eager);
+        Assert.Equal(new[] { new List<int> { 1, 2, 3 } }, lazy);
+    }
+
+    [Fact]
+    public async Task AsyncQueue_AWaitingPeek_LeavesTheItemToAWaitingDequeue()
+    {
+        using var queue = new AsyncQueue<int>();
+        var peeking = queue.PeekAsync();
+        var dequeuing = queue.DequeueAsync();
+
+        queue.Enqueue(1);
+
+        Assert.Equal(1, await peeking.WaitAsync(Wait));
+        Assert.Equal(1, await dequeuing.WaitAsync(Wait));
+    }
 }
