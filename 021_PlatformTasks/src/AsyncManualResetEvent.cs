@@ -56,8 +56,8 @@ namespace Platform.Tasks
                 tcs.TrySetCanceled();
             }))
             {
-                // WhenAny never throws, so cancellation ends the wait normally.
-                await Task.WhenAny(tcs.Task, _Tcs.Task);
+                // Awaiting the task that completed first passes cancellation on to the caller.
+                await await Task.WhenAny(tcs.Task, _Tcs.Task);
             }
         }
 
