@@ -101,10 +101,13 @@ namespace Platform.Tasks
             {
                 lock (Lock)
                 {
-                    // A peek takes nothing away, but it still uses up the auto-reset signal, so
-                    // one waiting consumer may stay asleep until the next Enqueue.
+                    // A peek takes nothing away, so it sets the auto-reset signal again for any
+                    // other waiting consumer.
                     if (Queue.TryPeek(out TItemType result))
+                    {
+                        Signal.Set();
                         return result;
+                    }
                 }
                 await Signal.WaitAsync(cancellationToken);
             }
@@ -133,7 +136,10 @@ namespace Platform.Tasks
                 lock (Lock)
                 {
                     if (Queue.TryPeek(out TItemType result))
+                    {
+                        Signal.Set();
                         return result;
+                    }
                 }
                 if (!await Signal.WaitAsync(timeout, cancellationToken))
                     throw new TimeoutException();
