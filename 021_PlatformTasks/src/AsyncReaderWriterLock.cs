@@ -244,6 +244,7 @@ public class AsyncReaderWriterLock{
   /// </summary>
   internal void Release(){
 
+    List<CompletionFlag> tcss;
     lock( _Queue ){
       // Release without a matching grant is a caller error.
       if( _LockType == AsyncLockType.None ){
@@ -257,6 +258,7 @@ public class AsyncReaderWriterLock{
           throw new Exception( "Lock Unlock Mismatch" );
         }  
       }
+      tcss = SchedulePendingTasks().ToList();
     }
 
     // Completing sources happens outside the lock; entries whose waiters already cancelled or
@@ -264,18 +266,16 @@ public class AsyncReaderWriterLock{
     // again.
     while( true ){
 
-      List<CompletionFlag> tcss;
-      lock( _Queue )
-        tcss = SchedulePendingTasks().ToList();
-
       _Logger?.Debug( $"ReaderWriterLock {_Identification} Release tasks={tcss.Count} (Current={_LockType}, Read={_ReadCount} Queue={_Queue.Count})" );
 
       // Entries whose waiters gave up are taken back and scheduling is retried
       var failures = tcss.Where( tcs => !tcs.Source.TrySetResult() ).ToList();
       if( failures.Count == 0 ) 
         return;
-      lock( _Queue )
+      lock( _Queue ){
         _ReadCount -= failures.Count( e => e.LockType == AsyncLockType.Read );
+        tcss = SchedulePendingTasks().ToList();
+      }
       _Logger?.Debug( $"ReaderWriterLock {_Identification} Release failures={failures.Count} (Current={_LockType}, Read={_ReadCount} Queue={_Queue.Count})" );
 
     }
