@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 
 namespace Platform.Tasks
@@ -31,9 +32,17 @@ namespace Platform.Tasks
 		/// <param name="cancellationToken">Cancellation token</param>
 		public static IAsyncEnumerable<T> ToAsyncEnumerableStream<T>(this IObservable<T> observable, CancellationToken cancellationToken)
 		{
-			// The token is not passed on, so this stream depends only on the caller's enumeration
-			// token.
-			return new ObservableAsyncEnumerable<T>(observable);
+			// The token is combined with the caller's enumeration token.
+			return WithToken(new ObservableAsyncEnumerable<T>(observable), cancellationToken);
+		}
+
+		private static async IAsyncEnumerable<T> WithToken<T>(IAsyncEnumerable<T> stream, CancellationToken cancellationToken, [EnumeratorCancellation] CancellationToken enumerationToken = default)
+		{
+			using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, enumerationToken);
+			await foreach(var item in stream.WithCancellation(linked.Token))
+			{
+				yield return item;
+			}
 		}
 
 
