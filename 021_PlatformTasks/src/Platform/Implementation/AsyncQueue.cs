@@ -107,16 +107,21 @@ namespace Platform.Implementation
         {
             while (true)
             {
+                T result;
+                bool found;
                 lock (Lock)
                 {
-                    if (Queue.TryPeek(out T result))
-                    {
-                        return result;
-                    }
+                    found = Queue.TryPeek(out result);
                 }
 
-                // Peek leaves the item in place, yet the wake-up still uses up the signal. A
-                // waiting dequeuer may stay asleep until the next Enqueue.
+                if (found)
+                {
+                    // Peek leaves the item in place, so the signal is passed on to let another
+                    // waiter see the item.
+                    Signal.Set();
+                    return result;
+                }
+
                 await Signal.WaitAsync(cancellationToken);
             }
         }
@@ -143,12 +148,17 @@ namespace Platform.Implementation
         {
             while (true)
             {
+                T result;
+                bool found;
                 lock (Lock)
                 {
-                    if (Queue.TryPeek(out T result))
-                    {
-                        return result;
-                    }
+                    found = Queue.TryPeek(out result);
+                }
+
+                if (found)
+                {
+                    Signal.Set();
+                    return result;
                 }
 
                 await Signal.WaitAsync(timeout, cancellationToken);
