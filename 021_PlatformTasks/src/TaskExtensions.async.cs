@@ -39,13 +39,14 @@ namespace Platform.Tasks
             var tcs = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
             using (cancellationToken.Register(s => ((TaskCompletionSource<object>)s).TrySetResult(null), tcs))
             {
-                // Completion of the task is awaited but its exception is not observed, so a
-                // faulted task ends this call without throwing.
+                // Completion of the task is awaited here; its exception is observed below, so a
+                // faulted task makes this call throw.
                 if (task != await Task.WhenAny(task, tcs.Task))
                 {
                     throw new OperationCanceledException(cancellationToken);
                 }
             }
+            await task;
         }
 
         /// <summary>
