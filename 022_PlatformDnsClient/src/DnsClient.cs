@@ -426,15 +426,15 @@ namespace Platform.Dns.Client
         {
             var responses = await this.GetResponsesAsync(DnsRecordType.SRV, name, protocol, duration, async (DnsContext context, CancellationToken cancellation) =>
             {
-                // The second OrderBy replaces the first, so weight decides the order and priority
-                // only breaks ties.
-                var service = context.Response.Answers!.OfType<DnsRecordSRV>().OrderBy(s => s.Priority).OrderBy(s => s.Weight).FirstOrDefault();
+                // Priority decides the order and weight only breaks ties.
+                var service = context.Response.Answers!.OfType<DnsRecordSRV>().OrderBy(s => s.Priority).ThenBy(s => s.Weight).FirstOrDefault();
+                if (service == null) { return; }
                 var records = await this.GetAdditionalRecordsAsync<DnsRecordTXT>(context, DnsRecordType.TXT, service.Name, cancellation);
                 context.Response.Tag = this.ParseSrvUrl(service, records);
             }, cancellationToken);
             // Several servers or interfaces often return the same service, so identical URLs are
             // collapsed.
-            return responses.Select(r => (string?)r.Tag).Distinct().ToList();
+            return responses.Select(r => r.Tag).OfType<string>().Distinct().ToList();
         }
 
         public async Task<IEnumerable<IPEndPoint>> ResolveServiceEndpointsAsync(string name, DnsProtocol protocol, TimeSpan duration, CancellationToken cancellationToken)
@@ -442,7 +442,7 @@ namespace Platform.Dns.Client
             var responses = await this.GetResponsesAsync(DnsRecordType.SRV, name, protocol, duration, async (DnsContext context, CancellationToken cancellation) =>
             {
                 var endpoints = new List<IPEndPoint>();
-                var services = context.Response.Answers!.OfType<DnsRecordSRV>().OrderBy(s => s.Priority).OrderBy(s => s.Weight);
+                var services = context.Response.Answers!.OfType<DnsRecordSRV>().OrderBy(s => s.Priority).ThenBy(s => s.Weight);
 
                 foreach (var service in services)
                 {
@@ -457,7 +457,7 @@ namespace Platform.Dns.Client
                 }
                 context.Response.Tag = endpoints.ToArray();
             }, cancellationToken);
-            return responses.SelectMany(r => (IPEndPoint[]?)r.Tag).Distinct().ToList();
+            return responses.SelectMany(r => (IPEndPoint[]?)r.Tag ?? Array.Empty<IPEndPoint>()).Distinct().ToList();
         }
     }
 }
