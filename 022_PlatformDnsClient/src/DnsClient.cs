@@ -125,9 +125,10 @@ namespace Platform.Dns.Client
                     }
                     else
                     {
-                        // A matching reply with an error code is logged and skipped rather than
-                        // returned, so a later good reply on the same socket can still win.
+                        // A matching multicast reply with an error code is logged and skipped
+                        // rather than returned, so a later good reply on the same socket can still win.
                         this.Logger.Warning($"Dns Client request {request.Id} recevied failure response code {message.ResponseCode}");
+                        if (request.Protocol != DnsProtocol.Multicast) { break; }
                     }
                 }
             }

@@ -147,8 +147,8 @@ namespace Platform.Dns.Client.Services
             (IPEndPoint server, Messages.DnsMessage? response) results;
 
             // Replies that are not responses or carry another message id are skipped, as are
-            // matching replies with an error code, so a multicast socket can keep listening for a
-            // good answer; a null read ends the loop with no result.
+            // matching multicast replies with an error code, so a multicast socket can keep
+            // listening for a good answer; a null read ends the loop with no result.
             while (true)
             {
                 results = await DnsTools.ReadDnsMessageFromAsync(socket, timeout, Logger, cancellationToken);
@@ -167,6 +167,11 @@ namespace Platform.Dns.Client.Services
                     else
                     {
                         Logger.Warning($"Dns Client request {request.Id} recevied failure response code {results.response.ResponseCode}");
+
+                        if (request.Protocol != DnsProtocol.Multicast)
+                        {
+                            break;
+                        }
                     }
                 }
             }
@@ -553,7 +558,7 @@ namespace Platform.Dns.Client.Services
                 var trecords = await GetAdditionalRecordsAsync<Messages.DnsRecordTXT>(context, DnsRecordType.TXT, service!.Name!, cancellation);
 
                 context.Response!.Tag = ParseSrvUrl(service!, trecords);
-            }, cancellationToken)).Select(r => (string)r.Tag!).Distinct().ToList();
+            }, cancellationToken)).Where(r => r.Tag != null).Select(r => (string)r.Tag!).Distinct().ToList();
         }
 
         public async Task<IEnumerable<IPEndPoint>> ResolveServiceEndpointsAsync(string name, DnsProtocol protocol, TimeSpan duration, CancellationToken cancellationToken)
@@ -578,7 +583,7 @@ namespace Platform.Dns.Client.Services
                 }
 
                 context.Response!.Tag = endpoints.ToArray();
-            }, cancellationToken)).SelectMany(r => (IPEndPoint[])r.Tag!).Distinct().ToList();
+            }, cancellationToken)).Where(r => r.Tag != null).SelectMany(r => (IPEndPoint[])r.Tag!).Distinct().ToList();
         }
     }
 }
