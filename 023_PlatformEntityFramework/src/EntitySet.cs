@@ -52,6 +52,6 @@ public class EntitySet<TEntity, TInterface> : HashSet<TEntity>, ICollection<TInt
 
     IEnumerator<TInterface> IEnumerable<TInterface>.GetEnumerator()
     {
-        return this.Cast<TInterface>().GetEnumerator();
+        return ((IEnumerable<TEntity>)this).GetEnumerator();
     }
 }
