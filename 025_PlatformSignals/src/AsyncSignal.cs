@@ -36,13 +36,16 @@ internal class AsyncSignal<TEventArgs> : IAsyncSignal<TEventArgs>
     /// <inheritdoc/>
     public async Task RaiseAsync(object sender, TEventArgs e, CancellationToken cancellationToken)
     {
-        // Invoke yields null when no callback is subscribed, hence the check before awaiting. With
-        // several subscribers, invoking the multicast delegate returns only the last callback's
-        // task.
-        var task = SignalEvent?.Invoke(sender, e, cancellationToken);
-        if (task is not null) { await task; }
+        // Each subscribed callback is invoked in turn and the tasks of all of them are awaited.
+        var callbacks = SignalEvent?.GetInvocationList() ?? Array.Empty<Delegate>();
+        var tasks = new Task[callbacks.Length];
+        for (var i = 0; i < callbacks.Length; i++)
+        {
+            tasks[i] = ((AsyncEventHandler<TEventArgs>)callbacks[i])(sender, e, cancellationToken);
+        }
+        await Task.WhenAll(tasks);
 
-        // Registered handlers run only after the subscribed callbacks' task completes. Each
+        // Registered handlers run only after the subscribed callbacks' tasks complete. Each
         // handler is awaited before the next starts, so a faulted handler stops the rest.
         foreach (var handler in Handlers)
         {
