@@ -112,11 +112,10 @@ public class WeakAsyncEventHandlerCollection<TEventArgs>
     {
         lock (Handlers)
         {
-            // With a null target this matches the first static entry regardless of method, so
-            // removing one static handler may drop a different static one.
+            // With a null target this matches the first static entry with the same method.
             var handler = Handlers.FirstOrDefault(h => target != null
                 ? h.TargetReference?.Target == target && h.Method == method
-                : h.TargetReference == null);
+                : h.TargetReference == null && h.Method == method);
             // Only the first match is removed; a handler added twice needs two removals.
             if (handler != null) Handlers.Remove(handler);
             Handlers.RemoveAll(t => t.TargetReference?.IsAlive == false);
