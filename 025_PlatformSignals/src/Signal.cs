@@ -60,7 +60,7 @@ internal class Signal<TEventArgs> : ISignal<TEventArgs>
     public TEventArgs Wait() => Event.Wait<TEventArgs>(s => SignalEvent += s, s => SignalEvent -= s);
 
     /// <inheritdoc/>
-    public TEventArgs Wait(TimeSpan timeout) => Event.Wait<TEventArgs>(s => SignalEvent += s, s => SignalEvent -= s);
+    public TEventArgs Wait(TimeSpan timeout) => Event.Wait<TEventArgs>(s => SignalEvent += s, s => SignalEvent -= s, timeout);
 
     /// <inheritdoc/>
     public IAsyncEnumerable<TEventArgs> ToAsyncEnumerable(CancellationToken cancellationToken) => SyncEvent.ToAsyncEnumerable<TEventArgs>(s => SignalEvent += s, s => SignalEvent -= s, cancellationToken);
