@@ -27,7 +27,14 @@ public abstract class TypeMapJsonConverterBase<TBaseClass> : JsonConverter<TBase
         // StartObject and the full object, "$type" included, is then deserialized as the chosen
         // type.
         var type = ReadType(reader);
-        return (TBaseClass?)JsonSerializer.Deserialize(ref reader, type, options);
+        return (TBaseClass?)JsonSerializer.Deserialize(ref reader, type, WithoutThisConverter(options));
+    }
+
+    private JsonSerializerOptions WithoutThisConverter(JsonSerializerOptions options)
+    {
+        var copy = new JsonSerializerOptions(options);
+        copy.Converters.Remove(this);
+        return copy;
     }
 
     private Type ReadType(Utf8JsonReader reader)
@@ -76,7 +83,7 @@ public abstract class TypeMapJsonConverterBase<TBaseClass> : JsonConverter<TBase
         writer.WriteString("$type", key);
         // Serializing as the runtime type keeps derived fields; its properties are copied after
         // "$type", so "$type" always comes first.
-        var jsonElement = JsonSerializer.SerializeToElement(value, value.GetType(), options);
+        var jsonElement = JsonSerializer.SerializeToElement(value, value.GetType(), WithoutThisConverter(options));
         foreach (var element in jsonElement.EnumerateObject())
         {
             element.WriteTo(writer);
