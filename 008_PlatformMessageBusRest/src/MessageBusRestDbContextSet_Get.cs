@@ -23,7 +23,7 @@ public class MessageBusRestDbContextSet_Get<TContext,TEntity> : MessageBusSubjec
         result.TotalCount = await query.CountAsync();
         if (!string.IsNullOrEmpty(request?.Where)) query = query.Where(request.Where);
         result.FilterCount = await query.CountAsync();
-        if (request?.Order != null) foreach (var o in request.Order) query = query.OrderBy(o);
+        if (request?.Order != null && request.Order.Any()) query = query.OrderBy(string.Join(", ", request.Order));
         if (request?.Include != null) foreach (var i in request.Include) query = query.Include(i);
         if (request?.Skip != null) query = query.Skip(request.Skip.Value);
         if (request?.Take != null) query = query.Take(request.Take.Value);

@@ -245,9 +245,8 @@ namespace Platform.MessageBus.Data
 
 				results.FilterCount = await query.CountAsync();
 
-				if (selection?.Order != null)
-					foreach (var item in selection.Order)
-						query = query.OrderBy(item);
+				if (selection?.Order != null && selection.Order.Any())
+					query = query.OrderBy(string.Join(", ", selection.Order));
 
 				if (selection?.Include != null)
 					foreach (var include in selection.Include)

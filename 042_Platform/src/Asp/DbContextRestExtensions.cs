@@ -48,15 +48,9 @@ public static class DbContextRestExtensions
             query = query.Where(selection.Where);
         }
         result.FilterCount = await query.CountAsync(cancellationToken);
-        if (selection?.Order is not null)
+        if (selection?.Order is not null && selection.Order.Any(o => !string.IsNullOrEmpty(o)))
         {
-            foreach (var order in selection.Order)
-            {
-                if (!string.IsNullOrEmpty(order))
-                {
-                    query = query.OrderBy(order);
-                }
-            }
+            query = query.OrderBy(string.Join(", ", selection.Order.Where(o => !string.IsNullOrEmpty(o))));
         }
         if (selection?.Include != null)
         {

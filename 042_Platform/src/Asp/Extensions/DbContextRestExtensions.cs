@@ -52,15 +52,9 @@ namespace Platform.Asp.Extensions
             }
             result.FilterCount = await query.CountAsync(cancellationToken);
 
-            if (selection?.Order != null)
+            if (selection?.Order != null && selection.Order.Any(o => !string.IsNullOrEmpty(o)))
             {
-                foreach (var order in selection.Order)
-                {
-                    if (!string.IsNullOrEmpty(order))
-                    {
-                        query = query.OrderBy(order);
-                    }
-                }
+                query = query.OrderBy(string.Join(", ", selection.Order.Where(o => !string.IsNullOrEmpty(o))));
             }
             if (selection?.Include != null)
             {

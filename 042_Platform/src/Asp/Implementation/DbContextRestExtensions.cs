@@ -39,14 +39,8 @@ namespace Platform.Asp.Implementation
 				query = query.Where(selection.Where);
 			}
 			result.FilterCount = await query.CountAsync(cancellationToken);
-			if (selection?.Order != null)
-				foreach (var o in selection.Order)
-				{
-					if (!string.IsNullOrEmpty(o))
-					{
-						query = query.OrderBy(o);
-					}
-				}
+			if (selection?.Order != null && selection.Order.Any(o => !string.IsNullOrEmpty(o)))
+				query = query.OrderBy(string.Join(", ", selection.Order.Where(o => !string.IsNullOrEmpty(o))));
 			if (selection?.Include != null)
 				foreach (var o in selection.Include)
 				{
