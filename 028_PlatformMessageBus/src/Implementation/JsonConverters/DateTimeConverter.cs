@@ -21,7 +21,7 @@ namespace Platform.MessageBus.Implementation.JsonConverters
                 return default;
 
             if (str.StartsWith(@"\/Date(") && str.EndsWith(@")\/"))
-                return new DateTime(long.Parse(str.Substring(7, str.Length - 10)) + UnixEpoch.Ticks, DateTimeKind.Utc);
+                return new DateTime(long.Parse(str.Substring(7, str.Length - 10)) * TimeSpan.TicksPerMillisecond + UnixEpoch.Ticks, DateTimeKind.Utc);
 
             // RoundtripKind keeps the Kind given by the text: a trailing Z gives Utc, and an
             // offset converts to Local.
