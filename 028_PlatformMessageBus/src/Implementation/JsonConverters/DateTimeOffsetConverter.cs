@@ -23,7 +23,7 @@ namespace Platform.MessageBus.Implementation.JsonConverters
                 return default;
 
             if (str.StartsWith(@"\/Date(") && str.EndsWith(@")\/"))
-                return new DateTimeOffset(long.Parse(str.Substring(7, str.Length - 10)) + UnixEpoch.Ticks, TimeSpan.Zero);
+                return new DateTimeOffset(long.Parse(str.Substring(7, str.Length - 10)) * TimeSpan.TicksPerMillisecond + UnixEpoch.Ticks, TimeSpan.Zero);
 
             return DateTimeOffset.Parse(str, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
         }
