@@ -549,11 +549,14 @@ namespace Platform.MessageBus
 						{
 							if (DnsClient == null) throw new NotSupportedException("Multicast Dns Client is not supported in this application");
 
-							// The last ':'-separated part of the address is read as the multicast
-							// wait time, falling back to zero. For example, "mdns:svc:00:00:02"
-							// gives two seconds.
-							var timeout = address.Split(':').Last().ToTimeSpan(TimeSpan.Zero);
-							var results = await DnsClient.ResolveServiceUrlsAsync(address.Substring(5) + "._dmb._tcp", Platform.Dns.Enums.DnsProtocol.Multicast, timeout, cancellationToken);
+							// Everything after the first ':' that follows the service name is read
+							// as the multicast wait time, falling back to zero. For example,
+							// "mdns:svc:00:00:02" gives two seconds.
+							var service = address.Substring(5);
+							var separator = service.IndexOf(':');
+							var timeout = separator < 0 ? TimeSpan.Zero : service.Substring(separator + 1).ToTimeSpan(TimeSpan.Zero);
+							if (separator >= 0) service = service.Substring(0, separator);
+							var results = await DnsClient.ResolveServiceUrlsAsync(service + "._dmb._tcp", Platform.Dns.Enums.DnsProtocol.Multicast, timeout, cancellationToken);
 							
 							addresses.RemoveAt(index);
 							addresses.InsertRange(index, results);
@@ -779,7 +782,7 @@ namespace Platform.MessageBus
 			{
 				var request = MessageBusFactory.CreateRequest(HostFullName, to, topic, subject);
 
-				await OnOutgoingMessage(request, null, cancellationToken);
+				if (!await OnOutgoingMessage(request, null, cancellationToken)) return default;
 
 				await IsStarted.WaitAsync(cancellationToken);
 
@@ -823,7 +826,7 @@ namespace Platform.MessageBus
 				LoggerContext.Set("From", request.Header.From);
 				LoggerContext.Set("To", request.Header.To == null ? null : string.Join(", ", request.Header.To));
 
-				await OnOutgoingMessage(request, null, cancellationToken);
+				if (!await OnOutgoingMessage(request, null, cancellationToken)) return default;
 
 				await IsStarted.WaitAsync(cancellationToken);
 

@@ -627,9 +627,9 @@ namespace Platform.MessageBus.Implementation
             var request = MessageBusFactory.CreateRequest( Path, to, topic, subject );
             try
             {
-                // The filter result is ignored here, so the request is sent even if a filter
-                // claimed it.
-                await OnOutgoingMessage( request, default, cancellationToken );
+                // A message claimed by a filter is not sent, and default is returned.
+                if ( !await OnOutgoingMessage( request, default, cancellationToken ) )
+                    return default;
                 await IsStarted.WaitAsync( cancellationToken );
                 timeout = Options.GetRequestTimeout( timeout );
                 var transports = await InternalWaitForTransportAsync( request.Header, timeout, cancellationToken );
@@ -658,7 +658,8 @@ namespace Platform.MessageBus.Implementation
             var request = MessageBusFactory.CreateRequest( Path, to, topic, subject, content );
             try
             {
-                await OnOutgoingMessage( request, default, cancellationToken );
+                if ( !await OnOutgoingMessage( request, default, cancellationToken ) )
+                    return default;
                 await IsStarted.WaitAsync( cancellationToken );
                 timeout = Options.GetRequestTimeout( timeout );
                 var transports = await InternalWaitForTransportAsync( request.Header, timeout, cancellationToken );

@@ -604,10 +604,14 @@ namespace Platform.MessageBus.Implementation
                             if (DnsClient == null)
                                 throw new NotSupportedException("Multicast Dns Client is not supported in this application");
                             
-                            // The lookup timeout is taken from the text after the last colon. If
-                            // that text does not parse, the timeout is zero.
-                            var timeout = (address.Split(':').Last()).ToTimeSpan(TimeSpan.Zero).Value;
-                            var addresses = await DnsClient.ResolveServiceUrlsAsync(address.Substring(5) + "._dmb._tcp", DnsProtocol.Multicast, timeout, cancellationToken);
+                            // The lookup timeout is taken from the text after the first colon that
+                            // follows the service name. If that text does not parse, the timeout is
+                            // zero.
+                            var service = address.Substring(5);
+                            var separator = service.IndexOf(':');
+                            var timeout = separator < 0 ? TimeSpan.Zero : service.Substring(separator + 1).ToTimeSpan(TimeSpan.Zero).Value;
+                            if (separator >= 0) service = service.Substring(0, separator);
+                            var addresses = await DnsClient.ResolveServiceUrlsAsync(service + "._dmb._tcp", DnsProtocol.Multicast, timeout, cancellationToken);
                             list.RemoveAt(i);
                             list.InsertRange(i, addresses);
                             continue;
@@ -849,7 +853,7 @@ namespace Platform.MessageBus.Implementation
             try
             {
                 var request = MessageBusFactory.CreateRequest(HostFullName, to, topic, subject);
-                await OnOutgoingMessage(request, null, cancellationToken);
+                if (!await OnOutgoingMessage(request, null, cancellationToken)) return default;
 
                 await IsStarted.WaitAsync(cancellationToken);
                 
@@ -895,7 +899,7 @@ namespace Platform.MessageBus.Implementation
                 LoggerContext.Set(nameof(MessageHeader.From), request.Header.From);
                 LoggerContext.Set(nameof(MessageHeader.To), request.Header.To == null ? null : String.Join(", ", request.Header.To));
 
-                await OnOutgoingMessage(request, null, cancellationToken);
+                if (!await OnOutgoingMessage(request, null, cancellationToken)) return default;
 
                 await IsStarted.WaitAsync(cancellationToken);
                 
