@@ -355,11 +355,16 @@ namespace Platform.MessageBus.Queryable {
                             this.expressionBuilder.Append(c.Value);
                             this.expressionBuilder.Append("\"");
                             break;
-                    // Reference types and structs other than Guid throw. Numbers, chars, dates and
-                    // enums fall through to the default case and are written with their ToString
-                    // form.
+                    // Reference types and structs other than Guid throw. Fractional numbers are
+                    // written in the invariant culture; other numbers, chars, dates and enums fall
+                    // through to the default case and are written with their ToString form.
                     case TypeCode.Object:
                         throw new System.NotSupportedException(string.Format("The constant for '{0}' is not supported", c.Value));
+                    case TypeCode.Single:
+                    case TypeCode.Double:
+                    case TypeCode.Decimal:
+                        this.expressionBuilder.Append(Convert.ToString(c.Value, System.Globalization.CultureInfo.InvariantCulture));
+                            break;
                     default:
                         this.expressionBuilder.Append(c.Value);
                             break;

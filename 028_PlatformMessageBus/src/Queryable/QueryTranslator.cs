@@ -2,6 +2,7 @@ using Platform.Extensions;
 using Platform.MessageBus.Data;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
@@ -107,7 +108,8 @@ namespace Platform.MessageBus.Queryable
         private Expression VisitWhere(MethodCallExpression m)
         {
             // Argument 1 is the quoted predicate lambda; argument 0 is the source query, which is
-            // not visited here.
+            // visited first so that earlier operators are collected.
+            Visit(m.Arguments[0]);
             LambdaExpression lambda = (LambdaExpression)StripQuotes(m.Arguments[1]);
             expressionBuilder = new StringBuilder();
             // Only the body is visited, so parameter names never appear in the text; members on
@@ -125,7 +127,8 @@ namespace Platform.MessageBus.Queryable
 
         private Expression VisitInclude(MethodCallExpression m)
         {
-            MemberExpression member = StripQuotes(m.Arguments[1]) as MemberExpression;
+            Visit(m.Arguments[0]);
+            MemberExpression member = (StripQuotes(m.Arguments[1]) as LambdaExpression)?.Body as MemberExpression;
             if (member != null)
             {
                 // Each Include starts a new path entry; ThenInclude extends only the last entry.
@@ -139,7 +142,8 @@ namespace Platform.MessageBus.Queryable
 
         private Expression VisitThenInclude(MethodCallExpression m)
         {
-            MemberExpression member = StripQuotes(m.Arguments[1]) as MemberExpression;
+            Visit(m.Arguments[0]);
+            MemberExpression member = (StripQuotes(m.Arguments[1]) as LambdaExpression)?.Body as MemberExpression;
             if (member != null)
             {
                 if (selection.Include == null)
@@ -159,7 +163,8 @@ namespace Platform.MessageBus.Queryable
         {
             // Only a plain member selector is recognised; any other key selector is ignored
             // without error.
-            MemberExpression member = StripQuotes(m.Arguments[1]) as MemberExpression;
+            Visit(m.Arguments[0]);
+            MemberExpression member = (StripQuotes(m.Arguments[1]) as LambdaExpression)?.Body as MemberExpression;
             if (member != null)
             {
                 // OrderBy replaces any earlier ordering rather than adding to it, matching LINQ,
@@ -173,7 +178,8 @@ namespace Platform.MessageBus.Queryable
 
         private Expression VisitOrderByDescending(MethodCallExpression m)
         {
-            MemberExpression member = StripQuotes(m.Arguments[1]) as MemberExpression;
+            Visit(m.Arguments[0]);
+            MemberExpression member = (StripQuotes(m.Arguments[1]) as LambdaExpression)?.Body as MemberExpression;
             if (member != null)
             {
                 selection.Order = new[] { member.Member.Name + " DESC" };
@@ -185,7 +191,8 @@ namespace Platform.MessageBus.Queryable
 
         private Expression VisitThenBy(MethodCallExpression m)
         {
-            MemberExpression member = StripQuotes(m.Arguments[1]) as MemberExpression;
+            Visit(m.Arguments[0]);
+            MemberExpression member = (StripQuotes(m.Arguments[1]) as LambdaExpression)?.Body as MemberExpression;
             if (member != null)
             {
                 if (selection.Order == null)
@@ -202,7 +209,8 @@ namespace Platform.MessageBus.Queryable
 
         private Expression VisitThenByDescending(MethodCallExpression m)
         {
-            MemberExpression member = StripQuotes(m.Arguments[1]) as MemberExpression;
+            Visit(m.Arguments[0]);
+            MemberExpression member = (StripQuotes(m.Arguments[1]) as LambdaExpression)?.Body as MemberExpression;
             if (member != null)
             {
                 if (selection.Order == null)
@@ -217,6 +225,7 @@ namespace Platform.MessageBus.Queryable
 
         private Expression VisitSkip(MethodCallExpression m)
         {
+            Visit(m.Arguments[0]);
             ConstantExpression constantExpression = StripQuotes(m.Arguments[1]) as ConstantExpression;
             // Only a literal int count is read; a captured variable arrives as a member access,
             // not a constant, and is ignored.
@@ -228,6 +237,7 @@ namespace Platform.MessageBus.Queryable
 
         private Expression VisitTake(MethodCallExpression m)
         {
+            Visit(m.Arguments[0]);
             ConstantExpression constantExpression = StripQuotes(m.Arguments[1]) as ConstantExpression;
             if (constantExpression != null && constantExpression.Type == typeof(int))
                 selection.Take = (int)constantExpression.Value;
@@ -369,9 +379,14 @@ namespace Platform.MessageBus.Queryable
                         case TypeCode.Object:
                             throw new NotSupportedException(string.Format("The constant for '{0}' is not supported", c.Value));
 
+                        case TypeCode.Single:
+                        case TypeCode.Double:
+                        case TypeCode.Decimal:
+                            expressionBuilder.Append(Convert.ToString(c.Value, CultureInfo.InvariantCulture));
+                            break;
+
                         default:
-                            // Numbers go through the current culture's formatting, so a decimal
-                            // separator may vary by culture.
+                            // Other values go through the current culture's formatting.
                             expressionBuilder.Append(c.Value);
                             break;
                     }

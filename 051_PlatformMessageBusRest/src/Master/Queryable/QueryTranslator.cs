@@ -396,9 +396,15 @@ namespace Platform.MessageBus.Rest.Master.Queryable
                         case TypeCode.Object:
                             throw new NotSupportedException(string.Format("The constant for '{0}' is not supported", c.Value));
 
+                        case TypeCode.Single:
+                        case TypeCode.Double:
+                        case TypeCode.Decimal:
+                            expressionBuilder.Append(Convert.ToString(c.Value, System.Globalization.CultureInfo.InvariantCulture));
+                            break;
+
                         default:
-                            // Numbers, chars, dates and enums fall through here and are written
-                            // with their ToString form.
+                            // Other numbers, chars, dates and enums fall through here and are
+                            // written with their ToString form.
                             expressionBuilder.Append(c.Value);
                             break;
                     }
