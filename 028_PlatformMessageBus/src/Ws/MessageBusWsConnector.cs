@@ -32,7 +32,10 @@ namespace Platform.MessageBus.Ws
             try
             {
                 Logger.Trace("Connecting outgoing WS");
-                await connection.ConnectAsync(new Uri(address), cancellationToken);   
+                UriBuilder uriBuilder = new(address);
+                if (uriBuilder.Scheme == Uri.UriSchemeHttp) uriBuilder.Scheme = "ws";
+                else if (uriBuilder.Scheme == Uri.UriSchemeHttps) uriBuilder.Scheme = "wss";
+                await connection.ConnectAsync(uriBuilder.Uri, cancellationToken);   
             } catch(Exception)
             {
                 connection.Dispose();
