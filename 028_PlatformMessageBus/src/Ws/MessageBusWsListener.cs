@@ -43,7 +43,7 @@ namespace Platform.MessageBus.Ws
         {
             using HttpListener listener = new HttpListener();
             using CancellationTokenRegistration registration = cancellationToken.Register(() => TryCancelListener(listener));
-            listener.Prefixes.AddRange(endpoints);
+            listener.Prefixes.AddRange(endpoints.Select((e) => e.StartsWith("wss://") ? "https://" + e.Substring(6) : e.StartsWith("ws://") ? "http://" + e.Substring(5) : e).ToArray());
             listener.Start();
             Logger.Information("Listening for incoming WebSocket connections.");
             while (!cancellationToken.IsCancellationRequested)
