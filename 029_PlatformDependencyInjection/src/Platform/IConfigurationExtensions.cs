@@ -32,7 +32,7 @@ public static class IConfigurationExtensions
         if (path.StartsWith(":"))
         {
             path = path.TrimStart(':');
-            configuration = GetRoot(configuration)!;
+            configuration = configuration.GetConfigurationRoot();
         }
 
         // GetSection never returns null for a missing key, so a path that does not exist yields an
