@@ -26,19 +26,21 @@ namespace Platform.EntityFramework
 			assembly = assembly ?? Assembly.GetCallingAssembly();
 			foreach (Type type in assembly.GetTypes().Where(t => !t.IsAbstract && t.IsClass))
 			{
-				var attribute = type.GetCustomAttribute<DbContextRegistrationAttribute>(true);
-				if (attribute == null)
+				foreach (var attribute in type.GetCustomAttributes<DbContextRegistrationAttribute>(true))
 				{
-					continue;
-				}
+					if (attribute == null)
+					{
+						continue;
+					}
 
-				// TContext is known only at runtime, so the generic method is built by reflection;
-				// a marked class not deriving from DbContext makes MakeGenericMethod throw.
-				typeof(DbContextRegistration)
-				   .GetMethods(BindingFlags.Static | BindingFlags.NonPublic)
-				   .First(m => m.Name == nameof(AddDbContextFromAttribute))
-				   .MakeGenericMethod(type)
-				   .Invoke(null, new object[] { collection, attribute });
+					// TContext is known only at runtime, so the generic method is built by reflection;
+					// a marked class not deriving from DbContext makes MakeGenericMethod throw.
+					typeof(DbContextRegistration)
+					   .GetMethods(BindingFlags.Static | BindingFlags.NonPublic)
+					   .First(m => m.Name == nameof(AddDbContextFromAttribute))
+					   .MakeGenericMethod(type)
+					   .Invoke(null, new object[] { collection, attribute });
+				}
 			}
 			return collection;
 		}
