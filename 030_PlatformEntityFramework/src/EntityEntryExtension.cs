@@ -91,7 +91,9 @@ public static class EntityEntryExtension
       // properties in key order.
       var arguments = key.Select(p => new SqlParameter("old" + p.GetColumnName(store), entry.CurrentValues[p])).Concat(
          key.Merge(values).Select(p => new SqlParameter("new" + p.Item1.GetColumnName(store), p.Item2)));
-      var statement = $"UPDATE [{sourceTable}] SET {assignments} WHERE {filter}";
+      var schema = entry.Metadata.GetSchema();
+      var table = schema == null ? "[" + sourceTable + "]" : "[" + schema + "].[" + sourceTable + "]";
+      var statement = $"UPDATE {table} SET {assignments} WHERE {filter}";
       var affected = await entry.Context.SqlAsync(statement, arguments.ToArray(), cancellationToken);
       // Exactly one row must change. Zero means the row was removed or its key already changed
       // elsewhere; more than one means the filter matched other rows.
@@ -160,11 +162,11 @@ public static class EntityEntryExtension
             property.Load();
             if(property.CurrentValue != null)
             {
-               var type = typeof(List<>);
+               var type = typeof(List<>).MakeGenericType(property.Metadata.PropertyInfo.PropertyType.GenericTypeArguments);
                // The list element type is taken from the navigation's first generic argument, so
                // the property type must be a closed generic collection that List of that type can
                // be assigned to.
-               var list = (System.Collections.IList)Activator.CreateInstance(type, property.Metadata.PropertyInfo.PropertyType.GenericTypeArguments);
+               var list = (System.Collections.IList)Activator.CreateInstance(type);
                foreach(var ele in property.CurrentValue)
                {
                   var value = Materialize(entry.Context.Entry(ele), remaining);
@@ -230,8 +232,8 @@ public static class EntityEntryExtension
          await property.LoadAsync(cancellationToken);
          if(property.CurrentValue != null)
          {
-            var type = typeof(List<>);
-            var list = (System.Collections.IList)Activator.CreateInstance(type, property.Metadata.PropertyInfo.PropertyType.GenericTypeArguments);
+            var type = typeof(List<>).MakeGenericType(property.Metadata.PropertyInfo.PropertyType.GenericTypeArguments);
+            var list = (System.Collections.IList)Activator.CreateInstance(type);
             foreach(var ele in property.CurrentValue)
             {
                var value = await MaterializeAsync(entry.Context.Entry(ele), remaining, cancellationToken);

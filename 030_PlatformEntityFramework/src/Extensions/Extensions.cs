@@ -173,7 +173,9 @@ namespace Platform.EntityFramework.Extensions
                 .Concat(primarykeyProperties.Merge(values).Select(p => new SqlParameter("new" + p.Item1.GetColumnName(), p.Item2)));
             // Table and column names come from the model and are bracketed; only the values travel
             // as SqlParameter objects, which ties this method to SQL Server.
-            var sql = $"UPDATE [{tableName}] SET {equalSignSeparatedPropertyNames} WHERE {andSeparatedPropertyNames}";
+            var schema = entry.Metadata.GetSchema();
+            var table = schema == null ? "[" + tableName + "]" : "[" + schema + "].[" + tableName + "]";
+            var sql = $"UPDATE {table} SET {equalSignSeparatedPropertyNames} WHERE {andSeparatedPropertyNames}";
             var result = await entry.Context.SqlAsync(sql, parameters.ToArray(), cancellationToken);
             // Anything other than exactly one row, including zero when the old key was not found,
             // is reported as a concurrency failure.

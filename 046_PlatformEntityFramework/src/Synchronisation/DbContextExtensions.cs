@@ -287,6 +287,8 @@ public static class DbContextExtensions
         string update = string.Join(", ", properties.Select(p => $"[{p.GetColumnName(store)}] = @new{p.GetColumnName(store)}"));
         string where = string.Join(" AND ", properties.Select(p => $"[{p.GetColumnName(store)}] = @old{p.GetColumnName(store)}"));
         EntityEntry<ISyncState> localEntry = remoteEntry.Context.Entry(conflict);
+        string? schema = remoteEntry.Metadata.GetSchema();
+        string qualifiedTable = schema == null ? $"[{table}]" : $"[{schema}].[{table}]";
 
         // Modified makes SaveChanges update the row after the queued command has given it the
         // remote key.
@@ -294,7 +296,7 @@ public static class DbContextExtensions
         commands.Add(new SqlCommand
         {
             Entry = localEntry,
-            Sql = $"UPDATE [{table}] SET {update} WHERE {where}",
+            Sql = $"UPDATE {qualifiedTable} SET {update} WHERE {where}",
             Parameters = properties.SelectMany(p => new SqlParameter[]
             {
                 new SqlParameter("new" + p.GetColumnName(store), remoteEntry.CurrentValues[p]),
