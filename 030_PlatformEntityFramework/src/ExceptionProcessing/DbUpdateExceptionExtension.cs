@@ -50,10 +50,10 @@ public static class DbUpdateExceptionExtensions {
   static Regex SqlCannotInsertDuplicateKeyUniqueIndexRegex = new(@"(.*)('(?<scheme>.+)[.](?<table>.+)')(.*)('(?<index>.+)')(.*)([(](?<value>.+)[)])");
 
   /// <summary>
-  /// Same pattern as the unique-index regex: quoted schema.table, then a quoted index or constraint
-  /// name, then the duplicate value in the last parentheses.
+  /// Quoted constraint name first, then the quoted schema.table, then the duplicate value in the
+  /// last parentheses.
   /// </summary>
-  static Regex SqlCannotInsertDuplicateKeyUniqueConstraintRegex = new(@"(.*)('(?<scheme>.+)[.](?<table>.+)')(.*)('(?<index>.+)')(.*)([(](?<value>.+)[)])");
+  static Regex SqlCannotInsertDuplicateKeyUniqueConstraintRegex = new(@"(.*?)('(?<index>.+?)')(.*?)('(?<scheme>.+?)[.](?<table>.+?)')(.*)([(](?<value>.+)[)])");
 
   /// <summary>Returns all exception errors.</summary>
   /// <param name="ex">The db update exception.</param>
