@@ -7,16 +7,16 @@ namespace Platform.EntityFramework.Exceptions;
 public class DbUpdateUniqueConstraintException : DbUpdateExceptionWrapper
 {
 	/// <summary>
-	/// Pulls schema, table, index name and duplicate value from a message shaped like
-	/// 'schema.table' ... 'index' ... (value).
+	/// Pulls constraint name, schema, table and duplicate value from a message shaped like
+	/// 'constraint' ... 'schema.table' ... (value).
 	/// </summary>
-	private static Regex regex = new Regex(@"(.*)('(?<scheme>.+)[.](?<table>.+)')(.*)('(?<index>.+)')(.*)([(](?<value>.+)[)])");
+	private static Regex regex = new Regex(@"(.*)('(?<index>.+)')(.*)('(?<scheme>.+)[.](?<table>.+)')(.*)([(](?<value>.+)[)])");
 
 	/// <summary>
-	/// Parses the outer exception's message, unlike the unique index type which parses the inner
-	/// one.
+	/// Parses the inner exception's message, falling back to the outer one when there is no inner
+	/// exception.
 	/// </summary>
-	public DbUpdateUniqueConstraintException(DbUpdateException source) : base(source) => ParseMessage(source.Message);
+	public DbUpdateUniqueConstraintException(DbUpdateException source) : base(source) => ParseMessage(source.InnerException?.Message ?? source.Message);
 
 	private void ParseMessage(string message)
 	{
