@@ -389,16 +389,21 @@ namespace Platform.EntityFramework.Extensions
             }
 
             //Changes are handled 
-            await context.SaveChangesAsync(cancellationToken);
-
-            //Restore
-            foreach (var change in states)
+            try
             {
-                //Detach local
-                context.Entry(change.Key).State = EntityState.Detached;
+                await context.SaveChangesAsync(cancellationToken);
+            }
+            finally
+            {
+                //Restore
+                foreach (var change in states)
+                {
+                    //Detach local
+                    context.Entry(change.Key).State = EntityState.Detached;
 
-                //Restore State
-                changes.Context.Entry(change.Key).State = change.Value;
+                    //Restore State
+                    changes.Context.Entry(change.Key).State = change.Value;
+                }
             }
         }
 
