@@ -304,9 +304,9 @@ namespace Platform.EntityFramework.Extensions
                     await connection.OpenAsync(cancellationToken);
                 using (var command = new SqlCommand(query.GetSql(), connection))
                 {
-                    // With no timeout, -1 is passed; otherwise the timeout is truncated to whole
-                    // seconds, so 90.7 s becomes 90.
-                    command.Notification = new SqlNotificationRequest(name, $"Service={service}", timeout == null ? -1 : (int)timeout.Value.TotalSeconds);
+                    // With no timeout, 0 is passed so the server default applies; otherwise the
+                    // timeout is truncated to whole seconds, so 90.7 s becomes 90.
+                    command.Notification = new SqlNotificationRequest(name, $"Service={service}", timeout == null ? 0 : (int)timeout.Value.TotalSeconds);
                     // Running the query registers the notification; the rows it returns are
                     // discarded.
                     await command.ExecuteNonQueryAsync(cancellationToken);
