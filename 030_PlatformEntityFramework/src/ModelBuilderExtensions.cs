@@ -68,11 +68,11 @@ namespace Platform.EntityFramework
         }
 
         /// <summary>
-        /// Every property named Timestamp becomes optional, whatever its type.
+        /// Every property named Timestamp whose type can hold null becomes optional.
         /// </summary>
         public static void AllTimestampColumnsAreNotRequired(this ModelBuilder modelBuilder)
         {
-            foreach (var entity in modelBuilder.Model.GetEntityTypes().Where(entity => entity.GetProperties().Any(p => p.Name == "Timestamp")))
+            foreach (var entity in modelBuilder.Model.GetEntityTypes().Where(entity => entity.GetProperties().Any(p => p.Name == "Timestamp" && (!p.ClrType.IsValueType || Nullable.GetUnderlyingType(p.ClrType) != null))))
             {
                 modelBuilder.Entity(entity.ClrType, o => o.Property("Timestamp")
                                                         .IsRequired(false));

@@ -60,9 +60,9 @@ namespace Platform.EntityFramework.Extensions
         /// </summary>
         public static void AllTimestampColumnsAreNotRequired(this ModelBuilder modelBuilder)
         {
-            // Any property named "Timestamp" becomes optional, whatever its type.
+            // Any property named "Timestamp" whose type can hold null becomes optional.
             foreach (var entityType in modelBuilder.Model.GetEntityTypes())
-                if (entityType.GetProperties().Any(p => p.Name == "Timestamp"))
+                if (entityType.GetProperties().Any(p => p.Name == "Timestamp" && (!p.ClrType.IsValueType || Nullable.GetUnderlyingType(p.ClrType) != null)))
                     modelBuilder.Entity(entityType.ClrType, o => o.Property("Timestamp").IsRequired(false));
         }
 

@@ -75,8 +75,8 @@ public static class ModelBuilderExtensions
     {
         foreach (var entity in modelBuilder.Model.GetEntityTypes())
         {
-            // Matches by name only, whatever the property's type.
-            if (entity.GetProperties().Any(p => p.Name == "Timestamp"))
+            // Matches by name, for types that can hold null.
+            if (entity.GetProperties().Any(p => p.Name == "Timestamp" && (!p.ClrType.IsValueType || Nullable.GetUnderlyingType(p.ClrType) != null)))
             {
                 modelBuilder.Entity(entity.ClrType, o =>
                 {
