@@ -33,6 +33,28 @@ public class SyncContext(DbContextOptions options, string site) : DbContext(opti
         configurationBuilder.Properties<DateTimeOffset>().HaveConversion<DateTimeOffsetUtcDateTimeConverter>();
 }
 
+/// <summary>A row that takes the sync stamps through the interface alone.</summary>
+public class Stamped : Platform.EntityFramework.Abstract.IEntitySync
+{
+    public Guid Id { get; set; }
+    public DateTimeOffset LastChangeDate { get; set; }
+    public string LastChangeOrigin { get; set; } = "";
+}
+
+public class FixedTimestamp : Platform.Services.ITimestampService
+{
+    public DateTimeOffset GetNextTimestamp() => new(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
+}
+
+public class StampingContext(DbContextOptions options) : Platform.EntityFramework.Implementation.DatabaseContext(options, new FixedTimestamp())
+{
+    public DbSet<Stamped> Rows => Set<Stamped>();
+    public override string? Origin => "A";
+
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder) =>
+        configurationBuilder.Properties<DateTimeOffset>().HaveConversion<DateTimeOffsetUtcDateTimeConverter>();
+}
+
 [Collection("Db")]
 public class SynchronisationTests : IDisposable
 {
@@ -122,5 +144,19 @@ public class SynchronisationTests : IDisposable
         }
         await SyncAsync(SiteA, SiteB);
         Assert.True((await DocsAsync(SiteB)).Single(d => d.Id == id).IsDeleted);
+    }
+
+    [Fact]
+    public async Task DatabaseContext_StampsARowThatImplementsOnlyTheSyncInterface()
+    {
+        using var site = new SqliteConnection("Data Source=:memory:");
+        site.Open();
+        await using var context = new StampingContext(new DbContextOptionsBuilder<StampingContext>().UseSqlite(site).Options);
+        context.Database.EnsureCreated();
+        var row = context.Rows.Add(new Stamped()).Entity;
+
+        await context.SaveChangesAsync();
+
+        Assert.Equal(("A", new FixedTimestamp().GetNextTimestamp()), (row.LastChangeOrigin, row.LastChangeDate));
     }
 }

@@ -264,9 +264,8 @@ namespace Platform.EntityFramework.Implementation {
             // entries to the change tracker.
             var entityEntries = ChangeTracker.Entries().Where(e => e.Entity is Abstract.IEntitySync).ToArray();
             foreach (var entityEntry in entityEntries) {
-                // The filter tests the interface but the cast is to EntitySync; an entity
-                // implementing the interface without deriving from that class gives null here.
-                var entity = entityEntry.Entity as EntitySync;
+                // The filter and the cast both use the interface, so the cast never gives null here.
+                var entity = (Abstract.IEntitySync)entityEntry.Entity;
                 switch (entityEntry.State) {
                     case EntityState.Added:
                         entity.LastChangeDate = now;
