@@ -262,6 +262,13 @@ namespace Platform.EntityFramework.Implementation{
             var rowOrigin = (string)entry.CurrentValues["LastChangeOrigin"];
             string key = "{" + string.Join(", ", entry.GetPropertyValues(entry.Metadata.FindPrimaryKey().Properties)) + "}";
             var current = await entry.GetDatabaseValuesAsync(cancellationToken);
+            if (current == null)
+            {
+                // No stored row has this key, so the clash is on a unique index; the remote row is
+                // dropped for this save.
+                entry.State = EntityState.Detached;
+                return true;
+            }
             var currentDate = (DateTimeOffset)current["LastChangeDate"];
             var currentOrigin = (string)current["LastChangeOrigin"];
 
@@ -370,6 +377,7 @@ namespace Platform.EntityFramework.Implementation{
             
             IDbContextTransaction transaction =  null;
             Task<IDbContextTransaction> transactionTask = Context.Database.BeginTransactionAsync();
+            transaction = await transactionTask;
             
             var types = response.GetEntityTypes();
             bool complete = false;
@@ -388,9 +396,8 @@ namespace Platform.EntityFramework.Implementation{
                         var existing = Context.Entry(row);
                         count++;
                         
-                        // The transaction is started before the loop but awaited only when the
-                        // first row is reached, so a response with no rows never takes it and the
-                        // final save runs without it.
+                        // The transaction is started and awaited before the loop; this only
+                        // guards against it not being taken yet.
                         if(transaction is not IDbContextTransaction) transaction = await transactionTask;
                         if (existing.State == EntityState.Detached) // add/update
                         {
@@ -418,6 +425,7 @@ namespace Platform.EntityFramework.Implementation{
                                 await ResolvePrimaryKeyConstraintAsync(existing, cancellationToken);
                                 result = await Context.SaveChangesAsync(false, cancellationToken);
                             }
+                            Context.ChangeTracker.AcceptAllChanges();
                         }
                         else if (existing.State == EntityState.Deleted)
                         {
@@ -438,9 +446,9 @@ namespace Platform.EntityFramework.Implementation{
                     
                     var raw = Context.Entry(tombstone);
                     var key = raw.GetPropertyValues(raw.Metadata.FindPrimaryKey().Properties).First().ToString();
-                    // The remote tombstone is tracked after the row removal from the tombstone
-                    // step; deleting it here stops it being stored as a new local deletion.
-                    Context.Remove(tombstone);
+                    // The target row is removed and the remote tombstone is stored, so the
+                    // deletion is passed on to later syncs.
+                    await DeleteSyncRowAsync(tombstone, cancellationToken);
                     
                     Context.ChangeTracker.DetectChanges();
                     
@@ -457,6 +465,7 @@ namespace Platform.EntityFramework.Implementation{
                     
                     
                     var s = await Context.SaveChangesAsync(false, cancellationToken);
+                    Context.ChangeTracker.AcceptAllChanges();
                 }
 
                 // Always set after one pass, so the loop body runs only once.
@@ -466,13 +475,19 @@ namespace Platform.EntityFramework.Implementation{
             
             
             // record the new watermark
-            var state = await Context.Set<EntitySyncState>().Where(e => e.LastSyncOrigin == remoteOrigin).FirstOrDefaultAsync(cancellationToken);
+            foreach (var type in types)
+                await UpdateSyncStateAsync(remoteOrigin, Context.Model.FindEntityType(type).GetTableName(), response.GetRows(type).Cast<EntitySync>(), cancellationToken);
+            await Context.SaveChangesAsync(false, cancellationToken);
+            Context.ChangeTracker.AcceptAllChanges();
+            await UpdateSyncStateAsync(remoteOrigin, response.Tombstones, cancellationToken);
+            var state = await Context.Set<EntitySyncState>().Where(e => e.LastSyncOrigin == remoteOrigin && e.TableName == null && e.LastChangeOrigin == null).FirstOrDefaultAsync(cancellationToken);
             if (state == null)
                 Context.Add(state = new EntitySyncState {LastSyncOrigin = remoteOrigin});
             // The identity counter adds to the stored total and is not replaced.
             state.LastIdentity += response.Identity;
             
             await Context.SaveChangesAsync(false, cancellationToken);
+            Context.ChangeTracker.AcceptAllChanges();
             
             // Committed only after every row, tombstone and watermark has been saved; any
             // exception before this leaves nothing committed.
