@@ -109,9 +109,11 @@ namespace Microsoft.EntityFrameworkCore.ChangeTracking
             );
 
 
-            // The table is named without its schema, so the statement targets whatever schema the
-            // connection resolves by default.
-            String sql = $"UPDATE [{table}] SET {setClause} WHERE {whereClause}";
+            // The table is qualified with its schema when the entity maps to one; otherwise the
+            // statement targets whatever schema the connection resolves by default.
+            String schema = entry.Metadata.GetSchema();
+            String qualifiedTable = schema == null ? $"[{table}]" : $"[{schema}].[{table}]";
+            String sql = $"UPDATE {qualifiedTable} SET {setClause} WHERE {whereClause}";
             int changes = await entry.Context.SqlAsync(sql, parameters.ToArray(), cancellationToken);
 
             // Zero rows means the old key was not found, and more than one means the old key did
