@@ -23,6 +23,10 @@ public class SecondInterceptor(Calls calls) : SaveChangesInterceptorBase<ItemCon
     protected override Task OnSavedChangesAsync(CancellationToken cancellationToken) { calls.Add("saved " + Name); return Task.CompletedTask; }
 }
 
+/// <summary>A context registered twice, under two names.</summary>
+[Platform.EntityFramework.DbContextRegistration(name: "first"), Platform.EntityFramework.DbContextRegistration(name: "second")]
+public class TwiceRegisteredContext(DbContextOptions<TwiceRegisteredContext> options) : DbContext(options);
+
 [Collection("Db")]
 public class PlatformDbContextTests
 {
@@ -123,5 +127,27 @@ public class PlatformDbContextTests
         Assert.Equal(expected, exception?.GetType());
         await using var check = db.Create();
         Assert.Equal(stored, (await check.Items.SingleOrDefaultAsync())?.Name);
+    }
+
+    [Fact]
+    public async Task TablesOrderedForAppendAndDelete_IncludeASelfReferencingTable()
+    {
+        using var db = new Db();
+        await using var context = db.Create();
+
+        var (append, delete) = await Task.Run(() => (context.GetTablesOrderedForAppend().Select(t => t.Name).ToArray(),
+                                                     context.GetTablesOrderedForDelete().Select(t => t.Name).ToArray()))
+                                         .WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Contains("Items", append);
+        Assert.Contains("Items", delete);
+    }
+
+    [Fact]
+    public void AddDbContextsInAssembly_RegistersAContextMarkedTwice()
+    {
+        var services = new ServiceCollection().AddDbContextsInAssembly(typeof(TwiceRegisteredContext));
+
+        Assert.Contains(services, d => d.ServiceType == typeof(IDbContextFactory<TwiceRegisteredContext>));
     }
 }

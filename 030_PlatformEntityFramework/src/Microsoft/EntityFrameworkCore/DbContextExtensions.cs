@@ -450,6 +450,7 @@ namespace Microsoft.EntityFrameworkCore
             var todo = context.Model.GetRelationalModel().Tables.ToList();
             while (todo.Any())
             {
+                var emitted = false;
                 // The snapshot array lets tables be removed from the list during the pass. A
                 // single pass can emit several tables whose dependents were emitted earlier in the
                 // same pass.
@@ -457,10 +458,17 @@ namespace Microsoft.EntityFrameworkCore
                 {
                     // ReferencingForeignKeyConstraints are the constraints in which this table is
                     // the principal; c.Table is the dependent side.
-                    if (current.ReferencingForeignKeyConstraints.Any(c => todo.Contains(c.Table))) continue;
+                    if (current.ReferencingForeignKeyConstraints.Any(c => c.Table != current && todo.Contains(c.Table))) continue;
                     todo.Remove(current);
+                    emitted = true;
                     yield return current;
                 }
+                if (emitted) continue;
+                // A cycle of foreign keys blocks every remaining table; the first one is emitted
+                // to break the cycle.
+                ITable blocked = todo[0];
+                todo.Remove(blocked);
+                yield return blocked;
             }
         }
 
@@ -476,14 +484,22 @@ namespace Microsoft.EntityFrameworkCore
             var todo = context.Model.GetRelationalModel().Tables.ToList();
             while (todo.Any())
             {
+                var emitted = false;
                 foreach (ITable current in todo.ToArray())
                 {
                     // ForeignKeyConstraints are this table's outgoing constraints;
                     // c.PrincipalTable is the referenced side.
-                    if (current.ForeignKeyConstraints.Any(c => todo.Contains(c.PrincipalTable))) continue;
+                    if (current.ForeignKeyConstraints.Any(c => c.PrincipalTable != current && todo.Contains(c.PrincipalTable))) continue;
                     todo.Remove(current);
+                    emitted = true;
                     yield return current;
                 }
+                if (emitted) continue;
+                // A cycle of foreign keys blocks every remaining table; the first one is emitted
+                // to break the cycle.
+                ITable blocked = todo[0];
+                todo.Remove(blocked);
+                yield return blocked;
             }
         }
 
@@ -622,8 +638,13 @@ namespace Microsoft.EntityFrameworkCore
                                 // value, so the local changes are written over the newer row.
                                 PropertyValues current = entry.CurrentValues;
                                 // GetDatabaseValues returns null when the row no longer exists.
-                                // The code assumes the row is still present.
-                                PropertyValues database = entry.GetDatabaseValues()!;
+                                // The entity is then detached.
+                                PropertyValues? database = entry.GetDatabaseValues();
+                                if (database == null)
+                                {
+                                    entry.State = EntityState.Detached;
+                                    break;
+                                }
                                 foreach (IProperty property in current.Properties)
                                 {
                                     if (!entry.Property(property.Name).IsModified) current[property] = database[property];
@@ -701,9 +722,16 @@ namespace Microsoft.EntityFrameworkCore
 
                                 // The timestamps are compared as versions. The local change is
                                 // dropped when the stored version is at least as new as the local
-                                // one; otherwise the entry stays modified. A modified entry
-                                // requires a stored row and a "Timestamp" property on both sides.
-                                var currentVersion = current!.GetValue<byte[]>("Timestamp").AsVersion();
+                                // one; otherwise the entry stays modified. A modified entry whose
+                                // row is gone is detached; otherwise a "Timestamp" property is
+                                // required on both sides.
+                                if (current == null)
+                                {
+                                    entry.State = EntityState.Detached;
+                                    solved = true;
+                                    break;
+                                }
+                                var currentVersion = current.GetValue<byte[]>("Timestamp").AsVersion();
                                 var entryVersion = entry.CurrentValues.GetValue<byte[]>("Timestamp").AsVersion();
 
                                 if (currentVersion < entryVersion) continue;
