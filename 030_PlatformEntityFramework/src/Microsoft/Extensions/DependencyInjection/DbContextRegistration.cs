@@ -68,7 +68,7 @@ namespace Microsoft.Extensions.DependencyInjection
                 collection.AddDbContext<TContext>(
                     (s, b) => s.GetRequiredService<IDbContextConfigure<TContext>>().Configure((DbContextOptionsBuilder<TContext>)b),
                     ServiceLifetime.Scoped,
-                    ServiceLifetime.Scoped
+                    attribute.Factory ? ServiceLifetime.Singleton : ServiceLifetime.Scoped
                 );
             }
 
