@@ -50,9 +50,14 @@ namespace Platform.EntityFramework
         /// </summary>
         private void UpdateDependencyInterceptors(IEnumerable<ISaveChangesInterceptor<TContext>> interceptors, ISaveChangesInterceptor<TContext> interceptor, List<ISaveChangesInterceptor<TContext>> dependencies)
         {
+            UpdateDependencyInterceptors(interceptors, interceptor, dependencies, new HashSet<ISaveChangesInterceptor<TContext>>());
+        }
+
+        private void UpdateDependencyInterceptors(IEnumerable<ISaveChangesInterceptor<TContext>> interceptors, ISaveChangesInterceptor<TContext> interceptor, List<ISaveChangesInterceptor<TContext>> dependencies, HashSet<ISaveChangesInterceptor<TContext>> visiting)
+        {
             // Already placed interceptors are skipped, which also stops a repeat visit from adding
-            // duplicates.
-            if (dependencies.Contains(interceptor))
+            // duplicates. Interceptors still being placed are skipped as well.
+            if (dependencies.Contains(interceptor) || !visiting.Add(interceptor))
                 return;
 
             foreach (var name in interceptor.Dependencies ?? Array.Empty<string>())
@@ -62,7 +67,7 @@ namespace Platform.EntityFramework
 
                 var target = interceptors.FirstOrDefault(i => i.Name.IsLike(name));
                 if (target is not null)
-                    UpdateDependencyInterceptors(interceptors, target, dependencies);
+                    UpdateDependencyInterceptors(interceptors, target, dependencies, visiting);
             }
 
             dependencies.Add(interceptor);
