@@ -7,5 +7,5 @@ namespace Platform.EntityFramework;
 /// This builds a fresh set of interceptors for a given context instance.
 /// </summary>
 internal interface ISaveChangesInterceptorFactory <TContext> where TContext: DbContext {
-    ISaveChangesInterceptor[] CreateInterceptors(DbContext context);
+    ISaveChangesInterceptor<TContext>[] CreateInterceptors(TContext context);
 }
