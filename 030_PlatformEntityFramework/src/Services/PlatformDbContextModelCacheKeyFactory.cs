@@ -26,6 +26,6 @@ class PlatformDbContextModelCacheKeyFactory : IModelCacheKeyFactory
         
         // When the context is not a platform context, the third key element is null and only the
         // type name and design-time flag tell models apart.
-        return new ValueTuple<string, bool, object>( context.GetType().Name, designTime, platformDbContext?.PlatformOptions?.GetModelKey() );
+        return new ValueTuple<string, bool, object>( context.GetType().FullName, designTime, platformDbContext?.PlatformOptions?.GetModelKey() );
     }
 }
