@@ -30,7 +30,7 @@ namespace Platform.EntityFramework.Signals
     /// <summary>
     /// The Signal for when the saving of changes in the database have completed.
     /// </summary>
-    public class DataContextSavedChangesSignal<TContext> : DataContextSignal where TContext : DbContext
+    public class DataContextSavedChangesSignal<TContext> : DataContextSignal<TContext> where TContext : DbContext
     {
         /// <summary>
         /// Construct the signal for when the saving of changes in the database have completed.
