@@ -237,6 +237,7 @@ namespace Platform.Logging
             {
                 // Deletes the oldest .log file one at a time until free space exceeds the limit or
                 // no .log files remain.
+                var failedFiles = new HashSet<string>();
                 while (true)
                 {
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
@@ -251,9 +252,9 @@ namespace Platform.Logging
                         var info = new DriveInfo(FilePath);
                         if (info?.AvailableFreeSpace == null || info.AvailableFreeSpace > RetentionDisk) break;
                     }
-                    var file = Directory.GetFiles(FilePath, "*.log").OrderBy(f => File.GetLastWriteTimeUtc(f)).FirstOrDefault();
-                    // Stops when nothing is left to delete; a file whose delete keeps failing is
-                    // picked again in the next pass.
+                    var file = Directory.GetFiles(FilePath, "*.log").Where(f => !failedFiles.Contains(f)).OrderBy(f => File.GetLastWriteTimeUtc(f)).FirstOrDefault();
+                    // Stops when nothing is left to delete; a file whose delete failed is skipped
+                    // in later passes.
                     if (file == null) break;
                     try
                     {
@@ -263,6 +264,7 @@ namespace Platform.Logging
                     catch (Exception ex)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
+                        failedFiles.Add(file);
                         SimpleLogger.WriteLine(Section, "{0} Logger Failed to delete file {1}: {2}", SectionName, file, ex.Message);
                     }
                 }
