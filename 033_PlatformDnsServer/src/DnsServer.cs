@@ -258,6 +258,7 @@ public class DnsServer : RestartableBackgroundTask
 
     private async Task RunTcpReceiverAsync(Socket socket, Dictionary<string, string> variables, CancellationToken cancellationToken)
     {
+        using var connection = socket;
         try
         {
             LoggerContext.Set("Connection", $"tcp:{socket.RemoteEndPoint}");
@@ -284,8 +285,7 @@ public class DnsServer : RestartableBackgroundTask
             if (request == null)
             {
                 // A null request ends the receive loop. For TCP this closes the connection,
-                // because RunTcpReceiverAsync then returns and the socket goes out of scope in the
-                // accept loop's task.
+                // because RunTcpReceiverAsync then returns and disposes the socket.
                 return;
             }
             LoggerContext.Set("RemoteEndpoint", $"{ep}");
