@@ -304,6 +304,10 @@ public class DnsServer : RestartableBackgroundTask
             if (!cancellationToken.IsCancellationRequested)
                 Logger.Warning(e, "Dns Server Connection failed");
         }
+        finally
+        {
+            socket.Dispose();
+        }
     }
 
     private async Task RunReceiverAsync(Socket socket, DnsProtocol protocol, Dictionary<string, string> variables, CancellationToken cancellationToken)
