@@ -24,8 +24,7 @@ namespace Platform.Hosting
                 builder.AddInMemoryCollection(settings);
             }
             PhysicalFileProvider? fileProvider = null;
-            // Throws when settings is null despite the check above.
-            if (settings!.TryGetValue("App:LocalDataPath", out var localDataPath))
+            if (settings != null && settings.TryGetValue("App:LocalDataPath", out var localDataPath))
             {
                 if (!Directory.Exists(localDataPath))
                 {
@@ -35,18 +34,18 @@ namespace Platform.Hosting
             }
             builder.AddJsonFile("appsettings.Default.json", true, true);
             builder.AddJsonFile("appsettings.json", true, true);
-            if (!string.IsNullOrEmpty(settings["App:EnvironmentName"]))
+            if (!string.IsNullOrEmpty(settings?["App:EnvironmentName"]))
             {
                 builder.AddJsonFile(("appsettings." + settings["App:EnvironmentName"] + ".json").MakeValidFileName(), true, true);
             }
-            builder.AddJsonFile(("appsettings." + settings["App:ComputerName"] + ".json").MakeValidFileName(), true, true);
+            builder.AddJsonFile(("appsettings." + settings?["App:ComputerName"] + ".json").MakeValidFileName(), true, true);
             // The indexer throws for a missing key, so the settings must include
             // App:TestEnvironmentName as well as App:EnvironmentName and App:ComputerName.
-            if (!string.IsNullOrEmpty(settings["App:TestEnvironmentName"]))
+            if (!string.IsNullOrEmpty(settings?["App:TestEnvironmentName"]))
             {
                 builder.AddJsonFile(("appsettings." + settings["App:TestEnvironmentName"] + ".json").MakeValidFileName(), true, true);
             }
-            if (settings["App:EnvironmentName"]?.IsLike("Development") == true)
+            if (settings?["App:EnvironmentName"]?.IsLike("Development") == true)
             {
                 builder.AddUserSecrets(Assembly.GetEntryAssembly()!);
             }

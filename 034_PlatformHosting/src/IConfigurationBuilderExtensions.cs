@@ -33,9 +33,8 @@ namespace Platform.Hosting
             }
             PhysicalFileProvider physicalFileProvider = null;
             String localDataPath;
-            // Settings is dereferenced here and below even though null is tested above, so a null
-            // dictionary throws here.
-            if (settings.TryGetValue("App:LocalDataPath", out localDataPath))
+            // Settings may be null, so each lookup here and below tolerates a missing dictionary.
+            if (settings != null && settings.TryGetValue("App:LocalDataPath", out localDataPath))
             {
                 if (!Directory.Exists(localDataPath))
                 {
@@ -47,7 +46,7 @@ namespace Platform.Hosting
             }
             builder.AddJsonFile("appsettings.Default.json", true, true);
             builder.AddJsonFile("appsettings.json", true, true);
-            if (!String.IsNullOrEmpty(settings["App:EnvironmentName"]))
+            if (!String.IsNullOrEmpty(settings?["App:EnvironmentName"]))
             {
                 // File names are passed through MakeValidFileName so an environment or computer
                 // name cannot yield an invalid file name.
@@ -55,12 +54,12 @@ namespace Platform.Hosting
             }
             // Always added, even when the computer name is empty; the file is optional so a
             // missing one is skipped.
-            builder.AddJsonFile(("appsettings." + settings["App:ComputerName"] + ".json").MakeValidFileName('_'), true, true);
-            if (!String.IsNullOrEmpty(settings["App:TestEnvironmentName"]))
+            builder.AddJsonFile(("appsettings." + settings?["App:ComputerName"] + ".json").MakeValidFileName('_'), true, true);
+            if (!String.IsNullOrEmpty(settings?["App:TestEnvironmentName"]))
             {
                 builder.AddJsonFile(("appsettings." + settings["App:TestEnvironmentName"] + ".json").MakeValidFileName('_'), true, true);
             }
-            if (settings["App:EnvironmentName"]?.IsLike("Development") == true)
+            if (settings?["App:EnvironmentName"]?.IsLike("Development") == true)
             {
                 // User secrets are added only for a Development environment and sit above the json
                 // files.
