@@ -29,8 +29,8 @@ namespace Platform.Hosting
             app.Startup += (sender, args) => host.Services.GetRequiredService<TWindow>().Show();
             app.Exit += (sender, args) =>
             {
-                // StopAsync is not awaited; Dispose runs right after it is started.
-                host?.StopAsync();
+                // StopAsync runs on a pool thread and is waited for before Dispose runs.
+                Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
                 host?.Dispose();
             };
             return host;
