@@ -86,8 +86,8 @@ public static class IWpfHostBuilderExtensions
 
         app.Exit += (sender, args) =>
         {
-            // Stopping runs on a pool thread, so Exit does not wait for it; the process may end
-            // before StopAsync finishes or the 5 second timeout passes.
+            // Stopping runs on a pool thread, and Exit blocks until StopAsync finishes or the
+            // 5 second timeout passes.
             Task.Run(async () =>
             {
                 await host.StopAsync(TimeSpan.FromSeconds(5));
@@ -95,7 +95,7 @@ public static class IWpfHostBuilderExtensions
                 host.Dispose();
 
                 Console.WriteLine("Application Exit, Host Stopped");
-            });
+            }).GetAwaiter().GetResult();
         };
 
         return host;
