@@ -290,8 +290,15 @@ namespace Platform.Hosting
 
                         Logger.Trace("Wait for Single Instance Mutex");
 
-                        // Array order decides the result index: cancellation wins over timeout,
-                        // timeout over acquisition, when several are signalled.
+                        if (mutex.WaitOne(TimeSpan.Zero))
+                        {
+                            Logger.Trace("Single Instance Wait Mutex available");
+                            return mutex;
+                        }
+
+                        // An immediately available mutex is taken first. Otherwise array order decides
+                        // the result index: cancellation wins over timeout, timeout over acquisition,
+                        // when several are signalled.
                         switch (WaitHandle.WaitAny(new WaitHandle[] { cancellation, timeout, mutex }))
                         {
                             case 0:

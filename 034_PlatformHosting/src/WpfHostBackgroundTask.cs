@@ -176,8 +176,13 @@ public partial class WpfHostBackgroundTask : HostBackgroundTask
 					}
 
 					Logger.Trace("Wait for Single Instance Mutex");
-					// Order sets priority: cancellation beats timeout, timeout beats acquisition
-					// when several are signaled.
+					if (mutex.WaitOne(TimeSpan.Zero))
+					{
+						Logger.Trace("Single Instance Wait Mutex available");
+						return mutex;
+					}
+					// An immediately available mutex is taken first. Otherwise order sets priority:
+					// cancellation beats timeout, timeout beats acquisition when several are signaled.
 					var index = WaitHandle.WaitAny(new WaitHandle[] { cancellation, timeout, mutex });
 
 					switch (index)
