@@ -39,15 +39,22 @@ public static class WpfIHostExtensions
 			// waits up to 5 seconds.
 			_ = Task.Run(async () =>
 			{
-				// Initiate a Stop
-				await host.StopAsync(TimeSpan.FromSeconds(5));
+				try
+				{
+					// Initiate a Stop
+					await host.StopAsync(TimeSpan.FromSeconds(5));
 
-				// Dispose the Host
-				host.Dispose();
+					// Dispose the Host
+					host.Dispose();
 
-				Console.WriteLine("Application Exit, Host Stopped");
+					Console.WriteLine("Application Exit, Host Stopped");
 
-				tcs.SetResult(host);
+					tcs.SetResult(host);
+				}
+				catch (Exception ex)
+				{
+					tcs.TrySetException(ex);
+				}
 			});
 		});
 
