@@ -18,12 +18,19 @@ namespace Platform.Delays
 		{
 			var Delay = CurrentDelay;
 
-			// Doubles the stored delay after taking the current value, so the first call returns
-			// the start delay itself; 200 ms gives 200, 400, 800.
-			CurrentDelay += CurrentDelay;
-
 			var MinimumDelay = Settings.GetMinimumDelay();
 			var MaximumDelay = Settings.GetMaximumDelay();
+
+			// Doubles the stored delay after taking the current value, so the first call returns
+			// the start delay itself; 200 ms gives 200, 400, 800.
+			if (MaximumDelay.HasValue && CurrentDelay >= MaximumDelay.Value)
+			{
+				CurrentDelay = MaximumDelay.Value;
+			}
+			else
+			{
+				CurrentDelay += CurrentDelay;
+			}
 
 			if (MinimumDelay.HasValue && Delay < MinimumDelay.Value)
 			{
@@ -40,8 +47,8 @@ namespace Platform.Delays
 
         public void Start()
         {
-            // Start returns to the start delay; limits are applied per call and never change the
-            // stored delay.
+            // Start returns to the start delay; limits are applied per call, and the maximum also
+            // caps the stored delay.
             CurrentDelay = Settings.GetStartDelay();
         }
 
