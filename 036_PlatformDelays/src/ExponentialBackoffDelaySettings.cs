@@ -13,7 +13,7 @@ namespace Platform.Delays
         /// Falls back to 200 ms when SlotDuration gives no value; the fallback makes the result
         /// non-null, so .Value does not throw.
         /// </summary>
-        public TimeSpan GetSlotDuration() => SlotDuration.ToTimeSpan(TimeSpan.FromMilliseconds(200)).Value;
+        public TimeSpan GetSlotDuration() => SlotDuration.ToTimeSpan(TimeSpan.FromMilliseconds(200));
         /// <summary>
         /// Null means no lower limit; MaximumDelay below works the same way for the upper limit.
         /// </summary>

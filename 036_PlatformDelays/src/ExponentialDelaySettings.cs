@@ -10,7 +10,7 @@ namespace Platform.Delays
         /// <summary>
         /// Falls back to 200 ms when StartDelay gives no value, so .Value does not throw.
         /// </summary>
-        public TimeSpan GetStartDelay() => StartDelay.ToTimeSpan(TimeSpan.FromMilliseconds(200)).Value;
+        public TimeSpan GetStartDelay() => StartDelay.ToTimeSpan(TimeSpan.FromMilliseconds(200));
         /// <summary>
         /// Null means no lower limit applies.
         /// </summary>

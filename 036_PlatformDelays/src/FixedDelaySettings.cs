@@ -8,6 +8,6 @@ namespace Platform.Delays
         /// <summary>
         /// Falls back to ten seconds when Delay gives no value.
         /// </summary>
-        public TimeSpan GetDelay() => Delay.ToTimeSpan(TimeSpan.FromSeconds(10)).Value;
+        public TimeSpan GetDelay() => Delay.ToTimeSpan(TimeSpan.FromSeconds(10));
     }
 }

@@ -14,7 +14,7 @@ namespace Platform.Delays
 		/// Falls back to 200 milliseconds when StartDelay is not set; the minimum and maximum stay
 		/// null when unset, meaning no limit.
 		/// </summary>
-		public TimeSpan GetStartDelay() => StartDelay.ToTimeSpan(TimeSpan.FromMilliseconds(200)).Value;
+		public TimeSpan GetStartDelay() => StartDelay.ToTimeSpan(TimeSpan.FromMilliseconds(200));
 
 		public TimeSpan? GetMinimumDelay() => MinimumDelay.ToTimeSpan();
 

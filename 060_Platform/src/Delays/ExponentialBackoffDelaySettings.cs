@@ -18,7 +18,7 @@ namespace Platform.Delays
         public TimeSpan GetSlotDuration()
         {
             // A null SlotDuration falls back to 200 ms.
-            var result = SlotDuration.ToTimeSpan(TimeSpan.FromMilliseconds(200)).Value;
+            var result = SlotDuration.ToTimeSpan(TimeSpan.FromMilliseconds(200));
             return result;
         }
 

@@ -10,7 +10,7 @@ namespace Platform.Delays
         public TimeSpan GetDelay()
         {
             // A null Delay falls back to 10 seconds.
-            var result = Delay.ToTimeSpan(TimeSpan.FromSeconds(10)).Value;
+            var result = Delay.ToTimeSpan(TimeSpan.FromSeconds(10));
             return result;
         }
     }

@@ -15,7 +15,7 @@ namespace Platform.Delays
 
         public TimeSpan GetStartDelay()
         {
-            var result = StartDelay.ToTimeSpan(TimeSpan.FromMilliseconds(200)).Value;
+            var result = StartDelay.ToTimeSpan(TimeSpan.FromMilliseconds(200));
             return result;
         }
 
