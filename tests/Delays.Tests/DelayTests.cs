@@ -74,6 +74,14 @@ public class DelayTests
     }
 
     [Fact]
+    public void Exponential_WithMaximum_KeepsReturningTheMaximumWithoutOverflow()
+    {
+        var exponential = Build().GetRequiredService<IDelayFactory>().CreateExponentialDelayAlgorithm(new ExponentialDelaySettings { MaximumDelay = "1s" });
+
+        Assert.Equal(1000, Take(exponential, 100).Last());
+    }
+
+    [Fact]
     public void Backoff_SlotGrowsWithinSlotBoundsAndDelayWithinDelayBounds()
     {
         var random = new TopRandom();

@@ -22,12 +22,17 @@ namespace Platform.Delays.Services
 		public TimeSpan GetDelay()
 		{
 			TimeSpan delay = CurrentDelay;
-			// The stored delay doubles after each call: 200 ms, 400 ms, 800 ms and so on, while
-			// only the returned value is clamped.
+			// The stored delay doubles after each call: 200 ms, 400 ms, 800 ms and so on, and is
+			// held at the maximum delay when one is set.
 			CurrentDelay += CurrentDelay;
 
 			TimeSpan? minimumDelay = Settings.GetMinimumDelay();
 			TimeSpan? maximumDelay = Settings.GetMaximumDelay();
+
+			if (maximumDelay != null && CurrentDelay > maximumDelay)
+			{
+				CurrentDelay = maximumDelay.Value;
+			}
 
 			if (minimumDelay != null && delay < minimumDelay)
 			{
