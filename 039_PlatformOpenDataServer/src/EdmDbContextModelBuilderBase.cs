@@ -186,6 +186,11 @@ namespace Platform.OpenData.Server
                     if (SkipEndpoint(kv.Value.Name))
                     {
                         _ = Builder.RemoveEntitySet(kv.Value.Name);
+                        ODataEndpointAttribute skipped = kv.Value.GetCustomAttribute<ODataEndpointAttribute>();
+                        if (!string.IsNullOrWhiteSpace(skipped?.Name))
+                        {
+                            _ = Builder.RemoveEntitySet(skipped.Name);
+                        }
                         continue;
                     }
 
@@ -368,7 +373,7 @@ namespace Platform.OpenData.Server
                     // type.
                     if (SkipNavigation(navigation) || SkipEntity(principalEntity) || SkipEntity(dependentEntity))
                     {
-                        if (!SkipEntity(principalEntity))
+                        if (!SkipEntity(principalEntity) && principalNavigation != null)
                         {
                             var type = Builder.AddEntityType(principalEntity.ClrType);
                             type.RemoveProperty(principalNavigation?.PropertyInfo);
@@ -396,8 +401,8 @@ namespace Platform.OpenData.Server
                     // key gives One, an optional one ZeroOrOne.
                     EdmMultiplicity fromMultiplicity = isRequired ? EdmMultiplicity.One : EdmMultiplicity.ZeroOrOne;
                     // Multiplicity of the dependent as seen from the principal: a unique foreign
-                    // key gives One, otherwise Many.
-                    EdmMultiplicity toMultiplicity = isUnique ? EdmMultiplicity.One : EdmMultiplicity.Many;
+                    // key gives ZeroOrOne, otherwise Many.
+                    EdmMultiplicity toMultiplicity = isUnique ? EdmMultiplicity.ZeroOrOne : EdmMultiplicity.Many;
 
                     // Both directions are needed to build a partnered pair; one-sided
                     // relationships only get their entity sets added.

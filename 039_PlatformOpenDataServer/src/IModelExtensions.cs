@@ -248,9 +248,9 @@ namespace Platform.OpenData.Server
                     builder.AddEntitySet(dependent.GetTableName(tables), dTable);
 
                     var principalMultiplicity = principalRequired ? EdmMultiplicity.One : EdmMultiplicity.ZeroOrOne;
-                    // A unique foreign key gives one dependent per principal; otherwise the
+                    // A unique foreign key gives at most one dependent per principal; otherwise the
                     // principal sees a collection of dependents.
-                    var dependentMultiplicity = principalUnique ? EdmMultiplicity.One : EdmMultiplicity.Many;
+                    var dependentMultiplicity = principalUnique ? EdmMultiplicity.ZeroOrOne : EdmMultiplicity.Many;
 
                     if (principalProp != null && dependentProp != null)
                     {
