@@ -68,11 +68,22 @@ namespace Platform.OpenData.Server
 
         #endregion EndpointServices
 
+        private readonly object ModelLock = new object();
+
         /// <summary>
-        /// The model is built once, on first access, and cached. This lazy assignment is not
-        /// synchronized, so two threads reading it at the same moment can both run UpdateModel.
+        /// The model is built once, on first access, and cached. This lazy assignment is
+        /// synchronized, so only one thread runs UpdateModel.
         /// </summary>
-        public Microsoft.OData.Edm.IEdmModel Model => EdmModel ??= UpdateModel();
+        public Microsoft.OData.Edm.IEdmModel Model
+        {
+            get
+            {
+                lock (ModelLock)
+                {
+                    return EdmModel ??= UpdateModel();
+                }
+            }
+        }
 
         protected ODataConventionModelBuilder? Builder;
 
@@ -247,11 +258,12 @@ namespace Platform.OpenData.Server
                 type = type.GetGenericArguments().First();
             }
 
-            // A single-argument generic type is unwrapped to its argument only when that argument
-            // is already an entity-set type. For example, IQueryable<Order> becomes Order if Order
-            // has a set, and List<string> is left unchanged.
+            // A single-argument generic type that is not a collection is unwrapped to its argument
+            // only when that argument is already an entity-set type. For example, IQueryable<Order>
+            // and List<string> are left unchanged.
             if (type.IsGenericType &&
                 type.GetGenericArguments().Count() == 1 &&
+                !type.IsAssignableTo(typeof(System.Collections.IEnumerable)) &&
                 Builder.EntitySets.FirstOrDefault(s => s.EntityType.ClrType == type.GenericTypeArguments[0]) != null)
             {
                 type = type.GetGenericArguments().First();

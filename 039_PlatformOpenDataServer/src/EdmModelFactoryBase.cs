@@ -17,6 +17,7 @@ namespace Platform.OpenData.Server
     public abstract class EdmModelFactoryBase : IEdmModelFactory
     {
         private IEdmModel? EdmModel;
+        private readonly object ModelLock = new object();
         /// <summary>
         /// Non-null only while Model is building the model. The helpers throw when it is null, so
         /// they can only be called from within OnUpdateModel.
@@ -76,32 +77,34 @@ namespace Platform.OpenData.Server
         }
 
         /// <summary>
-        /// Not guarded by a lock, so two threads reading this first at the same time can each build
-        /// a model, and the last assignment wins.
+        /// Guarded by a lock, so only the first reader builds the model.
         /// </summary>
         public IEdmModel Model
         {
             get
             {
-                if (EdmModel is null)
+                lock (ModelLock)
                 {
-                    // The namespace and container name are set before OnUpdateModel, so the
-                    // subclass may override them there.
-                    Builder = new ODataConventionModelBuilder();
-                    Builder.Namespace = EntitiesNamespace;
-                    Builder.ContainerName = ContainerName;
+                    if (EdmModel is null)
+                    {
+                        // The namespace and container name are set before OnUpdateModel, so the
+                        // subclass may override them there.
+                        Builder = new ODataConventionModelBuilder();
+                        Builder.Namespace = EntitiesNamespace;
+                        Builder.ContainerName = ContainerName;
 
-                    // Any exception here leaves EdmModel null and Builder set, so the next read
-                    // starts again with a new builder.
-                    OnUpdateModel();
+                        // Any exception here leaves EdmModel null and Builder set, so the next read
+                        // starts again with a new builder.
+                        OnUpdateModel();
 
-                    EdmModel = Builder.GetEdmModel();
-                    // Cleared so helpers called after the build throw instead of changing a
-                    // builder whose model is already produced.
-                    Builder = null;
+                        EdmModel = Builder.GetEdmModel();
+                        // Cleared so helpers called after the build throw instead of changing a
+                        // builder whose model is already produced.
+                        Builder = null;
+                    }
+
+                    return EdmModel;
                 }
-
-                return EdmModel;
             }
         }
 

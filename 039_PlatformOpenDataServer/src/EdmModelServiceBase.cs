@@ -32,6 +32,8 @@ namespace Platform.OpenData.Server
     {
         private IEdmModel EdmModel = null;
 
+        private readonly object ModelLock = new object();
+
         protected ODataConventionModelBuilder Builder = null;
 
 
@@ -118,24 +120,27 @@ namespace Platform.OpenData.Server
         {
             get
             {
-                // The check and the build are not synchronized, so two threads reading Model at
-                // first use could both run OnUpdateModel on separate builders.
-                if (EdmModel == null)
+                // The check and the build are synchronized, so only one thread reading Model at
+                // first use runs OnUpdateModel.
+                lock (ModelLock)
                 {
-                    Builder = new ODataConventionModelBuilder();
-                    Builder.Namespace = EntitiesNamespace;
-                    Builder.ContainerName = ContainerName;
-                    // The derived class fills the builder here, so entity sets must be added
-                    // before actions and functions, because return types are matched against the
-                    // entity sets already present.
-                    OnUpdateModel();
-                    EdmModel = Builder.GetEdmModel();
-                    // The builder is cleared once the model is built, so every Add and Update
-                    // method called after this point throws, and the model is built only once per
-                    // instance.
-                    Builder = null;
+                    if (EdmModel == null)
+                    {
+                        Builder = new ODataConventionModelBuilder();
+                        Builder.Namespace = EntitiesNamespace;
+                        Builder.ContainerName = ContainerName;
+                        // The derived class fills the builder here, so entity sets must be added
+                        // before actions and functions, because return types are matched against the
+                        // entity sets already present.
+                        OnUpdateModel();
+                        EdmModel = Builder.GetEdmModel();
+                        // The builder is cleared once the model is built, so every Add and Update
+                        // method called after this point throws, and the model is built only once per
+                        // instance.
+                        Builder = null;
+                    }
+                    return EdmModel;
                 }
-                return EdmModel;
             }
         }
 
@@ -329,11 +334,11 @@ namespace Platform.OpenData.Server
             {
                 returnType = returnType.GetGenericArguments().First();
             }
-            // A single-argument generic whose argument is the CLR type of a registered entity set
-            // is unwrapped to that entity type, so a wrapper around an entity is advertised as the
-            // entity itself; this depends on the entity sets already being registered when the
-            // method is added.
-            if (returnType.IsGenericType && returnType.GetGenericArguments().Count() == 1 && Builder.EntitySets.FirstOrDefault(s => s.EntityType.ClrType == returnType.GenericTypeArguments[0]) != null)
+            // A single-argument generic that is not a collection and whose argument is the CLR type
+            // of a registered entity set is unwrapped to that entity type, so a wrapper around an
+            // entity is advertised as the entity itself; this depends on the entity sets already
+            // being registered when the method is added.
+            if (returnType.IsGenericType && returnType.GetGenericArguments().Count() == 1 && !returnType.IsAssignableTo(typeof(System.Collections.IEnumerable)) && Builder.EntitySets.FirstOrDefault(s => s.EntityType.ClrType == returnType.GenericTypeArguments[0]) != null)
             {
                 returnType = returnType.GetGenericArguments().First();
             }
