@@ -18,12 +18,15 @@ public static class IApplicationBuilderExtensions
     {
         // DisplayOrder sets the order in which models are registered; each model adds one endpoint
         // to the Swagger UI document list.
-        foreach (var model in app.ApplicationServices.GetServices<IEdmServerModelService>().OrderBy(m => m.DisplayOrder))
+        app.UseSwaggerUI(c =>
         {
-            // Relies on the OData OpenAPI route "/odata/{Route}/$openapi" existing for each
-            // model's route prefix.
-            app.UseSwaggerUI(c => c.SwaggerEndpoint($"/odata/{model.Route}/$openapi", model.Name));
-        }
+            foreach (var model in app.ApplicationServices.GetServices<IEdmServerModelService>().OrderBy(m => m.DisplayOrder))
+            {
+                // Relies on the OData OpenAPI route "/odata/{Route}/$openapi" existing for each
+                // model's route prefix.
+                c.SwaggerEndpoint($"/odata/{model.Route}/$openapi", model.Name);
+            }
+        });
 
         return app;
     }
