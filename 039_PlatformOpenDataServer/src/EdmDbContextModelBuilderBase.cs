@@ -219,7 +219,10 @@ namespace Platform.OpenData.Server
                 {
                     if (SkipProperty(prop))
                     {
-                        edmType.RemoveProperty(prop.PropertyInfo);
+                        if (prop.PropertyInfo != null)
+                        {
+                            edmType.RemoveProperty(prop.PropertyInfo);
+                        }
                         continue;
                     }
                     ODataPropertyAttribute? ca = prop.PropertyInfo?.GetCustomAttribute<ODataPropertyAttribute>();

@@ -96,7 +96,8 @@ namespace Platform.OpenData.Server
                     //不输出的属性
                     if (excludes.SkipProperty(property))
                     {
-                        edmType.RemoveProperty(property.PropertyInfo);
+                        if (property.PropertyInfo != null)
+                            edmType.RemoveProperty(property.PropertyInfo);
                         continue;
                     }
 
@@ -229,8 +230,8 @@ namespace Platform.OpenData.Server
                     // not published.
                     if (excludes.SkipNavigation(navigation) || excludes.SkipEntity(principal) || excludes.SkipEntity(dependent))
                     {
-                        if (!excludes.SkipEntity(principal))
-                            builder.AddEntityType(principal.ClrType).RemoveProperty(principalProp?.PropertyInfo);
+                        if (!excludes.SkipEntity(principal) && principalProp?.PropertyInfo != null)
+                            builder.AddEntityType(principal.ClrType).RemoveProperty(principalProp.PropertyInfo);
                         if (!excludes.SkipEntity(dependent))
                             builder.AddEntityType(dependent.ClrType).RemoveProperty(dependentProp?.PropertyInfo);
                         continue;
