@@ -19,8 +19,8 @@ public static class IMvcBuilderExtensions
     /// <param name="configure">Delegate to configure <see cref="ODataOptions"/> for the application.</param>
     public static IMvcBuilder AddPlatformOData(this IMvcBuilder builder, Action<ODataOptions> configure = null)
     {
-        // A null configure delegate is passed through to AddOData unchanged.
-        builder.AddOData(configure);
+        // A null configure delegate is replaced with an empty one before calling AddOData.
+        builder.AddOData(configure ?? (_ => { }));
 
         // TryAddEnumerable keeps the provider from being registered twice when this is called more
         // than once.
