@@ -40,7 +40,8 @@ public class ODataEntityAttribute : Attribute
     /// </summary>
     public ODataEntityAttribute(Type entityType)
     {
-        // Enable is left false by this constructor, so it does not by itself turn the entity on.
+        // Enable keeps its default of true, so the entity stays turned on.
+        Enable = true;
         EntityType = entityType;
     }
 
