@@ -45,7 +45,7 @@ namespace Platform.WebApi.OData
 
             // Saving is done only for batches that contain change sets; plain operations are left
             // as they are.
-            if (responses.Any(r => r is ChangeSetResponseItem))
+            if (!HasFailed && responses.Any(r => r is ChangeSetResponseItem))
             {
                 var firstContext = responses.OfType<ChangeSetResponseItem>().SelectMany(s => s.Contexts).FirstOrDefault();
                 // Change sets with no request contexts leave nothing to save, so the responses are
