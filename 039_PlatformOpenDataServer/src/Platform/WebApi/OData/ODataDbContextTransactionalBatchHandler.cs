@@ -29,7 +29,7 @@ namespace Platform.WebApi.OData
 
             // True when any single operation or any request inside a change set returned a
             // non-success status; other item kinds count as success.
-            HasFailed = responses.Any(response =>
+            var hasFailed = HasFailed = responses.Any(response =>
             {
                 if (response is OperationResponseItem operationResponse)
                 {
@@ -45,7 +45,7 @@ namespace Platform.WebApi.OData
 
             // Saving is done only for batches that contain change sets; plain operations are left
             // as they are.
-            if (!HasFailed && responses.Any(r => r is ChangeSetResponseItem))
+            if (!hasFailed && responses.Any(r => r is ChangeSetResponseItem))
             {
                 var firstContext = responses.OfType<ChangeSetResponseItem>().SelectMany(s => s.Contexts).FirstOrDefault();
                 // Change sets with no request contexts leave nothing to save, so the responses are

@@ -4,6 +4,8 @@ using Microsoft.AspNetCore.OData.Extensions;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Transactions;
 using Microsoft.EntityFrameworkCore;
@@ -18,7 +20,17 @@ namespace Platform.WebApi.OData
     {
         private readonly TransactionOptions       TransactionOptions = new TransactionOptions { IsolationLevel = IsolationLevel.ReadCommitted };
 
-        protected bool HasFailed { get; set; }
+        private readonly AsyncLocal<StrongBox<bool>> FailedState = new AsyncLocal<StrongBox<bool>>();
+
+        protected bool HasFailed
+        {
+            get => FailedState.Value?.Value ?? false;
+            set
+            {
+                if (FailedState.Value == null) FailedState.Value = new StrongBox<bool>();
+                FailedState.Value.Value = value;
+            }
+        }
 
         public override async Task ProcessBatchAsync(HttpContext context, RequestDelegate nextHandler)
         {
@@ -26,9 +38,9 @@ namespace Platform.WebApi.OData
             // handlers; Required joins an existing transaction instead of starting a new one.
             using var scope = new TransactionScope(TransactionScopeOption.Required, TransactionOptions, TransactionScopeAsyncFlowOption.Enabled);
 
-            // Cleared first so a result from an earlier batch on this instance cannot block the
-            // commit.
-            HasFailed = false;
+            // Each batch gets its own flag so a result from another batch on this instance cannot
+            // affect the commit.
+            FailedState.Value = new StrongBox<bool>(false);
 
             await base.ProcessBatchAsync(context, nextHandler);
 
