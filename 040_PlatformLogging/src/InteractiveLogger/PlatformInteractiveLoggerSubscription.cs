@@ -51,9 +51,15 @@ namespace Platform.Logging.InteractiveLogger
             {
                 if (disposing)
                 {
-                    // Removing the combined delegate detaches this instance's handlers from the
-                    // shared list in one step.
-                    _GlobalEvents -= _InstanceEvents;
+                    // Removing each of this instance's handlers detaches them from the
+                    // shared list.
+                    if (_InstanceEvents != null)
+                    {
+                        foreach (var handler in _InstanceEvents.GetInvocationList())
+                        {
+                            _GlobalEvents -= (PlatformInteractiveLoggerEventHandler)handler;
+                        }
+                    }
                 }
 
                 disposedValue = true;

@@ -19,7 +19,13 @@ namespace Platform.Logging.InteractiveLogger
       {
         if (disposing)
         {
-          _GlobalEvents -= _InstanceEvents;
+          if (_InstanceEvents != null)
+          {
+            foreach (var handler in _InstanceEvents.GetInvocationList())
+            {
+              _GlobalEvents -= (PlatformInteractiveLoggerEventHandler)handler;
+            }
+          }
         }
 
         disposedValue = true;
