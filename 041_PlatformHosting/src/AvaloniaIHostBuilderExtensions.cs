@@ -45,7 +45,14 @@ public static class AvaloniaIHostBuilderExtensions
         if (application.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime cds)
             cds.MainWindow = mainWindow;
         else if (application.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.ISingleViewApplicationLifetime svds)
-            svds.MainView = mainWindow;
+        {
+            // A single view cannot host a Window, so the window's content becomes the main view.
+            var view = mainWindow.Content as Avalonia.Controls.Control;
+            var dataContext = mainWindow.DataContext;
+            mainWindow.Content = null;
+            if (view != null) view.DataContext ??= dataContext;
+            svds.MainView = view;
+        }
 
 
         return host;
@@ -286,8 +293,8 @@ public static class AvaloniaIHostBuilderExtensions
                 commonDocuments = "/usr/share";
             }
         }
-        // Elsewhere this combines with commonDocuments, which would throw if it stayed null.
-        var logPath = RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "/var/log" : Path.Combine(commonDocuments, "Logging");
+        // Elsewhere this combines with commonDocuments, when there is one.
+        var logPath = RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "/var/log" : commonDocuments != null ? Path.Combine(commonDocuments, "Logging") : null;
 
 
         builder.SetDefaultSetting("Logging:Path", logPath);
