@@ -13,7 +13,7 @@ namespace Platform.Asp.Extensions
 		/// <summary>配置 Web 主机</summary>
 		public static IHostBuilder ConfigureWebHost(this IHostBuilder builder, Action<IWebHostBuilder> callback)
 		{
-			var args = (string[])builder.Properties["Arguments"] ?? new string[0];
+			var args = (builder.Properties.TryGetValue("Arguments", out var arguments) ? (string[])arguments : null) ?? new string[0];
 			var builder_ = new ConfigurationBuilder();
 			Platform.Hosting.Host.InitializeConfiguration(builder_, args);
 			var config = builder_.Build();
