@@ -256,12 +256,22 @@ namespace Platform.Asp.FileTransfer
             Metadata = ExtractMetaData(meta);
             if (long.TryParse(Request.Headers["Upload-Length"].FirstOrDefault(), out var uploadLength))
             {
-                await SaveMetaDataAsync(meta + $";length={uploadLength}");
+                if (uploadLength > MaximumFileSize)
+                    return new StatusCodeResult(413);
+                meta += $";length={uploadLength}";
+                await SaveMetaDataAsync(meta);
             }
+            if (Request.ContentLength.HasValue && offset + Request.ContentLength.Value > MaximumFileSize)
+                return new StatusCodeResult(413);
 
             var completed = await SaveFileAsync(Request.Body);
 
             offset = new System.IO.FileInfo(UploadFileName).Length;
+            if (offset > MaximumFileSize)
+            {
+                await DeleteSessionFilesAsync();
+                return new StatusCodeResult(413);
+            }
             Response.Headers["Upload-Offset"] = offset.ToString();
             Response.Headers["Upload-Expires"] = (DateTime.Now + Expiration).ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", CultureInfo.InvariantCulture);
 
