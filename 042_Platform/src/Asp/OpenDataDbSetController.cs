@@ -16,29 +16,26 @@ using System.Linq.Expressions;
 namespace Platform.Asp;
 
 /// <summary>
-/// Generic OData controller over one table; the entity must have a primary key, since the
-/// constructor dereferences it without a check.
+/// Generic OData controller over one table; the entity must have a primary key, since Key
+/// dereferences it without a check.
 /// </summary>
 public class OpenDataDbSetController<TContext, TEntity>
     : ODataController
     where TContext : DbContext
     where TEntity : class
 {
-    protected readonly TContext DataContext;
-    protected readonly IProperty[] Key;
+    protected TContext DataContext => HttpContext.RequestServices.GetRequiredService<TContext>();
+    // Composite keys keep model order, so keyValues passed to the lookup, update and delete
+    // methods must follow this same order.
+    protected IProperty[] Key => ((DbContext)DataContext).Model.FindEntityType(typeof(TEntity))!.FindPrimaryKey()!.Properties.ToArray();
 
     public OpenDataDbSetController()
     {
-        DataContext = HttpContext.RequestServices.GetRequiredService<TContext>();
-        DataSet = ((DbContext)DataContext).Set<TEntity>();
-        // Composite keys keep model order, so keyValues passed to the lookup, update and delete
-        // methods must follow this same order.
-        Key = ((DbContext)DataContext).Model.FindEntityType(typeof(TEntity))!.FindPrimaryKey()!.Properties.ToArray();
     }
 
     protected virtual string Name => typeof(TEntity).Name;
 
-    protected virtual DbSet<TEntity> DataSet { get; }
+    protected virtual DbSet<TEntity> DataSet => ((DbContext)DataContext).Set<TEntity>();
 
     protected virtual IQueryable<TEntity> DataQuery => DataSet.AsNoTracking().AsQueryable();
 
