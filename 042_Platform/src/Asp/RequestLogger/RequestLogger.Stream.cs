@@ -44,7 +44,7 @@ internal abstract class HttpLoggerStream : Stream
         if (disposing)
         {
             if (Body != null) Body.Dispose();
-            if (OriginalStream != null) OriginalStream.Dispose();
+            if (OriginalStream != null && ActualStream == this) ActualStream = OriginalStream;
         }
     }
 
