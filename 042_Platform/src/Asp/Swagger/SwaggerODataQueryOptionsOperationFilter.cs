@@ -25,42 +25,42 @@ namespace Platform.Asp.Swagger {
                 Name = "$select",
                 In = ParameterLocation.Query,
                 Description = "Selects which properties to include in the response",
-                Schema = new OpenApiSchema { Type = "String" },
+                Schema = new OpenApiSchema { Type = "string" },
                 Required = false
             });
             operation.Parameters.Add(new OpenApiParameter {
                 Name = "$expand",
                 In = ParameterLocation.Query,
                 Description = "Expands related entities inline",
-                Schema = new OpenApiSchema { Type = "String" },
+                Schema = new OpenApiSchema { Type = "string" },
                 Required = false
             });
             operation.Parameters.Add(new OpenApiParameter {
                 Name = "$filter",
                 In = ParameterLocation.Query,
                 Description = "Filters the results, based on a Boolean condition",
-                Schema = new OpenApiSchema { Type = "String" },
+                Schema = new OpenApiSchema { Type = "string" },
                 Required = false
             });
             operation.Parameters.Add(new OpenApiParameter {
                 Name = "$orderby",
                 In = ParameterLocation.Query,
                 Description = "Orders the results",
-                Schema = new OpenApiSchema { Type = "String" },
+                Schema = new OpenApiSchema { Type = "string" },
                 Required = false
             });
             operation.Parameters.Add(new OpenApiParameter {
                 Name = "$skip",
                 In = ParameterLocation.Query,
                 Description = "Skips a number of items from the top",
-                Schema = new OpenApiSchema { Type = "Int" },
+                Schema = new OpenApiSchema { Type = "integer" },
                 Required = false
             });
             operation.Parameters.Add(new OpenApiParameter {
                 Name = "$top",
                 In = ParameterLocation.Query,
                 Description = "Takes a maximum number of items from the top",
-                Schema = new OpenApiSchema { Type = "Int" },
+                Schema = new OpenApiSchema { Type = "integer" },
                 Required = false
             });
         }
