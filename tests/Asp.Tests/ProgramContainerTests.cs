@@ -1,10 +1,13 @@
 using System.Net;
 using ClickatellGateway;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Platform.Asp;
+using Platform.Hosting;
 using Platform.Mail;
 using Platform.Sms;
 using SmtpSink;
@@ -78,5 +81,15 @@ public class ProgramContainerTests : IDisposable
         Assert.Contains(password, char.IsUpper);
         Assert.Contains(password, char.IsLower);
         Assert.Contains(password, c => !char.IsLetterOrDigit(c));
+    }
+
+    [Fact]
+    public void WebHostPlatform_WithoutHostConfiguration_BuildsOnKestrel()
+    {
+        using var host = new HostBuilder()
+            .ConfigureWebHostPlatform(web => web.Configure(_ => { }))
+            .Build();
+
+        Assert.StartsWith("KestrelServer", host.Services.GetRequiredService<IServer>().GetType().Name);
     }
 }

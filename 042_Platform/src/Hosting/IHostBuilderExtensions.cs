@@ -23,7 +23,7 @@ public static class IHostBuilderExtensions
             });
             var configuration = builder.Properties.TryGetValue("Configuration", out var configurationObject) ? (IConfiguration)configurationObject : null;
 
-            var webServer = configuration.GetValue<string>("WebHost:WebServer", "Kestrel");
+            var webServer = configuration?.GetValue<string>("WebHost:WebServer", "Kestrel") ?? "Kestrel";
             var isHttpSys = webServer.IsLike("HttpSys");
             var isWin32 = Environment.OSVersion.Platform == PlatformID.Win32NT;
             if (isHttpSys && isWin32)
