@@ -47,9 +47,8 @@ namespace Platform.EntityFramework.Cache
         /// </summary>
         protected virtual IEnumerable<EntityEntry> GetChangedData(IEnumerable<EntityEntry> source)
         {
-            // Matches on the type name against the entry's metadata name, so entity types must be
-            // named to agree with their model names.
-            return source.Where(e => e.State != EntityState.Unchanged && EntityTypes.Any(t => t.Name == e.Metadata.Name));
+            // Matches each cached type against the CLR type of the entry's metadata.
+            return source.Where(e => e.State != EntityState.Unchanged && EntityTypes.Any(t => t == e.Metadata.ClrType));
         }
 
 
@@ -97,7 +96,7 @@ namespace Platform.EntityFramework.Cache
                 // Keys on the entity instance so each entity's state can be replayed into the
                 // cache and later restored in the primary context.
                 var intermidateDataContext = new Dictionary<object, EntityState>();
-                foreach (var e in GetChangedData(context.ChangeTracker.Entries()))
+                foreach (var e in GetChangedData(context.ChangeTracker.Entries()).ToList())
                 {
                     // cache state
                     intermidateDataContext[e.Entity] = e.State;
@@ -116,7 +115,7 @@ namespace Platform.EntityFramework.Cache
                 // detaches the entities so the primary context can track them again.
                 await db_cache.SaveChangesAsync(cancellationToken);
 				// release entities from the cache context
-				foreach(var e in db_cache.ChangeTracker.Entries())
+				foreach(var e in db_cache.ChangeTracker.Entries().ToList())
 					e.State = EntityState.Detached;
 				// restore state for primary context
 				foreach (var sample in intermidateDataContext)
