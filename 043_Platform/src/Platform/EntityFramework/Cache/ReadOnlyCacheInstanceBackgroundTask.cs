@@ -204,11 +204,13 @@ namespace Platform.EntityFramework.Cache
             // Check to see if anything has changed in the entries.
             if (entries.Any(e => e.State != Microsoft.EntityFrameworkCore.EntityState.Unchanged && Properties.Any(p => p.EntityType == e.Metadata.ClrType)))
             {
-                // Reloads every cached set, not just the changed one, using the context that made
-                // the changes.
-                Instance = await LoadDataAsync(context, cancellationToken);
+                // Reloads every cached set, not just the changed one, using a context from a new
+                // scope so the cached entities are not tracked by the caller's context.
+                using var scope = ServiceProvider.CreateScope();
+                var loadContext = scope.ServiceProvider.GetRequiredService<TDataContext>();
+                Instance = await LoadDataAsync(loadContext, cancellationToken);
                 
-                await OnInstanceChangedAsync(context, now, cancellationToken);
+                await OnInstanceChangedAsync(loadContext, now, cancellationToken);
             }
         }
     }
