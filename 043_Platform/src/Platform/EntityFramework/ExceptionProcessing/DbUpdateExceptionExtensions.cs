@@ -14,7 +14,7 @@ namespace Platform.EntityFramework.ExceptionProcessing
     public static class DbUpdateExceptionExtensions
     {
         private static Regex SqlCannotInsertDuplicateKeyUniqueIndexRegex = new Regex(@"(.*)('(?<scheme>.+)[.](?<table>.+)')(.*)('(?<index>.+)')(.*)([(](?<value>.+)[)])");
-        private static Regex SqlCannotInsertDuplicateKeyUniqueConstraintRegex = new Regex(@"(.*)('(?<scheme>.+)[.](?<table>.+)')(.*)('(?<index>.+)')(.*)([(](?<value>.+)[)])");
+        private static Regex SqlCannotInsertDuplicateKeyUniqueConstraintRegex = new Regex(@"(.*)('(?<index>.+)')(.*)('(?<scheme>.+)[.](?<table>.+)')(.*)([(](?<value>.+)[)])");
 
         private const int SqlReferenceConstraint = 547;
         private const int SqlCannotInsertNull = 515;

@@ -27,10 +27,10 @@ namespace Platform.EntityFramework.ExceptionProcessing
         private DbUpdateException SourceException;
 
         /// <summary>
-        /// Captures the quoted schema.table name, the next quoted index name and the parenthesised
-        /// duplicate value from the message text.
+        /// Captures the quoted constraint name, the next quoted schema.table name and the
+        /// parenthesised duplicate value from the message text.
         /// </summary>
-        private static Regex regex = new Regex(@"(.*)('(?<scheme>.+)[.](?<table>.+)')(.*)('(?<index>.+)')(.*)([(](?<value>.+)[)])");
+        private static Regex regex = new Regex(@"(.*)('(?<index>.+)')(.*)('(?<scheme>.+)[.](?<table>.+)')(.*)([(](?<value>.+)[)])");
         /// <summary>
         /// Parses the outer exception's message, so the properties stay null when that text lacks
         /// the quoted table, index and value.
