@@ -32,13 +32,13 @@ namespace Platform.EntityFramework.ExceptionProcessing
         /// </summary>
         private static Regex regex = new Regex(@"(.*)('(?<index>.+)')(.*)('(?<scheme>.+)[.](?<table>.+)')(.*)([(](?<value>.+)[)])");
         /// <summary>
-        /// Parses the outer exception's message, so the properties stay null when that text lacks
+        /// Parses the inner exception's message, so the properties stay null when that text lacks
         /// the quoted table, index and value.
         /// </summary>
         public DbUpdateUniqueConstraintException(DbUpdateException source) : base(source.Message, source.InnerException)
         {
             SourceException = source;
-            ParseMessage(source.Message);
+            ParseMessage(source.InnerException?.Message ?? source.Message);
         }
 
         private void ParseMessage(string message)
