@@ -38,8 +38,8 @@ namespace Platform.CodeGen {
 
                 // Steps one level above the first ancestor folder named "bin", so running from
                 // <root>/bin/Debug/net7.0 yields <root>. If no "bin" ancestor exists, dir is null
-                // here and GetParent throws.
-                dir = Directory.GetParent(dir)?.FullName;
+                // here and stays null.
+                dir = dir == null ? null : Directory.GetParent(dir)?.FullName;
                 return dir;
             }
         }

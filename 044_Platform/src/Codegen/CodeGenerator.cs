@@ -90,7 +90,7 @@ public abstract partial class CodeGenerator
             string? dir = Directory.GetCurrentDirectory();
             while (dir != null && !dir.EndsWith($"{Path.DirectorySeparatorChar}bin", StringComparison.InvariantCultureIgnoreCase))
                 dir = Directory.GetParent(dir)?.FullName;
-            dir = Directory.GetParent(dir!)?.FullName;  
+            dir = dir == null ? null : Directory.GetParent(dir)?.FullName;  
             return dir;
         }
     }
@@ -158,7 +158,7 @@ public abstract partial class CodeGenerator
 
     protected Type? LoadJsonFile<Type>(ITypeMapper mapper, string path)
     {
-        var options = new JsonSerializerOptions
+        var options = new JsonSerializerOptions(JsonOptions)
         {
             NumberHandling  = JsonNumberHandling.AllowNamedFloatingPointLiterals,
             DefaultIgnoreCondition  = JsonIgnoreCondition.WhenWritingDefault,
@@ -166,12 +166,12 @@ public abstract partial class CodeGenerator
         };
         options.Converters.Add(new JsonStringEnumConverter());
         Logger?.Debug(path);
-        return JsonSerializer.Deserialize<Type>(File.ReadAllText(path),JsonOptions);
+        return JsonSerializer.Deserialize<Type>(File.ReadAllText(path),options);
     }
 
     protected Type? LoadJsonText<Type>(ITypeMapper mapper, string text)
     {
-        var options = new JsonSerializerOptions
+        var options = new JsonSerializerOptions(JsonOptions)
         {
             NumberHandling  = JsonNumberHandling.AllowNamedFloatingPointLiterals,
             DefaultIgnoreCondition  = JsonIgnoreCondition.WhenWritingDefault,
@@ -182,7 +182,7 @@ public abstract partial class CodeGenerator
         if (String.IsNullOrEmpty(text))
             return default;
 
-        return JsonSerializer.Deserialize<Type>(text, JsonOptions);
+        return JsonSerializer.Deserialize<Type>(text, options);
     }
     
     /// <summary>
