@@ -18,16 +18,16 @@ namespace Platform.CodeGen {
             var type            = source.GetType();
             // With no modifiers the first Join gives an empty string, leaving a leading space;
             // "public", "x" on an int gives "public Int32 x = ".
-            var typeName        = string.Join(" ",string.Join(" ",modifiers),type.Name,name,"= ");
+            var typeName        = string.Join(" ",string.Join(" ",modifiers),RenderType(type),name,"= ");
             return RenderObjectInitializationCode(source,typeName);
 
         }
 
         public string RenderType(Type type) {
             if (type.IsGenericType) {
-                // Uses the CLR name, so a generic keeps its arity suffix, for example
-                // "List`1<Int32>".
-                return $"{type.Name}<{string.Join(", ", type.GenericTypeArguments.Select(t => RenderType(t)))}>"; 
+                // Strips the CLR arity suffix from the name, so "List`1" renders as
+                // "List<Int32>".
+                return $"{type.Name.Split('`')[0]}<{string.Join(", ", type.GenericTypeArguments.Select(t => RenderType(t)))}>"; 
             }
             else if (type.IsArray && type.HasElementType) {
 
@@ -47,11 +47,17 @@ namespace Platform.CodeGen {
             if (type == typeof(Guid)) 
                 return $"new Guid(\"{value}\")";
             if (type == typeof(string))
-                return "\"" + value.ToString().Replace("\\","\\\\").Replace("\"","\\\"") + "\"";
+                return "\"" + value.ToString().Replace("\\","\\\\").Replace("\"","\\\"").Replace("\r","\\r").Replace("\n","\\n").Replace("\t","\\t") + "\"";
             if (type == typeof(decimal))
                 return string.Format(CultureInfo.InvariantCulture,"{0}m",value);
             if (type == typeof(TimeSpan))
                 return String.Format(CultureInfo.InvariantCulture, "new TimeSpan( {0} )", ((TimeSpan)value).Ticks);
+            if (type == typeof(DateTime))
+                return String.Format(CultureInfo.InvariantCulture, "new DateTime( {0}, DateTimeKind.{1} )", ((DateTime)value).Ticks, ((DateTime)value).Kind);
+            if (type == typeof(char))
+                return "'" + value.ToString().Replace("\\","\\\\").Replace("'","\\'").Replace("\r","\\r").Replace("\n","\\n").Replace("\t","\\t") + "'";
+            if (type == typeof(float))
+                return string.Format(CultureInfo.InvariantCulture,"{0:R}f",value);
             if (type.IsEnum)
                 return $"{type.Name}.{value}";
             if (type == typeof(bool))
@@ -133,7 +139,7 @@ namespace Platform.CodeGen {
             // Computed before the class check, so the out value is filled in even when false is
             // returned.
             properties = type.GetProperties()
-                .Where(p => p.CanWrite)
+                .Where(p => p.CanWrite && p.GetSetMethod() != null && p.GetIndexParameters().Length == 0)
                 .Where(p => !p.IsInitOnly()).ToArray();
 
             if (!type.IsClass) return false;
@@ -147,9 +153,9 @@ namespace Platform.CodeGen {
 
         public  FormattableString RenderParameterInitializationCode(object source,ParameterInfo parameter) {
             string  propertyName = parameter.Name;
-            // Relies on each constructor parameter having a public property of exactly the same
-            // name, case included; otherwise GetProperty returns null and this throws.
-            var                 propertyValue  = source.GetType().GetProperty(propertyName).GetValue(source);
+            // Relies on each constructor parameter having a public property of the same name,
+            // matched exactly first and then ignoring case; otherwise GetProperty returns null and this throws.
+            var                 propertyValue  = (source.GetType().GetProperty(propertyName) ?? source.GetType().GetProperty(propertyName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)).GetValue(source);
             return $"{RenderObjectInitializationCode(propertyValue,propertyName+": ")}";
         }
         public  FormattableString RenderPropertyInitializationCode(object source,PropertyInfo property) {
