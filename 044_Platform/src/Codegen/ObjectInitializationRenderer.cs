@@ -38,7 +38,7 @@ public class ObjectInitializationRenderer
     public FormattableString RenderObjectDefinitionInitializationCode(object source, string name, params string[] modifiers)
     {
         Type type = source.GetType();
-        string prefix = String.Join(" ", String.Join(" ", modifiers), type.Name, name, "= ");
+        string prefix = String.Join(" ", String.Join(" ", modifiers), RenderType(type), name, "= ");
         return RenderObjectInitializationCode(source, prefix);
     }
     
@@ -46,7 +46,7 @@ public class ObjectInitializationRenderer
     {
         // Arrays keep their rank, so an Int32[,] renders as "Int32[,]".
         if (type.IsGenericType )
-            return type.Name +"<" + String.Join(", ", type.GenericTypeArguments.Select((t) => RenderType(t))) + ">";
+            return type.Name.Split('`')[0] +"<" + String.Join(", ", type.GenericTypeArguments.Select((t) => RenderType(t))) + ">";
         else if( type.IsArray && type.HasElementType)
             return RenderType(type.GetElementType()!) + "["+ new string(',', type.GetArrayRank()-1) +"]";
         return type.Name;
@@ -68,7 +68,7 @@ public class ObjectInitializationRenderer
             return $"new Guid(\"{value}\")";
         // String must be tested before IsClass below, because string is a class.
         if (type == typeof(string))
-            return "\"" + value.ToString()?.Replace("\\", "\\\\").Replace("\"","\\\"") + "\"";
+            return "\"" + value.ToString()?.Replace("\\", "\\\\").Replace("\"","\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t") + "\"";
                 
         if (type == typeof(decimal))
             return String.Format(CultureInfo.InvariantCulture, "{0}m", value);
@@ -78,7 +78,7 @@ public class ObjectInitializationRenderer
             return String.Format(CultureInfo.InvariantCulture,"new TimeSpan( {0} )",  ((TimeSpan)value).Ticks);
         
         if (type.IsEnum)
-            return $"{type.Name}.{value}";
+            return String.Join(" | ", value.ToString()!.Split(", ").Select(v => $"{type.Name}.{v}"));
 
         if (type == typeof(bool))
             return ((bool)value).ToString().ToLower();
@@ -93,7 +93,16 @@ public class ObjectInitializationRenderer
         
         if (type.IsClass)
             return null;
-        
+
+        if (type == typeof(char))
+            return $"'\\u{(int)(char)value:X4}'";
+
+        if (type == typeof(float))
+            return String.Format(CultureInfo.InvariantCulture, "{0}f", value);
+
+        if (type == typeof(DateTime))
+            return String.Format(CultureInfo.InvariantCulture, "new DateTime({0}, DateTimeKind.{1})", ((DateTime)value).Ticks, ((DateTime)value).Kind);
+
         // Invariant culture keeps 1.5 as "1.5" whatever the machine culture is.
         return String.Format(CultureInfo.InvariantCulture, "{0}", value);
     }
@@ -174,7 +183,7 @@ public class ObjectInitializationRenderer
     /// </summary>
     public bool IsMemberInitializerClass(Type type, out PropertyInfo[]? properties)
     {
-        properties = type.GetProperties().Where(p => p.CanWrite).Where(p => !p.IsInitOnly()).ToArray();
+        properties = type.GetProperties().Where(p => p.CanWrite && p.GetSetMethod() != null).Where(p => !p.IsInitOnly()).Where(p => p.GetIndexParameters().Length == 0).ToArray();
         
         if (!type.IsClass)
             return false;
@@ -187,8 +196,9 @@ public class ObjectInitializationRenderer
     public FormattableString RenderParameterInitializationCode(object source, ParameterInfo parameter)
     {
         string name = parameter.Name!;
-        // Needs a public property named exactly like the parameter, or this line throws.
-        var value = source.GetType().GetProperty(name)!.GetValue(source);
+        // Needs a public property named like the parameter, matched exactly first and then
+        // ignoring case, or this line throws.
+        var value = (source.GetType().GetProperty(name) ?? source.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase))!.GetValue(source);
         
         // Rendered as a named argument, for example "id: 5".
         return $"{RenderObjectInitializationCode(value!, name + ": ")}";
