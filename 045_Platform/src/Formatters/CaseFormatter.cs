@@ -192,25 +192,25 @@ namespace Platform.Formatters
         );
 
         /// <summary>
-        /// The floating parsers pass NumberStyles.Integer as their fallback, so culture parsing
-        /// rejects decimals unless a style such as "Float" or "Number" is given.
+        /// The floating parsers fall back to the number styles that the framework uses by default
+        /// for each type, so culture parsing accepts decimals unless another style is given.
         /// </summary>
         private static TypeInformation FloatInfo = new(
             PlatformParseDefault: d => ConvertExtensions.ToFloat(d, ",."),
             PlatformParseValue: (v, p) => ConvertExtensions.ToFloat(v, p ?? ",."),
-            ValueParse: (v, p, s, c) => { if (!float.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out float result)) return null; return result; }
+            ValueParse: (v, p, s, c) => { if (!float.TryParse(v, GetNumberStyles(s, NumberStyles.Float | NumberStyles.AllowThousands), c, out float result)) return null; return result; }
         );
 
         private static TypeInformation DoubleInfo = new(
             PlatformParseDefault: d => ConvertExtensions.ToDouble(d, ".,"),
             PlatformParseValue: (v, p) => ConvertExtensions.ToDouble(v, p ?? ",."),
-            ValueParse: (v, p, s, c) => { if (!double.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out double result)) return null; return result; }
+            ValueParse: (v, p, s, c) => { if (!double.TryParse(v, GetNumberStyles(s, NumberStyles.Float | NumberStyles.AllowThousands), c, out double result)) return null; return result; }
         );
 
         private static TypeInformation DecimalInfo = new(
             PlatformParseDefault: d => ConvertExtensions.ToDecimal(d, ".,"),
             PlatformParseValue: (v, p) => ConvertExtensions.ToDecimal(v, p ?? ",."),
-            ValueParse: (v, p, s, c) => { if (!decimal.TryParse(v, GetNumberStyles(s, NumberStyles.Integer), c, out decimal result)) return null; return result; }
+            ValueParse: (v, p, s, c) => { if (!decimal.TryParse(v, GetNumberStyles(s, NumberStyles.Number), c, out decimal result)) return null; return result; }
         );
 
         private static TypeInformation BooleanInfo = new(
