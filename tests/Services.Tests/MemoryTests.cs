@@ -40,6 +40,19 @@ public class MemoryTests
     }
 
     [Fact]
+    public void Buffer_DisposedTwice_ReturnsItsOwnerOnce()
+    {
+        using var provider = ServicesProvider.Create();
+        var pool = provider.GetRequiredService<IMemoryPool<byte>>();
+
+        var buffer = new MemoryBuffer<byte>(pool, new byte[] { 1, 2 });
+        buffer.Dispose();
+        buffer.Dispose();
+
+        Assert.NotSame(pool.Get(2), pool.Get(2));
+    }
+
+    [Fact]
     public void Stream_WritesPastTheBlock_SeeksAndReadsBack_ThenReturnsItsOwner()
     {
         using var provider = ServicesProvider.Create();

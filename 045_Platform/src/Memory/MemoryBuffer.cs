@@ -50,6 +50,10 @@ namespace Platform.Memory
 		}
 
 		public void Dispose()
-			=> Owner?.Dispose();
+		{
+			var owner = Owner;
+			Owner = null;
+			owner?.Dispose();
+		}
 	}
 }
