@@ -83,14 +83,14 @@ public static class ServiceCollectionExtensions
 
     /// <summary>
     /// Adds a factory that forwards service to the existing implementation registration. The check
-    /// compares the factory's return type, and a lambda returning object never matches a concrete
-    /// type, so this guard can let duplicates through.
+    /// finds an earlier forward of service to the same implementation through the factory's target,
+    /// so no duplicate is added.
     /// </summary>
     internal static IServiceCollection Resolve(this IServiceCollection collection, ServiceLifetime scope, Type service, Type implementation)
     {
         if (collection.Any(b =>
             b.ServiceType == service &&
-            b.ImplementationFactory?.Method?.ReturnType == implementation))
+            b.ImplementationFactory?.Target is Forward forward && forward.Implementation == implementation))
         {
             return collection;
         }
@@ -98,16 +98,21 @@ public static class ServiceCollectionExtensions
         switch (scope)
         {
             case ServiceLifetime.Singleton:
-                collection.AddSingleton(service, f => f.GetRequiredService(implementation));
+                collection.AddSingleton(service, new Forward(implementation).Get);
                 break;
             case ServiceLifetime.Scoped:
-                collection.AddScoped(service, f => f.GetRequiredService(implementation));
+                collection.AddScoped(service, new Forward(implementation).Get);
                 break;
             case ServiceLifetime.Transient:
-                collection.AddTransient(service, f => f.GetRequiredService(implementation));
+                collection.AddTransient(service, new Forward(implementation).Get);
                 break;
         }
 
         return collection;
+    }
+
+    private sealed record Forward(Type Implementation)
+    {
+        public object Get(IServiceProvider f) => f.GetRequiredService(Implementation);
     }
 }

@@ -192,26 +192,31 @@ public static class ServicesCollectionExtensions
     /// </summary>
     private static IServiceCollection Resolve(this IServiceCollection collection, ServiceLifetime scope, Type service, Type implementation, ILogger logger = null)
     {
-        // Compares the factory lambda's declared return type, which is object here, so this check
-        // does not match descriptors this method adds.
-        if (collection.Any(b => b.ServiceType == service && b.ImplementationFactory?.Method?.ReturnType == implementation))
+        // Finds an earlier forward of service to the same implementation through the factory's
+        // target, so this check matches descriptors this method adds.
+        if (collection.Any(b => b.ServiceType == service && b.ImplementationFactory?.Target is Forward forward && forward.Implementation == implementation))
             return collection;
 
         switch (scope)
         {
             case ServiceLifetime.Singleton:
-                collection.AddSingleton(service, f => f.GetService(implementation));
+                collection.AddSingleton(service, new Forward(implementation).Get);
                 break;
             case ServiceLifetime.Scoped:
-                collection.AddScoped(service, f => f.GetService(implementation));
+                collection.AddScoped(service, new Forward(implementation).Get);
                 break;
             case ServiceLifetime.Transient:
-                collection.AddTransient(service, f => f.GetService(implementation));
+                collection.AddTransient(service, new Forward(implementation).Get);
                 break;
         }
 
         logger?.Trace($"Dependency Injection Register {scope} {service?.GetTypeName()} from {implementation?.GetTypeName()}");
 
         return collection;
+    }
+
+    private sealed record Forward(Type Implementation)
+    {
+        public object Get(IServiceProvider f) => f.GetService(Implementation);
     }
 }

@@ -123,7 +123,7 @@ public static class ServiceCollectionExtensions
         // note: this is not just about performance; it also
         // produces proper object instances
         if (collection.Any(b => b.ServiceType == service
-            && b.ImplementationFactory?.Method?.ReturnType == implementation))
+            && b.ImplementationFactory?.Target is Forward forward && forward.Implementation == implementation))
         {
             return collection;
         }
@@ -133,18 +133,23 @@ public static class ServiceCollectionExtensions
             case ServiceLifetime.Singleton:
                 // Forwards resolution to the implementation's registration, so both resolve to the
                 // same instance for singletons.
-                collection.AddSingleton(service, f => f.GetRequiredService(implementation));
+                collection.AddSingleton(service, new Forward(implementation).Get);
                 break;
 
             case ServiceLifetime.Scoped:
-                collection.AddScoped(service, f => f.GetRequiredService(implementation));
+                collection.AddScoped(service, new Forward(implementation).Get);
                 break;
 
             case ServiceLifetime.Transient:
-                collection.AddTransient(service, f => f.GetRequiredService(implementation));
+                collection.AddTransient(service, new Forward(implementation).Get);
                 break;
         }
 
         return collection;
+    }
+
+    private sealed record Forward(Type Implementation)
+    {
+        public object Get(IServiceProvider f) => f.GetRequiredService(Implementation);
     }
 }
