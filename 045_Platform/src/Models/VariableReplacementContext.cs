@@ -46,15 +46,15 @@ namespace Platform.Models
         }
 
         /// <summary>
-        /// Each argument is stored under its runtime-declared type as seen by Set&lt;object&gt;, so
-        /// all of them share the typeof(object) key and later ones overwrite earlier ones.
+        /// Each argument is stored under its runtime type, so only a later argument of the same
+        /// type overwrites an earlier one.
         /// </summary>
         public VariableReplacementContext(params object[] arguments)
             : base(new VariableReplacementContextComparer())
         {
             foreach (var arg in arguments)
             {
-                this.Set(arg);
+                this.Set(arg?.GetType() ?? typeof(object), arg);
             }
         }
 
