@@ -76,10 +76,10 @@ namespace Platform.Services
 		}
 
 		/// <summary>
-		/// The value is formatted to a string first, so conversion starts from that string's type.
+		/// The value is converted from its own type, so direct converters apply as in the non-generic overload.
 		/// </summary>
 		public TValue Convert<TValue>(object value)
-			=> (TValue)Convert(FormatValue(value), typeof(TValue));
+			=> (TValue)Convert(value, typeof(TValue));
 
 		public bool TryConvert<TValue>(object source, out TValue value)
 		{
