@@ -77,12 +77,20 @@ public abstract class BackgroundTask : IBackgroundTask
 
     protected virtual async Task OnCleanupAsync()
     {
+        Exception failure = null;
         if (this.Tasks.Any())
         {
             // Waits for every added task first, so objects those tasks still use are not disposed
-            // early. If any of them fails, the exception is raised here and the disposal loop
-            // below does not run.
-            await Task.WhenAll(this.Tasks);
+            // early. If any of them fails, the exception is raised after the disposal loop below
+            // has run.
+            try
+            {
+                await Task.WhenAll(this.Tasks);
+            }
+            catch (Exception ex)
+            {
+                failure = ex;
+            }
         }
 
         foreach(var disposable in Disposables)
@@ -111,6 +119,9 @@ public abstract class BackgroundTask : IBackgroundTask
         }
 
         Disposables.Clear();
+
+        if (failure != null)
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure);
     }
 
     protected abstract Task RunAsync(CancellationToken cancellationToken);
