@@ -111,8 +111,21 @@ namespace Platform.Services.Hosted
 
                     // Runs the task on the thread pool so a task that blocks synchronously does
                     // not hold up ExecuteAsync.
-                    var task = Task.Run(async () => await RunTaskAsync(now, items, cancellationToken));
-                    delay = await task;
+                    try
+                    {
+                        var task = Task.Run(async () => await RunTaskAsync(now, items, cancellationToken));
+                        delay = await task;
+                    }
+                    catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+                    {
+                        if (ex is AggregateException aggregateException)
+                            ex = aggregateException.Unwrap();
+
+                        Logger.LogError(ex, $"{nameof(QueuedBackgroundService<TItem, TServiceTask>)}() task failed.");
+
+                        // After a failed batch, wait for the next enqueue before running again.
+                        delay = null;
+                    }
                 }
             }
             catch (Exception ex)
