@@ -173,7 +173,11 @@ namespace Platform.Services
                     // The condition is evaluated once, from the text gathered before the first '?'
                     // or ':', and reused for later branches. For "{name?yes:no}", "yes" is kept
                     // when name resolves to non-blank text, otherwise "no".
-                    condition ??= await this.ParseConditionAsync(result.ToString(), formatting, parser, cancellationToken);
+                    if (condition == null)
+                    {
+                        condition = await this.ParseConditionAsync(result.ToString(), formatting, parser, cancellationToken);
+                        result.Clear();
+                    }
                     // The branch value is always parsed, to move the index past it, even when it
                     // will be discarded.
                     var v = await this.ParseValueExpressionAsync(parser, cancellationToken);
@@ -184,7 +188,11 @@ namespace Platform.Services
 
                 if (c == ':')
                 {
-                    condition ??= await this.ParseConditionAsync(result.ToString(), formatting, parser, cancellationToken);
+                    if (condition == null)
+                    {
+                        condition = await this.ParseConditionAsync(result.ToString(), formatting, parser, cancellationToken);
+                        result.Clear();
+                    }
                     var v = await this.ParseValueExpressionAsync(parser, cancellationToken);
                     if (!condition.Value && v != null)
                         result.Append(v);
@@ -196,6 +204,8 @@ namespace Platform.Services
 
             // An unterminated expression still resolves, using whatever name was gathered before
             // the end of the source.
+            if (condition.HasValue)
+                return result.ToString();
             return await GetVariableValueAsync(result.ToString(), formatting, parser.Context, cancellationToken);
         }
 
