@@ -46,6 +46,28 @@ public class DataServiceTests
     }
 
     [Fact]
+    public async Task PersistentState_SavingOneNestedSection_KeepsItsSiblings()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "services-tests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using var provider = ServicesProvider.Create(new() { ["App:LocalDataPath"] = folder });
+            var state = provider.GetRequiredService<IPersistentStateService>();
+
+            await state.SaveUserStateAsync("Users:Ann", new State { Name = "ann" }, default);
+            await state.SaveUserStateAsync("Users:Bob", new State { Name = "bob" }, default);
+
+            Assert.Equal("ann", (await state.LoadUserStateAsync("Users:Ann", () => new State(), default))!.Name);
+            Assert.Equal("bob", (await state.LoadUserStateAsync("Users:Bob", () => new State(), default))!.Name);
+        }
+        finally
+        {
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public async Task PersistentState_WithoutLocalDataPath_KeepsNothing()
     {
         using var provider = ServicesProvider.Create();

@@ -235,8 +235,10 @@ public class PersistentStateService : IPersistentStateService
         }
         else
         {
-            // more keys: replace the child element with a new one
-            var contents = JsonDocument.Parse("{}").RootElement;
+            // more keys: write into the existing child object, or a new one if there is none
+            var contents = dictionary.TryGetValue(top, out var existing) && existing.ValueKind == JsonValueKind.Object
+                ? existing
+                : JsonDocument.Parse("{}").RootElement;
 
             dictionary[top] = GetContents(
                 contents,
