@@ -91,4 +91,13 @@ public class TimeServiceTests
         Assert.All(Enumerable.Range(0, 200).Select(_ => random.Next(3)), v => Assert.InRange(v, 0, 3));
         Assert.All(Enumerable.Range(0, 200).Select(_ => random.NextDouble()), v => Assert.InRange(v, 0d, 1d));
     }
+
+    [Fact]
+    public void Random_WideRange_StaysWithinItsBounds()
+    {
+        using var provider = ServicesProvider.Create();
+        var random = provider.GetRequiredService<IRandomService>();
+
+        Assert.All(Enumerable.Range(0, 200).Select(_ => random.Next(-10, int.MaxValue)), v => Assert.InRange(v, -10, int.MaxValue));
+    }
 }

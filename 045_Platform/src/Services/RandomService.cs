@@ -57,9 +57,9 @@ public class RandomService : IRandomService
     public int Next(int min, int max)
     {
         // Math.Min clamps the case NextDouble returns exactly 1.0. Example: min 1, max 3 gives 1 +
-        // floor(d*3), one of 1, 2 or 3. max - min + 1 overflows int when the range spans nearly
-        // all of int.
-        return Math.Min(max, min + (int)(NextDouble()*(max - min + 1)));
+        // floor(d*3), one of 1, 2 or 3. max - min + 1 is computed as long so a range spanning
+        // all of int fits.
+        return (int)Math.Min(max, min + (long)(NextDouble()*((long)max - min + 1)));
     }
 
     /// <summary>
