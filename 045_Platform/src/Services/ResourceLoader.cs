@@ -38,6 +38,9 @@ public class ResourceLoader : IResourceLoader
             path,
             assembly ?? Assembly.GetCallingAssembly());
 
+        if (stream == null)
+            return null;
+
         using var target = new MemoryStream();
 
         stream.CopyTo(target);
@@ -63,6 +66,9 @@ public class ResourceLoader : IResourceLoader
             filename,
             path,
             assembly ?? Assembly.GetCallingAssembly());
+
+        if (stream == null)
+            return null;
 
         using var target = new StreamReader(stream);
 
