@@ -5,6 +5,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore.Update;
@@ -120,7 +121,7 @@ public static class DbContextExtensions
                     if (count != 1)
                     {
                         throw new DbUpdateConcurrencyException($"Concurrency Exception while changing primary key. Expected to update 1 row but updated {count} rows",
-                                                               new[] { (command.Entry as IUpdateEntry)! });
+                                                               new[] { (IUpdateEntry)command.Entry.GetInfrastructure() });
                     }
                 }
 
@@ -352,6 +353,12 @@ public static class DbContextExtensions
 
         // Refresh the values by reparsing remote changes onto query
         PropertyValues? propertyValues = await entry.GetDatabaseValuesAsync(cancellationToken);
+        if (propertyValues == null)
+        {
+            // There is no local row any more, so the remote row is inserted.
+            entry.State = EntityState.Added;
+            return;
+        }
         DateTimeOffset localDate = (DateTimeOffset)propertyValues![nameof(ISyncState.LastChangeDate)]!;
         string localOrigin = (string)propertyValues![nameof(ISyncState.LastChangeOrigin)]!;
 
