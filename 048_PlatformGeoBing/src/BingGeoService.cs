@@ -52,7 +52,7 @@ public class BingGeoService : IGeoService
 		{
 			Status = result.Status,
 			Error = result.Status.GetErrorMessage(),
-			Route = result.Route.ToGeoRoute(),
+			Route = result.Route?.ToGeoRoute(),
 		};
 	}
 
