@@ -33,9 +33,9 @@ public class MetadataPropertyBase<TEntity, TProperty> : IMetadataProperty, IMeta
         var getter = Expression.Lambda( property, parameterEntity );
         // The compiled assignment returns the assigned value, which is why Setter is a Func and
         // not an Action.
-        var setter = Expression.Lambda( Expression.Assign( property, parameterValue ), parameterEntity, parameterValue );
+        var setter = info.CanWrite ? Expression.Lambda( Expression.Assign( property, parameterValue ), parameterEntity, parameterValue ) : null;
         Getter = ( Func<TEntity, TProperty> )getter.Compile();
-        Setter = ( Func<TEntity, TProperty, TProperty> )setter.Compile();
+        Setter = setter != null ? ( Func<TEntity, TProperty, TProperty> )setter.Compile() : null!;
 
         IsValueProperty = true;
         IsReadOnlyProperty = !PropertyInfo.CanWrite;

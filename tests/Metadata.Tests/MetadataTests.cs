@@ -26,13 +26,20 @@ public class Line
     public string Text { get; set; } = "";
 }
 
+public class Tag
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = "";
+    public string Display => "#" + Name;
+}
+
 /// <summary>
 /// The parts' own registration path: 049, 062, 053 and 025's generated Modules, the entities' metadata as a program
 /// registers it, and the start-up initializer that builds the metadata service.
 /// </summary>
 public class MetadataTests
 {
-    private static async Task<IServiceProvider> StartAsync()
+    private static async Task<IServiceProvider> StartAsync(Action<IServiceCollection>? configure = null)
     {
         var services = new ServiceCollection().AddLogging();
         var configuration = new ConfigurationBuilder().Build();
@@ -45,6 +52,7 @@ public class MetadataTests
         services.AddSingleton(typeof(IBulkLogger<>), typeof(BulkLogger<>));
         services.AddSingleton<IMetadataEntity, MetadataEntity<Order>>();
         services.AddSingleton<IMetadataEntity, MetadataEntity<Line>>();
+        configure?.Invoke(services);
         var provider = services.BuildServiceProvider();
         ServiceHost.SetProvider(provider);
         await provider.RunInitializersAsync();
@@ -64,6 +72,16 @@ public class MetadataTests
         Assert.Equal("Orders_Lines_OrderId", navigation.Name);
         Assert.Same(metadata.GetMetadata<Order>(), navigation.PrincipalEntity);
         Assert.Equal(MetadataNavigationCascadeAction.Cascade, navigation.DeleteAction);
+    }
+
+    [Fact]
+    public async Task MetadataService_DescribesAnEntityWithAReadOnlyProperty()
+    {
+        var metadata = (await StartAsync(s => s.AddSingleton<IMetadataEntity, MetadataEntity<Tag>>())).GetRequiredService<IMetadataService>();
+
+        var display = metadata.GetMetadata<Tag>().Properties[nameof(Tag.Display)];
+        Assert.True(display.IsReadOnlyProperty);
+        Assert.Equal("#a", display.GetValue(new Tag { Name = "a" }));
     }
 
     [Fact]
