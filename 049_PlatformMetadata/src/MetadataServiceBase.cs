@@ -140,11 +140,11 @@ public static class IMetadataServiceExtensions
 
         var foreignKeyProperties = foreignKeyNames.Select( k => service.GetMetadata<TForeign>().Properties.Values.FirstOrDefault( p => p.PropertyName == k ) )
                                                   .WhereNotNull().ToArray();
-        var principalKeyProperties = principalKeyNames.Select( k => service.GetMetadata<TForeign>().Properties.Values.FirstOrDefault( p => p.PropertyName == k ) )
+        var principalKeyProperties = principalKeyNames.Select( k => service.GetMetadata<TPrimary>().Properties.Values.FirstOrDefault( p => p.PropertyName == k ) )
                                                       .WhereNotNull().ToArray();
         
         name ??= $"{principal.TableName}_{foreign.TableName}_{string.Join( "_", foreignKeyNames )}";
-        return new MetadataNavigation( name, foreignKeyProperties, principalKeyProperties, service.GetMetadata<TForeign>(), service.GetMetadata<TPrimary>(), service.GetProperty( foreignNavigation ), service.GetProperty( principalNavigation ), cascadeDeleteAction, cascadeUpdateAction, multiplicity );
+        return new MetadataNavigation( name, foreignKeyProperties, principalKeyProperties, service.GetMetadata<TForeign>(), service.GetMetadata<TPrimary>(), service.GetProperty( foreignNavigation ), service.GetProperty( principalNavigation ), cascadeUpdateAction, cascadeDeleteAction, multiplicity );
     }
 
     /// <summary>
