@@ -280,7 +280,7 @@ public class MetadataEntity<TEntity> : IMetadataEntity, IMetadataEntityBuilder w
 	public EntityKey GetKey(TEntity entity, IMetadataProperty[] properties)
 	{
 		if (entity == null)
-			return new EntityKey(new object[] { properties.Length });
+			return new EntityKey(new object[properties.Length]);
 
 		return new EntityKey(properties.Select(p => p.GetValue(entity)));
 	}
