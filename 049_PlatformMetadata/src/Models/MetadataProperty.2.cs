@@ -109,9 +109,9 @@ namespace Platform.Metadata.Models
         /// <summary>
         /// Throws InvalidCastException when the entity is not a TEntity.
         /// </summary>
-        object? IMetadataProperty.GetValue(object entity) => Getter.Invoke((TEntity) entity);
+        object? IMetadataProperty.GetValue(object entity) => GetValue((TEntity) entity);
 
-        void IMetadataProperty.SetValue(object entity, object? value) => Setter.Invoke((TEntity) entity, value);
+        void IMetadataProperty.SetValue(object entity, object? value) => SetValue((TEntity) entity, value);
 
         /// <summary>
         /// Nullable&lt;T&gt; is first unwrapped, so int? becomes int; the nullable checks below
