@@ -37,10 +37,10 @@ public class MetadataProperty<TEntity, TProperty> : IMetadataProperty, IMetadata
 		var getter = Expression.Lambda(property, entity);
 		// The assign expression yields the assigned value, so the setter delegate returns
 		// TProperty.
-		var setter = Expression.Lambda(Expression.Assign(property, value), entity, value);
+		var setter = info.CanWrite ? Expression.Lambda(Expression.Assign(property, value), entity, value) : null;
 
 		Getter = (Func<TEntity, TProperty>)getter.Compile();
-		Setter = (Func<TEntity, TProperty, TProperty>)setter.Compile();
+		Setter = setter != null ? (Func<TEntity, TProperty, TProperty>)setter.Compile() : null!;
 
 		IsValueProperty = true;
 		IsReadOnlyProperty = !PropertyInfo.CanWrite;
@@ -117,7 +117,7 @@ public class MetadataProperty<TEntity, TProperty> : IMetadataProperty, IMetadata
 
 	public virtual void SetValue(TEntity entity, TProperty value) => Setter(entity, value);
 
-	object IMetadataProperty.GetValue(object entity) => Getter((TEntity)entity);
+	object IMetadataProperty.GetValue(object entity) => GetValue((TEntity)entity);
 	
 	void IMetadataProperty.SetValue(object entity, object value) => Setter((TEntity)entity, (TProperty)value);
 
