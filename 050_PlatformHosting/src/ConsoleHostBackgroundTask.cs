@@ -236,6 +236,13 @@ public partial class ConsoleHostBackgroundTask : HostBackgroundTask
 
                     Logger.Trace(message: "Wait for Single Instance Mutex");
 
+                    if (mutex.WaitOne(millisecondsTimeout: 0))
+                    {
+                        Logger.Trace(message: "Single Instance Wait Mutex available");
+
+                        return mutex;
+                    }
+
                     // We have to use Wait as WaitOneAsync will throw if cancellation is requested
                     var idx = WaitHandle.WaitAny(waitHandles: new WaitHandle[] { cancellation, timeout, mutex });
 

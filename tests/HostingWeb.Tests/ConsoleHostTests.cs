@@ -89,6 +89,24 @@ public class ConsoleHostTests : IDisposable
     }
 
     [Fact]
+    public async Task SingleInstance_WhenTheMutexIsFree_TheHostStartsAndRunsItsTask()
+    {
+        var name = "HostingWeb.Tests." + Guid.NewGuid().ToString("N");
+        var ran = new List<string>();
+        // Another copy made the mutex and does not hold it (made here, the Everyone ACL that only
+        // Windows has is not set).
+        using var free = new Mutex(false, $@"Global\{name}");
+        var host = Hosts.Console(new() { ["App:SingleInstance"] = "true", ["App:ApplicationName"] = name }, exit =>
+        {
+            exit.Exit();
+            return Task.CompletedTask;
+        }, ran).BuildPlatform();
+
+        Assert.Equal(0, await host.RunPlatformAsync().WaitAsync(Hosts.Wait));
+        Assert.Equal(["job"], ran);
+    }
+
+    [Fact]
     public async Task ConsoleRunner_ServiceVerb_GoesToTheServiceManager_AndDoesNotRunTheHost()
     {
         var ran = new List<string>();
