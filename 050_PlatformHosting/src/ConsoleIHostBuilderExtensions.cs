@@ -200,10 +200,13 @@ namespace Platform.Hosting
                 sharedDocuments = "/usr/share";
 
             // On Linux, logs always go to /var/log. Elsewhere they go under the shared documents
-            // folder.
-            var loggingPath = RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "/var/log" : Path.Combine(sharedDocuments, "Logging");
-            builder.SetDefaultSetting("Logging:Path", loggingPath);
-            builder.SetDefaultSetting("Logging:File:Path", loggingPath);
+            // folder, when there is one.
+            var loggingPath = RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "/var/log" : sharedDocuments != null ? Path.Combine(sharedDocuments, "Logging") : null;
+            if (loggingPath != null)
+            {
+                builder.SetDefaultSetting("Logging:Path", loggingPath);
+                builder.SetDefaultSetting("Logging:File:Path", loggingPath);
+            }
 
             builder.SetDefaultSetting("App:FilePath", mainAssemblyPath);
             builder.SetDefaultSetting("App:FileName", mainAssemblyFileName);

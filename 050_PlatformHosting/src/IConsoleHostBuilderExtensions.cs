@@ -281,11 +281,14 @@ namespace Platform.Hosting
             {
                 CommonDocuments = "/usr/share";
             }
-            // On Windows, a null CommonDocuments makes Path.Combine throw.
-            var CommonLogs = RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "/var/log" : Path.Combine(CommonDocuments, "Logging");
+            // Elsewhere the logs go under CommonDocuments, when there is one.
+            var CommonLogs = RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "/var/log" : CommonDocuments != null ? Path.Combine(CommonDocuments, "Logging") : null;
                                          
-            settings["Logging:Path"] = CommonLogs;
-            settings["Logging:File:Path"] = CommonLogs;
+            if (CommonLogs != null)
+            {
+                settings["Logging:Path"] = CommonLogs;
+                settings["Logging:File:Path"] = CommonLogs;
+            }
 
             settings["App:FilePath"] = assemblyFilePath;
             settings["App:FileName"] = assemblyFileName;
