@@ -261,10 +261,10 @@ namespace Platform.Hosting
             try
             {
                 // Rebuilds the service command line from the raw process arguments rather than the
-                // host's Arguments property. "-register" is removed so the service does not
-                // register itself again at every start. Each argument is quoted so that paths with
-                // spaces survive.
-                var commandLineArguments = Environment.GetCommandLineArgs().Where(arg => arg != RegisterServiceFlag).Select<string, string>(EscapeCommandLineArgument)
+                // host's Arguments property. The service command and debug flags are removed so
+                // the service does not run them again at every start. Each argument is quoted so
+                // that paths with spaces survive.
+                var commandLineArguments = Environment.GetCommandLineArgs().Where(arg => arg != RegisterServiceFlag && arg != UnregisterServiceFlag && arg != StartServiceFlag && arg != StopServiceFlag && arg != DebugFlag).Select<string, string>(EscapeCommandLineArgument)
                   .ToList();
                 var processName = Process.GetCurrentProcess().MainModule?.FileName;
                 if (processName == null) throw new NullReferenceException("Cannot register service. There is no known main module filename");

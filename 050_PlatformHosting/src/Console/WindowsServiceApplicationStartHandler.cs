@@ -39,6 +39,11 @@ namespace Platform.Hosting.Console
         /// </summary>
         private const string StopServiceFlag = "-stop";
 
+        /// <summary>
+        /// The command line argument that makes the host wait for a debugger to attach.
+        /// </summary>
+        private const string DebugFlag = "-debug";
+
 
         /// <summary>
         /// The command line argument that will cause the windows service help text to be displayed.
@@ -147,10 +152,10 @@ namespace Platform.Hosting.Console
         {
             try
             {
-                // Reads the process arguments again rather than using args, drops only the exact
-                // "-register" token, and keeps every other flag so the service runs with the same
-                // options.
-                var parameter = Environment.GetCommandLineArgs().Where(arg => arg != RegisterServiceFlag).Select(EscapeCommandLineArgument).ToList();
+                // Reads the process arguments again rather than using args, drops the service
+                // command and debug flags, and keeps every other flag so the service runs with the
+                // same options.
+                var parameter = Environment.GetCommandLineArgs().Where(arg => arg != RegisterServiceFlag && arg != UnregisterServiceFlag && arg != StartServiceFlag && arg != StopServiceFlag && arg != DebugFlag).Select(EscapeCommandLineArgument).ToList();
                 var exe = Process.GetCurrentProcess().MainModule.FileName;
                 // Under dotnet.exe the first argument is the entry assembly that must follow the
                 // host on the service command line. In an apphost the first argument is the
