@@ -17,12 +17,13 @@ namespace Platform.Hosting
     {
         public static IConfigurationBuilder InitializePlatformConsoleConfiguration(this IConfigurationBuilder builder, IDictionary<string, string> settings, string[] arguments)
         {
-            // A null settings map skips the in-memory layer, but the lookups below still read it
-            // and so throw.
+            // A null settings map skips the in-memory layer; the lookups below then read an empty
+            // map whose keys hold null.
             if (settings != null)
             {
                 builder.AddInMemoryCollection(settings);
             }
+            settings = settings ?? new Dictionary<string, string> { ["App:EnvironmentName"] = null, ["App:ComputerName"] = null, ["App:TestEnvironmentName"] = null };
             PhysicalFileProvider userSettingsProvider = null;
             // User settings live under the local data path, and the folder is created first so the
             // file provider has a directory to watch.
