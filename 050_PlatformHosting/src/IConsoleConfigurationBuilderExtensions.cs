@@ -146,9 +146,9 @@ namespace Platform.Hosting
 
             builder.AddEnvironmentVariables();
 
-            // The full argument array from the runtime is used, including the program path as the
+            // The argument array from the runtime is used, skipping the program path in the
             // first element, rather than any args passed to the host.
-            var args = Environment.GetCommandLineArgs();
+            var args = Environment.GetCommandLineArgs()?.Skip(1).ToArray();
             if (args != null)
             {
                 builder.AddCommandLine(args);
