@@ -38,4 +38,14 @@ public class DataTests
         var ordered = await set.OrderByDescending(n => n.Text).ThenBy(n => n.Id).ExecuteAsync(default);
         Assert.Equal(["second", "first"], ordered.Entities.Select(n => n.Text));
     }
+
+    [Fact]
+    public void RestQueryTranslator_SendsEveryOrderKey()
+    {
+        var query = new[] { new Note() }.AsQueryable().OrderByDescending(n => n.Text).ThenBy(n => n.Id).ThenByDescending(n => n.Text);
+
+        var selection = new Platform.MessageBus.Rest.Queryable.QueryTranslator().Translate(query.Expression);
+
+        Assert.Equal(["Text DESC", "Id ASC", "Text DESC"], selection.Order);
+    }
 }

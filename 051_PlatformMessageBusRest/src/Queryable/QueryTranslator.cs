@@ -120,7 +120,7 @@ namespace Platform.MessageBus.Rest.Queryable
 
 		private Expression VisitOrderBy(MethodCallExpression m)
 		{
-			if (this.StripQuotes(m.Arguments[1]) is not MemberExpression member)
+			if (this.StripQuotes(m.Arguments[1]) is not LambdaExpression { Body: MemberExpression member })
 				throw new NotSupportedException("OrderBy method requires a member expression");
 
 			// Replaces any earlier ordering, so only the last OrderBy and its ThenBy chain take
@@ -132,7 +132,7 @@ namespace Platform.MessageBus.Rest.Queryable
 
 		private Expression VisitOrderByDescending(MethodCallExpression m)
 		{
-			if (this.StripQuotes(m.Arguments[1]) is not MemberExpression member)
+			if (this.StripQuotes(m.Arguments[1]) is not LambdaExpression { Body: MemberExpression member })
 				throw new NotSupportedException("OrderByDescending method requires a member expression");
 
 			this.Result.Order = new string[] { member.Member.Name + " DESC" };
@@ -142,7 +142,7 @@ namespace Platform.MessageBus.Rest.Queryable
 
 		private Expression VisitThenBy(MethodCallExpression m)
 		{
-			if (this.StripQuotes(m.Arguments[1]) is not MemberExpression member)
+			if (this.StripQuotes(m.Arguments[1]) is not LambdaExpression { Body: MemberExpression member })
 				throw new NotSupportedException("ThenBy method requires a member expression");
 
 			// ThenBy needs an ordering that an earlier OrderBy has already recorded.
@@ -156,7 +156,7 @@ namespace Platform.MessageBus.Rest.Queryable
 
 		private Expression VisitThenByDescending(MethodCallExpression m)
 		{
-			if (this.StripQuotes(m.Arguments[1]) is not MemberExpression member)
+			if (this.StripQuotes(m.Arguments[1]) is not LambdaExpression { Body: MemberExpression member })
 				throw new NotSupportedException("ThenByDescending method requires a member expression");
 
 			if (this.Result.Order == null)
