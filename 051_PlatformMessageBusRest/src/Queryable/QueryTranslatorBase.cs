@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Text;
 
@@ -170,9 +171,14 @@ namespace Platform.MessageBus.Rest.Queryable
 							break;
 						case TypeCode.Object:
 							throw new NotSupportedException(string.Format("The constant for '{0}' is not supported", c.Value));
+						case TypeCode.Single:
+						case TypeCode.Double:
+						case TypeCode.Decimal:
+							// Fractional numbers use the invariant culture so the decimal separator is always '.'.
+							Result.Append(Convert.ToString(c.Value, CultureInfo.InvariantCulture));
+							break;
 						default:
-							// Numbers and other primitives use the current culture's ToString,
-							// which can change decimal separators.
+							// Other primitives use the current culture's ToString.
 							Result.Append(c.Value);
 							break;
 					}
