@@ -35,4 +35,13 @@ public class SubjectResultTests
         Assert.Equal(2, typed.ErrorDetails.Length);
         Assert.Null(Record.Exception(new SubjectResult<int>(7).ThrowOnError));
     }
+
+    [Fact]
+    public void A_failed_typed_result_reads_its_result_as_the_default_value()
+    {
+        var result = new SubjectResult<int>(404, "not found");
+
+        Assert.False(result.IsSucceeded);
+        Assert.Equal(0, result.Result);
+    }
 }

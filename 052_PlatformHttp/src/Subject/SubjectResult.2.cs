@@ -68,9 +68,9 @@ namespace Platform.Http.Subject
         /// </summary>
         public new TResult Result
         {
-            // Casting null to a value type throws, and so does reading the result when base.Result
-            // holds another type.
-            get { return (TResult)base.Result; }
+            // A null base.Result yields the default value; reading the result when base.Result
+            // holds another type throws.
+            get { return base.Result == null ? default(TResult) : (TResult)base.Result; }
             set { base.Result = value; }
         }
     }
