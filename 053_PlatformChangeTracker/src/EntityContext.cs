@@ -204,12 +204,12 @@ namespace Platform.ChangeTracker
             }
 
             // primaryEntry is non-null here only when it was found by key, in which case the key
-            // matches by construction; the check guards the resolved principal against a differing
-            // foreign key.
-            if(primaryEntry != null && key.IsSet() && key != primaryEntry.GetPrimaryKey())
+            // matches by construction; the check guards a principal taken from the navigation
+            // against a differing foreign key.
+            if(primaryEntry == null && key.IsSet() && key != navigation.PrincipalEntity.GetPrimaryKey(primaryEntity))
                 throw new InvalidOperationException($"Foreign key doesn't match navigations primary key");
 
-            if(primaryEntry == null && TryGetEntry(primaryEntity, out primaryEntry)) 
+            if(primaryEntry != null || TryGetEntry(primaryEntity, out primaryEntry)) 
             {
                 // When the principal is already marked Deleted, the principal-side delete rule for
                 // this navigation is applied instead of linking.
