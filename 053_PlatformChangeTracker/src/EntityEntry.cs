@@ -258,6 +258,10 @@ namespace Platform.ChangeTracker
         {
             if (!property.IsValueProperty)
                 throw new EntryPointNotFoundException($"Property {Metadata.EntityName}.{property.PropertyName} cannot be set with SetText. Use SetValue instead");
+            if (property.IsPrimaryKeyProperty)
+                throw new EntryPointNotFoundException($"Primary key property {Metadata.EntityName}.{property.PropertyName} cannot be set with SetText. Use SetPrimaryKey instead");
+            if (State == EntityEntryState.Deleted)
+                throw new InvalidOperationException($"Deleted entity {Metadata.EntityName} cannnot be modified");
             if (Equals(property.GetText(Entity), value))
                 return false;
             if (OriginalEntity == null)
@@ -293,7 +297,14 @@ namespace Platform.ChangeTracker
         /// </summary>
         public bool SetForeignKey(MetadataNavigation navigation, EntityKey key = null, object entity = null)
         {
-            // A missing key becomes an empty key, which clears the link.
+            // A missing key is taken from the given parent object; otherwise it becomes an empty
+            // key, which clears the link.
+            if (key == null && entity != null)
+            {
+                var pk = navigation.PrincipalEntity.GetPrimaryKey(entity);
+                if (pk.IsSet())
+                    key = pk;
+            }
             key ??= new EntityKey();
             if (State == EntityEntryState.Deleted)
                 throw new InvalidOperationException($"Deleted entity {Metadata.EntityName} cannnot be modified");
@@ -306,12 +317,6 @@ namespace Platform.ChangeTracker
                 CopyTo(OriginalEntity);
             }
             var oldParent = Context.GetPrimaryEntry(this, navigation);
-            if(key == null && entity != null)
-            {
-                var e = navigation.PrincipalEntity.GetPrimaryKey(entity);
-                if (e.IsSet())
-                    key = e;
-            }
             Metadata.SetForeignKey(navigation, Entity, key);
             // If only a key was given, the parent object is resolved from entries already in the
             // context.
