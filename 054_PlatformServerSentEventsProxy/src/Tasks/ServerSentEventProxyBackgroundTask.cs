@@ -192,16 +192,11 @@ namespace Platform.ServerSentEvents.Proxy.Tasks
             // always rebuilds.
             if (registration.Subscriptions.Length == connection.GetSubscriptions().Length)
             {
-                // Compares flattened (client, selection) pairs; if every stored pair appears again
+                // Compares flattened (client, selection) pairs; if both sides hold the same pairs
                 // the update is skipped. Duplicate pairs collapse in the set, and ids are not
                 // compared.
                 var current = new HashSet<(String client, ServerSentEventSelection selection)>(registration.Subscriptions.SelectMany(s => s.Clients.Select(o => (o, s.Selection))));
-                foreach (var subscription in connection.GetSubscriptions().SelectMany(s => s.Clients.Select(o => (o, s.Selection))))
-                {
-                    current.Remove(subscription);
-                }
-
-                if (current.Count == 0)
+                if (current.SetEquals(connection.GetSubscriptions().SelectMany(s => s.Clients.Select(o => (o, s.Selection)))))
                 {
                     return;
                 }
