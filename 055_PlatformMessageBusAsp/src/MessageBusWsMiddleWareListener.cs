@@ -48,10 +48,16 @@ namespace Platform.MessageBus.Asp
 
         public async Task WaitUntilFinishedAsync()
         {
-            // Waits until the token is cancelled; cancellation throws, so RemoveListener runs only
-            // if the delay ends without being cancelled.
-            await Task.Delay(-1, this.CancellationToken);
-            MessageBusWsMiddleWare.RemoveListener(this);
+            // Waits until the token is cancelled; cancellation throws, and RemoveListener runs
+            // whether or not the delay is cancelled.
+            try
+            {
+                await Task.Delay(-1, this.CancellationToken);
+            }
+            finally
+            {
+                MessageBusWsMiddleWare.RemoveListener(this);
+            }
         }
 
         public async Task<bool> InvokeAsync(HttpContext context)
