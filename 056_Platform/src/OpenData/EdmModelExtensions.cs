@@ -48,8 +48,9 @@ namespace Platform.OpenData
                     throw new Exception($"Invalid Edm Model {errors}");
                 }
 
-                // Read inside the using block, before the writer is disposed, so content still
-                // buffered in the writer may be absent.
+                // Read inside the using block, before the writer is disposed, so the writer is
+                // flushed first to move any buffered content into the builder.
+                writer.Flush();
                 return sb.ToString();
             }
         }
