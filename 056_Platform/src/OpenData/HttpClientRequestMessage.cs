@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.OData;
 using Microsoft.OData.Client;
@@ -39,6 +40,7 @@ internal class HttpClientRequestMessage : DataServiceClientRequestMessage, IDisp
     private readonly Dictionary<string, string> ContentHeaderValues = new();
     private readonly HttpRequestMessage RequestMessage;
     private MemoryStream MessageStream;
+    private int? RequestTimeout;
 
     /// <summary>
     /// The base receives the actual method, while Method holds the requested one until the send
@@ -75,18 +77,17 @@ internal class HttpClientRequestMessage : DataServiceClientRequestMessage, IDisp
 
     public override int Timeout
     {
-        get => (int)Client.Timeout.TotalSeconds;
-        set => Client.Timeout = TimeSpan.FromSeconds(value);
+        get => RequestTimeout ?? (int)Client.Timeout.TotalSeconds;
+        set => RequestTimeout = value;
     }
 
     /// <summary>
-    /// Shares the single client timeout with Timeout, so setting either one changes both, and for
-    /// every request on the shared client.
+    /// Shares this request's single timeout with Timeout, so setting either one changes both.
     /// </summary>
     public override int ReadWriteTimeout
     {
-        get => (int)Client.Timeout.TotalSeconds;
-        set => Client.Timeout = TimeSpan.FromSeconds(value);
+        get => RequestTimeout ?? (int)Client.Timeout.TotalSeconds;
+        set => RequestTimeout = value;
     }
 
     public override bool SendChunked
@@ -170,8 +171,8 @@ internal class HttpClientRequestMessage : DataServiceClientRequestMessage, IDisp
     public override IAsyncResult BeginGetRequestStream(AsyncCallback callback, object state)
     {
         var taskCompletionSource = new TaskCompletionSource<Stream>();
-        // Completes at once with the buffered stream, which is null if GetStream was never called.
-        taskCompletionSource.TrySetResult(MessageStream);
+        // Completes at once with the buffered stream, creating it if needed.
+        taskCompletionSource.TrySetResult(GetStream());
         return taskCompletionSource.Task.ToApm(callback, state);
     }
 
@@ -211,7 +212,10 @@ internal class HttpClientRequestMessage : DataServiceClientRequestMessage, IDisp
 
         RequestMessage.Method = new HttpMethod(ActualMethod);
 
-        var result = await Client.SendAsync(RequestMessage);
+        using var timeoutSource = RequestTimeout.HasValue
+            ? new CancellationTokenSource(TimeSpan.FromSeconds(RequestTimeout.Value))
+            : new CancellationTokenSource();
+        var result = await Client.SendAsync(RequestMessage, timeoutSource.Token);
         // Awaiting a null task would throw, so a response without content fails here instead of
         // reaching the empty-array fallback.
         var content = await result.Content?.ReadAsByteArrayAsync();
