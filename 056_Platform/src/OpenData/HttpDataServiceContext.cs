@@ -3,6 +3,7 @@ using Microsoft.OData.Edm;
 using Microsoft.OData.Edm.Csdl;
 using Platform.DependencyInjection;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -14,7 +15,7 @@ namespace Platform.OpenData
 {
     /// <summary>
     /// Base for generated OData clients; one instance per resolution, but the model and HttpClient
-    /// fields are static and shared.
+    /// are cached and shared per concrete subclass.
     /// </summary>
     [Transient]
     public abstract class HttpDataServiceContext : DataServiceContext
@@ -31,18 +32,20 @@ namespace Platform.OpenData
 
         private void Initialize(IHttpClientFactory httpClientFactory)
         {
-            // Static fields are shared across every closed subclass, so the first context built
-            // fixes the model and client for all later ones, whatever their type.
+            // The model and client are cached per concrete subclass, so the first context built of
+            // a type fixes them for all later ones of that same type.
             lock (Lock)
             {
-                if (EdmModel == null)
+                if (!EdmModels.TryGetValue(this.GetType(), out EdmModel))
                 {
                     EdmModel = GetEdmModel();
+                    EdmModels[this.GetType()] = EdmModel;
                 }
 
-                if (HttpClient == null)
+                if (!HttpClients.TryGetValue(this.GetType(), out HttpClient))
                 {
                     HttpClient = httpClientFactory.CreateClient(this.GetType().Name);
+                    HttpClients[this.GetType()] = HttpClient;
                 }
             }
 
@@ -64,8 +67,10 @@ namespace Platform.OpenData
             // own transport.
             Configurations.RequestPipeline.OnMessageCreating = OnMessageCreating;
         }
-        private static IEdmModel EdmModel;
-        private static HttpClient HttpClient;
+        private static readonly Dictionary<Type, IEdmModel> EdmModels = new Dictionary<Type, IEdmModel>();
+        private static readonly Dictionary<Type, HttpClient> HttpClients = new Dictionary<Type, HttpClient>();
+        private IEdmModel EdmModel;
+        private HttpClient HttpClient;
 
         protected IEdmModel LoadEdmFromResource(string filename)
         {
@@ -126,7 +131,7 @@ namespace Platform.OpenData
                 return Namespace + "." + (originalNameAttribute?.OriginalName ?? clientType.Name);
             }
 
-            return clientType.Namespace + "." + (originalNameAttribute?.OriginalName ?? clientType.FullName);
+            return clientType.Namespace + "." + (originalNameAttribute?.OriginalName ?? clientType.Name);
         }
 
         private static object Lock = new object();
