@@ -210,9 +210,7 @@ namespace Platform.Logging
                 // crosses it and every older one are deleted. With a 100 MB budget and files of
                 // 60, 50 and 10 MB, only the 60 MB file stays.
                 var remainingSize = RetentionSize;
-                // This pattern matches every .log file in the directory, not only those with this
-                // prefix.
-                foreach (string file in Directory.GetFiles(FilePath, "*.log").OrderByDescending(f => File.GetLastWriteTimeUtc(f)))
+                foreach (string file in Directory.GetFiles(FilePath, FilePrefix + "_*.log").OrderByDescending(f => File.GetLastWriteTimeUtc(f)))
                 {
                     try
                     {

@@ -282,7 +282,7 @@ namespace Platform.Logging.FileLogger
       {
         // Newest files are kept first; once the running total passes the limit, that file and all
         // older ones are deleted.
-        foreach(var file in Directory.GetFiles(_Path, "*.log").OrderByDescending(f => System.IO.File.GetLastWriteTimeUtc(f)))
+        foreach(var file in Directory.GetFiles(_Path, _Name + "_*.log").OrderByDescending(f => System.IO.File.GetLastWriteTimeUtc(f)))
         {
           try
           {
