@@ -189,6 +189,9 @@ namespace Platform
             source = source.Replace(".", "");
             source = source.Replace(",", "");
 
+            if (source.Length == 0)
+                return null;
+
             int result = 0;
             int cutoff = source[0] == '-' ? int.MinValue : int.MaxValue;
 
@@ -914,10 +917,10 @@ namespace Platform
             | data[offset + 2] << 8
             | data[offset + 3];
 
-        public static int ReadNetworkInt24(this byte[] data, int offset) => 0
-            | data[offset] << 16
-            | data[offset + 1] << 8
-            | data[offset + 2];
+        public static int ReadNetworkInt24(this byte[] data, int offset) => (0
+            | data[offset] << 24
+            | data[offset + 1] << 16
+            | data[offset + 2] << 8) >> 8;
 
         /// <summary>
         /// The cast to short makes 0xFFFF read as -1, while ReadNetworkUInt16 reads it as 65535.

@@ -41,6 +41,12 @@ public class ConvertTests
         Assert.Equal(1000000, "1.000.000".ToInt32());
     }
 
+    [Fact]
+    public void Text_of_only_group_separators_is_no_number()
+    {
+        Assert.Null(".".ToInt32());
+    }
+
     [Theory]
     [InlineData("1.234,5", 1234.5)]
     [InlineData("-12.25", -12.25)]
