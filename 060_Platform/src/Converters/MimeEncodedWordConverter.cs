@@ -56,7 +56,10 @@ public static class MimeEncodedWordConverter
         {
             // The extra reserved characters, including '?' and '_', are escaped so they cannot end
             // the word early or be read as spaces.
-            source = QuotedPrintableConverter.Encode(bytes, 75, true, "!\"#$@[\\]^`{|}~?_").Replace(" ", "_");
+            source = QuotedPrintableConverter.Encode(bytes, 75, true, "!\"#$@[\\]^`{|}~?_")
+                .Replace("=\r\n", "").Replace("=\n", "")
+                .Replace("\r", "=0D").Replace("\n", "=0A")
+                .Replace(" ", "_");
         }
         return $"=?{encoding.WebName}?{(base64 ? "B" : "Q")}?{source}?=";
     }
