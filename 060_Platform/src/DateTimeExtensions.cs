@@ -46,10 +46,10 @@ public static class DateTimeExtensions {
     /// zone reports for the repeated hour.
     /// </summary>
     public static DateTimeOffset ToLocalDateTimeOffset(this DateTime datetime, bool preferFirst) {
-        if(!TimeZoneInfo.Local.IsAmbiguousTime(datetime))
+        if(datetime.Kind == DateTimeKind.Utc || !TimeZoneInfo.Local.IsAmbiguousTime(datetime))
             return new DateTimeOffset(datetime);
         TimeSpan[] offsets = TimeZoneInfo.Local.GetAmbiguousTimeOffsets(datetime);
-        return new DateTimeOffset(datetime, preferFirst ? offsets.FirstOrDefault() : offsets.LastOrDefault());
+        return new DateTimeOffset(DateTime.SpecifyKind(datetime, DateTimeKind.Unspecified), preferFirst ? offsets.FirstOrDefault() : offsets.LastOrDefault());
     }
 
     public static DateTimeOffset? ToLocalDateTimeOffset(this DateTime? datetime, bool preferFirst) {
