@@ -19,12 +19,15 @@ namespace Platform.Delays
         public TimeSpan GetDelay()
         {
             var result = CurrentDelay;
-            // Doubling never stops, so TimeSpan overflows after enough calls unless Start is
-            // called; MaximumDelay caps only the returned value.
-            CurrentDelay += CurrentDelay;
+            var maximumDelay = Settings.GetMaximumDelay();
+            // Doubling stops once the delay reaches MaximumDelay; without a maximum, TimeSpan
+            // overflows after enough calls unless Start is called.
+            if (!maximumDelay.HasValue || CurrentDelay < maximumDelay.Value)
+            {
+                CurrentDelay += CurrentDelay;
+            }
 
             var minimumDelay = Settings.GetMinimumDelay();
-            var maximumDelay = Settings.GetMaximumDelay();
             if (minimumDelay.HasValue && result < minimumDelay.Value)
             {
                 result = minimumDelay.Value;
