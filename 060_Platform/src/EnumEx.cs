@@ -13,7 +13,7 @@ public static class EnumEx {
     public static string ToString(this Enum value, bool useAttributes = false) {
         FieldInfo fieldInfo = value.GetType().GetField(value.ToString());
         if(useAttributes) {
-            EnumStringAttribute attribute = fieldInfo.GetCustomAttribute<EnumStringAttribute>();
+            EnumStringAttribute attribute = fieldInfo?.GetCustomAttribute<EnumStringAttribute>();
             if(attribute != null)
                 return attribute.StringValues.FirstOrDefault() ?? value.ToString();
         }
@@ -91,8 +91,8 @@ public static class EnumEx {
 
     public static T GetAttributeOfType<T>(this Enum enumVal) where T : Attribute {
         // Takes the first member with the value's name; a combined flags value has no such member
-        // and fails on [0].
-        object[] attributes = enumVal.GetType().GetMember(enumVal.ToString())[0].GetCustomAttributes(typeof(T), false);
-        return attributes.Length == 0 ? null : (T)attributes[0];
+        // and yields null.
+        object[] attributes = enumVal.GetType().GetMember(enumVal.ToString()).FirstOrDefault()?.GetCustomAttributes(typeof(T), false);
+        return attributes == null || attributes.Length == 0 ? null : (T)attributes[0];
     }
 }
