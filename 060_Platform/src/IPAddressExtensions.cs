@@ -91,7 +91,7 @@ public static class IPAddressExtensions
             else
             {
                 var ipi1 = ipstr[ipi].ToUInt16(16);
-                if (!ipi1.HasValue)
+                if (!ipi1.HasValue || ipd + 2 > ipp)
                 {
                     return null;
                 }
