@@ -93,14 +93,15 @@ public static class IPEndPointExtensions
         // The scheme is inserted into the pattern without escaping. Group 1 is the host, either
         // bracketed or free of colons and brackets. Group 4 is ":port".
         var regex = new Regex("^" + scheme + "://((\\[[^\\]]+\\])|([^\\[\\]:]+))(:\\d+)?");
+        var fallbackport = defaultport;
         foreach (var source in sources)
         {
             var match = regex.Match(source);
             if (match.Success)
             {
-                // A parsed port overwrites defaultport, so it carries over as the default for
-                // every later source that has no port of its own.
-                defaultport = string.IsNullOrEmpty(match.Groups[4].Value) ? defaultport : int.Parse(match.Groups[4].Value.Substring(1));
+                // A parsed port overwrites defaultport for this source only; a source without a
+                // port of its own gets the caller's default port.
+                defaultport = string.IsNullOrEmpty(match.Groups[4].Value) ? fallbackport : int.Parse(match.Groups[4].Value.Substring(1));
                 var host = match.Groups[1].Value;
                 // "+" expands to all local host addresses plus both loopbacks; "*" gives only the
                 // host addresses.

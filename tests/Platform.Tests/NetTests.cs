@@ -49,6 +49,13 @@ public class NetTests
     }
 
     [Fact]
+    public async Task Endpoint_list_gives_a_source_without_a_port_the_default_port()
+    {
+        var endpoints = await new[] { "udp://127.0.0.1:53", "udp://[::1]" }.ToIPEndPointsAsync("udp", 5353, default);
+        Assert.Equal(new[] { new IPEndPoint(IPAddress.Loopback, 53), new IPEndPoint(IPAddress.IPv6Loopback, 5353) }, endpoints);
+    }
+
+    [Fact]
     public void Loopback_interface_is_found_by_address()
     {
         var nic = IPAddress.Loopback.GetNetworkInterface();
