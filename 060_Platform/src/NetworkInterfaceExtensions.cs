@@ -216,11 +216,12 @@ public static class NetworkInterfaceExtensions
     /// <returns>Returns true if the <see cref="NetworkInterface"/> is enabled and is wired</returns>
     public static bool IsEnabledAndWired(this NetworkInterface nic, bool allowVirtualInterface)
     {
-        // Requires the adapter to be up and excludes loopback, tunnel and the adapter whose
+        // Requires the adapter to be up and excludes loopback, tunnel, wireless and the adapter whose
         // description is "Microsoft Loopback Adapter". Unless virtual adapters are allowed, any
         // name or description containing "virtual" in any letter case is rejected.
         return nic.OperationalStatus == OperationalStatus.Up && nic.NetworkInterfaceType != NetworkInterfaceType.Loopback
                                                              && nic.NetworkInterfaceType != NetworkInterfaceType.Tunnel
+                                                             && nic.NetworkInterfaceType != NetworkInterfaceType.Wireless80211
                                                              && !nic.Description.Equals("Microsoft Loopback Adapter",
                                                                   StringComparison.OrdinalIgnoreCase) && (allowVirtualInterface || (
                                                                       nic.Description.IndexOf("virtual",
