@@ -45,9 +45,9 @@ public static class PhysicalAddressExtensions
         }
 
         // When a provider is given, its custom formatter does all the work, and a provider with no
-        // ICustomFormatter makes the next call throw NullReferenceException.
-        var fmt = (provider?.GetFormat(typeof(ICustomFormatter)) as ICustomFormatter)!;
-        if (provider != null)
+        // ICustomFormatter falls back to the built-in formatting below.
+        var fmt = provider?.GetFormat(typeof(ICustomFormatter)) as ICustomFormatter;
+        if (fmt != null)
         {
             return fmt.Format(format, address, null);
         }
