@@ -11,12 +11,12 @@ namespace Platform.Services
 
         public int Next()
         {
-            return _Random.Next();
+            lock (_Random) { return _Random.Next(); }
         }
 
         public int Next(int max)
         {
-            return _Random.Next(max);
+            lock (_Random) { return _Random.Next(max); }
         }
 
         /// <summary>
@@ -24,12 +24,12 @@ namespace Platform.Services
         /// </summary>
         public int Next(int min, int max)
         {
-            return _Random.Next(min, max);
+            lock (_Random) { return _Random.Next(min, max); }
         }
 
         public double NextDouble()
         {
-            return _Random.NextDouble();
+            lock (_Random) { return _Random.NextDouble(); }
         }
     }
 }
