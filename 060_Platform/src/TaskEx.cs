@@ -22,11 +22,11 @@ public static class TaskEx
 		{
 			while (remainingTasks.Any() && !success)
 			{
-				// Tasks are checked in the order they finish; a faulted task throws through Result
-				// when it is checked.
+				// Tasks are checked in the order they finish; a faulted task throws when it is
+				// awaited.
 				var task = await Task.WhenAny(remainingTasks);
 				remainingTasks.Remove(task);
-				if (condition(task.Result))
+				if (condition(await task))
 					success = true;
 			}
 
@@ -38,6 +38,10 @@ public static class TaskEx
 		catch (OperationCanceledException)
 		{
 			DebugExtensions.WriteLine("Task[] WhenAnyResult was Canceled with result {0}", success);
+		}
+		finally
+		{
+			cancelation.Cancel();
 		}
 
 		return success;

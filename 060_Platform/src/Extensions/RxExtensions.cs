@@ -23,9 +23,9 @@ namespace Platform.Extensions
                 {
                     var task = await Task.WhenAny(remainingTasks);
                     remainingTasks.Remove(task);
-                    // Reading Result here does not block, because the task has completed; a
-                    // faulted task throws here.
-                    if (condition(task.Result))
+                    // The task has completed, so awaiting it does not block; a faulted task
+                    // throws its own exception here.
+                    if (condition(await task))
                     {
                         success = true;
                     }
@@ -39,6 +39,10 @@ namespace Platform.Extensions
                 // The cancellation exception is swallowed, so success still reflects whether a
                 // match was found.
                 DebugExtensions.WriteLine("Task[] WhenAnyResult was Canceled with result {0}", success);
+            }
+            finally
+            {
+                cancelation.Cancel();
             }
             return success;
         }
