@@ -17,11 +17,11 @@ namespace Platform
          {
             while (remainingTasks.Any() && !success)
             {
-               // Tasks are checked in the order they finish; a faulted task throws through Result
-               // when it is checked.
+               // Tasks are checked in the order they finish; a faulted task throws its own exception
+               // when it is awaited.
                var task = await Task.WhenAny(remainingTasks);
                remainingTasks.Remove(task);
-               if (condition(task.Result))
+               if (condition(await task))
                   success = true;
             }
 
@@ -33,6 +33,10 @@ namespace Platform
          catch (OperationCanceledException)
          {
             DebugExtensions.WriteLine("Task[] WhenAnyResult was Canceled with result {0}", success);
+         }
+         finally
+         {
+            cancelation.Cancel();
          }
          return success;
       }
