@@ -239,10 +239,11 @@ namespace Platform.Hosting
                 
                 MutexTaskCompletionSource.TrySetResult();
 
-                // Holds the mutex until cancellation; disposing it on exit releases it for the
-                // next instance.
+                // Holds the mutex until cancellation, then releases it for the next instance
+                // before it is disposed.
                 waiter.WaitOne();
 
+                mutex.ReleaseMutex();
                 Logger.Debug("Host Background Service Single Instance Released");
             }
             catch (OperationCanceledException)
@@ -331,6 +332,10 @@ namespace Platform.Hosting
                 catch (UnauthorizedAccessException)
                 {
                     Logger.Trace("Single Instance Mutex Unautherized");
+                    if (durationSource.IsCancellationRequested)
+                    {
+                        throw new TimeoutException();
+                    }
                     Thread.Sleep(100);
                 }
             }

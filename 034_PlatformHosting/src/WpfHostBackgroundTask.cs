@@ -113,13 +113,14 @@ public partial class WpfHostBackgroundTask : HostBackgroundTask
 				waiter.Set();
 			});
 
-			using (var _ = this.TakeSingleInstance(name, duration, cancellationToken))
+			using (var mutex = this.TakeSingleInstance(name, duration, cancellationToken))
 			{
 				Logger.Debug("Host Background Service Single Instance Taken");
 				MutexTaskCompletionSource?.TrySetResult();
 
 				// Wait until nobody else needs access to the this instance object
 				waiter.WaitOne();
+				mutex.ReleaseMutex();
 				Logger.Debug("Host Background Service Single Instance Released");
 			}
 		}
@@ -217,6 +218,10 @@ public partial class WpfHostBackgroundTask : HostBackgroundTask
 			catch (UnauthorizedAccessException)
 			{
 				Logger.Trace("Single Instance Mutex Unautherized");
+				if (timeoutCancellationTokenSource.IsCancellationRequested)
+				{
+					throw new TimeoutException();
+				}
 				Thread.Sleep(100);
 			}
 		}

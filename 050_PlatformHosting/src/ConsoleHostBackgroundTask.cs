@@ -136,7 +136,7 @@ public partial class ConsoleHostBackgroundTask : HostBackgroundTask
 
     /// <summary>
     /// Runs on the monitor thread: it takes the mutex, reports success, then holds it until the
-    /// token is cancelled, and the using block releases it on this same thread.
+    /// token is cancelled, and releases it on this same thread before the using block disposes it.
     /// </summary>
     void RunSingleInstance(
         string name,
@@ -160,6 +160,8 @@ public partial class ConsoleHostBackgroundTask : HostBackgroundTask
                 // This blocks the monitor thread for the app's lifetime; cancellation sets the
                 // event through the registration above.
                 waiter.WaitOne();
+
+                mutex.ReleaseMutex();
 
                 Logger.Debug(message: "Host Background Service Single Instance Released");
             }
@@ -285,8 +287,13 @@ public partial class ConsoleHostBackgroundTask : HostBackgroundTask
             catch (UnauthorizedAccessException)
             {
                 // Opening a mutex created with tighter rights, or before its ACL was set, can be
-                // refused; the loop waits and retries until cancelled.
+                // refused; the loop waits and retries until cancelled or the duration runs out.
                 Logger.Trace(message: "Single Instance Mutex Unauthorized");
+
+                if (source.IsCancellationRequested)
+                {
+                    throw new TimeoutException();
+                }
 
                 Thread.Sleep(millisecondsTimeout: 100);
             }

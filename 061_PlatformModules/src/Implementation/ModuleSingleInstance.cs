@@ -97,13 +97,14 @@ namespace Platform.Modules.Implementation
         {
             try
             {
-                // Disposing the mutex at the end of the using block runs on this same owning
-                // thread.
-                using (Take(Name, Timeout, CancellationToken))
+                // Releasing and disposing the mutex at the end of the using block run on this
+                // same owning thread.
+                using (Mutex mutex = Take(Name, Timeout, CancellationToken))
                 {
                     TcsStarted.SetResult(Unit.Default);
                     ProcessExit.WaitOne();
                     Logger.Trace("Release Single Instance Mutex");
+                    mutex.ReleaseMutex();
                 }
             }
             catch (OperationCanceledException)
@@ -184,6 +185,10 @@ namespace Platform.Modules.Implementation
                     catch (UnauthorizedAccessException)
                     {
                         Logger.Trace("Single Instance Mutex Unautherized");
+                        if (tokenSource.IsCancellationRequested)
+                        {
+                            throw new TimeoutException();
+                        }
                         Thread.Sleep(100);
                     }
                 }
