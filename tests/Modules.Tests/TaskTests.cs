@@ -64,11 +64,11 @@ public class TaskTests
         public int NotReady;
         public int Failures;
 
-        public Worker(Steps steps) : base(NullLoggerFactory.Instance)
+        public Worker(Steps steps, string retryDelay = "10") : base(NullLoggerFactory.Instance)
         {
             Steps = steps;
             StartDelay = new FixedDelayAlgorithm(new FixedDelaySettings { Delay = "10" });
-            RetryDelay = new FixedDelayAlgorithm(new FixedDelaySettings { Delay = "10" });
+            RetryDelay = new FixedDelayAlgorithm(new FixedDelaySettings { Delay = retryDelay });
         }
 
         protected override bool IsEnabled => Enabled;
@@ -153,6 +153,21 @@ public class TaskTests
         await StopAsync(cancellation, run);
     }
 
+    [Fact]
+    public async Task Worker_RestartDuringTheRetryDelayOfAFailedStart_StartsAgain()
+    {
+        var steps = new Steps();
+        var worker = new Worker(steps, retryDelay: "60000") { Failures = 1 };
+        using var cancellation = new CancellationTokenSource();
+        var run = worker.RunAsync(cancellation.Token);
+
+        await steps.UntilCount("cleanup", 1);
+        await Task.Delay(50);
+        worker.Restart();
+        await steps.UntilCount("start", 1);
+        await StopAsync(cancellation, run);
+    }
+
     private class Command(Steps steps) : ModuleTaskWithCommand(NullLoggerFactory.Instance)
     {
         private int Runs;
@@ -193,6 +208,7 @@ public class TaskTests
 
         protected override Task OnProcessQueueItemAsync(string item, CancellationToken cancellationToken)
         {
+            if (item == "bad") throw new InvalidOperationException("item fails");
             steps.Add(item);
             return Task.CompletedTask;
         }
@@ -226,6 +242,21 @@ public class TaskTests
         await Task.Delay(50);
 
         Assert.Equal(["a", "b", "reset", "timer"], steps.ToArray());
+        await StopAsync(cancellation, run);
+    }
+
+    [Fact]
+    public async Task Queue_KeepsTheItemsAfterAFailedItem_AndProcessesThemOnTheNextSignal()
+    {
+        var steps = new Steps();
+        var queue = new Queue(steps);
+        using var cancellation = new CancellationTokenSource();
+        var run = queue.RunAsync(cancellation.Token);
+
+        queue.Enqueue("bad", "b");
+        await Task.Delay(50);
+        queue.Enqueue("c");
+        await steps.Until(s => s.Contains("b") && s.Contains("c"));
         await StopAsync(cancellation, run);
     }
 

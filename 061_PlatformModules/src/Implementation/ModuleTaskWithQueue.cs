@@ -296,8 +296,7 @@ namespace Platform.Modules.Implementation
                     //
                     // Wait for idle timeout
                     //
-                    Timer = null;
-                    // Timer is cleared just before this wait, which makes it one-shot. The default
+                    // Timer is cleared only when the timer fires, which makes it one-shot. The default
                     // GetIdleDurationAsync returns null next pass unless Timer is set again. A
                     // zero duration skips the wait. Otherwise WaitAsync returns false only on
                     // timeout, and that alone triggers OnTimerAsync. A signal (true) loops back to
@@ -307,6 +306,7 @@ namespace Platform.Modules.Implementation
                         //
                         // On timer has been reached
                         //
+                        Timer = null;
                         await OnTimerAsync(cancellationToken);
                     }
                 }
@@ -341,8 +341,10 @@ namespace Platform.Modules.Implementation
         {
             // Items are handled in enqueue order. A reset marker keeps its position, so items
             // queued before ResetQueue in the same batch are processed before the reset.
-            foreach (var item in items)
+            var remaining = new Queue<T>(items);
+            while (remaining.Count > 0)
             {
+                var item = remaining.Dequeue();
                 //
                 // If the item is null it means a Queue Reset was requested.
                 //
@@ -350,7 +352,15 @@ namespace Platform.Modules.Implementation
                 {
                     Logger.Trace(LoggerContext, $"Process Queue Reset");
 
-                    await OnProcessQueueResetAsync(cancellationToken);
+                    try
+                    {
+                        await OnProcessQueueResetAsync(cancellationToken);
+                    }
+                    catch
+                    {
+                        RetryItems(remaining);
+                        throw;
+                    }
 
                     // The marker is never passed to OnProcessQueueItemAsync.
                     continue;
@@ -361,7 +371,15 @@ namespace Platform.Modules.Implementation
                 //
                 Logger.Trace(LoggerContext, $"Process Queue Item");
 
-                await OnProcessQueueItemAsync(item, cancellationToken);
+                try
+                {
+                    await OnProcessQueueItemAsync(item, cancellationToken);
+                }
+                catch
+                {
+                    RetryItems(remaining);
+                    throw;
+                }
             }
         }
 
