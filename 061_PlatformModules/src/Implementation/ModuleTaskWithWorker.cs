@@ -197,9 +197,15 @@ namespace Platform.Modules.Implementation
                         Logger?.Error(LoggerContext, exception, "Task Start Failed");
                         lastWriteFailedException = exception.Message + exception.StackTrace;
                     }
-                    // If cancelled during this delay, the throw leaves the method rather than
-                    // being caught by this same handler.
-                    await Task.Delay(RetryDelay.GetDelay(), stopOrRestartToken);
+                    // If cancelled during this delay, the attempt ends as stopped or restarted.
+                    try
+                    {
+                        await Task.Delay(RetryDelay.GetDelay(), stopOrRestartToken);
+                    }
+                    catch (OperationCanceledException) when (stopOrRestartToken.IsCancellationRequested)
+                    {
+                        return false;
+                    }
                 }
             }
         }
@@ -280,8 +286,14 @@ namespace Platform.Modules.Implementation
             // Worker tasks are awaited before disposal so they do not use resources after those
             // are disposed. A faulted worker throws here and leaves the disposables for a later
             // cleanup.
-            await Task.WhenAll(WorkerTasks.Where(t => t != null));
-            WorkerTasks.Clear();
+            try
+            {
+                await Task.WhenAll(WorkerTasks.Where(t => t != null));
+            }
+            finally
+            {
+                WorkerTasks.Clear();
+            }
 
             foreach (var y in Disposables.Where(y => y != null))
             {
