@@ -187,7 +187,7 @@ namespace Platform.Metadata.Models;
 
             // The name joins target table, this table and the key names. For example, Orders,
             // Lines and OrderId give "Orders_Lines_OrderId".
-            navigation = new MetadataNavigation($"{metadata.TableName}_{TableName}_{string.Join("_", navigationKeys.Select(f => f.PropertyName))}", navigationKeys.ToArray(), navigationKeys.ToArray(), this, metadata, (IMetadataProperty)property, backwardsProperties.First(), nullAction, cascadeAction, multiplicity);
+            navigation = new MetadataNavigation($"{metadata.TableName}_{TableName}_{string.Join("_", navigationKeys.Select(f => f.PropertyName))}", navigationKeys.ToArray(), metadata.KeyProperties.ToArray(), this, metadata, (IMetadataProperty)property, backwardsProperties.First(), nullAction, cascadeAction, multiplicity);
 
             return true;
         }
