@@ -95,10 +95,6 @@ public static class AsyncEnumerableExtensions
                     }
                 }
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 flush(null);
@@ -120,22 +116,8 @@ public static class AsyncEnumerableExtensions
             }
         }
         var task = Task.Run(producer);
-        // The producer cancels after its last flush; the queue is drained, then its end or error
-        // is passed on.
-        while (true)
+        await foreach (var list in DequeueUntilCancelled(queue, cancellation.Token))
         {
-            List<TSource> list;
-            try
-            {
-                list = await queue.DequeueAsync(cancellation.Token);
-            }
-            catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
-            {
-                if (!queue.TryDequeue(out list))
-                {
-                    break;
-                }
-            }
             yield return list;
         }
         await task;
@@ -168,10 +150,6 @@ public static class AsyncEnumerableExtensions
                     }
                 }
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 flush(null);
@@ -191,16 +169,27 @@ public static class AsyncEnumerableExtensions
             }
         }
         var task = Task.Run(producer);
-        // The producer cancels after its last flush; the queue is drained, then its end or error
-        // is passed on.
+        await foreach (var list in DequeueUntilCancelled(queue, cancellation.Token))
+        {
+            yield return list;
+        }
+        await task;
+    }
+
+    /// <summary>
+    /// The producer cancels after its last flush; the queue is drained, then the stream ends so
+    /// that the producer's end or error is passed on.
+    /// </summary>
+    private static async IAsyncEnumerable<List<TSource>> DequeueUntilCancelled<TSource>(AsyncQueue<List<TSource>> queue, CancellationToken cancellationToken)
+    {
         while (true)
         {
             List<TSource> list;
             try
             {
-                list = await queue.DequeueAsync(cancellation.Token);
+                list = await queue.DequeueAsync(cancellationToken);
             }
-            catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 if (!queue.TryDequeue(out list))
                 {
@@ -209,6 +198,5 @@ public static class AsyncEnumerableExtensions
             }
             yield return list;
         }
-        await task;
     }
 }

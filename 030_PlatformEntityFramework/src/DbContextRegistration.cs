@@ -28,11 +28,6 @@ namespace Platform.EntityFramework
 			{
 				foreach (var attribute in type.GetCustomAttributes<DbContextRegistrationAttribute>(true))
 				{
-					if (attribute == null)
-					{
-						continue;
-					}
-
 					// TContext is known only at runtime, so the generic method is built by reflection;
 					// a marked class not deriving from DbContext makes MakeGenericMethod throw.
 					typeof(DbContextRegistration)

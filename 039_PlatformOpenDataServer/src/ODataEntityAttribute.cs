@@ -40,7 +40,7 @@ public class ODataEntityAttribute : Attribute
     /// </summary>
     public ODataEntityAttribute(Type entityType)
     {
-        // Enable keeps its default of true, so the entity stays turned on.
+        // Enable is set, as in the name constructor, so the entity is turned on.
         Enable = true;
         EntityType = entityType;
     }

@@ -375,9 +375,7 @@ namespace Platform.EntityFramework.Implementation{
             // and insert them twice.
             ClearNavigations(response);
             
-            IDbContextTransaction transaction =  null;
-            Task<IDbContextTransaction> transactionTask = Context.Database.BeginTransactionAsync();
-            transaction = await transactionTask;
+            IDbContextTransaction transaction = await Context.Database.BeginTransactionAsync();
             
             var types = response.GetEntityTypes();
             bool complete = false;
@@ -396,9 +394,6 @@ namespace Platform.EntityFramework.Implementation{
                         var existing = Context.Entry(row);
                         count++;
                         
-                        // The transaction is started and awaited before the loop; this only
-                        // guards against it not being taken yet.
-                        if(transaction is not IDbContextTransaction) transaction = await transactionTask;
                         if (existing.State == EntityState.Detached) // add/update
                         {
                             int result;

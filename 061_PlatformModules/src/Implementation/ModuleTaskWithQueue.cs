@@ -341,45 +341,39 @@ namespace Platform.Modules.Implementation
         {
             // Items are handled in enqueue order. A reset marker keeps its position, so items
             // queued before ResetQueue in the same batch are processed before the reset.
+            // When an item or a reset fails, the items after it are queued again and only the
+            // failing one is dropped.
             var remaining = new Queue<T>(items);
-            while (remaining.Count > 0)
+            try
             {
-                var item = remaining.Dequeue();
-                //
-                // If the item is null it means a Queue Reset was requested.
-                //
-                if (item == null)
+                while (remaining.Count > 0)
                 {
-                    Logger.Trace(LoggerContext, $"Process Queue Reset");
-
-                    try
+                    var item = remaining.Dequeue();
+                    //
+                    // If the item is null it means a Queue Reset was requested.
+                    //
+                    if (item == null)
                     {
+                        Logger.Trace(LoggerContext, $"Process Queue Reset");
+
                         await OnProcessQueueResetAsync(cancellationToken);
-                    }
-                    catch
-                    {
-                        RetryItems(remaining);
-                        throw;
+
+                        // The marker is never passed to OnProcessQueueItemAsync.
+                        continue;
                     }
 
-                    // The marker is never passed to OnProcessQueueItemAsync.
-                    continue;
-                }
+                    //
+                    // Process the item
+                    //
+                    Logger.Trace(LoggerContext, $"Process Queue Item");
 
-                //
-                // Process the item
-                //
-                Logger.Trace(LoggerContext, $"Process Queue Item");
-
-                try
-                {
                     await OnProcessQueueItemAsync(item, cancellationToken);
                 }
-                catch
-                {
-                    RetryItems(remaining);
-                    throw;
-                }
+            }
+            catch
+            {
+                RetryItems(remaining);
+                throw;
             }
         }
 
