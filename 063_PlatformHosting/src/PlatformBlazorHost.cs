@@ -36,8 +36,8 @@ internal class PlatformBlazorHost : IBlazorHost {
         foreach (var hostedService in HostedServices) {
             await hostedService.StartAsync(default);
         }
-        // RunAsync is not awaited here; WaitForShutdownAsync and StopAsync wait on this task
-        // instead.
+        // RunAsync is not awaited here; WaitForShutdownAsync waits on this task instead, and
+        // StopAsync observes it once it has completed.
         MainTask = Task.Run(() => WebAssemblyHost.RunAsync());
     }
 
@@ -47,15 +47,14 @@ internal class PlatformBlazorHost : IBlazorHost {
                 await hostedService.StopAsync(default);
             }
         }
-        if (MainTask != null) {
+        if (MainTask != null && MainTask.IsCompleted) {
             await MainTask;
         }
     }
 
     public async Task RunPlatformAsync(System.Threading.CancellationToken cancellationToken = new()) {
-        // Resolved by the concrete LoggerFactory type, so this is null unless that type itself was
-        // registered, and logging is then skipped.
-        var logger = Services.GetService<LoggerFactory>()?.CreateLogger("Program");
+        // Resolved by the ILoggerFactory interface; logging is skipped when none is registered.
+        var logger = Services.GetService<ILoggerFactory>()?.CreateLogger("Program");
         var flusher = Services.GetService<ILoggerFlush>();
         try {
             logger?.Debug("Host run start handlers");
