@@ -171,15 +171,15 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 		}
 
 	    /// <summary>
-	    /// Hint names must be unique per compilation, so two classes with the same simple name in
-	    /// different namespaces would collide.
+	    /// Hint names must be unique per compilation, so the namespace is included to keep classes
+	    /// with the same simple name in different namespaces apart.
 	    /// </summary>
 	    private static void Execute (SourceProductionContext context, AsyncDisposableClassDetails item)
 	    {
 		    context.CancellationToken.ThrowIfCancellationRequested();
 		    using var writer = new CodegenTextWriter();
 		    writer.Write(GenerateCode(item));
-		    context.AddSource($"{item.Name}.AsyncDisposable.g.cs", SourceText.From(writer.GetContents(), Encoding.UTF8));
+		    context.AddSource($"{item.Namespace}.{item.Name}.AsyncDisposable.g.cs", SourceText.From(writer.GetContents(), Encoding.UTF8));
 	    }
     }
 }
