@@ -182,9 +182,8 @@ public class ObservableGenerator : IIncrementalGenerator
         
         // Definition is the full type name with the namespace prefix and its dot cut off, e.g.
         // "A.B.Outer.Inner" in namespace "A.B" gives "Outer.Inner". This assumes the symbol name
-        // begins with the syntax namespace; an empty namespace makes Substring(1) drop the first
-        // letter.
-        return new ObservableClassDetails(name, namespaceName, classSymbol.ToString().Substring(namespaceName.Length + 1), hasNotifyChanging, hasNotifyChanged, hasPropertyChanged, hasPropertySet, result);
+        // begins with the syntax namespace; in the global namespace there is nothing to cut.
+        return new ObservableClassDetails(name, namespaceName, namespaceName.Length == 0 ? classSymbol.ToString() : classSymbol.ToString().Substring(namespaceName.Length + 1), hasNotifyChanging, hasNotifyChanged, hasPropertyChanged, hasPropertySet, result);
     }
 
     private static FormattableString GenerateCode(ObservableClassDetails item)
@@ -221,7 +220,7 @@ public class ObservableGenerator : IIncrementalGenerator
                  using System.Runtime.CompilerServices;
                  {{IF(item.ImplementPropertySet)}}using Platform;
                  {{ENDIF}}
-                 namespace {{item.Namespace}};
+                 {{IF(item.Namespace.Length > 0)}}namespace {{item.Namespace}};{{ENDIF}}
                  
                  partial class {{item.Definition}}{{sb}}
                  {{{IF(item.ImplementNotifyChanging)}}                
@@ -348,7 +347,8 @@ public class ObservableGenerator : IIncrementalGenerator
         output.Write(GenerateCode(item));
         
         // write out generated code
-        context.AddSource($"{item.Namespace}.{item.Name}.Observable.g.cs", SourceText.From(output.GetContents(), Encoding.UTF8));
+        // Namespace and definition, generic brackets replaced, keep the hint name unique.
+        context.AddSource($"{item.Namespace}.{item.Definition.Replace('<', '{').Replace('>', '}')}.Observable.g.cs", SourceText.From(output.GetContents(), Encoding.UTF8));
     }
     
     /// <summary>

@@ -107,7 +107,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
       // Definition is the type's display name without the namespace and its dot. For example,
       // "A.B.Foo<T>" in namespace "A.B" becomes "Foo<T>", which keeps type parameters in the
       // partial declaration.
-      return new ObservableClassDetails( name: name, nameSpace: nameSpace, definition: classSymbol.ToString()
+      return new ObservableClassDetails( name: name, nameSpace: nameSpace, definition: string.IsNullOrEmpty( nameSpace ) ? classSymbol.ToString() : classSymbol.ToString()
                                                                                                  .Substring( nameSpace.Length + 1 ), properties: properties );
     }
 
@@ -118,13 +118,14 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
       var version = typeof( ObservableGenerator ).Assembly.GetName()
                                                  .Version.ToString();
       var generatedBy = typeof( ObservableGenerator ).FullName;
+      var namespaceLine = string.IsNullOrEmpty( item.Namespace ) ? "" : $"namespace {item.Namespace};";
 
       return $$"""
                using System;
                using System.ComponentModel;
                using System.Runtime.CompilerServices;
 
-               namespace {{item.Namespace}};
+               {{namespaceLine}}
 
                partial class {{item.Definition}}
                {
@@ -171,8 +172,9 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 
       writer.Write( GenerateCode( item ) );
 
-      // The hint name comes from the class's simple name.
-      context.AddSource( $"{item.Name}.Observable.g.cs", SourceText.From( writer.GetContents(), Encoding.UTF8, SourceHashAlgorithm.Sha1 ) );
+      // The hint name comes from the class's namespace and definition.
+      var hintName = ( string.IsNullOrEmpty( item.Namespace ) ? item.Definition : item.Namespace + "." + item.Definition ).Replace( '<', '{' ).Replace( '>', '}' );
+      context.AddSource( $"{hintName}.Observable.g.cs", SourceText.From( writer.GetContents(), Encoding.UTF8, SourceHashAlgorithm.Sha1 ) );
     }
 
     /// <summary>
