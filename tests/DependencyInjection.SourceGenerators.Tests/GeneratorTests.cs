@@ -124,6 +124,25 @@ public class GeneratorTests
     }
 
     [Fact]
+    public void Global_namespace_classes_and_generic_twins_generate_apart()
+    {
+        var (compilation, run) = Harness.Generate(Harness.Compile("""
+            using Platform.DependencyInjection;
+            [GenerateObservable]
+            public partial class Counter { [GenerateObservableProperty] private int _Count; }
+            namespace Sample
+            {
+                [GenerateObservable] public partial class Box { [GenerateObservableProperty] private int _Size; }
+                [GenerateObservable] public partial class Box<T> { [GenerateObservableProperty] private int _Size; }
+                [GenerateService] public partial class Job { }
+                [GenerateService] public partial class Job<T> { }
+            }
+            """), new ObservableGenerator(), new ServiceGenerator());
+        Harness.AssertCompiles(compilation, run);
+        Assert.Equal(5, run.GeneratedTrees.Length);
+    }
+
+    [Fact]
     public void Enum_conversion_parses_and_names_members()
     {
         var (compilation, run) = Harness.Generate(Harness.Compile("""

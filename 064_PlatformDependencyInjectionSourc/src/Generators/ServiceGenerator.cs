@@ -408,7 +408,8 @@ public class ServiceGenerator : IIncrementalGenerator
 
         writer.Write(GenerateCode(item));
 
-        // The namespace keeps the hint name unique when two marked classes share a name.
-        context.AddSource($"{item.Namespace}.{item.Name}.ServiceGenerator.g.cs", SourceText.From(writer.GetContents(), Encoding.UTF8));
+        // The namespace and the definition, generic brackets replaced, keep the hint name unique
+        // when two marked classes share a name.
+        context.AddSource($"{item.Namespace}.{item.Definition.Replace('<', '{').Replace('>', '}')}.ServiceGenerator.g.cs", SourceText.From(writer.GetContents(), Encoding.UTF8));
     }
 }

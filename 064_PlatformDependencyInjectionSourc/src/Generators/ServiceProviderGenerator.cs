@@ -162,12 +162,13 @@ public class ServiceProviderGenerator: IIncrementalGenerator
         // ILogger directly.
         if (service.Type.EndsWith("ILogger") )
         {
-            string loggerType = "GetType()";
-            if( service.Scope.Contains("private") )
+            string loggerType = item.IsStatic ? $"typeof({item.Definition})" : "GetType()";
+            if( !item.IsStatic && service.Scope.Contains("private") )
             {
                 // A private logger's category combines the runtime type with the declaring type.
                 // For example, a subclass Derived of A.B.Foo logs as
-                // "Full.Name.Of.Derived(A.B.Foo)". Otherwise the category is GetType().
+                // "Full.Name.Of.Derived(A.B.Foo)". Otherwise the category is GetType(), or the
+                // declaring type in a static class.
                 loggerType = $"$\"{{GetType().FullName}}({item.Namespace}.{item.Definition})\"";
             }
             return $$"""
@@ -209,9 +210,9 @@ public class ServiceProviderGenerator: IIncrementalGenerator
         try
         {
             codegen.Write(GenerateCode(item));
-            // The hint name is built from the simple class name only. Two classes with the same
-            // name in different namespaces would produce the same hint name.
-            context.AddSource($"{item.Name}.ApplicationServices.g.cs", SourceText.From(codegen.GetContents(), Encoding.UTF8));
+            // The hint name is built from the namespace and the full class definition, with generic
+            // brackets replaced, so classes of the same simple name get distinct hint names.
+            context.AddSource($"{item.Namespace}.{item.Definition.Replace('<', '{').Replace('>', '}')}.ApplicationServices.g.cs", SourceText.From(codegen.GetContents(), Encoding.UTF8));
         }
         finally
         {
