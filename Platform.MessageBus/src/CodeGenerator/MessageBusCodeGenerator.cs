@@ -1,40 +1,902 @@
+using Microsoft.EntityFrameworkCore;
+
+using Platform.Logging;
+
+using Platform.MessageBus.Data;
+using Platform.MessageBus.Implementation;
+using Platform.MessageBus.Enums;
+using Platform.Extensions;
+using Platform.Modules.Abstract;
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 
 namespace Platform.MessageBus.CodeGenerator
 {
-    public class MessageBusBuilderCommand : MessageBusBuilderSubject
+    public class MessageBusCodeGenerator
     {
+        private List<MessageBusTopicInfo> Topics;
 
-    }
+        public string BusName { get; set; } = "My";
 
-    public class MessageBusBuilderDataTopic
-    {
-        public string Name { get; set; }
-    }
+        public MessageBusCodeGenerator()
+        {
+            Topics = new List<MessageBusTopicInfo>();
+        }
 
-    public class MessageBusBuilderEvent : MessageBusBuilderSubject
-    {
+        public string Namespace { get; set; }
 
-    }
+        public void AddClient( Type serviceType)
+        {
+            var topic = 
+                new MessageBusTopicInfo { 
+                    InterfaceType = serviceType,
+                    IsClient = true, 
+                };
+            
+            Topics.Add( topic );
+        }
 
-    public class MessageBusBuilderSubject
-    {
-        public string Name { get; set; }
-    }
-
-    /// <summary>
-    /// A service topic; IsClient and IsServer flag whether this bus consumes it, implements it, or
-    /// both.
-    /// </summary>
-    public class MessageBusBuilderTopic
-    {
-        public string Name { get; set; }
-        public bool IsClient { get; set; }
-        public bool IsServer { get; set; }
         /// <summary>
-        /// Holds the subjects of this topic; commands and events both derive from
-        /// MessageBusBuilderSubject.
+        /// The name given here is used only in the generated data context as the set's property
+        /// name.
         /// </summary>
-        public ICollection<MessageBusBuilderSubject> Topics { get; set; }
+        public void AddDataClient( string name, Type entityType)
+        {
+            var topic =
+                new MessageBusTopicInfo
+                {
+                    BusName = name,
+                    DataType = entityType,
+                    InterfaceType = typeof(IMessageBusDataService<>).MakeGenericType(entityType),
+                    IsData = true,
+                    IsClient = true,
+                };
+
+            Topics.Add(topic);
+        }
+
+        public void AddServer(Type serviceType)
+        {
+            var topic =
+                new MessageBusTopicInfo
+                {
+                    InterfaceType = serviceType,
+                    IsServer = true,
+                };
+
+            Topics.Add(topic);
+        }
+
+        /// <summary>
+        /// This overload sets neither IsData nor ContextType, so it produces an abstract service
+        /// base for the data service interface instead of a data server class.
+        /// </summary>
+        public void AddDataServer( Type entityType)
+        {
+            var topic =
+                new MessageBusTopicInfo
+                {
+                    InterfaceType = typeof(IMessageBusDataService<>).MakeGenericType(entityType),
+                    IsServer = true,
+                };
+
+            Topics.Add(topic);
+        }
+
+        public void AddDataServer( Type contextType, Type entityType)
+        {
+            var topic =
+                new MessageBusTopicInfo
+                {
+                    DataType = entityType,
+                    ContextType = contextType,
+                    InterfaceType = typeof(IMessageBusDataService<>).MakeGenericType(entityType),
+                    IsData = true,
+                    IsServer = true,
+                };
+
+            Topics.Add(topic);
+        }
+
+        public void AddInMemoryDataServer(Type contextType, Type entityType)
+        {
+            var topic =
+                new MessageBusTopicInfo
+                {
+                    DataType = entityType,
+                    ContextType = contextType,
+                    InterfaceType = typeof(IMessageBusDataService<>).MakeGenericType(entityType),
+                    IsData = true,
+                    IsInMemory = true,
+                    IsServer = true,
+                };
+
+            Topics.Add(topic);
+        }
+
+        public string GenerateCode()
+        {
+            var indent = 0;
+            var writer = new StringWriter();
+
+            WriteUsings( indent, writer );
+
+            // Namespace must be set before generating; otherwise the output begins with an
+            // incomplete namespace line.
+            writer.WriteLine( indent, $"namespace {Namespace}" );
+            writer.WriteLine( indent++, @"{" );
+
+            WriteTopics( indent, writer );
+            WriteDataContext( indent, writer );
+
+            // All clients are written before all servers, each in the order added, after the topic
+            // constants and the data context.
+            foreach (var topic in Topics.Where(t=>t.IsClient))
+                WriteClient( indent, writer, topic );
+
+            foreach (var topic in Topics.Where(t => t.IsServer))
+                WriteServer( indent, writer, topic );
+
+            writer.WriteLine(--indent, "}");
+
+            writer.Flush();
+            return writer.ToString();
+        }
+
+        private void WriteUsings( int indent, TextWriter writer )
+        {
+            // The header records the generator assembly version and the local time of generation,
+            // so the output differs on every run even when the input does not change.
+            var version = Assembly.GetExecutingAssembly().GetName().Version.ToString(); 
+
+            writer.WriteLine( indent, "/// This Code is Generated by a Tool");
+            writer.WriteLine( indent, $"/// Platform.MessageBus v{version}");
+            writer.WriteLine( indent, $"/// Generated on {DateTime.Now}");
+            writer.WriteLine( indent, "/// All modification will be lost when re-generated" );
+            writer.WriteLine();
+
+            writer.WriteLine( indent, @"using System;");
+            writer.WriteLine( indent, @"using System.Collections.Generic;");
+            writer.WriteLine( indent, @"using System.Reactive.Linq;");
+            writer.WriteLine( indent, @"using System.Reactive.Subjects;");
+            writer.WriteLine( indent, @"using System.Threading;");
+            writer.WriteLine( indent, @"using System.Threading.Tasks;");
+            writer.WriteLine();
+            
+            writer.WriteLine(indent, @"using Microsoft.Extensions.Configuration;");
+            writer.WriteLine(indent, @"using Microsoft.Extensions.DependencyInjection;");            
+            writer.WriteLine( indent, @"using Microsoft.Extensions.Logging;");
+            writer.WriteLine( indent, @"using Microsoft.Extensions.Options;");
+            writer.WriteLine();
+
+            writer.WriteLine(indent, @"using Platform.Logging;");
+            writer.WriteLine(indent, @"using Platform.Extensions;");
+            writer.WriteLine(indent, @"using Platform.Modules.Abstract;");
+            writer.WriteLine(indent, @"using Platform.Modules.Implementation;");
+
+            writer.WriteLine(indent, @"using Platform.MessageBus.Abstract;");
+            writer.WriteLine(indent, @"using Platform.MessageBus.Implementation;");
+            writer.WriteLine(indent, @"using Platform.MessageBus.Implementation.Tcp;");
+            writer.WriteLine(indent, @"using Platform.MessageBus.Implementation.Ws;");
+            writer.WriteLine(indent, @"using Platform.MessageBus.MiddleWare;");
+            writer.WriteLine(indent, @"using Platform.MessageBus.Models;");
+            writer.WriteLine(indent, @"using Platform.MessageBus.Data;");
+            writer.WriteLine(indent, @"using Platform.MessageBus.Queryable;");
+            writer.WriteLine(indent, @"using Platform.EntityFramework.Abstract;");
+            writer.WriteLine();
+        }
+
+        private void WriteTopics( int indent, TextWriter writer )
+        {
+            writer.WriteLine( indent, $"public static class {BusName}Topics" );
+            writer.WriteLine( indent++, @"{" );
+
+            // Distinct is needed because the same interface can be added both as client and as
+            // server, and a duplicate constant would not compile. Each constant's value equals its
+            // name.
+            foreach (var i in Topics.Select(t => t.InterfaceType).Distinct())
+                writer.WriteLine( indent, $@"public const string {GetTopicName( i )} = ""{GetTopicName(i)}"";" );
+
+            writer.WriteLine( --indent, @"}" );
+            writer.WriteLine();
+        }
+
+        private void WriteDataContext( int indent, TextWriter writer )
+        {
+            // The context lists only data topics added as clients; with none, no context class is
+            // written. Each client's BusName becomes both the constructor parameter, prefixed with
+            // s, and the property name, so names must be distinct and valid identifiers.
+            var dataTopics = Topics.Where( t => t.IsData && t.IsClient ).ToArray();
+            if (dataTopics.Length == 0)
+                return;
+
+            writer.WriteLine( indent, @"[ServiceRegistration()]" );
+            writer.WriteLine( indent, $@"public partial class {BusName}MessageBusContext : MessageBusContext" );
+            writer.WriteLine( indent++, @"{" );
+
+            writer.WriteLine( indent, $@"public {BusName}MessageBusContext("); 
+            foreach (var topic in dataTopics)
+            {
+                writer.Write( indent+1, $@"MessageBusSet<{GetTypeName( topic.DataType )}> s{topic.BusName}" );
+                // Comparing with the last element by reference closes the parameter list after the
+                // final topic; this relies on each topic object appearing only once in the array.
+                if (topic != dataTopics.Last())
+                    writer.WriteLine( @"," );
+                else
+                    writer.WriteLine( @")" );
+            }
+
+            writer.WriteLine( indent++, @"{" );
+            foreach (var topic in dataTopics)
+                writer.WriteLine( indent, $@"{topic.BusName} = s{topic.BusName};");
+            writer.WriteLine( --indent, @"}" );
+            foreach (var topic in dataTopics)
+            {
+                writer.WriteLine();
+                writer.WriteLine( indent, $@"public MessageBusSet<{GetTypeName( topic.DataType )}> {topic.BusName} {{ get; }}" );
+            }
+
+            writer.WriteLine( --indent, @"}" );
+            writer.WriteLine();
+        }
+
+        private void WriteClient( int indent, TextWriter writer, MessageBusTopicInfo topic )
+        {
+            writer.Write( indent, $"public partial interface {GetClientInterfaceName(topic)}" );
+            if (topic.IsData)
+                writer.Write( indent, $" : IMessageBusDataClient<{GetTypeName(topic.DataType)}>" );
+            writer.WriteLine();
+            writer.WriteLine( indent++, @"{" );
+            if (!topic.IsData)
+            {
+                writer.WriteLine( indent, @"#region Incoming Observables" );
+                writer.WriteLine();
+                WriteClientObservables( indent, writer, topic, ObservableCode.Interface );
+                writer.WriteLine();
+                writer.WriteLine( indent, @"#endregion" );
+                writer.WriteLine();
+                writer.WriteLine( indent, @"#region Outgoing Methods" );
+                writer.WriteLine();
+                WriteClientMethods( indent, writer, topic, false );
+                writer.WriteLine();
+                writer.WriteLine( indent, @"#endregion" );
+            }
+
+            writer.WriteLine( --indent, @"}" );
+            writer.WriteLine();
+
+            writer.WriteLine( indent, @"[ServiceRegistration]");
+            writer.WriteLine( indent, $@"[ServiceAlias(typeof({GetClientInterfaceName(topic)}))]" );
+            if( topic.IsData )
+                writer.WriteLine(indent, $@"[ServiceAlias(typeof(IMessageBusDataClient<{GetTypeName(topic.DataType)}>))]" );
+
+            writer.Write( indent, $"public partial class {GetClientClassName(topic)} : " );
+            if (topic.IsData)
+                writer.Write( $"MessageBusDataClient<{GetTypeName( topic.DataType )}>, " );
+            writer.WriteLine( $"{GetClientInterfaceName( topic )}" );
+            writer.WriteLine( indent++, @"{" );
+            if (!topic.IsData)
+            {
+                writer.WriteLine( indent, @"protected readonly IMessageBus MessageBus;" );
+                WriteClientObservables( indent, writer, topic, ObservableCode.Field );
+                writer.WriteLine();
+                writer.WriteLine( indent, @"#region Classes" );
+                writer.WriteLine();
+                WriteClasses( indent, writer, topic );
+                writer.WriteLine( indent, @"#endregion" );
+                writer.WriteLine();
+            }
+
+            writer.WriteLine( indent, $"public {GetClientClassName(topic)}( IMessageBus messageBus )" );
+            if (topic.IsData)
+                writer.WriteLine(indent+1, @": base( messageBus )" );
+            writer.WriteLine( indent++, @"{" );
+            if (!topic.IsData)
+            {
+                writer.WriteLine( indent, @"MessageBus = messageBus;" );
+                writer.WriteLine();
+                WriteClientObservables( indent, writer, topic, ObservableCode.Initializer );
+                writer.WriteLine();
+                WriteTopicVersion( indent, writer, topic, true );
+            }
+            writer.WriteLine( --indent, @"}" );
+            writer.WriteLine();
+            if (!topic.IsData)
+            {
+                writer.WriteLine( indent, @"#region Observables" );
+                writer.WriteLine();
+                WriteClientObservables( indent, writer, topic, ObservableCode.Implementation );
+                writer.WriteLine( indent, @"#endregion" );
+                writer.WriteLine();
+                writer.WriteLine( indent, @"#region Methods" );
+                writer.WriteLine();
+                WriteClientMethods( indent, writer, topic, true );
+                writer.WriteLine( indent, @"#endregion" );
+            }
+            writer.WriteLine( --indent, @"}" );
+            writer.WriteLine();
+        }
+
+        private void WriteServer( int indent, TextWriter writer, MessageBusTopicInfo topic )
+        {
+            writer.Write( indent, $"public partial interface {GetServerInterfaceName(topic)}" );
+            if (topic.IsData)
+                writer.Write( $" : IMessageBusDataServer<{GetTypeName(topic.DataType)}>" );
+            writer.WriteLine();
+            writer.WriteLine( indent++, @"{" );
+            if (!topic.IsData)
+            {
+                writer.WriteLine( indent, @"#region Observables" );
+                writer.WriteLine();
+                WriteServerObservables( indent, writer, topic, false );
+                writer.WriteLine();
+                writer.WriteLine( indent, @"#endregion" );
+            }
+
+            writer.WriteLine( --indent, @"}" );
+            writer.WriteLine();
+
+            // Only data servers get ServiceRegistration here; the abstract base for plain services
+            // cannot be created, so the derived class must be registered.
+            if (topic.IsData )
+            {
+                writer.WriteLine( indent, @"[ServiceRegistration]");
+                writer.WriteLine( indent, $@"[ServiceAlias(typeof(IMessageBusDataServer<{GetTypeName(topic.DataType)}>))]" );
+            }
+
+            writer.WriteLine( indent, @"[ServiceAlias(typeof(" + GetServerInterfaceName( topic ) + "))]" );
+            // Plain services get an abstract base whose On...Async handlers the user implements;
+            // data topics get a concrete class built on the in-memory or the stored data server,
+            // both taking the context and entity types.
+            if (!topic.IsData)
+                writer.WriteLine( indent, $"public abstract partial class {GetServerClassName(topic)}Base : ModuleTask, {GetServerInterfaceName( topic )}" );
+            else if( topic.IsInMemory)
+                writer.WriteLine(indent, $"public partial class {GetServerClassName(topic)} : MessageBusDataServerInMemory<{GetTypeName(topic.ContextType)}, {GetTypeName(topic.DataType)}>, {GetServerInterfaceName( topic )}" );
+            else
+                writer.WriteLine( indent, $"public partial class {GetServerClassName(topic)} : MessageBusDataServer<{GetTypeName(topic.ContextType)}, {GetTypeName(topic.DataType)}>, {GetServerInterfaceName( topic )}" );
+
+            writer.WriteLine( indent++, @"{" );
+            if (!topic.IsData)
+            {
+                writer.WriteLine( indent, @"private readonly ILogger Logger;" );
+                writer.WriteLine( indent, @"protected readonly IMessageBus MessageBus;" );
+                writer.WriteLine();
+                writer.WriteLine( indent, $"public {GetServerClassName(topic)}Base( ILoggerFactory loggerFactory, IMessageBus messageBus )" );
+            }
+            if (topic.IsData)
+            {
+                writer.WriteLine( indent, $"public {GetServerClassName(topic)}( ILoggerFactory loggerFactory, IMessageBus messageBus, IDatabaseContextFactory contextFactory )" );
+                writer.WriteLine( indent+1, @": base( loggerFactory, messageBus, contextFactory )" );
+            }
+            writer.WriteLine( indent++, @"{" );
+            if (!topic.IsData)
+            {
+                writer.WriteLine( indent, $@"Logger = loggerFactory.CreateLogger<{GetServerClassName(topic)}Base>();" );
+                writer.WriteLine( indent, @"MessageBus = messageBus;" );
+                writer.WriteLine();
+
+                WriteTopicVersion( indent, writer, topic, false );
+            }
+            writer.WriteLine( --indent, @"}" );
+
+            if (!topic.IsData)
+            {
+                writer.WriteLine( indent, @"#region Classes" );
+                writer.WriteLine();
+                WriteClasses( indent, writer, topic );
+                writer.WriteLine( indent, @"#endregion" );
+                writer.WriteLine();
+                writer.WriteLine( indent, @"#region Observables" );
+                writer.WriteLine();
+                WriteServerObservables( indent, writer, topic, true );
+                writer.WriteLine( indent, @"#endregion" );
+                writer.WriteLine();
+
+                writer.WriteLine( indent, @"#region Methods" );
+                writer.WriteLine();
+                WriteServerMethods( indent, writer, topic, true );
+                writer.WriteLine();
+                writer.WriteLine( indent, @"#endregion" );
+
+                writer.WriteLine();
+                writer.WriteLine( indent, @"#region Dispatcher" );
+                writer.WriteLine();
+
+                writer.WriteLine( indent, @"protected override async Task OnStartAsync(CancellationToken cancellationToken)" );
+                writer.WriteLine( indent++, @"{" );
+                writer.WriteLine( indent, @"await base.OnStartAsync(cancellationToken);" );
+                writer.WriteLine();
+                // The subscription filters by this interface's topic name and is registered with
+                // AddDisposable, so it ends with the module task. base.OnStartAsync runs first.
+                writer.WriteLine( indent, @"AddDisposable(MessageBus.IncomingMessages" );
+                writer.WriteLine(indent+1, $@".Where( m => m.MessageHeader.Topic == ""{GetTopicName(topic.InterfaceType)}"" )" );
+                writer.WriteLine( indent+1, @".Subscribe(m => OnIncomingMessage(m, cancellationToken)));" );
+                writer.WriteLine( --indent, @"}" );
+                writer.WriteLine();
+                writer.WriteLine( indent, @"private void OnIncomingMessage(IncomingMessage message, CancellationToken cancellationToken)" );
+                writer.WriteLine( indent++, @"{" );
+                writer.WriteLine( indent, @"try" );
+                writer.WriteLine( indent++, @"{" );
+                WriteServerDispatcher( indent, writer, topic );
+                writer.WriteLine( --indent, @"}" );
+                writer.WriteLine(indent, @"catch( Exception ex )");
+                writer.WriteLine(indent++, @"{");
+                // Any exception thrown while dispatching is logged as a warning with topic and
+                // subject and then swallowed, so one bad message does not end the subscription.
+                writer.WriteLine(indent, @"Logger.Warning( ex, $""Processing incoming message {message.MessageHeader.Topic}:{message.MessageHeader.Subject} Failed"" );");
+                writer.WriteLine( --indent, @"}");
+
+                writer.WriteLine( --indent, @"}" );
+
+                writer.WriteLine();
+                writer.WriteLine( indent, @"#endregion" );
+            }
+
+            writer.WriteLine( --indent, @"}" );
+            writer.WriteLine();
+        }
+
+        private void WriteTopicVersion( int indent, TextWriter writer, MessageBusTopicInfo topic, bool isClient )
+        {
+            var type = topic.InterfaceType;
+            var name = GetTopicName( type );
+            // A missing topic attribute gives an empty version string. Clients register the topic
+            // as outgoing and servers register it as incoming.
+            var version = type.GetCustomAttribute<MessageBusTopicAttribute>()?.Version ?? "";
+            var direction = isClient ? "Outgoing" : "Incoming";
+            writer.WriteLine( indent, $@"MessageBus.AddSupported{direction}Topic( ""{name}"", ""{version}"" );" );
+        }
+
+        private void WriteClasses( int indent, TextWriter writer, MessageBusTopicInfo topic )
+        {
+            // IsSpecialName leaves out property accessors, so observable properties do not turn
+            // into message classes or methods.
+            var methods = topic.InterfaceType
+                    .GetMethods()
+                    .Where( m => !m.IsSpecialName );
+
+            foreach (var m in methods)
+                WriteClass( indent, writer, m ); 
+        }
+
+        private void WriteClass( int indent, TextWriter writer, MethodInfo info )
+        {
+            var attr = info.GetCustomAttribute<MessageBusSubjectAttribute>();
+            if (attr?.Ignore == true)
+                return;
+
+            var topic = GetTopicName(info.DeclaringType);
+            var subject = GetSubjectName(info);
+            var parameters = info.GetParameters();
+            // A method without the attribute, or with a non-Command type, is treated as a Request;
+            // WriteMethod, WriteClientMethod and WriteServerMethod make the same choice, so the
+            // class prefix, the send call and the dispatcher case agree.
+            var type = attr?.MessageType == MessageType.Command ? "Command" : "Request";
+
+            // Only methods with two or more parameters get a wrapper class; one parameter is sent
+            // as its own type and none sends no content, so WriteMethod and WriteServerMethod must
+            // use the same length test or the generated names will not match.
+            if (parameters.Length > 1)
+            {
+                writer.WriteLine( indent, $"protected class {type}_{topic}_{subject}" );
+                writer.WriteLine( indent++, @"{" );
+
+                foreach (var p in parameters)
+                    writer.WriteLine( indent, $"public {GetTypeName( p.ParameterType )} {p.Name} {{ get; set; }}" );
+
+                writer.WriteLine( --indent, @"}" );
+                writer.WriteLine();
+            }
+        }
+
+        enum MethodCode
+        {
+            ClientInterface,
+            ServerInterface,
+            ClientImplementation,
+            ServerImplementation
+        }
+
+        enum SelectionType
+        {
+            All,
+            Name,
+            Names,
+            Transport,
+            Message
+        }
+
+        private void WriteMethodSignature( int indent, TextWriter writer, MessageBusTopicInfo topic, MethodInfo info, MethodCode code, SelectionType selection, bool timeout, bool cancellation )
+        {
+            var attr = info.GetCustomAttribute<MessageBusSubjectAttribute>();
+            var topicName = GetTopicName(info.DeclaringType);
+            var subjectName = GetSubjectName(info);
+            var parameters = info.GetParameters();
+
+            writer.Write( indent, "" );
+            if (code == MethodCode.ClientImplementation)
+                writer.Write( $"public async " );
+            if (code == MethodCode.ServerImplementation)
+                writer.Write( $"public abstract " );
+            writer.Write( "Task" );
+            if (info.ReturnType != typeof( void ))
+                writer.Write( $"<{GetTypeName( info.ReturnType )}>" );
+            writer.Write( $" " );
+            // Server handlers are prefixed with On, so a method Foo becomes OnFooAsync on the
+            // server and FooAsync on the client. The dispatcher calls the On name.
+            if (code == MethodCode.ServerImplementation || code == MethodCode.ServerInterface)
+                writer.Write( $"On" );
+            writer.Write( $"{info.Name}Async" );
+
+            writer.Write( "( " );
+
+            var args = new List<string>();
+            switch (selection)
+            {
+                case SelectionType.Name:
+                    args.Add( @"MessageBusTransportName to" );
+                    break;
+                case SelectionType.Names:
+                    args.Add( @"MessageBusTransportName[] to" );
+                    break;
+                case SelectionType.Transport:
+                    args.Add( @"IMessageBusTransport transport" );
+                    break;
+                case SelectionType.Message:
+                    args.Add( $"IncomingMessage message" );
+                    break;
+            }
+            args.AddRange( parameters.Select( p => $"{GetTypeName( p.ParameterType )} {p.Name}" ) );
+            if (timeout)
+                args.Add( @"TimeSpan? timeout" );
+            if (cancellation)
+                args.Add( @"CancellationToken cancellationToken" );
+            writer.Write( $"{string.Join( ", ", args )}" );
+
+            writer.Write( " )" );
+            // Interface and abstract signatures end with a semicolon; client implementations go on
+            // to a body written by WriteMethod.
+            if (code != MethodCode.ClientImplementation)
+                writer.Write( @";" );
+            writer.WriteLine();
+        }
+
+        private void WriteMethod( int indent, TextWriter writer, MessageBusTopicInfo topic, MethodInfo info, MethodCode code, 
+            SelectionType selection, bool timeout, bool cancellation )
+        {
+            WriteMethodSignature( indent, writer, topic, info, code, selection, timeout, cancellation );
+            if (code != MethodCode.ClientImplementation)
+                return;
+
+            var attr = info.GetCustomAttribute<MessageBusSubjectAttribute>();
+            var topicName = GetTopicName(info.DeclaringType);
+            var subjectName = GetSubjectName(info);
+            var parameters = info.GetParameters();
+            var cmd = (attr?.MessageType ?? MessageType.Request) == MessageType.Command;
+
+            // With two or more parameters the body is a block that packs them into the generated
+            // Request_/Command_ class, named from topic and subject exactly as WriteClass names
+            // it; otherwise it is an expression body that passes the single value, or nothing.
+            if (parameters.Length > 1)
+            {
+                writer.WriteLine( indent++, @"{" );
+
+                var type = cmd ? "Command" : "Request";
+                writer.WriteLine( indent, @"var content = new " + $"{type}_{topicName}_{subjectName}" + @" { " + $"{CreateParameterAssignment( parameters )}" + @" };" );
+                writer.Write( indent, "" );
+                // Only a non-void method returns the awaited result; a void method awaits and
+                // falls off the end.
+                if (info.ReturnType != typeof( void ))
+                    writer.Write( @"return " );
+            }
+            else
+            {
+                // The expression body sits one level deeper than the signature, and the closing
+                // brace later is written only for the block form.
+                writer.Write( indent+1, "=> " );
+            }
+
+            writer.Write( @"await " );
+            if (cmd)
+                writer.Write( $"MessageBus.SendCommandAsync" );
+            else
+            {
+                writer.Write( $"MessageBus.GetResponseAsync" );
+                // Type arguments for GetResponseAsync are given only when a result is expected:
+                // request type then response type, for example <Request_Topic_Subject, int> for
+                // two or more parameters, or <string, int> for a single string parameter. With no
+                // parameters only the response type is given.
+                if (info.ReturnType != typeof( void ))
+                {
+                    writer.Write( "<" );
+                    if (parameters.Length > 1)
+                        writer.Write( $"Request_{topicName}_{subjectName}, " );
+                    else if (parameters.Length == 1)
+                        writer.Write( $"{GetTypeName( parameters[0].ParameterType )}, " );
+                    writer.Write( $"{GetTypeName( info.ReturnType )}>" );
+                }
+            }
+
+            writer.Write( @"( " );
+            // The selection decides the first argument: null to send to all, a one-element array
+            // for a single name, or the array as passed. The Transport and Message cases write
+            // nothing here, so those selections are only meaningful for signatures.
+            switch (selection)
+            {
+                case SelectionType.All:
+                    writer.Write( @"null, " );
+                    break;
+                case SelectionType.Name:
+                    writer.Write( @"new[] { to }, " );
+                    break;
+                case SelectionType.Names:
+                    writer.Write( @"to, " );
+                    break;
+            }
+
+            writer.Write( "\"" + topicName + "\", \"" + subjectName + "\"" );
+            if (parameters.Length > 1)
+                writer.Write( @", content" );
+            if (parameters.Length == 1)
+                writer.Write( @", " + parameters[0].Name );
+            // Commands take no timeout argument; requests always get one, passing null when the
+            // overload has no timeout parameter.
+            if (!cmd)
+            {
+                if (timeout)
+                    writer.Write( @", timeout" );
+                else
+                    writer.Write( @", null" );
+            }
+            // Every client overload is written with cancellation set to true, but the None
+            // fallback keeps the call valid if a caller passes false.
+            if (cancellation)
+                writer.Write( @", cancellationToken" );
+            else
+                writer.Write( @", CancellationToken.None" );
+            writer.WriteLine( @" );" );
+
+            if (parameters.Length > 1)
+                writer.WriteLine( --indent, @"}" );
+
+            writer.WriteLine();
+        }
+
+        private void WriteClientMethods( int indent, TextWriter writer, MessageBusTopicInfo topic, bool implementation )
+        {
+            var methods = topic.InterfaceType
+                        .GetMethods()
+                        .Where( m => !m.IsSpecialName );
+            foreach (var m in methods)
+            {
+                var ignore = m.GetCustomAttribute<MessageBusSubjectAttribute>()?.Ignore;
+                if (ignore != true)
+                    WriteClientMethod( indent, writer, topic, m, implementation );
+            }
+        }
+
+        private void WriteClientMethod( int indent, TextWriter writer, MessageBusTopicInfo topic, MethodInfo info, bool implementation )
+        {
+            var attr = info.GetCustomAttribute<MessageBusSubjectAttribute>();
+            var cmd = attr?.MessageType == MessageType.Command;
+
+            // Each outgoing method is emitted in up to six overloads: broadcast, to one name, and
+            // to several names, each with and without a timeout. Commands get only the three
+            // without a timeout because SendCommandAsync receives none.
+            WriteMethod( indent, writer, topic, info, implementation ? MethodCode.ClientImplementation : MethodCode.ClientInterface, SelectionType.All, false, true );
+            if (!cmd)
+                WriteMethod( indent, writer, topic, info, implementation ? MethodCode.ClientImplementation : MethodCode.ClientInterface, selection: SelectionType.All, true, true );
+            WriteMethod( indent, writer, topic, info, implementation ? MethodCode.ClientImplementation : MethodCode.ClientInterface, SelectionType.Name, false, true );
+            if (!cmd)
+                WriteMethod( indent, writer, topic, info, implementation ? MethodCode.ClientImplementation : MethodCode.ClientInterface, SelectionType.Name, true, true );
+            WriteMethod( indent, writer, topic, info, implementation ? MethodCode.ClientImplementation : MethodCode.ClientInterface, SelectionType.Names, false, true );
+            if (!cmd)
+                WriteMethod( indent, writer, topic, info, implementation ? MethodCode.ClientImplementation : MethodCode.ClientInterface, SelectionType.Names, true, true );
+        }
+
+        private void WriteServerMethods( int indent, TextWriter writer, MessageBusTopicInfo topic, bool implementation )
+        {
+            var methods = topic.InterfaceType
+                        .GetMethods()
+                        .Where( m => !m.IsSpecialName );
+            foreach (var m in methods)
+            {
+                var ignore = m.GetCustomAttribute<MessageBusSubjectAttribute>()?.Ignore;
+                if (ignore != true)
+                    WriteMethodSignature( indent, writer, topic, m, implementation ? MethodCode.ServerImplementation : MethodCode.ServerInterface, SelectionType.Message, false, true );
+            }
+        }
+
+        enum ObservableCode
+        {
+            Interface,
+            Field,
+            Initializer,
+            Implementation
+        }
+
+        private void WriteClientObservables( int indent, TextWriter writer, MessageBusTopicInfo topic, ObservableCode code )
+        {
+            // Only properties whose type is IObservable<T> become subjects; matching on the open
+            // generic name means any other property type is skipped.
+            var methods = topic.InterfaceType
+                        .GetProperties()
+                        .Where( p => p.PropertyType.Name == "IObservable`1" );
+            foreach (var m in methods)
+            {
+                var ignore = m.GetCustomAttribute<MessageBusSubjectAttribute>()?.Ignore;
+                if (ignore != true)
+                    WriteClientObservable( indent, writer, topic, m, code );
+            }
+        }
+
+        private void WriteClientObservable( int indent, TextWriter writer, MessageBusTopicInfo topic, PropertyInfo info, ObservableCode code )
+        {
+            var topicName = GetTopicName(info.DeclaringType);
+            var subjectName = GetSubjectName(info);
+            // The element type is the single generic argument of IObservable<T>.
+            var type = GetTypeName( info.PropertyType.GenericTypeArguments[0] );
+
+            switch (code)
+            {
+                // Any unknown code writes nothing, so callers can pass a mode without output for
+                // some members.
+                default:
+                    return;
+                case ObservableCode.Interface:
+                    writer.WriteLine( indent, $@"IObservable<{type}> {info.Name} {{ get; }}" );
+                    break;
+                case ObservableCode.Field:
+                    writer.WriteLine( indent, $@"protected readonly MessageBusClientSubject<{type}> Subject_{topicName}_{subjectName};" );
+                    break;
+                case ObservableCode.Initializer:
+                    writer.WriteLine( indent, $@"Subject_{topicName}_{subjectName} = new MessageBusClientSubject<{type}>( MessageBus, ""{topicName}"", ""{subjectName}"" );" );
+                    break;
+                case ObservableCode.Implementation:
+                    writer.WriteLine( indent, $@"public IObservable<{type}> {info.Name} => Subject_{topicName}_{subjectName};" );
+                    writer.WriteLine();
+                    break;
+            }
+        }
+
+        private void WriteServerDispatcher( int indent, TextWriter writer, MessageBusTopicInfo topic )
+        {
+            var topicType = topic.InterfaceType;
+
+            writer.WriteLine( indent, @"switch (message.MessageHeader.Subject)" );
+            writer.WriteLine( indent++, @"{" );
+
+            var methods = topicType
+                        .GetMethods()
+                        .Where( m => !m.IsSpecialName );
+            foreach (var m in methods)
+            {
+                var ignore = m.GetCustomAttribute<MessageBusSubjectAttribute>()?.Ignore;
+                if (ignore != true)
+                    WriteServerMethod( indent, writer, topic,  m );
+            }
+
+            writer.WriteLine( --indent, @"}" );
+        }
+
+        private void WriteServerMethod( int indent, TextWriter writer, MessageBusTopicInfo topic, MethodInfo info )
+        {
+            var attr = info.GetCustomAttribute<MessageBusSubjectAttribute>();
+            var topicName = GetTopicName(info.DeclaringType);
+            var subjectName = GetSubjectName(info);
+            var parameters = info.GetParameters();
+            var cmd = attr?.MessageType == MessageType.Command;
+            var type = cmd ? "Command" : "Request";
+            var generic = cmd ? "Command" : "Request";
+            generic += $"_{topicName}_{subjectName}";
+
+            writer.WriteLine( indent++, $@"case ""{subjectName}"":" );
+            // The case matches on the subject first, then on the message type, so a Command
+            // arriving on a Request subject (or the reverse) falls through to break and is
+            // silently dropped.
+            writer.WriteLine( indent, "if( message.MessageHeader.Type == MessageType." + type + " )" );
+            if (parameters.Length != 0)
+                writer.WriteLine( indent, @"{" );
+            // Indent is raised whether or not braces were written, so a parameterless case's
+            // single statement still sits under the if; it is lowered again before the closing
+            // brace.
+            indent++;
+
+            // Content is read only when there are parameters: the single parameter's type for one,
+            // the generated wrapper class for more, and nothing for none, which matches how
+            // WriteMethod packs the outgoing call.
+            if (parameters.Length != 0)
+                writer.Write( indent, $@"var request = MessageBus.GetContent" );
+            if (parameters.Length == 1)
+                writer.Write( $@"<{GetTypeName( parameters[0].ParameterType )}>" );
+            if (parameters.Length > 1)
+                writer.Write( $@"<{generic}>" );
+            if (parameters.Length != 0)
+                writer.WriteLine( @"(message);" );
+            // Each message is handled on the thread pool so the Subscribe callback returns right
+            // away; failures inside the task are not caught by the surrounding try in
+            // OnIncomingMessage, which only covers reading the content and starting the task.
+            writer.Write( indent, $@"Task.Run( () => MessageBus.ProcessIncoming{type}Async" );
+            // Only requests with a result carry a type argument; commands and void requests use
+            // the untyped process call.
+            if (!cmd && info.ReturnType != typeof( void ))
+                writer.Write( $@"<{GetTypeName( info.ReturnType )}>" );
+            writer.WriteLine( @"( message, cancellationToken," );
+            // The handler gets the cancellation token that ProcessIncoming passes in as c, not the
+            // token from OnStartAsync.
+            writer.Write( indent + 1, $@"c => On{info.Name}Async( message" );
+            if (parameters.Length == 1)
+                writer.Write( @", request" );
+            // With two or more parameters the handler receives each unpacked field of the request,
+            // in declaration order, as listed by CreateParameterReference.
+            if (parameters.Length > 1)
+                writer.Write( $@", {CreateParameterReference( parameters )}" );
+            writer.WriteLine( @", c )));" );
+
+            indent--;
+            if (parameters.Length != 0)
+                writer.WriteLine( indent, @"}" );
+
+            writer.WriteLine( indent, @"break;" );
+        }
+
+        private void WriteServerObservables( int indent, TextWriter writer, MessageBusTopicInfo topic, bool implementation )
+        {
+            var methods = topic.InterfaceType
+                        .GetProperties()
+                        .Where( p => p.PropertyType.Name == "IObservable`1" );
+            foreach (var m in methods)
+            {
+                var ignore = m.GetCustomAttribute<MessageBusSubjectAttribute>()?.Ignore;
+                if (ignore != true)
+                    WriteServerObservable( indent, writer, topic, m, implementation, SelectionType.All );
+            }
+        }
+
+        private void WriteServerObservable( int indent, TextWriter writer, MessageBusTopicInfo topic, PropertyInfo info, bool implementation, SelectionType selection )
+        {
+            var topicName = GetTopicName(info.DeclaringType);
+            var subjectName = GetSubjectName(info);
+            var type = GetTypeName( info.PropertyType.GenericTypeArguments[0] );
+
+            writer.Write( indent, "" );
+            if (implementation)
+                writer.Write( $"public " );
+            writer.Write( "Task" );
+            writer.Write( $" Raise" );
+            writer.Write( $"{info.Name}" );
+            writer.Write( $"Async" );
+            writer.Write( "( " );
+            writer.Write( type + " message, CancellationToken cancellationToken" );
+            writer.Write( " )" );
+            if (!implementation)
+            {
+                writer.WriteLine( @";" );
+                return;
+            }
+            writer.WriteLine();
+            // Raising a notification always broadcasts on this topic and subject; it has no way to
+            // choose a target.
+            writer.Write( indent + 1, @"=> MessageBus.SendNotificationAsync( " );
+            writer.Write( $"\"{topicName}\", " );
+            writer.Write( $"\"{subjectName}\", " );
+            writer.WriteLine( @"message, cancellationToken );" );
+            writer.WriteLine();
+        }
+
+        // The helpers live in MessageBusCodeGeneratorExtensions (GetTypeName in 061's TypeExtensions).
+        private static string GetTypeName(Type type) => type.GetTypeName();
+        private static string GetTopicName(Type type) => type.GetTopicName();
+        private static string GetSubjectName(MemberInfo info) => info.GetSubjectName();
+        private static string GetServerInterfaceName(MessageBusTopicInfo topic) => topic.GetServerInterfaceName();
+        private static string GetClientInterfaceName(MessageBusTopicInfo topic) => topic.GetClientInterfaceName();
+        private static string GetServerClassName(MessageBusTopicInfo topic) => topic.GetServerClassName();
+        private static string GetClientClassName(MessageBusTopicInfo topic) => topic.GetClientClassName();
+        private static string CreateParameterAssignment(ParameterInfo[] parameters) => parameters.CreateParameterAssignment();
+        private static string CreateParameterReference(ParameterInfo[] parameters) => parameters.CreateParameterReference();
     }
 }
