@@ -777,8 +777,8 @@ namespace Platform
 
             // "O" and "R" use RoundtripKind so the Kind and offset in the text are kept.
             DateTimeStyles styles = format?.ToUpper() == "O" || format?.ToUpper() == "R" ? DateTimeStyles.RoundtripKind : default(DateTimeStyles);
-            if (DateTime.TryParseExact(source, format, null, styles, out DateTime result2))
-                return result2;
+            if (DateTime.TryParseExact(source, format, null, styles, out DateTime exactResult))
+                return exactResult;
             return null;
         }
         
@@ -800,8 +800,8 @@ namespace Platform
             }
 
             DateTimeStyles styles = (format?.ToUpper() == "O" || format?.ToUpper() == "R") ? DateTimeStyles.RoundtripKind : default(DateTimeStyles);
-            if (DateTimeOffset.TryParseExact(source, format, System.Globalization.CultureInfo.InvariantCulture, styles, out DateTimeOffset result2))
-                return result2;
+            if (DateTimeOffset.TryParseExact(source, format, System.Globalization.CultureInfo.InvariantCulture, styles, out DateTimeOffset exactResult))
+                return exactResult;
             return null;
         }
 

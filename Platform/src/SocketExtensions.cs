@@ -639,8 +639,8 @@ public static class SocketExtensions
     /// <param name="exclusive">True to allow a single bind multicast socket, false to allow multiple shared binds</param>
     public static void BindMulticast(this Socket socket, IPEndPoint binding, IPAddress multicast, bool exclusive)
     {
-        // Sets a socket option from the exclusive flag before binding; the flag is inverted.
-        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, !exclusive);
+        // Address reuse is the inverse of the exclusive flag, set before binding.
+        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, !exclusive);
 
         // Setup socket options
         socket.ExclusiveAddressUse = exclusive;

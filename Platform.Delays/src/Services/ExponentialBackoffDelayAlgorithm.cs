@@ -32,8 +32,8 @@ namespace Platform.Delays.Services
 
 			// The exponent is drawn from 0 up to, not including, CurrentSlot (IRandomService's maximum
 			// is inclusive), so at slot 3 with a 200 ms slot the wait is 200, 400 or 800 ms.
-			int numberOfSlots = Random.Next(0, Math.Max(CurrentSlot - 1, 0));
-			double slotCount = Math.Pow(2.0, numberOfSlots);
+			int exponent = Random.Next(0, Math.Max(CurrentSlot - 1, 0));
+			double slotCount = Math.Pow(2.0, exponent);
 			double slotDurationInSeconds = Settings.GetSlotDuration().TotalSeconds;
 
 			TimeSpan waitTime = TimeSpan.FromSeconds(slotCount * slotDurationInSeconds);

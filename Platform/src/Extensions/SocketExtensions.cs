@@ -563,7 +563,7 @@ public static class SocketExtensions
     /// </summary>
     public static void BindMulticast(this Socket socket, IPEndPoint binding, IPAddress multicast, bool exclusive)
     {
-        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, !exclusive);
+        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, !exclusive);
         // ExclusiveAddressUse must be set before Bind.
         socket.ExclusiveAddressUse = exclusive;
 
