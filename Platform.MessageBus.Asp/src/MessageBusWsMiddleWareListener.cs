@@ -52,7 +52,7 @@ namespace Platform.MessageBus.Asp
             // whether or not the delay is cancelled.
             try
             {
-                await Task.Delay(-1, this.CancellationToken);
+                await Task.Delay(Timeout.Infinite, this.CancellationToken);
             }
             finally
             {
@@ -78,7 +78,7 @@ namespace Platform.MessageBus.Asp
             // middleware.
             if (!context.WebSockets.IsWebSocketRequest)
             {
-                context.Response.StatusCode = 400;
+                context.Response.StatusCode = StatusCodes.Status400BadRequest;
                 return true;
             }
 
@@ -89,7 +89,7 @@ namespace Platform.MessageBus.Asp
 
             // Keeps the HTTP request open for the socket's lifetime; returning earlier would let
             // ASP.NET Core end the request and close the socket.
-            await ((MessageBusTransport)transport).WaitUntilFinishedAsync();
+            await transport.WaitUntilFinishedAsync();
             this.Logger.Information($"Lost incoming connection WS from {context.Connection.RemoteIpAddress}:{context.Connection.RemotePort} to {context.Request.GetDisplayUrl()}");
             return true;
         }

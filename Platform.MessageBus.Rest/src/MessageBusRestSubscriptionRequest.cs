@@ -49,14 +49,14 @@ namespace Platform.MessageBus.Rest {
                 return null;
             }
             if (_QueryKey == null) {
-                StringBuilder b = new();
-                b.Append($"data:{IncludeChanges};");
+                StringBuilder builder = new();
+                builder.Append($"data:{IncludeChanges};");
                 if (Where != null) {
                     // Pairs follow the dictionary's enumeration order and a null value is written
                     // as none; IncludeChanges true with {a=1} gives "data:True;where:a=1;".
-                    b.Append($"where:{string.Join(",", Where.Select(w => $"{w.Key}={w.Value ?? "none"}"))};");
+                    builder.Append($"where:{string.Join(",", Where.Select(w => $"{w.Key}={w.Value ?? "none"}"))};");
                 }
-                _QueryKey = b.ToString();
+                _QueryKey = builder.ToString();
             }
             return _QueryKey;
         }

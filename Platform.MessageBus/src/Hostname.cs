@@ -16,11 +16,11 @@ namespace Platform.MessageBus
         /// </summary>
         public static void Split(this string path, out string service, out string hostname, out string instance)
         {
-            var __parts = path.Split(':');
+            var parts = path.Split(':');
 
-            service  = __parts.ElementAtOrDefault(0);
-            hostname = __parts.ElementAtOrDefault(1);
-            instance = __parts.ElementAtOrDefault(2);
+            service  = parts.ElementAtOrDefault(0);
+            hostname = parts.ElementAtOrDefault(1);
+            instance = parts.ElementAtOrDefault(2);
         }
     }
 }

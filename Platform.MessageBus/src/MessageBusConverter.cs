@@ -124,8 +124,7 @@ namespace Platform.MessageBus
             {
                 return default;
             }
-            T message = JsonConvert.DeserializeObject<T>(content, ContentSettings);
-            return message;
+            return JsonConvert.DeserializeObject<T>(content, ContentSettings);
         }
     }
 }

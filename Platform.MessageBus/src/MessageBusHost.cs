@@ -291,17 +291,17 @@ namespace Platform.MessageBus
 		public async Task<IMessageBusTransport[]> WaitForTransportAsync(Func<IMessageBusTransport, bool> selection, TimeSpan? timeout, CancellationToken cancellationToken)
 		{
 			var tcs = new TaskCompletionSource<IMessageBusTransport[]>(TaskCreationOptions.RunContinuationsAsynchronously);
-			var temp = RegistrationChanged.Select(t=>GetTransports(selection)).Where(t=>t.Length > 0);
+			var available = RegistrationChanged.Select(t=>GetTransports(selection)).Where(t=>t.Length > 0);
 
 			if(timeout != null)
 			{
-				temp = temp.Timeout(timeout.Value);
+				available = available.Timeout(timeout.Value);
 			}
 
 			// The subscription is made before the current transports are checked, so a
 			// registration change that arrives between the check and the await is not missed.
 			using (var cancel = cancellationToken.Register(() => tcs.TrySetCanceled()))
-			using (temp.Subscribe(t=>tcs.TrySetResult(t),ex=>tcs.TrySetException(ex)))
+			using (available.Subscribe(t=>tcs.TrySetResult(t),ex=>tcs.TrySetException(ex)))
 			{
 				var transports = GetTransports(selection);
 
@@ -347,15 +347,15 @@ namespace Platform.MessageBus
 		protected async Task<TransportDestinations[]> WaitForTransportAsync(MessageHeader header, TimeSpan? timeout, CancellationToken cancellationToken)
 		{
 			var tcs = new TaskCompletionSource<TransportDestinations[]>(TaskCreationOptions.RunContinuationsAsynchronously);
-			var temp = RegistrationChanged.Select(t => GetTransports(header)).Where(t => t.Length > 0);
+			var available = RegistrationChanged.Select(t => GetTransports(header)).Where(t => t.Length > 0);
 
 			if (timeout != null)
 			{
-				temp = temp.Timeout(timeout.Value);
+				available = available.Timeout(timeout.Value);
 			}
 
 			using (var cancel = cancellationToken.Register(() => tcs.TrySetCanceled()))
-			using (temp.Subscribe(t => tcs.TrySetResult(t), ex => tcs.TrySetException(ex)))
+			using (available.Subscribe(t => tcs.TrySetResult(t), ex => tcs.TrySetException(ex)))
 			{
 				var transports = GetTransports(header);
 
@@ -384,15 +384,15 @@ namespace Platform.MessageBus
 			try
 			{
 				var tcs = new TaskCompletionSource<Unit>(TaskCreationOptions.RunContinuationsAsynchronously);
-				var temp = RegistrationChanged.Where(r => transport.GetRegistrations(message.Header).Any());
+				var available = RegistrationChanged.Where(r => transport.GetRegistrations(message.Header).Any());
 
 				if (timeout != null)
 				{
-					temp = temp.Timeout(timeout.Value);
+					available = available.Timeout(timeout.Value);
 				}
 
 				using (var cancel = cancellationToken.Register(() => tcs.TrySetCanceled()))
-				using (temp.Subscribe(t => tcs.TrySetResult(Unit.Default), ex => tcs.TrySetException(ex)))
+				using (available.Subscribe(t => tcs.TrySetResult(Unit.Default), ex => tcs.TrySetException(ex)))
 				{
 					// The wait only happens when the transport does not yet know a registration
 					// that can take the response.
@@ -1105,10 +1105,10 @@ namespace Platform.MessageBus
 							await SendErrorResponseAsync(message, null, e, cancellationToken);
 						}
 					}
-					catch (Exception s)
+					catch (Exception responseError)
 					{
 						cancellationToken.ThrowIfCancellationRequested();
-						Logger.Warning(s, "Incoming Message Response Failed");
+						Logger.Warning(responseError, "Incoming Message Response Failed");
 					}
 				}
 			}

@@ -18,7 +18,7 @@ namespace Platform.MessageBus
         /// </summary>
         static partial void OnConfigureServices(IServiceCollection services, IConfiguration configuration)
         {
-            // The content converter names types through 029's type mapper.
+            // The content converter names types through the type mapper.
             Platform.DependencyInjection.ServiceCollectionExtensions.AddTypeMapper(services);
             services.PostConfigure<MessageBusOptions>(options =>
             {

@@ -14,8 +14,8 @@ namespace Platform.MessageBus.Models
         /// <summary>
         /// A null left operand always gives false, so null == null is false here.
         /// </summary>
-        public static bool operator ==(TopicInfo name1, TopicInfo name2) => name1?.Equals(name2) ?? false;
-        public static bool operator !=(TopicInfo name1, TopicInfo name2) => !(name1 == name2);
+        public static bool operator ==(TopicInfo left, TopicInfo right) => left?.Equals(right) ?? false;
+        public static bool operator !=(TopicInfo left, TopicInfo right) => !(left == right);
 
 
         #region object implementation

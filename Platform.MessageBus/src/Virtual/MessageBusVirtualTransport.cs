@@ -143,15 +143,15 @@ namespace Platform.MessageBus.Virtual
         // This is the basis for forming connected many to many networks
         public virtual void AddVirtualRegistration(string hostFullName, HostRoute[] routes, TopicInfo[] masterTopics, TopicInfo[] slaveTopics)
         {
-            HostRegistration[] oldRegistrations, newRegistations;
+            HostRegistration[] oldRegistrations, newRegistrations;
             lock(VirtualRegistrations)
             {
                 oldRegistrations = VirtualRegistrations.Values.ToArray();
                 VirtualRegistrations[hostFullName] = new HostRegistration() { HostFullName = hostFullName, Routes = routes, MasterTopics = masterTopics, SlaveTopics = slaveTopics };
-                newRegistations = VirtualRegistrations.Values.ToArray();
+                newRegistrations = VirtualRegistrations.Values.ToArray();
             }
 
-            OnVirtualRegistrationChanged(TransportRegistrationChange.Create(null, oldRegistrations, newRegistations));
+            OnVirtualRegistrationChanged(TransportRegistrationChange.Create(null, oldRegistrations, newRegistrations));
         }
 
         public virtual void RemoveVirtualRegistration(string hostFullName)

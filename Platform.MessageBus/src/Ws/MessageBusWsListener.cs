@@ -62,11 +62,11 @@ namespace Platform.MessageBus.Ws
                     Logger.Information("Accepted incoming WebSocket connection.");
                     MessageBusWsTransport transport = MessagingFactory.CreateTransport<MessageBusWsTransport>();
                     transport.Start(messageBus, webSocket, "Server", cost, cancellationToken);
-                } catch(Exception ouch)
+                } catch(Exception exception)
                 {
-                    if (ouch is not TaskCanceledException and not ObjectDisposedException)
+                    if (exception is not TaskCanceledException and not ObjectDisposedException)
                     {
-                        Logger.LogError(ouch, "Unexpected Error Listening for incoming WebSocket connections");
+                        Logger.LogError(exception, "Unexpected Error Listening for incoming WebSocket connections");
                     }
                 }
             }

@@ -14,13 +14,13 @@ namespace Platform.MessageBus.Implementation.NewtonSoftConverters
         {
             try
             {
-                string str = (string)reader.Value;
+                string text = (string)reader.Value;
 
                 // An empty string is written for a null point and read back as null.
-                if (string.IsNullOrEmpty(str))
+                if (string.IsNullOrEmpty(text))
                     return null;
 
-                Geometry geometry = Reader.Read(str);
+                Geometry geometry = Reader.Read(text);
                 // Any other geometry type, and text that fails to parse, give null instead of an
                 // error; cancellation is still rethrown.
                 return geometry as Point;
