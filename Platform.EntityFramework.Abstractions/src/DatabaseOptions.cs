@@ -46,7 +46,7 @@ public class DatabaseOptions
     {
         if (!string.IsNullOrEmpty(InstanceName)) return InstanceName;
 
-        var ret = Environment.GetEnvironmentVariable("LocalInstanceName");
-        return !string.IsNullOrEmpty(ret) ? ret : null;
+        var localInstanceName = Environment.GetEnvironmentVariable("LocalInstanceName");
+        return !string.IsNullOrEmpty(localInstanceName) ? localInstanceName : null;
     }
 }

@@ -11,13 +11,13 @@ public static class IConfigurationExtensions
     /// </summary>
     public static DatabaseOptions GetDatabaseOptions(this IConfiguration configuration, string section)
     {
-        var app = configuration.GetSection(section).Get<DatabaseOptions>() ?? new();
+        var options = configuration.GetSection(section).Get<DatabaseOptions>() ?? new();
 
-        app.ServiceName = app.ServiceName ?? configuration.GetValue<string>("App:ServiceName");
+        options.ServiceName = options.ServiceName ?? configuration.GetValue<string>("App:ServiceName");
         // Host name falls back to the machine name when App:HostName is absent.
-        app.HostName = app.HostName ?? configuration.GetValue("App:HostName", Environment.MachineName);
-        app.InstanceName = app.InstanceName ?? configuration.GetValue<string>("App:InstanceName");
+        options.HostName = options.HostName ?? configuration.GetValue("App:HostName", Environment.MachineName);
+        options.InstanceName = options.InstanceName ?? configuration.GetValue<string>("App:InstanceName");
 
-        return app;
+        return options;
     }
 }

@@ -337,8 +337,7 @@ public abstract partial class PlatformDbContextFactoryBase<TContext, TOptions> :
         // The key is built from the file, server and catalog only. Connection strings that differ
         // only in credentials or options therefore share one cached level. A connection string
         // that cannot be parsed throws here.
-        var key = $"{connectionStringBuilder.AttachDBFilename}|{connectionStringBuilder.DataSource}|{connectionStringBuilder.InitialCatalog}";
-        return key;
+        return $"{connectionStringBuilder.AttachDBFilename}|{connectionStringBuilder.DataSource}|{connectionStringBuilder.InitialCatalog}";
     }
 
     private static string? GetMigrationLevel(string connectionString)

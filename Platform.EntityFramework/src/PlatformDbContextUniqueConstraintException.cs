@@ -61,7 +61,7 @@ namespace Platform.EntityFramework
 				return entries.FirstOrDefault((e) =>
 					// Only by checking the pk values does it seem possible to determine targetted entry
 					// It is possible to detect it through the query parameters of the inner exception which is currently parsed, such as StatementText
-					HasMatchingKeyValues((EntityEntry) e, Value)
+					HasMatchingKeyValues(e, Value)
 				);
 
 			return Entries.FirstOrDefault();

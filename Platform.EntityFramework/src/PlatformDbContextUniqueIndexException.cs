@@ -71,7 +71,7 @@ namespace Platform.EntityFramework
 
 			if (entries.Count() > 1 && string.IsNullOrEmpty(Value) == false)
 				return entries.FirstOrDefault((e) =>
-					HasMatchingIndexValues((EntityEntry) e, index, Value)
+					HasMatchingIndexValues(e, index, Value)
 				);
 			else
                 return Entries.FirstOrDefault();

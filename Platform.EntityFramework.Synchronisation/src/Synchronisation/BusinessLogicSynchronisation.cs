@@ -20,7 +20,7 @@ namespace Platform.EntityFramework.Synchronisation
     {
         public async Task<bool> RunAsync(TContext context, DateTimeOffset now, CancellationToken cancellationToken)
         {
-            var ret = false;
+            var changed = false;
 
             // Changes applied while synchronising keep the incoming stamps; restamping them with
             // this host would make them look like local edits.
@@ -45,25 +45,25 @@ namespace Platform.EntityFramework.Synchronisation
                         entity.LastChangeDate = now;
                         entity.LastChangeOrigin = context.HostFullName;
                         await SoftDeleteRelatedEntitiesAsync(e, cancellationToken);
-                        ret = true;
+                        changed = true;
                         break;
 
                     case EntityState.Added:
                     case EntityState.Modified:
                         // Stamps only when different, so an entity already stamped with this now
-                        // and host leaves ret false.
+                        // and host leaves changed false.
                         if (entity.LastChangeDate != now
                             || entity.LastChangeOrigin != context.HostFullName)
                         {
                             entity.LastChangeDate = now;
                             entity.LastChangeOrigin = context.HostFullName;
-                            ret = true;
+                            changed = true;
                         }
 
                         break;
                 }
             }
-            return ret;
+            return changed;
 
         }
 

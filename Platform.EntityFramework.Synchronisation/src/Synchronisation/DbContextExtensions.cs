@@ -28,8 +28,7 @@ public static class DbContextExtensions
     {
         // These are the per-table, per-origin high-water marks of changes this copy has already
         // received from source. The other side uses them to work out what to send back.
-        SyncHistory[] histories = await context.Set<SyncHistory>().AsQueryable().Where(s => s.LastSyncOrigin == source).ToArrayAsync(cancellationToken);
-        return histories;
+        return await context.Set<SyncHistory>().AsQueryable().Where(s => s.LastSyncOrigin == source).ToArrayAsync(cancellationToken);
     }
 
     private static async Task GetSyncChangesAsync<TEntity>(this DbContext context, string target, SyncHistory[] request, List<object> changes, CancellationToken cancellationToken)
@@ -69,8 +68,8 @@ public static class DbContextExtensions
             if (typeof(ISyncState).IsAssignableFrom(entityType.ClrType))
             {
                 // We need to do this without an explicit cast as we don't know our TEntity type here
-                Task method = (Task)GetSyncChangesAsyncMethodInfo.MakeGenericMethod(entityType.ClrType).Invoke(null, new object[] { context, target, request, changes, cancellationToken })!;
-                await method;
+                Task task = (Task)GetSyncChangesAsyncMethodInfo.MakeGenericMethod(entityType.ClrType).Invoke(null, new object[] { context, target, request, changes, cancellationToken })!;
+                await task;
             }
         }
 
@@ -153,7 +152,7 @@ public static class DbContextExtensions
                 // Race condition where another context might be trying to update an entity we are updating.
                 foreach (EntityEntry entry in foreign.Entries.ToArray())
                 {
-                    ResolveForeignKeyConstraintAsync(entry, logger, cancellationToken);
+                    ResolveForeignKeyConstraint(entry, logger, cancellationToken);
                 }
             }
 
@@ -241,7 +240,7 @@ public static class DbContextExtensions
         }
     }
     
-    private static void ResolveForeignKeyConstraintAsync(this EntityEntry entry, ILogger? logger, CancellationToken cancellationToken)
+    private static void ResolveForeignKeyConstraint(this EntityEntry entry, ILogger? logger, CancellationToken cancellationToken)
     {
         ISyncState entity = (entry.Entity as ISyncState)!;
 
@@ -253,7 +252,7 @@ public static class DbContextExtensions
     
     private static async Task ResolveUniqueKeyConstraintAsync(this EntityEntry entry, IIndex index, object[] response, List<SqlCommand> commands, ILogger? logger, CancellationToken cancellationToken)
     {
-        DbContext context = (entry.Context as DbContext)!;
+        DbContext context = entry.Context;
         ISyncState entity = (entry.Entity as ISyncState)!;
         object?[] key = entry.GetUniqueKeyValues(index);
         object conflict = await context.SearchAsync(index, key, cancellationToken);
@@ -273,11 +272,11 @@ public static class DbContextExtensions
             logger.Debug($"Resolve Unique Key Use Remote {entity.GetType().Name} {entity.Id} local {state.LastChangeOrigin}:{state.LastChangeDate} < remote {entity.LastChangeOrigin}:{entity.LastChangeDate}");
             // The remote row wins. The local row's key is rewritten to the remote key by a queued
             // command.
-            entry.CascadeUseRemoteAsync(state, commands, cancellationToken);
+            entry.CascadeUseRemote(state, commands, cancellationToken);
         }
     }
 
-    private static void CascadeUseRemoteAsync(this EntityEntry remoteEntry, ISyncState conflict, List<SqlCommand> commands, CancellationToken cancellationToken)
+    private static void CascadeUseRemote(this EntityEntry remoteEntry, ISyncState conflict, List<SqlCommand> commands, CancellationToken cancellationToken)
     {
         // We are changing the primary id of the conflict, and we need to update any entities that are referencing this with a foreign key.
         string table = remoteEntry.Metadata.GetTableName()!;

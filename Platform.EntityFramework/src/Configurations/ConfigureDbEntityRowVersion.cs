@@ -19,6 +19,6 @@ internal class ConfigureDbEntityRowVersion < TContext >: DbModelBuilderConfigura
     /// property with exactly that name. It is stored as a row version and converted to a ulong.
     /// </summary>
     protected override void Configure(EntityTypeBuilder builder, TContext context) => builder.Property("RowVersion")
-                                                                                              .HasConversion((RowVersionToULongConverter)this.rowVersionConverter)
+                                                                                              .HasConversion(this.rowVersionConverter)
                                                                                               .IsRowVersion();
 }

@@ -31,16 +31,16 @@ public class DbUpdateUniqueConstraintException : DbUpdateExceptionWrapper
 		Index = match.Groups["index"].Value;
 		Value = match.Groups["value"].Value;
 
-		var r = Entries.Where(e => e.Metadata.GetTableName().IsLike(Table));
+		var tableEntries = Entries.Where(e => e.Metadata.GetTableName().IsLike(Table));
 		// With several entries on one table the duplicate value picks the entry; with one, it is
 		// taken as is.
-		if (r.Count() > 1)
+		if (tableEntries.Count() > 1)
 		{
-			Entry = r.FirstOrDefault(e => HasMatchingKeyValues(e, Value));
+			Entry = tableEntries.FirstOrDefault(e => HasMatchingKeyValues(e, Value));
 		}
 		else
 		{
-			Entry = r.FirstOrDefault();
+			Entry = tableEntries.FirstOrDefault();
 		}
 	}
 	public string Scheme { get; private set; }

@@ -28,27 +28,27 @@ public class DbUpdateUniqueIndexException : DbUpdateExceptionWrapper
         Index = match.Groups["index"].Value;
         Value = match.Groups["value"].Value;
 
-        var r = Entries.Where(e => e.Metadata.GetTableName().IsLike(Table));
+        var tableEntries = Entries.Where(e => e.Metadata.GetTableName().IsLike(Table));
         // No tracked entry for the named table leaves Entry and ConflictingIndex null.
-        if (r.Count() == 0)
+        if (tableEntries.Count() == 0)
         {
             return;
         }
         // The index is looked up by its database name on the first matching entry's entity type.
-        ConflictingIndex = r.First().Metadata.GetIndexes().FirstOrDefault(i => i.GetDatabaseName() == Index);
+        ConflictingIndex = tableEntries.First().Metadata.GetIndexes().FirstOrDefault(i => i.GetDatabaseName() == Index);
         if (ConflictingIndex == null)
         {
             return;
         }
-        if (r.Count() > 1)
+        if (tableEntries.Count() > 1)
         {
             // Entry may stay null when no entry's index values match the reported value.
-            Entry = r.FirstOrDefault(e => HasMatchingIndexValues(e, ConflictingIndex, Value));
+            Entry = tableEntries.FirstOrDefault(e => HasMatchingIndexValues(e, ConflictingIndex, Value));
 
         }
         else
         {
-            Entry = r.FirstOrDefault();
+            Entry = tableEntries.FirstOrDefault();
         }
     }
     private bool HasMatchingIndexValues(EntityEntry entry, IIndex index, string values)

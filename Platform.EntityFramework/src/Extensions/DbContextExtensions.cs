@@ -189,10 +189,9 @@ namespace Platform.EntityFramework.Extensions
                     {
                         while (await reader.ReadAsync(cancellationToken))
                         {
-                            int iField = reader.FieldCount;
                             // Each row gets a new array, so callers can keep rows without later
                             // reads overwriting them.
-                            object[] values = new object[iField];
+                            object[] values = new object[reader.FieldCount];
                             reader.GetValues(values);
                             yield return values;
                         }

@@ -74,8 +74,7 @@ namespace Platform.EntityFramework.Extensions
         {
             // The compiled delegate runs in memory against the local view; the expression itself
             // is translated for the database query. The expression is compiled on every call.
-            var result = dbset.Local.FirstOrDefault(condition.Compile()) ?? await dbset.FirstOrDefaultAsync(condition, cancellationToken);
-            return result;
+            return dbset.Local.FirstOrDefault(condition.Compile()) ?? await dbset.FirstOrDefaultAsync(condition, cancellationToken);
         }
 
         /// <summary>
@@ -90,8 +89,7 @@ namespace Platform.EntityFramework.Extensions
         {
             // The key values are boxed into an array in the order of the primary key's properties,
             // so the caller must pass them in that order.
-            var tsk = dbset.FindAsync(new object[] { id }, cancellationToken);
-            return tsk;
+            return dbset.FindAsync(new object[] { id }, cancellationToken);
         }
 
         /// <summary>
@@ -105,8 +103,7 @@ namespace Platform.EntityFramework.Extensions
         public static ValueTask<TEntity> FindOneAsync<TEntity, TKey1, TKey2>(this DbSet<TEntity> dbset, TKey1 id1, TKey2 id2, CancellationToken cancellationToken)
             where TEntity : class
         {
-            var tsk = dbset.FindAsync(new object[] { id1, id2 }, cancellationToken);
-            return tsk;
+            return dbset.FindAsync(new object[] { id1, id2 }, cancellationToken);
         }
 
         /// <summary>
@@ -121,8 +118,7 @@ namespace Platform.EntityFramework.Extensions
         public static ValueTask<TEntity> FindOneAsync<TEntity, TKey1, TKey2, TKey3>(this DbSet<TEntity> dbset, TKey1 id1, TKey2 id2, TKey3 id3, CancellationToken cancellationToken)
             where TEntity : class
         {
-            var tsk = dbset.FindAsync(new object[] { id1, id2, id3 }, cancellationToken);
-            return tsk;
+            return dbset.FindAsync(new object[] { id1, id2, id3 }, cancellationToken);
         }
     }
 
@@ -275,8 +271,7 @@ namespace Platform.EntityFramework.Extensions
                 queryCompiler.GetType().GetField("_queryContextFactory", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(queryCompiler);
             var dependencies = QueryContextFactoryDependenciesProperty.GetValue(queryContextFactory);
             var currentDbContext = dependencies.GetType().GetProperty("CurrentDbContext", BindingFlags.Instance | BindingFlags.Public).GetValue(dependencies) as ICurrentDbContext;
-            var dbContext = currentDbContext.Context;
-            return dbContext;
+            return currentDbContext.Context;
         }
 
         /// <summary>

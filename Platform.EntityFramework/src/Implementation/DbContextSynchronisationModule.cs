@@ -146,10 +146,10 @@ namespace Platform.EntityFramework.Implementation{
             var type = Context.Model.GetEntityTypes().FirstOrDefault(e => e.GetTableName() == item.TableName)?.ClrType;
             if (type == null) return;
             
-            var obj = await Context.FindAsync(type, new object[] { item.Id }, cancellationToken);
-            if (obj != null)
+            var entity = await Context.FindAsync(type, new object[] { item.Id }, cancellationToken);
+            if (entity != null)
             {
-                Context.Remove(obj);
+                Context.Remove(entity);
             }
             // The tombstone is stored even when the row was already gone, so the deletion is
             // passed on to later syncs.
@@ -210,16 +210,16 @@ namespace Platform.EntityFramework.Implementation{
             foreach (var fk in violationEntry.Metadata.GetReferencingForeignKeys())
             {
                 var properties = fk.Properties;
-                foreach (var cRow in data.GetRows(properties.First().DeclaringEntityType.ClrType))
+                foreach (var childRow in data.GetRows(properties.First().DeclaringEntityType.ClrType))
                 {
-                    var cRowEntity = Context.Entry(cRow);
-                    if(cRowEntity.HasPropertyValues(properties, new object[] { id }))
-                        cRowEntity.SetPropertyValues(properties, new object[] { oldid });
+                    var childEntry = Context.Entry(childRow);
+                    if(childEntry.HasPropertyValues(properties, new object[] { id }))
+                        childEntry.SetPropertyValues(properties, new object[] { oldid });
                     
                     
                     // Child rows are detached so they are picked up again as new work when their
                     // own table is processed.
-                    cRowEntity.State = EntityState.Detached;
+                    childEntry.State = EntityState.Detached;
                 }
             }
             
@@ -345,11 +345,7 @@ namespace Platform.EntityFramework.Implementation{
           
             // Returns every watermark recorded for that remote side; the remote uses them to send
             // only newer rows and tombstones.
-            var requests = await Context.Set<EntitySyncState>().Where(s => s.LastSyncOrigin == remoteOrigin).ToArrayAsync();
-            
-            
-
-            return requests;
+            return await Context.Set<EntitySyncState>().Where(s => s.LastSyncOrigin == remoteOrigin).ToArrayAsync();
         }
         public async Task<TResponse> CreateSyncResponseAsync<TResponse>(EntitySyncState[] request, TResponse response, CancellationToken cancellationToken) where TResponse:EntitySyncData
         {
@@ -439,8 +435,8 @@ namespace Platform.EntityFramework.Implementation{
                 {
                     var tombstone = stones[i];
                     
-                    var raw = Context.Entry(tombstone);
-                    var key = raw.GetPropertyValues(raw.Metadata.FindPrimaryKey().Properties).First().ToString();
+                    var tombstoneEntry = Context.Entry(tombstone);
+                    var key = tombstoneEntry.GetPropertyValues(tombstoneEntry.Metadata.FindPrimaryKey().Properties).First().ToString();
                     // The target row is removed and the remote tombstone is stored, so the
                     // deletion is passed on to later syncs.
                     await DeleteSyncRowAsync(tombstone, cancellationToken);
@@ -459,7 +455,7 @@ namespace Platform.EntityFramework.Implementation{
                     }
                     
                     
-                    var s = await Context.SaveChangesAsync(false, cancellationToken);
+                    await Context.SaveChangesAsync(false, cancellationToken);
                     Context.ChangeTracker.AcceptAllChanges();
                 }
 

@@ -97,30 +97,30 @@ namespace Platform.EntityFramework.Implementation
 
         private async Task CascadeUseRemoteAsync(DbContext context, EntitySync row, EntitySync violation, CancellationToken cancellationToken)
         {
-            EntityEntry<EntitySync> v = context.Entry(entity: violation);
-            EntityEntry<EntitySync> r = context.Entry(entity: row);
-            object[] k = r.GetPropertyValues(properties: r.Metadata.FindPrimaryKey()
-                                                          .Properties);
+            EntityEntry<EntitySync> violationEntry = context.Entry(entity: violation);
+            EntityEntry<EntitySync> rowEntry = context.Entry(entity: row);
+            object[] keyValues = rowEntry.GetPropertyValues(properties: rowEntry.Metadata.FindPrimaryKey()
+                                                                        .Properties);
 
-            v.State = EntityState.Detached;
-            r.State = EntityState.Detached;
+            violationEntry.State = EntityState.Detached;
+            rowEntry.State = EntityState.Detached;
 
-            await v.ChangePrimaryKeyAsync(values: k,
-                                          cancellationToken: cancellationToken);
+            await violationEntry.ChangePrimaryKeyAsync(values: keyValues,
+                                                       cancellationToken: cancellationToken);
         }
 
         private void CascadeUseLocal(DatabaseContext context, EntitySync row, EntitySync violation, EntitySyncData data, CancellationToken cancellationToken)
         {
-            Guid x = violation.Id;
-            Guid y = row.Id;
+            Guid violationId = violation.Id;
+            Guid rowId = row.Id;
 
             row.Id = violation.Id;
 
-            EntityEntry<EntitySync> v = context.Entry(entity: violation);
+            EntityEntry<EntitySync> violationEntry = context.Entry(entity: violation);
 
-            v.State = EntityState.Detached;
+            violationEntry.State = EntityState.Detached;
 
-            IEnumerable<IForeignKey> foreignKeys = v.Metadata.GetReferencingForeignKeys();
+            IEnumerable<IForeignKey> foreignKeys = violationEntry.Metadata.GetReferencingForeignKeys();
 
             foreach (IForeignKey foreignKey in foreignKeys)
             {
@@ -128,18 +128,18 @@ namespace Platform.EntityFramework.Implementation
                 IEnumerable<EntitySync>  rows       = data.GetRows(entityType: properties.First()
                                                                                           .DeclaringEntityType.ClrType);
 
-                foreach (EntitySync? r in rows)
+                foreach (EntitySync? childRow in rows)
                 {
-                    EntityEntry<EntitySync> e = context.Entry(entity: r);
+                    EntityEntry<EntitySync> childEntry = context.Entry(entity: childRow);
 
-                    if (e.HasPropertyValues(properties: properties,
-                                            values: new object[] { y }))
+                    if (childEntry.HasPropertyValues(properties: properties,
+                                                     values: new object[] { rowId }))
                     {
-                        e.SetPropertyValues(properties: properties,
-                                            values: new object[] { x });
+                        childEntry.SetPropertyValues(properties: properties,
+                                                     values: new object[] { violationId });
                     }
 
-                    e.State = EntityState.Detached;
+                    childEntry.State = EntityState.Detached;
                 }
             }
         }
@@ -191,10 +191,10 @@ namespace Platform.EntityFramework.Implementation
             string         rowOrigin = (string) entry.CurrentValues[propertyName: "LastChangeOrigin"];
 
             string? key = $"{{{string.Join(separator: ", ", values: entry.GetPropertyValues(properties: entry.Metadata.FindPrimaryKey().Properties))}}}";
-            var     d   = await entry.GetDatabaseValuesAsync(cancellationToken: cancellationToken);
+            var     databaseValues = await entry.GetDatabaseValuesAsync(cancellationToken: cancellationToken);
 
-            var localDate   = (DateTimeOffset) d["LastChangeDate"];
-            var localOrigin = (string) d["LastChangeOrigin"];
+            var localDate   = (DateTimeOffset) databaseValues["LastChangeDate"];
+            var localOrigin = (string) databaseValues["LastChangeOrigin"];
             
             if (localDate >= rowDate
              || (localDate == rowDate
@@ -281,9 +281,7 @@ namespace Platform.EntityFramework.Implementation
                                                     && e.LastChangeDate > state.LastChangeDate));
             }
 
-            EntityTombstone[] result = await queryable.ToArrayAsync(cancellationToken: cancellationToken);
-
-            return result;
+            return await queryable.ToArrayAsync(cancellationToken: cancellationToken);
         }
 
         private async Task UpdateSyncRowAsync(DatabaseContext context,
@@ -433,7 +431,7 @@ namespace Platform.EntityFramework.Implementation
 
         public async Task ProcessSyncResponseAsync(DatabaseContext context, string origin, EntitySyncState[] request, EntitySyncData response, CancellationToken cancellationToken)
         {
-            bool           cost     = false;
+            bool           failed   = false;
             SqlException?  sqlEx    = null;
 
             try
@@ -461,8 +459,8 @@ namespace Platform.EntityFramework.Implementation
                             }
                             catch (SqlException e) when (e.Number == 3930)
                             {
-                                cost  = true;
-                                sqlEx = e;
+                                failed = true;
+                                sqlEx  = e;
                             }
                         }
                         else
@@ -477,14 +475,14 @@ namespace Platform.EntityFramework.Implementation
                             }
                             catch (SqlException e) when (e.Number == 3930)
                             {
-                                cost  = true;
-                                sqlEx = e;
+                                failed = true;
+                                sqlEx  = e;
                             }
                         }
                     }
                 }
 
-                if (cost)
+                if (failed)
                 {
                     const string format = "Caught When Saving Changes Result : [{0}]";
 
@@ -505,12 +503,12 @@ namespace Platform.EntityFramework.Implementation
                     }
                     catch (SqlException e) when (e.Number == 3930)
                     {
-                        cost  = true;
-                        sqlEx = e;
+                        failed = true;
+                        sqlEx  = e;
                     }
                 }
 
-                if (cost)
+                if (failed)
                 {
                     const string format = "Caught When Saving Changes Result : [{0}]";
 
@@ -537,10 +535,8 @@ namespace Platform.EntityFramework.Implementation
                         {
                             saved = await context.SaveChangesAsync(cancellationToken: cancellationToken);
                         }
-                        catch (DbUpdateException e) when (e.InnerException is SqlException {Number: 2067} x)
+                        catch (DbUpdateException e) when (e.InnerException is SqlException {Number: 2067} sqlException)
                         {
-                            SqlException sqlException = (SqlException) e.InnerException!;
-
                             if (sqlException.State == 0)
                             {
                                 const string format =
@@ -558,19 +554,19 @@ namespace Platform.EntityFramework.Implementation
                             {
                                 const int start = 26;
 
-                                int index = x.Message.IndexOf(value: ". ", startIndex: start);
+                                int index = sqlException.Message.IndexOf(value: ". ", startIndex: start);
 
-                                string constraint = x.Message.Substring(startIndex: start,
-                                                                        length:      index - start);
+                                string constraint = sqlException.Message.Substring(startIndex: start,
+                                                                                   length:      index - start);
 
                                 int    nameStart = index + 2;
-                                int    nameEnd   = x.Message.IndexOf(value: ' ', startIndex: nameStart);
-                                string table     = x.Message.Substring(startIndex: nameStart, length: nameEnd - nameStart);
+                                int    nameEnd   = sqlException.Message.IndexOf(value: ' ', startIndex: nameStart);
+                                string table     = sqlException.Message.Substring(startIndex: nameStart, length: nameEnd - nameStart);
 
-                                int columnStart = x.Message.IndexOf(value: "(", startIndex: nameEnd + 1) + 1;
-                                int columnEnd   = x.Message.IndexOf(value: ")", startIndex: columnStart);
-                                string column = x.Message.Substring(startIndex: columnStart,
-                                                                    length:      columnEnd - columnStart);
+                                int columnStart = sqlException.Message.IndexOf(value: "(", startIndex: nameEnd + 1) + 1;
+                                int columnEnd   = sqlException.Message.IndexOf(value: ")", startIndex: columnStart);
+                                string column = sqlException.Message.Substring(startIndex: columnStart,
+                                                                               length:      columnEnd - columnStart);
 
                                 EntityEntry? entry = context.ChangeTracker.Entries()
                                                             .FirstOrDefault(predicate: e => e.Metadata.GetTableName() == table
@@ -596,10 +592,8 @@ namespace Platform.EntityFramework.Implementation
                             throw new ApplicationException(message: msg,
                                                            innerException: e);
                         }
-                        catch (DbUpdateException e) when (e.InnerException is SqlException {Number: 2601} x)
+                        catch (DbUpdateException e) when (e.InnerException is SqlException {Number: 2601} sqlException)
                         {
-                            SqlException sqlException = (SqlException) e.InnerException!;
-
                             if (sqlException.State == 0)
                             {
                                 const string format =

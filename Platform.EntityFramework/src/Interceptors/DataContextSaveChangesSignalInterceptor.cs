@@ -41,10 +41,10 @@ internal class DataContextSaveChangesSignalInterceptor : SaveChangesInterceptorB
     {
         if (DataContext == null) return false;
 
-        var args = new DataContextSavingChangesSignal(DataContext, StartDateTime, StartOffset, Properties, nested);
-        await SignalService.RaiseAsync(DataContext, args, cancellationToken);
+        var signal = new DataContextSavingChangesSignal(DataContext, StartDateTime, StartOffset, Properties, nested);
+        await SignalService.RaiseAsync(DataContext, signal, cancellationToken);
 
-        return args.WasModified;
+        return signal.WasModified;
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ namespace Platform.EntityFramework.Migrations
     /// </summary>
     public class PlatformMigrationSqlGenerator : SqlServerMigrationsSqlGenerator
     {
-        public PlatformMigrationSqlGenerator(MigrationsSqlGeneratorDependencies dependencies, ICommandBatchPreparer AnProvider) : base(dependencies, AnProvider)
+        public PlatformMigrationSqlGenerator(MigrationsSqlGeneratorDependencies dependencies, ICommandBatchPreparer commandBatchPreparer) : base(dependencies, commandBatchPreparer)
         {
         }
 

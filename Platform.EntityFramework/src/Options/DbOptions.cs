@@ -10,7 +10,7 @@ namespace Platform.EntityFramework.Options
     [OptionsRegistration(":Database")]
     public class DbOptions
     {
-        private const string MigrationDataTimeFormat = "yyyyMMddHHmmss";
+        private const string MigrationDateTimeFormat = "yyyyMMddHHmmss";
 
         public DbOptions() { }
 
@@ -61,7 +61,7 @@ namespace Platform.EntityFramework.Options
         /// <summary>
         /// Dates are formatted as yyyyMMddHHmmss to match the migration timestamps compared below.
         /// </summary>
-        public bool HasMigration(DateTime minimum, DateTime? maximum = null) => HasMigration(minimum.ToString(MigrationDataTimeFormat), maximum?.ToString(MigrationDataTimeFormat));
+        public bool HasMigration(DateTime minimum, DateTime? maximum = null) => HasMigration(minimum.ToString(MigrationDateTimeFormat), maximum?.ToString(MigrationDateTimeFormat));
 
         /// <summary>
         /// True when MigrationLevel lies within the bounds, inclusive. It is also true at design

@@ -19,7 +19,7 @@ class PlatformDbContextModelCacheKeyFactory : IModelCacheKeyFactory
     /// </summary>
     public object Create( DbContext context, bool designTime )
     {
-        var (_, platformDbContext) = (context, context as IPlatformDbContext);
+        var platformDbContext = context as IPlatformDbContext;
 
         if( platformDbContext?.PlatformOptions is not null ) 
             platformDbContext.PlatformOptions.IsDesignTime = designTime;

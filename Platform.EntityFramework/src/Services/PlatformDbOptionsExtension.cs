@@ -27,9 +27,9 @@ public class PlatformDbOptionsExtension : IDbContextOptionsExtension
     /// </summary>
     public PlatformDbOptionsExtension WithOptions( DbOptions options )
     {
-        var obj = Clone();
-        obj.Options = options;
-        return obj;
+        var copy = Clone();
+        copy.Options = options;
+        return copy;
     }
 
     #region IDbContextOptionsExtension implementation

@@ -72,9 +72,9 @@ public static class DbContextOptionsBuilderExtensions
 
         // if we don't use CreateSqlConnection here,
         // then EFContext's SqLite collation hack will fail
-        var cnnection = CreateSqliteConnection(connectionString);
+        var connection = CreateSqliteConnection(connectionString);
 
-        builder.UseSqlite(cnnection, sqlite =>
+        builder.UseSqlite(connection, sqlite =>
         {
             if (options.EnableGeography)
                 sqlite.UseNetTopologySuite();

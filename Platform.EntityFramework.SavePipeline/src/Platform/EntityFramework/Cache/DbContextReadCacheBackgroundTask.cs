@@ -95,11 +95,11 @@ namespace Platform.EntityFramework.Cache
             {
                 // Keys on the entity instance so each entity's state can be replayed into the
                 // cache and later restored in the primary context.
-                var intermidateDataContext = new Dictionary<object, EntityState>();
+                var entityStates = new Dictionary<object, EntityState>();
                 foreach (var e in GetChangedData(context.ChangeTracker.Entries()).ToList())
                 {
                     // cache state
-                    intermidateDataContext[e.Entity] = e.State;
+                    entityStates[e.Entity] = e.State;
                     // detach from the primary context so the cache context can track the entity
                     e.State = EntityState.Detached;
                 }
@@ -109,8 +109,8 @@ namespace Platform.EntityFramework.Cache
 				var db_cache = scope.ServiceProvider.GetRequiredService<TCacheContext>();
 
 				// repeat same changes in the context
-				foreach (var sample in intermidateDataContext)
-                    db_cache.Entry(sample.Key).State = sample.Value;
+				foreach (var entityState in entityStates)
+                    db_cache.Entry(entityState.Key).State = entityState.Value;
                 // Saving writes the replayed changes to the cache; the release step below then
                 // detaches the entities so the primary context can track them again.
                 await db_cache.SaveChangesAsync(cancellationToken);
@@ -118,8 +118,8 @@ namespace Platform.EntityFramework.Cache
 				foreach(var e in db_cache.ChangeTracker.Entries().ToList())
 					e.State = EntityState.Detached;
 				// restore state for primary context
-				foreach (var sample in intermidateDataContext)
-					context.Entry(sample.Key).State = sample.Value;
+				foreach (var entityState in entityStates)
+					context.Entry(entityState.Key).State = entityState.Value;
 				// The hook runs after the primary context's states have been restored.
 				await OnDataChangedAsync(db_cache, cancellationToken);		
             }

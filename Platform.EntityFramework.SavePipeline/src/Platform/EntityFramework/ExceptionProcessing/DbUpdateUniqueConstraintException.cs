@@ -10,8 +10,8 @@ namespace Platform.EntityFramework.ExceptionProcessing
     public class DbUpdateUniqueConstraintException : DbUpdateException
     {
         /// <summary>
-        /// Error numbers of the SQL Server messages this type relates to; none of them is read in
-        /// the shown code.
+        /// Error numbers of the SQL Server messages this type relates to; none of them is read by
+        /// this class.
         /// </summary>
         private const int SqlReferenceConstraint = 547;
         private const int SqlCannotInsertNull = 515;
