@@ -60,10 +60,10 @@ public static class HttpClientRegistration
                     .FirstOrDefault(m => m.GetGenericArguments().Length == 1 && m.GetParameters().Length == 1);
 
                 // Without an alias, each alias service type resolves to the client class itself.
-                foreach (var alternateInterfaceGroup in type.GetCustomAttributes<ServiceAliasAttribute>(true))
+                foreach (var serviceAttribute in type.GetCustomAttributes<ServiceAliasAttribute>(true))
                 {
                     collection.AddTransient(
-                        alternateInterfaceGroup.ServiceType,
+                        serviceAttribute.ServiceType,
                         p => p.GetRequiredService(type));
                 }
 

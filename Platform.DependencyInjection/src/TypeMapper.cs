@@ -15,11 +15,11 @@ namespace Platform.DependencyInjection
 			Add(name ?? typeof(TType).Name, typeof(TType), typeof(TBase));
 		}
 
-		internal static void Add(string name, Type type, Type baseClas)
+		internal static void Add(string name, Type type, Type baseClass)
 		{
 			lock (lockObject)
 			{
-				var info = new TypeMapInfo(name, type, baseClas);
+				var info = new TypeMapInfo(name, type, baseClass);
 				// Later additions with the same name or type replace earlier ones; the replaced
 				// entry may linger in the other table.
 				InfoByType[type] = info;

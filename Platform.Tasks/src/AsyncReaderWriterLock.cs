@@ -153,7 +153,7 @@ public class AsyncReaderWriterLock{
 
     // Timeout and cancellation race on the same source; the first Try call wins and the others
     // become no-ops.
-    using( var timeoutTask = new TimeoutTimer( () => tcs.TrySetException( new TimeoutException() ), timeout ) )
+    using( var timeoutTimer = new TimeoutTimer( () => tcs.TrySetException( new TimeoutException() ), timeout ) )
     using( var registration = cancellationToken.Register( () => tcs.TrySetCanceled() ) ){
       await tcs.Task;
     }

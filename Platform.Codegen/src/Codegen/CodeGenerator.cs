@@ -221,8 +221,8 @@ public abstract partial class CodeGenerator
                 {
                     try
                     {
-                        var test = Convert.ChangeType(value, target.PropertyType);
-                        target.SetValue(result, test);
+                        var converted = Convert.ChangeType(value, target.PropertyType);
+                        target.SetValue(result, converted);
                     }
                     catch { /* Ignore convert errors */}
                 }

@@ -43,9 +43,9 @@ namespace Platform.Codegen {
             // loop then comes back to it. A requirement cycle recurses without end. Names not
             // present in the list are ignored.
             foreach (var required in generator.Requirements) {
-                var dependHelper = generators.FirstOrDefault(g => g.Name == required);
-                if (dependHelper != null) {
-                    await RunGeneratorAsync(generators, dependHelper, cancellationToken);
+                var requiredGenerator = generators.FirstOrDefault(g => g.Name == required);
+                if (requiredGenerator != null) {
+                    await RunGeneratorAsync(generators, requiredGenerator, cancellationToken);
                     return;
                 }
             }

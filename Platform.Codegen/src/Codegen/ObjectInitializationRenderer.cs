@@ -116,7 +116,7 @@ public class ObjectInitializationRenderer
 
         type = type.UnwrapNullableType();
         string? literal = RenderLiteral(value);
-        string type2 = RenderType(type);
+        string typeName = RenderType(type);
 
         // Arrays render as collection expressions, and an empty array becomes "[]".
         if( literal == null && type.IsArray)
@@ -138,9 +138,9 @@ public class ObjectInitializationRenderer
             if (UsePropertyCallback != null)
                 properties = properties!.Where((p) => UsePropertyCallback(value, p.Name)).ToArray();
             if (properties!.Length == 0)
-                return $"{prefix}new {type2}()";
+                return $"{prefix}new {typeName}()";
 
-            return $"{prefix}new {type2}\r\n{{\r\n    {properties.Select((p, i) => RenderPropertyInitializationCode(value, p)).Render(this.ListOptions)}\r\n}}"; 
+            return $"{prefix}new {typeName}\r\n{{\r\n    {properties.Select((p, i) => RenderPropertyInitializationCode(value, p)).Render(this.ListOptions)}\r\n}}"; 
         }
         else if (literal == null && IsConstructorInitializerClass(type, out ParameterInfo[]? parameters))
         {
@@ -148,9 +148,9 @@ public class ObjectInitializationRenderer
             if (UsePropertyCallback != null)
                 parameters = parameters!.Where((p) => !p.IsOptional || UsePropertyCallback(value, p.Name!)).ToArray();
             if (parameters!.Length == 0)
-                return $"{prefix}new {type2}()";
+                return $"{prefix}new {typeName}()";
 
-            return $"{prefix}new {type2}(\r\n    {parameters.Select((p, i) => RenderParameterInitializationCode(value, p)).Render(ListOptions)}\r\n)"; 
+            return $"{prefix}new {typeName}(\r\n    {parameters.Select((p, i) => RenderParameterInitializationCode(value, p)).Render(ListOptions)}\r\n)"; 
         }
         
         // Unsupported values are emitted inside a comment, so the output has no code for them.

@@ -302,7 +302,7 @@ namespace Platform.Modules.Implementation
                 .Where(arg => arg != RegisterServiceFlag)
                 .Select(EscapeCommandLineArgument)
                 .ToList();
-            args.Add("-service");
+            args.Add(RunAsServiceFlag);
 
             string programPath = Process.GetCurrentProcess().MainModule.FileName;
             // Under dotnet.exe the first argument is the program's dll and must stay. Otherwise it

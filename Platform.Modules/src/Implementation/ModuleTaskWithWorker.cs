@@ -276,7 +276,7 @@ namespace Platform.Modules.Implementation
             // Asynchronous continuations keep the rest of the runner off the thread that cancels
             // the token.
             var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            using var cts = cancellationToken.Register(() => tcs.TrySetCanceled());
+            using var registration = cancellationToken.Register(() => tcs.TrySetCanceled());
 
             await tcs.Task;
         }
@@ -295,25 +295,25 @@ namespace Platform.Modules.Implementation
                 WorkerTasks.Clear();
             }
 
-            foreach (var y in Disposables.Where(y => y != null))
+            foreach (var entry in Disposables.Where(y => y != null))
             {
                 try
                 {
-                    if (y is IDisposable disposable)
+                    if (entry is IDisposable disposable)
                     {
                         disposable.Dispose();
                     }
 
                     // An object that is both kinds is disposed both ways; each type must tolerate
                     // that.
-                    if (y is IAsyncDisposable asyncDisposable)
+                    if (entry is IAsyncDisposable asyncDisposable)
                     {
                         await asyncDisposable.DisposeAsync();
                     }
                 }
                 catch (Exception exception)
                 {
-                    Logger.Error(LoggerContext, exception, $"Failed to cleanup object {y}");
+                    Logger.Error(LoggerContext, exception, $"Failed to cleanup object {entry}");
                 }
             }
 

@@ -102,18 +102,18 @@ namespace Platform.Services
         public async Task PublishSerialAsync(TNotification notification, CancellationToken cancellationToken)
         {
             // The first listener that throws stops the rest from running.
-            var Listeners = GetListeners();
-            foreach (var Listener in Listeners)
+            var listeners = GetListeners();
+            foreach (var listener in listeners)
             {
-                await Listener.RunAsync(notification, cancellationToken);
+                await listener.RunAsync(notification, cancellationToken);
             }
         }
 
         public async Task PublishParallelAsync(TNotification notification, CancellationToken cancellationToken)
         {
-            var Listeners = GetListeners();
+            var listeners = GetListeners();
             // Any exception from a listener surfaces after all listeners have completed.
-            await Task.WhenAll(Listeners.Select(l => l.RunAsync(notification, cancellationToken)).ToList());
+            await Task.WhenAll(listeners.Select(l => l.RunAsync(notification, cancellationToken)).ToList());
         }
 
 

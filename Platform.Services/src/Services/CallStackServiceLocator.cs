@@ -11,10 +11,10 @@ namespace Platform.Services {
             // Throws if ServiceProvider was never set in this call flow. The new scope is only
             // current for this flow and its children; callers above the awaiting method keep their
             // own value.
-            IServiceScope TheReturn = ServiceProvider.CreateScope();
+            IServiceScope scope = ServiceProvider.CreateScope();
             // The caller owns disposal of the returned scope.
-            ServiceScope = TheReturn;
-            return TheReturn;
+            ServiceScope = scope;
+            return scope;
         }
     }
 }

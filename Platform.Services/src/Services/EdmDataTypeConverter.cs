@@ -44,8 +44,8 @@ namespace Platform.Services
 
 		public bool TryParseValue<TValue>(string source, out TValue value)
 		{
-			var result = TryParseValue(source, typeof(TValue), out var temp);
-			value = (result) ? (TValue)temp : default(TValue);
+			var result = TryParseValue(source, typeof(TValue), out var parsed);
+			value = (result) ? (TValue)parsed : default(TValue);
 
 			return result;
 		}
@@ -83,9 +83,9 @@ namespace Platform.Services
 
 		public bool TryConvert<TValue>(object source, out TValue value)
 		{
-			var result = TryConvert(source, typeof(TValue), out var temp);
+			var result = TryConvert(source, typeof(TValue), out var converted);
 
-			value = (result) ? (TValue)temp : default(TValue);
+			value = (result) ? (TValue)converted : default(TValue);
 
 			return result;
 		}

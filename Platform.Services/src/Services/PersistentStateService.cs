@@ -61,7 +61,7 @@ public class PersistentStateService : IPersistentStateService
         }
 
         return await LoadUserStateAsync(
-            (string)null,
+            null,
             defaultCallback,
             cancellationToken);
     }
@@ -152,7 +152,7 @@ public class PersistentStateService : IPersistentStateService
         else
         {
             await SaveUserStateAsync(
-                (string)null,
+                null,
                 model,
                 cancellationToken);
         }
@@ -246,8 +246,8 @@ public class PersistentStateService : IPersistentStateService
                 target);
         }
 
-        var bytes = JsonSerializer.Serialize(dictionary, JsonOptions);
+        var serialized = JsonSerializer.Serialize(dictionary, JsonOptions);
 
-        return JsonDocument.Parse(bytes).RootElement;
+        return JsonDocument.Parse(serialized).RootElement;
     }
 }

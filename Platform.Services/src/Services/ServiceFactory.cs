@@ -20,16 +20,14 @@ namespace Platform.Services
 		{
 			// Returns every registered implementation of T in registration order, empty when none
 			// is registered.
-			var services = Provider.GetServices<T>();
-			return services;
+			return Provider.GetServices<T>();
 		}
 
 		public T GetService()
 		{
 			// With several registrations this yields the last one registered, and null when T is
 			// not registered.
-			var service = Provider.GetService<T>();
-			return service;
+			return Provider.GetService<T>();
 		}
 	}
 }

@@ -33,7 +33,7 @@ internal class TypeMapper : ITypeMapper
 
         // format placeholders: {0} type name, {1} type full name, {2} map type name, {3} map type
         // full name. Example: "{2}.{0}" gives "Base.Derived".
-        var info = string.Format(
+        var name = string.Format(
             format,
             type.Name,
             type.FullName,
@@ -52,9 +52,9 @@ internal class TypeMapper : ITypeMapper
 
             // Re-adding a type overwrites its name, but the old name still maps back to the type
             // in InfoByName.
-            map.InfoByType[type] = info;
+            map.InfoByType[type] = name;
             // Two types producing the same name leave the later one in InfoByName.
-            map.InfoByName[info] = type;
+            map.InfoByName[name] = type;
         }
     }
 

@@ -22,8 +22,8 @@ public static class CsdlExtensions
     {
         foreach (var element in document.Descendants(XName.Get(name, ns)))
         {
-            var entityTypeName = element.Attribute("Name")?.Value;
-            if (!string.IsNullOrEmpty(entityTypeName))
+            var elementName = element.Attribute("Name")?.Value;
+            if (!string.IsNullOrEmpty(elementName))
                 yield return element;
         }
     }

@@ -3,7 +3,7 @@ using Platform.DependencyInjection;
 namespace Platform.Services.Options
 {
     /// <summary>
-    /// Provides configuration options for the <see cref="AccessCodeGenerator"/>.
+    /// Provides configuration options for the <see cref="AccessCodeGeneratorService"/>.
     /// </summary>
     [OptionsRegistration("TokenGenerator")]
     public class AccessCodeGeneratorOptions

@@ -11,8 +11,7 @@ namespace Microsoft.Extensions.DependencyInjection
 		/// </summary>
 		public static IServiceCollection AddFactory<TService>(this IServiceCollection serviceBuilder)
 		{
-			var provider = serviceBuilder.AddSingleton<IServiceFactory<TService>, ServiceFactory<TService>>();
-			return provider;
+			return serviceBuilder.AddSingleton<IServiceFactory<TService>, ServiceFactory<TService>>();
 		}
 	}
 }
