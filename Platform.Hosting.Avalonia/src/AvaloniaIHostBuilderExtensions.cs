@@ -162,13 +162,13 @@ public static class AvaloniaIHostBuilderExtensions
         // The command line value wins over the executable directory, which wins over the current
         // directory.
         var commandLineContentRoot = CommandLineArguments.GetFirstByName("ContentRoot");
-        var processmodule          = Process.GetCurrentProcess().MainModule?.FileName;
-        var processpath            = processmodule == null ? null : Path.GetDirectoryName(processmodule);
+        var executablePath         = Process.GetCurrentProcess().MainModule?.FileName;
+        var executableDirectory    = executablePath == null ? null : Path.GetDirectoryName(executablePath);
 
         string? path = null;
-        if (processpath != null)
+        if (executableDirectory != null)
         {
-            path = processpath;
+            path = executableDirectory;
         }
         if (commandLineContentRoot != null)
         {
@@ -328,10 +328,10 @@ public static class AvaloniaIHostBuilderExtensions
                               builder.SetDefaultSetting("App:HostId",          hostId);
 
 
-        var processmodule = Process.GetCurrentProcess().MainModule?.FileName;
-        var processpath   = processmodule == null ? null : Path.GetDirectoryName(processmodule);
-        if (processmodule != null)       builder.SetDefaultSetting("App:ApplicationExecutable", processmodule);
-        if (processpath != null)         builder.SetDefaultSetting("App:ApplicationDirectory",  processpath);
+        var executablePath      = Process.GetCurrentProcess().MainModule?.FileName;
+        var executableDirectory = executablePath == null ? null : Path.GetDirectoryName(executablePath);
+        if (executablePath != null)      builder.SetDefaultSetting("App:ApplicationExecutable", executablePath);
+        if (executableDirectory != null) builder.SetDefaultSetting("App:ApplicationDirectory",  executableDirectory);
                 
         builder.SetDefaultSetting("App:StartupDirectory", Directory.GetCurrentDirectory());
         builder.SetDefaultSetting("App:ContentDirectory", GetContentRoot());

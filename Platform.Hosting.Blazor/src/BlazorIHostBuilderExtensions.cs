@@ -38,7 +38,7 @@ public static class BlazorIHostBuilderExtensions {
             services.AddSingleton<IHostedService, BlazorBackgroundTask>();
             services.AddSingleton<IHostExit, BlazorExit>();
             // The builder must be a PlatformBlazorHostBuilder, otherwise this cast throws.
-            var host = ((PlatformBlazorHostBuilder)hostBuilder).WebAssemblyHostBuilder;
+            var webAssemblyHostBuilder = ((PlatformBlazorHostBuilder)hostBuilder).WebAssemblyHostBuilder;
         });
         return hostBuilder;
     }
@@ -83,18 +83,18 @@ public static class BlazorIHostBuilderExtensions {
     /// and cannot await.
     /// </summary>
     public static async Task<IHostBuilder> UsePlatformBlazorConfigurationAsync(this IHostBuilder hostBuilder, DefaultSettingsConfigurationSource source, Assembly mainAssembly, CancellationToken cancellationToken) {
-        var host = ((PlatformBlazorHostBuilder)hostBuilder).WebAssemblyHostBuilder;
-        var appsettings_hostname_json = await LoadHostNameConfigurationStreamAsync(hostBuilder, mainAssembly, cancellationToken);
-        var appsettings_default_json = await LoadConfigurationStreamAsync(hostBuilder, mainAssembly, $"appsettings.default.json", cancellationToken);
+        var webAssemblyHostBuilder = ((PlatformBlazorHostBuilder)hostBuilder).WebAssemblyHostBuilder;
+        var hostNameSettingsSource = await LoadHostNameConfigurationStreamAsync(hostBuilder, mainAssembly, cancellationToken);
+        var defaultSettingsFileSource = await LoadConfigurationStreamAsync(hostBuilder, mainAssembly, $"appsettings.default.json", cancellationToken);
         hostBuilder.ConfigureAppConfiguration(configBuilder => {
-            if (appsettings_hostname_json != null) {
+            if (hostNameSettingsSource != null) {
                 // Each insert goes to position 0, so the final order is defaults,
                 // appsettings.default.json, then the host-name file, with later sources overriding
                 // earlier ones; all sit below sources added before.
-                BlazorIConfigurationBuilderExtensions.Insert(configBuilder, 0, appsettings_hostname_json);
+                BlazorIConfigurationBuilderExtensions.Insert(configBuilder, 0, hostNameSettingsSource);
             }
-            if (appsettings_default_json != null) {
-                BlazorIConfigurationBuilderExtensions.Insert(configBuilder, 0, appsettings_default_json);
+            if (defaultSettingsFileSource != null) {
+                BlazorIConfigurationBuilderExtensions.Insert(configBuilder, 0, defaultSettingsFileSource);
             }
             if (source != null) {
                 BlazorIConfigurationBuilderExtensions.Insert(configBuilder, 0, source);
@@ -112,7 +112,7 @@ public static class BlazorIHostBuilderExtensions {
     }
 
     public static IHostBuilder UsePlatformBlazorSettings(this IHostBuilder hostBuilder) {
-        var host = (PlatformBlazorHostBuilder)hostBuilder;
+        var blazorHostBuilder = (PlatformBlazorHostBuilder)hostBuilder;
         var assembly = (Assembly)hostBuilder.Properties["MainAssembly"];
         var assemblyName = assembly.GetName();
         var version = assemblyName.Version ?? new();
@@ -139,21 +139,21 @@ public static class BlazorIHostBuilderExtensions {
         }
         var hostFullName = string.Join(":", new string[] { serviceName, hostName, instanceName }.Where(i => !string.IsNullOrWhiteSpace(i)));
 
-        var uriBuilder = new UriBuilder(new Uri(host.WebAssemblyHostBuilder.HostEnvironment.BaseAddress));
+        var uriBuilder = new UriBuilder(new Uri(blazorHostBuilder.WebAssemblyHostBuilder.HostEnvironment.BaseAddress));
         hostBuilder.SetDefaultSetting("Logging:IsEnabled", "true");
         hostBuilder.SetDefaultSetting("Logging:BackgroundQueueSize", "0");
         hostBuilder.SetDefaultSetting("Logging:IncludeScopes", "false");
         hostBuilder.SetDefaultSetting("Logging:LogLevel:Default", "Information");
         hostBuilder.SetDefaultSetting("Logging:Http:IsEnabled", "true");
-        hostBuilder.SetDefaultSetting("Logging:Http:Address", $"{host.WebAssemblyHostBuilder.HostEnvironment.BaseAddress}");
+        hostBuilder.SetDefaultSetting("Logging:Http:Address", $"{blazorHostBuilder.WebAssemblyHostBuilder.HostEnvironment.BaseAddress}");
         hostBuilder.SetDefaultSetting("Logging:Http:FlushPeriod", "00:00:05");
         hostBuilder.SetDefaultSetting("Logging:Console:IsEnabled", $"true");
         hostBuilder.SetDefaultSetting("Logging:Blazor:IsEnabled", $"true");
         hostBuilder.SetDefaultSetting("Logging:Blazor:FlushPeriod", "00:00:00");
         hostBuilder.SetDefaultSetting("Logging:Blazor:BackgroundQueueSize", "0");
 
-        hostBuilder.SetDefaultSetting("App:Environment", $"{host.WebAssemblyHostBuilder.HostEnvironment.Environment}");
-        hostBuilder.SetDefaultSetting("App:BaseAddress", $"{host.WebAssemblyHostBuilder.HostEnvironment.BaseAddress}");
+        hostBuilder.SetDefaultSetting("App:Environment", $"{blazorHostBuilder.WebAssemblyHostBuilder.HostEnvironment.Environment}");
+        hostBuilder.SetDefaultSetting("App:BaseAddress", $"{blazorHostBuilder.WebAssemblyHostBuilder.HostEnvironment.BaseAddress}");
         hostBuilder.SetDefaultSetting("App:Version", $"{version}");
         hostBuilder.SetDefaultSetting("App:BaseScheme", uriBuilder.Scheme);
         hostBuilder.SetDefaultSetting("App:BaseHostname", uriBuilder.Host);
@@ -168,17 +168,17 @@ public static class BlazorIHostBuilderExtensions {
         hostBuilder.SetDefaultSetting("App:ProductName", productName);
         hostBuilder.SetDefaultSetting("App:Title", title);
         if (!string.IsNullOrWhiteSpace(serviceName)) {
-            host.SetDefaultSetting("App:ServiceName", serviceName);
+            blazorHostBuilder.SetDefaultSetting("App:ServiceName", serviceName);
         }
         if (!string.IsNullOrWhiteSpace(hostName)) {
-            host.SetDefaultSetting("App:HostName", hostName);
+            blazorHostBuilder.SetDefaultSetting("App:HostName", hostName);
         }
         if (!string.IsNullOrWhiteSpace(instanceName)) {
-            host.SetDefaultSetting("App:InstanceName", instanceName);
+            blazorHostBuilder.SetDefaultSetting("App:InstanceName", instanceName);
         }
         // Stored as a placeholder pattern over the three App settings, so overriding any one of
         // them changes the full name.
-        host.SetDefaultSetting("App:HostFullName", "{:App:ServiceName}:{:App:HostName}:{:App:InstanceName}");
+        blazorHostBuilder.SetDefaultSetting("App:HostFullName", "{:App:ServiceName}:{:App:HostName}:{:App:InstanceName}");
         if (description != null) {
             hostBuilder.SetDefaultSetting("App:Description", description);
         }

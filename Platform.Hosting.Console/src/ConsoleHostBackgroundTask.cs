@@ -79,16 +79,16 @@ public partial class ConsoleHostBackgroundTask : HostBackgroundTask
         // "No", empty or missing disables the check; "true" means fail at once if another copy
         // runs; any other value is parsed as the wait time, falling back to zero if it cannot be
         // parsed.
-        string type = Configuration.GetValue<string>(key: "App:SingleInstance", defaultValue: "No");
-        if (string.IsNullOrEmpty(value: type) || type.IsLike(target: "no"))
+        string singleInstance = Configuration.GetValue<string>(key: "App:SingleInstance", defaultValue: "No");
+        if (string.IsNullOrEmpty(value: singleInstance) || singleInstance.IsLike(target: "no"))
         {
             return;
         }
 
         string name = Configuration.GetValue<string>(key: "App:ApplicationName", defaultValue: "SingleInstanceMonitor");
 
-        TimeSpan time = type.IsLike(target: "true") ? TimeSpan.FromSeconds(value: 0) :
-          type.ToTimeSpan(@default: TimeSpan.FromSeconds(value: 0));
+        TimeSpan time = singleInstance.IsLike(target: "true") ? TimeSpan.FromSeconds(value: 0) :
+          singleInstance.ToTimeSpan(@default: TimeSpan.FromSeconds(value: 0));
 
         MutexCancellationTokenSource = new CancellationTokenSource();
           
@@ -199,9 +199,9 @@ public partial class ConsoleHostBackgroundTask : HostBackgroundTask
 
         using CancellationTokenRegistration cregistration = cancellationToken.Register(callback: () => cancellation.Set());
 
-        CancellationToken tokensource = source.Token;
+        CancellationToken timeoutToken = source.Token;
 
-        using CancellationTokenRegistration tregistration = tokensource.Register(callback: () => timeout.Set());
+        using CancellationTokenRegistration tregistration = timeoutToken.Register(callback: () => timeout.Set());
 
         while (true)
         {

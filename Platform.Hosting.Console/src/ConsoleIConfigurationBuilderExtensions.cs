@@ -34,14 +34,14 @@ namespace Platform.Hosting
                 // The embedded file is matched by name suffix, in any case (design-time reads
                 // appsettings.default.json), because embedded resource names carry a namespace
                 // prefix; the first match is used.
-                var f = provider.GetDirectoryContents(null).FirstOrDefault(i => i.Name.EndsWith("appsettings.Default.json", StringComparison.OrdinalIgnoreCase));
+                var defaultSettingsFile = provider.GetDirectoryContents(null).FirstOrDefault(i => i.Name.EndsWith("appsettings.Default.json", StringComparison.OrdinalIgnoreCase));
                 // Without an embedded copy, a physical appsettings.Default.json next to the app is
                 // tried instead. The embedded copy cannot change at runtime, so it is not watched
                 // for reload.
-                if (f == null)
+                if (defaultSettingsFile == null)
                     builder.AddJsonFile("appsettings.Default.json", true, true);
                 else
-                    builder.AddJsonFile(provider, f.Name, true, false);
+                    builder.AddJsonFile(provider, defaultSettingsFile.Name, true, false);
             }
 
             builder.AddJsonFile("appsettings.json", true, true);

@@ -120,10 +120,10 @@ namespace Platform.Hosting
                     continue;
                 }
 
-                string s = Configuration.GetValue(key: item, defaultValue: "");
-                if (!string.IsNullOrEmpty(value: s))
+                string value = Configuration.GetValue(key: item, defaultValue: "");
+                if (!string.IsNullOrEmpty(value: value))
                 {
-                    information.AppendLine(value: $"{item}: {s}");
+                    information.AppendLine(value: $"{item}: {value}");
                 }
             }
 

@@ -32,7 +32,7 @@ public static class WebApplicationExtensions
         {
             // A failure is reported as exit code -2 when IHostExit is registered. It is not
             // rethrown.
-            exit?.Fail(-2, exception);
+            exit?.Fail(ExitCodes.UnhandledException, exception);
         }
         finally
         {

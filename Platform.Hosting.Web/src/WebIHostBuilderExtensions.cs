@@ -42,9 +42,9 @@ public static class WebIHostBuilderExtensions
         string? binPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule!.FileName);
         // Redirected input is treated as running as a service. The content root then becomes the
         // executable's directory instead of the working directory.
-        bool isLinuxService = System.Console.IsInputRedirected;
+        bool isService = System.Console.IsInputRedirected;
         string? contentPath = default;
-        if (isLinuxService)
+        if (isService)
         {
             contentPath = binPath;
         }

@@ -54,15 +54,15 @@ public partial class WpfHostBackgroundTask : HostBackgroundTask
 	{
 		// "No" or empty disables; "true" means zero wait, any other value is parsed as a wait
 		// time.
-		var sio = Configuration.GetValue("App:SingleInstance", "No");
-		if (String.IsNullOrEmpty(sio) || sio.IsLike("no"))
+		var singleInstance = Configuration.GetValue("App:SingleInstance", "No");
+		if (String.IsNullOrEmpty(singleInstance) || singleInstance.IsLike("no"))
 		{
 			// No Single Instance Monitor
 			return;
 		}
 
 		var name = Configuration.GetValue("App:ApplicationName", "SingleInstanceMonitor");
-		var duration = sio.IsLike("true") ? TimeSpan.FromSeconds(0) : sio.ToTimeSpan(TimeSpan.FromSeconds(0));
+		var duration = singleInstance.IsLike("true") ? TimeSpan.FromSeconds(0) : singleInstance.ToTimeSpan(TimeSpan.FromSeconds(0));
 
 		MutexCancellationTokenSource = new CancellationTokenSource();
 		// Continuations run asynchronously so the monitor thread is not hijacked by StartAsync

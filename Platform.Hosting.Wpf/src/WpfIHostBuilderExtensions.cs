@@ -94,7 +94,7 @@ public static class WpfIHostBuilderExtensions
 	public static IHostBuilder UsePlatformWpfSettings(this IHostBuilder builder)
 	{
 		// Throws if MainAssembly was not stored in the builder properties beforehand.
-		var MainAssembly = (Assembly)builder.Properties["MainAssembly"];
+		var mainAssembly = (Assembly)builder.Properties["MainAssembly"];
 
 		// Default Logging
 		builder.SetDefaultSetting("Logging:IncludeScopes", "false");
@@ -108,35 +108,35 @@ public static class WpfIHostBuilderExtensions
 		builder.SetDefaultSetting("Logging:Interactive:IsEnabled", "false");
 		builder.SetDefaultSetting("Logging:File:IsEnabled", "true");
 
-		var AssemblyName = MainAssembly.GetName();
-		var AssemblyVersion = AssemblyName.Version ?? new();
-		var AssemblyFilePath = Path.GetFullPath(MainAssembly.Location).MakeValidFilePath();
-		var AssemblyFileName = Path.GetFileNameWithoutExtension(AssemblyFilePath).MakeValidFileName();
+		var mainAssemblyName = mainAssembly.GetName();
+		var mainAssemblyVersion = mainAssemblyName.Version ?? new();
+		var mainAssemblyPath = Path.GetFullPath(mainAssembly.Location).MakeValidFilePath();
+		var mainAssemblyFileName = Path.GetFileNameWithoutExtension(mainAssemblyPath).MakeValidFileName();
 
-		var Company = MainAssembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company;
-		var Product = MainAssembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product;
-		var Title = MainAssembly.GetCustomAttribute<AssemblyTitleAttribute>()?.Title;
-		var Description = MainAssembly.GetCustomAttribute<AssemblyDescriptionAttribute>()?.Description;
+		var companyName = mainAssembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company;
+		var productName = mainAssembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product;
+		var titleName = mainAssembly.GetCustomAttribute<AssemblyTitleAttribute>()?.Title;
+		var descriptionName = mainAssembly.GetCustomAttribute<AssemblyDescriptionAttribute>()?.Description;
 		// Falls back to the first dotted segment of the assembly name, e.g. Contoso.Tools.App
 		// gives Contoso.
-		var HostType = MainAssembly.GetCustomAttribute<HostIdAttribute>()?.HostType ?? AssemblyName.Name?.Split('.').FirstOrDefault();
+		var hostType = mainAssembly.GetCustomAttribute<HostIdAttribute>()?.HostType ?? mainAssemblyName.Name?.Split('.').FirstOrDefault();
 
-		var hostSpecifier = HostType ?? "";
-		var Company_Specifier = Company ?? "";
-		var Product_Id = Product ?? AssemblyName.Name ?? "";
-		var Application_Name = AssemblyName.Name;
-		var Os_Service_Name___Display_Name = $"{Title ?? Product_Id} v{AssemblyVersion}";
-		var OS_Service_Name___Description = $"{Description ?? Product_Id} v{AssemblyVersion}";
+		var hostSpecifier = hostType ?? "";
+		var applicationCompanyName = companyName ?? "";
+		var applicationProductName = productName ?? mainAssemblyName.Name ?? "";
+		var applicationName = mainAssemblyName.Name;
+		var applicationTitle = $"{titleName ?? applicationProductName} v{mainAssemblyVersion}";
+		var applicationDescription = $"{descriptionName ?? applicationProductName} v{mainAssemblyVersion}";
 
-		var argsarray = Environment.GetCommandLineArgs();
-		// Starts at 1 so argsarray[i - 1] is always valid; "-Environment NAME=VALUE" sets a
+		var arguments = Environment.GetCommandLineArgs();
+		// Starts at 1 so arguments[i - 1] is always valid; "-Environment NAME=VALUE" sets a
 		// process variable and "-Environment NAME" removes it.
-		for (var i = 1; i < argsarray.Length; i++)
+		for (var i = 1; i < arguments.Length; i++)
 		{
 			// Runs before the variables are read below so command-line overrides take effect.
-			if (argsarray[i - 1].IsLike("-Environment"))
+			if (arguments[i - 1].IsLike("-Environment"))
 			{
-				var kv = argsarray[i].Split('=');
+				var kv = arguments[i].Split('=');
 				// A value containing = splits into more than two parts and is ignored.
 				if (kv.Length == 2)
 				{
@@ -149,100 +149,100 @@ public static class WpfIHostBuilderExtensions
 			}
 		}
 
-		var environment_name = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
-		var test_environment = Environment.GetEnvironmentVariable("TEST_ENVIRONMENT");
-		var computer_name = Environment.GetEnvironmentVariable("COMPUTERNAME");
-		var local_hostname = Environment.GetEnvironmentVariable("LocalHostname");
-		var local_instancename = Environment.GetEnvironmentVariable("LocalInstanceName");
+		var environmentName = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
+		var testEnvironmentName = Environment.GetEnvironmentVariable("TEST_ENVIRONMENT");
+		var computerName = Environment.GetEnvironmentVariable("COMPUTERNAME");
+		var hostName = Environment.GetEnvironmentVariable("LocalHostname");
+		var instanceName = Environment.GetEnvironmentVariable("LocalInstanceName");
 
 		// LocalHostname overrides the machine name when set.
-		if (string.IsNullOrEmpty(local_hostname))
+		if (string.IsNullOrEmpty(hostName))
 		{
-			local_hostname = computer_name;
+			hostName = computerName;
 		}
 
 		// Empty parts are skipped, e.g. HostType Acme, host PC1 and no instance give "Acme:PC1".
-		var hostid = string.Join(":"
-			, new[] { HostType, local_hostname, local_instancename }
+		var hostId = string.Join(":"
+			, new[] { hostType, hostName, instanceName }
 			.Where(i => !string.IsNullOrWhiteSpace(i))
 		);
 
 		// Per-user data path, e.g. %LOCALAPPDATA%\Company\Product; an empty company is dropped by
 		// Path.Combine.
-		var user_data = Path.Combine(
+		var localDataPath = Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
-				, ((string)Company_Specifier).MakeValidFilePath()
-				, Product_Id.MakeValidFilePath()
+				, applicationCompanyName.MakeValidFilePath()
+				, applicationProductName.MakeValidFilePath()
 			);
 
-		var machine_data = Path.Combine(
+		var sharedDataPath = Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
-				, ((string)Company_Specifier).MakeValidFilePath()
-				, Product_Id.MakeValidFilePath()
+				, applicationCompanyName.MakeValidFilePath()
+				, applicationProductName.MakeValidFilePath()
 			);
 
-		var user_documents = Path.Combine(
+		var personalDocuments = Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
-				, ((string)Company_Specifier).MakeValidFilePath()
-				, Product_Id.MakeValidFilePath()
+				, applicationCompanyName.MakeValidFilePath()
+				, applicationProductName.MakeValidFilePath()
 			);
 
-		var machine_documents = Path.Combine(
+		var commonDocuments = Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments)
-				, ((string)Company_Specifier).MakeValidFilePath()
-				, Product_Id.MakeValidFilePath()
+				, applicationCompanyName.MakeValidFilePath()
+				, applicationProductName.MakeValidFilePath()
 			);
 
 		// Update Some setting Paths
-		var machine_log_path = Path.Combine(machine_documents, "Logging");
+		var loggingPath = Path.Combine(commonDocuments, "Logging");
 
 		// Logger Paths
-		builder.SetDefaultSetting("Logging:Path", machine_log_path);
-		builder.SetDefaultSetting("Logging:File:Path", machine_log_path);
+		builder.SetDefaultSetting("Logging:Path", loggingPath);
+		builder.SetDefaultSetting("Logging:File:Path", loggingPath);
 
 		// Application Properties
-		builder.SetDefaultSetting("App:FilePath", AssemblyFilePath);
-		builder.SetDefaultSetting("App:FileName", AssemblyFileName);
-		builder.SetDefaultSetting("App:Version", AssemblyVersion.ToString());
+		builder.SetDefaultSetting("App:FilePath", mainAssemblyPath);
+		builder.SetDefaultSetting("App:FileName", mainAssemblyFileName);
+		builder.SetDefaultSetting("App:Version", mainAssemblyVersion.ToString());
 
-		if (environment_name is not null) { builder.SetDefaultSetting("App:EnvironmentName", environment_name); }
-		if (test_environment is not null) { builder.SetDefaultSetting("App:TestEnvironmentName", test_environment); }
-		if (computer_name is not null) { builder.SetDefaultSetting("App:ComputerName", computer_name); }
+		if (environmentName is not null) { builder.SetDefaultSetting("App:EnvironmentName", environmentName); }
+		if (testEnvironmentName is not null) { builder.SetDefaultSetting("App:TestEnvironmentName", testEnvironmentName); }
+		if (computerName is not null) { builder.SetDefaultSetting("App:ComputerName", computerName); }
 
-		builder.SetDefaultSetting("App:LocalDataPath", user_data);
-		builder.SetDefaultSetting("App:SharedDataPath", machine_data);
-		builder.SetDefaultSetting("App:PersonalDocuments", user_documents);
-		builder.SetDefaultSetting("App:CommonDocuments", machine_documents);
+		builder.SetDefaultSetting("App:LocalDataPath", localDataPath);
+		builder.SetDefaultSetting("App:SharedDataPath", sharedDataPath);
+		builder.SetDefaultSetting("App:PersonalDocuments", personalDocuments);
+		builder.SetDefaultSetting("App:CommonDocuments", commonDocuments);
 
-		if (Application_Name is not null)
+		if (applicationName is not null)
 		{
-			builder.SetDefaultSetting("App:ApplicationName", Application_Name);
-			builder.SetDefaultSetting("App:OSServiceName", Application_Name);
-			builder.SetDefaultSetting("App:ServiceName", Application_Name); // Compatibility
+			builder.SetDefaultSetting("App:ApplicationName", applicationName);
+			builder.SetDefaultSetting("App:OSServiceName", applicationName);
+			builder.SetDefaultSetting("App:ServiceName", applicationName); // Compatibility
 		}
 
-		builder.SetDefaultSetting("App:CompanyName", Company_Specifier);
-		builder.SetDefaultSetting("App:ProductName", Product_Id);
-		builder.SetDefaultSetting("App:OSServiceDescription", OS_Service_Name___Description);
-		builder.SetDefaultSetting("App:OSServiceDisplayName", Os_Service_Name___Display_Name);
+		builder.SetDefaultSetting("App:CompanyName", applicationCompanyName);
+		builder.SetDefaultSetting("App:ProductName", applicationProductName);
+		builder.SetDefaultSetting("App:OSServiceDescription", applicationDescription);
+		builder.SetDefaultSetting("App:OSServiceDisplayName", applicationTitle);
 		if (!string.IsNullOrWhiteSpace(hostSpecifier)) { builder.SetDefaultSetting("App:HostType", hostSpecifier); }
-		if (!string.IsNullOrWhiteSpace(local_hostname)) { builder.SetDefaultSetting("App:HostName", local_hostname); }
-		if (!string.IsNullOrWhiteSpace(local_instancename)) { builder.SetDefaultSetting("App:InstanceName", local_instancename); }
-		if (!string.IsNullOrWhiteSpace(hostid)) { builder.SetDefaultSetting("App:HostId", hostid); }
+		if (!string.IsNullOrWhiteSpace(hostName)) { builder.SetDefaultSetting("App:HostName", hostName); }
+		if (!string.IsNullOrWhiteSpace(instanceName)) { builder.SetDefaultSetting("App:InstanceName", instanceName); }
+		if (!string.IsNullOrWhiteSpace(hostId)) { builder.SetDefaultSetting("App:HostId", hostId); }
 
-		var AppExecutablePath = Process.GetCurrentProcess().MainModule?.FileName;
-		var AppExecutableFolder = AppExecutablePath is null ? null : Path.GetDirectoryName(AppExecutablePath);
+		var applicationExecutable = Process.GetCurrentProcess().MainModule?.FileName;
+		var applicationDirectory = applicationExecutable is null ? null : Path.GetDirectoryName(applicationExecutable);
 
 		// Redirected input is taken as the service indicator.
-		var is_service = Console.IsInputRedirected;
+		var isService = Console.IsInputRedirected;
 
-		if (AppExecutablePath is not null) { builder.SetDefaultSetting("App:ApplicationExecutable", AppExecutablePath); }
-		if (AppExecutableFolder is not null) { builder.SetDefaultSetting("App:ApplicationDirectory", AppExecutableFolder); }
+		if (applicationExecutable is not null) { builder.SetDefaultSetting("App:ApplicationExecutable", applicationExecutable); }
+		if (applicationDirectory is not null) { builder.SetDefaultSetting("App:ApplicationDirectory", applicationDirectory); }
 
 		builder.SetDefaultSetting("App:StartupDirectory", Directory.GetCurrentDirectory());
 		builder.SetDefaultSetting("App:ContentDirectory", GetContentRoot());
 
-		builder.SetDefaultSetting("App:IsService", is_service ? "true" : "false");
+		builder.SetDefaultSetting("App:IsService", isService ? "true" : "false");
 
 		if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) { builder.SetDefaultSetting("App:OSPlatform", "Linux"); }
 		// Checked after Linux so Windows wins if both ever reported true.

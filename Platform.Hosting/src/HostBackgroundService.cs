@@ -124,7 +124,7 @@ namespace Platform.Hosting
 
                     // Any non-cancellation failure in the background tasks ends the host with exit
                     // code -2.
-                    HostExit.Fail(-2);
+                    HostExit.Fail(ExitCodes.UnhandledException);
                 }
             }
             finally

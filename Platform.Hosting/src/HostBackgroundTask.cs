@@ -128,7 +128,7 @@ namespace Platform.Hosting
                 {
                     if (PlatformOptions.Value.ExitWhenBackgroundTaskFailed is true)
                     {
-                        HostExit.Fail(-2, exception);
+                        HostExit.Fail(ExitCodes.UnhandledException, exception);
                     }
                 }
             }

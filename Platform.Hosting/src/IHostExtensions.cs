@@ -125,7 +125,7 @@ namespace Platform.Hosting
                 logger?.Critical(error, "Host failed starting application");
                 // Start failures become exit code -2 through IHostExit; without that service only
                 // the log records them.
-                hostExit?.Fail(-2, error);
+                hostExit?.Fail(ExitCodes.UnhandledException, error);
 
                 return false;
             }

@@ -64,9 +64,9 @@ namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
 
             // AddModifiers appends, so partial lands after any existing modifiers, e.g. "public
             // sealed partial class".
-            var testClassWithPartialModifier = classDeclaration.AddModifiers(
-                                                   SyntaxFactory.Token(SyntaxKind.PartialKeyword));
-            var newRoot = root.ReplaceNode(classDeclaration, testClassWithPartialModifier);
+            var classWithPartialModifier = classDeclaration.AddModifiers(
+                                               SyntaxFactory.Token(SyntaxKind.PartialKeyword));
+            var newRoot = root.ReplaceNode(classDeclaration, classWithPartialModifier);
             return context.Document.WithSyntaxRoot(newRoot);
         }
 

@@ -50,7 +50,7 @@ namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
         }
 
         private static async Task<Document> AddGenerateDisposableAttributeAsync(
-            CodeFixContext context, Diagnostic makePartial, CancellationToken cancellationToken)
+            CodeFixContext context, Diagnostic diagnostic, CancellationToken cancellationToken)
         {
             var root = await context.Document.GetSyntaxRootAsync(cancellationToken);
             if (root == null)
@@ -58,7 +58,7 @@ namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
                 return context.Document;
             }
 
-            var classDeclaration = FindClassDeclaration(makePartial, root);
+            var classDeclaration = FindClassDeclaration(diagnostic, root);
 
             // Builds an attribute by simple name only, so the generated code compiles only where
             // GenerateDisposable resolves through existing usings.
@@ -76,9 +76,9 @@ namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
             return context.Document.WithSyntaxRoot(newRoot);
         }
 
-        private static ClassDeclarationSyntax FindClassDeclaration(Diagnostic makePartial, SyntaxNode root)
+        private static ClassDeclarationSyntax FindClassDeclaration(Diagnostic diagnostic, SyntaxNode root)
         {
-            var span = makePartial.Location.SourceSpan;
+            var span = diagnostic.Location.SourceSpan;
             // The reported location is the class identifier, so its token's ancestors include the
             // class declaration.
             var node = root.FindToken(span.Start).Parent;

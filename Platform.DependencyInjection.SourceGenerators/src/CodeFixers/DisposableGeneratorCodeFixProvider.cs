@@ -47,19 +47,19 @@ namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
 		private static async Task<Document> AddPartialKeywordAsync (CodeFixContext context, 
 			Diagnostic makePartial, CancellationToken cancellationToken)
 		{
-			var body = await context.Document.GetSyntaxRootAsync(cancellationToken);
+			var root = await context.Document.GetSyntaxRootAsync(cancellationToken);
 			
 			// Returning the unchanged document leaves the code as it was when no syntax tree
 			// exists.
-			if (body == null)
+			if (root == null)
 				return context.Document;
 			
-			var classDeclarationSyntax = FindClassDeclaration(makePartial, body);
-			var publicKeyword = SyntaxFactory.Token(SyntaxKind.PartialKeyword);
+			var classDeclarationSyntax = FindClassDeclaration(makePartial, root);
+			var partialKeyword = SyntaxFactory.Token(SyntaxKind.PartialKeyword);
 			// The modifier is appended after existing ones, so "public class" becomes "public
 			// partial class".
-			var newClass = classDeclarationSyntax.AddModifiers(publicKeyword);
-			var newRoot = body.ReplaceNode(classDeclarationSyntax, newClass);
+			var newClass = classDeclarationSyntax.AddModifiers(partialKeyword);
+			var newRoot = root.ReplaceNode(classDeclarationSyntax, newClass);
 			var newDocument = context.Document.WithSyntaxRoot(newRoot);
 			return newDocument;
 		}
@@ -71,12 +71,12 @@ namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
 		private static ClassDeclarationSyntax FindClassDeclaration (Diagnostic makePartial, SyntaxNode root)
 		{
 			var diagnosticSpan = makePartial.Location.SourceSpan;
-			var baseTypeSyntax = root.FindToken(diagnosticSpan.Start).Parent;
+			var node = root.FindToken(diagnosticSpan.Start).Parent;
 			
-			if (baseTypeSyntax == null)
+			if (node == null)
 				return null;
 			
-			var classDeclarations = baseTypeSyntax.AncestorsAndSelf().OfType<ClassDeclarationSyntax>();
+			var classDeclarations = node.AncestorsAndSelf().OfType<ClassDeclarationSyntax>();
 			// First throws if no class declaration encloses the reported location.
 			return classDeclarations.First();
 		}

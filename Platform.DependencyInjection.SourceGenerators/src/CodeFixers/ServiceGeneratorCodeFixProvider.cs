@@ -64,9 +64,9 @@ namespace Platform.DependencyInjection.SourceGenerators.CodeFixers
 
             // Appending the partial token keeps existing modifiers in order, e.g. "internal
             // static" becomes "internal static partial".
-            var testClassWithPartialModifier = classDeclaration.AddModifiers(
-                                                   SyntaxFactory.Token(SyntaxKind.PartialKeyword));
-            var newRoot = root.ReplaceNode(classDeclaration, testClassWithPartialModifier);
+            var classWithPartialModifier = classDeclaration.AddModifiers(
+                                               SyntaxFactory.Token(SyntaxKind.PartialKeyword));
+            var newRoot = root.ReplaceNode(classDeclaration, classWithPartialModifier);
             return context.Document.WithSyntaxRoot(newRoot);
         }
 

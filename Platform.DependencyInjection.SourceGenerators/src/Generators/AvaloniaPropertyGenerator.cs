@@ -386,18 +386,18 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
         {
             // The predicate passed to the provider admits only partial class declarations, so
             // these casts rely on that filter.
-            var connectionSyntax = (BaseTypeDeclarationSyntax)context.TargetNode;
-            var connectionSymbol = (INamedTypeSymbol)context.TargetSymbol;
+            var classDeclarationSyntax = (BaseTypeDeclarationSyntax)context.TargetNode;
+            var classSymbol = (INamedTypeSymbol)context.TargetSymbol;
             var semanticModel = context.SemanticModel;
 
-            var name = connectionSymbol.Name;
-            var @namespace = connectionSyntax.GetNamespace();
+            var name = classSymbol.Name;
+            var @namespace = classDeclarationSyntax.GetNamespace();
 
-            var locationProperties = new List<PropertyDetails>();
+            var properties = new List<PropertyDetails>();
 
             // Class-level attributes are dispatched by simple name plus type-argument count,
             // because the same attribute name has several generic arities with different meanings.
-            foreach (var attribute in connectionSymbol.GetAttributes(Attributes).Distinct())
+            foreach (var attribute in classSymbol.GetAttributes(Attributes).Distinct())
             {
                 var syntax = attribute.GetSyntax(cancellationToken);
 
@@ -410,32 +410,32 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
                 if (attribute.AttributeClass!.Name == "GenerateAvaloniaAttachedPropertyAttribute"
                     && attribute.AttributeClass.TypeArguments.Length == 2)
                 {
-                    details = CreateAttachedPropertyDetails(connectionSymbol, attribute, syntax);
+                    details = CreateAttachedPropertyDetails(classSymbol, attribute, syntax);
                 }
                 else if (attribute.AttributeClass!.Name == "GenerateAvaloniaStyledPropertyAttribute"
                   && attribute.AttributeClass.TypeArguments.Length == 1)
                 {
-                    details = CreateStyledPropertyDetails(connectionSymbol, attribute, syntax);
+                    details = CreateStyledPropertyDetails(classSymbol, attribute, syntax);
                 }
                 else if (attribute.AttributeClass!.Name == "GenerateAvaloniaDirectPropertyAttribute"
                    && attribute.AttributeClass.TypeArguments.Length == 1)
                 {
-                    details = CreateDirectPropertyDetails(connectionSymbol, attribute, syntax);
+                    details = CreateDirectPropertyDetails(classSymbol, attribute, syntax);
                 }
                 else if (attribute.AttributeClass!.Name == "GenerateAvaloniaStyledOwnerPropertyAttribute"
                    && attribute.AttributeClass.TypeArguments.Length == 2)
                 {
-                    details = CreateStyledOwnerPropertyDetails(connectionSymbol, attribute, syntax);
+                    details = CreateStyledOwnerPropertyDetails(classSymbol, attribute, syntax);
                 }
                 else if (attribute.AttributeClass!.Name == "GenerateAvaloniaDirectOwnerPropertyAttribute"
                  && attribute.AttributeClass.TypeArguments.Length == 2)
                 {
-                    details = CreateDirectOwnerPropertyDetails(connectionSymbol, attribute, syntax);
+                    details = CreateDirectOwnerPropertyDetails(classSymbol, attribute, syntax);
                 }
                 else if (attribute.AttributeClass!.Name == "GenerateAvaloniaRoutedEventAttribute"
                  && attribute.AttributeClass.TypeArguments.Length == 1)
                 {
-                    details = CreateRoutedEventPropertyDetails(connectionSymbol, attribute, syntax);
+                    details = CreateRoutedEventPropertyDetails(classSymbol, attribute, syntax);
                 }
                 else
                 {
@@ -444,14 +444,14 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 
                 // Unrecognised or malformed attributes give null and are dropped, so a bad
                 // attribute causes no diagnostic; its property is simply not generated.
-                if (details.HasValue) locationProperties.Add(details.Value);
+                if (details.HasValue) properties.Add(details.Value);
             }
 
 
 
             // Second pass: only fields whose names begin with an underscore are examined, and only
             // the first matching generator attribute on each field is used.
-            foreach (var member in connectionSymbol.GetMembers())
+            foreach (var member in classSymbol.GetMembers())
             {
                 if (member is not IFieldSymbol field) continue;
                 if (!field.Name.StartsWith("_")) continue;
@@ -473,36 +473,36 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
                 if (attribute.AttributeClass!.Name == "GenerateAvaloniaAttachedPropertyAttribute"
                     && attribute.AttributeClass.TypeArguments.Length == 1)
                 {
-                    details = CreateAttachedPropertyDetails(connectionSymbol, field, attribute, syntax);
+                    details = CreateAttachedPropertyDetails(classSymbol, field, attribute, syntax);
                 }
                 else if (attribute.AttributeClass!.Name == "GenerateAvaloniaStyledPropertyAttribute"
                     && attribute.AttributeClass.TypeArguments.Length == 0)
                 {
-                    details = CreateStyledPropertyDetails(connectionSymbol, field, attribute, syntax);
+                    details = CreateStyledPropertyDetails(classSymbol, field, attribute, syntax);
                 }
                 else if (attribute.AttributeClass!.Name == "GenerateAvaloniaDirectPropertyAttribute"
                     && attribute.AttributeClass.TypeArguments.Length == 0)
                 {
-                    details = CreateDirectPropertyDetails(connectionSymbol, field, attribute, syntax);
+                    details = CreateDirectPropertyDetails(classSymbol, field, attribute, syntax);
                 }
                 else if (attribute.AttributeClass!.Name == "GenerateAvaloniaDirectOwnerPropertyAttribute"
                  && attribute.AttributeClass.TypeArguments.Length == 1)
                 {
-                    details = CreateDirectOwnerPropertyDetails(connectionSymbol, field, attribute, syntax);
+                    details = CreateDirectOwnerPropertyDetails(classSymbol, field, attribute, syntax);
                 }
                 else
                 {
                     details = null;
                 }
 
-                if (details.HasValue) locationProperties.Add(details.Value);
+                if (details.HasValue) properties.Add(details.Value);
             }
 
             return new PropertiesClassDetails(
                 name: name,
                 @namespace: @namespace,
-                definition: connectionSymbol.ToString().Substring(@namespace.Length + 1),
-                locationProperties);
+                definition: classSymbol.ToString().Substring(@namespace.Length + 1),
+                properties);
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ public class ObservableGenerator : IIncrementalGenerator
     /// </summary>
     private static bool HasChangedMethod(INamedTypeSymbol classSymbol, string name, ITypeSymbol type)
     {
-        var method = classSymbol
+        return classSymbol
             .GetMembers()
             .Any(m => m is IMethodSymbol method &&
                       method.Name == "On" + name + "Changed" &&
@@ -70,8 +70,6 @@ public class ObservableGenerator : IIncrementalGenerator
                       method.Parameters.Length == 2 &&
                       method.Parameters[0].Type.Equals(type, SymbolEqualityComparer.Default) &&
                       method.Parameters[1].Type.Equals(type, SymbolEqualityComparer.Default));
-        
-        return method;
     }
     
     private static ObservableClassDetails GetClassDetails(GeneratorAttributeSyntaxContext context, CancellationToken cancellationToken)
@@ -79,7 +77,7 @@ public class ObservableGenerator : IIncrementalGenerator
         // get the class definition
         var classDeclarationSyntax = (BaseTypeDeclarationSyntax)context.TargetNode;
         var classSymbol = (INamedTypeSymbol)context.TargetSymbol;
-        var ns = context.SemanticModel;
+        var semanticModel = context.SemanticModel;
 
         // get details about our class
         var name = classSymbol.Name;
@@ -90,13 +88,13 @@ public class ObservableGenerator : IIncrementalGenerator
         var result = new List<PropertyDetails>(members.Length);
         
         // check if class has notify changing
-        var hasNotifyChanging = !classSymbol.AllInterfaces.Any(i => i.Name == "INotifyPropertyChanging");
-        var hasNotifyChanged = !classSymbol.AllInterfaces.Any(i => i.Name == "INotifyPropertyChanged");
+        var implementNotifyChanging = !classSymbol.AllInterfaces.Any(i => i.Name == "INotifyPropertyChanging");
+        var implementNotifyChanged = !classSymbol.AllInterfaces.Any(i => i.Name == "INotifyPropertyChanged");
         // Both flags test for OnPropertyChange, so a class that declares it gets neither the
         // generated OnPropertyChange nor the generated SetPropertyValue, and every generated
         // setter then depends on a SetPropertyValue the class supplies itself.
-        var hasPropertyChanged = !classSymbol.GetMembers("OnPropertyChange").Any();
-        var hasPropertySet = !classSymbol.GetMembers("OnPropertyChange").Any();
+        var implementPropertyChange = !classSymbol.GetMembers("OnPropertyChange").Any();
+        var implementPropertySet = !classSymbol.GetMembers("OnPropertyChange").Any();
 
         // find all the auto properties
         foreach (var data in classSymbol
@@ -183,7 +181,7 @@ public class ObservableGenerator : IIncrementalGenerator
         // Definition is the full type name with the namespace prefix and its dot cut off, e.g.
         // "A.B.Outer.Inner" in namespace "A.B" gives "Outer.Inner". This assumes the symbol name
         // begins with the syntax namespace; in the global namespace there is nothing to cut.
-        return new ObservableClassDetails(name, namespaceName, namespaceName.Length == 0 ? classSymbol.ToString() : classSymbol.ToString().Substring(namespaceName.Length + 1), hasNotifyChanging, hasNotifyChanged, hasPropertyChanged, hasPropertySet, result);
+        return new ObservableClassDetails(name, namespaceName, namespaceName.Length == 0 ? classSymbol.ToString() : classSymbol.ToString().Substring(namespaceName.Length + 1), implementNotifyChanging, implementNotifyChanged, implementPropertyChange, implementPropertySet, result);
     }
 
     private static FormattableString GenerateCode(ObservableClassDetails item)

@@ -59,7 +59,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 		
         public void Initialize(IncrementalGeneratorInitializationContext context)
         {
-            var assebmlyNameAndFileNameProvider =
+            var provider =
                 context.SyntaxProvider
                     .ForAttributeWithMetadataName(
                         GenerateScopeAttributeName,
@@ -68,7 +68,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
                     .Collect()
                     .SelectMany(static (o, _) => o.Distinct());
 
-            context.RegisterSourceOutput(assebmlyNameAndFileNameProvider, Execute);
+            context.RegisterSourceOutput(provider, Execute);
         }
 
         private static ServiceProviderClassDetails GetClassDetails(GeneratorAttributeSyntaxContext context, CancellationToken cancellationToken)
