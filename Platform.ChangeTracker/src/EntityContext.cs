@@ -31,9 +31,9 @@ namespace Platform.ChangeTracker
 
         private IEntityEntry CreateEntry(object entity, EntityEntryState state)
         {
-            var e = (IEntityEntry) Activator.CreateInstance(typeof(EntityEntry<>).MakeGenericType(entity.GetType()), this, entity);
-            e.State = state;
-            return e;
+            var entry = (IEntityEntry) Activator.CreateInstance(typeof(EntityEntry<>).MakeGenericType(entity.GetType()), this, entity);
+            entry.State = state;
+            return entry;
         }
 
 
@@ -415,13 +415,13 @@ namespace Platform.ChangeTracker
             // Holds the prior state. It stays Detached when the entity had to be attached just for
             // validation, so the finally block removes it again. Entities that were tracked before
             // stay tracked.
-            var wasDetached = EntityEntryState.Detached;
+            var previousState = EntityEntryState.Detached;
             try
             {
                 if(!Entries.TryGetValue(entity, out var entry))
                     entry = Attach(entity);
                 else
-                    wasDetached = entry.State;
+                    previousState = entry.State;
                 if(entry.State == EntityEntryState.Deleted)
                     return;
                 DeleteNavigations(entry, false);
@@ -431,7 +431,7 @@ namespace Platform.ChangeTracker
             }
             finally
             {
-                if(wasDetached == EntityEntryState.Detached)
+                if(previousState == EntityEntryState.Detached)
                     Entries.Remove(entity);
             }
         }

@@ -301,9 +301,9 @@ namespace Platform.ChangeTracker
             // key, which clears the link.
             if (key == null && entity != null)
             {
-                var pk = navigation.PrincipalEntity.GetPrimaryKey(entity);
-                if (pk.IsSet())
-                    key = pk;
+                var primaryKey = navigation.PrincipalEntity.GetPrimaryKey(entity);
+                if (primaryKey.IsSet())
+                    key = primaryKey;
             }
             key ??= new EntityKey();
             if (State == EntityEntryState.Deleted)
@@ -320,8 +320,8 @@ namespace Platform.ChangeTracker
             Metadata.SetForeignKey(navigation, Entity, key);
             // If only a key was given, the parent object is resolved from entries already in the
             // context.
-            if (key.IsSet() && entity == null && Context.TryGetEntry(navigation.PrincipalEntity.EntityType, key, out var ed))
-                entity = ed.Entity;
+            if (key.IsSet() && entity == null && Context.TryGetEntry(navigation.PrincipalEntity.EntityType, key, out var principalEntry))
+                entity = principalEntry.Entity;
             if (navigation.ForeignKeyNavigation != null)
                 navigation.ForeignKeyNavigation.SetValue(Entity, entity);
             var newParent = Context.GetPrimaryEntry(this, navigation);

@@ -15,7 +15,7 @@ public class EdmMetadataProperty<TEntity, TProperty> : MetadataPropertyBase<TEnt
     public EdmMetadataProperty(EdmMetadataEntity<TEntity> metadata, PropertyInfo info)
         : base(metadata, info)
     {
-        EdmProperty = ((IEdmStructuredType)metadata.EdmEntityType).FindProperty(info.Name);
+        EdmProperty = metadata.EdmEntityType.FindProperty(info.Name);
     }
 
     protected EdmMetadataProperty(EdmMetadataEntity<TEntity> metadata, string name, Type type)

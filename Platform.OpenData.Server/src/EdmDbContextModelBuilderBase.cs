@@ -46,13 +46,13 @@ namespace Platform.OpenData.Server
             {
                 return true;
             }
-            var t = DbTables.Where(v => v.Value.Name == name).Select(v => v.Value).FirstOrDefault();
-            if (t == null)
+            var table = DbTables.Where(v => v.Value.Name == name).Select(v => v.Value).FirstOrDefault();
+            if (table == null)
             {
                 return false;
             }
 
-            ODataEntityAttribute? a = t.GetCustomAttribute<ODataEntityAttribute>();
+            ODataEntityAttribute? a = table.GetCustomAttribute<ODataEntityAttribute>();
             return a?.Enable == false;
         }
 

@@ -470,10 +470,10 @@ namespace Platform.OpenData.Server
             if (name.EndsWith("Async"))
                 name = name[..^"Async".Length];
 
-            var function = collection.Action(name);
-            UpdateAction(function, methodInfo, isEntityAction: false);
+            var action = collection.Action(name);
+            UpdateAction(action, methodInfo, isEntityAction: false);
 
-            return function;
+            return action;
         }
 
         protected ActionConfiguration AddEntityAction<TEntity>(EntityTypeConfiguration<TEntity> configuration, Type type, string methodName)
@@ -493,11 +493,11 @@ namespace Platform.OpenData.Server
             if (name.EndsWith("Async"))
                 name = name[..^"Async".Length];
 
-            var function = configuration.Action(name);
+            var action = configuration.Action(name);
             var builder = (ODataConventionModelBuilder)configuration.Collection.ModelBuilder;
-            UpdateAction(function, methodInfo, isEntityAction: true);
+            UpdateAction(action, methodInfo, isEntityAction: true);
 
-            return function;
+            return action;
         }
 
         protected void UpdateAction(ActionConfiguration action, MethodInfo methodInfo, bool isEntityAction)

@@ -326,7 +326,7 @@ namespace Platform.OpenData.Server
             }
 
             var builder = configuration.Action(actionName);
-            var collectionTypeConfiguration = (ODataConventionModelBuilder)configuration.Collection.ModelBuilder;
+            var modelBuilder = (ODataConventionModelBuilder)configuration.Collection.ModelBuilder;
             Update(builder, methodInfo);
 
             return builder;

@@ -744,8 +744,8 @@ namespace Platform.OpenData.Server
             // A property named RowVersion or Timestamp becomes the concurrency token; if both
             // exist, whichever the property list yields first is used, and a non-primitive match
             // is ignored.
-            var properties = entity.Properties.Where(p => p.Name == "RowVersion" || p.Name == "Timestamp").FirstOrDefault();
-            if (properties is PrimitivePropertyConfiguration primitiveProperty)
+            var property = entity.Properties.Where(p => p.Name == "RowVersion" || p.Name == "Timestamp").FirstOrDefault();
+            if (property is PrimitivePropertyConfiguration primitiveProperty)
             {
                 primitiveProperty.IsConcurrencyToken();
             }

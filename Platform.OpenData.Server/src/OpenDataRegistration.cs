@@ -21,7 +21,7 @@ namespace Platform.OpenData.Server
                 context.Properties["EdmModelFactories"] = value = new List<IEdmModelService>();
             }
 
-            var prodiverRegistrations = (List<IEdmModelService>)value;
+            var providerRegistrations = (List<IEdmModelService>)value;
 
             foreach (var type in types)
             {
@@ -39,7 +39,7 @@ namespace Platform.OpenData.Server
                 // the same list.
                 services.AddSingleton(registration);
 
-                prodiverRegistrations.Add(registration);
+                providerRegistrations.Add(registration);
             }
 
             return services;

@@ -61,27 +61,27 @@ internal class DatabaseExceptionResolver : IDatabaseExceptionResolver
     {
         // With no options supplied, SqlRetryOptions.Deadlock is the template; the with-copy keeps
         // that shared instance and the caller's instance from being changed below.
-        var oop = options ?? SqlRetryOptions.Deadlock;
-        var op = oop with { };
+        var template = options ?? SqlRetryOptions.Deadlock;
+        var resolved = template with { };
 
         // Each setting resolves in order: caller value, then current configuration, then built-in
         // default. Options is null when built by SqlErrorResolver, so the null-conditionals are
         // needed.
-        op = op with { DurationGuard = options?.DurationGuard
+        resolved = resolved with { DurationGuard = options?.DurationGuard
                            ?? Options?.CurrentValue?.GetDurationGuard()
                            ?? TimeSpan.FromSeconds(5) };
 
         // A new delay algorithm per call, so the backoff growth starts fresh for every Retry call
         // rather than being shared.
-        op = op with { Delay = options?.Delay ?? new ExponentialBackoffDelayAlgorithm(RandomService, Options?.CurrentValue?.Delay) };
+        resolved = resolved with { Delay = options?.Delay ?? new ExponentialBackoffDelayAlgorithm(RandomService, Options?.CurrentValue?.Delay) };
 
-        op = op with { RetryCount = options?.RetryCount
+        resolved = resolved with { RetryCount = options?.RetryCount
                         ?? Options?.CurrentValue?.RetryCount
                         ?? 10 };
 
-        op = op with { Logger = options?.Logger ?? Logger };
+        resolved = resolved with { Logger = options?.Logger ?? Logger };
 
-        return op;
+        return resolved;
     }
 
     private bool HasRetriesLeft(int count, SqlRetryOptions options)
@@ -128,7 +128,7 @@ internal class DatabaseExceptionResolver : IDatabaseExceptionResolver
                 return options?.RetryConcurrency ?? true;
             }
 
-            if (exception is SqlException exx)
+            if (exception is SqlException sqlException)
             {
                 if (options == null)
                 {
@@ -136,7 +136,7 @@ internal class DatabaseExceptionResolver : IDatabaseExceptionResolver
                 }
                 // Only the outer SqlException number is checked, not the individual errors it
                 // holds.
-                return options.RetryErrorCodes.Contains(exx.Number);
+                return options.RetryErrorCodes.Contains(sqlException.Number);
             }
 
             exception = exception.InnerException!;
@@ -152,10 +152,10 @@ internal class DatabaseExceptionResolver : IDatabaseExceptionResolver
 
         // The delay is taken only after deciding to retry, so backoff state advances once per
         // actual retry.
-        var dt = options.Delay.GetDelay();
-        options.Logger?.Warning(exception, $"Retry sql action after {dt}");
+        var delay = options.Delay.GetDelay();
+        options.Logger?.Warning(exception, $"Retry sql action after {delay}");
         // Blocks the calling thread for the whole delay.
-        Thread.Sleep(dt);
+        Thread.Sleep(delay);
 
         return true;
     }
@@ -165,11 +165,11 @@ internal class DatabaseExceptionResolver : IDatabaseExceptionResolver
         if (!HandleExceptionInternal(exception, count, options))
             return false;
 
-        var dt = options.Delay.GetDelay();
-        options.Logger?.Warning(exception, $"Retry sql action after {dt}");
+        var delay = options.Delay.GetDelay();
+        options.Logger?.Warning(exception, $"Retry sql action after {delay}");
         // Cancellation during the wait throws out of the retry loop as is, not wrapped in
         // SqlUnresolvedException.
-        await Task.Delay(dt, cancellationToken);
+        await Task.Delay(delay, cancellationToken);
 
         return true;
     }

@@ -135,11 +135,11 @@ namespace Platform.Sql
             Exception? exception = ex;
             while (exception != null)
             {
-                if (exception is SqlException exx)
+                if (exception is SqlException sqlException)
                 {
                     // Only error 1205 is retried; any other SqlException stops the search, even if
                     // an inner one is 1205.
-                    if (exx.Number != 1205)
+                    if (sqlException.Number != SqlRetryOptions.DeadlockDetected)
                     {
                         return false;
                     }
@@ -173,9 +173,9 @@ namespace Platform.Sql
             // Same rules as the async version, but blocks the thread while waiting.
             for (Exception? exception = ex; exception != null; exception = exception.InnerException)
             {
-                if (exception is SqlException exx)
+                if (exception is SqlException sqlException)
                 {
-                    if (exx.Number != 1205)
+                    if (sqlException.Number != SqlRetryOptions.DeadlockDetected)
                     {
                         return false;
                     }

@@ -27,7 +27,7 @@ public class OpenDataDbSetController<TContext, TEntity>
     protected TContext DataContext => HttpContext.RequestServices.GetRequiredService<TContext>();
     // Composite keys keep model order, so keyValues passed to the lookup, update and delete
     // methods must follow this same order.
-    protected IProperty[] Key => ((DbContext)DataContext).Model.FindEntityType(typeof(TEntity))!.FindPrimaryKey()!.Properties.ToArray();
+    protected IProperty[] Key => DataContext.Model.FindEntityType(typeof(TEntity))!.FindPrimaryKey()!.Properties.ToArray();
 
     public OpenDataDbSetController()
     {
@@ -35,7 +35,7 @@ public class OpenDataDbSetController<TContext, TEntity>
 
     protected virtual string Name => typeof(TEntity).Name;
 
-    protected virtual DbSet<TEntity> DataSet => ((DbContext)DataContext).Set<TEntity>();
+    protected virtual DbSet<TEntity> DataSet => DataContext.Set<TEntity>();
 
     protected virtual IQueryable<TEntity> DataQuery => DataSet.AsNoTracking().AsQueryable();
 
@@ -46,7 +46,7 @@ public class OpenDataDbSetController<TContext, TEntity>
     protected virtual Expression<System.Func<TEntity, bool>>? GetKeyExpression(object[] keyValues) => Key.Select((key, index) =>
     {
         var e = Expression.Parameter(typeof(TEntity), "e");
-        var left = Expression.Property(e, ((IProperty)key).PropertyInfo!);
+        var left = Expression.Property(e, key.PropertyInfo!);
         // The constant takes the runtime type of keyValues[index]; if it differs from the property
         // type, Expression.Equal throws.
         var right = Expression.Constant(keyValues[index]);

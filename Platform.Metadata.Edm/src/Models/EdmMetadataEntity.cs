@@ -44,7 +44,7 @@ public class EdmMetadataEntity<TEntity> : MetadataEntityBase<TEntity> where TEnt
     {
         // Throws if a declared key has no entry in Properties, so CreateProperties must run first.
         KeyProperties = EdmEntityType.DeclaredKey
-            .Select(e => (IMetadataProperty)Properties[e.Name])
+            .Select(e => Properties[e.Name])
             .ToArray();
 
         foreach (IMetadataProperty? key in KeyProperties)

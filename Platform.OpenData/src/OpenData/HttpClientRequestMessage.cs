@@ -183,8 +183,7 @@ internal class HttpClientRequestMessage : DataServiceClientRequestMessage, IDisp
 
     public override IAsyncResult BeginGetResponse(AsyncCallback callback, object state)
     {
-        var taskResult = CreateSendTask();
-        return taskResult.ToApm(callback, state);
+        return CreateSendTask().ToApm(callback, state);
     }
 
     public override IODataResponseMessage EndGetResponse(IAsyncResult asyncResult)

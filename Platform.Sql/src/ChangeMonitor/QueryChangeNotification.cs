@@ -71,14 +71,14 @@ namespace Platform.Sql.ChangeMonitor
     /// <summary>
     /// Returns the failure instead of throwing so callers can choose; cancellation is still thrown.
     /// </summary>
-    public async Task<Exception> RequestNotificationAsync(bool allways, CancellationToken cancellationToken)
+    public async Task<Exception> RequestNotificationAsync(bool force, CancellationToken cancellationToken)
       {
       try
         {
         // The async lock stops two registrations for this query from running at once.
         using (await this.Monitor.LockAsync(cancellationToken))
           {
-          if (!allways && !this.HasLastRquestFailed)
+          if (!force && !this.HasLastRquestFailed)
             {
             return null;
             }

@@ -129,8 +129,7 @@ namespace Platform.Asp.Controllers
 
             // The file-specific path wins over the shared logging path, then the working
             // directory.
-            string path = options.Path ?? baseOptions.Path ?? currentDirectory;
-            return path;
+            return options.Path ?? baseOptions.Path ?? currentDirectory;
         }
 
         private LogFileInfo CreateLogFileInfo(string path)

@@ -89,7 +89,7 @@ public class FileMultipartUploader : FileUploader
         // A request without at least one saved file is answered with 500, even when it contained
         // valid form fields.
         if (!success)
-            return new StatusCodeResult(500);
+            return new StatusCodeResult(StatusCodes.Status500InternalServerError);
 
         Metadata = form.GetResults();
 

@@ -107,28 +107,28 @@ namespace Platform.Asp.FileTransfer
         public async Task<IActionResult> Post()
         {
             if (!CheckVersion())
-                return new StatusCodeResult(412) as IActionResult;
+                return new StatusCodeResult(StatusCodes.Status412PreconditionFailed);
 
             var meta = Request.Headers["Upload-Metadata"].FirstOrDefault() ?? "";
             var deferLength = (Request.Headers["Upload-Defer-Length"].FirstOrDefault() == "1");
-            var concatination = Request.Headers["Upload-Concat"].FirstOrDefault() ?? "";
+            var concatenation = Request.Headers["Upload-Concat"].FirstOrDefault() ?? "";
 
-            if (concatination == "partial")
+            if (concatenation == "partial")
                 meta += ";partial";
-            else if (concatination.StartsWith("final;"))
+            else if (concatenation.StartsWith("final;"))
             {
-                foreach (var filename in concatination.Substring("final;".Length).Split(' '))
+                foreach (var filename in concatenation.Substring("final;".Length).Split(' '))
                 {
                     if (!IsInFilePath(GetUploadFilePath(filename)) || !IsInFilePath(GetMetadataFilePath(filename)))
                         return new BadRequestResult();
                 }
 
-                foreach (var filename in concatination.Substring("final;".Length).Split(' '))
+                foreach (var filename in concatenation.Substring("final;".Length).Split(' '))
                 {
                     using (var sourceStream = new FileStream(GetUploadFilePath(filename), FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         if (!await SaveFileAsync(sourceStream))
-                            return new StatusCodeResult(500);
+                            return new StatusCodeResult(StatusCodes.Status500InternalServerError);
 
                         sourceStream.Close();
                     }
@@ -140,7 +140,7 @@ namespace Platform.Asp.FileTransfer
                 await OnCompleteAsync();
 
                 //cleanup upload-parts
-                foreach (var filename in concatination.Substring("final;".Length).Split(' '))
+                foreach (var filename in concatenation.Substring("final;".Length).Split(' '))
                 {
                     var tmpFile = GetUploadFilePath(filename);
                     if (System.IO.File.Exists(tmpFile))
@@ -159,7 +159,7 @@ namespace Platform.Asp.FileTransfer
                 if (!long.TryParse(Request.Headers["Upload-Length"].FirstOrDefault(), out length))
                     return new BadRequestResult();
                 if (length > MaximumFileSize)
-                    return new StatusCodeResult(413);
+                    return new StatusCodeResult(StatusCodes.Status413PayloadTooLarge);
 
                 meta += $";length={length}";
             }
@@ -178,7 +178,7 @@ namespace Platform.Asp.FileTransfer
         public async Task<IActionResult> Head()
         {
             if (!CheckVersion())
-                return new StatusCodeResult(412) as IActionResult;
+                return new StatusCodeResult(StatusCodes.Status412PreconditionFailed);
 
             await CleanupFilesAsync();
 
@@ -226,7 +226,7 @@ namespace Platform.Asp.FileTransfer
         public async Task<IActionResult> Patch()
         {
             if (!CheckVersion())
-                return new StatusCodeResult(412) as IActionResult;
+                return new StatusCodeResult(StatusCodes.Status412PreconditionFailed);
 
             FileName = Request.Path.Value.Split('/').LastOrDefault();
             if (String.IsNullOrEmpty(FileName))
@@ -243,10 +243,10 @@ namespace Platform.Asp.FileTransfer
                 offset = new System.IO.FileInfo(UploadFileName).Length;
             }
             else if (uploadOffset != 0)
-                return new StatusCodeResult(410);
+                return new StatusCodeResult(StatusCodes.Status410Gone);
 
             if (offset != uploadOffset)
-                return new StatusCodeResult(409);
+                return new StatusCodeResult(StatusCodes.Status409Conflict);
 
             string meta = "";
             if (System.IO.File.Exists(MetaDataFileName))
@@ -257,12 +257,12 @@ namespace Platform.Asp.FileTransfer
             if (long.TryParse(Request.Headers["Upload-Length"].FirstOrDefault(), out var uploadLength))
             {
                 if (uploadLength > MaximumFileSize)
-                    return new StatusCodeResult(413);
+                    return new StatusCodeResult(StatusCodes.Status413PayloadTooLarge);
                 meta += $";length={uploadLength}";
                 await SaveMetaDataAsync(meta);
             }
             if (Request.ContentLength.HasValue && offset + Request.ContentLength.Value > MaximumFileSize)
-                return new StatusCodeResult(413);
+                return new StatusCodeResult(StatusCodes.Status413PayloadTooLarge);
 
             var completed = await SaveFileAsync(Request.Body);
 
@@ -270,7 +270,7 @@ namespace Platform.Asp.FileTransfer
             if (offset > MaximumFileSize)
             {
                 await DeleteSessionFilesAsync();
-                return new StatusCodeResult(413);
+                return new StatusCodeResult(StatusCodes.Status413PayloadTooLarge);
             }
             Response.Headers["Upload-Offset"] = offset.ToString();
             Response.Headers["Upload-Expires"] = (DateTime.Now + Expiration).ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", CultureInfo.InvariantCulture);
@@ -280,7 +280,7 @@ namespace Platform.Asp.FileTransfer
                 await OnCompleteAsync();
             }
 
-            return new NoContentResult() as IActionResult;
+            return new NoContentResult();
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace Platform.Asp.FileTransfer
         public async Task<IActionResult> Delete()
         {
             if (!CheckVersion())
-                return new StatusCodeResult(412) as IActionResult;
+                return new StatusCodeResult(StatusCodes.Status412PreconditionFailed);
 
             FileName = Request.Path.Value.Split('/').LastOrDefault();
             if (String.IsNullOrEmpty(FileName))
@@ -299,7 +299,7 @@ namespace Platform.Asp.FileTransfer
 
             await DeleteSessionFilesAsync();
 
-            return new NoContentResult() as IActionResult;
+            return new NoContentResult();
         }
 
         public IActionResult Options()
@@ -310,7 +310,7 @@ namespace Platform.Asp.FileTransfer
             Response.Headers["Tus-Extension"] = "creation,creation-defer-length,expiration,termination,concatination";
             Response.Headers["Cache-Control"] = "no-store";
 
-            return new NoContentResult() as IActionResult;
+            return new NoContentResult();
         }
     }
 }

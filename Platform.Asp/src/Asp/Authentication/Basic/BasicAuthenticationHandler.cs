@@ -66,14 +66,14 @@ namespace Platform.Asp.Authentication.Basic
 
             // Split at the first colon only, so the password may contain colons: "a:b:c" gives
             // user "a" and password "b:c". An empty user or password is passed on as it is.
-            int delimitierIndex = decodedCredentials.IndexOf (":", StringComparison.OrdinalIgnoreCase);
+            int delimiterIndex = decodedCredentials.IndexOf (":", StringComparison.OrdinalIgnoreCase);
 
-            if (delimitierIndex < 0) {
+            if (delimiterIndex < 0) {
                 return AuthenticateResult.Fail ("The credentials delimiter is not present in 'Basic' scheme.");
             }
 
-            string? username = decodedCredentials.Substring (0, delimitierIndex);
-            string? password = decodedCredentials.Substring (delimitierIndex + 1);
+            string? username = decodedCredentials.Substring (0, delimiterIndex);
+            string? password = decodedCredentials.Substring (delimiterIndex + 1);
 
             var context = new BasicAuthenticationContext (Context, Scheme, Options, username, password);
 
@@ -96,7 +96,7 @@ namespace Platform.Asp.Authentication.Basic
 
         protected override Task HandleChallengeAsync (AuthenticationProperties context)
         {
-            Response.StatusCode = 401;
+            Response.StatusCode = StatusCodes.Status401Unauthorized;
 
             // When the request carries the configured header, the 401 is sent without
             // WWW-Authenticate, so browsers do not show their own login prompt.
