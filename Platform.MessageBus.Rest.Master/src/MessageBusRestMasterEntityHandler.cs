@@ -65,8 +65,7 @@ namespace Platform.MessageBus.Rest
 		IQueryable IQueryProvider.CreateQuery(Expression expression) => CreateQuery(expression);
 		private IQueryable CreateQuery(Expression expression)
 		{
-			var q = new MessageBusRestMasterEntityHandler<TEntity>(this, expression);
-			return q;
+			return new MessageBusRestMasterEntityHandler<TEntity>(this, expression);
 		}
 		/// <summary>
 		/// The tree is partially evaluated, then translated into one selection sent as a single Get
@@ -75,8 +74,8 @@ namespace Platform.MessageBus.Rest
 		internal async Task<MessageBusEntityQueryResults<TEntity>> InternalExecuteAsync(CancellationToken cancellationToken)
 		{
 			var expr = QueryEvaluator.PartialEval(this.Expression);
-			MessageBusEntityQuerySelection items = new QueryTranslator().Translate(expr);
-			var results = await GetAsync(items, cancellationToken);
+			MessageBusEntityQuerySelection selection = new QueryTranslator().Translate(expr);
+			var results = await GetAsync(selection, cancellationToken);
 			return results;
 		}
 		/// <summary>

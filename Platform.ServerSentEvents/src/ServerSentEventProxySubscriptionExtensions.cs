@@ -35,10 +35,10 @@ public static class ServerSentEventProxySubscriptionExtensions
     public static bool IsEqualTo(this IEnumerable<ServerSentEventProxySubscription> first, IEnumerable<ServerSentEventProxySubscription> other)
     {
         var one = first.ToList();
-        var seoncd = other.ToList();
+        var second = other.ToList();
 
         // Differing counts can never match, so this returns early before any per-item check.
-        if (one.Count != seoncd.Count)
+        if (one.Count != second.Count)
         {
             return false;
         }
@@ -47,11 +47,11 @@ public static class ServerSentEventProxySubscriptionExtensions
         // subscriptions in another order or with duplicate servers compare as unequal.
         for (int i = 0; i < one.Count; i++)
         {
-            if (one[i].Id != seoncd[i].Id)
+            if (one[i].Id != second[i].Id)
             {
                 return false;
             }
-            if (!one[i].Servers.SequenceEqual(seoncd[i].Servers))
+            if (!one[i].Servers.SequenceEqual(second[i].Servers))
             {
                 return false;
             }

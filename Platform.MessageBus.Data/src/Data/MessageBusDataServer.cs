@@ -306,7 +306,7 @@ namespace Platform.MessageBus.Data
         .Select(change => new ChangeNotificationItem<TEntity>() { State = change.State, Entity = (TEntity)change.Entity }).ToArray();
       if (notifications.Length != 0) {
         ChangeNotification<TEntity> notification = new ChangeNotification<TEntity>() { Tag = changes.Tag, Notifications = notifications };
-        Task task = Task.Run(() => RaiseChangeNotificationObservableAsync(notification, cancellationToken));
+        _ = Task.Run(() => RaiseChangeNotificationObservableAsync(notification, cancellationToken));
       }
       return Task.CompletedTask;
     }

@@ -138,15 +138,15 @@ namespace Platform.MessageBus.Rest.Slave
             MessageBusRestChangeCollection request,
             CancellationToken cancellationToken)
         {
-            if (DataContext is IObjectWithOrigin tenant)
+            if (DataContext is IObjectWithOrigin dataContextReference)
             {
-                tenant.Origin = Message.MessageHeader.From;
+                dataContextReference.Origin = Message.MessageHeader.From;
             }
-            if (DataContext is IObjectWithTag textile)
+            if (DataContext is IObjectWithTag dataContextTag)
             {
-                if (request is IObjectWithTag input)
+                if (request is IObjectWithTag requestTag)
                 {
-                    textile.Tag = input.Tag;
+                    dataContextTag.Tag = requestTag.Tag;
                 }
             }
 

@@ -25,8 +25,8 @@ namespace Platform.MessageBus.Rest.Slave
 
         public async Task ExecuteAsync(MessageBusEntityDeleteIfExists<TEntity> request, CancellationToken cancellationToken)
         {
-            if (DataContext is IObjectWithOrigin container1) container1.Origin = Message.MessageHeader.From;
-            if (DataContext is IObjectWithTag container2 && request is IObjectWithTag container3) container2.Tag = container3.Tag;
+            if (DataContext is IObjectWithOrigin dataContextReference) dataContextReference.Origin = Message.MessageHeader.From;
+            if (DataContext is IObjectWithTag dataContextTag && request is IObjectWithTag requestTag) dataContextTag.Tag = requestTag.Tag;
             try
             {
                 DataContext.Attach(request.Item).State = EntityState.Deleted;

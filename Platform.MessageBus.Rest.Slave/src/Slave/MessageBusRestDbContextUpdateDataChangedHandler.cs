@@ -65,14 +65,14 @@ namespace Platform.MessageBus.Rest.Slave
             {
                 var message = new MessageBusRestChangeCollection();
 
-                if (context is IObjectWithTag textile)
+                if (context is IObjectWithTag contextTag)
                 {
-                    message.Tag = textile.Tag;
+                    message.Tag = contextTag.Tag;
                 }
 
-                if (context is IObjectWithOrigin textileOrigin)
+                if (context is IObjectWithOrigin contextOrigin)
                 {
-                    message.Origin = textileOrigin.Origin;
+                    message.Origin = contextOrigin.Origin;
                 }
 
                 var matchingSubscriptions = subscriptionGroup

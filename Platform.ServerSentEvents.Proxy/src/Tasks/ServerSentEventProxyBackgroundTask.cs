@@ -62,7 +62,7 @@ namespace Platform.ServerSentEvents.Proxy.Tasks
             {
                 // An infinite delay that ends only by cancellation, so the task leaves by a
                 // cancellation exception.
-                await Task.Delay(-1, cancellationToken);
+                await Task.Delay(Timeout.Infinite, cancellationToken);
             }
         }
 
@@ -72,8 +72,8 @@ namespace Platform.ServerSentEvents.Proxy.Tasks
         /// </summary>
         private async Task ServerSentEventClient_ConnectionsChanged(object sender, IServerSentEventClientConnection[] connections, CancellationToken cancellationToken)
         {
-            var currentConnections = connections.Where(c => c.IsConnected).SelectMany(c => c.ProxySubscriptions).ToArray();
-            ServerSentEventServer.SetProxySubscriptions(currentConnections);
+            var proxySubscriptions = connections.Where(c => c.IsConnected).SelectMany(c => c.ProxySubscriptions).ToArray();
+            ServerSentEventServer.SetProxySubscriptions(proxySubscriptions);
         }
 
         private async Task ServerSentEventServer_ConnectionsChanged(object sender, IServerSentEventServerConnection[] connections, CancellationToken cancellationToken)
@@ -154,15 +154,14 @@ namespace Platform.ServerSentEvents.Proxy.Tasks
                     // For example "é" is one char but two UTF-8 bytes, so the byte count is
                     // measured first.
                     var byteCount = Encoding.UTF8.GetByteCount(buffer.Memory.Span);
-                    var buffer2 = new MemoryBuffer<Byte>(MemoryPool.Get(byteCount), byteCount);
-                    Encoding.UTF8.GetBytes(buffer.Memory.Span, buffer2.Memory.Span);
-                    ServerSentEventServer.Schedule(connection.ConnectionId, subscription.Id, buffer2);
+                    var byteBuffer = new MemoryBuffer<Byte>(MemoryPool.Get(byteCount), byteCount);
+                    Encoding.UTF8.GetBytes(buffer.Memory.Span, byteBuffer.Memory.Span);
+                    ServerSentEventServer.Schedule(connection.ConnectionId, subscription.Id, byteBuffer);
                 }
             };
             // Upstream subscriptions keep the incoming subscription's id and client list so events
             // route back to the same subscriber.
-            var result = ServerSentEventClientSubscription.CreateProxy(destination, subscription.Selection, Callback, subscription.Id, subscription.Clients);
-            return result;
+            return ServerSentEventClientSubscription.CreateProxy(destination, subscription.Selection, Callback, subscription.Id, subscription.Clients);
         }
 
         private async Task RegisterConnectionAsync(IServerSentEventServerConnection connection, CancellationToken cancellationToken)
@@ -207,17 +206,17 @@ namespace Platform.ServerSentEvents.Proxy.Tasks
             var previous = registration.Subscriptions;
             // New subscriptions reuse the destination made at registration, so options are read
             // once per connection.
-            var current2 = subscriptions.Select(s => CreateSubscription(connection, registration.Destination, s)).ToArray();
+            var updated = subscriptions.Select(s => CreateSubscription(connection, registration.Destination, s)).ToArray();
 
-            var mapping = String.Join("\r\n", subscriptions.Zip(current2).Select(z => $"Adding {z.First.Selection.Name} @ [{z.First.Clients.ToString(",")}] : {GetCallbackHashCode(z.Second)} <= {z.First.Id}").Concat(previous.Select(s => $"Remove {s.Selection.Name} @ [{s.Clients.ToString(",")}] : {GetCallbackHashCode(s)}")));
+            var mapping = String.Join("\r\n", subscriptions.Zip(updated).Select(z => $"Adding {z.First.Selection.Name} @ [{z.First.Clients.ToString(",")}] : {GetCallbackHashCode(z.Second)} <= {z.First.Id}").Concat(previous.Select(s => $"Remove {s.Selection.Name} @ [{s.Clients.ToString(",")}] : {GetCallbackHashCode(s)}")));
             Logger.Information($"SSE Proxy Update Connection {connection.ConnectionId}", mapping);
 
             // The stored record is replaced, not mutated, since records are immutable.
-            ServerRegistrations[connection.HttpContext] = registration with { Subscriptions = current2 };
+            ServerRegistrations[connection.HttpContext] = registration with { Subscriptions = updated };
 
             // The upstream client receives the old and new sets together, so removal and addition
             // happen in one call.
-            await ServerSentEventClient.UpdateSubscriptionAsync(previous, current2, cancellationToken);
+            await ServerSentEventClient.UpdateSubscriptionAsync(previous, updated, cancellationToken);
         }
 
         private async Task UnregisterConnectionAsync(HttpContext httpContext, CancellationToken cancellationToken)

@@ -135,10 +135,9 @@ internal class ServerSentEventBackgroundTask : WorkerBackgroundTask<ServerSentEv
         //-------------------------------------------------------------------
         try
             {
-            var timeout = Timeout.InfiniteTimeSpan;
             // The request stays open until the client aborts it. The cancellation ends the wait,
             // and the finally block removes the connection.
-            await Task.Delay (timeout, connection.HttpContext.RequestAborted);
+            await Task.Delay (Timeout.InfiniteTimeSpan, connection.HttpContext.RequestAborted);
             }
         finally
             {
@@ -253,7 +252,7 @@ internal class ServerSentEventBackgroundTask : WorkerBackgroundTask<ServerSentEv
         TimeSpan? nextRun = null;
         var connections = this.GetConnections ();
 
-        foreach (var connection in connections.Cast<ServerSentEventConnection> ().Where (c => c.KeepAlive.HasValue))
+        foreach (var connection in connections.Where (c => c.KeepAlive.HasValue))
             {
             // A keep-alive goes out once half the KeepAlive interval has passed with no event or
             // ping. With KeepAlive = 30s and the last event at 100s, the next ping is due after

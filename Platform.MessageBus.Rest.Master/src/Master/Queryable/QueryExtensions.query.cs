@@ -17,8 +17,8 @@ namespace Platform.MessageBus.Rest.Master.Queryable
         {
             // Where must return a MessageBusSet here, or ExecuteAsync throws
             // NotImplementedException.
-            var r = await queryable.Where(navigation).ExecuteAsync(cancellationToken);
-            return r?.Entities?.FirstOrDefault();
+            var results = await queryable.Where(navigation).ExecuteAsync(cancellationToken);
+            return results?.Entities?.FirstOrDefault();
         }
 
         public static async Task<T> FirstOrDefaultAsync<T>(this MessageBusSet<T> queryable, CancellationToken cancellationToken = default)
@@ -26,22 +26,22 @@ namespace Platform.MessageBus.Rest.Master.Queryable
         {
             // Take(1) limits the query to one entity before it is sent, instead of fetching the
             // whole set.
-            var r = await queryable.Take(1).ExecuteAsync(cancellationToken);
-            return r?.Entities?.FirstOrDefault();
+            var results = await queryable.Take(1).ExecuteAsync(cancellationToken);
+            return results?.Entities?.FirstOrDefault();
         }
 
         public static async Task<T> FirstOrDefaultAsync<T>(this MessageBusSet<T> queryable, string to, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default)
             where T : class
         {
-            var r = await queryable.Where(navigation).ExecuteAsync(to, cancellationToken);
-            return r?.Entities?.FirstOrDefault();
+            var results = await queryable.Where(navigation).ExecuteAsync(to, cancellationToken);
+            return results?.Entities?.FirstOrDefault();
         }
 
         public static async Task<T> FirstOrDefaultAsync<T>(this MessageBusSet<T> queryable, string to, CancellationToken cancellationToken = default)
             where T : class
         {
-            var r = await queryable.Take(1).ExecuteAsync(to, cancellationToken);
-            return r?.Entities?.FirstOrDefault();
+            var results = await queryable.Take(1).ExecuteAsync(to, cancellationToken);
+            return results?.Entities?.FirstOrDefault();
         }
 
         /// <summary>
@@ -51,15 +51,15 @@ namespace Platform.MessageBus.Rest.Master.Queryable
         public static async Task<T> FirstOrDefaultAsync<T>(this MessageBusSet<T> queryable, string[] to, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default)
             where T : class
         {
-            var r = await queryable.Where(navigation).ExecuteAsync(to, cancellationToken);
-            return r?.Entities?.FirstOrDefault();
+            var results = await queryable.Where(navigation).ExecuteAsync(to, cancellationToken);
+            return results?.Entities?.FirstOrDefault();
         }
 
         public static async Task<T> FirstOrDefaultAsync<T>(this MessageBusSet<T> queryable, string[] to, CancellationToken cancellationToken = default)
             where T : class
         {
-            var r = await queryable.Take(1).ExecuteAsync(to, cancellationToken);
-            return r?.Entities?.FirstOrDefault();
+            var results = await queryable.Take(1).ExecuteAsync(to, cancellationToken);
+            return results?.Entities?.FirstOrDefault();
         }
 
         /// <summary>
@@ -69,24 +69,24 @@ namespace Platform.MessageBus.Rest.Master.Queryable
         public static async Task<int> CountAsync<T>(this MessageBusSet<T> queryable, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default)
             where T : class
         {
-            var r = await queryable.Where(navigation).ExecuteAsync(cancellationToken);
+            var results = await queryable.Where(navigation).ExecuteAsync(cancellationToken);
             // A null result or null entity array yields -1, so callers can tell a failed or empty
             // response from a real count of zero.
-            return r?.Entities?.Length ?? -1;
+            return results?.Entities?.Length ?? -1;
         }
 
         public static async Task<int> CountAsync<T>(this MessageBusSet<T> queryable, string to, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default)
             where T : class
         {
-            var r = await queryable.Where(navigation).ExecuteAsync(to, cancellationToken);
-            return r?.Entities?.Length ?? -1;
+            var results = await queryable.Where(navigation).ExecuteAsync(to, cancellationToken);
+            return results?.Entities?.Length ?? -1;
         }
 
         public static async Task<int> CountAsync<T>(this MessageBusSet<T> queryable, string[] to, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default)
             where T : class
         {
-            var r = await queryable.Where(navigation).ExecuteAsync(to, cancellationToken);
-            return r?.Entities?.Length ?? -1;
+            var results = await queryable.Where(navigation).ExecuteAsync(to, cancellationToken);
+            return results?.Entities?.Length ?? -1;
         }
 
         /// <summary>
