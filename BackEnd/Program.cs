@@ -32,7 +32,7 @@ builder.Services.AddSwaggerGen(options =>
     options.OperationFilter<SwaggerLoggingOperationFilter>();
     options.OperationFilter<SwaggerODataQueryOptionsOperationFilter>();
 });
-// OData (039): each model builder's model at odata/{Route}, with its batch handler.
+// OData (Platform.OpenData.Server): each model builder's model at odata/{Route}, with its batch handler.
 builder.Services.AddControllers().AddPlatformOData(options => options.EnableQueryFeatures(100));
 builder.Services.AddOptions<ODataOptions>().Configure<IEnumerable<IEdmServerModelService>>((options, models) =>
 {

@@ -10,7 +10,7 @@ using Platform.MessageBus.Rest.Slave;
 namespace BackEnd.Data;
 
 /// <summary>
-/// The program's context on the bus (008): the subjects BackEnd.Get, .SaveChanges, .Changed and the
+/// The program's context on the bus (Platform.MessageBus.Rest.Slave): the subjects BackEnd.Get, .SaveChanges, .Changed and the
 /// Notes set's BackEnd.Note.*, on the topic BackEndData.
 /// </summary>
 public class BackEndBusHandlers : MessageBusContextHandler<BackEndContext>
@@ -37,7 +37,7 @@ public class BackEndBusSlave : MessageBusContextSlave<BackEndBusHandlers>
 }
 
 /// <summary>
-/// The data server for notes (026), on the topic MessageBusDataService_Note; the program starts it
+/// The data server for notes (Platform.MessageBus.Data), on the topic MessageBusDataService_Note; the program starts it
 /// with its background tasks.
 /// </summary>
 [Singleton(typeof(IBackgroundTask))]
@@ -47,7 +47,7 @@ public class NoteDataServer(ILoggerFactory loggerFactory, IMessageBus messageBus
 }
 
 /// <summary>
-/// Pushes BackEnd.Changed to the hosts subscribed on BackEndData when the context accepts changes (008).
+/// Pushes BackEnd.Changed to the hosts subscribed on BackEndData when the context accepts changes (Platform.MessageBus.Rest.Slave).
 /// </summary>
 public class BackEndBusChangedHandler(ILoggerFactory loggerFactory, IMessageBus messageBus)
     : MessageBusRestDbContextUpdateDataChangedHandler<BackEndContext>(loggerFactory, messageBus)

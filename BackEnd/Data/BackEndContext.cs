@@ -9,7 +9,7 @@ namespace BackEnd.Data;
 /// <summary>
 /// The program's context: a PlatformDbContext (interceptors, signals, exception mapping, concurrency
 /// processing), created through its factory by the registration the generator writes. Its saves go
-/// through 030's notifications module, so the data server (026) hears each one with its tag.
+/// through Platform.EntityFramework's notifications module, so the data server (Platform.MessageBus.Data) hears each one with its tag.
 /// </summary>
 [Platform.DependencyInjection.DbContextRegistration]
 public class BackEndContext : PlatformDbContext<BackEndContext>, IDbContextNotifications, IDbContextWithTaggedSaveChanges

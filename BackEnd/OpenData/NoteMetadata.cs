@@ -5,7 +5,7 @@ using BackEnd.Data;
 namespace BackEnd.OpenData;
 
 /// <summary>
-/// The metadata (062) of the program's entity, which the metadata service builds at start.
+/// The metadata (Platform.Metadata.Reflection) of the program's entity, which the metadata service builds at start.
 /// </summary>
 [Singleton]
 public class NoteMetadata : MetadataEntity<Note>

@@ -7,7 +7,7 @@ using BackEnd.Data;
 namespace BackEnd.OpenData;
 
 /// <summary>
-/// The OData entity set Notes over the program's context (039's entity controller base).
+/// The OData entity set Notes over the program's context (Platform.OpenData.Server's entity controller base).
 /// </summary>
 public class NotesController : OpenDataDbEntityControllerBase<BackEndContext, Note>
 {

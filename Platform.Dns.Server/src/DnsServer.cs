@@ -103,7 +103,7 @@ public class DnsServer : RestartableBackgroundTask
     private int GetIpPort(string port)
     {
         // A non-numeric port falls back to 0, which each listener turns into its default.
-        return int.TryParse(port, out var ip) ? ip : 0;
+        return int.TryParse(port, out var value) ? value : 0;
     }
 
     private Task CreateListenerTask(DnsProtocol protocol, IPAddress address, int port, CancellationToken cancellationToken)
@@ -137,7 +137,7 @@ public class DnsServer : RestartableBackgroundTask
     private async Task RunTcpListenerAsync(IPAddress address, int port, Dictionary<string, string> variables, CancellationToken cancellationToken)
     {
         // Port 0 means the standard DNS port 53.
-        port = port == 0 ? 53 : port;
+        port = port == 0 ? DnsTools.ServerPort : port;
         LoggerContext.Set("LocalEndpoint", $"tcp:{address}:{port}");
         // With no configured domain, the DNS suffix of the interface that owns this address is
         // used.
@@ -188,7 +188,7 @@ public class DnsServer : RestartableBackgroundTask
 
     private async Task RunUdpListenerAsync(IPAddress address, int port, Dictionary<string, string> variables, CancellationToken cancellationToken)
     {
-        port = port == 0 ? 53 : port;
+        port = port == 0 ? DnsTools.ServerPort : port;
         LoggerContext.Set("LocalEndpoint", $"udp:{address}:{port}");
         if (string.IsNullOrEmpty(OptionsMonitor.CurrentValue.Domain))
         {
@@ -227,7 +227,7 @@ public class DnsServer : RestartableBackgroundTask
     {
         // Port 0 means the multicast DNS port 5353. The domain is always "local" here, whatever is
         // configured.
-        port = port == 0 ? 5353 : port;
+        port = port == 0 ? DnsTools.MulticastPort : port;
         variables["domain"] = "local";
         LoggerContext.Set("LocalEndpoint", $"mc:{address}:{port}");
         while (true)

@@ -115,9 +115,7 @@ namespace Platform.Dns
             int offset = 0;
             while (offset < buffer.Length)
             {
-                int num = offset;
-                int num2 = await socket.SendToAsync(buffer, offset, buffer.Length - offset, SocketFlags.None, endpoint, cancellationToken);
-                offset = num + num2;
+                offset += await socket.SendToAsync(buffer, offset, buffer.Length - offset, SocketFlags.None, endpoint, cancellationToken);
             }
         }
 
@@ -128,9 +126,7 @@ namespace Platform.Dns
             int offset = 0;
             while (offset < buffer.Length)
             {
-                int num = offset;
-                int num2 = await socket.SendAsync(buffer, offset, buffer.Length - offset, SocketFlags.None, cancellationToken);
-                offset = num + num2;
+                offset += await socket.SendAsync(buffer, offset, buffer.Length - offset, SocketFlags.None, cancellationToken);
             }
         }
 

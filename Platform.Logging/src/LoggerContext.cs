@@ -16,7 +16,7 @@ public class LoggerContext : Dictionary<string, object>, ILoggerContext, IDispos
 
     private IDictionary<string, string> Cache;
 
-    private HashSet<string> Async;
+    private HashSet<string> SetNames;
 
     public LoggerContext()
     {
@@ -74,11 +74,11 @@ public class LoggerContext : Dictionary<string, object>, ILoggerContext, IDispos
     }
 
 	/// <summary>
-	/// Only instances made here have Cache and Async set; the instance Set needs both.
+	/// Only instances made here have Cache and SetNames set; the instance Set needs both.
 	/// </summary>
 	public static LoggerContext Create()
 	{
-		return new LoggerContext { Cache = new Dictionary<string, string>(), Async = new HashSet<string>() };
+		return new LoggerContext { Cache = new Dictionary<string, string>(), SetNames = new HashSet<string>() };
 	}
 
     public void Set(string name, object value = null)
@@ -86,14 +86,14 @@ public class LoggerContext : Dictionary<string, object>, ILoggerContext, IDispos
         string oldvalue;
         // Records the value from before the first overwrite only, so Dispose can put back the
         // outer value.
-        if (!Async.Contains(name) && Get()?.TryGetValue(name, out oldvalue) == true)
+        if (!SetNames.Contains(name) && Get()?.TryGetValue(name, out oldvalue) == true)
         {
             Cache[name] = oldvalue;
         }
         Set(name, value, null);
-        if (!Async.Contains(name))
+        if (!SetNames.Contains(name))
         {
-            Async.Add(name);
+            SetNames.Add(name);
         }
     }
 
@@ -103,9 +103,9 @@ public class LoggerContext : Dictionary<string, object>, ILoggerContext, IDispos
     public void Dispose()
 	{
 		// Restore values...
-		if (Async != null)
+		if (SetNames != null)
 		{
-			foreach(var name in Async)
+			foreach(var name in SetNames)
 			{
                 string oldvalue;
                 Set(name, Cache?.TryGetValue(name, out oldvalue) == true ? oldvalue : null, null);

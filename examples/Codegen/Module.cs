@@ -3,7 +3,7 @@ using Platform.DependencyInjection;
 namespace Codegen.Example;
 
 /// <summary>
-/// The example's registrations: its generator, and (AddModules) 044's host application and options.
+/// The example's registrations: its generator, and (AddModules) Platform.Codegen's host application and options.
 /// </summary>
 [GenerateRegistrations(true)]
 static partial class Module

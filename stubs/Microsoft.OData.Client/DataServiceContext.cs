@@ -1,6 +1,6 @@
-// Stand-in for Microsoft.OData.Client (not served by NuGet), written from this project's callers (056
+// Stand-in for Microsoft.OData.Client (not served by NuGet), written from this project's callers (Platform.OpenData's
 // HttpDataServiceContext and DataServiceQueryExtensions): a client context that sends OData requests through the
-// message its RequestPipeline.OnMessageCreating makes (056 sends them over the HttpClient it is given), reads the
+// message its RequestPipeline.OnMessageCreating makes (Platform.OpenData sends them over the HttpClient it is given), reads the
 // JSON answers into client objects, and tracks the objects it reads or is given to send added/changed/deleted
 // entities with SaveChangesAsync.
 using System.Runtime.CompilerServices;

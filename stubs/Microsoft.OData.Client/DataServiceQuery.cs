@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.OData.Client (not served by NuGet), written from this project's callers (056
+// Stand-in for Microsoft.OData.Client (not served by NuGet), written from this project's callers (Platform.OpenData's
 // DataServiceQueryExtensions): a LINQ query over an entity set that becomes an OData URL ($filter from Where,
 // $orderby, $top, $skip, $expand) and runs through its context.
 using System.Collections;

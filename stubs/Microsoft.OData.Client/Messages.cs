@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.OData.Client (not served by NuGet), written from this project's callers (056
+// Stand-in for Microsoft.OData.Client (not served by NuGet), written from this project's callers (Platform.OpenData's
 // HttpDataServiceContext, HttpClientRequestMessage, HttpClientResponseMessage): the request/response message
 // types through which the context sends its requests, and the small attribute/enum types they name.
 using System.Net;

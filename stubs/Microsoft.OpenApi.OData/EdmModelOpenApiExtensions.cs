@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.OpenApi.OData (not served by NuGet), written from this project's callers (039
+// Stand-in for Microsoft.OpenApi.OData (not served by NuGet), written from this project's callers (Platform.OpenData.Server's
 // OpenApiControllerBase): builds an OpenAPI document from an EDM model. Entity sets give list/create paths and
 // single-entity get/update/delete paths, navigation properties, bound operations and operation imports their own
 // paths; structured and enum types become component schemas; tags are "{EntitySet}" and "{EntitySet}.{Target}".

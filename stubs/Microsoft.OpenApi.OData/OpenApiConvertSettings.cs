@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.OpenApi.OData (not served by NuGet), written from this project's callers (039
+// Stand-in for Microsoft.OpenApi.OData (not served by NuGet), written from this project's callers (Platform.OpenData.Server's
 // OpenApiControllerBase): the settings of the EDM-to-OpenAPI conversion.
 namespace Microsoft.OpenApi.OData;
 

@@ -1,5 +1,5 @@
 // Stand-in for the Windows-only Windows.Devices.Geolocation types that the Bing geo service
-// (048) uses: a position, a point, a bounding box and a path.
+// (Platform.Geo.Bing) uses: a position, a point, a bounding box and a path.
 namespace Windows.Devices.Geolocation
 {
     public struct BasicGeoposition

@@ -408,17 +408,17 @@ namespace Platform.Dns.Client.Services
                 else if (protocol == DnsProtocol.Multicast)
                 {
                     // Multicast endpoins only support mDNS on port 5353
-                    groups[address] = new IPEndPoint(DnsTools.GetMulticastAddress(address.AddressFamily), 5353).AsArray();
+                    groups[address] = new IPEndPoint(DnsTools.GetMulticastAddress(address.AddressFamily), DnsTools.MulticastPort).AsArray();
                 }
                 else
                 {
-                    var dnsv = address.GetNetworkInterface().GetIPProperties()?.DnsAddresses;
+                    var dnsAddresses = address.GetNetworkInterface().GetIPProperties()?.DnsAddresses;
 
-                    if (dnsv != null && dnsv.Count > 0)
+                    if (dnsAddresses != null && dnsAddresses.Count > 0)
                     {
                         // Unicast queries go to every configured name server of the interface on
                         // port 53.
-                        groups[address] = dnsv.Select(a => new IPEndPoint(a, 53)).ToArray();
+                        groups[address] = dnsAddresses.Select(a => new IPEndPoint(a, DnsTools.ServerPort)).ToArray();
                     }
                 }
             }

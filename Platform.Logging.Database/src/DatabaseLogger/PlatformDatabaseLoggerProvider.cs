@@ -107,7 +107,7 @@ namespace Platform.Logging.DatabaseLogger
 			try
 			{
 				// The connection is created lazily and shared by writes and cleanup, so a changed
-				// configuration only takes effect after line 172 resets it.
+				// configuration only takes effect after OnConfigurationChanged resets it.
 				if(_SqlConnection == null)
 				{
 					_SqlConnection = new SqlConnection(_SqlConnectionString);

@@ -39,7 +39,7 @@ namespace Platform.Logging.FileLogger
         /// writing to files.
         /// </summary>
         public PlatformFileLoggerProvider(IConfiguration configuration)
-            : base(configuration, (Func<IPlatformBatchLoggerWriter>)null, (IPlatformBatchLoggerWriter)null) { }
+            : base(configuration, null, null) { }
 
         protected override string SectionName => "File";
 

@@ -69,7 +69,7 @@ namespace Platform.Logging.Remote.Middleware
             // Determines whether user is authenticated
             if (Options.Value.RequireAuthentication && context.User?.Identity?.IsAuthenticated != true)
             {
-                context.Response.StatusCode = 401;
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
 
@@ -94,7 +94,7 @@ namespace Platform.Logging.Remote.Middleware
             await LogFile.WriteMessagesAsync(messages, context.RequestAborted);
 
             // Sets status code
-            context.Response.StatusCode = 200;
+            context.Response.StatusCode = StatusCodes.Status200OK;
         }
     }
 }

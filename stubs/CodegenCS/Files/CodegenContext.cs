@@ -1,6 +1,6 @@
 // Stand-in for the CodegenCS library (not served by NuGet), written from this project's callers:
 // a set of output files, each a CodegenTextWriter, saved under a folder. Kept in Files/ because
-// 064 (a Roslyn component, which may not write files) compiles only the top folder.
+// Platform.DependencyInjection.SourceGenerators (a Roslyn component, which may not write files) compiles only the top folder.
 using System.Collections.Generic;
 using System.IO;
 
