@@ -26,6 +26,7 @@ public sealed class ProgramFixture : IDisposable
             // The uploaders write to the temp path.
             ["TMPDIR"] = Uploads,
             ["Kestrel__ForwardedHeaders_Enabled"] = "true",
+            ["Logging__Options__IncludeHttpBody"] = "true",
         }, "--Authentication:Basic:Username", User, "--Authentication:Basic:Password", Password);
     }
 
@@ -155,12 +156,13 @@ public class ProgramTests(ProgramFixture fixture) : IClassFixture<ProgramFixture
     }
 
     [Fact]
-    public async Task MultipartUpload_LandsTheFile()
+    public async Task MultipartUpload_LandsTheFile_AndItsFormIsMaskedInTheLog()
     {
+        var secret = Guid.NewGuid().ToString("N");
         using var response = await SendAsync(HttpMethod.Post, "/api/Upload/Multipart", setup: request =>
         {
             var form = new MultipartFormDataContent();
-            form.Add(new StringContent("a note"), "note");
+            form.Add(new StringContent(secret), "password");
             form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes("multipart data")), "file", "data.txt");
             request.Content = form;
         });
@@ -168,6 +170,14 @@ public class ProgramTests(ProgramFixture fixture) : IClassFixture<ProgramFixture
         Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
         var file = Assert.Single(Directory.GetFiles(fixture.Uploads, "WebApi-Uploader-MultiPart-Upload-*.tmp"));
         Assert.Equal("multipart data", File.ReadAllText(file));
+
+        // Bodies are logged (IncludeHttpBody), but a form's fields are sensitive data.
+        string Log() => string.Concat(Directory.GetFiles(fixture.Logs, "*.log").Select(File.ReadAllText));
+        var until = DateTime.UtcNow + TimeSpan.FromSeconds(30);
+        while (!Log().Contains("/api/Upload/Multipart => 204") && DateTime.UtcNow < until)
+            await Task.Delay(200);
+        Assert.Contains("/api/Upload/Multipart => 204", Log());
+        Assert.DoesNotContain(secret, Log());
     }
 
     [Fact]

@@ -152,6 +152,9 @@ public class RequestLoggerMiddleware
 
 	        if (requestBody != null)
 	        {
+		        // A form's fields, such as a sign-in password, are masked like the sensitive headers.
+		        if (!LoggingOptions.CurrentValue.IncludeSensitiveData && context.Request?.HasFormContentType == true)
+			        requestBody = "***";
 		        sb.AppendLine(requestBody);
 		        if (!requestBody.EndsWith(Environment.NewLine))
 			        sb.AppendLine();
