@@ -40,6 +40,33 @@ public class DataTests
     }
 
     [Fact]
+    public async Task DataSet_FindsATextWithQuotesAndABackslash()
+    {
+        var (server, client, notes) = Connect();
+        await using var _s = server;
+        await using var _c = client;
+        await client.WaitForHostAsync(server.Name, "MessageBusDataService_Note");
+        await notes.CreateAsync(new Note { Text = "say \"hi\" in C:\\new" }, default);
+
+        var found = await new MessageBusSet<Note>(notes).Where(n => n.Text == "say \"hi\" in C:\\new").ExecuteAsync(default);
+        Assert.Equal("say \"hi\" in C:\\new", Assert.Single(found.Entities).Text);
+    }
+
+    [Fact]
+    public async Task DataSet_CountsEveryMatch_NotTheReturnedPage()
+    {
+        var (server, client, notes) = Connect();
+        await using var _s = server;
+        await using var _c = client;
+        await client.WaitForHostAsync(server.Name, "MessageBusDataService_Note");
+        foreach (var text in new[] { "a", "a", "b" })
+            await notes.CreateAsync(new Note { Text = text }, default);
+
+        var page = (MessageBusSet<Note>)new MessageBusSet<Note>(notes).Take(1);
+        Assert.Equal(2, await page.CountAsync(n => n.Text == "a"));
+    }
+
+    [Fact]
     public void RestQueryTranslator_SendsEveryOrderKey()
     {
         var query = new[] { new Note() }.AsQueryable().OrderByDescending(n => n.Text).ThenBy(n => n.Id).ThenByDescending(n => n.Text);

@@ -110,21 +110,21 @@ namespace Platform.MessageBus.Queryable
             return results?.Entities?.FirstOrDefault();
         }
         /// <summary>
-        /// Returns -1, not 0, when the result or its Entities is null, so callers can tell a failed
-        /// or empty reply from a query that matched nothing.
+        /// The server's count of the matches; no entity is fetched. Returns -1, not 0, when the
+        /// result is null, so callers can tell a failed reply from a query that matched nothing.
         /// </summary>
         public static async Task<int> CountAsync<T>(this MessageBusSet<T> queryable, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default(CancellationToken))
-            where T : class => (await queryable.Where(navigation).ExecuteAsync(cancellationToken))?.Entities?.Length ?? -1;
+            where T : class => (await queryable.Where(navigation).Take(0).ExecuteAsync(cancellationToken))?.FilterCount ?? -1;
         /// <summary>
         /// Same -1 rule as above, applied to a single named transport.
         /// </summary>
         public static async Task<int> CountAsync<T>(this MessageBusSet<T> queryable, MessageBusTransportName to, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default(CancellationToken))
-            where T : class => (await queryable.Where(navigation).ExecuteAsync(to, cancellationToken))?.Entities?.Length ?? -1;
+            where T : class => (await queryable.Where(navigation).Take(0).ExecuteAsync(to, cancellationToken))?.FilterCount ?? -1;
         /// <summary>
         /// Same -1 rule as above, across several transports.
         /// </summary>
         public static async Task<int> CountAsync<T>(this MessageBusSet<T> queryable, MessageBusTransportName[] to, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default(CancellationToken))
-            where T : class => (await queryable.Where(navigation).ExecuteAsync(to, cancellationToken))?.Entities?.Length ?? -1;
+            where T : class => (await queryable.Where(navigation).Take(0).ExecuteAsync(to, cancellationToken))?.FilterCount ?? -1;
         /// <summary>
         /// Accepted so that Include-style query code compiles; the navigation is ignored and the
         /// same set is returned.

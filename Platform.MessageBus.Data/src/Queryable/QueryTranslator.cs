@@ -350,9 +350,10 @@ namespace Platform.MessageBus.Queryable {
                         this.expressionBuilder.Append(((bool)c.Value) ? "true" : "false");
                             break;
                         case TypeCode.String:
-                            // A string is wrapped in double quotes as it stands.
+                            // A string is wrapped in double quotes, its backslashes and quotes
+                            // escaped with a backslash.
                             this.expressionBuilder.Append("\"");
-                            this.expressionBuilder.Append(c.Value);
+                            this.expressionBuilder.Append(((string)c.Value).Replace("\\", "\\\\").Replace("\"", "\\\""));
                             this.expressionBuilder.Append("\"");
                             break;
                     // Reference types and structs other than Guid throw. Fractional numbers are

@@ -51,12 +51,11 @@ namespace Platform.MessageBus.Rest.Queryable
 
 		public static async Task<int> CountAsync<T>(this IMessageBusRestMasterEntityHandler<T> queryable, Expression<Func<T, bool>> query, CancellationToken cancellationToken = default) where T : class
 		{
-			// No Take here, so every matching record is fetched and counted on the client.
-			MessageBusEntityQueryResults<T> results = await QueryExtensions.ExecuteAsync(queryable.Where(query), cancellationToken);
+			// Take(0) fetches no record; the service's count of the matches is returned.
+			MessageBusEntityQueryResults<T> results = await QueryExtensions.ExecuteAsync(queryable.Where(query).Take(0), cancellationToken);
 
-			// -1 means the service returned no result or no entity array. It is distinct from a
-			// real count of 0.
-			return results?.Entities?.Length ?? -1;
+			// -1 means the service returned no result. It is distinct from a real count of 0.
+			return results?.FilterCount ?? -1;
 		}
 
 		/// <summary>

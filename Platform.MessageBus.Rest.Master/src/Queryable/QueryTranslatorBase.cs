@@ -163,10 +163,10 @@ namespace Platform.MessageBus.Rest.Queryable
 							Result.Append(((bool)c.Value) ? "true" : "false");
 							break;
 						case TypeCode.String:
-							// String contents are inserted between quotes without escaping, so an
-							// embedded quote ends the literal early.
+							// String contents are inserted between quotes, their backslashes and
+							// quotes escaped with a backslash.
 							Result.Append("\"");
-							Result.Append(c.Value);
+							Result.Append(((string)c.Value).Replace("\\", "\\\\").Replace("\"", "\\\""));
 							Result.Append("\"");
 							break;
 						case TypeCode.Object:

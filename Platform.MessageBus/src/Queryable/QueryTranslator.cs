@@ -353,8 +353,7 @@ namespace Platform.MessageBus.Queryable
                 else if (c.Value is Guid)
                 {
                     expressionBuilder.Append("Guid(");
-                    // Guid and string values are quoted without escaping, so a value containing a
-                    // double quote ends the literal early.
+                    // A Guid's text holds no quote or backslash, so it is quoted as it stands.
                     expressionBuilder.Append('\"');
                     expressionBuilder.Append(c.Value);
                     expressionBuilder.Append('\"');
@@ -370,7 +369,7 @@ namespace Platform.MessageBus.Queryable
 
                         case TypeCode.String:
                             expressionBuilder.Append('\"');
-                            expressionBuilder.Append(c.Value);
+                            expressionBuilder.Append(((string)c.Value).Replace("\\", "\\\\").Replace("\"", "\\\""));
                             expressionBuilder.Append('\"');
                             break;
 

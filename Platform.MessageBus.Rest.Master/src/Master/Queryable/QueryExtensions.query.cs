@@ -63,30 +63,30 @@ namespace Platform.MessageBus.Rest.Master.Queryable
         }
 
         /// <summary>
-        /// The count is the length of the returned entities array, so any limit on the query caps
-        /// it.
+        /// The count is the server's count of the matches; no entity is fetched, and no limit on
+        /// the query caps it.
         /// </summary>
         public static async Task<int> CountAsync<T>(this MessageBusSet<T> queryable, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default)
             where T : class
         {
-            var results = await queryable.Where(navigation).ExecuteAsync(cancellationToken);
-            // A null result or null entity array yields -1, so callers can tell a failed or empty
-            // response from a real count of zero.
-            return results?.Entities?.Length ?? -1;
+            var results = await queryable.Where(navigation).Take(0).ExecuteAsync(cancellationToken);
+            // A null result yields -1, so callers can tell a failed response from a real count of
+            // zero.
+            return results?.FilterCount ?? -1;
         }
 
         public static async Task<int> CountAsync<T>(this MessageBusSet<T> queryable, string to, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default)
             where T : class
         {
-            var results = await queryable.Where(navigation).ExecuteAsync(to, cancellationToken);
-            return results?.Entities?.Length ?? -1;
+            var results = await queryable.Where(navigation).Take(0).ExecuteAsync(to, cancellationToken);
+            return results?.FilterCount ?? -1;
         }
 
         public static async Task<int> CountAsync<T>(this MessageBusSet<T> queryable, string[] to, Expression<Func<T, bool>> navigation, CancellationToken cancellationToken = default)
             where T : class
         {
-            var results = await queryable.Where(navigation).ExecuteAsync(to, cancellationToken);
-            return results?.Entities?.Length ?? -1;
+            var results = await queryable.Where(navigation).Take(0).ExecuteAsync(to, cancellationToken);
+            return results?.FilterCount ?? -1;
         }
 
         /// <summary>

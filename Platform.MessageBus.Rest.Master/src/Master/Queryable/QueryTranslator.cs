@@ -386,8 +386,9 @@ namespace Platform.MessageBus.Rest.Master.Queryable
 
                         case TypeCode.String:
                             expressionBuilder.Append("\"");
-                            // The string value is written as-is between double quotes.
-                            expressionBuilder.Append(c.Value);
+                            // The string value is written between double quotes, its backslashes
+                            // and quotes escaped with a backslash.
+                            expressionBuilder.Append(((string)c.Value).Replace("\\", "\\\\").Replace("\"", "\\\""));
                             expressionBuilder.Append("\"");
                             break;
 
