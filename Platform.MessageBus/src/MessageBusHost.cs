@@ -708,13 +708,11 @@ namespace Platform.MessageBus
 
 				await IsStarted.WaitAsync(cancellationToken);
 
-				// The targets are resolved before the response wait starts, so the timeout used to
-				// find a transport is separate from the response timeout.
-				var targets = await InternalWaitForTransportAsync(request.Header, timeout, cancellationToken);
-
-				// The response wait uses the timeout produced by the options from the caller's
-				// value. Null means wait indefinitely.
+				// The wait for a transport and the response wait each use the timeout produced by
+				// the options from the caller's value. Null means wait indefinitely.
 				timeout = Options.GetRequestTimeout(timeout);
+
+				var targets = await InternalWaitForTransportAsync(request.Header, timeout, cancellationToken);
 
 				// The response subscription is set up before the request is sent, so a fast reply
 				// cannot be missed. Take(1) ends the wait after the first matching response.

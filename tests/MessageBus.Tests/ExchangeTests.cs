@@ -77,6 +77,15 @@ public class ExchangeTests
     }
 
     [Fact]
+    public async Task Request_WithoutATimeout_WaitsForARouteOnlyAsLongAsTheServerTimeout()
+    {
+        await using var client = new Node("client", ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{RunningProgram.FreePort()}"), ("MessageBus:Server:Timeout", "1s"));
+
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => client.Bus.GetResponseAsync(null, "Nobody", "Upper", null, default).WaitAsync(TimeSpan.FromSeconds(20)));
+        Assert.Equal("No available transports", missing.Message);
+    }
+
+    [Fact]
     public async Task Subscription_StreamsTheSlavesItemsFilteredByTag_UntilClosed()
     {
         var port = RunningProgram.FreePort();
@@ -141,6 +150,50 @@ public class ExchangeTests
         Assert.Same(transport, reused);
         await WaitUntilAsync(() => transport.Notes.Contains("noted"), "the command");
         await WaitUntilAsync(() => { lock (master.Handlers.Events) return master.Handlers.Events.Contains("changed"); }, "the event");
+    }
+
+    [Fact]
+    public async Task VirtualTransport_OnDisconnect_FinishesTheMessagesInHandBeforeLeavingTheBus()
+    {
+        await using var client = new Node("client", ("MessageBus:Server:Addresses:0", $"tcp://127.0.0.1:{RunningProgram.FreePort()}"));
+        var transport = ActivatorUtilities.CreateInstance<SlowVirtualTransport>(client.Services);
+        transport.Start(client.Bus, client.Token);
+        await client.WaitForHostAsync(EchoVirtualTransport.Remote, "Echo");
+
+        transport.SendSlow();
+        await WaitUntilAsync(() => transport.Started, "the slow message");
+        transport.Disconnect();
+        await WaitUntilAsync(() => !client.Bus.GetTransports().Contains(transport), "the transport to leave");
+
+        Assert.True(transport.Finished);
+    }
+}
+
+/// <summary>
+/// Takes half a second over each "Slow" event it receives.
+/// </summary>
+public class SlowVirtualTransport : EchoVirtualTransport
+{
+    public volatile bool Started, Finished;
+
+    public SlowVirtualTransport(IServiceProvider provider) : base(provider) { }
+
+    public void SendSlow()
+    {
+        var message = Factory.CreateEvent(Remote, null, "Echo", "Slow", "slow");
+        VirtualReceiveMessage(new IncomingMessage(this, ClockService.Now, message.Header, (object?)message.Content));
+    }
+
+    protected override async Task ReceiveMessageAsync(IncomingMessage message, CancellationToken cancellationToken)
+    {
+        if (!message.MessageHeader.Is("Echo", "Slow", MessageType.Event))
+        {
+            await base.ReceiveMessageAsync(message, cancellationToken);
+            return;
+        }
+        Started = true;
+        await Task.Delay(500);
+        Finished = true;
     }
 }
 

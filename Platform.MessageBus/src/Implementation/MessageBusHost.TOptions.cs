@@ -567,10 +567,8 @@ namespace Platform.MessageBus.Implementation
                 if ( !await OnOutgoingMessage( request, default, cancellationToken ) )
                     return;
                 await IsStarted.WaitAsync( cancellationToken );
-                var transports = await InternalWaitForTransportAsync( request.Header, timeout, cancellationToken );
-                // Here the route wait uses the caller's own timeout, while the overloads below use
-                // the value adjusted by the options.
                 timeout = Options.GetRequestTimeout( timeout );
+                var transports = await InternalWaitForTransportAsync( request.Header, timeout, cancellationToken );
                 // The response listener is set up before the request is sent so a fast reply is
                 // not missed; Take(1) ends it after the first match.
                 var observable = IncomingResponseSubject.Where( m => m.MessageHeader.IsResponse( request.Header.RequestId ) ).Take( 1 );

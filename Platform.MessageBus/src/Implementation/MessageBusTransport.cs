@@ -473,9 +473,17 @@ namespace Platform.MessageBus
 
                 // Both loops are awaited before in-flight receives, so no new receive tasks are
                 // added while the queue is drained.
-                await Task.WhenAll(transmitter, receiver);
-                // A copy is awaited because tasks remove themselves from the set as they complete.
-                await Task.WhenAll(this.ReceiveQueue.ToArray());
+                try
+                {
+                    await Task.WhenAll(transmitter, receiver);
+                }
+                finally
+                {
+                    // A copy is awaited because tasks remove themselves from the set as they
+                    // complete. Their outcome is not thrown, so the loops' error stays the one
+                    // raised.
+                    await Task.WhenAll(this.ReceiveQueue.ToArray()).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+                }
             }
         }
 
