@@ -37,7 +37,8 @@ public static class TypeMapRegistration
 			if (typeMap is null)
 				continue;
 
-			var name = typeMap.Format;
+			// Only the type's own attribute names it; an inherited one carries the base's name.
+			var name = type.GetCustomAttribute<TypeMapAttribute>(false)?.Format;
 			// Null or empty names fall back to the short class name, so same-named classes in
 			// different namespaces overwrite each other.
 			if (string.IsNullOrEmpty(name))

@@ -124,6 +124,62 @@ public class GeneratorTests
     }
 
     [Fact]
+    public void Observable_classes_keep_their_own_SetPropertyValue_or_OnPropertyChange()
+    {
+        var (compilation, run) = Harness.Generate(Harness.Compile("""
+            using Platform.DependencyInjection;
+            namespace Sample
+            {
+                [GenerateObservable]
+                public partial class Own
+                {
+                    [GenerateObservableProperty] private int _Size;
+                    public int Sets;
+                    protected bool SetPropertyValue<T>(ref T value, T newvalue, Action<T, T>? callback = null, string name = "")
+                    {
+                        Sets++;
+                        value = newvalue;
+                        return true;
+                    }
+                }
+                [GenerateObservable]
+                public partial class Vetoed
+                {
+                    [GenerateObservableProperty] private int _Size;
+                    protected bool OnPropertyChange<T>(string name, T oldvalue, T newvalue) => false;
+                }
+            }
+            """), new ObservableGenerator());
+        Harness.AssertCompiles(compilation, run);
+
+        var assembly = Harness.Load(compilation);
+        var own = Create(assembly, "Sample.Own");
+        own.GetType().GetProperty("Size")!.SetValue(own, 2);
+        Assert.Equal(1, own.GetType().GetField("Sets")!.GetValue(own));
+        var vetoed = Create(assembly, "Sample.Vetoed");
+        vetoed.GetType().GetProperty("Size")!.SetValue(vetoed, 2);
+        Assert.Equal(0, Get(vetoed, "Size"));
+    }
+
+    [Fact]
+    public void Observable_field_with_another_property_name_backs_that_property()
+    {
+        var (compilation, run) = Harness.Generate(Harness.Compile("""
+            using Platform.DependencyInjection;
+            namespace Sample
+            {
+                [GenerateObservable]
+                public partial class Tally { [GenerateObservableProperty("Total")] private int _count; }
+            }
+            """), new ObservableGenerator());
+        Harness.AssertCompiles(compilation, run);
+
+        var tally = Create(Harness.Load(compilation), "Sample.Tally");
+        tally.GetType().GetProperty("Total")!.SetValue(tally, 5);
+        Assert.Equal(5, Get(tally, "Total"));
+    }
+
+    [Fact]
     public void Global_namespace_classes_and_generic_twins_generate_apart()
     {
         var (compilation, run) = Harness.Generate(Harness.Compile("""

@@ -127,6 +127,21 @@ public class RegistrationGeneratorTests
     }
 
     [Fact]
+    public void Unmarked_subclass_of_a_named_type_map_is_added_under_its_own_name()
+    {
+        var (_, run) = Harness.Generate(Harness.Compile("""
+            using Platform.DependencyInjection;
+            namespace Data;
+            [GenerateRegistrations] public partial class Module { }
+            public interface IAnimal { }
+            [TypeMap("animal", typeof(IAnimal))] public class Animal : IAnimal { }
+            public class Dog : Animal { }
+            """), new RegistrationGenerator());
+        Assert.Contains("TypeMapper.Add<global::Data.Animal, global::Data.IAnimal>(\"animal\");", Harness.Generated(run));
+        Assert.Contains("TypeMapper.Add<global::Data.Dog, global::Data.IAnimal>(null);", Harness.Generated(run));
+    }
+
+    [Fact]
     public void Add_modules_calls_the_modules_of_referenced_assemblies()
     {
         var (library, _) = Harness.Generate(Harness.Compile("""

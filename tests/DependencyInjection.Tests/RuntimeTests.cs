@@ -9,6 +9,9 @@ namespace Platform.DependencyInjection.Tests;
 [TypeMap] public abstract class Shape { }
 public class Circle : Shape { public double Radius { get; set; } }
 [TypeMap("sq")] public class Square : Shape { public double Side { get; set; } }
+public interface IAnimal { }
+[TypeMap("animal", typeof(IAnimal))] public class Animal : IAnimal { }
+public class Dog : Animal { }
 public abstract class Message { }
 public class Ping : Message { public int Id { get; set; } }
 
@@ -53,6 +56,16 @@ public class RuntimeTests
         Assert.Equal(2, Assert.IsType<Square>(shapes[1]).Side);
         Assert.Equal(7, Assert.IsType<Ping>(ping).Id);
         Assert.Equal(typeof(Square), mapper["sq"]);
+    }
+
+    [Fact]
+    public void TypeMaps_UnmarkedSubclassOfNamedBase_RegistersUnderItsOwnName()
+    {
+        new ServiceCollection().AddTypeMapsInAssembly(typeof(Animal));
+        var mapper = new TypeMapper();
+
+        Assert.Equal(typeof(Animal), mapper["animal"]);
+        Assert.Equal("Dog", mapper[typeof(Dog)]);
     }
 
     [Fact]

@@ -90,11 +90,10 @@ public class ObservableGenerator : IIncrementalGenerator
         // check if class has notify changing
         var implementNotifyChanging = !classSymbol.AllInterfaces.Any(i => i.Name == "INotifyPropertyChanging");
         var implementNotifyChanged = !classSymbol.AllInterfaces.Any(i => i.Name == "INotifyPropertyChanged");
-        // Both flags test for OnPropertyChange, so a class that declares it gets neither the
-        // generated OnPropertyChange nor the generated SetPropertyValue, and every generated
-        // setter then depends on a SetPropertyValue the class supplies itself.
+        // Each flag tests for its own method, so a class that declares OnPropertyChange or
+        // SetPropertyValue itself gets no generated copy of that one method.
         var implementPropertyChange = !classSymbol.GetMembers("OnPropertyChange").Any();
-        var implementPropertySet = !classSymbol.GetMembers("OnPropertyChange").Any();
+        var implementPropertySet = !classSymbol.GetMembers("SetPropertyValue").Any();
 
         // find all the auto properties
         foreach (var data in classSymbol
@@ -174,7 +173,7 @@ public class ObservableGenerator : IIncrementalGenerator
                     extended.Add(accessibility);
 
                 // add to the list
-                result.Add(new PropertyDetails(propertyName, field.Type.ToString(), true, string.Join(" ", extended), HasChangedMethod(classSymbol, propertyName, field.Type)));
+                result.Add(new PropertyDetails(propertyName, field.Type.ToString(), true, string.Join(" ", extended), HasChangedMethod(classSymbol, propertyName, field.Type), field.Name));
             }
         }
         
@@ -324,8 +323,8 @@ public class ObservableGenerator : IIncrementalGenerator
                   [global::System.CodeDom.Compiler.GeneratedCode("{{{generatorName}}}", "{{{generatorVersion}}}")]
                   {{{property.Accessibility}}} {{{property.Type}}} {{{property.Name}}}
                   {
-                      get => _{{{property.Name}}};
-                      set => SetPropertyValue( ref _{{{property.Name}}}, value{{{IF(property.HasChanged)}}}, On{{{property.Name}}}Changed{{{ENDIF}}} );
+                      get => {{{property.Field}}};
+                      set => SetPropertyValue( ref {{{property.Field}}}, value{{{IF(property.HasChanged)}}}, On{{{property.Name}}}Changed{{{ENDIF}}} );
                   }
                   {{{IF(!property.HasField)}}}
                   [global::System.CodeDom.Compiler.GeneratedCode("{{{generatorName}}}", "{{{generatorVersion}}}")]
@@ -396,9 +395,10 @@ public class ObservableGenerator : IIncrementalGenerator
         /// This overload exists for field-backed properties, which never carry an initial value;
         /// fields keep their own initializer.
         /// </summary>
-        public PropertyDetails(string name, string type, bool hasField, string accessibility, bool hasChangedMethod)
+        public PropertyDetails(string name, string type, bool hasField, string accessibility, bool hasChangedMethod, string field)
         {
             InitialValue = null;
+            Field = field;
             Name = name;
             Type = type;
             HasField = hasField;
@@ -414,6 +414,7 @@ public class ObservableGenerator : IIncrementalGenerator
             Accessibility = accessibility;
             InitialValue = initialValue;
             HasChanged = hasChangedMethod;
+            Field = "_" + name;
         }
 
         public readonly string Name;
@@ -422,5 +423,6 @@ public class ObservableGenerator : IIncrementalGenerator
         public readonly string InitialValue;
         public readonly string Accessibility;
         public readonly bool HasChanged;
+        public readonly string Field;
     }
 }

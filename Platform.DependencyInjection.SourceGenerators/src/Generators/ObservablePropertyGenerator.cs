@@ -96,7 +96,8 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
                                                type: fieldSymbol.Type.ToString(),
                                                hasField: true,
                                                accessibility: string.Join( " ", accessibility ),
-                                               hasChangedMethod: HasChangedMethod( classSymbol, propertyName, fieldSymbol.Type )
+                                               hasChangedMethod: HasChangedMethod( classSymbol, propertyName, fieldSymbol.Type ),
+                                               field: fieldSymbol.Name
                                               );
 
             properties.Add( property );
@@ -153,8 +154,8 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
                [global::System.CodeDom.Compiler.GeneratedCode("{{generatedBy}}", "{{version}}")]
                {{property.Accessibility}} {{property.Type}} {{property.Name}}
                {
-                   get => _{{property.Name}};
-                   set => SetPropertyValue( ref _{{property.Name}}, value{{IF(property.HasChanged)}}, On{{property.Name}}Changed{{ENDIF}} );
+                   get => {{property.Field}};
+                   set => SetPropertyValue( ref {{property.Field}}, value{{IF(property.HasChanged)}}, On{{property.Name}}Changed{{ENDIF}} );
                }
                {{IF( !property.HasField )}}
                [global::System.CodeDom.Compiler.GeneratedCode("{{generatedBy}}", "{{version}}")]
@@ -205,13 +206,15 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
       public readonly string? InitialValue;
       public readonly string  Accessibility;
       public readonly bool    HasChanged;
+      public readonly string  Field;
 
       /// <summary>
       /// This overload always leaves InitialValue null, so the generated field gets no initializer.
       /// </summary>
-      public PropertyDetails( string name, string type, bool hasField, string accessibility, bool hasChangedMethod )
+      public PropertyDetails( string name, string type, bool hasField, string accessibility, bool hasChangedMethod, string field )
       {
         InitialValue  = default;
+        Field         = field;
         Name          = name;
         Type          = type;
         HasField      = hasField;
@@ -231,6 +234,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
         Accessibility = accessibility;
         InitialValue  = initialValue;
         HasChanged    = hasChangedMethod;
+        Field         = "_" + name;
       }
     }
   }

@@ -42,7 +42,8 @@ internal class RegistrationGeneratorTypeMaps : RegistrationGeneratorBase
         {
             InheritedType = nodeSymbol.ToFullName(),
             BaseClassType = baseClass,
-            Name          = firstAttribute.GetAttributeValue<string?>("format", nameFilter: 0),
+            // Only the type's own attribute names it; without one the runtime uses its class name.
+            Name          = nodeSymbol.GetAttributes(AttributeNames).FirstOrDefault()?.GetAttributeValue<string?>("format", nameFilter: 0),
         };
 
         services.Add(new RegistrationGenerator.ServiceDetails(nameof(RegistrationGeneratorTypeMaps), details));
