@@ -1151,12 +1151,12 @@ namespace Platform
             // subtracting.
             TimeSpan span = value.ToUniversalTime() - new DateTime(1900, 1, 1, 0, 0, 0);
 
-            UInt16 seconds = (UInt16) span.TotalSeconds;
+            UInt32 seconds = (UInt32) span.TotalSeconds;
             // The fraction is scaled by 65535. Example: 0.5 s gives 32767 in the low 16 bits, with
-            // whole seconds in the high 16 bits.
+            // the low 16 bits of the whole seconds in the high 16 bits.
             UInt16 segments = (UInt16) ((span.TotalSeconds - seconds) * UInt16.MaxValue);
 
-            return ((UInt32) seconds << 16) | segments;
+            return (seconds << 16) | segments;
         }
 
 
@@ -1170,10 +1170,10 @@ namespace Platform
             // The epoch is given with a zero offset, so the span is measured from 1900-01-01 UTC.
             TimeSpan span = value.GetDurationSince(new DateTimeOffset(1900, 1, 1, 0, 0, 0, TimeSpan.Zero));
 
-            UInt16 seconds = (UInt16) span.TotalSeconds;
+            UInt32 seconds = (UInt32) span.TotalSeconds;
             UInt16 segments = (UInt16) ((span.TotalSeconds - seconds) * UInt16.MaxValue);
 
-            return ((UInt32) seconds << 16) | segments;
+            return (seconds << 16) | segments;
         }
 
         /// <summary>

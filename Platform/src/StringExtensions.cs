@@ -175,10 +175,10 @@ namespace Platform
 								}
 								break;
 							case 'U':
-								if (i >= input.Length - 10)
+								if (i <= input.Length - 10)
 								{
-									buf[bufPos++] = (char)Convert.ToInt32(input.Substring(i + 2, 4), 16);
-									i += 10;
+									buf[bufPos++] = (char)Convert.ToInt32(input.Substring(i + 2, 8), 16);
+									i += 9;
 								}
 								else
 								{

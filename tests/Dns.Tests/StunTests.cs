@@ -38,6 +38,22 @@ public class StunTests
         Assert.Equal(NetworkType.UdpBlocked, result.NetworkType);
     }
 
+    [Fact]
+    public async Task StunClient_KeepsOneMapping_AcrossTheTests()
+    {
+        // Bound to any address, the socket's own endpoint differs from the mapped 127.0.0.1, as
+        // behind a NAT that keeps the port. The stand-in answers no change request, so tests 2 and
+        // 3 each wait out their 63.5 s; the bound fails the test rather than waiting for ever.
+        using var server = new StunServer.StunServer(new IPEndPoint(IPAddress.Loopback, 0));
+        using var provider = StunServices(server.EndPoint.Port);
+
+        var result = await provider.GetRequiredService<IStunClient>().QueryAsync(IPAddress.Any, CancellationToken.None)
+            .WaitAsync(TimeSpan.FromSeconds(180));
+
+        Assert.Equal(NetworkType.PortRestrictedCone, result.NetworkType);
+        Assert.Equal(IPAddress.Loopback, result.MappedAddress!.Address);
+    }
+
     private static ServiceProvider StunServices(int port)
     {
         var configuration = new ConfigurationBuilder()

@@ -166,6 +166,10 @@ public class ConvertTests
         var time = new DateTime(1900, 1, 1, 0, 0, 1, DateTimeKind.Utc).AddMilliseconds(500);
         Assert.Equal((1UL << 32) | 2147483647UL, ConvertExtensions.DateTimeToNTP64(time));
         Assert.Equal((1U << 16) | 32767U, ConvertExtensions.DateTimeToNTP32(time));
+        // A present-day time keeps the middle 32 bits of the 64-bit form.
+        time = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(500);
+        Assert.Equal((uint)(ConvertExtensions.DateTimeToNTP64(time) >> 16), ConvertExtensions.DateTimeToNTP32(time));
+        Assert.Equal((uint)(ConvertExtensions.DateTimeToNTP64(time) >> 16), new DateTimeOffset(time).ToNTP32());
         Assert.Equal(0x001A2B3C4D5EUL, ConvertExtensions.PhysicalAddressToLong("00-1a-2B-3c-4D-5e"));
         Assert.Equal(0x001A2B3C4D5EUL, ConvertExtensions.PhysicalAddressToLong("001A.2B3C.4D5E"));
         Assert.Equal("0A:1B:2C:3D:4E:5F", ConvertExtensions.LongToPhysicalAddress(0x0A1B2C3D4E5F));

@@ -24,6 +24,8 @@ public class TextAndCollectionTests
     public void UnEscape_and_json_and_uri_encoding()
     {
         Assert.Equal("a\tbAA\n", @"a\tb\x41\101\n".UnEscape());
+        Assert.Equal("AB", @"\U00000041B".UnEscape());
+        Assert.Equal("aA", @"a\U00000041".UnEscape());
         Assert.Equal("a\\\"b\\n<\\/", "a\"b\n</".EncodeJsonString());
         const string plain = "abcdefghijklmnopqrstuvwxyz+";
         Assert.Equal("a+b%2Bc", "a b+c".UriEncode(plain, true));

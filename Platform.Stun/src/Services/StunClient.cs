@@ -64,7 +64,9 @@ namespace Platform.Stun.Services
         /// </summary>
         public async Task<StunResult> QueryAsync(Func<Socket> socketFactory, IPEndPoint server, CancellationToken cancellationToken)
         {
-            var test1 = await GetResponseAsync(new StunMessage(), socketFactory, server, cancellationToken);
+            // One socket for all tests, so every test is sent from the same local port.
+            using var socket = socketFactory();
+            var test1 = await GetResponseAsync(new StunMessage(), socket, server, cancellationToken);
             if (test1 == null)
                 return new StunResult(NetworkType.UdpBlocked);
             // If the mapped address equals our own socket endpoint, no translation is happening.
@@ -75,15 +77,15 @@ namespace Platform.Stun.Services
 
             // Asks the server to reply from its alternate address. An answer means any outside
             // host can reach the mapping.
-            var test2 = await GetResponseAsync(new StunMessage(test1.Value.remote.ChangedAddress), socketFactory, server, cancellationToken);
+            var test2 = await GetResponseAsync(new StunMessage(test1.Value.remote.ChangedAddress), socket, server, cancellationToken);
             if (test2 != null)
             {
                 return new StunResult(NetworkType.FullCone, test1.Value.remote.MappedAddress);
             }
 
-            // Repeats the request, and its mapped address is compared with the first one. A
-            // failure here aborts instead of classifying.
-            var test1_2 = await GetResponseAsync(new StunMessage(test1.Value.remote.ChangedAddress), socketFactory, server, cancellationToken);
+            // Repeats the plain request to the alternate address, and its mapped address is compared
+            // with the first one. A failure here aborts instead of classifying.
+            var test1_2 = await GetResponseAsync(new StunMessage(), socket, test1.Value.remote.ChangedAddress!, cancellationToken);
 
             if (test1_2 == null)
             {
@@ -95,21 +97,19 @@ namespace Platform.Stun.Services
             return (test1_2.Value.remote.MappedAddress?.Equals(test1.Value.remote.MappedAddress) != true)
                 ? new StunResult(NetworkType.Symmetric, test1.Value.remote.MappedAddress)
                 : new StunResult(
-                    (await GetResponseAsync(new StunMessage(false, true), socketFactory, server, cancellationToken)) == null
+                    (await GetResponseAsync(new StunMessage(false, true), socket, server, cancellationToken)) == null
                         ? NetworkType.PortRestrictedCone
                         : NetworkType.RestrictedCone, test1.Value.remote.MappedAddress);
         }
 
         /// <summary>
-        /// Each attempt uses a fresh socket from the factory and doubles the timeout: 500 ms, then
-        /// 1000, 2000, up to 32000 (seven attempts, 63.5 s in all). Null means no matching reply arrived.
+        /// Each attempt doubles the timeout: 500 ms, then 1000, 2000, up to 32000 (seven attempts,
+        /// 63.5 s in all). Null means no matching reply arrived.
         /// </summary>
-        private async Task<(StunMessage remote, IPEndPoint local)?> GetResponseAsync(StunMessage request, Func<Socket> socketFactory, IPEndPoint remoteEndPoint, CancellationToken cancellationToken)
+        private async Task<(StunMessage remote, IPEndPoint local)?> GetResponseAsync(StunMessage request, Socket socket, IPEndPoint remoteEndPoint, CancellationToken cancellationToken)
         {
             for (var attemptTime = 500; attemptTime < 500 * Math.Pow(2, 7); attemptTime *= 2)
             {
-                using var socket = socketFactory();
-
                 var timeout = TimeSpan.FromMilliseconds(attemptTime);
                 await SendAsync(socket, request.ToBytes(), remoteEndPoint, timeout, cancellationToken);
 
@@ -149,7 +149,19 @@ namespace Platform.Stun.Services
             // 512 bytes caps the reply size. The buffer is then trimmed to the count actually
             // received.
             var buffer = new byte[512];
-            var count = await socket.ReceiveAsync(buffer, 0, buffer.Length, SocketFlags.None, timeout, cancellationToken);
+            // The wait is cancelled rather than the socket closed, so the socket serves the next
+            // attempt and test.
+            using var timer = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            timer.CancelAfter(timeout);
+            int count;
+            try
+            {
+                count = await socket.ReceiveAsync(buffer, SocketFlags.None, timer.Token);
+            }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                throw new TimeoutException();
+            }
 
             if (count <= 0)
             {
