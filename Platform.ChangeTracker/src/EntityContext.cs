@@ -413,9 +413,10 @@ namespace Platform.ChangeTracker
                 return;
             Cycles.Add(entity);
             // Holds the prior state. It stays Detached when the entity had to be attached just for
-            // validation, so the finally block removes it again. Entities that were tracked before
-            // stay tracked.
+            // validation, so the finally block removes it again, with every entity that its attach
+            // tracked. Entities that were tracked before stay tracked.
             var previousState = EntityEntryState.Detached;
+            var tracked = Entries.Keys.ToList();
             try
             {
                 if(!Entries.TryGetValue(entity, out var entry))
@@ -432,7 +433,8 @@ namespace Platform.ChangeTracker
             finally
             {
                 if(previousState == EntityEntryState.Detached)
-                    Entries.Remove(entity);
+                    foreach(var attached in Entries.Keys.Except(tracked).ToList())
+                        Entries.Remove(attached);
             }
         }
 

@@ -106,4 +106,31 @@ public class MetadataTests
         context.Delete(order);
         Assert.Equal(EntityEntryState.Deleted, entry.State);
     }
+
+    [Fact]
+    public async Task ChangeTracker_DeleteThatFailsValidation_LeavesTheUntrackedGraphUntracked()
+    {
+        var context = (await StartAsync(s =>
+        {
+            s.Remove(s.Single(d => d.ImplementationType == typeof(MetadataEntity<Line>)));
+            s.AddSingleton<IMetadataEntity, RestrictedLineMetadata>();
+        })).GetRequiredService<IEntityContext>();
+        var order = new Order { Id = Guid.NewGuid() };
+        order.Lines.Add(new Line { Id = Guid.NewGuid(), OrderId = order.Id, Order = order });
+
+        Assert.Throws<InvalidOperationException>(() => context.Delete(order));
+
+        Assert.Empty(context.GetEntries());
+    }
+
+    /// <summary>Lines whose order may not be deleted while they exist.</summary>
+    private class RestrictedLineMetadata : MetadataEntity<Line>
+    {
+        protected override void CreateNavigations()
+        {
+            base.CreateNavigations();
+            foreach (var navigation in MetadataService.Navigations.Values.ToList())
+                MetadataService.Navigations[navigation.Name] = navigation with { DeleteAction = MetadataNavigationCascadeAction.Restrict };
+        }
+    }
 }
