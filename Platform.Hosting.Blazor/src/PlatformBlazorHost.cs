@@ -62,8 +62,9 @@ internal class PlatformBlazorHost : IBlazorHost {
             logger?.Debug("Host run application");
             await WebAssemblyHost.RunAsync();
         } catch (System.Exception error) {
-            // Failures are logged and not rethrown, so the caller always sees a normal completion.
+            // Failures are logged and rethrown, so the caller learns that the application failed.
             logger?.Warning(error, "Host fail application");
+            throw;
         } finally {
             if (flusher != null) {
                 await flusher.FlushAsync(cancellationToken);

@@ -285,6 +285,7 @@ namespace Platform.Hosting
                 System.Console.WriteLine("Failed to register service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
+                Environment.ExitCode = -1;
             }
         }
 
@@ -303,6 +304,7 @@ namespace Platform.Hosting
                 System.Console.WriteLine("Failed to unregister service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
+                Environment.ExitCode = -1;
             }
         }
 
@@ -321,6 +323,7 @@ namespace Platform.Hosting
                 System.Console.WriteLine("Failed to start service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
+                Environment.ExitCode = -1;
             }
         }
 
@@ -339,6 +342,7 @@ namespace Platform.Hosting
                 System.Console.WriteLine("Failed to stop service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
+                Environment.ExitCode = -1;
             }
         }
 

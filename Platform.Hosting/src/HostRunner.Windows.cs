@@ -357,6 +357,7 @@ namespace Platform.Hosting
                 System.Console.WriteLine("Failed to register service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
+                Environment.ExitCode = -1;
             }
         }
 
@@ -377,6 +378,7 @@ namespace Platform.Hosting
                 System.Console.WriteLine("Failed to unregister service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
+                Environment.ExitCode = -1;
             }
         }
 
@@ -396,6 +398,7 @@ namespace Platform.Hosting
                 System.Console.WriteLine("Failed to start service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
+                Environment.ExitCode = -1;
             }
         }
 
@@ -415,6 +418,7 @@ namespace Platform.Hosting
                 System.Console.WriteLine("Failed to stop service");
                 System.Console.WriteLine(exception.Message);
                 System.Console.WriteLine(exception.StackTrace);
+                Environment.ExitCode = -1;
             }
         }
 

@@ -46,12 +46,16 @@ public class HostRunnerTests
     public async Task ServiceVerbs_GoToTheServiceManager_AndDoNotRunTheHost(string verb, string message)
     {
         var steps = new Steps();
+        Environment.ExitCode = 0;
 
         var output = await RunAsync(steps, verb);
 
         Assert.Contains(message, output);
         Assert.Contains("No Windows service control manager", output);
         Assert.Empty(steps);
+        // A failed service command fails the process, for the scripts that run it.
+        Assert.Equal(-1, Environment.ExitCode);
+        Environment.ExitCode = 0;
     }
 
     [Fact]

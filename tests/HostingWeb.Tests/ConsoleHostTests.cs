@@ -120,6 +120,7 @@ public class ConsoleHostTests : IDisposable
         Assert.Contains("Failed to register service", Output.ToString());
         Assert.Contains("No Windows service control manager", Output.ToString());
         Assert.Empty(ran);
+        Assert.Equal(-1, Environment.ExitCode);
     }
 
     [Theory]

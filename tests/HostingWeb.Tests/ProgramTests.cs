@@ -48,7 +48,8 @@ public class ProgramServiceTests
     {
         using var program = RunningProgram.Start("-register");
 
-        Assert.Equal(0, await program.ExitCodeAsync());
+        // A failed registration fails the process, for the scripts that run it.
+        Assert.NotEqual(0, await program.ExitCodeAsync());
         Assert.Contains("Failed to register service", program.Output);
         Assert.Contains("No Windows service control manager", program.Output);
         Assert.DoesNotContain("RemoteLoggerCleanupTask", program.Output);

@@ -88,8 +88,8 @@ namespace Platform.Hosting.Console
                     RunUnregisterService(args, configuration);
                     return ApplicationStartResult.SkipAll;
                 }
-                // The Run methods catch their own errors and print them, so a failed service
-                // operation still returns SkipAll with the exit code untouched.
+                // The Run methods catch their own errors, print them and set a nonzero exit code;
+                // a failed service operation still returns SkipAll.
                 if (args.Contains(RegisterServiceFlag))
                 {
                     RunRegisterService(args, configuration);
@@ -183,6 +183,7 @@ namespace Platform.Hosting.Console
             {
                 System.Console.WriteLine("Failed to register service");
                 System.Console.WriteLine(exception.ToText());
+                Environment.ExitCode = -1;
             }
         }
 
@@ -206,6 +207,7 @@ namespace Platform.Hosting.Console
             {
                 System.Console.WriteLine("Failed to unregister service");
                 System.Console.WriteLine(exception.ToText());
+                Environment.ExitCode = -1;
             }
         }
 
@@ -229,6 +231,7 @@ namespace Platform.Hosting.Console
             {
                 System.Console.WriteLine("Failed to start service");
                 System.Console.WriteLine(exception.ToText());
+                Environment.ExitCode = -1;
             }
         }
 
@@ -252,6 +255,7 @@ namespace Platform.Hosting.Console
             {
                 System.Console.WriteLine("Failed to stop service");
                 System.Console.WriteLine(exception.ToText());
+                Environment.ExitCode = -1;
             }
         }
 
