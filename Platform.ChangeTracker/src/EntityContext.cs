@@ -413,14 +413,19 @@ namespace Platform.ChangeTracker
                 return;
             Cycles.Add(entity);
             // Holds the prior state. It stays Detached when the entity had to be attached just for
-            // validation, so the finally block removes it again, with every entity that its attach
-            // tracked. Entities that were tracked before stay tracked.
+            // validation, so the finally block removes it again. Entities that were tracked before
+            // stay tracked.
             var previousState = EntityEntryState.Detached;
-            var tracked = Entries.Keys.ToList();
+            // Set only when the entity is attached just for validation: every entity that attach
+            // tracks is removed again.
+            List<object>? tracked = null;
             try
             {
                 if(!Entries.TryGetValue(entity, out var entry))
+                {
+                    tracked = Entries.Keys.ToList();
                     entry = Attach(entity);
+                }
                 else
                     previousState = entry.State;
                 if(entry.State == EntityEntryState.Deleted)
@@ -433,6 +438,8 @@ namespace Platform.ChangeTracker
             finally
             {
                 if(previousState == EntityEntryState.Detached)
+                    Entries.Remove(entity);
+                if(tracked != null)
                     foreach(var attached in Entries.Keys.Except(tracked).ToList())
                         Entries.Remove(attached);
             }
