@@ -745,11 +745,11 @@ namespace Platform
 		public static string ReplaceVariables(this string source, Func<string, string?> replacements, string? @default = "")
 		{
 			var buffer = new StringBuilder();
-			for (var i = 0; ; i++)
+			// The text before index expanded came from replacements; only a placeholder found there
+			// is a recursion, and 100 of them in a row are taken to be cycling.
+			var expanded = 0;
+			for (var i = 0; ; )
 			{
-				if (i == 100)
-					throw new ApplicationException("ReplaceVariables possible infinite recursion detected");
-
 				var start = source.IndexOf('{');
 				if (start < 0)
 					break;
@@ -760,6 +760,7 @@ namespace Platform
 				{
 					buffer.Append(source.Substring(0, start + 1));
 					source = source.Substring(start + 1);
+					expanded = Math.Max(expanded - start - 1, 0);
 				}
 				else
 				{
@@ -771,11 +772,18 @@ namespace Platform
 					// is left in the output as it stands.
 					var replacement = replacements(source.Substring(start + 1, end - start - 1)) ?? @default;
 					if (replacement != null)
+					{
+						i = start < expanded ? i + 1 : 0;
+						if (i == 100)
+							throw new ApplicationException("ReplaceVariables possible infinite recursion detected");
+						expanded = start + replacement.Length + Math.Max(expanded - end - 1, 0);
 						source = source.Substring(0, start)+ replacement+ (end==source.Length-1?"":source.Substring(end+1));
+					}
 					else
 					{
 						buffer.Append(source.Substring(0, end + 1));
 						source = source.Substring(end+1);
+						expanded = Math.Max(expanded - end - 1, 0);
 					}
 				}
 			}

@@ -53,6 +53,8 @@ public class TextAndCollectionTests
         var values = new Dictionary<string, string> { ["name"] = "World", ["greeting"] = "Hello {name}" };
         Assert.Equal("Hello World! ", "{greeting}! {unknown}".ReplaceVariables(values));
         Assert.Equal("{x} {unknown}", @"\{x} {unknown}".ReplaceVariables(_ => null, null));
+        Assert.Equal(string.Concat(Enumerable.Repeat("World", 150)), string.Concat(Enumerable.Repeat("{name}", 150)).ReplaceVariables(values));
+        Assert.Throws<ApplicationException>(() => "{a}".ReplaceVariables(_ => "x{a}"));
         Assert.Equal("a=2", "a={b}".ReplaceAll(new Dictionary<string, string> { ["b"] = "{c}", ["c"] = "2" }, "{", "}"));
         Assert.Throws<ApplicationException>(() => "{a}".ReplaceAll(new Dictionary<string, string> { ["a"] = "x{a}" }, "{", "}"));
 
