@@ -52,11 +52,10 @@ namespace Platform.OpenData.Server
         public virtual string Name { get; }
         public virtual int DisplayOrder => 0;
         /// <summary>
-        /// Trailing '.' and '0' characters are trimmed as a set, so 1.0 gives "v1" and 2.5 gives
-        /// "v2.5", but 1.10 also gives "v1.1" and 10.0 gives "v1", because TrimEnd keeps stripping
-        /// any mix of those characters.
+        /// Trailing ".0" parts are dropped, so 1.0 gives "v1", 2.5 gives "v2.5", 1.10 gives "v1.10"
+        /// and 10.0 gives "v10".
         /// </summary>
-        public virtual string Route => $"v{Version.ToString().TrimEnd(new[] { '.', '0' })}";
+        public virtual string Route => $"v{System.Text.RegularExpressions.Regex.Replace(Version.ToString(), @"(\.0)+$", "")}";
         public virtual Version Version => new Version(1, 0);
 
         public virtual Action<IServiceCollection>? ConfigureServices => (s =>

@@ -90,4 +90,16 @@ public class ServerTests(BackEndFixture backEnd)
 
         Assert.Contains("/odata/v1/$openapi", configuration);
     }
+
+    private class VersionedBuilder(Version version) : Platform.OpenData.Server.EdmModelBuilderBase
+    {
+        public override Version Version => version;
+        protected override void OnUpdateModel() { }
+    }
+
+    [Fact]
+    public void Route_KeepsTheVersionsSignificantDigits()
+    {
+        Assert.Equal(["v1", "v2.5", "v1.10", "v10"], new[] { new Version(1, 0), new(2, 5), new(1, 10), new(10, 0) }.Select(v => new VersionedBuilder(v).Route));
+    }
 }
