@@ -50,8 +50,9 @@ namespace Platform.Stun.Services
             if (!IPAddress.TryParse(hostname, out var address))
             {
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'Dns.GetHostEntry(string)' is unsupported on: 'ios', 'tvos'
-                // Only the first resolved address is used, and the lookup is synchronous.
-                address = Dns.GetHostEntry(hostname).AddressList.First();
+                // Only the first resolved IPv4 address is used, as the sockets are IPv4, and the
+                // lookup is synchronous.
+                address = Dns.GetHostEntry(hostname).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
 #pragma warning restore CA1416 // This call site is reachable on all platforms. 'Dns.GetHostEntry(string)' is unsupported on: 'ios', 'tvos'
             }
 
