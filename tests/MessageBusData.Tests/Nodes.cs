@@ -12,6 +12,7 @@ public class Note
 {
     public int Id { get; set; }
     public string Text { get; set; } = "";
+    public DateTime Due { get; set; }
 }
 
 public class ShopContext(DbContextOptions<ShopContext> options) : DbContext(options)

@@ -70,6 +70,19 @@ public class RestTests
     }
 
     [Fact]
+    public async Task RestMaster_FindsByADate()
+    {
+        var (server, client, master) = await ConnectAsync();
+        await using var _s = server;
+        await using var _c = client;
+        var notes = new RestEntity(master, "Shop");
+        await notes.CreateAsync(new Note { Text = "due", Due = new DateTime(2026, 1, 2, 3, 4, 5) }, default);
+        var since = new DateTime(2026, 1, 2, 3, 4, 4);
+
+        Assert.Equal("due", (await RestQuery.FirstOrDefaultAsync(notes, n => n.Due > since))?.Text);
+    }
+
+    [Fact]
     public async Task RestMaster_CountsEveryMatch_NotTheReturnedPage()
     {
         var (server, client, master) = await ConnectAsync();

@@ -356,8 +356,8 @@ namespace Platform.MessageBus.Queryable {
                             this.expressionBuilder.Append(((string)c.Value).Replace("\\", "\\\\").Replace("\"", "\\\""));
                             this.expressionBuilder.Append("\"");
                             break;
-                    // Reference types and structs other than Guid throw. Fractional numbers are
-                    // written in the invariant culture; other numbers, chars, dates and enums fall
+                    // Reference types and structs other than Guid throw. Fractional numbers and
+                    // dates are written in the invariant culture; other numbers, chars and enums fall
                     // through to the default case and are written with their ToString form.
                     case TypeCode.Object:
                         throw new System.NotSupportedException(string.Format("The constant for '{0}' is not supported", c.Value));
@@ -366,6 +366,10 @@ namespace Platform.MessageBus.Queryable {
                     case TypeCode.Decimal:
                         this.expressionBuilder.Append(Convert.ToString(c.Value, System.Globalization.CultureInfo.InvariantCulture));
                             break;
+                    case TypeCode.DateTime:
+                        // A date is written in quotes, in a culture-free form that the receiving parser reads.
+                        this.expressionBuilder.Append("\"" + ((DateTime)c.Value).ToString("yyyy-MM-ddTHH:mm:ss.fffffff", System.Globalization.CultureInfo.InvariantCulture) + "\"");
+                        break;
                     default:
                         this.expressionBuilder.Append(c.Value);
                             break;

@@ -177,6 +177,10 @@ namespace Platform.MessageBus.Rest.Queryable
 							// Fractional numbers use the invariant culture so the decimal separator is always '.'.
 							Result.Append(Convert.ToString(c.Value, CultureInfo.InvariantCulture));
 							break;
+						case TypeCode.DateTime:
+							// A date is written in quotes, in a culture-free form that the receiving parser reads.
+							Result.Append("\"" + ((DateTime)c.Value).ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "\"");
+							break;
 						default:
 							// Other primitives use the current culture's ToString.
 							Result.Append(c.Value);

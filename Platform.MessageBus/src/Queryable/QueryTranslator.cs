@@ -384,6 +384,11 @@ namespace Platform.MessageBus.Queryable
                             expressionBuilder.Append(Convert.ToString(c.Value, CultureInfo.InvariantCulture));
                             break;
 
+                        case TypeCode.DateTime:
+                            // A date is written in quotes, in a culture-free form that the receiving parser reads.
+                            expressionBuilder.Append("\"" + ((DateTime)c.Value).ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "\"");
+                            break;
+
                         default:
                             // Other values go through the current culture's formatting.
                             expressionBuilder.Append(c.Value);

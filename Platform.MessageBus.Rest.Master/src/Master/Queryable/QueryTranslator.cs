@@ -403,8 +403,13 @@ namespace Platform.MessageBus.Rest.Master.Queryable
                             expressionBuilder.Append(Convert.ToString(c.Value, System.Globalization.CultureInfo.InvariantCulture));
                             break;
 
+                        case TypeCode.DateTime:
+                            // A date is written in quotes, in a culture-free form that the receiving parser reads.
+                            expressionBuilder.Append("\"" + ((DateTime)c.Value).ToString("yyyy-MM-ddTHH:mm:ss.fffffff", System.Globalization.CultureInfo.InvariantCulture) + "\"");
+                            break;
+
                         default:
-                            // Other numbers, chars, dates and enums fall through here and are
+                            // Other numbers, chars and enums fall through here and are
                             // written with their ToString form.
                             expressionBuilder.Append(c.Value);
                             break;
