@@ -180,6 +180,26 @@ public class GeneratorTests
     }
 
     [Fact]
+    public void Observable_static_class_gets_static_members()
+    {
+        var (compilation, run) = Harness.Generate(Harness.Compile("""
+            using Platform.DependencyInjection;
+            namespace Sample
+            {
+                [GenerateObservable]
+                public static partial class Settings { [GenerateObservableProperty] private static int _Size; }
+            }
+            """), new ObservableGenerator());
+        Harness.AssertCompiles(compilation, run);
+
+        var settings = Harness.Load(compilation).GetType("Sample.Settings", true)!;
+        var changed = new List<string?>();
+        settings.GetEvent("PropertyChanged")!.AddEventHandler(null, new PropertyChangedEventHandler((_, e) => changed.Add(e.PropertyName)));
+        settings.GetProperty("Size")!.SetValue(null, 2);
+        Assert.Equal(["Size"], changed);
+    }
+
+    [Fact]
     public void Global_namespace_classes_and_generic_twins_generate_apart()
     {
         var (compilation, run) = Harness.Generate(Harness.Compile("""
@@ -212,5 +232,21 @@ public class GeneratorTests
         var green = Enum.Parse(assembly.GetType("Sample.Color", true)!, "Green");
         Assert.Equal(green, Harness.Invoke(assembly, "Sample.ColorConversion", "Parse", "GREEN", true, null));
         Assert.Equal("Green", Harness.Invoke(assembly, "Sample.ColorConversion", "ToString", green));
+    }
+
+    [Fact]
+    public void Enum_conversion_of_an_internal_enum_with_aliases_compiles()
+    {
+        var (compilation, run) = Harness.Generate(Harness.Compile("""
+            using Platform.DependencyInjection;
+            namespace Sample;
+            [GenerateEnumConversion] internal enum Level { Low, High, Top = High }
+            """), new EnumConversionGenerator());
+        Harness.AssertCompiles(compilation, run);
+
+        var assembly = Harness.Load(compilation);
+        var high = Enum.Parse(assembly.GetType("Sample.Level", true)!, "High");
+        Assert.Equal(high, Harness.Invoke(assembly, "Sample.LevelConversion", "Parse", "Top", false, null));
+        Assert.Equal("High", Harness.Invoke(assembly, "Sample.LevelConversion", "ToString", high));
     }
 }

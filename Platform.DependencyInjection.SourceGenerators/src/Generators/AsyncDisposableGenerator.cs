@@ -78,8 +78,8 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 		    // type would run past its length.
 		    var fileName = symbol.ToString().Substring(@namespace.Length+1);
 		    // When the sync attribute is also present, the generated code leaves out the
-		    // Disposables set and Dispose(false) call, expecting the sync generator to provide
-		    // them.
+		    // Disposables set, expecting the sync generator to provide it, and calls that
+		    // generator's Dispose(false).
 		    var implementSyncDisposable = symbol.GetAllAttributes().Any(a => a.AttributeClass?.ToString() == SyncAttribute);
 
 		    return new AsyncDisposableClassDetails(name, @namespace, fileName, implementSyncDisposable);
@@ -92,8 +92,8 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 				BetweenItemsBehavior = ItemsSeparatorBehavior.PlaceDelimiterAndBreakLineBetweenItems
 			};
 
-			// Async members are always emitted, but they use Disposables and, unless suppressed,
-			// Dispose(false); those must exist in the class from another source.
+			// Async members are always emitted and use Disposables; with the sync attribute, that
+			// and Dispose(bool), which DisposeAsync then calls, come from the sync generator.
 			return $$"""
 					namespace {{item.Namespace}};
 					
@@ -145,7 +145,7 @@ namespace Platform.DependencyInjection.SourceGenerators.Generators
 					    {
 					        // Perform async cleanup.
 					        await DisposeAsyncCore().ConfigureAwait(false);
-					        {{Symbols.IF(!item.ImplementSyncDisposable)}}            
+					        {{Symbols.IF(item.ImplementSyncDisposable)}}            
 					        // Dispose of unmanaged resources.
 					        Dispose(false);
 					        {{Symbols.ENDIF}}                        

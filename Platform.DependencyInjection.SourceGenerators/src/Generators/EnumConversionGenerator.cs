@@ -53,13 +53,22 @@ public class EnumConversionGenerator : IIncrementalGenerator
         var namespaceName = declarationSyntax.GetNamespace();
         // The capacity is an upper bound, since non-field members are skipped below.
         List<string> values = new(symbol.GetMembers().Length);
+        // ToString names only the first member of each value: an alias would repeat a case label.
+        List<string> distinctValues = new(values.Capacity);
+        HashSet<object> constants = new();
         foreach (var item in symbol.GetMembers())
         {
-            if (item is IFieldSymbol { ConstantValue: { } })
+            if (item is IFieldSymbol { ConstantValue: { } constant })
+            {
                 values.Add(item.Name);
+                if (constants.Add(constant))
+                    distinctValues.Add(item.Name);
+            }
         }
 
-        return new(name, namespaceName, values);
+        // A generated class may be no more accessible than the enum its methods take and return.
+        var accessibility = symbol.DeclaredAccessibility == Accessibility.Public ? "public" : "internal";
+        return new(name, namespaceName, accessibility, values, distinctValues);
     }
 
     /// <summary>
@@ -72,7 +81,7 @@ public class EnumConversionGenerator : IIncrementalGenerator
         return $$"""
              namespace {{item.Namespace}};
 
-             public static partial class {{item.Name}}Conversion
+             {{item.Accessibility}} static partial class {{item.Name}}Conversion
              {
                  [global::System.CodeDom.Compiler.GeneratedCode("{{typeof(EnumConversionGenerator).FullName}}", "{{typeof(EnumConversionGenerator).Assembly.GetName().Version}}")]
                  [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
@@ -80,7 +89,7 @@ public class EnumConversionGenerator : IIncrementalGenerator
                  {
                      switch (value)
                      {
-                         {{item.Values.Select(v => RenderToString(item.Name, v)).Render(renderOptions)}}
+                         {{item.DistinctValues.Select(v => RenderToString(item.Name, v)).Render(renderOptions)}}
                          default:
                              return value.ToString();
                      }
@@ -172,13 +181,17 @@ public class EnumConversionGenerator : IIncrementalGenerator
     {
         public readonly string Name;
         public readonly string Namespace;
+        public readonly string Accessibility;
         public readonly EquatableArray<string> Values;
+        public readonly EquatableArray<string> DistinctValues;
 
-        public EnumConversionDetails(string name, string @namespace, List<string> values)
+        public EnumConversionDetails(string name, string @namespace, string accessibility, List<string> values, List<string> distinctValues)
         {
             Name = name;
             Namespace = @namespace;
+            Accessibility = accessibility;
             Values = new EquatableArray<string>(values.ToArray());
+            DistinctValues = new EquatableArray<string>(distinctValues.ToArray());
         }
     }
 }

@@ -180,7 +180,7 @@ public class ObservableGenerator : IIncrementalGenerator
         // Definition is the full type name with the namespace prefix and its dot cut off, e.g.
         // "A.B.Outer.Inner" in namespace "A.B" gives "Outer.Inner". This assumes the symbol name
         // begins with the syntax namespace; in the global namespace there is nothing to cut.
-        return new ObservableClassDetails(name, namespaceName, namespaceName.Length == 0 ? classSymbol.ToString() : classSymbol.ToString().Substring(namespaceName.Length + 1), implementNotifyChanging, implementNotifyChanged, implementPropertyChange, implementPropertySet, result);
+        return new ObservableClassDetails(name, namespaceName, namespaceName.Length == 0 ? classSymbol.ToString() : classSymbol.ToString().Substring(namespaceName.Length + 1), implementNotifyChanging, implementNotifyChanged, implementPropertyChange, implementPropertySet, classSymbol.IsStatic, result);
     }
 
     private static FormattableString GenerateCode(ObservableClassDetails item)
@@ -192,7 +192,8 @@ public class ObservableGenerator : IIncrementalGenerator
         StringBuilder sb = new();
         
         // The base list is assembled by hand so that it is empty, one interface, or both separated
-        // by a comma, e.g. " : INotifyPropertyChanging, INotifyPropertyChanged".
+        // by a comma, e.g. " : INotifyPropertyChanging, INotifyPropertyChanged". A static class
+        // cannot implement interfaces, so it gets none.
         if (item.ImplementNotifyChanging || item.ImplementNotifyChanged)
             sb.Append(" : ");
         
@@ -210,6 +211,12 @@ public class ObservableGenerator : IIncrementalGenerator
             typeof(ObservableGenerator).Assembly.GetName().Version.ToString();
         string generatorName = typeof(ObservableGenerator).FullName;
 
+        // A static class gets static members: its properties are static, and it can have no
+        // instance, virtual or protected members.
+        var @static = item.IsStatic ? "static " : "";
+        var modifiers = item.IsStatic ? "private static" : "protected virtual";
+        var sender = item.IsStatic ? "null" : "this";
+
         // generate code
         return $$"""
                  using System;
@@ -219,13 +226,13 @@ public class ObservableGenerator : IIncrementalGenerator
                  {{ENDIF}}
                  {{IF(item.Namespace.Length > 0)}}namespace {{item.Namespace}};{{ENDIF}}
                  
-                 partial class {{item.Definition}}{{sb}}
+                 partial class {{item.Definition}}{{(item.IsStatic ? "" : sb.ToString())}}
                  {{{IF(item.ImplementNotifyChanging)}}                
                      /// <summary>
                      /// Signals a property is changing
                      /// </summary>
                      [global::System.CodeDom.Compiler.GeneratedCode("{{generatorName}}", "{{generatorVersion}}")]
-                     public event PropertyChangingEventHandler? PropertyChanging;
+                     public {{@static}}event PropertyChangingEventHandler? PropertyChanging;
                  
                      /// <summary>
                      /// Send property changing
@@ -233,14 +240,14 @@ public class ObservableGenerator : IIncrementalGenerator
                      /// <param name="name"></param>
                      [global::System.CodeDom.Compiler.GeneratedCode("{{generatorName}}", "{{generatorVersion}}")]
                      [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-                     protected virtual void OnPropertyChanging(object sender, PropertyChangingEventArgs args)
+                     {{modifiers}} void OnPropertyChanging(object sender, PropertyChangingEventArgs args)
                          => PropertyChanging?.Invoke(sender, args);
                  {{ENDIF}}{{IF(item.ImplementNotifyChanged)}}
                      /// <summary>
                      /// Signals a property changed
                      /// </summary>
                      [global::System.CodeDom.Compiler.GeneratedCode("{{generatorName}}", "{{generatorVersion}}")]
-                     public event PropertyChangedEventHandler? PropertyChanged;
+                     public {{@static}}event PropertyChangedEventHandler? PropertyChanged;
                  
                      /// <summary>
                      /// Send property changed
@@ -248,7 +255,7 @@ public class ObservableGenerator : IIncrementalGenerator
                      /// <param name="name"></param>
                      [global::System.CodeDom.Compiler.GeneratedCode("{{generatorName}}", "{{generatorVersion}}")]
                      [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-                     protected virtual void OnPropertyChanged(object sender, PropertyChangedEventArgs args)
+                     {{modifiers}} void OnPropertyChanged(object sender, PropertyChangedEventArgs args)
                          => PropertyChanged?.Invoke(sender, args);
                  {{ENDIF}}{{IF(item.ImplementPropertyChange)}}
                      /// <summary>
@@ -260,7 +267,7 @@ public class ObservableGenerator : IIncrementalGenerator
                      /// <param name="newvalue"></param>
                      [global::System.CodeDom.Compiler.GeneratedCode("{{generatorName}}", "{{generatorVersion}}")]
                      [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-                     protected virtual bool OnPropertyChange<T>(string name, T oldvalue, T newvalue)
+                     {{modifiers}} bool OnPropertyChange<T>(string name, T oldvalue, T newvalue)
                          => true;
                  {{ENDIF}}{{IF(item.ImplementPropertySet)}}
                      /// <summary>
@@ -272,7 +279,7 @@ public class ObservableGenerator : IIncrementalGenerator
                      /// <param name="name"></param>
                      [global::System.CodeDom.Compiler.GeneratedCode("{{generatorName}}", "{{generatorVersion}}")]
                      [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-                     protected virtual bool SetPropertyValue<T>(ref T value, T newvalue, Action<T,T>? callback = null, [CallerMemberName] string name = null)
+                     {{modifiers}} bool SetPropertyValue<T>(ref T value, T newvalue, Action<T,T>? callback = null, [CallerMemberName] string name = null)
                      {
                          // must have changed
                          if (Object.Equals(value, newvalue)) return false;
@@ -289,9 +296,9 @@ public class ObservableGenerator : IIncrementalGenerator
                          callback?.Invoke(value, newvalue);
                  
                          // signal about to change
-                         OnPropertyChanging(this, args1);
+                         OnPropertyChanging({{sender}}, args1);
                          value = newvalue;
-                         OnPropertyChanged(this, args2);
+                         OnPropertyChanged({{sender}}, args2);
                  
                          // return OK
                          return true;
@@ -364,6 +371,7 @@ public class ObservableGenerator : IIncrementalGenerator
             bool implementNotifyChanged,
             bool implementPropertyChange,
             bool implementPropertySet,
+            bool isStatic,
             List<PropertyDetails> properties)
         {
             Name = name;
@@ -373,6 +381,7 @@ public class ObservableGenerator : IIncrementalGenerator
             ImplementNotifyChanged = implementNotifyChanged;
             ImplementPropertyChange = implementPropertyChange;
             ImplementPropertySet = implementPropertySet;
+            IsStatic = isStatic;
             Properties = new(properties.ToArray());
         }
 
@@ -383,6 +392,7 @@ public class ObservableGenerator : IIncrementalGenerator
         public readonly bool ImplementNotifyChanged;
         public readonly bool ImplementPropertyChange;
         public readonly bool ImplementPropertySet;
+        public readonly bool IsStatic;
         public readonly EquatableArray<PropertyDetails> Properties;
     }
     
