@@ -94,7 +94,7 @@ namespace Platform.MessageBus.Rest.Queryable
 
 		private Expression VisitInclude(MethodCallExpression m)
 		{
-			if (this.StripQuotes(m.Arguments[1]) is not MemberExpression member)
+			if (this.StripQuotes(m.Arguments[1]) is not LambdaExpression { Body: MemberExpression member })
 				throw new NotSupportedException("Include method requires a member expression");
 
 			// Appends a new top-level include path, one entry per Include call.
@@ -105,7 +105,7 @@ namespace Platform.MessageBus.Rest.Queryable
 
 		private Expression VisitThenInclude(MethodCallExpression m)
 		{
-			if (this.StripQuotes(m.Arguments[1]) is not MemberExpression member)
+			if (this.StripQuotes(m.Arguments[1]) is not LambdaExpression { Body: MemberExpression member })
 				throw new NotSupportedException("ThenInclude method requires a member expression");
 
 			if (this.Result.Include == null)
