@@ -9,7 +9,7 @@ namespace Platform.EntityFramework.Conventions
         {
             // Each column type comes from that property's own attribute, e.g. Precision 18, Scale
             // 4 gives "decimal(18, 4)".
-            builder.SetTypeForPropertiesWithAttribute<SqlDecimalPrecisionAttribute>(x => $"decimal({x.Precision}, {x.Scale})");
+            ConventionBehaviors.SetTypeForPropertiesWithAttribute<SqlDecimalPrecisionAttribute>(builder, x => $"decimal({x.Precision}, {x.Scale})");
         }
     }
 }
