@@ -17,9 +17,27 @@ public class Doc : ISyncState
     public string? LastChangeOrigin { get; set; }
 }
 
+/// <summary>A row kept at each site alone, which synced pages point at.</summary>
+public class Owner
+{
+    public Guid Id { get; set; }
+}
+
+public class Page : ISyncState
+{
+    public Guid Id { get; set; }
+    public Guid OwnerId { get; set; }
+    public Owner? Owner { get; set; }
+    public bool IsDeleted { get; set; }
+    public DateTimeOffset LastChangeDate { get; set; }
+    public string? LastChangeOrigin { get; set; }
+}
+
 public class SyncContext(DbContextOptions options, string site) : DbContext(options), IDbContextWithSynchronisation
 {
     public DbSet<Doc> Docs => Set<Doc>();
+    public DbSet<Page> Pages => Set<Page>();
+    public DbSet<Owner> Owners => Set<Owner>();
     public DbSet<SyncHistory> SyncHistory => Set<SyncHistory>();
 
     public string ServiceName => "Tests";
@@ -144,6 +162,30 @@ public class SynchronisationTests : IDisposable
         }
         await SyncAsync(SiteA, SiteB);
         Assert.True((await DocsAsync(SiteB)).Single(d => d.Id == id).IsDeleted);
+    }
+
+    [Fact]
+    public async Task ARowThatFailsItsForeignKey_IsSentAgainOnTheNextSync()
+    {
+        var owner = Guid.NewGuid();
+        await using (var a = Create(SiteA))
+        {
+            a.Owners.Add(new Owner { Id = owner });
+            a.Pages.Add(new Page { OwnerId = owner });
+            await a.SaveChangesAsync();
+        }
+
+        await SyncAsync(SiteA, SiteB);
+        await using (var b = Create(SiteB))
+        {
+            Assert.Empty(await b.Pages.ToArrayAsync());
+            b.Owners.Add(new Owner { Id = owner });
+            await b.SaveChangesAsync();
+        }
+        await SyncAsync(SiteA, SiteB);
+
+        await using var check = Create(SiteB);
+        Assert.Equal(owner, (await check.Pages.SingleAsync()).OwnerId);
     }
 
     [Fact]

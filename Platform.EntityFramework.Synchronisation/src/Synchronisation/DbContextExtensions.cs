@@ -152,7 +152,7 @@ public static class DbContextExtensions
                 // Race condition where another context might be trying to update an entity we are updating.
                 foreach (EntityEntry entry in foreign.Entries.ToArray())
                 {
-                    ResolveForeignKeyConstraint(entry, logger, cancellationToken);
+                    ResolveForeignKeyConstraint(entry, source, logger, cancellationToken);
                 }
             }
 
@@ -240,7 +240,7 @@ public static class DbContextExtensions
         }
     }
     
-    private static void ResolveForeignKeyConstraint(this EntityEntry entry, ILogger? logger, CancellationToken cancellationToken)
+    private static void ResolveForeignKeyConstraint(this EntityEntry entry, string source, ILogger? logger, CancellationToken cancellationToken)
     {
         ISyncState entity = (entry.Entity as ISyncState)!;
 
@@ -248,6 +248,14 @@ public static class DbContextExtensions
         // The remote row is skipped for this attempt. Marking it Unchanged stops SaveChanges from
         // writing it.
         entry.State = EntityState.Unchanged;
+        // The history of its origin and table is held back to just before it, so the next sync
+        // sends it again.
+        string tableName = entry.Metadata.GetTableName()!;
+        foreach (SyncHistory history in entry.Context.ChangeTracker.Entries<SyncHistory>().Select(e => e.Entity)
+                     .Where(h => h.LastSyncOrigin == source && h.LastChangeOrigin == entity.LastChangeOrigin && h.TableName == tableName && h.LastChangeDate >= entity.LastChangeDate))
+        {
+            history.LastChangeDate = entity.LastChangeDate.AddTicks(-1);
+        }
     }
     
     private static async Task ResolveUniqueKeyConstraintAsync(this EntityEntry entry, IIndex index, object[] response, List<SqlCommand> commands, ILogger? logger, CancellationToken cancellationToken)
